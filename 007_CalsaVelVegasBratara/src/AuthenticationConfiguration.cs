@@ -1,0 +1,8 @@
+namespace CalsaVel.Vegas.Bratara
+{
+    class AuthenticationConfiguration
+    {
+        public string PrivateKey = "";
+        public string PublicKey = "";
+    }
+}

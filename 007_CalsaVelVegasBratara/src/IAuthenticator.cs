@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace CalsaVel.Vegas.Bratara
+{
+    public interface IAuthenticator
+    {
+        Task<Authentication> RequestAuthentication(string urlPostfix);
+    }
+}

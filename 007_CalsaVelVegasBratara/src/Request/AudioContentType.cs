@@ -1,0 +1,9 @@
+namespace CalsaVel.Vegas.Bratara.Request
+{
+    public enum AudioContentType
+    {
+        All,
+        Music,
+        SoundEffects,
+    }
+}

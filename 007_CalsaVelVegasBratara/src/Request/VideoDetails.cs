@@ -1,0 +1,13 @@
+using RestSharp;
+using RestSharp.Serializers;
+
+namespace CalsaVel.Vegas.Bratara.Request
+{
+    public class VideoDetails : BaseDetails
+    {
+    }
+
+    public class VideoDetailsResponse : BaseDetailsResponse<VideoItem>
+    {
+    }
+}

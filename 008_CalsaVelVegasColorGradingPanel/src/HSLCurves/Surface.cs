@@ -1,0 +1,41 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+
+namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
+{
+    /// <summary>
+    /// Names read as input versus output component, e.g. HvS maps hue to saturation.
+    /// </summary>
+    public enum Mode
+    {
+        HvH,
+        HvS,
+        HvL,
+        SvH,
+        SvS,
+        SvL,
+        LvH,
+        LvS,
+        LvL,
+    }
+
+    public enum LineSetting
+    {
+        All,
+        Selected,
+        Smooth,
+    }
+
+    /// <summary>
+    /// Adds ViewFader, which the tone curve DragObject lacks.
+    /// </summary>
+    public enum DragObject
+    {
+        None,
+        Dot,
+        Subdot,
+        Tangent,
+        ViewFader,
+    }
+}

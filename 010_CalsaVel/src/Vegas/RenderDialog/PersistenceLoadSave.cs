@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+using System.IO;
+using System.Xml.Serialization;
+
+namespace CalsaVel.Vegas.RenderDialog
+{
+  public class PersistenceLoadSave
+  {
+    private string _settingsPath = null;
+    private string _newTrackSettingsPath = null;
+    private string _newTakeSettingsPath = null;
+    private string _prerenderSettingsPath = null;
+    private string _favoriteSettingsPath = null;
+
+    private bool _resetPrefs = false;
+
+    public PersistenceLoadSave(Vegas vegas)
+    {
+      var data = vegas.GetApplicationDataPath(Environment.SpecialFolder.LocalApplicationData);
+
+      _settingsPath = Path.Combine(data, "RenderDialog.settings");
+      _newTrackSettingsPath = Path.Combine(data, "RenderDialog.NewTrack.settings");
+      _newTakeSettingsPath = Path.Combine(data, "RenderDialog.NewTake.settings");
+      _prerenderSettingsPath = Path.Combine(data, "RenderDialog.Prerender.settings");
+      _resetPrefs = vegas.IsResetPrefs;
+
+      string allUserDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+      allUserDataPath = Path.Combine(allUserDataPath, "VEGAS");
+      allUserDataPath = Path.Combine(allUserDataPath, "Render Templates");
+      _favoriteSettingsPath = Path.Combine(allUserDataPath, "Favorites.settings");
+    }
+
+    public void Load()
+    {
+      if (!_resetPrefs)
+      {
+        RenderDialogSettings.Load(_settingsPath, data => Persistence.Settings = data);
+        RenderDialogSettings.Load(_newTrackSettingsPath, data => Persistence.NewTrackSettings = data);
+        RenderDialogSettings.Load(_newTakeSettingsPath, data => Persistence.NewTakeSettings = data);
+        RenderDialogSettings.Load(_prerenderSettingsPath, data => Persistence.PrerenderSettings = data);
+      }
+
+      // Always load favorites from a shared configuration file
+      var favoritesSettings = new XmlSettings(_favoriteSettingsPath);
+      try
+      {
+        favoritesSettings.Load();
+        var favorites = new StringListSetting("Favorites");
+        favoritesSettings.Get(favorites);
+        Persistence.Favorites = favorites.Value;
+      }
+      catch (Exception)
+      {
+        // Ignore errors reading the favorites file
+      }
+    }
+    public void Save()
+    {
+      Persistence.Settings.Save(_settingsPath);
+      Persistence.NewTrackSettings.Save(_newTrackSettingsPath);
+      Persistence.NewTakeSettings.Save(_newTakeSettingsPath);
+      Persistence.PrerenderSettings.Save(_prerenderSettingsPath);
+
+      // Always save favorites to a shared configuration file
+      XmlSettings favorites = new XmlSettings(_favoriteSettingsPath);
+      var setting = new StringListSetting("Favorites");
+      setting.Value = Persistence.Favorites;
+      favorites.Set(setting);
+      favorites.Save();
+    }
+  }
+}

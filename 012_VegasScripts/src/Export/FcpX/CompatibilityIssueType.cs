@@ -1,0 +1,18 @@
+namespace VegasScripts.Export.FcpX
+{
+    public enum CompatibilityIssueType
+    {
+        EffectNotSupported,
+        EffectWillBeSimplified,
+        TransitionNotSupported,
+        TransitionWillBeSimplified,
+        NestingTooDeep,
+        NestingWillBeFlattenened,
+        MediaOffline,
+        MediaNotFound,
+        UnsupportedProjectProperty,
+        UnsupportedTrackProperty,
+        FeatureWillBeLost,
+        PerformanceConcern
+    }
+}

@@ -1,0 +1,14 @@
+namespace VegasScripts.FcpX
+{
+    public struct SpatialPoint
+    {
+        public double X;
+        public double Y;
+
+        public SpatialPoint(double x, double y)
+        {
+            X = x;
+            Y = y;
+        }
+    }
+}

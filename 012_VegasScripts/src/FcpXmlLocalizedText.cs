@@ -1,0 +1,53 @@
+using System;
+using ProjectInterchange.Resources.FcpXExport;
+using ProjectInterchange.Resources.FcpXImport;
+
+namespace VegasScripts
+{
+    internal static class FcpXmlLocalizedText
+    {
+        internal static string Export(string key, params object[] arguments)
+        {
+            return Get(
+                FcpXExportRes.ResourceManager,
+                FcpXExportRes.Culture,
+                key,
+                arguments);
+        }
+
+        internal static string Import(string key, params object[] arguments)
+        {
+            return Get(
+                FcpXImportRes.ResourceManager,
+                FcpXImportRes.Culture,
+                key,
+                arguments);
+        }
+
+        private static string Get(
+            System.Resources.ResourceManager resources,
+            System.Globalization.CultureInfo resourceCulture,
+            string key,
+            object[] arguments)
+        {
+            string text = resources.GetString(
+                key,
+                resourceCulture ?? System.Globalization.CultureInfo.CurrentUICulture);
+
+            if (text == null)
+            {
+                throw new System.Resources.MissingManifestResourceException(
+                    "Missing FCPXML localization resource: " + key);
+            }
+
+            text = text.Replace("\\n", Environment.NewLine);
+
+            return arguments == null || arguments.Length == 0
+                ? text
+                : string.Format(
+                    System.Globalization.CultureInfo.CurrentCulture,
+                    text,
+                    arguments);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace CalsaVel.Vegas.SolreLio.Enum
+{
+    [Flags]
+    public enum ContainerType
+    {
+        Structural,
+        FileContent
+    }
+}

@@ -1,0 +1,8 @@
+namespace CalsaVel.Vegas.SolreLio.Enum
+{
+    public enum ContentType
+    {
+        Content,
+        Preview
+    }
+}

@@ -1,0 +1,9 @@
+namespace CalsaVel.Vegas.SolreLio.Enum
+{
+    public enum SortDirection
+    {
+        None,
+        Ascending,
+        Descending
+    }
+}

@@ -1,0 +1,14 @@
+namespace CalsaVel.Vegas.SolreLio.Enum
+{
+    public enum SortProperty
+    {
+        None,
+        Name,
+        ContentSize,
+        SyncState,
+        MimeType,
+        ModificationDate,
+        LastSyncDate
+    }
+
+}

@@ -1,0 +1,9 @@
+namespace CalsaVel.Vegas.SolreLio.Enum
+{
+    public enum SyncDepth
+    {
+        Self,
+        Shallow,
+        Deep
+    }
+}

@@ -1,0 +1,10 @@
+namespace CalsaVel.Vegas.SolreLio.Enum
+{
+    public enum SyncDirection
+    {
+        None,
+        Up,
+        Down
+    }
+
+}

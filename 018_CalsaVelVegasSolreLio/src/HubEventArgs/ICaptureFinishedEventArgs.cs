@@ -1,0 +1,7 @@
+namespace CalsaVel.Vegas.SolreLio.HubEventArgs
+{
+    public interface ICaptureFinishedEventArgs 
+    {
+        string Message { get; }
+    }
+}

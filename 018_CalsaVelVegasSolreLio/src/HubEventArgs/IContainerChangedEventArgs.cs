@@ -1,0 +1,9 @@
+using System;
+
+namespace CalsaVel.Vegas.SolreLio.HubEventArgs
+{
+    public interface IContainerChangedEventArgs
+    {
+        Guid ContainerId { get; }
+    } 
+}

@@ -1,0 +1,7 @@
+namespace CalsaVel.Vegas.SolreLio.HubEventArgs
+{
+    public interface IMirroringEventArgs
+    {
+        bool Running { get; }
+    }
+}

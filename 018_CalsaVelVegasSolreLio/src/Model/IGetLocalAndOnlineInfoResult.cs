@@ -1,0 +1,8 @@
+namespace CalsaVel.Vegas.SolreLio.Model
+{
+    public interface IGetLocalAndOnlineInfoResult
+    {
+        IContainer LocalContainer { get; }
+        IContainer OnlineContainer { get; }
+    }
+}

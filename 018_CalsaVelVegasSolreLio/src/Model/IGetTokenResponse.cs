@@ -1,0 +1,8 @@
+namespace CalsaVel.Vegas.SolreLio.Model
+{
+    public interface IGetTokenResponse
+    {
+        string Token { get; }
+    }
+
+}

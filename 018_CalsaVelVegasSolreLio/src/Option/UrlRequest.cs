@@ -1,0 +1,12 @@
+using CalsaVel.Vegas.SolreLio.Model;
+
+namespace CalsaVel.Vegas.SolreLio.Option
+{
+    public class UrlRequest : IUrlRequest
+    {
+        public string ProductId { get; set; }
+        public string Culture { get; set; }
+        public IVersion Version { get; set; }
+    }
+
+}

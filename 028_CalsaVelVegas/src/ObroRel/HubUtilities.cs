@@ -1,0 +1,53 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace CalsaVel.Vegas.ObroRel
+{
+    public static class HubUtilities
+    {
+        static HttpClient refHttpClient;
+        static async Task<string> GetUrlFromUrlProviderAsync(string urlProviderString)
+        {
+            if (refHttpClient == null)
+            {
+                refHttpClient = new HttpClient();
+            }
+            string url = string.Empty;
+            try
+            {
+                Stopwatch sw = Stopwatch.StartNew();
+                string str = await refHttpClient.GetStringAsync(urlProviderString);
+                var resultJObject = JsonConvert.DeserializeObject<Dictionary<string, string>>(str);
+                resultJObject.TryGetValue("link", out url);
+            }
+            catch (Exception)
+            {
+            }
+            return url;
+        }
+
+        public static string GetText2SpeechUrlFromUrlProvider()
+        {
+            var queryURL = HubLoginState.Instance.GetText2SpeechQueryUrlProviderString();
+            var task = Task.Run(() => GetUrlFromUrlProviderAsync(queryURL));
+            var url = task.Result;
+            return url;
+        }
+
+        public static async Task GetOnlineHelpUrlFromUrlProvider()
+        {
+            var queryUrl = HubLoginState.Instance.GetOnlineHelpUrlProviderString();
+            var concreteHelpURL = await GetUrlFromUrlProviderAsync(queryUrl);
+            await Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                var _vegas = DomainManager.VegasDomainManager.GetVegas();
+                _vegas.SetOnlineHelpURL(concreteHelpURL);
+            });
+        }
+    }
+}

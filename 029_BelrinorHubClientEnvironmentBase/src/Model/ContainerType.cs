@@ -1,0 +1,8 @@
+namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Model
+{
+    public enum ContainerType
+    {
+        Structural,
+        FileContent
+    }
+}

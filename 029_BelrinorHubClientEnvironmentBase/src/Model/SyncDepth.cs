@@ -1,0 +1,9 @@
+namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Model
+{
+    public enum SyncDepth
+    {
+        Self,
+        Shallow,
+        Deep
+    }
+}

@@ -1,0 +1,11 @@
+namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Model
+{
+    public enum SyncState
+    {
+        Unknown,
+        OnlineNewer,
+        LocalNewer,
+        InSync,
+        Conflicted
+    }
+}

@@ -1,0 +1,9 @@
+namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Options
+{
+    public enum SortDirection
+    {
+        None,
+        Ascending,
+        Descending
+    }
+}
