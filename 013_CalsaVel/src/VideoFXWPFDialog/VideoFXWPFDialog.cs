@@ -1045,7 +1045,7 @@ namespace VideoFXWPFDialog
             selectedPresetItem = tempPresetItem;
             try
             {
-                AddPresetToSelectedTrack(plugInNode, effectNameWithPreset, preservePresetOnDrop: true);
+                AddPresetToSelectedTrack(plugInNode, effectNameWithPreset);
             }
             finally
             {

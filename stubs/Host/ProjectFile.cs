@@ -1,0 +1,114 @@
+// The stand-in host's own plain XML project file: media with path and streams, tracks, events
+// with takes, effects, markers, regions and the cursor; times are in seconds.
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace CalsaVel.Vegas
+{
+    public static class ProjectFile
+    {
+        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+        static string Sec(Timecode t) => (t.Nanos / (double)Timecode.NanosPerSecond).ToString("0.#######", Inv);
+        static Timecode Tc(XElement e, string name) => e.Attribute(name) == null ? new Timecode() : Timecode.FromSeconds(double.Parse((string)e.Attribute(name), Inv));
+        static bool Flag(XElement e, string name) => (string)e.Attribute(name) == "true";
+
+        /// <summary>Reads a project file into the application's project.</summary>
+        public static Project Load(Vegas vegas, string path)
+        {
+            XElement root = XDocument.Load(path).Root;
+            Project project = new Project { FilePath = (string)root.Attribute("path") };
+            vegas.Project = project;
+            vegas.Transport.CursorPosition = Tc(root, "cursor");
+            var media = root.Elements("Media").ToDictionary(m => (string)m.Attribute("id") ?? (string)m.Attribute("path"), m =>
+            {
+                Media md = project.MediaPool.Find((string)m.Attribute("path")) ?? new Media((string)m.Attribute("path"));
+                if (m.Attribute("length") != null) md.Length = Tc(m, "length");
+                if (m.Elements("Stream").Any())
+                {
+                    md.Streams.Clear();
+                    foreach (XElement s in m.Elements("Stream"))
+                        md.Streams.Add((string)s.Attribute("type") == "Audio" ? (MediaStream)new AudioStream(md) : new VideoStream(md));
+                }
+                md.Effects.AddRange(m.Elements("Effect").Select(ReadEffect));
+                return md;
+            });
+            foreach (XElement t in root.Elements("Track"))
+            {
+                bool audio = (string)t.Attribute("type") == "Audio";
+                Track track = audio ? (Track)new AudioTrack(project.Tracks.Count, (string)t.Attribute("name")) : new VideoTrack(project.Tracks.Count, (string)t.Attribute("name"));
+                track.Selected = Flag(t, "selected");
+                project.Tracks.Add(track);
+                track.Effects.AddRange(t.Elements("Effect").Select(ReadEffect));
+                foreach (XElement e in t.Elements("Event"))
+                {
+                    TrackEvent ev = audio ? (TrackEvent)new AudioEvent(Tc(e, "start"), Tc(e, "length"), (string)e.Attribute("name")) : new VideoEvent(Tc(e, "start"), Tc(e, "length"), (string)e.Attribute("name"));
+                    ev.Selected = Flag(e, "selected");
+                    track.Events.Add(ev);
+                    var takes = e.Elements("Take").Any() ? e.Elements("Take") : new[] { e };
+                    foreach (XElement k in takes.Where(k => k.Attribute("media") != null))
+                    {
+                        Media md = media[(string)k.Attribute("media")];
+                        MediaStream stream = md.Streams.GetItemByMediaType(track.MediaType, (int?)k.Attribute("stream") ?? 0);
+                        ev.Takes.Add(new Take(stream, k.Attribute("active") == null || Flag(k, "active")) { Offset = Tc(k, "offset") });
+                    }
+                    (ev as VideoEvent)?.Effects.AddRange(e.Elements("Effect").Select(ReadEffect));
+                    (ev as AudioEvent)?.Effects.AddRange(e.Elements("Effect").Select(ReadEffect));
+                }
+            }
+            foreach (XElement m in root.Elements("Marker")) project.Markers.Add(new Marker(Tc(m, "position"), (string)m.Attribute("label")));
+            foreach (XElement r in root.Elements("Region")) project.Regions.Add(new Region(Tc(r, "position"), Tc(r, "length"), (string)r.Attribute("label")));
+            return project;
+        }
+
+        static Effect ReadEffect(XElement e)
+        {
+            Effect fx = new Effect(new PlugInNode((string)e.Attribute("name"), (string)e.Attribute("id"))) { Preset = (string)e.Attribute("preset") };
+            foreach (XElement p in e.Elements("Parameter"))
+            {
+                string name = (string)p.Attribute("name"), value = (string)p.Attribute("value");
+                switch ((string)p.Attribute("type"))
+                {
+                    case "int": fx.OFXEffect.Parameters.Add(new OFXIntegerParameter(name, int.Parse(value, Inv))); break;
+                    case "bool": fx.OFXEffect.Parameters.Add(new OFXBooleanParameter(name, value == "True" || value == "true")); break;
+                    case "string": fx.OFXEffect.Parameters.Add(new OFXStringParameter(name, value)); break;
+                    default: fx.OFXEffect.Parameters.Add(new OFXDoubleParameter(name, double.Parse(value, Inv))); break;
+                }
+            }
+            return fx;
+        }
+
+        static XElement WriteEffect(Effect fx) => new XElement("Effect", new XAttribute("name", fx.PlugIn?.Name ?? ""),
+            fx.PlugIn?.UniqueID == null ? null : new XAttribute("id", fx.PlugIn.UniqueID),
+            fx.Preset == null ? null : new XAttribute("preset", fx.Preset),
+            fx.OFXEffect.Parameters.Select(p => new XElement("Parameter", new XAttribute("name", p.Name),
+                new XAttribute("type", p is OFXIntegerParameter ? "int" : p is OFXBooleanParameter ? "bool" : p is OFXDoubleParameter ? "double" : "string"),
+                new XAttribute("value", Convert.ToString(p.ValueObject, Inv) ?? ""))));
+
+        /// <summary>Writes the project in the same form that Load reads.</summary>
+        public static XDocument Write(Vegas vegas)
+        {
+            Project project = vegas.Project;
+            var media = project.MediaPool.ToList();
+            XElement root = new XElement("Project",
+                project.FilePath == null ? null : new XAttribute("path", project.FilePath),
+                new XAttribute("cursor", Sec(vegas.Transport.CursorPosition)),
+                media.Select((m, i) => new XElement("Media", new XAttribute("id", "m" + i), new XAttribute("path", m.FilePath ?? ""), new XAttribute("length", Sec(m.Length)),
+                    m.Streams.Select(s => new XElement("Stream", new XAttribute("type", s.MediaType))), m.Effects.Select(WriteEffect))),
+                project.Tracks.Select(t => new XElement("Track", new XAttribute("type", t.MediaType), new XAttribute("name", t.Name ?? ""),
+                    t.Selected ? new XAttribute("selected", "true") : null,
+                    t.Effects.Select(WriteEffect),
+                    t.Events.Select(e => new XElement("Event", new XAttribute("start", Sec(e.Start)), new XAttribute("length", Sec(e.Length)),
+                        e.Name == null ? null : new XAttribute("name", e.Name),
+                        e.Selected ? new XAttribute("selected", "true") : null,
+                        e.Takes.Select(k => new XElement("Take", new XAttribute("media", k.Media == null ? "" : "m" + media.IndexOf(k.Media)),
+                            new XAttribute("stream", k.Media == null ? 0 : k.Media.Streams.Where(s => s.MediaType == k.MediaStream.MediaType).ToList().IndexOf(k.MediaStream)),
+                            new XAttribute("offset", Sec(k.Offset)), new XAttribute("active", k.IsActive ? "true" : "false"))),
+                        ((e as VideoEvent)?.Effects ?? (e as AudioEvent)?.Effects).Select(WriteEffect))))),
+                project.Markers.Select(m => new XElement("Marker", new XAttribute("position", Sec(m.Position)), new XAttribute("label", m.Label ?? ""))),
+                project.Regions.Select(r => new XElement("Region", new XAttribute("position", Sec(r.Position)), new XAttribute("length", Sec(r.Length)), new XAttribute("label", r.Label ?? ""))));
+            return new XDocument(root);
+        }
+    }
+}

@@ -1,0 +1,122 @@
+// The runner: plays the host's part for the stand-in. It loads every built part beside it,
+// creates each ICustomCommandModule, calls InitializeModule and GetCustomCommands, lists or
+// invokes commands on a project read from the stand-in's XML file, then prints or saves it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace CalsaVel.Vegas
+{
+    public static class Runner
+    {
+        public class LoadedCommand
+        {
+            public CustomCommand Command;
+            public string Part;
+        }
+
+        /// <summary>Loads the parts in a folder and returns every command their modules offer.</summary>
+        public static List<LoadedCommand> LoadCommands(Vegas vegas, string folder, TextWriter log)
+        {
+            var commands = new List<LoadedCommand>();
+            foreach (string dll in Directory.GetFiles(folder, "*.dll").OrderBy(f => f, StringComparer.Ordinal))
+            {
+                Type[] types;
+                try
+                {
+                    Assembly asm = Assembly.LoadFrom(dll);
+                    if (!asm.GetReferencedAssemblies().Any(r => r.Name == "Host")) continue;
+                    try { types = asm.GetTypes(); }
+                    catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                }
+                catch (Exception e) { log.WriteLine($"cannot load {Path.GetFileName(dll)}: {e.Message}"); continue; }
+                foreach (Type type in types.Where(t => typeof(ICustomCommandModule).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
+                {
+                    try
+                    {
+                        var module = (ICustomCommandModule)Activator.CreateInstance(type);
+                        module.InitializeModule(vegas);
+                        foreach (object c in module.GetCustomCommands() ?? new CustomCommand[0])
+                            if (c is CustomCommand cc) commands.Add(new LoadedCommand { Command = cc, Part = Path.GetFileNameWithoutExtension(dll) });
+                    }
+                    catch (Exception e) { log.WriteLine($"module {type.FullName} failed: {e.GetBaseException().Message}"); }
+                }
+            }
+            return commands;
+        }
+
+        static IEnumerable<CustomCommand> WithSubCommands(CustomCommand c) => new[] { c }.Concat(c.SubCommands.SelectMany(WithSubCommands));
+
+        /// <summary>Invokes a command the way the host does: its popup, then the command with the argument if any.</summary>
+        public static bool Invoke(List<LoadedCommand> commands, string name, string arg, TextWriter log)
+        {
+            CustomCommand command = commands.SelectMany(c => WithSubCommands(c.Command)).FirstOrDefault(c => c.Name == name);
+            if (command == null) { log.WriteLine($"no command named {name}"); return false; }
+            try { command.Invoke(arg == null ? EventArgs.Empty : new CustomScriptArgs(arg)); return true; }
+            catch (Exception e) { log.WriteLine($"{name} failed: {e.GetBaseException().GetType().Name}: {e.GetBaseException().Message}"); return false; }
+        }
+
+        /// <summary>Shows a WinForms dock view in a form for a moment; a WPF view is only reported.</summary>
+        static void Show(DockableControl view)
+        {
+            if (view is DockableControlWPF wpf)
+            {
+                Console.Error.WriteLine($"dock view {view.DisplayName}: WPF view {wpf.WPFChild?.GetType().FullName ?? "(none)"}, not shown here");
+                return;
+            }
+            using (Form form = new Form { Text = view.DisplayName, ClientSize = view.DefaultFloatingSize })
+            {
+                view.Dock = DockStyle.Fill;
+                form.Controls.Add(view);
+                form.Show();
+                Application.DoEvents();
+                Console.Error.WriteLine($"dock view {view.DisplayName}: shown ({view.GetType().FullName})");
+                form.Close();
+            }
+        }
+
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            string projectFile = null, saveFile = null, folder = AppDomain.CurrentDomain.BaseDirectory;
+            bool list = false;
+            var invocations = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--project": projectFile = args[++i]; break;
+                    case "--save": saveFile = args[++i]; break;
+                    case "--parts": folder = args[++i]; break;
+                    case "--list": list = true; break;
+                    case "--help":
+                        Console.WriteLine("Host.exe [--project FILE] [--save FILE] [--parts DIR] [--list] [NAME[=ARG] ...]");
+                        return 0;
+                    default:
+                        int eq = args[i].IndexOf('=');
+                        invocations.Add(eq < 0 ? new KeyValuePair<string, string>(args[i], null) : new KeyValuePair<string, string>(args[i].Substring(0, eq), args[i].Substring(eq + 1)));
+                        break;
+                }
+            }
+
+            Vegas vegas = new Vegas();
+            vegas.ShowDockView = Show;
+            if (projectFile != null) ProjectFile.Load(vegas, projectFile);
+            List<LoadedCommand> commands = LoadCommands(vegas, folder, Console.Error);
+            if (list)
+                foreach (LoadedCommand c in commands)
+                    foreach (CustomCommand cc in WithSubCommands(c.Command))
+                        Console.WriteLine($"{cc.Category}\t{cc.Name}\t{cc.DisplayName}\t{c.Part}");
+            foreach (var inv in invocations) Invoke(commands, inv.Key, inv.Value, Console.Error);
+            if (invocations.Count > 0 || projectFile != null)
+            {
+                if (saveFile != null) ProjectFile.Write(vegas).Save(saveFile);
+                else Console.WriteLine(ProjectFile.Write(vegas));
+            }
+            return 0;
+        }
+    }
+}
