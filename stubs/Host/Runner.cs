@@ -33,7 +33,7 @@ namespace CalsaVel.Vegas
                     catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 }
                 catch (Exception e) { log.WriteLine($"cannot load {Path.GetFileName(dll)}: {e.Message}"); continue; }
-                foreach (Type type in types.Where(t => typeof(ICustomCommandModule).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract))
+                foreach (Type type in types.Where(IsModule))
                 {
                     try
                     {
@@ -48,6 +48,14 @@ namespace CalsaVel.Vegas
             return commands;
         }
 
+        /// <summary>A type whose fields need an assembly that is not here (WPF) fails to load: it is no module.</summary>
+        static bool IsModule(Type t)
+        {
+            try { return typeof(ICustomCommandModule).IsAssignableFrom(t) && t.IsClass && !t.IsAbstract; }
+            catch (TypeLoadException) { return false; }
+            catch (System.IO.FileNotFoundException) { return false; }
+        }
+
         static IEnumerable<CustomCommand> WithSubCommands(CustomCommand c) => new[] { c }.Concat(c.SubCommands.SelectMany(WithSubCommands));
 
         /// <summary>Invokes a command the way the host does: its popup, then the command with the argument if any.</summary>
@@ -56,7 +64,13 @@ namespace CalsaVel.Vegas
             CustomCommand command = commands.SelectMany(c => WithSubCommands(c.Command)).FirstOrDefault(c => c.Name == name);
             if (command == null) { log.WriteLine($"no command named {name}"); return false; }
             try { command.Invoke(arg == null ? EventArgs.Empty : new CustomScriptArgs(arg)); return true; }
-            catch (Exception e) { log.WriteLine($"{name} failed: {e.GetBaseException().GetType().Name}: {e.GetBaseException().Message}"); return false; }
+            catch (Exception e)
+            {
+                Exception b = e.GetBaseException();
+                bool wpf = (b is TypeLoadException || b is FileNotFoundException) && b.Message.Contains("Presentation");
+                log.WriteLine(wpf ? $"{name}: its view is WPF, not shown here ({b.Message})" : $"{name} failed: {b.GetType().Name}: {b.Message}");
+                return false;
+            }
         }
 
         /// <summary>Shows a WinForms dock view in a form for a moment; a WPF view is only reported.</summary>
