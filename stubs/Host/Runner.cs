@@ -67,7 +67,7 @@ namespace CalsaVel.Vegas
             catch (Exception e)
             {
                 Exception b = e.GetBaseException();
-                bool wpf = (b is TypeLoadException || b is FileNotFoundException) && b.Message.Contains("Presentation");
+                bool wpf = b is TypeLoadException || (b is FileNotFoundException && b.Message.Contains("Presentation"));
                 log.WriteLine(wpf ? $"{name}: its view is WPF, not shown here ({b.Message})" : $"{name} failed: {b.GetType().Name}: {b.Message}");
                 return false;
             }
