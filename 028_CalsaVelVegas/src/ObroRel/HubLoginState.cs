@@ -441,7 +441,7 @@ namespace CalsaVel.Vegas.ObroRel
         private void InitHubLog()
         {
             hubLog = Path.Combine(_vegas.GetApplicationDataPath(Environment.SpecialFolder.LocalApplicationData), hubLog);
-            string value = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ReleaseId", "").ToString();
+            string value = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "ReleaseId", "")?.ToString();
             using (StreamWriter sw = File.CreateText(hubLog))
             {
                 string content = DateTime.Now.ToString() + " Windows Release Id: " + value;

@@ -69,7 +69,8 @@ namespace CalsaVel.Vegas.ObroRel
         public enum eUrlType
         {
             App = 0,
-            Backend = 1
+            Backend = 1,
+            EDIT = 2
         }
         public string Build(eUrlType urlType)
         {

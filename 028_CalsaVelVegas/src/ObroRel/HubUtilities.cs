@@ -43,11 +43,20 @@ namespace CalsaVel.Vegas.ObroRel
         {
             var queryUrl = HubLoginState.Instance.GetOnlineHelpUrlProviderString();
             var concreteHelpURL = await GetUrlFromUrlProviderAsync(queryUrl);
-            await Application.Current.Dispatcher.InvokeAsync(() =>
+            await RunOnUiThread(() =>
             {
                 var _vegas = DomainManager.VegasDomainManager.GetVegas();
                 _vegas.SetOnlineHelpURL(concreteHelpURL);
             });
         }
+
+        // On the host's WPF dispatcher; where WPF is not there (the stand-in host under Mono), on this thread.
+        static async Task RunOnUiThread(Action action)
+        {
+            try { await InvokeOnApplicationDispatcher(action); }
+            catch (System.IO.FileNotFoundException) { action(); }
+        }
+
+        static Task InvokeOnApplicationDispatcher(Action action) => Application.Current.Dispatcher.InvokeAsync(action).Task;
     }
 }

@@ -1,0 +1,53 @@
+// Host stand-in (namespace CalsaVel.Vegas): the members and types part 028 (ObroRel, hub sign-in state and help URL) calls.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+
+namespace CalsaVel.Vegas
+{
+    public partial class Vegas
+    {
+        public CultureInfo AppCultureInfo { get; set; } = CultureInfo.GetCultureInfo("en-US");
+        public string ShortAppName { get; set; } = "Host";
+        /// <summary>The stand-in host is an unregistered trial: no serial number.</summary>
+        public string AppSerialNumber { get; set; } = "";
+        public bool IsTrialMode { get; set; } = true;
+        public int TrialDaysRemaining { get; set; }
+
+        /// <summary>The host version as numbers, read from Version ("major.minor.patch"; a missing part is 0).</summary>
+        public void GetVersionInfo(out uint major, out uint minor, out uint patch)
+        {
+            uint[] v = (Version ?? "").Split('.').Select(p => uint.TryParse(p, out uint n) ? n : 0).Concat(new uint[3]).ToArray();
+            major = v[0]; minor = v[1]; patch = v[2];
+        }
+
+        /// <summary>The host's own folder under a system folder (created when missing).</summary>
+        public string GetApplicationDataPath(Environment.SpecialFolder folder)
+        {
+            string path = Path.Combine(Environment.GetFolderPath(folder), "CalsaVel", "Host");
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>The address the host's Help menu opens.</summary>
+        public string OnlineHelpURL { get; private set; } = "";
+        public void SetOnlineHelpURL(string url) { OnlineHelpURL = url; }
+
+        /// <summary>The hub sign-in state the host shows.</summary>
+        public bool VEGASHubIsLoggedIn { get; private set; }
+        public void SetVEGASHubIsLoggedIn(bool loggedIn) { VEGASHubIsLoggedIn = loggedIn; }
+    }
+}
+
+namespace CalsaVel.Vegas.DomainManager
+{
+    /// <summary>The host's access to its running application from anywhere in the extension's domain.</summary>
+    public static partial class VegasDomainManager
+    {
+        public static Vegas GetVegas() => Vegas.Instance;
+
+        /// <summary>The stand-in host holds no command table: the request ("Category.Name") is logged.</summary>
+        public static void InvokeCustomCmdByName(string name) => Vegas.Instance?.LogEvent("command requested: " + name);
+    }
+}

@@ -1,0 +1,56 @@
+// Stand-in for the maker's hub sign-in library Belrinor.Hub.Sdk (not here): its configuration,
+// the authentication contract and the endpoint helper. Hosts default to this machine (loopback).
+using System;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace Belrinor.Hub.Sdk.Common
+{
+    /// <summary>The SDK's settings; the values are the stand-in's own, pointing at this machine.</summary>
+    public class ConfigSettings
+    {
+        public static ConfigSettings Instance { get; } = new ConfigSettings();
+        public string ApiHostName { get; set; } = "127.0.0.1";
+        public string Authority { get; set; } = "https://127.0.0.1/identity";
+        public string ClientId { get; set; } = "vegas";
+        public string RedirectUrl { get; set; } = "https://127.0.0.1/signin-callback";
+        public string Scopes { get; set; } = "openid profile hub";
+        public string OcpApimSubscriptionKey { get; set; } = "";
+        public string LocalDbFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Belrinor", "HubSdk");
+    }
+}
+
+namespace Belrinor.Hub.Sdk.Common.Authentication
+{
+    public interface IAuthenticationProvider
+    {
+        Task<string> GetToken();
+    }
+}
+
+namespace Belrinor.Hub.Sdk.Common.Helpers
+{
+    public static class ApiHelpers
+    {
+        /// <summary>The endpoint under the API host; a host given without a scheme is reached over https.</summary>
+        public static Uri GetEndpointBaseUrl(string endpoint, string apiHostName)
+        {
+            string host = apiHostName.Contains("://") ? apiHostName : "https://" + apiHostName;
+            return new Uri(host.TrimEnd('/') + "/" + endpoint.TrimStart('/'));
+        }
+    }
+}
+
+namespace Belrinor.Hub.Sdk.Api.InterfaceTypes
+{
+    /// <summary>What the user's plan allows; the stand-in's plan allows nothing (unpaid).</summary>
+    public class Limitation
+    {
+        public LimitationItem STT { get; set; } = new LimitationItem();
+    }
+
+    public class LimitationItem
+    {
+        public long MaxSecond { get; set; }
+    }
+}
