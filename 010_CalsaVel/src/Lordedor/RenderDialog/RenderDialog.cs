@@ -7,15 +7,13 @@
  * a thumbnail path. Usecases.Collection fixes the display order, and FilterForDemo is a separate
  * public predicate that applies the demo limits.
  */
-using CalsaVel.Lordedor.RenderDialog.Filters;
-using CalsaVel.Lordedor.RenderDialog.Localization;
-using CalsaVel.Lordedor.RenderDialog.Renderers;
+using CalsaVel.Vegas.RenderDialog.Filters;
+using CalsaVel.Vegas.RenderDialog.Localization;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static CalsaVel.Lordedor.RenderDialog.Renderers.QSInfo;
 
-namespace CalsaVel.Lordedor.RenderDialog
+namespace CalsaVel.Vegas.RenderDialog
 {
     public class UsecaseFilter
     {

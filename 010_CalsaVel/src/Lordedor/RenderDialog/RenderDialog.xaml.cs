@@ -5,20 +5,18 @@
  * acting, so neither path re-enters the other. Tab selection is saved to the controller's
  * DialogSettings only after InitializePersistence is called.
  */
-using CalsaVel.Lordedor.RenderDialog.Filters;
-using CalsaVel.Lordedor.RenderDialog.Localization;
-using CalsaVel.Lordedor.LordedorControls;
+using CalsaVel.Vegas.RenderDialog.Filters;
+using CalsaVel.Vegas.RenderDialog.Localization;
+using CalsaVel.Vegas.VegasControls;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.TextFormatting;
-using CalsaVel.Lordedor.RenderDialog.Renderers;
-using static CalsaVel.Lordedor.RenderDialog.Renderers.QSInfo;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 
-namespace CalsaVel.Lordedor.RenderDialog
+namespace CalsaVel.Vegas.RenderDialog
 {
     public partial class RenderDialog : Window, INotifyPropertyChanged
     {

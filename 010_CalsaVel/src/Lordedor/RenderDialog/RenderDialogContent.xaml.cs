@@ -3,16 +3,13 @@
  * created both views, it hands them the same RenderDialogController.
  */
 using Microsoft.Win32;
-using CalsaVel.Lordedor.IECSharpInterop;
-using CalsaVel.Lordedor.RenderDialog.Localization;
-using CalsaVel.Lordedor.RenderDialog.Renderers;
-using static CalsaVel.Lordedor.RenderDialog.Renderers.QSInfo;
+using CalsaVel.Vegas.RenderDialog.Localization;
 
 using System.Windows;
 using System.Windows.Controls;
-using CalsaVel.Lordedor.LordedorControls;
+using CalsaVel.Vegas.VegasControls;
 
-namespace CalsaVel.Lordedor.RenderDialog
+namespace CalsaVel.Vegas.RenderDialog
 {
     public partial class RenderDialogContent : System.Windows.Controls.UserControl
     {

@@ -13,10 +13,10 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Documents;
-using CalsaVel.Lordedor.RenderDialog.Filters;
-using CalsaVel.Lordedor.RenderDialog.RenderTemplateItemFilters;
+using CalsaVel.Vegas.RenderDialog.Filters;
+using CalsaVel.Vegas.RenderDialog.RenderTemplateItemFilters;
 
-namespace CalsaVel.Lordedor.RenderDialog
+namespace CalsaVel.Vegas.RenderDialog
 {
     public class RenderTemplateItemFilter : IFilter<IRenderTemplateItem>, INotifyPropertyChanged
     {

@@ -12,14 +12,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using CalsaVel.Lordedor.RenderDialog.Filters;
-using CalsaVel.Lordedor.RenderDialog.Localization;
-using CalsaVel.Lordedor.RenderDialog.RenderTemplateItemFilters;
-using CalsaVel.Lordedor.LordedorControls;
-using CalsaVel.Lordedor.LordedorControls.TabTreePageContent;
-using CalsaVel.Lordedor.LordedorControls.LordedorIcons;
+using CalsaVel.Vegas.RenderDialog.Filters;
+using CalsaVel.Vegas.RenderDialog.Localization;
+using CalsaVel.Vegas.RenderDialog.RenderTemplateItemFilters;
+using CalsaVel.Vegas.VegasControls;
+using CalsaVel.Vegas.VegasControls.TabTreePageContent;
 
-namespace CalsaVel.Lordedor.RenderDialog
+namespace CalsaVel.Vegas.RenderDialog
 {
     public class TabFactory
     {
@@ -32,7 +31,7 @@ namespace CalsaVel.Lordedor.RenderDialog
         private RenderDialogController _controller;
         /// <summary>
         /// This holds a deferred LINQ query, not a list, so each enumeration reads
-        /// controller.Lordedor.Renderers again and applies the filters and sort at that moment.
+        /// controller.Vegas.Renderers again and applies the filters and sort at that moment.
         /// </summary>
         private IEnumerable<Renderer> _prefilteredRenderers;
         
@@ -45,7 +44,7 @@ namespace CalsaVel.Lordedor.RenderDialog
             Predicate<Renderer> rendererFilter)
         {
             _controller = controller;
-            _prefilteredRenderers = controller.Lordedor.Renderers
+            _prefilteredRenderers = controller.Vegas.Renderers
                 .Where((r) => RendererFilterFunctions.IsActiveRenderer(r) && rendererFilter(r));
             // Sorting on the lowercased name makes the order case-insensitive; for example "avi"
             // comes before "MP4" even though the name is written in lower case.
@@ -109,7 +108,7 @@ namespace CalsaVel.Lordedor.RenderDialog
 
             // In demo mode, renderers not allowed in demo are disabled, but their templates are
             // still collected.
-            if (_controller.Lordedor.IsDemoMode && !RendererFilterFunctions.IsAllowedInDemo(renderer))
+            if (_controller.Vegas.IsDemoMode && !RendererFilterFunctions.IsAllowedInDemo(renderer))
             {
                 Disable(tab); 
             }
@@ -238,7 +237,7 @@ namespace CalsaVel.Lordedor.RenderDialog
                     var templateGuid = Guid.Parse(parts[1]);
                     // The renderer is looked up among all renderers, not only the prefiltered
                     // ones.
-                    var renderer = _controller.Lordedor.Renderers.FirstOrDefault(r => r.ClassID == rendererGuid);
+                    var renderer = _controller.Vegas.Renderers.FirstOrDefault(r => r.ClassID == rendererGuid);
                     // An entry whose renderer no longer exists is skipped without error.
                     if (renderer != null)
                     {

@@ -12,10 +12,10 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using CalsaVel.Lordedor.RenderDialog.Filters;
-using CalsaVel.Lordedor.LordedorControls;
+using CalsaVel.Vegas.RenderDialog.Filters;
+using CalsaVel.Vegas.VegasControls;
 
-namespace CalsaVel.Lordedor.RenderDialog
+namespace CalsaVel.Vegas.RenderDialog
 {
     /*
      * Collecting RenderTemplates for a TabContentPage according to its configuration:

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Collections.Generic;
 
-namespace CalsaVel.Lordedor.RenderDialog 
+namespace CalsaVel.Vegas.RenderDialog 
 {
     public static class TextBlockHelper
     {

@@ -5,18 +5,16 @@
  * highlights follow the text as it is displayed. The adorner keeps no state of its own and reads
  * the text again on every render.
  */
-using CalsaVel.Lordedor.RenderDialog.Filters;
-using CalsaVel.Lordedor.RenderDialog.Localization;
-using CalsaVel.Lordedor.LordedorControls;
+using CalsaVel.Vegas.RenderDialog.Filters;
+using CalsaVel.Vegas.RenderDialog.Localization;
+using CalsaVel.Vegas.VegasControls;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
-using CalsaVel.Lordedor.RenderDialog.Renderers;
-using static CalsaVel.Lordedor.RenderDialog.Renderers.QSInfo;
 
-namespace CalsaVel.Lordedor.RenderDialog
+namespace CalsaVel.Vegas.RenderDialog
 {
     // Adorner that draws highlight rectangles behind filename tokens
     internal class TokenHighlightAdorner : Adorner

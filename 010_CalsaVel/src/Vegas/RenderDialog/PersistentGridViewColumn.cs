@@ -1,6 +1,7 @@
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Data;
+using RenderDialogTemplates;
 
 namespace CalsaVel.Vegas.RenderDialog {
   public class PersistentGridViewColumn : GridViewColumn {

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Globalization;
 using System.Windows.Interop;
 using CalsaVel.Vegas.RenderDialog.VegasWrapper;
-using CalsaVel.Vegas.RenderDialog.Analytics.Actions;
 using System.ComponentModel;
 
 namespace CalsaVel.Vegas.RenderDialog {

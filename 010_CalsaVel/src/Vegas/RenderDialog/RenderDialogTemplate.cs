@@ -26,13 +26,8 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using CalsaVel.Vegas.RenderDialog.Dataflow;
 using CalsaVel.Vegas.RenderDialog.Localization;
-using CalsaVel.Vegas.RenderDialog.Settings;
 using CalsaVel.Vegas.RenderDialog.ValueConverters;
-using ThemesForPdn4Lib;
-using ThemesForPdn4Lib.VegasControls;
-using ThemesForPdn4Lib.Windows;
 using Path = System.IO.Path;
 
 namespace CalsaVel.Vegas.RenderDialog

@@ -207,9 +207,9 @@ namespace CalsaVel.Vegas.RenderDialog
 		{
 			// Exactly one item ends up checked for each of the three known styles; any other value
 			// leaves all three unchecked.
-			ListView.IsChecked = RenderSettings.ListViewStyle == ListViewStyle.List;
-			DetailsView.IsChecked = RenderSettings.ListViewStyle == ListViewStyle.Detail;
-			ThumbnailView.IsChecked = RenderSettings.ListViewStyle == ListViewStyle.Thumbnail;
+			ListView.IsChecked = RenderSettings.ListViewStyle == RenderDialogTemplates.ListViewStyle.List;
+			DetailsView.IsChecked = RenderSettings.ListViewStyle == RenderDialogTemplates.ListViewStyle.Detail;
+			ThumbnailView.IsChecked = RenderSettings.ListViewStyle == RenderDialogTemplates.ListViewStyle.Thumbnail;
 		}
 
 		private void ListViewMenuItem_Click(object sender, System.Windows.RoutedEventArgs e)
@@ -222,13 +222,13 @@ namespace CalsaVel.Vegas.RenderDialog
 				switch (item.Name)
 				{
 					case "ListView":
-						RenderSettings.ListViewStyle = ListViewStyle.List;
+						RenderSettings.ListViewStyle = RenderDialogTemplates.ListViewStyle.List;
 						break;
 					case "DetailsView":
-						RenderSettings.ListViewStyle = ListViewStyle.Detail;
+						RenderSettings.ListViewStyle = RenderDialogTemplates.ListViewStyle.Detail;
 						break;
 					case "ThumbnailView":
-						RenderSettings.ListViewStyle = ListViewStyle.Thumbnail;
+						RenderSettings.ListViewStyle = RenderDialogTemplates.ListViewStyle.Thumbnail;
 						break;
 				}
 				// The clicked item is checked directly; clearing the other two relies on the

@@ -141,8 +141,8 @@ namespace CalsaVel.Vegas.RenderDialog
         /// </summary>
         public HardwareAccelerationType HardwareAccelerationType => GetVideoOnlyProperty(() => RenderTemplate.HardwareAccelerationType) ?? HardwareAccelerationType.Unsupported;
 
-        static TabIcons iconSet = new TabIcons();
-        public System.Windows.DataTemplate XamlIcon => iconSet.VideoFile;
+        static object iconSet; // made on first use, so the item loads without WPF
+        public System.Windows.DataTemplate XamlIcon => ((TabIcons)(iconSet ?? (iconSet = new TabIcons()))).VideoFile;
         public string Thumb => $"Images/thumb_render_file_{DefaultFileExtension}.png";
 
         public IPropertyMatch PropertyMatch { get; set; }

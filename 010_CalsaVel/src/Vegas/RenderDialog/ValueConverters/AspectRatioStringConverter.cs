@@ -9,7 +9,7 @@ using System.Windows.Data;
 namespace CalsaVel.Vegas.RenderDialog.ValueConverters
 {
     [ValueConversion(typeof(AspectRatio), typeof(string), ParameterType = typeof(String))]
-    public class AspectRatioStringConverter : IValueConverter
+    public class AspectRatioStringConverter // plain class (no WPF IValueConverter), so the filters and file-name tokens load without WPF
     {
         /// <summary>
         /// A string converter parameter replaces this format, and it receives the two terms as {0}

@@ -6,12 +6,12 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using CalsaVel.Vegas.RenderDialog.Localization.RenderDialog;
+using static CalsaVel.Vegas.RenderDialog.Localization.RenderDialog;
 
 namespace CalsaVel.Vegas.RenderDialog.ValueConverters
 {
     [ValueConversion(typeof(IRenderTemplateItem), typeof(String), ParameterType = typeof(String))]
-    public class ChannelCountToNameStringConverter : IValueConverter
+    public class ChannelCountToNameStringConverter // plain class (no WPF IValueConverter), so the filters and file-name tokens load without WPF
     {
         private const string FormatItem = "{0}";
 

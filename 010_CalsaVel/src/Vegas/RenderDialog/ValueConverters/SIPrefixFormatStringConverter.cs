@@ -9,7 +9,7 @@ using System.Windows.Data;
 namespace CalsaVel.Vegas.RenderDialog.ValueConverters
 {
     [ValueConversion(typeof(double), typeof(String), ParameterType = typeof(String))]
-    public class SIPrefixFormatStringConverter : IValueConverter
+    public class SIPrefixFormatStringConverter // plain class (no WPF IValueConverter), so the filters and file-name tokens load without WPF
     {
         private const string SIPrefixFormatItem = "{0:F1}{1}";
 

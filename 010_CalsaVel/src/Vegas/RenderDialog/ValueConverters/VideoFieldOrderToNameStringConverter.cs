@@ -5,12 +5,12 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using CalsaVel.Vegas.RenderDialog.Localization.RenderDialog;
+using static CalsaVel.Vegas.RenderDialog.Localization.RenderDialog;
 
 namespace CalsaVel.Vegas.RenderDialog.ValueConverters
 {
     [ValueConversion(typeof(VideoFieldOrder), typeof(String), ParameterType = typeof(String))]
-    public class VideoFieldOrderToNameStringConverter : IValueConverter
+    public class VideoFieldOrderToNameStringConverter // plain class (no WPF IValueConverter), so the filters and file-name tokens load without WPF
     {
         private const string FormatItem = "{0}";
 

@@ -11,9 +11,9 @@ namespace CalsaVel.Vegas.RenderDialog.VegasWrapper
 {
   public class Project : IProject
   {
-    private Vegas _vegas;
+    private CalsaVel.Vegas.Vegas _vegas;
     private CalsaVel.Vegas.Project _project;
-    public Project(CalsaVel.Vegas.Project project, Vegas vegas)
+    public Project(CalsaVel.Vegas.Project project, CalsaVel.Vegas.Vegas vegas)
     {
       _vegas = vegas;
       _project = project;

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
+using PixelFormat = CalsaVel.Vegas.VideoPixelFormat;
 
 namespace CalsaVel.Vegas.RenderDialog.VegasWrapper
 {
