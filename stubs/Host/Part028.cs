@@ -1,14 +1,11 @@
 // Host stand-in (namespace CalsaVel.Vegas): the members and types part 028 (ObroRel, hub sign-in state and help URL) calls.
 using System;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 
 namespace CalsaVel.Vegas
 {
     public partial class Vegas
     {
-        public CultureInfo AppCultureInfo { get; set; } = CultureInfo.GetCultureInfo("en-US");
         public string ShortAppName { get; set; } = "Host";
         /// <summary>The stand-in host is an unregistered trial: no serial number.</summary>
         public string AppSerialNumber { get; set; } = "";
@@ -20,14 +17,6 @@ namespace CalsaVel.Vegas
         {
             uint[] v = (Version ?? "").Split('.').Select(p => uint.TryParse(p, out uint n) ? n : 0).Concat(new uint[3]).ToArray();
             major = v[0]; minor = v[1]; patch = v[2];
-        }
-
-        /// <summary>The host's own folder under a system folder (created when missing).</summary>
-        public string GetApplicationDataPath(Environment.SpecialFolder folder)
-        {
-            string path = Path.Combine(Environment.GetFolderPath(folder), "CalsaVel", "Host");
-            Directory.CreateDirectory(path);
-            return path;
         }
 
         /// <summary>The address the host's Help menu opens.</summary>
