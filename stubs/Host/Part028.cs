@@ -1,4 +1,4 @@
-// Host stand-in (namespace CalsaVel.Vegas): the members and types part 028 (ObroRel, hub sign-in state and help URL) calls.
+// Host stand-in (namespace CalsaVel.Vegas): the members and types parts 028 (ObroRel: hub sign-in state, help URL) and 006 (Render As) call.
 using System;
 using System.Linq;
 
@@ -38,5 +38,17 @@ namespace CalsaVel.Vegas.DomainManager
 
         /// <summary>The stand-in host holds no command table: the request ("Category.Name") is logged.</summary>
         public static void InvokeCustomCmdByName(string name) => Vegas.Instance?.LogEvent("command requested: " + name);
+    }
+}
+
+namespace CalsaVel.Vegas
+{
+    // Part 006 (Render As): what its render items read from a renderer.
+    public partial class Renderer
+    {
+        /// <summary>The file extensions of the renderer's templates, each once.</summary>
+        public string[] FileExtensions => Templates.SelectMany(t => t.FileExtensions).Distinct().ToArray();
+        public bool CanEditTemplates { get; set; } = true;
+        public bool HasAboutBox { get; set; }
     }
 }
