@@ -1,10 +1,18 @@
 // Stand-in for the maker's hub sign-in library Belrinor.Hub.Sdk (not here): its configuration,
-// the authentication contract and the endpoint helper. Hosts default to this machine (loopback).
+// the authentication contract, the endpoint helper, the API exceptions and plan limits. Hosts default to this machine (loopback).
 using System;
 using System.IO;
 using System.Threading.Tasks;
 
-namespace Belrinor.Hub.Sdk.Common
+namespace Belrinor.Hub.Sdk.Common.Authentication
+{
+    public interface IAuthenticationProvider
+    {
+        Task<string> GetToken();
+    }
+}
+
+namespace Belrinor.Hub.Sdk.Common.Helpers
 {
     /// <summary>The SDK's settings; the values are the stand-in's own, pointing at this machine.</summary>
     public class ConfigSettings
@@ -18,18 +26,7 @@ namespace Belrinor.Hub.Sdk.Common
         public string OcpApimSubscriptionKey { get; set; } = "";
         public string LocalDbFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Belrinor", "HubSdk");
     }
-}
 
-namespace Belrinor.Hub.Sdk.Common.Authentication
-{
-    public interface IAuthenticationProvider
-    {
-        Task<string> GetToken();
-    }
-}
-
-namespace Belrinor.Hub.Sdk.Common.Helpers
-{
     public static class ApiHelpers
     {
         /// <summary>The endpoint under the API host; a host given without a scheme is reached over https.</summary>
@@ -38,6 +35,23 @@ namespace Belrinor.Hub.Sdk.Common.Helpers
             string host = apiHostName.Contains("://") ? apiHostName : "https://" + apiHostName;
             return new Uri(host.TrimEnd('/') + "/" + endpoint.TrimStart('/'));
         }
+    }
+}
+
+namespace Belrinor.Hub.Sdk.Common.Exceptions
+{
+    /// <summary>The hub API answered with an error status.</summary>
+    public class ElriDorApiException : Exception
+    {
+        public ElriDorApiException(RestSharp.IRestResponse response) : this(response, "Hub API error " + (int)response.StatusCode + ": " + response.Content) { }
+        protected ElriDorApiException(RestSharp.IRestResponse response, string message) : base(message) { Response = response; }
+        public RestSharp.IRestResponse Response { get; }
+    }
+
+    /// <summary>The hub API could not be reached.</summary>
+    public class ElriDorConnectionException : ElriDorApiException
+    {
+        public ElriDorConnectionException(RestSharp.IRestResponse response, string message) : base(response, message) { }
     }
 }
 
