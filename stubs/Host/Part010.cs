@@ -204,7 +204,7 @@ namespace CalsaVel.Vegas
             flac.Templates.Add(Audio(flac, 1, "48,000 Hz, 24 Bit, Stereo", 48000, 24, 1000000, "*.flac"));
             Renderer mp3 = new Renderer(CLSID_CSfMP3RenderFileClass, "MP3 Audio") { SupportsAudio = true };
             mp3.Templates.Add(Audio(mp3, 1, "192 Kbps, CD Transparent Audio", 44100, 16, 192000, "*.mp3"));
-            mp3.Templates.Add(Audio(mp3, 2, "64 Kbps, Mono Voice", 44100, 16, 64000, "*.mp3"));
+            mp3.Templates.Add(Audio(mp3, 2, "64 Kbps, Voice", 44100, 16, 64000, "*.mp3"));
             Renderer image = new Renderer(CLSID_CSfWICRenderFileClass, "Image Sequence") { SupportsVideo = true };
             var png = Video(image, 1, "PNG", 1920, 1080, 0, 0, "*.png"); png.AudioStreamCount = 0; image.Templates.Add(png);
             return new List<Renderer> { avc, hevc, prores, wav, flac, mp3, image };
