@@ -99,6 +99,21 @@ namespace Tests
         }
 
         [Fact]
+        public void FavouritesAreKeptByItemIdInTheSharedList()
+        {
+            var item = Avc();
+            int changes = 0;
+            item.FavoritesChanged += () => changes++;
+            item.IsFavorite = true;
+            item.IsFavorite = true;
+            Assert.Contains(item.ID, Persistence.Favorites);
+            Assert.True(Avc().IsFavorite); // same renderer and template ids
+            item.IsFavorite = false;
+            Assert.DoesNotContain(item.ID, Persistence.Favorites);
+            Assert.Equal(2, changes);
+        }
+
+        [Fact]
         public void GlobalFilterDropsNonDefaultFormatsDisabledAndMismatchingTemplatesAndStoresItsSwitches()
         {
             var global = new RenderTemplateItemFilter();

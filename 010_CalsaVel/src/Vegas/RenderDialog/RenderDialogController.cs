@@ -123,6 +123,51 @@ namespace CalsaVel.Vegas.RenderDialog
             TriggerFinished();
         }
 
+        /// <summary>
+        /// Picks the preset of a use case (moved from UsecasePage's tile click): among the listed
+        /// templates that pass the global filter and the use case's list filter, the narrower
+        /// selection filter if it leaves any, then the closest property match, then the lowest
+        /// hardware acceleration type; no match clears the choice.
+        /// </summary>
+        public void SelectTemplateFor(UsecaseFilter filter)
+        {
+            var all = RenderTemplateList
+                                  .Where(GlobalFilter.Evaluate);
+
+            var primaryTabFilterMatches = all.Where(filter.ListFilter.Evaluate);
+
+            var secondaryTabFilterMatches = primaryTabFilterMatches.Where(filter.AdditionalSelectionFilter.Evaluate);
+
+            // Use secondary tab filter (if exists)
+            if (! secondaryTabFilterMatches.Any())
+            {
+              secondaryTabFilterMatches = primaryTabFilterMatches;
+            }
+
+            // Select match with matching properties (shortest difference list)
+            if (secondaryTabFilterMatches.Any())
+            {
+              // Keeps the templates with the lowest MatchDifferenceValue, then among them the lowest
+              // HardwareAccelerationType: matches (1, 3) and (1, 1) and (2, 0) give (1, 1).
+              uint bestMatchDifferenceValue = secondaryTabFilterMatches.Min(item => item.PropertyMatch.MatchDifferenceValue);
+
+              var minMatchDifferenceFiltered = secondaryTabFilterMatches.
+                                    Where(item => item.PropertyMatch.MatchDifferenceValue == bestMatchDifferenceValue);
+
+              HardwareAccelerationType bestHWAccelTypeValue = minMatchDifferenceFiltered.Min(item => item.HardwareAccelerationType);
+
+              var hwCodecFiltered = minMatchDifferenceFiltered.
+                                    Where(item => item.HardwareAccelerationType == bestHWAccelTypeValue);
+
+              RenderSettings.RenderTemplateItem = hwCodecFiltered.FirstOrDefault();
+            }
+            else
+            {
+              // No template matches, so the current selection is cleared.
+              RenderSettings.RenderTemplateItem = null;
+            }
+        }
+
         public void TriggerFinished()
         {
             Finished?.Invoke();

@@ -70,41 +70,8 @@ namespace CalsaVel.Vegas.RenderDialog
     {
       var usecase = (sender as FrameworkElement).DataContext as Usecase;
 
-      var all = _controller.RenderTemplateList
-                            .Where(_controller.GlobalFilter.Evaluate);
-
-      var primaryTabFilterMatches = all.Where(usecase.Filter.ListFilter.Evaluate);
-
-      var secondaryTabFilterMatches = primaryTabFilterMatches.Where(usecase.Filter.AdditionalSelectionFilter.Evaluate);
-
-      // Use secondary tab filter (if exists)
-      if (! secondaryTabFilterMatches.Any())
-      {
-        secondaryTabFilterMatches = primaryTabFilterMatches;
-      }
-
-      // Select match with matching properties (shortest difference list)
-      if (secondaryTabFilterMatches.Any())
-      {
-        // Keeps the templates with the lowest MatchDifferenceValue, then among them the lowest
-        // HardwareAccelerationType: matches (1, 3) and (1, 1) and (2, 0) give (1, 1).
-        uint bestMatchDifferenceValue = secondaryTabFilterMatches.Min(item => item.PropertyMatch.MatchDifferenceValue);
-
-        var minMatchDifferenceFiltered = secondaryTabFilterMatches.
-                              Where(item => item.PropertyMatch.MatchDifferenceValue == bestMatchDifferenceValue);
-
-        HardwareAccelerationType bestHWAccelTypeValue = minMatchDifferenceFiltered.Min(item => item.HardwareAccelerationType);
-
-        var hwCodecFiltered = minMatchDifferenceFiltered.
-                              Where(item => item.HardwareAccelerationType == bestHWAccelTypeValue);
-
-        _controller.RenderSettings.RenderTemplateItem = hwCodecFiltered.FirstOrDefault();
-      }
-      else
-      {
-        // No template matches, so the current selection is cleared.
-        _controller.RenderSettings.RenderTemplateItem = null;
-      }
+      // The choice itself is plain logic in the controller, so it runs without WPF.
+      _controller.SelectTemplateFor(usecase.Filter);
     }
   }
 }
