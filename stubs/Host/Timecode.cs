@@ -10,7 +10,8 @@ namespace CalsaVel.Vegas
     {
         public const long NanosPerSecond = 10000000;
         /// <summary>Frame rate used by FromFrames/FrameCount; the stand-in keeps it in step with the project's video frame rate.</summary>
-        public static double FrameRate = 29.97;
+        public static double DefaultFrameRate = 29.97;
+        public double FrameRate => DefaultFrameRate;
 
         public Timecode() { }
         public Timecode(long nanos) { Nanos = nanos; }
@@ -18,12 +19,12 @@ namespace CalsaVel.Vegas
         public Timecode(string text) { Nanos = FromString(text).Nanos; }
 
         public long Nanos { get; set; }
-        public long FrameCount => (long)Math.Round(Nanos * FrameRate / NanosPerSecond);
+        public long FrameCount => (long)Math.Round(Nanos * DefaultFrameRate / NanosPerSecond);
 
         public static Timecode FromNanos(long nanos) => new Timecode(nanos);
         public static Timecode FromMilliseconds(double ms) => new Timecode(ms);
         public static Timecode FromSeconds(double s) => new Timecode(s * 1000.0);
-        public static Timecode FromFrames(long frames) => new Timecode((long)Math.Round(frames * NanosPerSecond / FrameRate));
+        public static Timecode FromFrames(long frames) => new Timecode((long)Math.Round(frames * NanosPerSecond / DefaultFrameRate));
         public static Timecode FromFrames(long frames, double frameRate) => new Timecode((long)Math.Round(frames * NanosPerSecond / frameRate));
         public static Timecode FromPositionString(string text) => FromString(text);
         public static Timecode FromPositionString(string text, RulerFormat format) => FromString(text, format);
@@ -39,7 +40,7 @@ namespace CalsaVel.Vegas
             {
                 long frames = long.Parse(p[3], CultureInfo.InvariantCulture);
                 double s = int.Parse(p[0]) * 3600 + int.Parse(p[1]) * 60 + int.Parse(p[2]);
-                return new Timecode(s * 1000.0 + frames * 1000.0 / FrameRate);
+                return new Timecode(s * 1000.0 + frames * 1000.0 / DefaultFrameRate);
             }
             double total = 0;
             foreach (string part in p) total = total * 60 + double.Parse(part, NumberStyles.Float, CultureInfo.InvariantCulture);
@@ -53,7 +54,7 @@ namespace CalsaVel.Vegas
             if (format == RulerFormat.Frames || format == RulerFormat.AbsoluteFrames) return FrameCount.ToString(CultureInfo.InvariantCulture);
             if (format == RulerFormat.Seconds) return (Nanos / (double)NanosPerSecond).ToString("0.000", CultureInfo.InvariantCulture);
             if (format == RulerFormat.Time || format == RulerFormat.Default) return ToString();
-            long f = FrameCount; long fps = (long)Math.Round(FrameRate);
+            long f = FrameCount; long fps = (long)Math.Round(DefaultFrameRate);
             long totalSec = f / Math.Max(fps, 1);
             return string.Format(CultureInfo.InvariantCulture, "{0:00}:{1:00}:{2:00}:{3:00}", totalSec / 3600, totalSec / 60 % 60, totalSec % 60, f % Math.Max(fps, 1));
         }

@@ -1,0 +1,10 @@
+using System;
+using CalsaVel.Vegas;
+
+namespace VegasUtilities
+{
+    public class RepairAndSmoothUnwantedSectionCmd
+    {
+        public RepairAndSmoothUnwantedSectionCmd(Vegas vegas) { }
+    }
+}
