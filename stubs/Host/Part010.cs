@@ -26,7 +26,6 @@ namespace CalsaVel.Vegas
         public VideoPixelFormat PixelFormat { get; set; } = VideoPixelFormat.Normal;
         public int Width { get; set; } = 1920;
         public int Height { get; set; } = 1080;
-        public double FrameRate { get; set; } = 29.97;
         public VideoFieldOrder FieldOrder { get; set; } = VideoFieldOrder.Progressive;
         public double PixelAspectRatio { get; set; } = 1.0;
         public VideoOutputRotation OutputRotation { get; set; }
@@ -261,7 +260,8 @@ namespace CalsaVel.Vegas
         public System.Globalization.CultureInfo AppCultureInfo { get; set; } = System.Globalization.CultureInfo.CurrentCulture;
         public MainWindowInfo MainWindow { get; } = new MainWindowInfo();
         public string ApplicationDataPath { get; set; }
-        public string GetApplicationDataPath(Environment.SpecialFolder folder) => ApplicationDataPath ?? Path.Combine(Environment.GetFolderPath(folder), "CalsaVelHost");
+        /// <summary>The host's own folder under a system folder; it exists, as on the host.</summary>
+        public string GetApplicationDataPath(Environment.SpecialFolder folder) => Directory.CreateDirectory(ApplicationDataPath ?? Path.Combine(Environment.GetFolderPath(folder), "CalsaVelHost")).FullName;
         public int PlexiglassCalls { get; private set; }
         public void CreatePlexiglass(bool show) => PlexiglassCalls++;
 

@@ -6,7 +6,6 @@ namespace CalsaVel.Vegas
 {
     public partial class Vegas
     {
-        public string ShortAppName { get; set; } = "Host";
         /// <summary>The stand-in host is an unregistered trial: no serial number.</summary>
         public string AppSerialNumber { get; set; } = "";
         public bool IsTrialMode { get; set; } = true;
