@@ -169,7 +169,7 @@ namespace CalsaVel.Vegas.Browser
                 }
                 catch (Exception ex)
                 {
-                    InformationDialog sentryDlg = new InformationDialog(_vegas, false, false, false, false, false);
+                    InformationDialog sentryDlg = new InformationDialog(_vegas, false, false, false, false);
                     sentryDlg.m_dlgArgs.Title = m_dlgArgs.Title;
                     sentryDlg.m_dlgArgs.Description = LRZ("ErrWebView2Init") + ex.Message;
                     sentryDlg.SetupDialogStrings();
@@ -200,7 +200,7 @@ namespace CalsaVel.Vegas.Browser
                 }
                 catch (Exception ex)
                 {
-                    InformationDialog sentryDlg = new InformationDialog(_vegas, false, false, false, false, false);
+                    InformationDialog sentryDlg = new InformationDialog(_vegas, false, false, false, false);
                     sentryDlg.m_dlgArgs.Title = m_dlgArgs.Title;
                     sentryDlg.m_dlgArgs.Description = LRZ("ErrVEGASHubLogin") + ex.Message;
                     sentryDlg.SetupDialogStrings();
