@@ -44,6 +44,9 @@ namespace CalsaVel.Vegas
 
             for (int i = 0; i < (int)RenderAsOption.RAO_NUM_OF_OPTIONS; i++)
                 m_options.Add(new RenderOption((RenderAsOption)i) { Enabled = true, Visible = true });
+            // The host's render arguments have no switch for these two.
+            Option(RenderAsOption.RAO_SWAP_PROXIES).Visible = false;
+            Option(RenderAsOption.RAO_REFRAME).Visible = false;
             OptionList.ItemsSource = m_options;
 
             ApplySearch();
@@ -110,9 +113,11 @@ namespace CalsaVel.Vegas
             Option(RenderAsOption.RAO_SAVE_PROJECT_MARKERS).Enabled = item.SupportsMarkers;
             Option(RenderAsOption.RAO_SAVE_PROJECT_PATH).Enabled = item.SupportsLinkedProject;
             Option(RenderAsOption.RAO_USE_MULTICHANNEL_MAPPINGS).Visible = item.SupportsMultichannel;
-            Option(RenderAsOption.RAO_STRETCH_TO_FILL).Enabled = item.SupportsVideo;
+            Option(RenderAsOption.RAO_STRETCH_TO_FILL).Enabled = item.SupportsVideo && m_type != RenderAsType.RAT_TO_NEW_TAKE;
             Option(RenderAsOption.RAO_USE_PROJECT_ROTATION).Enabled = item.SupportsVideo;
-            Option(RenderAsOption.RAO_RENDER_LOOP_REGION).Enabled = m_vegas.Transport.LoopRegionLength != null && m_vegas.Transport.LoopRegionLength.Nanos > 0;
+            // A new take and a prerender cover their events' whole length, never the loop region.
+            bool wholeLength = m_type == RenderAsType.RAT_TO_NEW_TAKE || m_type == RenderAsType.RAT_PRERENDER;
+            Option(RenderAsOption.RAO_RENDER_LOOP_REGION).Enabled = !wholeLength && m_vegas.Transport.LoopRegionLength != null && m_vegas.Transport.LoopRegionLength.Nanos > 0;
             TemplateList.SelectedItem = item.Templates.FirstOrDefault(p => p.SearchViz == Visibility.Visible);
         }
 
