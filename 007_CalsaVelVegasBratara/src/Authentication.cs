@@ -2,6 +2,8 @@ namespace CalsaVel.Vegas.Bratara
 {
     public class Authentication
     {
+        public static Authentication FromJson(string json) => SerializeAsJson.Parse<Authentication>(json);
+
         public string APIKEY {get; set; }
         public long EXPIRES { get; set; }
         public string HMAC { get; set; }

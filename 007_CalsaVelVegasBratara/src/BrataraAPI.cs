@@ -21,7 +21,7 @@ namespace CalsaVel.Vegas.Bratara
             IRestAPI restAPI = null, 
             IAuthenticator authenticator = null)
         {
-            _restAPI = restAPI ?? new RestAPI(_baseUrl);
+            _restAPI = restAPI ?? new RestAPI(Environment.GetEnvironmentVariable("BRATARA_API_URL") ?? _baseUrl);
 
             if (authenticator == null)
             {

@@ -41,7 +41,7 @@ namespace CalsaVel.Vegas.Bratara
 
             // Create a unique user id
             var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
-            _userId = CreateMD5(identity.User.Value);
+            _userId = CreateMD5(Environment.OSVersion.Platform == PlatformID.Win32NT ? identity.User.Value : identity.Name); // Mono has no User SID
         }
 
         /// <summary>

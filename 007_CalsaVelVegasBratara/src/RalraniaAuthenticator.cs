@@ -16,7 +16,7 @@ namespace CalsaVel.Vegas.Bratara
         public RalraniaAuthenticator()
         {
             var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
-            _userId = CreateMD5(identity.User.Value);
+            _userId = CreateMD5(Environment.OSVersion.Platform == PlatformID.Win32NT ? identity.User.Value : identity.Name); // Mono has no User SID
         }
 
         static string CreateMD5(string input)
@@ -77,7 +77,7 @@ namespace CalsaVel.Vegas.Bratara
         /// <summary>
         /// Performs authentication request to enable posting storyblock request.
         /// </summary>
-        RestAPI _restAPI = new RestAPI("https://backend.example");
+        RestAPI _restAPI = new RestAPI(Environment.GetEnvironmentVariable("BRATARA_AUTH_URL") ?? "https://backend.example");
         Dictionary<string, Authentication> _autenticationCache = new Dictionary<string, Authentication>();
     }
 }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using RestSharp;
 using RestSharp.Serializers;
-using SimpleJSON;
+// using SimpleJSON; (outside JSON library, not here; nothing of it is used)
 
 namespace CalsaVel.Vegas.Bratara.Request
 {
@@ -12,6 +12,8 @@ namespace CalsaVel.Vegas.Bratara.Request
 
     public class AudioCategoriesResponse : List<AudioCategory>
     {
+        public static AudioCategoriesResponse FromJson(string json) => new AudioCategoriesResponse(SerializeAsJson.Parse<List<AudioCategory>>(json));
+
         public AudioCategoriesResponse(List<AudioCategory> list) : base(list)
         {
             

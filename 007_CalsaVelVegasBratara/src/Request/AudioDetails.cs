@@ -9,5 +9,6 @@ namespace CalsaVel.Vegas.Bratara.Request
 
     public class AudioDetailsResponse : BaseDetailsResponse<AudioItem>
     {
+        public static AudioDetailsResponse FromJson(string json) => SerializeAsJson.Parse<AudioDetailsResponse>(json);
     }
 }

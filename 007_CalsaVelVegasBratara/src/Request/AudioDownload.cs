@@ -9,6 +9,8 @@ namespace CalsaVel.Vegas.Bratara.Request
 
     public class AudioDownloadResponse : Dictionary<string, string>
     {
+        public static AudioDownloadResponse FromJson(string json) => SerializeAsJson.Parse<AudioDownloadResponse>(json);
+
         public AudioDownloadResponse() : base() { }
 
         public AudioDownloadResponse(IDictionary<string, string> dictionary) : base(dictionary) { }

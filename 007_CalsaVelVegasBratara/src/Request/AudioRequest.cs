@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using RestSharp;
 using RestSharp.Serializers;
-using SimpleJSON;
+// using SimpleJSON; (outside JSON library, not here; nothing of it is used)
 
 namespace CalsaVel.Vegas.Bratara.Request
 {
@@ -25,6 +25,8 @@ namespace CalsaVel.Vegas.Bratara.Request
 
     public class AudioSearchResponse : BaseSearchResponse
     {
+        public static AudioSearchResponse FromJson(string json) => SerializeAsJson.Parse<AudioSearchResponse>(json);
+
         [SerializeAs(Name = "results")]
         public List<AudioItem> Results { get; set; }
     }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using RestSharp;
 using RestSharp.Serializers;
-using SimpleJSON;
+// using SimpleJSON; (outside JSON library, not here; nothing of it is used)
 
 namespace CalsaVel.Vegas.Bratara.Request
 {
@@ -12,6 +12,8 @@ namespace CalsaVel.Vegas.Bratara.Request
 
     public class VideoCategoriesResponse : List<VideoCategory>
     {
+        public static VideoCategoriesResponse FromJson(string json) => new VideoCategoriesResponse(SerializeAsJson.Parse<List<VideoCategory>>(json));
+
         public VideoCategoriesResponse(List<VideoCategory> list) : base(list)
         {
             

@@ -9,5 +9,6 @@ namespace CalsaVel.Vegas.Bratara.Request
 
     public class VideoDetailsResponse : BaseDetailsResponse<VideoItem>
     {
+        public static VideoDetailsResponse FromJson(string json) => SerializeAsJson.Parse<VideoDetailsResponse>(json);
     }
 }

@@ -4,6 +4,8 @@ namespace CalsaVel.Vegas.Bratara.Request
 {
     public class VideoDownloadResponse : Dictionary<string, Dictionary<string, string>>
     {
+        public static VideoDownloadResponse FromJson(string json) => SerializeAsJson.Parse<VideoDownloadResponse>(json);
+
         public VideoDownloadResponse() : base() { }
 
         public VideoDownloadResponse(IDictionary<string, Dictionary<string, string>> dictionary) : base(dictionary) { }
@@ -31,6 +33,8 @@ namespace CalsaVel.Vegas.Bratara.Request
 
     public class VideoSearchResponse : BaseSearchResponse
     {
+        public static VideoSearchResponse FromJson(string json) => SerializeAsJson.Parse<VideoSearchResponse>(json);
+
         [RestSharp.Serializers.SerializeAs(Name = "results")]
         public List<VideoItem> Results { get; set; }
     }
