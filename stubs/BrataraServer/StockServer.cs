@@ -139,15 +139,15 @@ namespace BrataraServer
                 ((string)i["title"] + " " + (string)i["description"] + " " + string.Join(" ", i["keywords"].Values<string>()))
                     .ToLowerInvariant().Contains(t)));
 
-            // Pipes join choices within a category group, plus signs join groups.
+            // Pipes join choices within a category group, plus signs join groups; spaces in names are written as underscores.
             foreach (var group in Split(query["categories"], ' ', '+'))
             {
                 var choices = group.Split('|');
-                found = found.Where(i => i["categories"].Values<string>().Any(c => choices.Contains(c.ToLowerInvariant())));
+                found = found.Where(i => i["categories"].Values<string>().Any(c => choices.Contains(c.ToLowerInvariant().Replace(' ', '_'))));
             }
 
             var contentType = query["content_type"];
-            if (contentType != null && contentType != "all") found = found.Where(i => Has(i, "content_type", contentType));
+            if (contentType != null && contentType != "all") found = found.Where(i => Has(i, i["content_type"] != null ? "content_type" : "type", contentType));
             foreach (var flag in new[] { "has_talent_released", "has_property_released", "is_editorial", "quality" })
                 found = found.Where(i => Has(i, flag, query[flag]));
 
