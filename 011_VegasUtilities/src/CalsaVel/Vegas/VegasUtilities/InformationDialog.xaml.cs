@@ -82,6 +82,28 @@ namespace CalsaVel.Vegas.VegasUtilities
             Init(vegas, dlgArgs);
         }
 
+        /// <summary>
+        /// The form other parts call, with one more leading flag: when set, the dialog shows its
+        /// message centred without buttons (see KillAllButtonsAndCenterMessage).
+        /// </summary>
+        public InformationDialog(Vegas vegas,
+                                 bool killAllButtonsAndCenterMessage,
+                                 bool showCancel,
+                                 bool yesOrNo,
+                                 bool showThreeButtons,
+                                 bool displayDontAskAgain,
+                                 string okText = "",
+                                 string alternateCheckboxText = "",
+                                 bool alwaysPreserveShowAgainState = false)
+            : this(vegas, showCancel, yesOrNo, showThreeButtons, displayDontAskAgain, okText, alternateCheckboxText, alwaysPreserveShowAgainState)
+        {
+            if (killAllButtonsAndCenterMessage)
+            {
+                KillAllButtonsAndCenterMessage(true);
+                SetupDialogStrings();
+            }
+        }
+
         public void KillAllButtonsAndCenterMessage(bool bKill)
         {
             m_KillAllButtonsAndCenterMessage = bKill;

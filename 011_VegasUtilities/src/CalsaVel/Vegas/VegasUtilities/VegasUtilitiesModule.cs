@@ -25,21 +25,21 @@ namespace CalsaVel.Vegas.VegasUtilities
         protected EventHealCmd        ehcmd;
         protected RenderWarningCmd    rwcmd;
         protected MissingStreamCmd    mscmd;
-        protected InformationDialog   infoDialog;
-        protected RadioDialog         radioDialog;
-        protected MxAutoSaveDialog    autoSaveCmd;
+        protected dynamic   infoDialog;  // InformationDialog (WPF): dynamic so the module loads where WPF is not
+        protected dynamic         radioDialog;  // RadioDialog (WPF): dynamic so the module loads where WPF is not
+        protected dynamic    autoSaveCmd;  // MxAutoSaveDialog (WPF): dynamic so the module loads where WPF is not
         protected CloseGaps           cgcmd;
         protected InsertSubtitlesCmd  iscmd;
         protected SelectAllAfterCursor saaccmd;
         protected InsertSubtitlesFromRegionsCmd isfrcmd;
-        protected NoArmedTrackForRecord natfrCmd;
+        protected dynamic natfrCmd;  // NoArmedTrackForRecord (WPF): dynamic so the module loads where WPF is not
         protected RepairAndSmoothUnwantedSectionCmd rasusCmd;
         protected VEGASCaptureImport vciCmd;
         protected AdjustLengthOfSlowMotionPluginCmd adjustLengthSlowMotionCmd;
         protected SceneDetectionCmd                 sceneDetectionCmd;
         protected TitlesTextAttribXfrCmd titlesTextAttribXfrCmd;
-        protected PreferencesDialog pdlgCmd;
-        protected BurgerMenuConfigDialog bdlgCmd;
+        protected dynamic pdlgCmd;  // PreferencesDialog (WPF): dynamic so the module loads where WPF is not
+        protected dynamic bdlgCmd;  // BurgerMenuConfigDialog (WPF): dynamic so the module loads where WPF is not
 
 
         #region Module initialize function
