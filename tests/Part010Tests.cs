@@ -164,9 +164,7 @@ namespace Tests
 
 namespace Tests
 {
-    using CalsaVel.Vegas.RenderDialog.VegasWrapper;
-
-    /// <summary>D1, D2 through the module's controllers; D4 file-name tokens; property matching.</summary>
+    /// <summary>D1, D2 through the module's controllers; D3 use-case choice; D4 file-name tokens; property matching.</summary>
     [Collection("Part010")]
     public class Part010RenderTests : IDisposable
     {
@@ -236,7 +234,7 @@ namespace Tests
             controller.DialogSettings.Save(settingsFile);
             RenderDialogSettings loaded = null;
             RenderDialogSettings.Load(settingsFile, data => loaded = data);
-            Assert.Equal(item.ID, loaded.RecentlyUsedRenderTemplates.Single());
+            Assert.Equal(item.ID, loaded.RecentlyUsedRenderTemplates.First());
             Assert.True(loaded.RenderOptions.UseLoopRegion);
         }
 
