@@ -161,3 +161,158 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    /// <summary>D1, D2 through the module's controllers; D3 use-case choice; D4 file-name tokens; property matching.</summary>
+    [Collection("Part010")]
+    public class Part010RenderTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "p010r" + Guid.NewGuid().ToString("N"));
+        readonly CalsaVel.Vegas.Vegas vegas;
+        readonly RenderDialogModule module = new RenderDialogModule();
+
+        public Part010RenderTests()
+        {
+            Directory.CreateDirectory(dir);
+            vegas = new CalsaVel.Vegas.Vegas(new CalsaVel.Vegas.Project { FilePath = Path.Combine(dir, "MyProj.veg"), RenderPath = dir });
+            vegas.Project.Tracks.Add(new VideoTrack(0, "V1"));
+            vegas.Project.Tracks[0].Events.Add(new VideoEvent(Timecode.FromSeconds(0), Timecode.FromSeconds(8)));
+            vegas.SetPreference(TPreferenceIntType.MaxRecentRenderTemplate, 5);
+            vegas.SetPreference(TPreferenceIntType.MaxRecentDir, 5);
+            module.InitializeModule(vegas);
+        }
+
+        public void Dispose() => Directory.Delete(dir, true);
+
+        RenderDialogController Controller(string create)
+        {
+            var controller = (RenderDialogController)typeof(RenderDialogModule).GetMethod(create, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(module, null);
+            foreach (Renderer r in controller.Vegas.Renderers)
+                foreach (RenderTemplate t in r.Templates)
+                    controller.RenderTemplateItemCache.RequestFor(r, t);
+            return controller;
+        }
+
+        static IRenderTemplateItem Pick(RenderDialogController c, string title) => c.RenderTemplateItemCache.CachedItems().Single(i => i.Title == title);
+
+        [Fact]
+        public void D1_RenderDialogRendersTheChosenTemplateToTheTokenisedFileAndRemembersIt()
+        {
+            var names = module.GetCustomCommands().Cast<CustomCommand>().Select(c => c.Name).ToArray();
+            Assert.Equal(new[] { "RenderDialog", "RenderDialogToNewTrack", "RenderDialogToNewTake", "RenderDialogPrerender" }, names);
+
+            var controller = Controller("CreateDefaultController");
+            bool finished = false;
+            controller.Finished += () => finished = true;
+            var item = Pick(controller, "Internet HD 720p 29.97 fps");
+            Assert.True(item.IsEnabled); // allowed in demo mode
+            controller.RenderSettings.RenderTemplateItem = item;
+            controller.RenderSettings.TargetFileNameFormat = "%(name)_%(count)";
+            vegas.Transport.LoopRegionStart = Timecode.FromSeconds(2);
+            vegas.Transport.LoopRegionLength = Timecode.FromSeconds(3);
+            controller.RenderSettings.RenderOptions.UseLoopRegion = true;
+
+            controller.Render();
+
+            string file = Path.Combine(dir, "MyProj_1.mp4");
+            Assert.True(finished);
+            RenderArgs args = vegas.Renders.Single();
+            Assert.Equal(file, args.OutputFile.Replace('\\', Path.DirectorySeparatorChar));
+            Assert.Same(item.RenderTemplate, args.RenderTemplate);
+            Assert.True(args.UseSelection);
+            Assert.False(args.UseProjectRotation);
+            Assert.Contains("template: MAGIX AVC/AAC MP4 / Internet HD 720p 29.97 fps", File.ReadAllText(file));
+            Assert.Contains("range: 00:00:02.000 +00:00:03.000", File.ReadAllText(file));
+            Assert.Equal(item.ID, controller.DialogSettings.RecentlyUsedRenderTemplates.First());
+            Assert.Equal("%(name)_%(count)", controller.DialogSettings.RecentFilenames.First());
+            // The next render numbers on from the file just written.
+            Assert.Equal("MyProj_2", controller.RenderSettings.ResultingFileName);
+
+            // The dialog settings are written as XML and read back.
+            string settingsFile = Path.Combine(dir, "RenderDialog.settings");
+            controller.DialogSettings.Save(settingsFile);
+            RenderDialogSettings loaded = null;
+            RenderDialogSettings.Load(settingsFile, data => loaded = data);
+            Assert.Equal(item.ID, loaded.RecentlyUsedRenderTemplates.First());
+            Assert.True(loaded.RenderOptions.UseLoopRegion);
+        }
+
+        [Fact]
+        public void D2_TakeAndPrerenderDialogsFillRenderArgsForTheHost()
+        {
+            Assert.False(RendererFilterFunctions.Mode.RenderToTakeFilter(vegas.Renderers.First(r => r.SupportsVideo)));
+            var take = Controller("CreateToNewTakeController");
+            Assert.False(take.FilterAvailability.Video);
+            take.RenderSettings.RenderTemplateItem = Pick(take, "64 Kbps, Voice");
+            take.Render();
+            Assert.EndsWith(".mp3", Rendering.FilledRenderArgs.OutputFile);
+            Assert.Empty(vegas.Renders);
+
+            var prerender = Controller("CreatePrerenderController");
+            prerender.RenderSettings.RenderTemplateItem = Pick(prerender, "Internet HD 720p 29.97 fps");
+            prerender.Render();
+            Assert.Null(Rendering.FilledRenderArgs.OutputFile);
+            Assert.Equal("Internet HD 720p 29.97 fps", Rendering.FilledRenderArgs.RenderTemplate.Name);
+        }
+
+        [Fact]
+        public void D3_UseCaseTilePicksTheClosestMatchingTemplate()
+        {
+            var controller = Controller("CreateDefaultController");
+            controller.RenderTemplateList = new System.Collections.ObjectModel.ObservableCollection<IRenderTemplateItem>(controller.RenderTemplateItemCache.CachedItems());
+            controller.SelectTemplateFor(UsecaseFilters.Youtube);
+            Assert.Equal("Internet HD 1080p 29.97 fps", controller.RenderSettings.RenderTemplateItem.Title);
+            controller.SelectTemplateFor(UsecaseFilters.SocialMedia);
+            Assert.Equal("Vertical 1080x1920 29.97 fps", controller.RenderSettings.RenderTemplateItem.Title);
+            // No MP4 (v2) template for the narrower selection: the closest listed match is taken.
+            controller.SelectTemplateFor(UsecaseFilters.DVDBluRay);
+            Assert.Equal("Internet HD 1080p 29.97 fps", controller.RenderSettings.RenderTemplateItem.Title);
+            controller.RenderTemplateList = new System.Collections.ObjectModel.ObservableCollection<IRenderTemplateItem>(controller.RenderTemplateItemCache.CachedItems().Where(i => !i.HasVideo));
+            controller.SelectTemplateFor(UsecaseFilters.Youtube);
+            Assert.Null(controller.RenderSettings.RenderTemplateItem);
+        }
+
+        [Fact]
+        public void D4_EachTokenKindResolvesFromTemplateOrProject()
+        {
+            var settings = Controller("CreateDefaultController").RenderSettings;
+            settings.RenderTemplateItem = Pick(Controller("CreateDefaultController"), "Internet HD 720p 29.97 fps");
+            var handler = new FilenameTokenHandler(settings);
+            var expected = new Dictionary<string, string>
+            {
+                { "%(name)", "MyProj" }, { "%(title)", "Internet HD 720p 29.97 fps" }, { "%(title=project)", "MyProj" },
+                { "%(fps)", "29.97" }, { "%(resolution)", "1280x720" }, { "%(resolution=project)", "1920x1080" },
+                { "%(width)", "1280" }, { "%(height=project)", "1080" }, { "%(aspect)", "1" }, { "%(order)", "Progressive" },
+                { "%(vbps=mbps)", "8.0" }, { "%(ratio)", "16_9" }, { "%(ratio=y)", "9" }, { "%(hdr)", "SDR" },
+                { "%(mode)", "Stereo" }, { "%(mode=project)", "Stereo" }, { "%(bitdepth)", "16" }, { "%(abps=kbps)", "320.0" },
+                { "%(acodec)", "audio/aac" }, { "%(rate=khz)", "48.0" }, { "%(count=pad)", "001" },
+                { "%(time=yyyy)", DateTime.Now.ToString("yyyy") }, { "%(time=%)", "%(time=%)" }, { "%(nosuchtoken)", "%(nosuchtoken)" },
+            };
+            foreach (var pair in expected)
+                Assert.Equal(pair.Key + "=" + pair.Value, pair.Key + "=" + handler.Process(pair.Key));
+            Assert.False(handler.HasValidCommand("plain %(nosuchtoken)"));
+            var parts = handler.ProcessWithHighlighting("a %(width) b");
+            Assert.Equal(new[] { "a ", "1280", " b" }, parts.Select(p => p.Text));
+            Assert.True(parts[1].IsToken);
+        }
+
+        [Fact]
+        public void PropertyMatchComparesTemplateWithProject()
+        {
+            var controller = Controller("CreateDefaultController");
+            var full = Pick(controller, "Internet HD 1080p 29.97 fps").PropertyMatch;
+            Assert.True(full.FullMatch);
+            var small = Pick(controller, "Internet HD 720p 29.97 fps").PropertyMatch;
+            Assert.False(small.Resolution);
+            Assert.True(small.Ratio);
+            Assert.Equal(1u, small.MatchDifferenceValue);
+            vegas.Project.Audio.MasterBusMode = AudioBusMode.Surround;
+            var mp3 = PropertyMatcher.Evaluate(controller.Vegas.Project, Pick(controller, "192 Kbps, CD Transparent Audio"));
+            Assert.False(mp3.SampleRate);
+            Assert.False(mp3.Channels);
+            Assert.True(mp3.Resolution);
+            Assert.Equal(2u, mp3.MatchDifferenceValue);
+        }
+    }
+}

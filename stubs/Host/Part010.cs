@@ -24,10 +24,7 @@ namespace CalsaVel.Vegas
     public partial class ProjectVideoProperties
     {
         public VideoPixelFormat PixelFormat { get; set; } = VideoPixelFormat.Normal;
-        public int Width { get; set; } = 1920;
-        public int Height { get; set; } = 1080;
         public VideoFieldOrder FieldOrder { get; set; } = VideoFieldOrder.Progressive;
-        public double PixelAspectRatio { get; set; } = 1.0;
         public VideoOutputRotation OutputRotation { get; set; }
         public HDRMode HDRMode { get; set; } = HDRMode.SDR;
     }
@@ -41,9 +38,8 @@ namespace CalsaVel.Vegas
 
     public partial class Project
     {
-        public ProjectVideoProperties Video { get; } = new ProjectVideoProperties();
         public ProjectAudioProperties Audio { get; } = new ProjectAudioProperties();
-        /// <summary>The project's render folder; the stand-in starts at the project's folder.</summary>
+        /// <summary>The project's render folder.</summary>
         public string RenderPath { get; set; }
         public bool IsUntitled => string.IsNullOrEmpty(FilePath);
         /// <summary>The end of the last event.</summary>
@@ -51,31 +47,6 @@ namespace CalsaVel.Vegas
         /// <summary>The host's channel mapping dialog; the stand-in has none to show and only records the call.</summary>
         public int MultichannelMappingDialogCalls { get; private set; }
         public void ShowMultichannelMappingDialog(IWin32Window owner) => MultichannelMappingDialogCalls++;
-    }
-
-    /// <summary>Per-media data stored by extensions, keyed by GUID.</summary>
-    public partial class MediaCustomData
-    {
-        readonly Dictionary<Guid, object> values = new Dictionary<Guid, object>();
-        public object GetObject(Guid key) => values.TryGetValue(key, out object v) ? v : null;
-        public void SetObject(Guid key, object value) => values[key] = value;
-    }
-
-    public partial class Media
-    {
-        MediaCustomData customData;
-        public MediaCustomData CustomData => customData ?? (customData = new MediaCustomData());
-        /// <summary>Points every take that uses this media at the same stream of the other media.</summary>
-        public void ReplaceWith(Media other)
-        {
-            foreach (Take take in (MediaPool.Current?.Project?.Tracks ?? Enumerable.Empty<Track>()).SelectMany(t => t.Events).SelectMany(e => e.Takes).Where(k => k.Media == this).ToList())
-                take.MediaStream = other.Streams.GetItemByMediaType(take.MediaStream.MediaType, Streams.Where(s => s.MediaType == take.MediaStream.MediaType).ToList().IndexOf(take.MediaStream)) ?? take.MediaStream;
-        }
-    }
-
-    public partial class MediaPool
-    {
-        internal Project Project => project;
     }
 
     public partial class TransportControl
@@ -259,9 +230,6 @@ namespace CalsaVel.Vegas
         public bool IsResetPrefs { get; set; }
         public System.Globalization.CultureInfo AppCultureInfo { get; set; } = System.Globalization.CultureInfo.CurrentCulture;
         public MainWindowInfo MainWindow { get; } = new MainWindowInfo();
-        public string ApplicationDataPath { get; set; }
-        /// <summary>The host's own folder under a system folder; it exists, as on the host.</summary>
-        public string GetApplicationDataPath(Environment.SpecialFolder folder) => Directory.CreateDirectory(ApplicationDataPath ?? Path.Combine(Environment.GetFolderPath(folder), "CalsaVelHost")).FullName;
         public int PlexiglassCalls { get; private set; }
         public void CreatePlexiglass(bool show) => PlexiglassCalls++;
 

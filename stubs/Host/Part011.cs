@@ -192,6 +192,7 @@ namespace CalsaVel.Vegas
         public int UIUpdates { get; private set; }
         public void UpdateUI() => UIUpdates++;
         public Timecode Cursor { get => Transport.CursorPosition; set => Transport.CursorPosition = value; }
+        public string GetApplicationDataPath(Environment.SpecialFolder folder) => Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create), ShortAppName)).FullName;
         public Media AddMedia(string path) => Project.MediaPool.AddMedia(path);
         public bool OpenProject(string path) { ProjectFile.Load(this, path); return true; }
         public bool NewProject(bool promptSave, bool showDialog) { Project = new Project(); return true; }
@@ -223,6 +224,9 @@ namespace CalsaVel.Vegas
 
     public partial class ProjectVideoProperties
     {
+        public int Width { get; set; } = 1920;
+        public int Height { get; set; } = 1080;
+        public double PixelAspectRatio { get; set; } = 1.0;
         public double FrameRate { get => Timecode.DefaultFrameRate; set => Timecode.DefaultFrameRate = value; }
     }
 
@@ -239,6 +243,7 @@ namespace CalsaVel.Vegas
         {
             public static string FilePath => ActiveProject?.FilePath;
         }
+        public ProjectVideoProperties Video { get; } = new ProjectVideoProperties();
         public BusTrack VideoBus { get; } = new BusTrack();
         public TrackEventGroups TrackEventGroups { get; } = new TrackEventGroups();
         public TrackEventGroups Groups => TrackEventGroups;
@@ -397,11 +402,29 @@ namespace CalsaVel.Vegas
         public static Timecode FromMilliseconds(Project project, double ms) => Timecode.FromMilliseconds(ms);
     }
 
+    /// <summary>Data a script keeps on a media item under its own key.</summary>
+    public partial class MediaCustomData
+    {
+        readonly Dictionary<Guid, object> values = new Dictionary<Guid, object>();
+        public void SetObject(Guid key, object value) => values[key] = value;
+        public object GetObject(Guid key) => values.TryGetValue(key, out object v) ? v : null;
+    }
+
     public partial class Media
     {
         public string Title { get; set; }
+        public MediaCustomData CustomData { get; } = new MediaCustomData();
         public int Refreshes { get; private set; }
         public void RefreshNeeded() => Refreshes++;
+        /// <summary>Every take that plays this media plays the other one instead.</summary>
+        public void ReplaceWith(Media other)
+        {
+            foreach (Track track in Vegas.Instance?.Project?.Tracks ?? new Tracks(null))
+                foreach (TrackEvent e in track.Events)
+                    foreach (Take take in e.Takes)
+                        if (take.Media == this)
+                            take.MediaStream = other.Streams.GetItemByMediaType(take.MediaStream.MediaType, Streams.Where(s => s.MediaType == take.MediaStream.MediaType).ToList().IndexOf(take.MediaStream)) ?? take.MediaStream;
+        }
     }
 
     /// <summary>A part of a media file used as media of its own.</summary>
