@@ -12,19 +12,19 @@ using System.Windows.Forms;
 
 namespace CalsaVel.Vegas
 {
-    public enum VideoFieldOrder { Progressive, UpperFieldFirst, LowerFieldFirst }
+    public enum VideoFieldOrder { ProgressiveScan, Progressive = ProgressiveScan, UpperFieldFirst, LowerFieldFirst }
     public enum HDRMode { SDR, HLG_709, HLG_2020, PQ_2020 }
     public enum HardwareAccelerationType { Unsupported = -1, Software = 0, Auto = 1, Hardware = 2 }
     [Flags] public enum AudioChannelFlags { None = 0, FrontLeft = 1, FrontRight = 2, FrontCenter = 4, LowFrequency = 8, BackLeft = 16, BackRight = 32, SideLeft = 64, SideRight = 128 }
-    public enum AudioBusMode { Stereo, Surround }
+    public enum AudioBusMode { Stereo, Surround, FivePointOneSurround }
     public enum VideoPixelFormat { Normal, Float32Video, Float32Full }
-    public enum VideoOutputRotation { None = 0, Rotate90 = 90, Rotate180 = 180, Rotate270 = 270 }
+    public enum VideoOutputRotation { None, QuarterClockwise, Half, QuarterCounterclockwise }
     public enum RenderStatus { Complete, Canceled, Failed, Unknown }
 
     public partial class ProjectVideoProperties
     {
         public VideoPixelFormat PixelFormat { get; set; } = VideoPixelFormat.Normal;
-        public VideoFieldOrder FieldOrder { get; set; } = VideoFieldOrder.Progressive;
+        public VideoFieldOrder FieldOrder { get; set; } = VideoFieldOrder.ProgressiveScan;
         public VideoOutputRotation OutputRotation { get; set; }
         public HDRMode HDRMode { get; set; } = HDRMode.SDR;
     }

@@ -62,7 +62,7 @@ namespace CalsaVel.Vegas.RenderDialog
             IVideoProperties video = project.Video;
             IAudioProperties audio = project.Audio;
             uint projectColorDepth = video.PixelFormat == VideoPixelFormat.Normal ? 8u : 32u;
-            uint projectChannels = audio.MasterBusMode == AudioBusMode.Surround ? 6u : 2u;
+            uint projectChannels = audio.MasterBusMode == AudioBusMode.Stereo ? 2u : 6u;
 
             return new PropertyMatch
             {
