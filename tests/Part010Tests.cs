@@ -181,6 +181,7 @@ namespace Tests
             vegas.SetPreference(TPreferenceIntType.MaxRecentRenderTemplate, 5);
             vegas.SetPreference(TPreferenceIntType.MaxRecentDir, 5);
             module.InitializeModule(vegas);
+            Persistence.Settings = DefaultSettings.CreateForDefault();
         }
 
         public void Dispose() => Directory.Delete(dir, true);
@@ -236,6 +237,23 @@ namespace Tests
             RenderDialogSettings.Load(settingsFile, data => loaded = data);
             Assert.Equal(item.ID, loaded.RecentlyUsedRenderTemplates.First());
             Assert.True(loaded.RenderOptions.UseLoopRegion);
+        }
+
+        [Fact]
+        public void ChosenProxySwapPutsOriginalMediaBackBeforeTheRender()
+        {
+            var proxy = new Media(Path.Combine(dir, "clip.sfvp0"));
+            proxy.CustomData.SetObject(new Guid(0x19B1DB9B, 0xD95A, 0x4DE7, 0x94, 0xAD, 0xC6, 0xD4, 0xF7, 0x6F, 0x40, 0x39), Path.Combine(dir, "clip.mp4"));
+            var ev = vegas.Project.Tracks[0].Events[0];
+            ev.Takes.Add(new Take(proxy.Streams[0]));
+            var controller = Controller("CreateDefaultController");
+            controller.RenderSettings.RenderTemplateItem = Pick(controller, "Internet HD 720p 29.97 fps");
+            controller.RenderSettings.RenderOptions.SwapFiles = true;
+
+            controller.Render();
+
+            Assert.Equal(Path.Combine(dir, "clip.mp4"), ev.ActiveTake.Media.FilePath);
+            Assert.Single(vegas.Renders);
         }
 
         [Fact]
