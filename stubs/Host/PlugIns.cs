@@ -74,6 +74,7 @@ namespace CalsaVel.Vegas
         {
             PlugIn = plugIn;
             OFXEffect = new OFXEffect(this);
+            if (plugIn?.ParameterFactories != null) foreach (var make in plugIn.ParameterFactories) OFXEffect.Parameters.Add(make());
         }
         public PlugInNode PlugIn { get; }
         public string Description { get => description ?? PlugIn?.Name; set => description = value; }

@@ -22,6 +22,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
         All,
         Selected,
         Smooth,
+        None = All,
     }
 
     /// <summary>

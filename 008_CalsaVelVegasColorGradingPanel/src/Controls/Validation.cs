@@ -57,6 +57,14 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
 
         private readonly FxLevels _fxLevels;
 
+        // The view and the dialog are WPF: they stay in methods of their own, so the lookups that
+        // only reach them on a fallback path also run where WPF cannot load.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Vegas ViewVegas() => ColorGrading_View.Instance.Vegas;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowDialogOk(string title, string text) => CalsaVel.Vegas.VegasUtilities.InformationDialog.ShowDialogOk(title, text);
+
         /// <summary>
         /// Helper method to get RGB values from a color wheel
         /// </summary>
@@ -200,7 +208,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
 
                     if (plugIn == null)
                     {
-                        CalsaVel.Vegas.VegasUtilities.InformationDialog.ShowDialogOk(scriptName, "Effect not found: " + FXID_COLORGRADING);
+                        ShowDialogOk(scriptName, "Effect not found: " + FXID_COLORGRADING);
                         return null;
                     }
 
@@ -247,7 +255,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
                     PlugInNode plugIn = _vegas.VideoFX.FindChildByUniqueID(FXID_COLORGRADING);
                     if (plugIn == null)
                     {
-                        CalsaVel.Vegas.VegasUtilities.InformationDialog.ShowDialogOk(scriptName, "Effect not found: " + FXID_COLORGRADING);
+                        ShowDialogOk(scriptName, "Effect not found: " + FXID_COLORGRADING);
                         return null;
                     }
                     effect = new Effect(plugIn);
@@ -273,7 +281,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
             // A null host falls back to the Vegas instance held by the view.
             if (_vegas == null)
             {
-                _vegas = Controls.ColorGrading_View.Instance.Vegas;
+                _vegas = ViewVegas();
             }
             var selectedMedia = _vegas.Project.MediaPool.GetSelectedMedia();
 
@@ -289,7 +297,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
         {
             if (_vegas == null)
             {
-                _vegas = Controls.ColorGrading_View.Instance.Vegas;
+                _vegas = ViewVegas();
             }
 
             Effect effect = null;
@@ -307,7 +315,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
                     PlugInNode plugIn = _vegas.VideoFX.FindChildByUniqueID(FXID_COLORGRADING);
                     if (plugIn == null)
                     {
-                        CalsaVel.Vegas.VegasUtilities.InformationDialog.ShowDialogOk(scriptName, "Effect not found: " + FXID_COLORGRADING);
+                        ShowDialogOk(scriptName, "Effect not found: " + FXID_COLORGRADING);
                         return;
                     }
                     effect = new Effect(plugIn);
@@ -334,7 +342,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
         {
             if (_vegas == null)
             {
-                _vegas = Controls.ColorGrading_View.Instance.Vegas;
+                _vegas = ViewVegas();
             }
 
             VideoEvent videoEvent = GetFirstSelectedVideoEvent();
@@ -394,7 +402,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
         {
             if (_vegas == null)
             {
-                _vegas = Controls.ColorGrading_View.Instance.Vegas;
+                _vegas = ViewVegas();
             }
 
             Track track = _vegas.Project.Tracks.FirstOrDefault(track_ => track_.Selected);
@@ -423,7 +431,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
         {
             if (_vegas == null)
             {
-                _vegas = Controls.ColorGrading_View.Instance.Vegas;
+                _vegas = ViewVegas();
             }
 
             Media media = GetFirstSelectedMedia();
@@ -453,7 +461,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
         {
             if (_vegas == null)
             {
-                _vegas = Controls.ColorGrading_View.Instance.Vegas;
+                _vegas = ViewVegas();
             }
 
             Effect effect = null;

@@ -18,6 +18,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
         LvH,
         LvS,
         LvL,
+        AllMode = HvH,
     }
 
     public enum LineSetting
@@ -25,6 +26,8 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
         All,
         Selected,
         Smooth,
+        Unselect = All,
+        Normal = All,
     }
 
     /// <summary>

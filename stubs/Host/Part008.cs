@@ -1,0 +1,27 @@
+// Host stand-in (namespace CalsaVel.Vegas): additions for part 008 (colour-grading panel): the
+// project's bus tracks with their effects, and a plug-in's parameter list that each new effect gets.
+using System;
+using System.Collections.Generic;
+
+namespace CalsaVel.Vegas
+{
+    public partial class PlugInNode
+    {
+        /// <summary>The OFX parameters the plug-in declares: the host gives every new effect of it a fresh set.</summary>
+        public List<Func<OFXParameter>> ParameterFactories { get; } = new List<Func<OFXParameter>>();
+    }
+
+    /// <summary>A bus (video output or audio bus); its effects apply to everything routed through it.</summary>
+    public partial class BusTrack
+    {
+        public BusTrack(MediaType mediaType) { MediaType = mediaType; }
+        public MediaType MediaType { get; }
+        public Effects Effects { get; } = new Effects();
+    }
+
+    public partial class Project
+    {
+        /// <summary>The project's buses: the video bus first, then the master audio bus.</summary>
+        public List<BusTrack> BusTracks { get; } = new List<BusTrack> { new BusTrack(MediaType.Video), new BusTrack(MediaType.Audio) };
+    }
+}
