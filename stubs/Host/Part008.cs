@@ -11,17 +11,18 @@ namespace CalsaVel.Vegas
         public List<Func<OFXParameter>> ParameterFactories { get; } = new List<Func<OFXParameter>>();
     }
 
-    /// <summary>A bus (video output or audio bus); its effects apply to everything routed through it.</summary>
+    /// <summary>A bus: the video output bus or an audio bus; its effects (Part011) apply to everything routed through it.</summary>
     public partial class BusTrack
     {
+        public BusTrack() : this(MediaType.Video) { }
         public BusTrack(MediaType mediaType) { MediaType = mediaType; }
         public MediaType MediaType { get; }
-        public Effects Effects { get; } = new Effects();
     }
 
     public partial class Project
     {
+        readonly BusTrack masterBus = new BusTrack(MediaType.Audio);
         /// <summary>The project's buses: the video bus first, then the master audio bus.</summary>
-        public List<BusTrack> BusTracks { get; } = new List<BusTrack> { new BusTrack(MediaType.Video), new BusTrack(MediaType.Audio) };
+        public IList<BusTrack> BusTracks => new[] { VideoBus, masterBus };
     }
 }
