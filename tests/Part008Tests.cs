@@ -10,6 +10,10 @@ using Xunit;
 
 namespace Tests
 {
+    /// <summary>The bridge keeps its effect in static fields and media register in the open pool: run alone.</summary>
+    [CollectionDefinition("Part008", DisableParallelization = true)]
+    public class Part008Collection { }
+
     /// <summary>
     /// G2: the grading-effect bridge (Validation) attaches, finds and removes the effect at each
     /// level and writes and reads each kind of parameter; G3: LUT lists from a folder of .cube files.
