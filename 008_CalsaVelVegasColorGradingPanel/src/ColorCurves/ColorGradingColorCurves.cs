@@ -51,7 +51,10 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
             }
             var layers = new Grid { MinHeight = 200 };
             foreach (UIElement layer in new UIElement[] { GridLines, subLines, lines, tangentLines, tangents, subDots, dots })
+            {
+                ((FrameworkElement)layer).Resources.MergedDictionaries.Add(CurveResources.Shared);
                 layers.Children.Add(layer);
+            }
             var root = new DockPanel();
             DockPanel.SetDock(bar, Dock.Top);
             root.Children.Add(bar);
@@ -146,5 +149,19 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
             maxIn = index > 0 && index - 1 < items.Count ? left - items[index - 1].Left : left;
             maxOut = index < items.Count ? items[index].Left - left : 1 - left;
         }
+    }
+}
+
+namespace CalsaVel.Vegas.ColorGradingPanel
+{
+    /// <summary>The brushes of CurveResources.xaml, loaded once for both curve editors.</summary>
+    internal static class CurveResources
+    {
+        private static ResourceDictionary shared;
+
+        public static ResourceDictionary Shared => shared ?? (shared = new ResourceDictionary
+        {
+            Source = new Uri("/CalsaVel.Vegas.ColorGradingPanel;component/CurveResources.xaml", UriKind.Relative)
+        });
     }
 }

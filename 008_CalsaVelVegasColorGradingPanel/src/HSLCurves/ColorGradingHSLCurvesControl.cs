@@ -47,7 +47,10 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
             Instance = this;
             var layers = new Grid { MinHeight = 200 };
             foreach (UIElement layer in new UIElement[] { background, marks, lines, tangentLines, tangents, subDots, dots })
+            {
+                ((FrameworkElement)layer).Resources.MergedDictionaries.Add(CurveResources.Shared);
                 layers.Children.Add(layer);
+            }
             var root = new DockPanel();
             DockPanel.SetDock(Toolbar_HSL, Dock.Top);
             DockPanel.SetDock(viewFader, Dock.Bottom);
