@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using CalsaVel.Vegas;
 using CalsaVel.Vegas.ColorGradingPanel;
+using CalsaVel.Vegas.ColorGradingPanel.ColorCurves;
 using CalsaVel.Vegas.ColorGradingPanel.Controls;
 using Xunit;
 
@@ -215,7 +216,12 @@ namespace Tests
             const string identity3 = "3:0:0:0:0:0.25:0.25:0.5:0.5:-0.1:-0.1:0.1:0.1:1:1:-0.25:-0.25:0:0";
             const string bent = "2:0:0.1:0:0:0.33:0.33:1:1:-0.33:-0.33:0:0";
 
-            Assert.Equal((true, true), Validation.SetCurveParameterValue("Wcurve", identity3, vegas, level));
+            // The editor's untouched diagonal, written with other tangent lengths than the default.
+            string diagonal = CurveText.Of(CurveText.Identity());
+            Assert.Equal("2:0:0:0:0:0.25:0.25:1:1:-0.25:-0.25:0:0", diagonal);
+            Assert.Equal((true, true), Validation.SetCurveParameterValue("Wcurve", diagonal, vegas, level));
+            Assert.Equal((diagonal, true), Validation.GetCurveParameterValue("Wcurve"));
+            Assert.Equal((true, false), Validation.SetCurveParameterValue("Wcurve", identity3, vegas, level));
             Assert.Equal((identity3, true), Validation.GetCurveParameterValue("Wcurve"));
 
             // The second value tells whether the curve held its default text before this write.

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Globalization;
 using System.Linq;
-using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -81,10 +79,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
             CurveModes.currentMode = mode;
             var list = ListOf(mode);
             if (list.Count == 0)
-            {
-                list.Add(new CurveDot { Left = 0, Top = 1, BezHOut = 0.25, BezVOut = -0.25 });
-                list.Add(new CurveDot { Left = 1, Top = 0, BezHIn = 0.25, BezVIn = 0.25 });
-            }
+                foreach (var dot in CurveText.Identity()) list.Add(dot);
             CurveDotsList.Items.Clear();
             foreach (var dot in list) CurveDotsList.Items.Add(dot);
             Curves_RGB_Label.Content = Basics.LRZ("ColorWheel.ColorCurves") + " " + mode;
@@ -113,25 +108,12 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
             list.Clear();
             foreach (var dot in CurveDotsList.Items) list.Add(dot);
             var view = ColorGrading_View.Instance;
-            var result = Validation.SetCurveParameterValue(CurveModes.currentMode.ToString(), ToCurveText(list), view.Vegas, view.FxLevel);
+            var result = Validation.SetCurveParameterValue(CurveModes.currentMode.ToString(), CurveText.Of(list), view.Vegas, view.FxLevel);
             if (edited && result.Success)
             {
                 var toggle = CurveModes.currentMode == CurveMode.Rcurve ? RChecked : CurveModes.currentMode == CurveMode.Gcurve ? GChecked : CurveModes.currentMode == CurveMode.Bcurve ? BChecked : null;
                 if (toggle != null) toggle.IsChecked = true;
             }
-        }
-
-        /// <summary>
-        /// The effect's curve text: the point count, then per point x, y (y up) and the left and
-        /// right tangent offsets, e.g. "2:0:0:0:0:0.25:0.25:1:1:-0.25:-0.25:0:0" for the identity.
-        /// </summary>
-        internal static string ToCurveText(System.Collections.Generic.IList<CurveDot> list)
-        {
-            var text = new StringBuilder(list.Count.ToString(CultureInfo.InvariantCulture));
-            foreach (var d in list)
-                foreach (double v in new[] { d.Left, 1 - d.Top, -d.BezHIn, -d.BezVIn, d.BezHOut, -d.BezVOut })
-                    text.Append(':').Append((v + 0.0).ToString("0.######", CultureInfo.InvariantCulture));
-            return text.ToString();
         }
 
         public void SelectDot(CurveDot dot)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.Text;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using CalsaVel.Vegas.ColorGradingPanel.Controls;
@@ -96,12 +95,9 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
             var list = ListOf(Modes.currentMode);
             list.Clear();
             list.AddRange(DotsList.Items);
-            var text = new StringBuilder(list.Count.ToString(CultureInfo.InvariantCulture));
-            foreach (var d in list)
-                foreach (double v in new[] { d.Left, 1 - d.Top, -d.BezHIn, -d.BezVIn, d.BezHOut, -d.BezVOut })
-                    text.Append(':').Append((v + 0.0).ToString("0.######", CultureInfo.InvariantCulture));
+            string text = ColorCurves.CurveText.Of(list.Select(d => new[] { d.Left, d.Top, d.BezHIn, d.BezVIn, d.BezHOut, d.BezVOut }));
             var view = ColorGrading_View.Instance;
-            Validation.SetCurveParameterValue(Modes.currentMode.ToString(), text.ToString(), view.Vegas, view.FxLevel);
+            Validation.SetCurveParameterValue(Modes.currentMode.ToString(), text, view.Vegas, view.FxLevel);
         }
 
         public void SelectDot(Dot dot)
