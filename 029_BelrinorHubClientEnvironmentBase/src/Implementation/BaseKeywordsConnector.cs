@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Grpc.Core;
 using Google.Protobuf.WellKnownTypes;
 using Belrinor.Hub.ClientEnvironment.BaseConnector.Interface;
 using Belrinor.Hub.ClientEnvironment.BaseConnector.Model;

@@ -11,6 +11,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading.Tasks;
+using Grpc.Core;
 using Belrinor.Hub.ClientEnvironment.BaseConnector.Interface;
 using Belrinor.Hub.ClientEnvironment.BaseConnector.Model;
 using Belrinor.Hub.ClientEnvironment.BaseConnector.Model.Mappers;
