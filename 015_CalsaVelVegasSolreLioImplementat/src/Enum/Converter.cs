@@ -11,8 +11,8 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                BasicConnectorModel.ContainerType.Generic => CalsaVel.Vegas.SolreLio.Enum.ContainerType.Generic,
-                BasicConnectorModel.ContainerType.ImageSequence => CalsaVel.Vegas.SolreLio.Enum.ContainerType.ImageSequence,
+                BasicConnectorModel.ContainerType.Structural => CalsaVel.Vegas.SolreLio.Enum.ContainerType.Structural,
+                BasicConnectorModel.ContainerType.FileContent => CalsaVel.Vegas.SolreLio.Enum.ContainerType.FileContent,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -21,8 +21,8 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                BasicConnectorModel.ContentType.Folder => CalsaVel.Vegas.SolreLio.Enum.ContentType.Folder,
-                BasicConnectorModel.ContentType.File => CalsaVel.Vegas.SolreLio.Enum.ContentType.File,
+                BasicConnectorModel.ContentType.Content => CalsaVel.Vegas.SolreLio.Enum.ContentType.Content,
+                BasicConnectorModel.ContentType.Preview => CalsaVel.Vegas.SolreLio.Enum.ContentType.Preview,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -31,10 +31,10 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
+                BasicConnectorModel.Location.None => CalsaVel.Vegas.SolreLio.Enum.Location.None,
                 BasicConnectorModel.Location.Local => CalsaVel.Vegas.SolreLio.Enum.Location.Local,
-                BasicConnectorModel.Location.Cloud => CalsaVel.Vegas.SolreLio.Enum.Location.Cloud,
-                BasicConnectorModel.Location.LocalAndCloud => CalsaVel.Vegas.SolreLio.Enum.Location.LocalAndCloud,
-                BasicConnectorModel.Location.Unknown => CalsaVel.Vegas.SolreLio.Enum.Location.Unknown,
+                BasicConnectorModel.Location.Online => CalsaVel.Vegas.SolreLio.Enum.Location.Online,
+                BasicConnectorModel.Location.LocalAndOnline => CalsaVel.Vegas.SolreLio.Enum.Location.LocalAndOnline,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -43,9 +43,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                BasicConnectorOption.SortDirection.SortAscending => CalsaVel.Vegas.SolreLio.Enum.SortDirection.SortAscending,
-                BasicConnectorOption.SortDirection.SortDescending => CalsaVel.Vegas.SolreLio.Enum.SortDirection.SortDescending,
-                BasicConnectorOption.SortDirection.Default => CalsaVel.Vegas.SolreLio.Enum.SortDirection.Default,
+                BasicConnectorOption.SortDirection.None => CalsaVel.Vegas.SolreLio.Enum.SortDirection.None,
+                BasicConnectorOption.SortDirection.Ascending => CalsaVel.Vegas.SolreLio.Enum.SortDirection.Ascending,
+                BasicConnectorOption.SortDirection.Descending => CalsaVel.Vegas.SolreLio.Enum.SortDirection.Descending,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -54,12 +54,13 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                BasicConnectorOption.SortProperty.Default => CalsaVel.Vegas.SolreLio.Enum.SortProperty.Default,
-                BasicConnectorOption.SortProperty.Size => CalsaVel.Vegas.SolreLio.Enum.SortProperty.Size,
-                BasicConnectorOption.SortProperty.Path => CalsaVel.Vegas.SolreLio.Enum.SortProperty.Path,
-                BasicConnectorOption.SortProperty.UserDate => CalsaVel.Vegas.SolreLio.Enum.SortProperty.UserDate,
-                BasicConnectorOption.SortProperty.SyncDate => CalsaVel.Vegas.SolreLio.Enum.SortProperty.SyncDate,
+                BasicConnectorOption.SortProperty.None => CalsaVel.Vegas.SolreLio.Enum.SortProperty.None,
                 BasicConnectorOption.SortProperty.Name => CalsaVel.Vegas.SolreLio.Enum.SortProperty.Name,
+                BasicConnectorOption.SortProperty.ContentSize => CalsaVel.Vegas.SolreLio.Enum.SortProperty.ContentSize,
+                BasicConnectorOption.SortProperty.SyncState => CalsaVel.Vegas.SolreLio.Enum.SortProperty.SyncState,
+                BasicConnectorOption.SortProperty.MimeType => CalsaVel.Vegas.SolreLio.Enum.SortProperty.MimeType,
+                BasicConnectorOption.SortProperty.ModificationDate => CalsaVel.Vegas.SolreLio.Enum.SortProperty.ModificationDate,
+                BasicConnectorOption.SortProperty.LastSyncDate => CalsaVel.Vegas.SolreLio.Enum.SortProperty.LastSyncDate,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -68,9 +69,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                BasicConnectorModel.SyncDepth.None => CalsaVel.Vegas.SolreLio.Enum.SyncDepth.None,
-                BasicConnectorModel.SyncDepth.Metadata => CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Metadata,
-                BasicConnectorModel.SyncDepth.Full => CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Full,
+                BasicConnectorModel.SyncDepth.Self => CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Self,
+                BasicConnectorModel.SyncDepth.Shallow => CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Shallow,
+                BasicConnectorModel.SyncDepth.Deep => CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Deep,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -79,9 +80,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                BasicConnectorModel.SyncDirection.Download => CalsaVel.Vegas.SolreLio.Enum.SyncDirection.Download,
                 BasicConnectorModel.SyncDirection.None => CalsaVel.Vegas.SolreLio.Enum.SyncDirection.None,
-                BasicConnectorModel.SyncDirection.Upload => CalsaVel.Vegas.SolreLio.Enum.SyncDirection.Upload,
+                BasicConnectorModel.SyncDirection.Up => CalsaVel.Vegas.SolreLio.Enum.SyncDirection.Up,
+                BasicConnectorModel.SyncDirection.Down => CalsaVel.Vegas.SolreLio.Enum.SyncDirection.Down,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -90,11 +91,11 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                BasicConnectorModel.SyncState.Cloud => CalsaVel.Vegas.SolreLio.Enum.SyncState.Cloud,
-                BasicConnectorModel.SyncState.LocalAndCloud => CalsaVel.Vegas.SolreLio.Enum.SyncState.LocalAndCloud,
-                BasicConnectorModel.SyncState.Local => CalsaVel.Vegas.SolreLio.Enum.SyncState.Local,
-                BasicConnectorModel.SyncState.Lost => CalsaVel.Vegas.SolreLio.Enum.SyncState.Lost,
                 BasicConnectorModel.SyncState.Unknown => CalsaVel.Vegas.SolreLio.Enum.SyncState.Unknown,
+                BasicConnectorModel.SyncState.InSync => CalsaVel.Vegas.SolreLio.Enum.SyncState.InSync,
+                BasicConnectorModel.SyncState.LocalNewer => CalsaVel.Vegas.SolreLio.Enum.SyncState.LocalNewer,
+                BasicConnectorModel.SyncState.OnlineNewer => CalsaVel.Vegas.SolreLio.Enum.SyncState.OnlineNewer,
+                BasicConnectorModel.SyncState.Conflicted => CalsaVel.Vegas.SolreLio.Enum.SyncState.Conflicted,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -103,8 +104,8 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                CalsaVel.Vegas.SolreLio.Enum.ContainerType.Generic => BasicConnectorModel.ContainerType.Generic,
-                CalsaVel.Vegas.SolreLio.Enum.ContainerType.ImageSequence => BasicConnectorModel.ContainerType.ImageSequence,
+                CalsaVel.Vegas.SolreLio.Enum.ContainerType.Structural => BasicConnectorModel.ContainerType.Structural,
+                CalsaVel.Vegas.SolreLio.Enum.ContainerType.FileContent => BasicConnectorModel.ContainerType.FileContent,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -113,8 +114,8 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                CalsaVel.Vegas.SolreLio.Enum.ContentType.Folder => BasicConnectorModel.ContentType.Folder,
-                CalsaVel.Vegas.SolreLio.Enum.ContentType.File => BasicConnectorModel.ContentType.File,
+                CalsaVel.Vegas.SolreLio.Enum.ContentType.Content => BasicConnectorModel.ContentType.Content,
+                CalsaVel.Vegas.SolreLio.Enum.ContentType.Preview => BasicConnectorModel.ContentType.Preview,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -123,10 +124,10 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
+                CalsaVel.Vegas.SolreLio.Enum.Location.None => BasicConnectorModel.Location.None,
                 CalsaVel.Vegas.SolreLio.Enum.Location.Local => BasicConnectorModel.Location.Local,
-                CalsaVel.Vegas.SolreLio.Enum.Location.Cloud => BasicConnectorModel.Location.Cloud,
-                CalsaVel.Vegas.SolreLio.Enum.Location.LocalAndCloud => BasicConnectorModel.Location.LocalAndCloud,
-                CalsaVel.Vegas.SolreLio.Enum.Location.Unknown => BasicConnectorModel.Location.Unknown,
+                CalsaVel.Vegas.SolreLio.Enum.Location.Online => BasicConnectorModel.Location.Online,
+                CalsaVel.Vegas.SolreLio.Enum.Location.LocalAndOnline => BasicConnectorModel.Location.LocalAndOnline,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -135,9 +136,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                CalsaVel.Vegas.SolreLio.Enum.SortDirection.SortAscending => BasicConnectorOption.SortDirection.SortAscending,
-                CalsaVel.Vegas.SolreLio.Enum.SortDirection.SortDescending => BasicConnectorOption.SortDirection.SortDescending,
-                CalsaVel.Vegas.SolreLio.Enum.SortDirection.Default => BasicConnectorOption.SortDirection.Default,
+                CalsaVel.Vegas.SolreLio.Enum.SortDirection.None => BasicConnectorOption.SortDirection.None,
+                CalsaVel.Vegas.SolreLio.Enum.SortDirection.Ascending => BasicConnectorOption.SortDirection.Ascending,
+                CalsaVel.Vegas.SolreLio.Enum.SortDirection.Descending => BasicConnectorOption.SortDirection.Descending,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -145,12 +146,13 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                CalsaVel.Vegas.SolreLio.Enum.SortProperty.Default => BasicConnectorOption.SortProperty.Default,
-                CalsaVel.Vegas.SolreLio.Enum.SortProperty.Size => BasicConnectorOption.SortProperty.Size,
-                CalsaVel.Vegas.SolreLio.Enum.SortProperty.Path => BasicConnectorOption.SortProperty.Path,
-                CalsaVel.Vegas.SolreLio.Enum.SortProperty.UserDate => BasicConnectorOption.SortProperty.UserDate,
-                CalsaVel.Vegas.SolreLio.Enum.SortProperty.SyncDate => BasicConnectorOption.SortProperty.SyncDate,
+                CalsaVel.Vegas.SolreLio.Enum.SortProperty.None => BasicConnectorOption.SortProperty.None,
                 CalsaVel.Vegas.SolreLio.Enum.SortProperty.Name => BasicConnectorOption.SortProperty.Name,
+                CalsaVel.Vegas.SolreLio.Enum.SortProperty.ContentSize => BasicConnectorOption.SortProperty.ContentSize,
+                CalsaVel.Vegas.SolreLio.Enum.SortProperty.SyncState => BasicConnectorOption.SortProperty.SyncState,
+                CalsaVel.Vegas.SolreLio.Enum.SortProperty.MimeType => BasicConnectorOption.SortProperty.MimeType,
+                CalsaVel.Vegas.SolreLio.Enum.SortProperty.ModificationDate => BasicConnectorOption.SortProperty.ModificationDate,
+                CalsaVel.Vegas.SolreLio.Enum.SortProperty.LastSyncDate => BasicConnectorOption.SortProperty.LastSyncDate,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -159,9 +161,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                CalsaVel.Vegas.SolreLio.Enum.SyncDepth.None => BasicConnectorModel.SyncDepth.None,
-                CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Metadata => BasicConnectorModel.SyncDepth.Metadata,
-                CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Full => BasicConnectorModel.SyncDepth.Full,
+                CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Self => BasicConnectorModel.SyncDepth.Self,
+                CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Shallow => BasicConnectorModel.SyncDepth.Shallow,
+                CalsaVel.Vegas.SolreLio.Enum.SyncDepth.Deep => BasicConnectorModel.SyncDepth.Deep,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -170,9 +172,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                CalsaVel.Vegas.SolreLio.Enum.SyncDirection.Download => BasicConnectorModel.SyncDirection.Download,
                 CalsaVel.Vegas.SolreLio.Enum.SyncDirection.None => BasicConnectorModel.SyncDirection.None,
-                CalsaVel.Vegas.SolreLio.Enum.SyncDirection.Upload => BasicConnectorModel.SyncDirection.Upload,
+                CalsaVel.Vegas.SolreLio.Enum.SyncDirection.Up => BasicConnectorModel.SyncDirection.Up,
+                CalsaVel.Vegas.SolreLio.Enum.SyncDirection.Down => BasicConnectorModel.SyncDirection.Down,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -181,11 +183,11 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                CalsaVel.Vegas.SolreLio.Enum.SyncState.Cloud => BasicConnectorModel.SyncState.Cloud,
-                CalsaVel.Vegas.SolreLio.Enum.SyncState.Local => BasicConnectorModel.SyncState.Local,
-                CalsaVel.Vegas.SolreLio.Enum.SyncState.LocalAndCloud => BasicConnectorModel.SyncState.LocalAndCloud,
-                CalsaVel.Vegas.SolreLio.Enum.SyncState.Lost => BasicConnectorModel.SyncState.Lost,
                 CalsaVel.Vegas.SolreLio.Enum.SyncState.Unknown => BasicConnectorModel.SyncState.Unknown,
+                CalsaVel.Vegas.SolreLio.Enum.SyncState.InSync => BasicConnectorModel.SyncState.InSync,
+                CalsaVel.Vegas.SolreLio.Enum.SyncState.LocalNewer => BasicConnectorModel.SyncState.LocalNewer,
+                CalsaVel.Vegas.SolreLio.Enum.SyncState.OnlineNewer => BasicConnectorModel.SyncState.OnlineNewer,
+                CalsaVel.Vegas.SolreLio.Enum.SyncState.Conflicted => BasicConnectorModel.SyncState.Conflicted,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }
@@ -194,10 +196,10 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Enum
         {
             return source switch
             {
-                CalsaVel.Vegas.SolreLio.Enum.ServiceType.Connector => BasicConnectorService.ServiceType.Connector,
-                CalsaVel.Vegas.SolreLio.Enum.ServiceType.SummaryInfo => BasicConnectorService.ServiceType.SummaryInfo,
-                CalsaVel.Vegas.SolreLio.Enum.ServiceType.PreviewInfo => BasicConnectorService.ServiceType.PreviewInfo,
-                CalsaVel.Vegas.SolreLio.Enum.ServiceType.VideoCapture => BasicConnectorService.ServiceType.VideoCapture,
+                CalsaVel.Vegas.SolreLio.Enum.ServiceType.UnknownService => BasicConnectorService.ServiceType.UnknownService,
+                CalsaVel.Vegas.SolreLio.Enum.ServiceType.MirroringService => BasicConnectorService.ServiceType.MirroringService,
+                CalsaVel.Vegas.SolreLio.Enum.ServiceType.TransferService => BasicConnectorService.ServiceType.TransferService,
+                CalsaVel.Vegas.SolreLio.Enum.ServiceType.SyncService => BasicConnectorService.ServiceType.SyncService,
                 _ => throw new ArgumentOutOfRangeException(),
             };
         }

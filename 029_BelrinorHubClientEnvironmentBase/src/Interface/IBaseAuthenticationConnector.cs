@@ -28,7 +28,7 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Interface
 
         event EventHandler<LoginStateChangedEventArgs> LoginStateChangedEventInvoked;
 
-        Task RegisterEventCallbacks(CancellationToken cancellationToken);
+        Task RegisterEventCallbacks(CancellationToken cancellationToken = default);
         Task UnregisterEventCallbacks(CancellationToken cancellationToken);
 
         #endregion

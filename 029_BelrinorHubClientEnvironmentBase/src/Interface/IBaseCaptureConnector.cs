@@ -9,7 +9,7 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Interface
     {
         event EventHandler<CaptureFinishedEventArgs> CaptureFinishedEventInvoked;
 
-        Task RegisterEventCallbacks(CancellationToken cancellationToken);
+        Task RegisterEventCallbacks(CancellationToken cancellationToken = default);
         Task UnregisterEventCallbacks(CancellationToken cancellationToken);
     }
 }

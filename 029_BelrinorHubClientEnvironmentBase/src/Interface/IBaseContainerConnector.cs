@@ -15,7 +15,7 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Interface
     {
         event EventHandler<ContainerChangedEventArgs> DatabaseChangedEventInvoked;
 
-        Task RegisterEventCallbacks(CancellationToken cancellationToken);
+        Task RegisterEventCallbacks(CancellationToken cancellationToken = default);
         Task UnregisterEventCallbacks(CancellationToken cancellationToken);
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Interface
 
         event EventHandler<MirroringEventArgs> MirroringEventInvoked;
 
-        Task RegisterEventCallbacks(CancellationToken cancellationToken);
+        Task RegisterEventCallbacks(CancellationToken cancellationToken = default);
         Task UnregisterEventCallbacks(CancellationToken cancellationToken);
     }
 }
