@@ -5,6 +5,6 @@ namespace CalsaVel.Vegas
     {
         /// <summary>The hub sign-in state the host shows.</summary>
         public bool VEGASHubIsLoggedIn { get; private set; }
-        public void SetVEGASHubIsLoggedIn(bool loggedIn) { VEGASHubIsLoggedIn = loggedIn; }
+        public void SetVEGASHubIsLoggedIn(bool loggedIn) { VEGASHubIsLoggedIn = loggedIn; LogEvent("VEGAS Hub signed in: " + loggedIn); }
     }
 }
