@@ -177,6 +177,24 @@ namespace Tests
         }
 
         [Fact]
+        public void K5_LoginSignalAndUrlProvider()
+        {
+            var auth = new BaseAuthenticationConnector(null);
+            auth.Logout().Wait();
+            new BaseLoginConnector(null).SignalLoginState(true, "http://127.0.0.1/done").Wait();
+            Assert.True(auth.LoggedIn().Result);
+            Assert.StartsWith("standin-token-", auth.GetToken().Result.Token);
+            auth.Logout().Wait();
+
+            var urls = new BaseUrlProviderConnector(null);
+            var request = new Belrinor.Hub.ClientEnvironment.gRPCInterface.GetUrlRequest
+            { UrlId = "help", Culture = "de-DE", ProductId = "p1", Version = new Belrinor.Hub.ClientEnvironment.gRPCInterface.Version { Major = "2", Minor = "1", Patch = "" } };
+            Assert.Throws<ArgumentException>(() => urls.GetUrl(request).GetAwaiter().GetResult());
+            request.Version.Patch = "0";
+            Assert.Contains("/help?product=p1&culture=de-DE&version=2.1.0", urls.GetUrl(request).Result.Url);
+        }
+
+        [Fact]
         public void K7_RpcSettingsStoreAndDeleteTheWebPort()
         {
             RpcSettings.SetWebRpcPort(4711);
