@@ -63,11 +63,11 @@ namespace Tests
         }
     }
 
-    [CollectionDefinition("Hub")]
-    public class HubCollection : ICollectionFixture<HubServiceProcess> { }
+    [CollectionDefinition("HubService")]
+    public class HubServiceCollection : ICollectionFixture<HubServiceProcess> { }
 
     /// <summary>K2–K5, K7: the hub module and connectors against the hub service stand-in.</summary>
-    [Collection("Hub")]
+    [Collection("HubService")]
     public class PartHubTests
     {
         readonly HubServiceProcess _hub;

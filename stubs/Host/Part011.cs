@@ -192,7 +192,7 @@ namespace CalsaVel.Vegas
         public int UIUpdates { get; private set; }
         public void UpdateUI() => UIUpdates++;
         public Timecode Cursor { get => Transport.CursorPosition; set => Transport.CursorPosition = value; }
-        public string GetApplicationDataPath(Environment.SpecialFolder folder) => Path.Combine(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create), ShortAppName);
+        public string GetApplicationDataPath(Environment.SpecialFolder folder) => Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create), ShortAppName)).FullName;
         public Media AddMedia(string path) => Project.MediaPool.AddMedia(path);
         public bool OpenProject(string path) { ProjectFile.Load(this, path); return true; }
         public bool NewProject(bool promptSave, bool showDialog) { Project = new Project(); return true; }
