@@ -22,7 +22,7 @@ public class AdjustLengthOfSlowMotionPluginCmd
       // display error
       var message = Vegas.LRZ("VegasUtilities.SmartEdit.Warning.NoTrackSelected.Text");
       var title = Vegas.LRZ("VegasUtilities.SmartEdit.Warning.NoTrackSelected.Title");
-      CalsaVel.Vegas.VegasUtilities.InformationDialog.ShowDialogOk(title, message);
+      CalsaVel.Vegas.VegasUtilities.InformationDialogBridge.ShowDialogOk(title, message);
       return;
     }
 
@@ -52,7 +52,7 @@ public class AdjustLengthOfSlowMotionPluginCmd
       // display error
       var message = Vegas.LRZ("VegasUtilities.SlowMotion.Warning.NoSlowMotionFX.Text");
       var title = Vegas.LRZ("VegasUtilities.SlowMotion.Warning.NoSlowMotionFX.Title");
-      CalsaVel.Vegas.VegasUtilities.InformationDialog.ShowDialogOk(title, message);
+      CalsaVel.Vegas.VegasUtilities.InformationDialogBridge.ShowDialogOk(title, message);
       return;
     }
 

@@ -170,7 +170,7 @@ public class SceneDetectionCmd
         VideoEvent vEvent = GetSelectedEventNearestToCursor() as VideoEvent;
         if (vEvent == null)
         {
-            InformationDialog.ShowDialogOk(Vegas.LRZ("VegasUtilities.SmartEdit.Warning.NoTrackSelected.Title", null),
+            InformationDialogBridge.ShowDialogOk(Vegas.LRZ("VegasUtilities.SmartEdit.Warning.NoTrackSelected.Title", null),
                                            Vegas.LRZ("VegasUtilities.SmartEdit.Warning.NoTrackSelected.Text", null));
             return;
         }

@@ -546,3 +546,12 @@ namespace CalsaVel.Vegas
 }
 
 namespace PlugInLib { internal static class PlugInLibNamespace { } }
+
+namespace CalsaVel.Vegas
+{
+    public partial class PlugInNode
+    {
+        /// <summary>The parameters each new instance of the plug-in starts with (a real plug-in declares them when it loads).</summary>
+        public Func<OFXParameter[]> DeclareParameters { get; set; }
+    }
+}

@@ -74,6 +74,7 @@ namespace CalsaVel.Vegas
         {
             PlugIn = plugIn;
             OFXEffect = new OFXEffect(this);
+            if (plugIn?.DeclareParameters != null) OFXEffect.Parameters.AddRange(plugIn.DeclareParameters());
         }
         public PlugInNode PlugIn { get; }
         public string Description { get => description ?? PlugIn?.Name; set => description = value; }

@@ -290,7 +290,7 @@ namespace VegasUtilities
             if (hasError) 
             { 
                 subtitles = null;
-                InformationDialog.ShowDialogOk(LRZ("InsertSubtitles.title"), LRZ("InsertSubtitles.ErrorMessage"));
+                InformationDialogBridge.ShowDialogOk(LRZ("InsertSubtitles.title"), LRZ("InsertSubtitles.ErrorMessage"));
             }
         }
 
@@ -487,7 +487,7 @@ namespace VegasUtilities
                 }
                 catch (Exception ex)
                 {
-                    InformationDialog.ShowDialogOk(LRZ("InsertSubtitles.title"), "Error: Could not read file from disk.Original error: " + ex.Message);
+                    InformationDialogBridge.ShowDialogOk(LRZ("InsertSubtitles.title"), "Error: Could not read file from disk.Original error: " + ex.Message);
                 }
             }
         }
@@ -530,7 +530,7 @@ namespace VegasUtilities
                     }
                     catch (System.Exception)
                     {
-                        InformationDialog.ShowDialogOk(LRZ("InsertSubtitles.title"), LRZ("InsertSubtitles.ErrorMessage"));
+                        InformationDialogBridge.ShowDialogOk(LRZ("InsertSubtitles.title"), LRZ("InsertSubtitles.ErrorMessage"));
                     }
                 }
             }

@@ -24,20 +24,20 @@ namespace VegasUtilities
 				myData.GetAndRemoveInt64("TTXFR:EventID", out idEvent);
 				if (idEvent == -1)
 				{
-					InformationDialog.ShowDialogOk("Error", "Invalid event info (1)");
+					InformationDialogBridge.ShowDialogOk("Error", "Invalid event info (1)");
 					return;
 				}
 			}
 			else
 			{
-				InformationDialog.ShowDialogOk("Error", "Invalid event info (2)");
+				InformationDialogBridge.ShowDialogOk("Error", "Invalid event info (2)");
 				return;
 			}
 
 			VideoEvent vSrcTE = GetVideoEventById(idEvent);
 			if (vSrcTE == null)
 			{
-				InformationDialog.ShowDialogOk("Error", "Event cannot be accessed.");
+				InformationDialogBridge.ShowDialogOk("Error", "Event cannot be accessed.");
 				return;
 			}
 			
@@ -46,7 +46,7 @@ namespace VegasUtilities
 			Effect pTandT = sTE.ActiveTake.MediaStream.Parent.Generator;
 			if (pTandT.PlugIn.UniqueID != "{Svfx:com.ellanix:titlesandtext}")
 			{
-				InformationDialog.ShowDialogOk("Error", "Event is not Titles & Text.");
+				InformationDialogBridge.ShowDialogOk("Error", "Event is not Titles & Text.");
 				return;
 			}
 
@@ -128,7 +128,7 @@ namespace VegasUtilities
 			}
 			catch (Exception ex)
 			{
-				InformationDialog.ShowDialogOk("Exception", ex.ToString());
+				InformationDialogBridge.ShowDialogOk("Exception", ex.ToString());
 				return;
 			}
 		}

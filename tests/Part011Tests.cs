@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CalsaVel.Vegas;
+using CalsaVel.Vegas.VegasUtilities;
+using Xunit;
+
+// The host stand-in keeps its running application in statics (Vegas.Instance, the media pool new
+// media joins): tests that build hosts must not run at the same time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>011 VegasUtilities: the commands as the host runs them, then the rules they rest on.</summary>
+    public class Part011Tests
+    {
+        static Timecode S(double s) => Timecode.FromSeconds(s);
+
+        /// <summary>A host with a project read from the stand-in's project XML, the module initialised on it.</summary>
+        static (Vegas vegas, Dictionary<string, CustomCommand> cmds) Host(string xml)
+        {
+            var vegas = new Vegas();
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, xml);
+            ProjectFile.Load(vegas, file);
+            File.Delete(file);
+            var module = new VegasUtilitiesModule();
+            module.InitializeModule(vegas);
+            var cmds = module.GetCustomCommands().Cast<CustomCommand>().ToDictionary(c => c.Name);
+            return (vegas, cmds);
+        }
+
+        static void Run(Dictionary<string, CustomCommand> cmds, string name, object arg = null)
+            => cmds[name].Invoke(arg == null ? EventArgs.Empty : new CustomCommand.CustomScriptArgs(arg));
+
+        static string Spans(Track t) => string.Join(" ", t.Events.Select(e => $"{e.Start.ToMilliseconds() / 1000}-{e.End.ToMilliseconds() / 1000}"));
+
+        const string Clip = "<Media id='a' path='clip.mp4' length='20'><Stream type='Video'/><Stream type='Audio'/></Media>";
+
+        // ---- one test per job ----
+
+        [Fact]
+        public void U1_FreezeFrameAddsAZeroVelocityAtTheCursor()
+        {
+            var (vegas, cmds) = Host($"<Project cursor='3'>{Clip}<Track type='Video'><Event start='1' length='4' media='a' selected='true'/></Track></Project>");
+            Run(cmds, "FreezeFrameatCursor");
+            var ev = (VideoEvent)vegas.Project.Tracks[0].Events[0];
+            Envelope env = ev.Envelopes.FindByType(EnvelopeType.Velocity);
+            Assert.Equal(1.0, env.ValueAt(S(1)));
+            Assert.Equal(0.0, env.ValueAt(S(2) + Timecode.FromNanos(1)));
+            Assert.Equal(0.0, env.ValueAt(S(3)));
+        }
+
+        [Fact]
+        public void U3_EventHealMergesSelectedEventsOfOneMedia()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a' selected='true'/><Event start='3' length='2' media='a' selected='true'/></Track></Project>");
+            Run(cmds, "EventHeal");
+            Assert.Equal("0-5", Spans(vegas.Project.Tracks[0]));
+        }
+
+        [Fact]
+        public void U5_AddPIPPutsThePresetOnThePictureInPictureTrack()
+        {
+            var (vegas, cmds) = Host("<Project><Track type='Video' name='VegasUtilities.PictureInPicture'/></Project>");
+            vegas.VideoFX.Add(new PlugInNode("Picture in Picture", "{cfe8a6e3-1c07-4229-844c-c4710aafabb4}"));
+            Run(cmds, "AddPIPToTrack");
+            Effect fx = vegas.Project.Tracks[0].Effects.Single();
+            Assert.Equal("Upper Left, Scaled, No Angle, Opaque", fx.Preset);
+            Assert.False(Vegas.COM.UndoBlockCheckSuppressed);
+        }
+
+        [Fact]
+        public void U9_MissingStreamAddsTheUnusedAudioGrouped()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='1' length='4' media='a' selected='true'/></Track></Project>");
+            Run(cmds, "MissingStream");
+            Assert.Equal(2, vegas.Project.Tracks.Count);
+            TrackEvent video = vegas.Project.Tracks[0].Events[0], audio = vegas.Project.Tracks[1].Events[0];
+            Assert.True(audio.IsAudio());
+            Assert.Equal("1-5", Spans(vegas.Project.Tracks[1]));
+            Assert.Same(video.Group, audio.Group);
+        }
+
+        [Fact]
+        public void U11_CloseGapsShiftsSelectedEventsLeft()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='1' media='a' selected='true'/><Event start='2' length='1' media='a' selected='true'/><Event start='5' length='1' media='a' selected='true'/></Track></Project>");
+            Run(cmds, "CloseGaps");
+            Assert.Equal("0-1 1-2 2-3", Spans(vegas.Project.Tracks[0]));
+        }
+
+        [Fact]
+        public void U17_RepairCutsTheSelectionOutAndCrossfadesTheJoin()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='10' media='a' selected='true'/><Event start='12' length='2' media='a'/></Track></Project>");
+            vegas.Transport.SelectionStart = S(4);
+            vegas.Transport.SelectionLength = S(2);
+            Run(cmds, "Repair and Smooth Unwanted Section");
+            var events = vegas.Project.Tracks[0].Events;
+            Assert.Equal(3, events.Count);
+            Assert.Equal(S(4) + Timecode.FromFrames(global::VegasUtilities.RepairAndSmoothUnwantedSectionCmd.SmoothFrames), events[0].End);
+            Assert.Equal(S(4), events[1].Start);
+            Assert.Equal(S(6), events[1].ActiveTake.Offset);
+            Assert.Equal(S(10), events[2].Start);
+        }
+
+        static Effect SlowMotion(double ratio, int computation)
+        {
+            var fx = new Effect(new PlugInNode("Vegas Slow Motion", "{Svfx:com.vegascreativesoftware:TimeWarp}"));
+            var choice = new OFXChoiceParameter("Computation", "Frames", "Time");
+            choice.Value = choice.Choices[computation];
+            fx.OFXEffect.Parameters.Add(new OFXDoubleParameter("Slow Motion Ratio", ratio));
+            fx.OFXEffect.Parameters.Add(choice);
+            fx.OFXEffect.Parameters.Add(new OFXDouble2DParameter("Original Clip Range", new OFXDouble2D { X = 0, Y = 59.97 }));
+            return fx;
+        }
+
+        [Fact]
+        public void U19_SlowMotionLengthFollowsTheRatio()
+        {
+            var (vegas, cmds) = Host($"<Project cursor='1'>{Clip}<Track type='Video'><Event start='1' length='2' media='a' selected='true'/></Track></Project>");
+            var ev = (VideoEvent)vegas.Project.Tracks[0].Events[0];
+            ev.Effects.Add(SlowMotion(0.5, 1));
+            Run(cmds, "AdjustLengthOfSlowMotionPlugin");
+            Assert.Equal("", string.Join(";", vegas.EventLog));
+            Assert.Equal(S(5), ev.End);
+        }
+
+        const string ShotId = "{Svfx:com.vegascreativesoftware:ShotDetector}";
+
+        static Effect ShotDetector(PlugInNode plug, params double[] cuts)
+        {
+            var fx = new Effect(plug);
+            var hard = new OFXBooleanParameter("HardCuts");
+            foreach (double c in cuts) hard.SetValueAtTime(S(c), true);
+            hard.SetValueAtTime(S(0.1), false);
+            fx.OFXEffect.Parameters.Add(hard);
+            return fx;
+        }
+
+        [Fact]
+        public void U20_SceneDetectionSplitsAtTheDetectedCuts()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='2' length='10' media='a' selected='true'/></Track></Project>");
+            PlugInNode plug = vegas.VideoFX.Add(new PlugInNode("Shot Detector", ShotId));
+            var ev = (VideoEvent)vegas.Project.Tracks[0].Events[0];
+            ev.Effects.Add(ShotDetector(plug, 3, 6));
+            Run(cmds, "SceneDetection");
+            Assert.Equal("", string.Join(";", vegas.EventLog));
+            Assert.Equal("2-5 5-8 8-12", Spans(vegas.Project.Tracks[0]));
+            Assert.Empty(ev.Effects);
+        }
+
+        [Fact]
+        public void U26_AutoReframeRatioResizesTheProject()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            vegas.VideoFX.Add(new PlugInNode("Auto ReFrame", "{Svfx:com.vegascreativesoftware:autoframe}"));
+            Run(cmds, "AutoReframe", "9:16");
+            Assert.Equal(608, vegas.Project.Video.Width);
+            Assert.Equal(1080, vegas.Project.Video.Height);
+        }
+
+        [Fact]
+        public void U27_MoveBeforePanCropFlagsTheNamedEffect()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a' selected='true'><Effect name='Blur' id='{{Svfx:blur}}'/><Effect name='Glow' id='{{Svfx:glow}}'/></Event></Track></Project>");
+            Run(cmds, "MoveBeforePanCrop", "glow");
+            var fx = ((VideoEvent)vegas.Project.Tracks[0].Events[0]).Effects;
+            Assert.False(fx[0].ApplyBeforePanCrop);
+            Assert.True(fx[1].ApplyBeforePanCrop);
+        }
+
+        [Fact]
+        public void U29_OnlineHelpUrlPrefersTheCustomOne()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            Run(cmds, "GetOnlineHelpURL");
+            Assert.Equal("WelcomeDialog.GettingStartedPage.URL.WebManual", Vegas.COM.OnlineHelpURL);
+            vegas.SetPreference(TPreferenceBoolType.UseOnlineHelpCustomURL, true);
+            vegas.SetPreference(TPreferenceStringType.OnlineHelpCustomURL, "http://127.0.0.1/help");
+            Run(cmds, "GetOnlineHelpURL");
+            Assert.Equal("http://127.0.0.1/help", Vegas.COM.OnlineHelpURL);
+        }
+    }
+}
