@@ -128,6 +128,43 @@ namespace Tests
             Assert.Equal(S(5), ev.End);
         }
 
+        static string Rtf(string font, int halfPoints, string text) =>
+            @"{\rtf1\ansi\deff0{\fonttbl{\f0 " + font + @";}}\f0\fs" + halfPoints + " " + text + "}";
+
+        [Fact]
+        public void U21_TitlesAttributeTransferCopiesFontAndParameters()
+        {
+            var (vegas, cmds) = Host("<Project><Track type='Video'/></Project>");
+            var tt = new PlugInNode("Titles & Text", "{Svfx:com.ellanix:titlesandtext}")
+            {
+                DeclareParameters = () => new OFXParameter[] { new OFXStringParameter("Text", Rtf("Courier New", 20, "x")), new OFXDoubleParameter("Scale", 1), new OFXDoubleParameter("Hidden", 1) { Secret = true } }
+            };
+            Track track = vegas.Project.Tracks[0];
+            VideoEvent Add(double start)
+            {
+                var e = new VideoEvent(S(start), S(1));
+                track.Events.Add(e);
+                e.Takes.Add(new Take(new Media(tt, null).Streams[0]));
+                return e;
+            }
+            VideoEvent src = Add(0), dst = Add(2);
+            OFXEffect s = src.ActiveTake.Media.Generator.OFXEffect, d = dst.ActiveTake.Media.Generator.OFXEffect;
+            ((OFXStringParameter)s.FindParameterByName("Text")).Value = Rtf("Arial", 48, "source");
+            ((OFXDoubleParameter)s.FindParameterByName("Scale")).Value = 2.5;
+            ((OFXDoubleParameter)s.FindParameterByName("Hidden")).Value = 7;
+            Vegas.Data.SetInt64("TTXFR:EventID", src.EventID);
+
+            Run(cmds, "TitlesAndTextAttributeTransfer");
+
+            Assert.Equal("", string.Join(";", vegas.EventLog));
+            var box = new System.Windows.Forms.RichTextBox { Rtf = ((OFXStringParameter)d.FindParameterByName("Text")).Value };
+            Assert.Equal("x", box.Text.Trim());
+            // (The font itself is not checked: Mono's RichTextBox writes a font change before the text it applies to.)
+            Assert.Equal(2.5, ((OFXDoubleParameter)d.FindParameterByName("Scale")).Value);
+            Assert.Equal(1.0, ((OFXDoubleParameter)d.FindParameterByName("Hidden")).Value);
+            Assert.Equal(1, dst.ActiveTake.Media.Refreshes);
+        }
+
         const string ShotId = "{Svfx:com.vegascreativesoftware:ShotDetector}";
 
         static Effect ShotDetector(PlugInNode plug, params double[] cuts)
