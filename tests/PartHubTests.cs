@@ -58,6 +58,9 @@ namespace Tests
 
         public void Dispose()
         {
+            HubIntegration.Authentication = null; HubIntegration.Container = null; HubIntegration.Settings = null; HubIntegration.BaseEvents = null;
+            HubIntegration.CaptureConnector = null; HubIntegration.ServicesConnector = null; HubIntegration.PreviewInfoConnector = null;
+            RpcSettings.DeleteWebRpcPort();
             try { _process.Kill(); _process.WaitForExit(5000); } catch (InvalidOperationException) { }
             try { Directory.Delete(DataFolder, true); } catch (IOException) { }
         }
@@ -119,6 +122,30 @@ namespace Tests
             Assert.False(HubIntegration.ServicesConnector.SetServiceCycleLength(SE.ServiceType.SyncService, 0).Result);
             var url = HubIntegration.Authentication.GetAutoLoginUrl(new UrlRequest { ProductId = "p", Culture = "en", Version = new CalsaVel.Vegas.SolreLio.Option.Version { Major = "1", Minor = "0", Patch = "0" } }).Result;
             Assert.Equal(401, url.ErrorCode);
+        }
+
+        [Fact]
+        public void K3_HubLoginStateReadsTheSignInThroughHubIntegration()
+        {
+            var (vegas, commands) = InitModule();
+            vegas.SetPreference(TPreferenceBOOLType.PREF_bUseBelrinorIntegrationSDK, true);
+            Belrinor.Hub.Sdk.Common.Helpers.ConfigSettings.Instance.LocalDbFolder = Path.Combine(_hub.DataFolder, "sdk");
+            var instance = typeof(CalsaVel.Vegas.ObroRel.HubLoginState).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            instance.SetValue(null, null);
+            try
+            {
+                var obroRel = new CalsaVel.Vegas.ObroRel.VegasUtilitiesModule();
+                obroRel.InitializeModule(vegas);
+                obroRel.GetCustomCommands().Cast<CustomCommand>().Single(c => c.Name == "ManageHubLogin").Invoke();
+                var state = CalsaVel.Vegas.ObroRel.HubLoginState.Instance;
+
+                Assert.False(state.IsLoggedIn());
+                state.LoginRequested();
+                Assert.True(WaitFor(() => state.IsLoggedIn()));
+                state.Logout();
+                Assert.True(WaitFor(() => !new BaseAuthenticationConnector(null).LoggedIn().Result));
+            }
+            finally { instance.SetValue(null, null); }
         }
 
         [Fact]
