@@ -24,6 +24,12 @@ namespace MotionTrackWindow
         internal static readonly string mochaProFxId = "{Svfx:com.borisfx.ofx.mochaPro}";
 
         /// <summary>
+        /// choice indices of the bezier mask's ModeTrk_n (0..3 are the motion models) and Type_n
+        /// </summary>
+        internal enum BzMaskTrackMode { Master = 4 }
+        internal enum BzMaskType { BezierFree = 3 }
+
+        /// <summary>
         /// check uid is either mocha or mochapro
         /// </summary>
         /// <param name="uid"></param>

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace CalsaVel.Vegas
 {
-    public enum CommandCategory { File, Edit, View, Insert, Tools, Options, Help, Tracks, Events, Media }
+    public enum CommandCategory { File, Edit, View, Insert, Tools, Options, Help, Tracks, Events, Media, Motion, Menu }
 
     public interface ICustomCommandModule
     {

@@ -1,0 +1,248 @@
+// Host stand-in additions for 017 (motion tracking): OFX keyframes, 2D/custom parameters, plug-in parameter sets, native calls, events.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace CalsaVel.Vegas
+{
+    public enum OFXParameterType { Invalid, Boolean, Choice, Custom, Double, Double2D, Double3D, Integer, Integer2D, Integer3D, PushButton, RGB, RGBA, String, Group, PageGroup }
+    public enum OFXInterpolationType { Linear, Hold, Manual, Split, Fast, Slow, Smooth, Unknown }
+    public enum VideoPreviewSize { Auto, Full, Half, Quarter, Draft, Auto1024x576 }
+    public enum VideoRenderQuality { Draft, Preview, Good, BestQuality }
+
+    public abstract partial class OFXParameter
+    {
+        /// <summary>The host tells the plug-in a value changed; the plug-in reacts through Changed.</summary>
+        public void ParameterChanged(bool fromUI = false) { ChangeCount++; Changed?.Invoke(this); }
+        public int ChangeCount { get; private set; }
+        public event Action<OFXParameter> Changed;
+        /// <summary>A fresh copy at its default value, as the host makes one for each new instance of a plug-in.</summary>
+        internal abstract OFXParameter NewInstance();
+    }
+
+    public partial class OFXKeyframe<T>
+    {
+        public Timecode Time { get; set; }
+        public T Value { get; set; }
+        public OFXInterpolationType Interpolation { get; set; }
+    }
+
+    /// <summary>Keyframes in time order; a parameter with keyframes is animated.</summary>
+    public partial class OFXKeyframes<T> : System.Collections.ObjectModel.Collection<OFXKeyframe<T>>
+    {
+        readonly OFXParameter owner;
+        public OFXKeyframes(OFXParameter owner) { this.owner = owner; }
+        protected override void InsertItem(int index, OFXKeyframe<T> item) { base.InsertItem(this.Count(k => k.Time <= item.Time), item); owner.IsAnimated = true; }
+        protected override void RemoveItem(int index) { base.RemoveItem(index); owner.IsAnimated = Count > 0; }
+        protected override void ClearItems() { base.ClearItems(); owner.IsAnimated = false; }
+    }
+
+    /// <summary>A parameter's keyframes seen as its own keyframe class.</summary>
+    public partial class OFXKeyframes<T, K> : IEnumerable<K> where K : OFXKeyframe<T>
+    {
+        readonly OFXKeyframes<T> all;
+        public OFXKeyframes(OFXKeyframes<T> all) { this.all = all; }
+        public K this[int index] => (K)all[index];
+        public int Count => all.Count;
+        public void Clear() => all.Clear();
+        public void RemoveAt(int index) => all.RemoveAt(index);
+        public int IndexOf(K keyframe) => all.IndexOf(keyframe);
+        public IEnumerator<K> GetEnumerator() => all.Cast<K>().GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public partial class OFXParameter<T>
+    {
+        OFXKeyframes<T> keyframes;
+        public OFXKeyframes<T> Keyframes => keyframes ?? (keyframes = new OFXKeyframes<T>(this));
+        protected virtual OFXKeyframe<T> NewKeyframe() => new OFXKeyframe<T>();
+        /// <summary>Linear blend of two values; types that do not blend hold the first.</summary>
+        protected virtual T Blend(T a, T b, double f) => a;
+        /// <summary>How far apart two values are (for keyframe reduction); types without a measure never merge.</summary>
+        protected virtual double Distance(T a, T b) => double.PositiveInfinity;
+        internal override OFXParameter NewInstance() { var p = (OFXParameter<T>)MemberwiseClone(); p.keyframes = null; p.IsAnimated = false; p.Value = p.Default; return p; }
+
+        public void SetValueAtTime(Timecode time, T value) => SetValueAtTime(time, value, OFXInterpolationType.Linear);
+        public void SetValueAtTime(Timecode time, T value, OFXInterpolationType interpolation)
+        {
+            OFXKeyframe<T> k = Keyframes.FirstOrDefault(x => x.Time == time);
+            if (k != null) { k.Value = value; k.Interpolation = interpolation; return; }
+            k = NewKeyframe();
+            k.Time = time; k.Value = value; k.Interpolation = interpolation;
+            Keyframes.Add(k);
+        }
+
+        /// <summary>The value at a time: the static value, else the keyframe in force (blended between keyframes).</summary>
+        public T GetValueAtTime(Timecode time)
+        {
+            if (!IsAnimated || Keyframes.Count == 0) return Value;
+            OFXKeyframe<T> before = Keyframes.LastOrDefault(k => k.Time <= time), after = Keyframes.FirstOrDefault(k => k.Time > time);
+            if (before == null) return after.Value;
+            if (after == null || before.Interpolation == OFXInterpolationType.Hold) return before.Value;
+            return Blend(before.Value, after.Value, (time.Nanos - before.Time.Nanos) / (double)(after.Time.Nanos - before.Time.Nanos));
+        }
+
+        /// <summary>Drops each keyframe that its neighbours already give within the tolerance.</summary>
+        public void ReduceKeyframes(double tolerance)
+        {
+            for (int i = 1; i < Keyframes.Count - 1;)
+            {
+                OFXKeyframe<T> a = Keyframes[i - 1], k = Keyframes[i], b = Keyframes[i + 1];
+                T between = Blend(a.Value, b.Value, (k.Time.Nanos - a.Time.Nanos) / (double)(b.Time.Nanos - a.Time.Nanos));
+                if (Distance(between, k.Value) <= tolerance) Keyframes.RemoveAt(i); else i++;
+            }
+        }
+    }
+
+    public partial struct OFXDouble2D
+    {
+        public double X; public double Y;
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", X, Y);
+    }
+    public partial struct OFXInteger2D
+    {
+        public int X; public int Y;
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", X, Y);
+    }
+
+    public partial class OFXDoubleKeyframe : OFXKeyframe<double> { }
+    public partial class OFXDouble2DKeyframe : OFXKeyframe<OFXDouble2D> { }
+    public partial class OFXStringKeyframe : OFXKeyframe<string> { }
+    public partial class OFXCustomKeyframe : OFXKeyframe<string> { }
+
+    public partial class OFXDoubleParameter
+    {
+        public double DisplayMin { get; set; }
+        public double DisplayMax { get; set; } = 1;
+        protected override OFXKeyframe<double> NewKeyframe() => new OFXDoubleKeyframe();
+        protected override double Blend(double a, double b, double f) => a + (b - a) * f;
+        protected override double Distance(double a, double b) => Math.Abs(a - b);
+    }
+
+    public partial class OFXDouble2DParameter : OFXParameter<OFXDouble2D>
+    {
+        public OFXDouble2DParameter(string name, OFXDouble2D value = default) : base(name, value) { }
+        public OFXDouble2D DisplayMin { get; set; }
+        public OFXDouble2D DisplayMax { get; set; } = new OFXDouble2D { X = 1, Y = 1 };
+        public new OFXKeyframes<OFXDouble2D, OFXDouble2DKeyframe> Keyframes => new OFXKeyframes<OFXDouble2D, OFXDouble2DKeyframe>(base.Keyframes);
+        protected override OFXKeyframe<OFXDouble2D> NewKeyframe() => new OFXDouble2DKeyframe();
+        protected override OFXDouble2D Blend(OFXDouble2D a, OFXDouble2D b, double f) => new OFXDouble2D { X = a.X + (b.X - a.X) * f, Y = a.Y + (b.Y - a.Y) * f };
+        protected override double Distance(OFXDouble2D a, OFXDouble2D b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
+    }
+
+    public partial class OFXInteger2DParameter : OFXParameter<OFXInteger2D>
+    {
+        public OFXInteger2DParameter(string name, OFXInteger2D value = default) : base(name, value) { }
+    }
+
+    public partial class OFXStringParameter
+    {
+        public new OFXKeyframes<string, OFXStringKeyframe> Keyframes => new OFXKeyframes<string, OFXStringKeyframe>(base.Keyframes);
+        protected override OFXKeyframe<string> NewKeyframe() => new OFXStringKeyframe();
+    }
+
+    public partial class OFXCustomParameter : OFXParameter<string>
+    {
+        public OFXCustomParameter(string name, string value = "") : base(name, value) { }
+        public new OFXKeyframes<string, OFXCustomKeyframe> Keyframes => new OFXKeyframes<string, OFXCustomKeyframe>(base.Keyframes);
+        protected override OFXKeyframe<string> NewKeyframe() => new OFXCustomKeyframe();
+    }
+
+    public partial class OFXEffect
+    {
+        public void AllParametersChanged() { foreach (OFXParameter p in Parameters) p.ParameterChanged(); }
+    }
+    public partial class OFXParameter
+    {
+        /// <summary>The group parameter this one sits in, if any.</summary>
+        public string ParentName { get; set; }
+    }
+
+    public partial class OFXEffect
+    {
+        public string Label => Effect?.Description;
+        /// <summary>The effect's own time (its position in the event); the host moves it as the preview moves.</summary>
+        public Timecode CurrentTime { get; set; } = new Timecode();
+    }
+
+    public partial class Effect
+    {
+        /// <summary>The effect's overlay is being edited in the preview.</summary>
+        public bool ActiveInteract { get; set; }
+        public bool ForceShowingOverlayInteract { get; set; }
+    }
+
+    public partial class PlugInNode
+    {
+        Effect generatorEffect;
+        /// <summary>A generator's node stands for its effect (its parameters) where code reads them.</summary>
+        public static implicit operator Effect(PlugInNode node) => node == null ? null : node.generatorEffect ?? (node.generatorEffect = new Effect(node));
+        public OFXEffect OFXEffect => ((Effect)this).OFXEffect;
+    }
+
+    public partial class VideoEvent
+    {
+        public bool IsAdjustmentEvent { get; set; }
+    }
+
+    public partial class MediaPool
+    {
+        public Media this[string key] => Find(key);
+    }
+
+    public partial class ProjectVideoProperties
+    {
+        public int Width { get; set; } = 1920;
+        public int Height { get; set; } = 1080;
+    }
+
+    public partial class ProjectPreview
+    {
+        public VideoPreviewSize PreviewSize { get; set; } = VideoPreviewSize.Auto;
+        public VideoRenderQuality RenderQuality { get; set; } = VideoRenderQuality.Preview;
+    }
+
+    public partial class Project
+    {
+        public ProjectVideoProperties Video { get; } = new ProjectVideoProperties();
+        public ProjectPreview Preview { get; } = new ProjectPreview();
+        /// <summary>The host undoes the last undo block; the stand-in records the request.</summary>
+        public void Undo() => UndoBlock.Log.Add("(undo)");
+        public void Redo() => UndoBlock.Log.Add("(redo)");
+    }
+
+    /// <summary>Values the host hands back after a drag-and-drop popup; each is read once.</summary>
+    public partial interface IDataExchange
+    {
+        void GetAndRemoveInt(string key, out int value);
+    }
+
+    public partial class DataExchange : IDataExchange
+    {
+        public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+        public void GetAndRemoveInt(string key, out int value)
+        {
+            value = Values.TryGetValue(key, out object v) ? (int)v : -1;
+            Values.Remove(key);
+        }
+    }
+
+    public partial class Vegas
+    {
+        public event EventHandler TrackEventDataChanged, TrackEventStateChanged, ProjectOpened, ProjectClosed, ProjectPropsChanged, PlaybackStarted, PlaybackStopped;
+
+        public static partial class COM
+        {
+            public static bool MotionTrackingMode { get; private set; }
+            public static int SelectedEventFxId { get; private set; } = -1;
+            /// <summary>What the host's popup menu answered last (set by whoever plays the host's part).</summary>
+            public static DataExchange Data { get; set; }
+            public static void SetMotionTrackingMode(bool on) => MotionTrackingMode = on;
+            public static void SetSelectedEventFxId(int index) => SelectedEventFxId = index;
+            public static void GetData(out IDataExchange data) => data = Data;
+        }
+    }
+}
