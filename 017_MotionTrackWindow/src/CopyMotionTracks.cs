@@ -414,7 +414,7 @@ namespace MotionTrackWindow
         internal static bool CopyToStabilize(OFXDouble2DParameter[] corners, GtModelAlgorithm transformation, 
                         Timecode reference, string sourceFx, Effect stabiFX, OFXInteger2D size2d)
         {
-            if (corners == null || corners.Length != 4 || stabiFX == null || stabiFX.PlugIn.UniqueID != MainWindow.stabilizeId)
+            if (corners == null || corners.Length != 4 || stabiFX == null || stabiFX.PlugIn.UniqueID != Utilities.stabilizeId)
             {
                 Vegas.COM.LogEvent("Warning: No Stabi FX or tracking data");
                 return false;

@@ -18,15 +18,15 @@ namespace MotionTrackWindow
             switch (Algorithm)
             {
                 case GtModelAlgorithm.Translation:
-                    return MainWindow.LRZ("Location");
+                    return Utilities.LRZ("Location");
                 case GtModelAlgorithm.RigidMotion:
-                    return MainWindow.LRZ("Rigid");
+                    return Utilities.LRZ("Rigid");
                 case GtModelAlgorithm.Similarity:
-                    return MainWindow.LRZ("Similarity");
+                    return Utilities.LRZ("Similarity");
                 case GtModelAlgorithm.Affine:
-                    return MainWindow.LRZ("Affine");
+                    return Utilities.LRZ("Affine");
                 case GtModelAlgorithm.Homography:
-                    return MainWindow.LRZ("Homography");
+                    return Utilities.LRZ("Homography");
                 default:
                     // Values without a case show an unlocalised placeholder rather than throwing.
                     return "Not Valid";

@@ -12,6 +12,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Windows.Shapes;
 using System.Globalization;
+using static MotionTrackWindow.Utilities;
 
 namespace MotionTrackWindow
 {
@@ -31,10 +32,6 @@ namespace MotionTrackWindow
         public delegate void PerformRedoEventHandler();
         public event PerformRedoEventHandler PerformRedo;
 
-        internal static string LRZ(string id)
-        {
-            return Vegas.LRZ(string.Format(CultureInfo.CurrentCulture, "MotionTrackGui.{0}", id));
-        }
 
         /// <summary>
         /// Accepts a parameter as a position target when it is an exact 2D double type whose name
@@ -927,61 +924,6 @@ namespace MotionTrackWindow
         private void MessageText(string text)
         {
             sbStatusText.Text = text;
-        }
-
-        /// <summary>
-        /// returns a video event which the cursor is capable to interact with
-        /// </summary>
-        /// <param name="vegas">vegas</param>
-        /// <returns>viable video event</returns>
-        static internal VideoEvent GetVideoSelectedVideoEvent(Vegas vegas, bool getEventOfInteracts = false)
-        {
-            VideoEvent selEvent = null, eventOfActiveInteract = null, eventOfUnmuteTrack = null;
-
-            if (vegas.Project.Tracks != null)
-                foreach (Track track in vegas.Project.Tracks)
-                {
-                    if (track.IsVideo())
-                        foreach (TrackEvent ev in track.Events)
-                        {
-                            var valid = ev.Start <= vegas.Transport.CursorPosition && ev.End >= vegas.Transport.CursorPosition;
-                            if (valid)
-                            {
-                                // Events on video tracks are cast directly to VideoEvent.
-                                var evc = (VideoEvent)ev;
-
-                                if (ev.Selected)
-                                    selEvent = evc;
-
-                                if (eventOfActiveInteract == null)
-                                {
-                                    var activeInteracts = evc.Effects.Where(eventFx => eventFx.ActiveInteract);
-
-                                    var activeInteract = activeInteracts.FirstOrDefault();
-                                    if (activeInteract != null)
-                                        eventOfActiveInteract = evc;
-                                }
-
-                                if (eventOfUnmuteTrack == null && !track.Mute)
-                                    eventOfUnmuteTrack = evc;
-                            }
-                        }
-                    // A selected event ends the search after the current track unless overlay
-                    // events are wanted.
-                    if (selEvent != null && !getEventOfInteracts) // searching for the selected event
-                        break;
-                }
-
-            // Without overlay mode a timeline selection always wins over an active overlay.
-            if (!getEventOfInteracts && selEvent != null) // don't return a event of OverlayInteract, because there must be a selection on the timeline
-                eventOfActiveInteract = null;
-
-            if (selEvent == null && eventOfActiveInteract == null)
-                return eventOfUnmuteTrack;
-            else if (eventOfActiveInteract == null)
-                return selEvent;
-            else
-                return eventOfActiveInteract;
         }
 
         /// <summary>
@@ -2955,13 +2897,11 @@ namespace MotionTrackWindow
         /// <summary>
         /// effects to be treated as masks
         /// </summary>
-        internal static readonly string moTrackFxId = "{" + "Svfx:com.vegascreativesoftware:MotionTracker" + "}";
         internal static readonly string bzMaskingFxId = "{" + "Svfx:com.vegascreativesoftware:bzmasking" + "}";
         internal static readonly string pipFxId = "{" + "Svfx:com.vegascreativesoftware:pictureinpicture" + "}";
         internal static readonly string meshWarpFxId = "{" + "Svfx:com.vegascreativesoftware:MeshWarp" + "}";
         internal static readonly string flickerFxId = "{" + "Svfx:com.vegascreativesoftware:FlickerReducer" + "}";
         internal static readonly string slowMotionId = "{" + "Svfx:com.vegascreativesoftware:TimeWarp" + "}";
-        internal static readonly string stabilizeId = "{" + "Svfx:com.vegascreativesoftware:Stabilize" + "}";
         internal static readonly string lensCorrectionId = "{" + "Svfx:com.vegascreativesoftware:LensCorrection" + "}";
 
         #endregion

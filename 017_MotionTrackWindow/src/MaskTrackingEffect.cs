@@ -30,15 +30,15 @@ namespace MotionTrackWindow
         {
             // Numbers are shown one-based: id 0 with sub id 2 gives "1.3" after the localised
             // name.
-            if (fxType.Equals(MainWindow.bzMaskingFxId)) return string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                                                        "{0} {1}.{2}", MainWindow.LRZ("BzMask"), identifer + 1, identifer2nd + 1);
+            if (fxType.Equals(Utilities.bzMaskingFxId)) return string.Format(System.Globalization.CultureInfo.CurrentCulture,
+                                                        "{0} {1}.{2}", Utilities.LRZ("BzMask"), identifer + 1, identifer2nd + 1);
             if (fxType.Equals(Utilities.mochaFxId)) return string.Format(System.Globalization.CultureInfo.CurrentCulture,
                                                         "{0} {1}", "Mocha", identifer + 1);
             if (fxType.Equals(Utilities.mochaProFxId)) return string.Format(System.Globalization.CultureInfo.CurrentCulture,
                                                         "{0} {1}", "Mocha Pro", identifer + 1);
             // Any other effect type falls back to the generic localised mask label.
             return string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                                                        "{0} {1}", MainWindow.LRZ("Mask"), identifer + 1);
+                                                        "{0} {1}", Utilities.LRZ("Mask"), identifer + 1);
 
         }
     }

@@ -21,7 +21,7 @@ namespace MotionTrackWindow
             {
                 // Effects go on the source media, not the event, so every event using this media
                 // gets or loses the effect.
-                VideoEvent ve = MainWindow.GetVideoSelectedVideoEvent(vegas, false);
+                VideoEvent ve = Utilities.GetVideoSelectedVideoEvent(vegas, false);
                 // Ensure there's an actual source event
                 if (ve != null && ve.ActiveTake != null)
                 {
@@ -30,12 +30,12 @@ namespace MotionTrackWindow
                     if (m != null)
                     {
                         // Locate the plug-in
-                        PlugInNode moTrackFx = vegas.VideoFX.FindChildByUniqueID(MainWindow.moTrackFxId);
+                        PlugInNode moTrackFx = vegas.VideoFX.FindChildByUniqueID(Utilities.moTrackFxId);
                         if (moTrackFx != null)
                         {
                             // Add and remove sit in one undo block, so a single undo reverts the
                             // change.
-                            using (new UndoBlock(vegas.Project, MainWindow.LRZ("Tracking")))
+                            using (new UndoBlock(vegas.Project, Utilities.LRZ("Tracking")))
                             {
                                 // Add it to the source
                                 if (add) m.Effects.AddEffect(moTrackFx);
@@ -45,7 +45,7 @@ namespace MotionTrackWindow
                                     // Matched by substring, so any plug-in whose UniqueID contains
                                     // moTrackFxId counts, and only the last such effect in the
                                     // media's chain is removed; earlier copies stay.
-                                    IEnumerable<Effect> i = from x in m.Effects where x.PlugIn.UniqueID.Contains(MainWindow.moTrackFxId) select x;
+                                    IEnumerable<Effect> i = from x in m.Effects where x.PlugIn.UniqueID.Contains(Utilities.moTrackFxId) select x;
                                     Effect last = i.LastOrDefault();
                                     if (last != null) m.Effects.Remove(last);
                                 }

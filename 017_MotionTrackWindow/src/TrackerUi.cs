@@ -18,11 +18,11 @@ namespace MotionTrackWindow
             switch(Algorithm)
             {
                 case TrackerAlgorithm.LK:
-                    return MainWindow.LRZ("HighPrecision");
+                    return Utilities.LRZ("HighPrecision");
                 case TrackerAlgorithm.Hybrid:
-                    return MainWindow.LRZ("Balanced");
+                    return Utilities.LRZ("Balanced");
                 case TrackerAlgorithm.SAD:
-                    return MainWindow.LRZ("FastProcessing");
+                    return Utilities.LRZ("FastProcessing");
                 default:
                     // Unknown algorithms show an unlocalised placeholder.
                     return "Not Valid";

@@ -55,6 +55,66 @@ namespace MotionTrackWindow
             return true;
         }
 
+        internal static string LRZ(string id)
+        {
+            return Vegas.LRZ(string.Format(CultureInfo.CurrentCulture, "MotionTrackGui.{0}", id));
+        }
+
+        /// <summary>
+        /// returns a video event which the cursor is capable to interact with
+        /// </summary>
+        /// <param name="vegas">vegas</param>
+        /// <returns>viable video event</returns>
+        static internal VideoEvent GetVideoSelectedVideoEvent(Vegas vegas, bool getEventOfInteracts = false)
+        {
+            VideoEvent selEvent = null, eventOfActiveInteract = null, eventOfUnmuteTrack = null;
+
+            if (vegas.Project.Tracks != null)
+                foreach (Track track in vegas.Project.Tracks)
+                {
+                    if (track.IsVideo())
+                        foreach (TrackEvent ev in track.Events)
+                        {
+                            var valid = ev.Start <= vegas.Transport.CursorPosition && ev.End >= vegas.Transport.CursorPosition;
+                            if (valid)
+                            {
+                                // Events on video tracks are cast directly to VideoEvent.
+                                var evc = (VideoEvent)ev;
+
+                                if (ev.Selected)
+                                    selEvent = evc;
+
+                                if (eventOfActiveInteract == null)
+                                {
+                                    var activeInteracts = evc.Effects.Where(eventFx => eventFx.ActiveInteract);
+
+                                    var activeInteract = activeInteracts.FirstOrDefault();
+                                    if (activeInteract != null)
+                                        eventOfActiveInteract = evc;
+                                }
+
+                                if (eventOfUnmuteTrack == null && !track.Mute)
+                                    eventOfUnmuteTrack = evc;
+                            }
+                        }
+                    // A selected event ends the search after the current track unless overlay
+                    // events are wanted.
+                    if (selEvent != null && !getEventOfInteracts) // searching for the selected event
+                        break;
+                }
+
+            // Without overlay mode a timeline selection always wins over an active overlay.
+            if (!getEventOfInteracts && selEvent != null) // don't return a event of OverlayInteract, because there must be a selection on the timeline
+                eventOfActiveInteract = null;
+
+            if (selEvent == null && eventOfActiveInteract == null)
+                return eventOfUnmuteTrack;
+            else if (eventOfActiveInteract == null)
+                return selEvent;
+            else
+                return eventOfActiveInteract;
+        }
+
         /// <summary>
         /// find the nearest events from cursor
         /// </summary>
@@ -202,6 +262,8 @@ namespace MotionTrackWindow
         }
 
         internal static readonly string bzMaskingFxId = "{Svfx:com.vegascreativesoftware:bzmasking}";
+        internal static readonly string moTrackFxId = "{" + "Svfx:com.vegascreativesoftware:MotionTracker" + "}";
+        internal static readonly string stabilizeId = "{" + "Svfx:com.vegascreativesoftware:Stabilize" + "}";
 
         /// <summary>
         /// Vegas Creative Software Smart Mask FX UID

@@ -21,6 +21,9 @@ namespace CalsaVel.Vegas
         public event Action<OFXParameter> Changed;
         /// <summary>A fresh copy at its default value, as the host makes one for each new instance of a plug-in.</summary>
         internal abstract OFXParameter NewInstance();
+        internal abstract void SetText(string text);
+        internal abstract void ReadKeys(XElement p);
+        internal abstract void WriteKeys(XElement p);
     }
 
     public partial class OFXKeyframe<T>
@@ -64,6 +67,19 @@ namespace CalsaVel.Vegas
         /// <summary>How far apart two values are (for keyframe reduction); types without a measure never merge.</summary>
         protected virtual double Distance(T a, T b) => double.PositiveInfinity;
         internal override OFXParameter NewInstance() { var p = (OFXParameter<T>)MemberwiseClone(); p.keyframes = null; p.IsAnimated = false; p.Value = p.Default; return p; }
+        internal virtual T Parse(string text) => (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+        internal virtual string Format(T value) => Convert.ToString(value, CultureInfo.InvariantCulture);
+        internal override void SetText(string text) { Value = Default = Parse(text); }
+        internal override void ReadKeys(XElement p)
+        {
+            foreach (XElement k in p.Elements("Key"))
+                SetValueAtTime(Timecode.FromSeconds(double.Parse((string)k.Attribute("time"), CultureInfo.InvariantCulture)), Parse((string)k.Attribute("value")));
+        }
+        internal override void WriteKeys(XElement p)
+        {
+            p.SetAttributeValue("value", Format(Value));
+            p.Add(Keyframes.Select(k => new XElement("Key", new XAttribute("time", (k.Time.Nanos / (double)Timecode.NanosPerSecond).ToString("0.#######", CultureInfo.InvariantCulture)), new XAttribute("value", Format(k.Value)))));
+        }
 
         public void SetValueAtTime(Timecode time, T value) => SetValueAtTime(time, value, OFXInterpolationType.Linear);
         public void SetValueAtTime(Timecode time, T value, OFXInterpolationType interpolation)
@@ -108,6 +124,12 @@ namespace CalsaVel.Vegas
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0},{1}", X, Y);
     }
 
+    public partial class OFXChoiceParameter
+    {
+        internal override OFXChoice Parse(string text) => Choices[int.Parse(text, CultureInfo.InvariantCulture)];
+        internal override string Format(OFXChoice value) => value?.Index.ToString(CultureInfo.InvariantCulture) ?? "";
+    }
+
     public partial class OFXDoubleKeyframe : OFXKeyframe<double> { }
     public partial class OFXDouble2DKeyframe : OFXKeyframe<OFXDouble2D> { }
     public partial class OFXStringKeyframe : OFXKeyframe<string> { }
@@ -131,11 +153,15 @@ namespace CalsaVel.Vegas
         protected override OFXKeyframe<OFXDouble2D> NewKeyframe() => new OFXDouble2DKeyframe();
         protected override OFXDouble2D Blend(OFXDouble2D a, OFXDouble2D b, double f) => new OFXDouble2D { X = a.X + (b.X - a.X) * f, Y = a.Y + (b.Y - a.Y) * f };
         protected override double Distance(OFXDouble2D a, OFXDouble2D b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
+        internal override OFXDouble2D Parse(string text) { string[] v = text.Split(','); return new OFXDouble2D { X = double.Parse(v[0], CultureInfo.InvariantCulture), Y = double.Parse(v[1], CultureInfo.InvariantCulture) }; }
+        internal override string Format(OFXDouble2D value) => value.ToString();
     }
 
     public partial class OFXInteger2DParameter : OFXParameter<OFXInteger2D>
     {
         public OFXInteger2DParameter(string name, OFXInteger2D value = default) : base(name, value) { }
+        internal override OFXInteger2D Parse(string text) { string[] v = text.Split(','); return new OFXInteger2D { X = int.Parse(v[0], CultureInfo.InvariantCulture), Y = int.Parse(v[1], CultureInfo.InvariantCulture) }; }
+        internal override string Format(OFXInteger2D value) => value.ToString();
     }
 
     public partial class OFXStringParameter
@@ -177,10 +203,56 @@ namespace CalsaVel.Vegas
 
     public partial class PlugInNode
     {
+        /// <summary>The plug-in's parameters as first seen on one of its effects; each new effect of the plug-in gets them at their defaults.</summary>
+        internal OFXEffect ParameterSet;
         Effect generatorEffect;
         /// <summary>A generator's node stands for its effect (its parameters) where code reads them.</summary>
         public static implicit operator Effect(PlugInNode node) => node == null ? null : node.generatorEffect ?? (node.generatorEffect = new Effect(node));
         public OFXEffect OFXEffect => ((Effect)this).OFXEffect;
+    }
+
+    public partial class Effects
+    {
+        /// <summary>As the host does, an effect added without parameters gets its plug-in's parameter set.</summary>
+        protected override void InsertItem(int index, Effect item)
+        {
+            PlugInNode node = item.PlugIn;
+            if (node != null && item.OFXEffect.Parameters.Count == 0 && node.ParameterSet != null)
+                item.OFXEffect.Parameters.AddRange(node.ParameterSet.Parameters.Select(p => p.NewInstance()));
+            else if (node != null && node.ParameterSet == null && item.OFXEffect.Parameters.Count > 0)
+                node.ParameterSet = item.OFXEffect;
+            base.InsertItem(index, item);
+        }
+    }
+
+    /// <summary>The project file's parameter types beyond the plain ones (type double2d, int2d, custom, choice with choices="a|b"), and keyframes (Key time value) of any parameter.</summary>
+    public static partial class ProjectFile
+    {
+        static partial void ReadParameter(XElement p, ref OFXParameter parameter)
+        {
+            string name = (string)p.Attribute("name"), value = (string)p.Attribute("value") ?? "", type = (string)p.Attribute("type");
+            switch (type)
+            {
+                case "double2d": parameter = new OFXDouble2DParameter(name); break;
+                case "int2d": parameter = new OFXInteger2DParameter(name); break;
+                case "custom": parameter = new OFXCustomParameter(name); break;
+                case "choice": parameter = new OFXChoiceParameter(name, ((string)p.Attribute("choices") ?? "").Split('|')); break;
+                default:
+                    if (!p.Elements("Key").Any()) return;
+                    parameter = type == "int" ? new OFXIntegerParameter(name) : type == "bool" ? new OFXBooleanParameter(name) : type == "string" ? new OFXStringParameter(name) : (OFXParameter)new OFXDoubleParameter(name);
+                    break;
+            }
+            parameter.SetText(value);
+            parameter.ReadKeys(p);
+        }
+
+        static partial void WriteParameter(OFXParameter parameter, XElement p)
+        {
+            string type = parameter is OFXDouble2DParameter ? "double2d" : parameter is OFXInteger2DParameter ? "int2d" : parameter is OFXCustomParameter ? "custom" : parameter is OFXChoiceParameter ? "choice" : null;
+            if (type != null) p.SetAttributeValue("type", type);
+            if (parameter is OFXChoiceParameter c) p.SetAttributeValue("choices", string.Join("|", c.Choices.Select(x => x.Name)));
+            if (type != null || parameter.IsAnimated) parameter.WriteKeys(p);
+        }
     }
 
     public partial class VideoEvent

@@ -7,7 +7,7 @@ using System.Xml.Linq;
 
 namespace CalsaVel.Vegas
 {
-    public static class ProjectFile
+    public static partial class ProjectFile
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         static string Sec(Timecode t) => (t.Nanos / (double)Timecode.NanosPerSecond).ToString("0.#######", Inv);
@@ -57,6 +57,9 @@ namespace CalsaVel.Vegas
                     (ev as AudioEvent)?.Effects.AddRange(e.Elements("Effect").Select(ReadEffect));
                 }
             }
+            // The plug-ins the project's video effects use count as installed in the host's plug-in tree.
+            foreach (Effect fx in project.MediaPool.SelectMany(m => m.Effects).Concat(project.Tracks.SelectMany(t => t.Events.OfType<VideoEvent>().SelectMany(e => e.Effects))))
+                if (fx.PlugIn.UniqueID != null && vegas.VideoFX.FindChildByUniqueID(fx.PlugIn.UniqueID) == null) vegas.VideoFX.Add(fx.PlugIn);
             foreach (XElement m in root.Elements("Marker")) project.Markers.Add(new Marker(Tc(m, "position"), (string)m.Attribute("label")));
             foreach (XElement r in root.Elements("Region")) project.Regions.Add(new Region(Tc(r, "position"), Tc(r, "length"), (string)r.Attribute("label")));
             return project;
@@ -68,6 +71,9 @@ namespace CalsaVel.Vegas
             foreach (XElement p in e.Elements("Parameter"))
             {
                 string name = (string)p.Attribute("name"), value = (string)p.Attribute("value");
+                OFXParameter read = null;
+                ReadParameter(p, ref read);
+                if (read != null) { fx.OFXEffect.Parameters.Add(read); continue; }
                 switch ((string)p.Attribute("type"))
                 {
                     case "int": fx.OFXEffect.Parameters.Add(new OFXIntegerParameter(name, int.Parse(value, Inv))); break;
@@ -82,9 +88,13 @@ namespace CalsaVel.Vegas
         static XElement WriteEffect(Effect fx) => new XElement("Effect", new XAttribute("name", fx.PlugIn?.Name ?? ""),
             fx.PlugIn?.UniqueID == null ? null : new XAttribute("id", fx.PlugIn.UniqueID),
             fx.Preset == null ? null : new XAttribute("preset", fx.Preset),
-            fx.OFXEffect.Parameters.Select(p => new XElement("Parameter", new XAttribute("name", p.Name),
+            fx.OFXEffect.Parameters.Select(p => { var x = new XElement("Parameter", new XAttribute("name", p.Name),
                 new XAttribute("type", p is OFXIntegerParameter ? "int" : p is OFXBooleanParameter ? "bool" : p is OFXDoubleParameter ? "double" : "string"),
-                new XAttribute("value", Convert.ToString(p.ValueObject, Inv) ?? ""))));
+                new XAttribute("value", Convert.ToString(p.ValueObject, Inv) ?? "")); WriteParameter(p, x); return x; }));
+
+        /// <summary>Host additions may read more parameter types, and write them (and keyframes) back.</summary>
+        static partial void ReadParameter(XElement p, ref OFXParameter parameter);
+        static partial void WriteParameter(OFXParameter parameter, XElement p);
 
         /// <summary>Writes the project in the same form that Load reads.</summary>
         public static XDocument Write(Vegas vegas)
