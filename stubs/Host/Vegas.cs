@@ -103,7 +103,8 @@ namespace CalsaVel.Vegas
         // Docking: views are kept by title; WinForms views are shown in a form by the runner.
         public readonly List<DockableControl> DockViews = new List<DockableControl>();
         public Action<DockableControl> ShowDockView;
-        public bool FindDockView(string name) => DockViews.Any(v => v.Name == name || v.DisplayName == name);
+        /// <summary>A view is found by its name, or by the title id its name begins (LRZ returns ids: "X.Title" for view "X").</summary>
+        public bool FindDockView(string name) => DockViews.Any(v => v.Name == name || v.DisplayName == name || v.Name == name + ".Title");
         public bool ActivateDockView(string name) => FindDockView(name);
         public void LoadDockView(DockableControl view)
         {
