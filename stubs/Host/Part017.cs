@@ -8,10 +8,9 @@ using System.Xml.Linq;
 
 namespace CalsaVel.Vegas
 {
-    public enum OFXParameterType { Invalid, Boolean, Choice, Custom, Double, Double2D, Double3D, Integer, Integer2D, Integer3D, PushButton, RGB, RGBA, String, Group, PageGroup }
     public enum OFXInterpolationType { Linear, Hold, Manual, Split, Fast, Slow, Smooth, Unknown }
-    public enum VideoPreviewSize { Auto, Full, Half, Quarter, Draft, Auto1024x576 }
-    public enum VideoRenderQuality { Draft, Preview, Good, BestQuality }
+    public enum VideoPreviewSize { Auto, Auto1024x576 }
+    public enum VideoRenderQuality { Preview, BestQuality }
 
     public abstract partial class OFXParameter
     {
@@ -24,6 +23,8 @@ namespace CalsaVel.Vegas
         internal abstract void SetText(string text);
         internal abstract void ReadKeys(XElement p);
         internal abstract void WriteKeys(XElement p);
+        /// <summary>The group parameter this one sits in, if any.</summary>
+        public string ParentName { get; set; }
     }
 
     public partial class OFXKeyframe<T>
@@ -130,7 +131,6 @@ namespace CalsaVel.Vegas
         internal override string Format(OFXChoice value) => value?.Index.ToString(CultureInfo.InvariantCulture) ?? "";
     }
 
-    public partial class OFXDoubleKeyframe : OFXKeyframe<double> { }
     public partial class OFXDouble2DKeyframe : OFXKeyframe<OFXDouble2D> { }
     public partial class OFXStringKeyframe : OFXKeyframe<string> { }
     public partial class OFXCustomKeyframe : OFXKeyframe<string> { }
@@ -139,7 +139,6 @@ namespace CalsaVel.Vegas
     {
         public double DisplayMin { get; set; }
         public double DisplayMax { get; set; } = 1;
-        protected override OFXKeyframe<double> NewKeyframe() => new OFXDoubleKeyframe();
         protected override double Blend(double a, double b, double f) => a + (b - a) * f;
         protected override double Distance(double a, double b) => Math.Abs(a - b);
     }
@@ -166,7 +165,6 @@ namespace CalsaVel.Vegas
 
     public partial class OFXStringParameter
     {
-        public new OFXKeyframes<string, OFXStringKeyframe> Keyframes => new OFXKeyframes<string, OFXStringKeyframe>(base.Keyframes);
         protected override OFXKeyframe<string> NewKeyframe() => new OFXStringKeyframe();
     }
 
@@ -180,15 +178,6 @@ namespace CalsaVel.Vegas
     public partial class OFXEffect
     {
         public void AllParametersChanged() { foreach (OFXParameter p in Parameters) p.ParameterChanged(); }
-    }
-    public partial class OFXParameter
-    {
-        /// <summary>The group parameter this one sits in, if any.</summary>
-        public string ParentName { get; set; }
-    }
-
-    public partial class OFXEffect
-    {
         public string Label => Effect?.Description;
         /// <summary>The effect's own time (its position in the event); the host moves it as the preview moves.</summary>
         public Timecode CurrentTime { get; set; } = new Timecode();
