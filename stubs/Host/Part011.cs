@@ -149,7 +149,7 @@ namespace CalsaVel.Vegas
     public enum SettingsPathID { PrefsSettingsPath }
 
     /// <summary>Values one part of the host hands to a script by name; each is read once.</summary>
-    public interface IDataExchange
+    public partial interface IDataExchange
     {
         void GetAndRemoveInt64(string name, out long value);
     }
@@ -465,8 +465,8 @@ namespace CalsaVel.Vegas
     }
 
     public enum OFXParameterType { Invalid, Boolean, Choice, Custom, Double, Double2D, Double3D, Integer, Integer2D, Integer3D, PushButton, RGB, RGBA, String, Group, PageGroup }
-    public enum OFXInterpolationType { Linear, Hold, Manual, Split, Fast, Slow, Smooth }
-    public enum VideoPreviewSize { Auto, Full, Half, Quarter, Draft }
+    public enum OFXInterpolationType { Linear, Hold, Manual, Split, Fast, Slow, Smooth, Unknown }
+    public enum VideoPreviewSize { Auto, Full, Half, Quarter, Draft, Auto1024x576 }
 
     public abstract partial class OFXParameter
     {
@@ -504,32 +504,8 @@ namespace CalsaVel.Vegas
         protected override void ClearItems() { base.ClearItems(); owner.IsAnimated = false; }
     }
 
-    public partial class OFXParameter<T>
-    {
-        OFXKeyframes<T> keyframes;
-        public OFXKeyframes<T> Keyframes => keyframes ?? (keyframes = new OFXKeyframes<T>(this));
-        public void SetValueAtTime(Timecode time, T value, OFXInterpolationType interpolation = OFXInterpolationType.Linear)
-        {
-            OFXKeyframe<T> k = Keyframes.FirstOrDefault(x => x.Time == time);
-            if (k != null) { k.Value = value; k.Interpolation = interpolation; }
-            else Keyframes.Add(new OFXKeyframe<T> { Time = time, Value = value, Interpolation = interpolation });
-        }
-        /// <summary>The value at a time: the static value, else the keyframe in force (linear between numbers).</summary>
-        public T GetValueAtTime(Timecode time)
-        {
-            if (!IsAnimated || Keyframes.Count == 0) return Value;
-            OFXKeyframe<T> before = Keyframes.LastOrDefault(k => k.Time <= time), after = Keyframes.FirstOrDefault(k => k.Time > time);
-            if (before == null) return after.Value;
-            if (after == null || before.Interpolation == OFXInterpolationType.Hold || !(before.Value is double a) || !(after.Value is double b)) return before.Value;
-            return (T)(object)(a + (b - a) * (time.Nanos - before.Time.Nanos) / (double)(after.Time.Nanos - before.Time.Nanos));
-        }
-    }
-
     public partial struct OFXDouble2D { public double X; public double Y; }
     public partial struct OFXInteger2D { public int X; public int Y; }
-    public partial class OFXDouble2DParameter : OFXParameter<OFXDouble2D> { public OFXDouble2DParameter(string name, OFXDouble2D value = default) : base(name, value) { } }
-    public partial class OFXInteger2DParameter : OFXParameter<OFXInteger2D> { public OFXInteger2DParameter(string name, OFXInteger2D value = default) : base(name, value) { } }
-    public partial class OFXCustomParameter : OFXParameter<string> { public OFXCustomParameter(string name, string value = "") : base(name, value) { } }
     public partial class OFXGroupParameter : OFXParameter<object> { public OFXGroupParameter(string name) : base(name) { } }
 
     /// <summary>A button of the plug-in's UI; pressing it runs the plug-in's action (Changed).</summary>
