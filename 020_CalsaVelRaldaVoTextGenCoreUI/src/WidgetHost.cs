@@ -174,7 +174,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 		/// <summary>
 		/// Built on the first system drag and reused for every later preview.
 		/// </summary>
-		private FilterLibrary.SimpleMask dragMask = null;
+		private CoreGraphics.FilterLibrary.SimpleMask dragMask = null;
 		/// <summary>
 		/// Drop target widget currently under the cursor during an incoming drag. It gets
 		/// OnDragDropEnter once, then query and over calls, and finally OnDragDropLeave or
