@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary;
 using System.Drawing;
 using System.Drawing.Imaging;
+using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
 namespace CalsaVel.RaldaVo.TextGen.Interop
 {

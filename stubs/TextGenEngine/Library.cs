@@ -46,7 +46,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Layout
 {
     public class LayoutValue
     {
-        public enum UnitType { Units, pixel, percent, em, Em = em, Fraction = percent }
+        public enum UnitType { Units, pixel, percent, em, Em = em, Fraction = percent, Pixel = pixel }
 
         public LayoutValue() { }
         public LayoutValue(double value, UnitType type) { Value = value; Type = type; }
@@ -155,6 +155,40 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.ParamLibrary
 
 namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.Scripting
 {
-    // The scripting library: only debug code names it.
-    internal static class ScriptingNamespace { }
+    using CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary;
+
+    /// <summary>Script access to a title: one text block per line of its text.</summary>
+    public class ScriptableTitler
+    {
+        public delegate void ModifyNotification();
+
+        public event ModifyNotification Modified;
+
+        public ScriptableTitler(Titler titler) { Titler = titler; }
+
+        public Titler Titler { get; private set; }
+        public int BlockCount { get { return Titler.Text.Split('\n').Length; } }
+
+        public ScriptableTextBlock GetBlock(int index) { return index >= 0 && index < BlockCount ? new ScriptableTextBlock(this, index) : null; }
+
+        internal void OnModified() { if (Modified != null) Modified(); }
+    }
+
+    public class ScriptableTextBlock
+    {
+        private readonly ScriptableTitler owner;
+        private readonly int index;
+
+        internal ScriptableTextBlock(ScriptableTitler owner, int index) { this.owner = owner; this.index = index; }
+
+        public string Text { get { return owner.Titler.Text.Split('\n')[index]; } }
+
+        public void ReplaceSubstring(int start, int length, string text)
+        {
+            string[] lines = owner.Titler.Text.Split('\n');
+            lines[index] = lines[index].Remove(start, length).Insert(start, text);
+            owner.Titler.Text = string.Join("\n", lines);
+            owner.OnModified();
+        }
+    }
 }

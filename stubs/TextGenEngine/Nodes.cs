@@ -28,6 +28,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
 
         public bool AutoScroll { get; set; }
         public Color BackColor { get; set; } = Color.Empty;
+        public ShapeNodeStyle Style { get; set; }
 
         /// <summary>Content goes into the container from now on (used for scrolling).</summary>
         public void AddContainer(Node node)
@@ -58,6 +59,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         {
             if (BackColor.A > 0 && gs.Graphics != null)
                 using (Brush b = new SolidBrush(BackColor)) gs.Graphics.FillRectangle(b, RectangleF);
+            if (Style != null && Style.Fill != null && gs.Graphics != null)
+                using (Brush b = new SolidBrush(Style.Fill)) gs.Graphics.FillRectangle(b, RectangleF);
         }
 
         /// <summary>Reads a canvas from XML (attributes Id, BackColor as ARGB, children as nested CanvasNode).</summary>
@@ -130,6 +133,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         public bool AutoDispose { get; set; } = true;
         public RectangleF RectfSrc { get; set; }
         public RectangleF RectfDst { get; set; }
+        /// <summary>Kept for callers; the stand-in draws directly without a cache.</summary>
+        public bool EnableSmartCache { get; set; }
+        public InterpolationMode InterpolationMode { get; set; } = InterpolationMode.Bilinear;
 
         public override RectangleF BoundingBox { get { return RectfDst; } }
 
@@ -138,7 +144,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
             if (Image == null || gs.Graphics == null) return;
             RectangleF src = RectfSrc.IsEmpty ? new RectangleF(0, 0, Image.Width, Image.Height) : RectfSrc;
             RectangleF dst = RectfDst.IsEmpty ? src : RectfDst;
+            InterpolationMode mode = gs.Graphics.InterpolationMode;
+            gs.Graphics.InterpolationMode = InterpolationMode;
             gs.Graphics.DrawImage(Image, dst, src, GraphicsUnit.Pixel);
+            gs.Graphics.InterpolationMode = mode;
         }
     }
 

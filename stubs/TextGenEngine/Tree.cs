@@ -69,7 +69,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics
 
         /// <summary>The node's laid-out rectangle in its own coordinates.</summary>
         public RectangleF RectangleF { get; set; }
-        public SizeF Dimensions { get { return RectangleF.Size; } }
+        public SizeF Dimensions { get { return RectangleF.Size; } set { RectangleF = new RectangleF(RectangleF.Location, value); } }
 
         public virtual object DataContext
         {
