@@ -107,3 +107,108 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    using System;
+    using System.IO;
+    using System.Linq;
+    using System.Runtime.InteropServices;
+    using System.Text;
+    using System.Xml.Linq;
+    using CalsaVel.Host.ComStream;
+    using CalsaVel.RaldaVo.TextGen.Interop;
+    using Xunit;
+
+    /// <summary>Q1-Q3 (009 through FilterFactory3, as the host's effects layer calls it, with native COM streams).</summary>
+    public class PartTextGenFilterTests
+    {
+        static readonly IFilterFactory Factory = new FilterFactory3();
+
+        static byte[] Save(IFilterObject fx)
+        {
+            IntPtr stream = HostStream.Create();
+            try { fx.Serialize(HostStream.Wrap(stream)); return HostStream.Bytes(stream); }
+            finally { HostStream.Release(stream); }
+        }
+
+        static double Intensity(byte[] xml) { return (double)XElement.Parse(Encoding.UTF8.GetString(xml).TrimStart('\uFEFF')).Element("Intensity"); }
+
+        [Fact]
+        public void ExecuteDrawsTheFilterOverTheSourceFrame()
+        {
+            const int w = 16, h = 8, stride = w * 4;
+            IntPtr src = Marshal.AllocHGlobal(stride * h), dst = Marshal.AllocHGlobal(stride * h);
+            try
+            {
+                for (int i = 0; i < w * h; i++) Marshal.WriteInt32(src, i * 4, unchecked((int)0xFF808080));
+                Factory.CreateFilterEx("Softlight", 2).Execute(dst, stride, src, stride, w, h, 1.0, 0.0);
+                int pixel = Marshal.ReadInt32(dst, (w * h - 1) * 4);
+                Assert.Equal(0xFF, (pixel >> 24) & 0xFF);
+                Assert.True((pixel & 0xFF) > 0x80); // brightened
+            }
+            finally { Marshal.FreeHGlobal(src); Marshal.FreeHGlobal(dst); }
+        }
+
+        [Fact]
+        public void SerializedParametersLoadBackIntoANewFilter()
+        {
+            byte[] strong = Save(Factory.CreateFilterEx("Softlight", 2));
+            IFilterObject fx = Factory.CreateFilter("Softlight");
+            Assert.NotEqual(strong, Save(fx));
+
+            IntPtr stream = HostStream.Create(strong);
+            try { fx.Deserialize(HostStream.Wrap(stream), strong.Length); }
+            finally { HostStream.Release(stream); }
+
+            Assert.Equal(strong, Save(fx));
+            Assert.Equal(1.0, Intensity(strong));
+        }
+
+        [Fact]
+        public void InterpolateBlendsTwoSavedParameterSets()
+        {
+            byte[] from = Save(Factory.CreateFilterEx("Softlight", 1)), to = Save(Factory.CreateFilterEx("Softlight", 2));
+            IntPtr output = HostStream.Create(), a = HostStream.Create(from), b = HostStream.Create(to);
+            try
+            {
+                Factory.CreateFilter("Softlight").Interpolate(HostStream.Wrap(output), HostStream.Wrap(a), from.Length, HostStream.Wrap(b), to.Length, 0.5);
+                Assert.Equal(0.625, Intensity(HostStream.Bytes(output)), 6);
+            }
+            finally { HostStream.Release(output); HostStream.Release(a); HostStream.Release(b); }
+        }
+
+        [Fact]
+        public void PresetNamesFallBackToThePresetKeyAndUnknownFiltersGiveNoObject()
+        {
+            Assert.Equal(3, Factory.PresetCount("Softlight"));
+            Assert.Equal("_preset_Strong", Factory.PresetDescription("Softlight", 2));
+            Assert.Null(Factory.CreateFilter("NoSuchFilter"));
+        }
+
+        class Sink : IUIChangeNotify
+        {
+            public long Bytes = -1;
+            public bool Undo;
+            public void UIChanged() { }
+            public void ChangedEx(Stream s, bool undoHint) { Bytes = s.Length; Undo = undoHint; }
+            public void RequestUndoRedo(bool redo) { }
+        }
+
+        [Fact]
+        public void EditorReportsAUserChangeWithTheSavedParameters()
+        {
+            IUIObject ui = Factory.CreateEditor("Softlight", 0, string.Empty);
+            var sink = new Sink();
+            ui.SetChangeNotification(sink);
+            var control = (CalsaVel.RaldaVo.TextGen.ControlLibrary.WidgetHostControl)System.Windows.Forms.Control.FromHandle(ui.GetHandle());
+            CalsaVel.RaldaVo.TextGen.CoreUI.Editor intensity = null;
+            control.Host.RootWidget.Traverse((n, a) => { if (n is CalsaVel.RaldaVo.TextGen.CoreUI.Editor e && e.Binding == "Intensity") intensity = e; return intensity == null; }, true, false);
+
+            intensity.Value = 0.9;
+
+            Assert.True(sink.Bytes > 0);
+            Assert.True(sink.Undo);
+        }
+    }
+}

@@ -1,6 +1,7 @@
 // Stand-in for the host's native layers (effects layer, device plug-ins): one small exe that plays
-// their part for 003, 004 and 009. Usage: NativeHost.exe devices | textgen
+// their part for 003, 004 and 009. Usage: NativeHost.exe devices | textgen [FILTER ...]
 using System;
+using System.Linq;
 using CalsaVel.RaldaVo.ExternalVideoDevice;
 
 namespace NativeHost
@@ -18,7 +19,13 @@ namespace NativeHost
                         Devices.Run(device, mode);
                 return 0;
             }
-            Console.Error.WriteLine("usage: NativeHost.exe devices | textgen");
+            if (what == "textgen")
+            {
+                foreach (string filter in args.Length > 1 ? args.Skip(1) : new[] { "Softlight", "Titler" })
+                    TextGen.Run(filter);
+                return 0;
+            }
+            Console.Error.WriteLine("usage: NativeHost.exe devices | textgen [FILTER ...]");
             return 1;
         }
     }
