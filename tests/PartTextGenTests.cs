@@ -212,3 +212,40 @@ namespace Tests
         }
     }
 }
+
+namespace Tests
+{
+    using System.Drawing;
+    using System.Windows.Forms;
+    using CalsaVel.RaldaVo.TextGen.ControlLibrary;
+    using Xunit;
+
+    /// <summary>J7 (002 picture control on the 020 widget framework), shown in a form.</summary>
+    public class PartTextGenPictureTests
+    {
+        [Fact]
+        public void PictureControlDrawsItsImageThroughTheWidgetHost()
+        {
+            using (var bitmap = new Bitmap(400, 300))
+            using (var form = new Form { ClientSize = new Size(200, 150) })
+            {
+                using (Graphics g = Graphics.FromImage(bitmap)) g.Clear(Color.Red);
+                var picture = new AdvancedPictureControl { Dock = DockStyle.Fill };
+                form.Controls.Add(picture);
+                form.Show();
+                picture.Image = bitmap;
+                picture.ScaleToFit = true;
+                Application.DoEvents();
+
+                using (var shot = new Bitmap(picture.Width, picture.Height))
+                {
+                    // What the widget host control paints (its OnPaint draws the host the same way).
+                    using (Graphics g = Graphics.FromImage(shot)) ((WidgetHostControl)picture.Controls[0]).Host.Draw(g);
+                    Color center = shot.GetPixel(shot.Width / 2, shot.Height / 2);
+                    Assert.True(center.R > 200 && center.G < 60, center.ToString());
+                }
+                form.Close();
+            }
+        }
+    }
+}

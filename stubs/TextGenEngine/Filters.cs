@@ -78,6 +78,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary
         /// <summary>The per-pixel effect on premultiplied RGBA; plain filters leave the pixel.</summary>
         protected virtual void ProcessPixel(int x, int y, int width, int height, float[] rgba) { }
 
+        /// <summary>True when the effect is drawn beneath the children (a shadow), else over them.</summary>
+        [XmlIgnore] public virtual bool DrawsBelow { get { return false; } }
+
         /// <summary>Draws the effect over what the filter node's children drew.</summary>
         public virtual void Draw(GraphicsState gs, RectangleF bounds) { }
     }
@@ -120,12 +123,14 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.FilterLibrary
         public double HorizontalOffset { get; set; }
         public double VerticalOffset { get; set; }
 
+        [XmlIgnore] public override bool DrawsBelow { get { return true; } }
+
         public override void Draw(GraphicsState gs, RectangleF bounds)
         {
             if (bounds.IsEmpty) return;
             var r = new RectangleF(bounds.X + (float)HorizontalOffset, bounds.Y + (float)VerticalOffset, bounds.Width, bounds.Height);
             using (Brush b = new SolidBrush(Color.ToColor()))
-                gs.Graphics.FillRectangle(b, RectangleF.Intersect(r, RectangleF.Union(r, bounds)));
+                gs.Graphics.FillRectangle(b, r);
         }
     }
 

@@ -170,15 +170,21 @@ namespace CalsaVel.RaldaVo.TextGen.CoreGraphics.NodeLibrary
         public override void OnDraw(GraphicsState gs, bool drawChildren, bool isometric, int depth, float separation)
         {
             if (!Visible) return;
+            bool active = StandardFilter != null && StandardFilter.Enabled && gs.Graphics != null;
+            if (active && StandardFilter.DrawsBelow) StandardFilter.Draw(gs, BoundingBoxOfChildren());
             base.OnDraw(gs, drawChildren, isometric, depth, separation);
-            if (StandardFilter != null && StandardFilter.Enabled && gs.Graphics != null)
-                StandardFilter.Draw(gs, BoundingBoxOfChildren());
+            if (active && !StandardFilter.DrawsBelow) StandardFilter.Draw(gs, BoundingBoxOfChildren());
         }
 
         private RectangleF BoundingBoxOfChildren()
         {
             RectangleF r = RectangleF.Empty;
-            foreach (Node c in Children) if (c.Visible) r = r.IsEmpty ? c.BoundingBox : RectangleF.Union(r, c.BoundingBox);
+            foreach (Node c in Children)
+            {
+                if (!c.Visible) continue;
+                RectangleF b = c.LocalMatrix().TransformRectangle(c.BoundingBox);
+                r = r.IsEmpty ? b : RectangleF.Union(r, b);
+            }
             return r;
         }
     }

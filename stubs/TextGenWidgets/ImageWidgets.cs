@@ -16,7 +16,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
         private RectangleF selection = new RectangleF(0, 0, 1, 1);
 
-        public Panner() { Visible = true; }
+        public Panner() { }
 
         public Image BackgroundImage { get; set; }
 
@@ -69,7 +69,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
     {
         private Histogram histogram;
 
-        public HistogramPlot() { Visible = true; }
+        public HistogramPlot() { }
 
         public Histogram Histogram
         {
@@ -101,7 +101,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
 
         private byte[] line = new byte[0];
 
-        public ScanGraph() { Visible = true; }
+        public ScanGraph() { }
 
         public bool Inverted { get; set; }
 
@@ -143,7 +143,7 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
     {
         private Node element;
 
-        public NodeView() { Visible = true; }
+        public NodeView() { }
 
         public Node Root { get { return element; } }
 

@@ -45,7 +45,11 @@ namespace CalsaVel.RaldaVo.TextGen.WidgetLibrary
     /// <summary>A check box over a bool property; a click toggles it.</summary>
     public class BooleanEditor : ValueEditor
     {
-        public BooleanEditor(StyleSheet stylesheet, string skin) : base(stylesheet, skin) { }
+        public BooleanEditor(StyleSheet stylesheet, string skin) : base(stylesheet, skin)
+        {
+            Hittest += (x, y) => RectangleF.Contains(x, y);
+            Click += (hit, right) => { if (!right && !ReadProtect) Toggle(); };
+        }
 
         public void Toggle() { Value = !(Value is bool b && b); }
 
