@@ -144,11 +144,21 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             return true;
         }
 
-        /// <summary>Lays the editor out at the given width; Dimensions then holds its size.</summary>
+        /// <summary>
+        /// Lays the editor out at the given width and sizes its height to its content (the lowest
+        /// bottom edge of its children); Dimensions then holds the size.
+        /// </summary>
         public void Autosize(int width)
         {
-            Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(
-                new CoreGraphics.Layout.LayoutValue(width, CoreGraphics.Layout.LayoutValue.UnitType.Units), null);
+            var widthValue = new CoreGraphics.Layout.LayoutValue(width, CoreGraphics.Layout.LayoutValue.UnitType.Units);
+            Box.ContentRectangle = new CoreGraphics.Layout.LayoutRectangle(widthValue, new CoreGraphics.Layout.LayoutValue(0, CoreGraphics.Layout.LayoutValue.UnitType.Units));
+            Layout(new SizeF(width, float.MaxValue / 4));
+            float height = 0;
+            foreach (Node child in Children)
+            {
+                height = Math.Max(height, child.LayoutTransform.ToMatrix2D().DY + child.RectangleF.Height);
+            }
+            Box.ContentRectangle.Height = new CoreGraphics.Layout.LayoutValue(height, CoreGraphics.Layout.LayoutValue.UnitType.Units);
             ApplyLayoutChange();
         }
 
