@@ -738,7 +738,7 @@ namespace VegasScripts
         {
             PanCropExport panCropType = VegasCommon.GetPanCropExportType(trackEvent);
 
-            if (panCropType == PanCropExport.None || panCropType == PanCropExport.Crop)
+            if (panCropType == PanCropExport.ExportNotSet || panCropType == PanCropExport.Crop)
             {
                 XmlHelper.ChildString(parent, "DefaultMotion", "true");
             }

@@ -22,11 +22,9 @@ namespace VegasScripts
 {
     public partial class AEExporter : IExporter
     {
-        private long videoFrameRate;
         private XmlDocument doc;
         private XmlElement root;
         private XmlElement eltRootProjectItem;
-        private LogCallback log;
 
         private delegate void PanCropExportDelegate(XmlElement eltClipItem, VideoEvent trackEvent);
 

@@ -30,6 +30,71 @@ namespace VegasScripts
             textWriter.Close();
         }
 
+        // Class IDs and frame rates, as AEImporter reads them.
+        private const long FrameRate23_98 = 10594584000;
+        private const long FrameRate25 = 10160640000;
+        private const long FrameRate29_97 = 8475667200;
+        private const long FrameRate50 = 5080320000;
+        private const long FrameRate59_94 = 4237833600;
+        private const string PrmAudioClipID = "b8830d03-de02-41ee-84ec-fe566dc70cd9";
+        private const string PrmAudioComponentChainID = "3cb131d1-d3c0-47ae-a19a-bdf75ea11674";
+        private const string PrmAudioFaderID = "1a38c583-ed5c-11d5-abc4-c1cbf61ec590";
+        private const string PrmAudioMediaSourceID = "f588da05-fc2a-4fbc-9383-74d653b379e3";
+        private const string PrmAudioMeterID = "72ea4700-f615-11d5-abc4-c186585e63e0";
+        private const string PrmAudioMixTrackID = "4b1d8400-e89e-11d5-abc4-a1a13b1e80a0";
+        private const string PrmAudioSequenceSourceID = "e8d4cc83-38cb-491f-9d94-e5f7e3b205ee";
+        private const string PrmAudioStreamID = "0b5cf52f-2b85-4863-890b-8844b64ecfe9";
+        private const string PrmAudioTrackGroupID = "9b9238b9-53a8-4cc3-b03f-b36246d052e6";
+        private const string PrmAudioTrackInletID = "be3af080-e8c6-11d5-abc4-a1c6d5dee670";
+        private const string PrmAudioTransitionTrackItemID = "23f687b6-9c5a-42f4-bea1-e7b3e28e7082";
+        private const string PrmBinProjectItemID = "dbfd6653-24da-480e-a35e-ba45e9504e4b";
+        private const string PrmChildClipIDSerializerID = "4e5c7474-0c8b-4b51-908f-1f5b607dc751";
+        private const string PrmClipChannelGroupVectorSerializerID = "a3127a8c-95d4-456e-a7f5-171b3f922426";
+        private const string PrmClipChannelSerializerID = "5c89aa7a-89a6-4483-becd-f2b1def42316";
+        private const string PrmClipChannelVectorSerializerID = "333d203b-3a53-4195-8894-fc7523ff3dc7";
+        private const string PrmClipProjectItemID = "cb4e0ed7-aca1-4171-8525-e3658dec06dd";
+        private const string PrmDVDMarkersID = "efb6b9f5-5b1c-4eaa-83ef-d6f93b0cac79";
+        private const string PrmDefaultPanProcessorID = "33a94282-ee2c-11d5-abc4-c1cd7f9e3c10";
+        private const string PrmMarkerID = "a45508e0-3ff7-4d04-90a7-2e0dfff4c910";
+        private const string PrmMarkersID = "bee50706-b524-416c-9f03-b596ce5f6866";
+        private const string PrmMasterClipID = "fb11c33a-b0a9-4465-aa94-b6d5db2628cf";
+        private const string PrmMediaID = "7a5c103e-f3ac-4391-b6b4-7cc3d2f9a7ff";
+        private const string PrmMonoToStereoPanProcessorID = "33a94283-ee2c-11d5-abc4-c1cd7f9e3c10";
+        private const string PrmRootProjectItemID = "1c307a89-9318-47d7-a583-bf2553736543";
+        private const string PrmSecondaryContentItemID = "f9d004b5-cb04-4e2f-af6f-64fadc2c4be9";
+        private const string PrmSequenceID = "6a15d903-8739-11d5-af2d-9b7855ad8974";
+        private const string PrmStereoTo51PanProcessorID = "52454004-efca-11d5-abc4-c1cf8f1e2ca0";
+        private const string PrmStereoToStereoPanProcessorID = "7bf86a01-efbe-11d5-abc4-c1ce2b1e9090";
+        private const string PrmSubClipID = "e0c58dc9-dbdd-4166-aef7-5db7e3f22e84";
+        private const string PrmVideoClipID = "9308dbef-2440-4acb-9ab2-953b9a4e82ec";
+        private const string PrmVideoMediaSourceID = "e64ddf74-8fac-4682-8aa8-0e0ca2248949";
+        private const string PrmVideoSequenceSourceID = "4752dfa9-7a7e-4a3b-a25b-cafde1a8d036";
+        private const string PrmVideoStreamID = "a36e4719-3ec6-4a0c-ab11-8b4aab377aa5";
+        private const string PrmVideoTrackGroupID = "9e9abf7a-0918-49c2-91ae-991b5dde77bb";
+        private const string PrmVideoTransitionTrackItemID = "3eeaed31-f78e-4144-b8e8-077656517181";
+        private const string PrmPersistentGroup = PrmPersistentGroupID;
+        private const string PrmPersistentGroupID = "6700f4ad-0996-4378-a60c-df97367023a6";
+        // Class ids no importer here reads: fixed ids of this exporter's own.
+        private const string PrmProjectID = "5b2e8d0c-0f6e-4a53-9a0f-2f6c5a1e7d01";
+        private const string PrmWorkspaceSettingsID = "5b2e8d0c-0f6e-4a53-9a0f-2f6c5a1e7d02";
+        private const string WorkspaceDefinition = "";
+        // A keyframe at the start of time, as the start keyframes written beside it.
+        private const string KeyFrameStart = "-91445760000000000,";
+        private const string FaderStartKeyframe1 = KeyFrameStart + "1" + KeyFrameEnd;
+
+        private CalsaVel.Vegas.Project vegasProj;
+        private string outputFile;
+        private string sequenceName;
+        private string sequenceGuid;
+        private Timecode sequenceStartTimecode;
+        private XmlProcessingInstruction xmlPI;
+        private XmlElement eltSequence;
+        private XmlElement eltMasterClip;
+        private XmlElement eltSeqMarkers;
+        private XmlElement eltGroups;
+        private XmlElement eltClipProjectItem;
+        private int uniqueID = 1;
+
         private XmlElement[] arrClipTracks = new XmlElement[100];
         int videoTrackIdx = -1;
         int audioTrackIdx = -1;
@@ -202,6 +267,11 @@ namespace VegasScripts
         {
             CreateEltWithObjectGuid(ref elt, name, ref objectGuid, classID);
             AddChildElem(root, elt);
+        }
+
+        private void AddItem(XmlElement eltParent, string name, string objectID)
+        {
+            AddItem(eltParent, name, objectID, false);
         }
 
         private void AddItem(XmlElement eltParent, string name, string objectID, bool isGuid)

@@ -21,7 +21,7 @@ namespace VegasScripts
 			{
 				volume = volume / 2;
 			}
-			else if (audioConvertionType == ConvertAudioLevels.Clip)
+			else if (audioConvertionType == ConvertAudioLevels.CutOffHigher)
 			{
 				if (volume > FCPAudioLevelMaxValue)
 				{

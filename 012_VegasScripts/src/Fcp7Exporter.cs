@@ -1257,7 +1257,7 @@ namespace VegasScripts
             XmlElement eltSampleChar = XmlHelper.AddChild(eltFormat, "samplecharacteristics");
 
             XmlHelper.ChildUInt32(eltSampleChar, "depth", stream.BitDepth);
-            XmlHelper.ChildUInt32(eltSampleChar, "samplerate", stream.SampleRate);
+            XmlHelper.ChildUInt32(eltSampleChar, "samplerate", (uint)stream.SampleRate);
         }
 
         private void ExportPAR(XmlElement parent, double par)

@@ -59,7 +59,7 @@ namespace VegasScripts
                 if (context.Mode == FcpXmlCompatibilityMode.VegasMode)
                 {
                     context.Diagnostics.AddInfo(BuildTrackEffectLossMessage(trackLabel, GetEffectNames(track.Effects), context.Mode, true),
-                        severity: DiagnosticCode.Success);
+                        code: DiagnosticCode.Success);
                 }
                 else
                 {
@@ -68,7 +68,7 @@ namespace VegasScripts
                         BuildTrackEffectLossMessage(trackLabel, GetEffectNames(track.Effects), context.Mode, false),
                         FcpXmlLocalizedText.Export("Diagnostic_Export_E4658D7C0520"),
                         "Render the track effect to media before export, or use VegasMode to preserve track-effect identity for VEGAS roundtrip.",
-                        severity: DiagnosticCode.DataLoss);
+                        code: DiagnosticCode.DataLoss);
                 }
             }
             else if (log != null)
@@ -100,7 +100,7 @@ namespace VegasScripts
                                 GetMediaPath(trackEvent)),
                             FcpXmlLocalizedText.Export("Diagnostic_Export_81438E36CB5A"),
                             FcpXmlLocalizedText.Export("Diagnostic_Export_9CDBD8EC0D25"),
-                            severity: DiagnosticCode.DataLoss);
+                            code: DiagnosticCode.DataLoss);
                         continue;
                     }
                     var effectPath = resources.EnsureEffectResource(effect);
@@ -145,7 +145,7 @@ namespace VegasScripts
                             GetMediaPath(trackEvent)),
                         FcpXmlLocalizedText.Export("Diagnostic_Export_81438E36CB5A"),
                         FcpXmlLocalizedText.Export("Diagnostic_Export_9CDBD8EC0D25"),
-                        severity: DiagnosticCode.DataLoss);
+                        code: DiagnosticCode.DataLoss);
                     continue;
                 }
                 var effectPath = registry.EnsureEffect(effect);
@@ -303,7 +303,7 @@ namespace VegasScripts
                 FcpXmlLocalizedText.Export("Diagnostic_Export_6CDB81FA229B", parameterName ?? "unknown", effectName ?? "unknown effect", reason ?? "unknown reason"),
                 FcpXmlLocalizedText.Export("Diagnostic_Export_817AC4602A12"),
                 FcpXmlLocalizedText.Export("Diagnostic_Export_2577BB10F4D6"),
-                severity: DiagnosticCode.EffectSkipped);
+                code: DiagnosticCode.EffectSkipped);
         }
 
         /// <summary>

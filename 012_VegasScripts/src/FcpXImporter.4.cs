@@ -777,7 +777,7 @@ namespace VegasScripts
                 }
             }
 
-            string transitionName = Import.FcpX.SpineNormalizer.GetTransitionDisplayName(eltTransition);
+            string transitionName = VegasScripts.Import.FcpX.SpineNormalizer.GetTransitionDisplayName(eltTransition);
             diagnostics.AddInfo(
                 FcpXmlLocalizedText.Import("Diagnostic_Import_83D952DFC121", new object[] { transitionName, trackEvent.Start }),
                 null, null, DiagnosticCode.Success);

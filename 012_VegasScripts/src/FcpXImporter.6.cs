@@ -103,7 +103,7 @@ namespace VegasScripts
         {
             string value = GetVegasModeMetadataValue(elt, key);
             if (string.IsNullOrEmpty(value) || setter == null) return;
-            long ms = GetMillisecondsFromFcpDuration(value);
+            double ms = GetMillisecondsFromFcpDuration(value);
             setter(CalsaVel.Vegas.ProjectTimecode.FromMilliseconds(project, ms));
         }
 

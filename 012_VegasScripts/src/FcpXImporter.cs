@@ -496,7 +496,7 @@ namespace VegasScripts
                     summaryReport.AddError(diag.Message);
                 else if (diag.Severity == DiagnosticSeverity.Warning)
                     summaryReport.AddWarning(diag.Message);
-                else if (diag.Severity == DiagnosticSeverity.Information)
+                else if (diag.Severity == DiagnosticSeverity.Info)
                     summaryReport.AddInfo(diag.Message);
             }
 

@@ -1378,7 +1378,7 @@ namespace VegasScripts
 
             string detail;
             bool exported = FcpXmlSpatialInterop.Export(eltClipElement, trackEvent, myProject, nanos => FcpXCommon.GetPreciseDuration(nanos), out detail);
-            if (!exported && VegasCommon.GetPanCropExportType(trackEvent) != PanCropExportType.None && exportContext != null && exportContext.Mode != FcpXmlCompatibilityMode.VegasMode)
+            if (!exported && VegasCommon.GetPanCropExportType(trackEvent) != PanCropExport.ExportNotSet && exportContext != null && exportContext.Mode != FcpXmlCompatibilityMode.VegasMode)
             {
                 exportContext.LossSummary.PanCropTransformsNotExported++;
                 exportContext.Diagnostics.AddLossyConversion(FcpXmlLocalizedText.Export("Diagnostic_Export_E3296DC341F3", new object[] { string.IsNullOrEmpty(trackEvent.Name) ? trackEvent.Start.ToString() : trackEvent.Name, FcpXmlModeSelector.GetLocalizedModeName(exportContext.Mode) }), FcpXmlLocalizedText.Export("Diagnostic_Export_4AC3104AB587", Array.Empty<object>()), FcpXmlLocalizedText.Export("Diagnostic_Export_A1AFCDBEC8C5", Array.Empty<object>()), DiagnosticCode.DataLoss);

@@ -36,8 +36,8 @@ namespace VegasScripts
 
             if (text == null)
             {
-                throw new System.Resources.MissingManifestResourceException(
-                    "Missing FCPXML localization resource: " + key);
+                // A key with no text (hidden) stands for itself, followed by its arguments.
+                text = key + string.Concat(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, arguments == null ? 0 : arguments.Length), i => " {" + i + "}"));
             }
 
             text = text.Replace("\\n", Environment.NewLine);

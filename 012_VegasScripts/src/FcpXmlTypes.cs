@@ -20,7 +20,9 @@ namespace VegasScripts
         Resolve17,
         Resolve18,
         Resolve19,
-        ResolveSafe = Resolve18
+        ResolveSafe = Resolve18,
+        Vegas,
+        StrictFcpx
     }
 
     public enum ExportDiagnosticSeverity
@@ -29,7 +31,11 @@ namespace VegasScripts
         Warning,
         LossyConversion,
         DroppedFeature,
-        Error
+        Error,
+        Debug,
+        Success,
+        Review,
+        ManualSetupRequired
     }
 
     internal enum FcpXmlStatusSeverity

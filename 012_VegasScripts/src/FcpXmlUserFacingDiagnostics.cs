@@ -110,9 +110,10 @@ namespace VegasScripts
                 FcpXmlLocalizedText.Export("UiIssues"),
                 BuildExportPreflightItems(report),
                 blocked ? FcpXmlStatusSeverity.Error : FcpXmlStatusSeverity.Warning,
-                showCancel: !blocked,
-                okText: FcpXmlLocalizedText.Export("UiContinue"),
-                closeText: FcpXmlLocalizedText.Export(blocked ? "UiClose" : "UiCancel"));
+                allowContinue: !blocked,
+                continueText: FcpXmlLocalizedText.Export("UiContinue"),
+                cancelText: FcpXmlLocalizedText.Export(blocked ? "UiClose" : "UiCancel"),
+                showLog: null);
             return blocked ? false : dialog.ShowDialog() == true;
         }
 
@@ -131,9 +132,10 @@ namespace VegasScripts
                 FcpXmlLocalizedText.Import("UiIssues"),
                 BuildImportPreflightItems(report),
                 ready ? FcpXmlStatusSeverity.Success : (blocked ? FcpXmlStatusSeverity.Error : FcpXmlStatusSeverity.Warning),
-                showCancel: !blocked,
-                okText: FcpXmlLocalizedText.Import("UiContinue"),
-                closeText: FcpXmlLocalizedText.Import(blocked ? "UiClose" : "UiCancel"));
+                allowContinue: !blocked,
+                continueText: FcpXmlLocalizedText.Import("UiContinue"),
+                cancelText: FcpXmlLocalizedText.Import(blocked ? "UiClose" : "UiCancel"),
+                showLog: null);
             return blocked ? false : dialog.ShowDialog() == true;
         }
 

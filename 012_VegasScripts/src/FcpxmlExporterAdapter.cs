@@ -113,7 +113,7 @@ namespace VegasScripts
                         collector.AddWarning(entry.Message, entry.Category);
                         break;
                     case ExportDiagnosticSeverity.Error:
-                        collector.AddError(entry.Message, entry.Category);
+                        collector.AddError(entry.Message, entry.Category, null);
                         break;
                     default:
                         collector.AddInfo(entry.Message, entry.Category);

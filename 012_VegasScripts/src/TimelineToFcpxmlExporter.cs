@@ -239,7 +239,7 @@ namespace VegasScripts
                 _project.Video.FieldOrder,
                 _project.Video.Width,
                 _project.Video.Height,
-                formatId: "r1",
+                forcedId: "r1",
                 pixelAspectRatio: _project.Video.PixelAspectRatio);
 
             _frameDuration = FcpXCommon.GetFrameDuration(_project.Video.FrameRate, _project.Video.FieldOrder);
@@ -300,7 +300,7 @@ namespace VegasScripts
             FcpXmlPostWriteValidationProfile profile = CompatibilityModeFromOptions(_options) == FcpXmlCompatibilityMode.ResolveSafe
                 ? FcpXmlPostWriteValidator.ResolveProfileFor(_options.ResolveTargetVersion)
                 : FcpXmlPostWriteValidationProfile.Vegas;
-            bool postValidationOk = FcpXmlPostWriteValidator.ValidateFile(_outputPath, collector: null, targetFcpXVersion: _options.Version.Version, profile: profile);
+            bool postValidationOk = FcpXmlPostWriteValidator.ValidateFile(_outputPath, diagnostics: null, expectedVersion: _options.Version.Version, validationProfile: profile);
             if (!postValidationOk)
             {
                 Diagnostics.Error("PostWriteValidation",
@@ -564,7 +564,7 @@ namespace VegasScripts
                 string nestedPath = FcpXCommon.GetExportPath(media.FilePath);
                 if (_builder.Registry.GetAssetId(nestedPath) == null)
                 {
-                    _builder.Registry.EnsureNestedMedia(media.FilePath);
+                    _builder.Registry.EnsureNestedMedia(media.FilePath, null);
                     Diagnostics.Info("Clip", "Nested project '" + Path.GetFileName(media.FilePath) + "' registered as compound clip resource.");
                 }
             }
@@ -812,14 +812,14 @@ namespace VegasScripts
                 _project,
                 nanos => FcpXCommon.GetPreciseDuration(nanos),
                 out string spatialInteropMessage);
-            if (!spatialExported && VegasCommon.GetPanCropExportType((VideoEvent)trackEvent) != ExportType.NONE)
+            if (!spatialExported && VegasCommon.GetPanCropExportType((VideoEvent)trackEvent) != PanCropExport.ExportNotSet)
             {
                 Diagnostics.LossyConversion(
                     "Pan/Crop",
                     "Standard spatial export failed: " + spatialInteropMessage,
                     "Use rectangular Pan/Crop bounds, or use VegasMode for exact VEGAS geometry.");
             }
-            else if (spatialExported && VegasCommon.GetPanCropExportType((VideoEvent)trackEvent) != ExportType.NONE)
+            else if (spatialExported && VegasCommon.GetPanCropExportType((VideoEvent)trackEvent) != PanCropExport.ExportNotSet)
             {
                 Diagnostics.Info(
                     "Pan/Crop",
@@ -1071,14 +1071,14 @@ namespace VegasScripts
                     _project,
                     nanos => FcpXCommon.GetPreciseDuration(nanos),
                     out string spatialInteropMessage);
-                if (!spatialExported && VegasCommon.GetPanCropExportType((VideoEvent)trackEvent) != ExportType.NONE)
+                if (!spatialExported && VegasCommon.GetPanCropExportType((VideoEvent)trackEvent) != PanCropExport.ExportNotSet)
                 {
                     Diagnostics.LossyConversion(
                         "Pan/Crop",
                         "Standard spatial export failed: " + spatialInteropMessage,
                         "Render the event or use VegasMode for exact VEGAS geometry.");
                 }
-                else if (spatialExported && VegasCommon.GetPanCropExportType((VideoEvent)trackEvent) != ExportType.NONE)
+                else if (spatialExported && VegasCommon.GetPanCropExportType((VideoEvent)trackEvent) != PanCropExport.ExportNotSet)
                 {
                     Diagnostics.Info(
                         "Pan/Crop",

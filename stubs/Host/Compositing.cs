@@ -1,7 +1,7 @@
 // Stand-in for the host editor's track compositing and effect dialogs (namespace CalsaVel.Vegas).
 namespace CalsaVel.Vegas
 {
-    public enum CompositeMode { Custom, SrcAlpha, Add, Subtract, Multiply, Cut, Screen, Overlay, HardLight, Dodge, Burn, Darken, Lighten, Difference, DifferenceSquared, Effect }
+    public enum CompositeMode { Custom, SrcAlpha, Add, Subtract, Multiply, Cut, Screen, Overlay, HardLight, Dodge, Burn, Darken, Lighten, Difference, DifferenceSquared, Effect, SrcAlpha3D, Unknown }
 
     public partial class VideoTrack
     {

@@ -230,7 +230,7 @@ namespace CalsaVel.Vegas
         }
         public Media(PlugInNode generator, string preset)
         {
-            Generator = generator; FilePath = generator?.Name; GeneratorPreset = preset;
+            Generator = generator == null ? null : new Effect(generator); FilePath = generator?.Name; GeneratorPreset = preset;
             Streams = new MediaStreams(this);
             Streams.Add(new VideoStream(this));
             Length = Timecode.FromSeconds(10);
@@ -243,7 +243,7 @@ namespace CalsaVel.Vegas
         public Timecode Length { get; set; }
         public MediaStreams Streams { get; }
         public Effects Effects { get; } = new Effects();
-        public PlugInNode Generator { get; }
+        public Effect Generator { get; }
         public string GeneratorPreset { get; set; }
         public bool IsGenerated() => Generator != null;
         public bool IsOffline() => Generator == null && FilePath != null && !File.Exists(FilePath);

@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace CalsaVel.Vegas
 {
-    public enum RulerFormat { Time, Seconds, Frames, SmpteEBU, SmpteNonDrop, SmpteDrop, Smpte30, SmpteFilmSync, AbsoluteFrames, MeasuresAndBeats, Samples, TimeAndFrames, FeetAndFrames16mm, FeetAndFrames35mm, Default }
+    public enum RulerFormat { Time, Seconds, Frames, SmpteEBU, SmpteNonDrop, SmpteDrop, Smpte30, SmpteFilmSync, AbsoluteFrames, MeasuresAndBeats, Samples, TimeAndFrames, FeetAndFrames16mm, FeetAndFrames35mm, Default, Timecode }
 
     public partial class Timecode : IComparable<Timecode>, IComparable
     {
@@ -18,7 +18,7 @@ namespace CalsaVel.Vegas
         public Timecode(string text) { Nanos = FromString(text).Nanos; }
 
         public long Nanos { get; set; }
-        public long FrameCount => (long)Math.Round(Nanos * FrameRate / NanosPerSecond);
+        public long FrameCount { get => (long)Math.Round(Nanos * FrameRate / NanosPerSecond); set => Nanos = (long)Math.Round(value * NanosPerSecond / FrameRate); }
 
         public static Timecode FromNanos(long nanos) => new Timecode(nanos);
         public static Timecode FromMilliseconds(double ms) => new Timecode(ms);

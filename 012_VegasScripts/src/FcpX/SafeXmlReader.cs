@@ -14,7 +14,7 @@ namespace VegasScripts.FcpX
             this.diagnostics = diagnostics;
         }
 
-        public string SafeGetAttribute(XmlElement element, string attributeName, string defaultValue)
+        public string SafeGetAttribute(XmlElement element, string attributeName, string defaultValue = null)
         {
             if (element == null)
             {

@@ -307,8 +307,8 @@ namespace VegasScripts.Export.FcpX
                 return;
             }
 
-            PanCropExport exportType = VegasScripts.FcpX.VegasCommon.GetPanCropExportType(videoEvent);
-            if (exportType == PanCropExport.None)
+            PanCropExport exportType = VegasScripts.VegasCommon.GetPanCropExportType(videoEvent);
+            if (exportType == PanCropExport.ExportNotSet)
             {
                 return;
             }
