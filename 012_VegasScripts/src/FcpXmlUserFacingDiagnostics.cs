@@ -99,7 +99,8 @@ namespace VegasScripts
 
             bool resolveSafe = report.Mode == VegasScripts.FcpX.FcpXmlCompatibilityMode.ResolveSafe;
             bool blocked = report.BlockingIssues > 0;
-            var dialog = new FcpXmlStatusDialog(
+            // The WPF dialog is made in its own method, so the check above runs where WPF cannot load.
+            Func<bool> showDialog = () => new FcpXmlStatusDialog(
                 FcpXmlLocalizedText.Export(resolveSafe ? "PreflightResolveTitle" : "PreflightExportTitle"),
                 FcpXmlLocalizedText.Export(resolveSafe
                     ? (blocked ? "PreflightResolveBlockedHeading" : "PreflightResolveWarningHeading")
@@ -113,8 +114,8 @@ namespace VegasScripts
                 allowContinue: !blocked,
                 continueText: FcpXmlLocalizedText.Export("UiContinue"),
                 cancelText: FcpXmlLocalizedText.Export(blocked ? "UiClose" : "UiCancel"),
-                showLog: null);
-            return blocked ? false : dialog.ShowDialog() == true;
+                showLog: null).ShowDialog() == true;
+            return blocked ? false : showDialog();
         }
 
         public static bool ConfirmImportPreflight(VegasScripts.FcpX.ImportCompatibilityReport report)

@@ -109,7 +109,7 @@ namespace CalsaVel.RaldaVo.Archive
         public ArchiveCommand(Vegas.Vegas vegas, string name, IArchiveType type) : base(CommandCategory.File, name)
         {
             this.vegas = vegas; ArchiveType = type; DisplayName = type?.LocalizedTitle ?? name;
-            Invoked += (s, e) => Run((e as CustomScriptArgs)?.ToString());
+            Invoked += (s, e) => Run((e as Vegas.CustomScriptArgs)?.ToString());
         }
         public IArchiveType ArchiveType { get; }
         /// <summary>Set before a run to include the media copy (the dialog's check box).</summary>
@@ -128,7 +128,7 @@ namespace CalsaVel.RaldaVo.Archive
             }
             choices.ProjectFile = Path.GetFullPath(choices.ProjectFile);
             ArchiveType.InitialConform(choices);
-            var log = new LogFile(vegas, Path.ChangeExtension(choices.ProjectFile, ".archive.log"));
+            var log = new LogFile(vegas, choices.ProjectFile + ".log");
             try { ArchiveType.Invoke(choices, new ArchiveLogger(log), new ConsoleProgressDisplay()); }
             finally { log.Close(); }
         }

@@ -10,7 +10,6 @@ namespace CalsaVel.Vegas
 {
     public enum CurveType { None, Linear, Fast, Slow, Sharp, Smooth }
     public enum VideoFieldOrder { ProgressiveScan, UpperFieldFirst, LowerFieldFirst }
-    public enum EnvelopeType { Volume, Pan, Mute, Composite, CompositeLevel, Velocity, FadeToColorType, Fader, MotionBlurType, TrackCompositeLevel, TrackMute, TrackPan, TrackVolume }
     public enum ChannelRemapping { Standard, All, Left, Right, StereoToStereo, StereoToMonoLeft, StereoToMonoRight, MonoToLeftPlusToRight, MonoToRightPlusToLeft }
     /// <summary>The layout names some callers compare with AudioEvent.Channels: the remapping that leaves stereo as it is, and the right channel only.</summary>
     public static class ChannelLayout
@@ -30,27 +29,19 @@ namespace CalsaVel.Vegas
     public enum AudioResampleQuality { Draft, Preview, Good, Best }
     public enum TimeStretchPitchShift { Elastique, Classic, None }
     public enum VideoKeyframeType { Linear, Fast, Slow, Smooth, Sharp, Hold }
-    public enum OFXParameterType { Unknown, Boolean, Choice, Custom, Double, Double2D, Double3D, Integer, Integer2D, Integer3D, RGB, RGBA, String, Page, PushButton, Group }
-    public enum OFXInterpolationType { Linear, Smooth, Hold }
 
     /// <summary>Timecodes made against a project's frame rate.</summary>
-    public static class ProjectTimecode
+    public static partial class ProjectTimecode
     {
-        static double Rate(Project p) => p?.Video.FrameRate ?? Timecode.FrameRate;
+        static double Rate(Project p) => p?.Video.FrameRate ?? Timecode.DefaultFrameRate;
         public static Timecode FromFrames(Project project, long frames) => Timecode.FromFrames(frames, Rate(project));
         public static Timecode FromNanos(Project project, long nanos) => Timecode.FromNanos(nanos);
-        public static Timecode FromMilliseconds(Project project, double ms) => Timecode.FromMilliseconds(ms);
         public static Timecode FromSeconds(Project project, double s) => Timecode.FromSeconds(s);
         public static Timecode FromString(Project project, string text) => Timecode.FromString(text);
     }
 
     public partial class ProjectVideoProperties
     {
-        double frameRate = 29.97;
-        public double FrameRate { get => frameRate; set { frameRate = value; Timecode.FrameRate = value; } }
-        public int Width { get; set; } = 1920;
-        public int Height { get; set; } = 1080;
-        public double PixelAspectRatio { get; set; } = 1.0;
         public VideoFieldOrder FieldOrder { get; set; } = VideoFieldOrder.ProgressiveScan;
         public VideoDeinterlaceMethod DeinterlaceMethod { get; set; }
         public VideoOutputRotation OutputRotation { get; set; }
@@ -81,9 +72,8 @@ namespace CalsaVel.Vegas
         public uint BeatsPerMeasure { get; set; } = 4;
     }
 
-    public partial class VideoBusTrack
+    public partial class BusTrack
     {
-        public Effects Effects { get; } = new Effects();
         public Envelopes Envelopes { get; } = new Envelopes();
     }
 
@@ -96,12 +86,9 @@ namespace CalsaVel.Vegas
 
     public partial class Project
     {
-        public ProjectVideoProperties Video { get; } = new ProjectVideoProperties();
         public ProjectAudioProperties Audio { get; } = new ProjectAudioProperties();
         public ProjectSummary Summary { get; } = new ProjectSummary();
         public ProjectRuler Ruler { get; } = new ProjectRuler();
-        public VideoBusTrack VideoBus { get; } = new VideoBusTrack();
-        public List<TrackEventGroup> Groups { get; } = new List<TrackEventGroup>();
         public string UntitledName { get; private set; }
         public bool IsUntitled => string.IsNullOrEmpty(FilePath);
         public void SetUntitledProjectName(string name) => UntitledName = name;
@@ -112,14 +99,6 @@ namespace CalsaVel.Vegas
         /// <summary>The host keeps hidden tracks hidden while this is alive; the stand-in has nothing to keep.</summary>
         public IDisposable CreateBackgroundProjectActiveState() => new ActiveState();
         sealed class ActiveState : IDisposable { public void Dispose() { } }
-
-        /// <summary>Saves the project in the stand-in's project file form.</summary>
-        public bool SaveProject(string path)
-        {
-            ProjectFile.Write(Vegas.Temporary(this)).Save(path);
-            FilePath = path;
-            return true;
-        }
 
         /// <summary>Saves the project to a path; with CopySourceFiles its file media are copied beside it and the project points at the copies.</summary>
         public bool ArchiveProject(string path, ArchiveProjectFlags flags)
@@ -142,7 +121,6 @@ namespace CalsaVel.Vegas
     {
         /// <summary>Replaces the open project with a new, empty one.</summary>
         public bool NewProject() => NewProject(false, false);
-        public bool NewProject(bool promptForSave, bool showDialog) { Project = new Project(); return true; }
         public Project CreateEmptyProject() => new Project();
         /// <summary>Reads a project file into a project of its own; the open project stays.</summary>
         public Project ReadProject(string path)
@@ -150,13 +128,6 @@ namespace CalsaVel.Vegas
             Vegas saved = Instance; Project open = Project;
             try { Project p = ProjectFile.Load(new Vegas(), path); p.FilePath = path; return p; }
             finally { Instance = saved; Project = open; }
-        }
-        /// <summary>Adds a file as media; a project file is read into the open project (openAsNew replaces it).</summary>
-        public bool ImportFile(string path, bool autoOpenMedia = true, bool openAsNew = false)
-        {
-            if (openAsNew) Project = new Project();
-            Project.MediaPool.AddMedia(path);
-            return true;
         }
         /// <summary>An application object around a project, for the project file writer; the running one stays current.</summary>
         internal static Vegas Temporary(Project p)
@@ -166,29 +137,9 @@ namespace CalsaVel.Vegas
             Instance = saved; MediaPool.Current = pool;
             return v;
         }
-        public void UpdateUI() { }
         public void WaitForIdle() { }
-        public string GetApplicationDataPath(Environment.SpecialFolder folder) => Environment.GetFolderPath(folder);
-    }
-
-    public partial class MediaPool
-    {
-        MediaBin root;
-        public MediaBin RootMediaBin => root ?? (root = new MediaBin(project, "Media Pool"));
-    }
-
-    /// <summary>A bin of the media pool: media and sub-bins, in order.</summary>
-    public partial class MediaBin : IEnumerable<object>
-    {
-        readonly List<object> items = new List<object>();
-        public MediaBin(Project project, string name) { Name = name; }
-        public string Name { get; set; }
-        public int Count => items.Count;
-        public object this[int index] => items[index];
-        public void Add(object item) { if (item is Media || item is MediaBin) items.Add(item); }
-        public bool Remove(object item) => items.Remove(item);
-        public IEnumerator<object> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        /// <summary>Where the host keeps per-user data; a run or test may point it elsewhere.</summary>
+        public string ApplicationDataFolder { get; set; }
     }
 
     public partial class Media
@@ -222,23 +173,12 @@ namespace CalsaVel.Vegas
         }
     }
 
-    /// <summary>A part of another media, possibly played backwards.</summary>
-    public partial class Subclip : Media
+    public partial class Subclip
     {
-        public Subclip(Media parent, Timecode start, Timecode length, bool reversed, string name) : base(parent.FilePath, name)
-        {
-            ParentMedia = parent; Start = start; Length = length; IsReversed = reversed;
-        }
-        public Media ParentMedia { get; }
-        public Timecode Start { get; set; }
-        public bool IsReversed { get; set; }
-    }
-
-    /// <summary>A project used as media in another project.</summary>
-    public partial class NestedProject : Media
-    {
-        public NestedProject(string path) : base(path) { }
-        public Project Project2 { get; set; }
+        Media parentMedia;
+        /// <summary>The media the subclip is cut from: the one set, else the pool's media of the same file.</summary>
+        public Media ParentMedia { get => parentMedia ?? (Project ?? Vegas.Instance?.Project)?.MediaPool.Find(FilePath); set => parentMedia = value; }
+        public bool IsReversed => Reverse;
     }
 
     public partial class MediaMarker : Marker
@@ -287,13 +227,6 @@ namespace CalsaVel.Vegas
         public void SetAudioChannels(int firstChannel, int count) { FirstAudioChannelIndex = firstChannel; channelCount = count; }
     }
 
-    public partial class CustomDataContainer
-    {
-        readonly Dictionary<Guid, object> data = new Dictionary<Guid, object>();
-        public object GetObject(Guid id) => data.TryGetValue(id, out object v) ? v : null;
-        public void SetObject(Guid id, object value) => data[id] = value;
-    }
-
     public partial class Fade
     {
         public Timecode Length { get; set; } = new Timecode();
@@ -310,11 +243,7 @@ namespace CalsaVel.Vegas
         public Fade FadeOut { get; } = new Fade();
         public bool Loop { get; set; } = true;
         public TrackEvent SyncEvent { get; set; }
-        public TrackEventGroup Group { get; internal set; }
-        public bool IsGrouped => Group != null;
-        public CustomDataContainer CustomData { get; } = new CustomDataContainer();
-        public Take AddTake(MediaStream stream) => AddTake(stream, true);
-        public Take AddTake(MediaStream stream, bool makeActive) => AddTake(stream, makeActive, null);
+        public MediaCustomData CustomData { get; } = new MediaCustomData();
         public Take AddTake(MediaStream stream, bool makeActive, string name) { var t = new Take(stream, makeActive, name); Takes.Add(t); return t; }
         /// <summary>Changes the playback rate; without keeping the length, the event's length follows the rate.</summary>
         public bool AdjustPlaybackRate(double rate, bool keepLength)
@@ -330,7 +259,6 @@ namespace CalsaVel.Vegas
     {
         public VideoMotion VideoMotion => videoMotion ?? (videoMotion = new VideoMotion(this));
         VideoMotion videoMotion;
-        public Envelopes Envelopes { get; } = new Envelopes();
         public bool MaintainAspectRatio { get; set; } = true;
         public VideoResampleMode ResampleMode { get; set; } = VideoResampleMode.Smart;
     }
@@ -380,72 +308,16 @@ namespace CalsaVel.Vegas
         public bool HasGlowData { get; set; }
     }
 
-    /// <summary>Events that move together.</summary>
-    public partial class TrackEventGroup : IEnumerable<TrackEvent>
-    {
-        readonly List<TrackEvent> events = new List<TrackEvent>();
-        public TrackEventGroup(Project project) { }
-        public int Count => events.Count;
-        public void Add(TrackEvent e) { e.Group?.Remove(e); events.Add(e); e.Group = this; }
-        public bool Remove(TrackEvent e) { if (!events.Remove(e)) return false; e.Group = null; return true; }
-        public bool Contains(TrackEvent e) => events.Contains(e);
-        public IEnumerator<TrackEvent> GetEnumerator() => events.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class Envelope
-    {
-        public Envelope(EnvelopeType type) { Type = type; Points = new EnvelopePoints(this); }
-        public EnvelopeType Type { get; }
-        /// <summary>The value with no effect: 1 for levels, 0 for pan, 1 (normal speed) for velocity.</summary>
-        public double Neutral => Type == EnvelopeType.Pan || Type == EnvelopeType.TrackPan || Type == EnvelopeType.Mute || Type == EnvelopeType.TrackMute ? 0.0 : 1.0;
-        public EnvelopePoints Points { get; }
-        /// <summary>The value at a time: linear between points, the first/last value outside them.</summary>
-        public double ValueAt(Timecode t)
-        {
-            if (Points.Count == 0) return Neutral;
-            EnvelopePoint prev = Points.LastOrDefault(p => p.X <= t), next = Points.FirstOrDefault(p => p.X > t);
-            if (prev == null) return next.Y;
-            if (next == null || prev.Curve == CurveType.None) return prev.Y;
-            double f = (t.Nanos - prev.X.Nanos) / (double)(next.X.Nanos - prev.X.Nanos);
-            return prev.Y + (next.Y - prev.Y) * f;
-        }
-    }
-
     public partial class EnvelopePoint
     {
-        public EnvelopePoint(Timecode x, double y) : this(x, y, CurveType.Linear) { }
-        public EnvelopePoint(Timecode x, double y, CurveType curve) { X = x; Y = y; Curve = curve; }
-        public Timecode X { get; set; }
-        public double Y { get; set; }
-        public CurveType Curve { get; set; }
+        public EnvelopePoint(Timecode x, double y, CurveType curve) : this(x, y) { Curve = curve; }
+        public CurveType Curve { get; set; } = CurveType.Linear;
         public override string ToString() => $"{X}={Y}";
     }
 
-    /// <summary>An envelope's points, kept in time order; a point at a taken time replaces it.</summary>
-    public partial class EnvelopePoints : IEnumerable<EnvelopePoint>
+    public partial class EnvelopePoints
     {
-        readonly List<EnvelopePoint> points = new List<EnvelopePoint>();
-        public EnvelopePoints(Envelope owner) { Envelope = owner; }
-        public Envelope Envelope { get; }
-        public int Count => points.Count;
-        public EnvelopePoint this[int index] => points[index];
-        public void Add(EnvelopePoint p)
-        {
-            if (GetPointAtX(p.X) != null) throw new InvalidOperationException("An envelope point already exists at " + p.X);
-            int i = points.Count(q => q.X < p.X);
-            points.Insert(i, p);
-        }
-        public bool Remove(EnvelopePoint p) => points.Remove(p);
-        public void Clear() => points.Clear();
-        public EnvelopePoint GetPointAtX(Timecode x) => points.FirstOrDefault(p => p.X == x);
-        public IEnumerator<EnvelopePoint> GetEnumerator() => points.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
-    public partial class Envelopes : List<Envelope>
-    {
-        public Envelope FindByType(EnvelopeType type) => this.FirstOrDefault(e => e.Type == type);
+        public EnvelopePoint GetPointAtX(Timecode x) => this.FirstOrDefault(p => p.X == x);
     }
 
     /// <summary>The project's markers (or regions) as the callers' list type.</summary>
@@ -524,6 +396,8 @@ namespace CalsaVel.Vegas
     public partial class VideoMotionKeyframes : IEnumerable<VideoMotionKeyframe>
     {
         readonly List<VideoMotionKeyframe> keyframes = new List<VideoMotionKeyframe>();
+        readonly VideoEvent owner;
+        public VideoMotionKeyframes(VideoEvent owner) { this.owner = owner; Clear(); }
         public int Count => keyframes.Count;
         public VideoMotionKeyframe this[int index] => keyframes[index];
         public void Add(VideoMotionKeyframe k)
@@ -532,18 +406,16 @@ namespace CalsaVel.Vegas
             keyframes.Insert(keyframes.Count(o => o.Position < k.Position), k);
         }
         public bool Remove(VideoMotionKeyframe k) => keyframes.Remove(k);
-        public void Clear() => keyframes.Clear();
+        /// <summary>Removes the keyframes; a plain one stays at the event start.</summary>
+        public void Clear() { keyframes.Clear(); keyframes.Add(new VideoMotionKeyframe(owner?.Project, new Timecode())); }
         public IEnumerator<VideoMotionKeyframe> GetEnumerator() => keyframes.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public partial class VideoMotion
     {
-        public VideoMotion(VideoEvent owner)
-        {
-            Keyframes.Add(new VideoMotionKeyframe(owner?.Project, new Timecode()));
-        }
-        public VideoMotionKeyframes Keyframes { get; } = new VideoMotionKeyframes();
+        public VideoMotion(VideoEvent owner) { Keyframes = new VideoMotionKeyframes(owner); }
+        public VideoMotionKeyframes Keyframes { get; }
         public bool ScaleToFill { get; set; }
         byte[] nativeState;
         public byte[] GetNativeState() => nativeState ?? new byte[0];
@@ -573,38 +445,24 @@ namespace CalsaVel.Vegas
 
     public abstract partial class OFXParameter
     {
-        public virtual OFXParameterType ParameterType => OFXParameterType.Unknown;
         internal virtual OFXParameter Copy() => (OFXParameter)MemberwiseClone();
-    }
-
-    /// <summary>An animated value of an OFX parameter.</summary>
-    public partial class OFXKeyframe<T>
-    {
-        public Timecode Time { get; set; }
-        public T Value { get; set; }
-        public OFXInterpolationType Interpolation { get; set; }
     }
 
     public partial class OFXParameter<T>
     {
-        List<OFXKeyframe<T>> keyframes = new List<OFXKeyframe<T>>();
-        internal override OFXParameter Copy() { var c = (OFXParameter<T>)MemberwiseClone(); c.keyframes = keyframes.Select(k => { var n = NewKeyframe(); n.Time = k.Time; n.Value = k.Value; n.Interpolation = k.Interpolation; return n; }).ToList(); return c; }
-        public IList<OFXKeyframe<T>> Keyframes => keyframes;
-        protected virtual OFXKeyframe<T> NewKeyframe() => new OFXKeyframe<T>();
-        /// <summary>Sets an animated value: a keyframe at the time (replacing one there).</summary>
-        public void SetValueAtTime(Timecode time, T value)
+        /// <summary>A keyframe of the parameter's own kind (OFXDoubleKeyframe for a double parameter, ...).</summary>
+        protected virtual OFXKeyframe<T> CreateKeyframe() => new OFXKeyframe<T>();
+        internal override OFXParameter Copy()
         {
-            keyframes.RemoveAll(k => k.Time == time);
-            OFXKeyframe<T> kf = NewKeyframe();
-            kf.Time = time; kf.Value = value;
-            keyframes.Insert(keyframes.Count(k => k.Time < time), kf);
-            IsAnimated = true;
+            var c = (OFXParameter<T>)MemberwiseClone();
+            c.keyframes = null;
+            foreach (OFXKeyframe<T> k in Keyframes) c.SetValueAtTime(k.Time, k.Value, k.Interpolation);
+            c.IsAnimated = IsAnimated;
+            return c;
         }
     }
 
-    public struct OFXDouble2D { public double X, Y; }
     public struct OFXDouble3D { public double X, Y, Z; }
-    public struct OFXInteger2D { public int X, Y; }
     public struct OFXInteger3D { public int X, Y, Z; }
     public struct OFXColor
     {
@@ -630,70 +488,55 @@ namespace CalsaVel.Vegas
     {
         public double Min { get; set; } = 0;
         public double Max { get; set; } = 1;
-        public override OFXParameterType ParameterType => OFXParameterType.Double;
-        protected override OFXKeyframe<double> NewKeyframe() => new OFXDoubleKeyframe();
+        protected override OFXKeyframe<double> CreateKeyframe() => new OFXDoubleKeyframe();
     }
     public partial class OFXIntegerParameter
     {
-        public override OFXParameterType ParameterType => OFXParameterType.Integer;
-        protected override OFXKeyframe<int> NewKeyframe() => new OFXIntegerKeyframe();
+        protected override OFXKeyframe<int> CreateKeyframe() => new OFXIntegerKeyframe();
     }
     public partial class OFXBooleanParameter
     {
-        public override OFXParameterType ParameterType => OFXParameterType.Boolean;
-        protected override OFXKeyframe<bool> NewKeyframe() => new OFXBooleanKeyframe();
+        protected override OFXKeyframe<bool> CreateKeyframe() => new OFXBooleanKeyframe();
     }
     public partial class OFXStringParameter
     {
-        public override OFXParameterType ParameterType => OFXParameterType.String;
-        protected override OFXKeyframe<string> NewKeyframe() => new OFXStringKeyframe();
+        protected override OFXKeyframe<string> CreateKeyframe() => new OFXStringKeyframe();
     }
     public partial class OFXChoiceParameter
     {
-        public override OFXParameterType ParameterType => OFXParameterType.Choice;
-        protected override OFXKeyframe<OFXChoice> NewKeyframe() => new OFXChoiceKeyframe();
+        protected override OFXKeyframe<OFXChoice> CreateKeyframe() => new OFXChoiceKeyframe();
     }
-    public partial class OFXDouble2DParameter : OFXParameter<OFXDouble2D>
+    public partial class OFXDouble2DParameter
     {
-        public OFXDouble2DParameter(string name) : base(name) { }
-        public override OFXParameterType ParameterType => OFXParameterType.Double2D;
-        protected override OFXKeyframe<OFXDouble2D> NewKeyframe() => new OFXDouble2DKeyframe();
+        protected override OFXKeyframe<OFXDouble2D> CreateKeyframe() => new OFXDouble2DKeyframe();
     }
     public partial class OFXDouble3DParameter : OFXParameter<OFXDouble3D>
     {
         public OFXDouble3DParameter(string name) : base(name) { }
-        public override OFXParameterType ParameterType => OFXParameterType.Double3D;
-        protected override OFXKeyframe<OFXDouble3D> NewKeyframe() => new OFXDouble3DKeyframe();
+        protected override OFXKeyframe<OFXDouble3D> CreateKeyframe() => new OFXDouble3DKeyframe();
     }
-    public partial class OFXInteger2DParameter : OFXParameter<OFXInteger2D>
+    public partial class OFXInteger2DParameter
     {
-        public OFXInteger2DParameter(string name) : base(name) { }
-        public override OFXParameterType ParameterType => OFXParameterType.Integer2D;
-        protected override OFXKeyframe<OFXInteger2D> NewKeyframe() => new OFXInteger2DKeyframe();
+        protected override OFXKeyframe<OFXInteger2D> CreateKeyframe() => new OFXInteger2DKeyframe();
     }
     public partial class OFXInteger3DParameter : OFXParameter<OFXInteger3D>
     {
         public OFXInteger3DParameter(string name) : base(name) { }
-        public override OFXParameterType ParameterType => OFXParameterType.Integer3D;
-        protected override OFXKeyframe<OFXInteger3D> NewKeyframe() => new OFXInteger3DKeyframe();
+        protected override OFXKeyframe<OFXInteger3D> CreateKeyframe() => new OFXInteger3DKeyframe();
     }
     public partial class OFXRGBParameter : OFXParameter<OFXColor>
     {
         public OFXRGBParameter(string name) : base(name) { }
-        public override OFXParameterType ParameterType => OFXParameterType.RGB;
-        protected override OFXKeyframe<OFXColor> NewKeyframe() => new OFXRGBKeyframe();
+        protected override OFXKeyframe<OFXColor> CreateKeyframe() => new OFXRGBKeyframe();
     }
     public partial class OFXRGBAParameter : OFXParameter<OFXColor>
     {
         public OFXRGBAParameter(string name) : base(name) { }
-        public override OFXParameterType ParameterType => OFXParameterType.RGBA;
-        protected override OFXKeyframe<OFXColor> NewKeyframe() => new OFXRGBAKeyframe();
+        protected override OFXKeyframe<OFXColor> CreateKeyframe() => new OFXRGBAKeyframe();
     }
-    public partial class OFXCustomParameter : OFXParameter<string>
+    public partial class OFXCustomParameter
     {
-        public OFXCustomParameter(string name) : base(name) { }
-        public override OFXParameterType ParameterType => OFXParameterType.Custom;
-        protected override OFXKeyframe<string> NewKeyframe() => new OFXCustomKeyframe();
+        protected override OFXKeyframe<string> CreateKeyframe() => new OFXCustomKeyframe();
     }
 
     public partial class XmlSettings
@@ -730,7 +573,7 @@ namespace CalsaVel.Vegas
                 {
                     if (m == null) return null;
                     if (media.TryGetValue(m, out Media n)) return n;
-                    n = m is Subclip sc ? new Subclip(Map(sc.ParentMedia), sc.Start, sc.Length, sc.IsReversed, null)
+                    n = m is Subclip sc ? new Subclip(c, sc.FilePath, sc.Start, sc.Length, sc.Reverse, sc.Title) { ParentMedia = Map(sc.ParentMedia) }
                         : m is NestedProject ? new NestedProject(m.FilePath)
                         : m.IsGenerated() ? new Media(m.Generator.PlugIn, m.GeneratorPreset) : new Media(m.FilePath);
                     if (!c.MediaPool.Contains(n)) c.MediaPool.Register(n);
@@ -746,14 +589,14 @@ namespace CalsaVel.Vegas
                 foreach (Media m in MediaPool.ToList()) Map(m);
                 CopyBin(MediaPool.RootMediaBin, c.MediaPool.RootMediaBin, c, Map);
                 var groups = Groups.ToDictionary(g => g, g => new TrackEventGroup(c));
-                c.Groups.AddRange(groups.Values);
+                foreach (TrackEventGroup g in groups.Values) c.Groups.Add(g);
                 foreach (Track t in Tracks)
                 {
                     Track nt = t is AudioTrack ? (Track)new AudioTrack(c.Tracks.Count, t.Name) : new VideoTrack(c.Tracks.Count, t.Name);
                     Copy(t, nt);
                     c.Tracks.Add(nt);
                     nt.Effects.AddRange(t.Effects.Select(CopyEffect));
-                    nt.Envelopes.AddRange(t.Envelopes.Select(CopyEnvelope));
+                    foreach (Envelope en in t.Envelopes) nt.Envelopes.Add(CopyEnvelope(en));
                     foreach (TrackEvent e in t.Events)
                     {
                         TrackEvent ne = e is AudioEvent ? (TrackEvent)new AudioEvent(e.Start, e.Length, e.Name) : new VideoEvent(e.Start, e.Length, e.Name);
@@ -772,7 +615,7 @@ namespace CalsaVel.Vegas
                         if (e is VideoEvent ve && ne is VideoEvent nve)
                         {
                             nve.Effects.AddRange(ve.Effects.Select(CopyEffect));
-                            nve.Envelopes.AddRange(ve.Envelopes.Select(CopyEnvelope));
+                            foreach (Envelope en in ve.Envelopes) nve.Envelopes.Add(CopyEnvelope(en));
                             nve.VideoMotion.Keyframes.Clear();
                             foreach (VideoMotionKeyframe k in ve.VideoMotion.Keyframes)
                                 nve.VideoMotion.Keyframes.Add(new VideoMotionKeyframe(c, k.Position) { Bounds = new VideoMotionBounds(k.TopLeft, k.TopRight, k.BottomRight, k.BottomLeft), Center = k.Center, Rotation = k.Rotation, Smoothness = k.Smoothness, Type = k.Type });
@@ -782,7 +625,7 @@ namespace CalsaVel.Vegas
                         if (e is AudioEvent ae && ne is AudioEvent nae)
                         {
                             nae.Effects.AddRange(ae.Effects.Select(CopyEffect));
-                            nae.Envelopes.AddRange(ae.Envelopes.Select(CopyEnvelope));
+                            foreach (Envelope en in ae.Envelopes) nae.Envelopes.Add(CopyEnvelope(en));
                             nae.SetNormalize(ae.Normalize, ae.NormalizeGain);
                         }
                         if (e.Group != null) groups[e.Group].Add(ne);
@@ -812,6 +655,7 @@ namespace CalsaVel.Vegas
         static Envelope CopyEnvelope(Envelope e)
         {
             var n = new Envelope(e.Type);
+            n.Points.Clear();
             foreach (EnvelopePoint p in e.Points) n.Points.Add(new EnvelopePoint(p.X, p.Y, p.Curve));
             return n;
         }

@@ -1,0 +1,419 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml;
+using CalsaVel.RaldaVo.Archive;
+using CalsaVel.Vegas;
+using VegasScripts;
+using VegasScripts.Export.FcpX;
+using VegasScripts.FcpX;
+using VegasScripts.Import.FcpX;
+using VegasScripts.Scripting;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>012 project interchange: FCPXML export (X3), import (X5), the script bridge (X7) and the rules beneath.</summary>
+    public class Part012Tests : IDisposable
+    {
+        public void Dispose() { Timecode.DefaultFrameRate = 29.97; FcpXImporter.SuppressDialogs = false; }
+
+        static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "p012-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        static string MediaFile(string dir, string name)
+        {
+            string path = Path.Combine(dir, name);
+            File.WriteAllBytes(path, new byte[64]);
+            return path;
+        }
+
+        /// <summary>Two video tracks (the first with a one-second cross-fade), an audio track, a marker and a region.</summary>
+        static Vegas SmallProject(string dir)
+        {
+            var vegas = new Vegas();
+            Project p = vegas.Project;
+            Media a = new Media(MediaFile(dir, "a.mp4")) { Length = Timecode.FromSeconds(20) };
+            Media b = new Media(MediaFile(dir, "b.mov")) { Length = Timecode.FromSeconds(20) };
+            var v1 = new VideoTrack(0, "V1"); var v2 = new VideoTrack(1, "V2"); var a1 = new AudioTrack(2, "A1");
+            p.Tracks.Add(v1); p.Tracks.Add(v2); p.Tracks.Add(a1);
+            VideoEvent e1 = new VideoEvent(Timecode.FromSeconds(0), Timecode.FromSeconds(4)); v1.Events.Add(e1); e1.AddTake(a.GetVideoStreamByIndex(0));
+            VideoEvent e2 = new VideoEvent(Timecode.FromSeconds(3), Timecode.FromSeconds(5)); v1.Events.Add(e2); e2.AddTake(b.GetVideoStreamByIndex(0));
+            e2.FadeIn.Length = Timecode.FromSeconds(1); e1.FadeOut.Length = Timecode.FromSeconds(1);
+            VideoEvent e3 = new VideoEvent(Timecode.FromSeconds(2), Timecode.FromSeconds(2)); v2.Events.Add(e3); e3.AddTake(b.GetVideoStreamByIndex(0));
+            AudioEvent e4 = new AudioEvent(Timecode.FromSeconds(0), Timecode.FromSeconds(4)); a1.Events.Add(e4); e4.AddTake(a.GetAudioStreamByIndex(0));
+            p.Markers.Add(new Marker(Timecode.FromSeconds(1), "m1"));
+            p.Regions.Add(new Region(Timecode.FromSeconds(5), Timecode.FromSeconds(1), "r1"));
+            return vegas;
+        }
+
+        static CustomCommand Command(ICustomCommandModule module, Vegas vegas, string name)
+        {
+            module.InitializeModule(vegas);
+            return module.GetCustomCommands().Cast<CustomCommand>().Single(c => c.Name == name);
+        }
+
+        [Fact]
+        public void X3_FcpXExportCommandWritesTheTimeline()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "out", "cut.fcpxml");
+            Vegas vegas = SmallProject(dir);
+            Command(new ProjectInterchangeExporter(), vegas, "Final Cut Pro X Export").Invoke(new CustomScriptArgs(output));
+
+            var doc = new XmlDocument();
+            doc.Load(output);
+            XmlElement format = (XmlElement)doc.SelectSingleNode("/fcpxml/resources/format");
+            Assert.Equal("1001/30000s", format.GetAttribute("frameDuration"));
+            Assert.Equal(new[] { "a", "b" }, doc.SelectNodes("/fcpxml/resources/asset").Cast<XmlElement>().Select(e => e.GetAttribute("name")).ToArray());
+            XmlElement spine = (XmlElement)doc.SelectSingleNode("//sequence/spine");
+            var main = spine.ChildNodes.OfType<XmlElement>().Where(e => e.Name != "gap").ToList();
+            Assert.Equal(new[] { "asset-clip", "transition", "asset-clip" }, main.Select(e => e.Name).ToArray());
+            Assert.Equal("30030/30000s", main[1].GetAttribute("duration"));
+            Assert.Equal("m1", ((XmlElement)doc.SelectSingleNode("//marker")).GetAttribute("value"));
+            Assert.Equal("r1", ((XmlElement)doc.SelectSingleNode("//chapter-marker")).GetAttribute("value"));
+            Assert.Equal("60060/30000s", ((XmlElement)main[0].SelectSingleNode("spine[@lane='-1']/asset-clip[@name='b']")).GetAttribute("offset"));
+            Assert.Equal("audio", ((XmlElement)main[0].SelectSingleNode("spine[@lane='-2']/asset-clip[@name='a']")).GetAttribute("srcEnable"));
+            Assert.Contains("validation passed", File.ReadAllText(output + ".log"));
+        }
+
+        const string SmallFcpxml = @"<?xml version='1.0' encoding='utf-8'?>
+<!DOCTYPE fcpxml>
+<fcpxml version='1.9'>
+  <resources>
+    <format id='r1' frameDuration='1001/30000s' width='1920' height='1080'/>
+    <asset id='r2' name='a' start='0s' duration='20s' hasVideo='1' hasAudio='1' audioSources='1' audioChannels='2'>
+      <media-rep kind='original-media' src='file://localhost{0}/a.mp4'/>
+    </asset>
+    <asset id='r3' name='gone' start='0s' duration='20s' hasVideo='1'>
+      <media-rep kind='original-media' src='file://localhost{0}/gone.mov'/>
+    </asset>
+  </resources>
+  <library><event name='e'><project name='p'>
+    <sequence format='r1' duration='240240/30000s' tcStart='0s'>
+      <spine>
+        <asset-clip ref='r2' name='a' offset='0s' start='0s' duration='120120/30000s'>
+          <marker start='30030/30000s' duration='1001/30000s' value='cue'/>
+          <asset-clip ref='r3' lane='1' offset='60060/30000s' start='0s' duration='60060/30000s' name='gone'/>
+        </asset-clip>
+        <asset-clip ref='r2' name='a' offset='120120/30000s' start='30030/30000s' duration='120120/30000s'/>
+      </spine>
+    </sequence>
+  </project></event></library>
+</fcpxml>";
+
+        [Fact]
+        public void X5_FcpXImportBuildsTracksEventsMarkersAndMedia()
+        {
+            string dir = NewDir(), input = Path.Combine(dir, "in.fcpxml");
+            MediaFile(dir, "a.mp4");
+            File.WriteAllText(input, string.Format(SmallFcpxml, dir));
+            var vegas = new Vegas();
+            FcpXImporter.SuppressDialogs = true;
+            string log = "";
+            ProjectInterchangeImporter.CreateFcpXmlImporter().Import(input, vegas, vegas.Project, s => log += s + "\n", () => { }, () => { });
+
+            Project p = vegas.Project;
+            var video = p.Tracks.Where(t => t.IsVideo()).ToList();
+            Assert.Equal(2, video.Count);
+            var main = video.Single(t => t.Events.Count == 2).Events;
+            Assert.Equal(new[] { 0L, 4004L }, main.Select(e => (long)Math.Round(e.Start.ToMilliseconds())).ToArray());
+            Assert.Equal(Timecode.FromMilliseconds(1001), main[1].ActiveTake.Offset);
+            Assert.Equal(Path.Combine(dir, "a.mp4"), Path.GetFullPath(main[0].ActiveTake.MediaPath));
+            TrackEvent connected = video.Single(t => t.Events.Count == 1).Events[0];
+            Assert.Equal(Timecode.FromMilliseconds(2002), connected.Start);
+            Assert.True(connected.ActiveTake.Media.IsOffline());
+            Assert.Equal("cue", p.Markers.Single().Label);
+            Assert.Equal(Timecode.FromMilliseconds(1001), p.Markers[0].Position);
+        }
+
+        [Fact]
+        public void X7_ScriptBridgeAnalyzesExportsAndImportsBack()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "bridge.fcpxml");
+            Vegas vegas = SmallProject(dir);
+            var bridge = new FcpXmlScriptBridge(vegas);
+            Assert.Equal(0, bridge.AnalyzeCompatibility(FcpXmlCompatibilityMode.Balanced).BlockingIssues);
+            Assert.True(bridge.ExportWithCompatibilityCheck(output, FcpXmlCompatibilityMode.Balanced));
+            string preset = bridge.AvailablePresets.First().Name;
+            Assert.True(bridge.ExportWithPreset(Path.Combine(dir, "preset.fcpxml"), preset));
+            Assert.Contains("<fcpxml", File.ReadAllText(Path.Combine(dir, "preset.fcpxml")));
+
+            var target = new Vegas();
+            FcpXImporter.SuppressDialogs = true;
+            var back = new FcpXmlScriptBridge(target);
+            Assert.True(back.ImportWithCompatibilityCheck(output, FcpXmlCompatibilityMode.Balanced), back.GetLastDiagnostics());
+            var events = target.Project.Tracks.Where(t => t.IsVideo()).SelectMany(t => t.Events).OrderBy(e => e.Start.Nanos).ToList();
+            Assert.Equal(3, events.Count);
+            Assert.Equal(new[] { "m1" }, target.Project.Markers.Select(m => m.Label).ToArray());
+            Assert.Contains("Import completed", back.GetLastDiagnostics());
+            Assert.False(string.IsNullOrEmpty(back.GetTroubleshootingGuide()));
+        }
+
+        [Fact]
+        public void RationalTimesAndFrameDurations()
+        {
+            Assert.Equal("1001/30000s", FcpXCommon.GetFrameDuration(29.97, VideoFieldOrder.ProgressiveScan));
+            Assert.Equal("100/2500s", FcpXCommon.GetFrameDuration(25, VideoFieldOrder.ProgressiveScan));
+            Assert.Equal(333666L, FcpXCommon.ParsePreciseDurationNanos("1001/30000s"));
+            Assert.Equal(50000000L, FcpXCommon.ParsePreciseDurationNanos("5s"));
+            Assert.Equal(-1L, FcpXCommon.ParsePreciseDurationNanos("1/0s"));
+            Assert.True(FcpXCommon.TryParseFcpxmlSeconds("3003/3000s", out double seconds));
+            Assert.Equal(1.001, seconds, 6);
+            Assert.Equal(10000000L, FcpXCommon.ParsePreciseDurationNanos(FcpXCommon.GetPreciseDuration(10000000L)));
+        }
+
+        [Fact]
+        public void SpineNormalizerNamesTransitionsFromTheirFilter()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<fcpxml><resources><effect id='r9' name='Wipe'/></resources><spine><transition name='Cross Dissolve'><filter-video ref='r9' name='Transition'/></transition><transition/></spine></fcpxml>");
+            var transitions = doc.SelectNodes("//transition").Cast<XmlElement>().ToList();
+            Assert.Equal("Wipe", SpineNormalizer.GetTransitionDisplayName(transitions[0]));
+            Assert.Equal("Cross Dissolve", SpineNormalizer.GetTransitionDisplayName(transitions[1]));
+            Assert.Equal("Cross Dissolve", SpineNormalizer.GetTransitionDisplayName(null));
+        }
+
+        [Fact]
+        public void MediaPathsResolveBesideTheProjectAndMissingOnesAreReported()
+        {
+            string dir = NewDir();
+            string moved = MediaFile(dir, "moved.mp4");
+            string log = "";
+            var resolver = new MediaPathResolver(Path.Combine(dir, "in.fcpxml"), new DiagnosticCollector(s => log += s + "\n"));
+            Assert.Equal(moved, resolver.ResolvePath("file:///elsewhere/moved.mp4", "r1"));
+            Assert.Equal(moved, resolver.ResolvePath("file:///elsewhere/moved.mp4", "r1"));
+            Assert.Null(resolver.ResolvePath("file:///elsewhere/missing.mp4", "r2"));
+            Assert.Equal(1, resolver.GetResolvedCount());
+            Assert.True(MediaPathResolver.NormalizeMediaReference("vegas://generated/x").IsGeneratedMedia);
+            Assert.Equal("/a b/c.mov", MediaPathResolver.NormalizeMediaReference("file:///a%20b/c.mov").NormalizedPath);
+        }
+
+        [Fact]
+        public void OfflineMediaIsABlockingFindingAndStopsTheExport()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "blocked.fcpxml");
+            Vegas vegas = SmallProject(dir);
+            File.Delete(Path.Combine(dir, "b.mov"));
+            var bridge = new FcpXmlScriptBridge(vegas);
+            CompatibilityReport report = bridge.AnalyzeCompatibility(FcpXmlCompatibilityMode.ResolveSafe);
+            Assert.Equal(1, report.BlockingIssues);
+            Assert.Contains(report.Issues, i => i.Type == CompatibilityIssueType.MediaOffline && i.BlocksExport);
+            Assert.False(bridge.ExportWithCompatibilityCheck(output, FcpXmlCompatibilityMode.ResolveSafe));
+            Assert.False(File.Exists(output));
+            Assert.Contains("blocking issue", bridge.GetLastDiagnostics());
+        }
+
+        [Fact]
+        public void MalformedFcpxmlIsRejectedWithADiagnostic()
+        {
+            string dir = NewDir(), broken = Path.Combine(dir, "bad.fcpxml"), foreign = Path.Combine(dir, "other.fcpxml");
+            File.WriteAllText(broken, "<fcpxml version='1.9'><resources><asset id='r1'></resources>");
+            File.WriteAllText(foreign, "<xmeml version='5'><sequence/></xmeml>");
+            var vegas = new Vegas();
+            var bridge = new FcpXmlScriptBridge(vegas);
+            Assert.Throws<XmlException>(() => bridge.ImportWithCompatibilityCheck(broken, FcpXmlCompatibilityMode.Balanced));
+            Assert.Contains("Diagnostic_Import_19901C6D32E0", bridge.GetLastDiagnostics());
+            Assert.False(bridge.ImportWithCompatibilityCheck(foreign, FcpXmlCompatibilityMode.Balanced));
+            Assert.Equal(1, bridge.LastImportCompatibilityReport.BlockingIssues);
+            Assert.Contains("Import aborted", bridge.GetLastDiagnostics());
+            Assert.Empty(vegas.Project.Tracks);
+        }
+
+        // ---- 012 FCP7 XML, prproj and archive commands (X1, X2, X4, X6, X8) ----
+
+        /// <summary>A PCM WAV file with the given channel count.</summary>
+        static string Wav(string dir, string name, int channels)
+        {
+            string path = Path.Combine(dir, name);
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write("RIFF".ToCharArray()); w.Write(36 + 8); w.Write("WAVE".ToCharArray());
+                w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)channels);
+                w.Write(48000); w.Write(48000 * 2 * channels); w.Write((short)(2 * channels)); w.Write((short)16);
+                w.Write("data".ToCharArray()); w.Write(8); w.Write(0L);
+            }
+            return path;
+        }
+
+        static System.Collections.Generic.IEnumerable<Control> Controls(Control c) => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(Controls));
+
+        /// <summary>Plays the user at the WinForms dialogs a command opens: a file dialog gets the file
+        /// (or, when it already names a file, that name in the media folder), other forms are closed.</summary>
+        static EventHandler AnswerDialogs(string file, string mediaDir)
+        {
+            EventHandler idle = (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    var all = Controls(f).ToList();
+                    ComboBox name = all.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    Button ok = all.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Open" || b.Text.Replace("&", "") == "Save");
+                    if (name != null && ok != null)
+                    {
+                        name.Text = string.IsNullOrEmpty(name.Text) ? file : Path.Combine(mediaDir, Path.GetFileName(name.Text));
+                        ok.PerformClick();
+                    }
+                    else f.Close();
+                }
+            };
+            Application.Idle += idle;
+            return idle;
+        }
+
+        static XmlDocument Xml(string path) { var d = new XmlDocument { XmlResolver = null }; d.Load(path); return d; }
+
+        [Fact]
+        public void X1_Fcp7ExportCommandWritesXmeml()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "cut.xml");
+            Vegas vegas = SmallProject(dir);
+            Command(new ProjectInterchangeExporter(), vegas, "Final Cut Pro 7 Export").Invoke(new CustomScriptArgs(output));
+
+            XmlDocument doc = Xml(output);
+            XmlElement seq = (XmlElement)doc.SelectSingleNode("/xmeml/project/children/sequence");
+            Assert.Equal("30", seq.SelectSingleNode("rate/timebase").InnerText);
+            Assert.Equal("TRUE", seq.SelectSingleNode("rate/ntsc").InnerText);
+            var videoTracks = seq.SelectNodes("media/video/track").Cast<XmlElement>().ToList();
+            Assert.Equal(2, videoTracks.Count);
+            var v1 = videoTracks.Single(t => t.SelectNodes("clipitem").Count == 2).SelectNodes("clipitem").Cast<XmlElement>().ToList();
+            Assert.Equal(new[] { "a.mp4", "b.mov" }, v1.Select(c => c["name"].InnerText).ToArray());
+            Assert.Equal("0", v1[0]["start"].InnerText);
+            Assert.NotNull(seq.SelectSingleNode("media/video/track/transitionitem"));
+            Assert.Equal(new[] { "m1", "r1" }, seq.SelectNodes("marker/name").Cast<XmlNode>().Select(n => n.InnerText).ToArray());
+            Assert.Contains("file://localhost/", doc.SelectSingleNode("//file/pathurl").InnerText);
+        }
+
+        [Fact]
+        public void X2_AfterEffectsExportReadsTheAudioLayoutFromTheFile()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "cut.prproj");
+            var vegas = new Vegas();
+            var track = new AudioTrack(0, "A1");
+            vegas.Project.Tracks.Add(track);
+            foreach (var (file, at) in new[] { (Wav(dir, "mono.wav", 1), 0), (Wav(dir, "stereo.wav", 2), 2) })
+            {
+                var ev = new AudioEvent(Timecode.FromSeconds(at), Timecode.FromSeconds(1));
+                track.Events.Add(ev);
+                ev.AddTake(new Media(file).GetAudioStreamByIndex(0));
+            }
+            Command(new ProjectInterchangeExporter(), vegas, "After Effects Export").Invoke(new CustomScriptArgs(output));
+
+            XmlDocument doc = Xml(output);
+            Assert.Equal("PremiereData", doc.DocumentElement.Name);
+            Assert.Equal(new[] { "0", "1" }, doc.SelectNodes("/PremiereData/AudioStream/ChannelType").Cast<XmlNode>().Select(n => n.InnerText).ToArray());
+            Assert.True(VegasCommon.IsMovFile(MovHeader(dir)));
+            Assert.False(VegasCommon.IsMovFile(Path.Combine(dir, "mono.wav")));
+        }
+
+        /// <summary>The first box of a QuickTime movie: an 'ftyp' box with the "qt  " brand.</summary>
+        static string MovHeader(string dir)
+        {
+            string path = Path.Combine(dir, "q.mov");
+            File.WriteAllBytes(path, new byte[] { 0, 0, 0, 20, (byte)'f', (byte)'t', (byte)'y', (byte)'p', (byte)'q', (byte)'t', 32, 32, 0, 0, 2, 0, (byte)'q', (byte)'t', 32, 32 });
+            return path;
+        }
+
+        [Fact]
+        public void X4_Fcp7ImportCommandBuildsANewProjectAndWritesItsLog()
+        {
+            string dir = NewDir(), xml = Path.Combine(dir, "cut.xml");
+            Vegas source = SmallProject(dir);
+            Command(new ProjectInterchangeExporter(), source, "Final Cut Pro 7 Export").Invoke(new CustomScriptArgs(xml));
+
+            var vegas = new Vegas();
+            Project before = vegas.Project;
+            EventHandler answer = AnswerDialogs(xml, dir);
+            try { Command(new ProjectInterchangeImporter(), vegas, "Final Cut Pro 7 Import").Invoke(); }
+            finally { Application.Idle -= answer; }
+
+            Project p = vegas.Project;
+            Assert.NotSame(before, p);
+            Assert.Equal(29.97, p.Video.FrameRate, 2);
+            var video = p.Tracks.Where(t => t.IsVideo()).ToList();
+            Assert.Equal(new[] { 1, 2 }, video.Select(t => t.Events.Count).OrderBy(n => n).ToArray());
+            TrackEvent second = video.Single(t => t.Events.Count == 2).Events[1];
+            Assert.Equal(Path.Combine(dir, "b.mov"), second.ActiveTake.MediaPath);
+            Assert.Equal(90, second.Start.FrameCount);
+            Assert.Equal(new[] { "m1" }, p.Markers.Select(m => m.Label).ToArray());
+            Assert.Equal(new[] { "r1" }, p.Regions.Select(m => m.Label).ToArray());
+            Assert.NotEmpty(Directory.GetFiles(dir, "cut.xml*.log"));
+        }
+
+        [Fact]
+        public void X6_AfterEffectsImportReadsTheExportBack()
+        {
+            string dir = NewDir(), prproj = Path.Combine(dir, "cut.prproj");
+            Vegas source = SmallProject(dir);
+            Command(new ProjectInterchangeExporter(), source, "After Effects Export").Invoke(new CustomScriptArgs(prproj));
+            string gz = Path.Combine(dir, "packed.prproj");
+            using (var input = File.OpenRead(prproj))
+            using (var outFile = File.Create(gz))
+            using (var zip = new System.IO.Compression.GZipStream(outFile, System.IO.Compression.CompressionMode.Compress)) input.CopyTo(zip);
+
+            foreach (string file in new[] { prproj, gz })
+            {
+                var vegas = new Vegas();
+                new AEImporter().Import(file, vegas, vegas.Project, s => { }, () => { }, () => { });
+                var events = vegas.Project.Tracks.Where(t => t.IsVideo()).SelectMany(t => t.Events).OrderBy(e => e.Start.Nanos).ToList();
+                Assert.Equal(new long[] { 0, 60, 90 }, events.Select(e => e.Start.FrameCount).ToArray());
+                Assert.Equal(new[] { "a.mp4", "b.mov", "b.mov" }, events.Select(e => Path.GetFileName(e.ActiveTake.MediaPath)).ToArray());
+                Assert.Contains(vegas.Project.Tracks, t => t.IsAudio() && t.Events.Count == 1);
+            }
+        }
+
+        [Fact]
+        public void X8_ArchiveCommandsByDefaultAndLegacyCommandsWhenTheSettingIsOn()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "archive", "cut.xml");
+            Vegas vegas = SmallProject(dir);
+            vegas.ApplicationDataFolder = dir;
+            var commands = new ProjectInterchangeExporter();
+            var archive = (ArchiveCommand)Command(commands, vegas, "Final Cut Pro 7 Export");
+            archive.IncludeMedia = true;
+            archive.Invoke(new CustomScriptArgs(output));
+
+            Assert.True(File.Exists(Path.Combine(dir, "archive", "a.mp4")));
+            Assert.Contains("file://localhost/" + Path.Combine(dir, "archive", "b.mov"), File.ReadAllText(output));
+            Assert.Contains("2 of 2 media files copied", File.ReadAllText(output + ".log"));
+            Assert.Equal(Path.Combine(dir, "a.mp4"), vegas.Project.MediaPool.First().FilePath);
+
+            var settings = new XmlSettings(Path.Combine(dir, "ProjectInterchange.settings"));
+            settings.Load();
+            settings.SetBool("UseVegas12Commands", true);
+            settings.Save();
+            var legacy = new ProjectInterchangeExporter();
+            legacy.InitializeModule(vegas);
+            var list = legacy.GetCustomCommands().Cast<CustomCommand>().ToList();
+            Assert.DoesNotContain(list, c => c is ArchiveCommand);
+            Assert.All(list, c => Assert.False(c.CanAddToMenu));
+            Assert.Equal(CommandCategory.Media, list[0].Category);
+        }
+
+        [Fact]
+        public void Fcp7RatesAndNtscAndMalformedInput()
+        {
+            Assert.True(VegasCommon.IsNTSC(29.97));
+            Assert.False(VegasCommon.IsNTSC(25));
+            string dir = NewDir(), pal = Path.Combine(dir, "pal.xml"), bad = Path.Combine(dir, "bad.xml");
+            File.WriteAllText(pal, "<xmeml version='5'><sequence><name>s</name><duration>50</duration><rate><ntsc>FALSE</ntsc><timebase>25</timebase></rate>"
+                + "<media><video><format><samplecharacteristics><width>720</width><height>576</height><pixelaspectratio>PAL-601</pixelaspectratio><fielddominance>upper</fielddominance>"
+                + "<rate><ntsc>FALSE</ntsc><timebase>25</timebase></rate></samplecharacteristics></format></video></media>"
+                + "<marker><name>k</name><in>25</in><out>-1</out></marker></sequence></xmeml>");
+            var vegas = new Vegas();
+            new Fcp7Importer().Import(pal, vegas, vegas.Project, s => { }, () => { }, () => { });
+            Assert.Equal(25, vegas.Project.Video.FrameRate);
+            Assert.Equal(720, vegas.Project.Video.Width);
+            Assert.Equal(Timecode.FromSeconds(1), vegas.Project.Markers.Single().Position);
+
+            File.WriteAllText(bad, "<xmeml><sequence><rate>");
+            Assert.Throws<XmlException>(() => new Fcp7Importer().Import(bad, vegas, vegas.Project, s => { }, () => { }, () => { }));
+            File.WriteAllBytes(bad, new byte[] { 1, 2, 3, 4 });
+            Assert.ThrowsAny<Exception>(() => new AEImporter().Import(bad, vegas, vegas.Project, s => { }, () => { }, () => { }));
+        }
+    }
+}
