@@ -113,9 +113,13 @@ namespace Tests
             MediaFile(dir, "a.mp4");
             File.WriteAllText(input, string.Format(SmallFcpxml, dir));
             var vegas = new Vegas();
-            FcpXImporter.SuppressDialogs = true;
             string log = "";
-            ProjectInterchangeImporter.CreateFcpXmlImporter().Import(input, vegas, vegas.Project, s => log += s + "\n", () => { }, () => { });
+            int dialogs = 0;
+            EventHandler cancel = (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired).ToList()) { dialogs++; f.Close(); } };
+            Application.Idle += cancel;   // the media-root folder dialog for the missing file: the user cancels it
+            try { ProjectInterchangeImporter.CreateFcpXmlImporter().Import(input, vegas, vegas.Project, s => log += s + "\n", () => { }, () => { }); }
+            finally { Application.Idle -= cancel; }
+            Assert.True(dialogs > 0);
 
             Project p = vegas.Project;
             var video = p.Tracks.Where(t => t.IsVideo()).ToList();
@@ -248,7 +252,7 @@ namespace Tests
         {
             EventHandler idle = (s, e) =>
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired).ToList())
                 {
                     var all = Controls(f).ToList();
                     ComboBox name = all.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
