@@ -9,7 +9,6 @@ using System.Linq;
 namespace CalsaVel.Vegas
 {
     public enum CurveType { None, Linear, Fast, Slow, Sharp, Smooth }
-    public enum VideoFieldOrder { ProgressiveScan, UpperFieldFirst, LowerFieldFirst }
     public enum ChannelRemapping { Standard, All, Left, Right, StereoToStereo, StereoToMonoLeft, StereoToMonoRight, MonoToLeftPlusToRight, MonoToRightPlusToLeft }
     /// <summary>The layout names some callers compare with AudioEvent.Channels: the remapping that leaves stereo as it is, and the right channel only.</summary>
     public static class ChannelLayout
@@ -17,13 +16,11 @@ namespace CalsaVel.Vegas
         public const ChannelRemapping Stereo = ChannelRemapping.Standard;
         public const ChannelRemapping RightOnly = ChannelRemapping.Right;
     }
-    public enum AudioBusMode { Stereo, Surround, FivePointOneSurround }
     public enum VideoAlphaType { Undefined, None, Straight, Premultiplied, PremultipliedDirty }
     [Flags] public enum ArchiveProjectFlags { None = 0, MediaManagement_CopySourceFiles = 1 }
     public enum VideoResampleMode { Smart, Force, Disable }
     public enum PanType { Add, EqualPower, Balance }
     public enum VideoDeinterlaceMethod { None, BlendFields, InterpolateFields }
-    public enum VideoOutputRotation { None, QuarterClockwise, Half, QuarterCounterclockwise }
     public enum VideoRenderQuality { Draft, Preview, Good, Best }
     public enum MotionBlurType { Gaussian, Box, Pyramid, Triangle }
     public enum AudioResampleQuality { Draft, Preview, Good, Best }
@@ -42,18 +39,13 @@ namespace CalsaVel.Vegas
 
     public partial class ProjectVideoProperties
     {
-        public VideoFieldOrder FieldOrder { get; set; } = VideoFieldOrder.ProgressiveScan;
         public VideoDeinterlaceMethod DeinterlaceMethod { get; set; }
-        public VideoOutputRotation OutputRotation { get; set; }
         public VideoRenderQuality RenderQuality { get; set; } = VideoRenderQuality.Good;
         public MotionBlurType MotionBlurType { get; set; }
     }
 
     public partial class ProjectAudioProperties
     {
-        public uint SampleRate { get; set; } = 48000;
-        public uint BitDepth { get; set; } = 16;
-        public AudioBusMode MasterBusMode { get; set; } = AudioBusMode.Stereo;
         public AudioResampleQuality ResampleQuality { get; set; } = AudioResampleQuality.Good;
     }
 
@@ -86,14 +78,10 @@ namespace CalsaVel.Vegas
 
     public partial class Project
     {
-        public ProjectAudioProperties Audio { get; } = new ProjectAudioProperties();
         public ProjectSummary Summary { get; } = new ProjectSummary();
         public ProjectRuler Ruler { get; } = new ProjectRuler();
         public string UntitledName { get; private set; }
-        public bool IsUntitled => string.IsNullOrEmpty(FilePath);
         public void SetUntitledProjectName(string name) => UntitledName = name;
-        /// <summary>The end of the last event.</summary>
-        public Timecode Length => new Timecode(Tracks.SelectMany(t => t.Events).Select(e => e.End.Nanos).DefaultIfEmpty(0).Max());
         public VideoTrack AddVideoTrack() { var t = new VideoTrack(Tracks.Count, null); Tracks.Add(t); return t; }
         public AudioTrack AddAudioTrack() { var t = new AudioTrack(Tracks.Count, null); Tracks.Add(t); return t; }
         /// <summary>The host keeps hidden tracks hidden while this is alive; the stand-in has nothing to keep.</summary>
