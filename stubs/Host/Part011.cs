@@ -192,11 +192,11 @@ namespace CalsaVel.Vegas
         public int UIUpdates { get; private set; }
         public void UpdateUI() => UIUpdates++;
         public Timecode Cursor { get => Transport.CursorPosition; set => Transport.CursorPosition = value; }
-        public string GetApplicationDataPath(Environment.SpecialFolder folder) => Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create), ShortAppName)).FullName;
+        public string GetApplicationDataPath(Environment.SpecialFolder folder) => ApplicationDataFolder ?? Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create), ShortAppName)).FullName;
         public Media AddMedia(string path) => Project.MediaPool.AddMedia(path);
         public bool OpenProject(string path) { ProjectFile.Load(this, path); return true; }
         public bool NewProject(bool promptSave, bool showDialog) { Project = new Project(); return true; }
-        public bool ImportFile(string path, bool asNested, bool showDialog) => AddMedia(path) != null;
+        public bool ImportFile(string path, bool autoOpenMedia, bool openAsNew) => AddMedia(path) != null;
 
         /// <summary>What scripts and other parts hand over through COM.GetData.</summary>
         public static DataExchange Data { get; } = new DataExchange();
@@ -256,7 +256,7 @@ namespace CalsaVel.Vegas
         public bool SaveProject(string path)
         {
             FilePath = path;
-            ProjectFile.Write(Vegas.Instance).Save(path);
+            ProjectFile.Write(Vegas.Temporary(this)).Save(path);
             return true;
         }
     }
@@ -343,7 +343,7 @@ namespace CalsaVel.Vegas
         public bool IsGenerator => Media?.IsGenerated() == true;
     }
 
-    public enum EnvelopeType { Velocity, Composite, FadeToColor, Volume, Pan }
+    public enum EnvelopeType { Velocity, Composite, FadeToColor, Volume, Pan, Mute, CompositeLevel, FadeToColorType, Fader, MotionBlurType, TrackCompositeLevel, TrackMute, TrackPan, TrackVolume }
 
     public partial class EnvelopePoint
     {
@@ -476,7 +476,9 @@ namespace CalsaVel.Vegas
             this is OFXCustomParameter ? OFXParameterType.Custom : this is OFXDoubleParameter ? OFXParameterType.Double :
             this is OFXDouble2DParameter ? OFXParameterType.Double2D : this is OFXIntegerParameter ? OFXParameterType.Integer :
             this is OFXInteger2DParameter ? OFXParameterType.Integer2D : this is OFXPushButtonParameter ? OFXParameterType.PushButton :
-            this is OFXStringParameter ? OFXParameterType.String : this is OFXGroupParameter ? OFXParameterType.Group : OFXParameterType.Invalid;
+            this is OFXStringParameter ? OFXParameterType.String : this is OFXGroupParameter ? OFXParameterType.Group :
+            this is OFXDouble3DParameter ? OFXParameterType.Double3D : this is OFXInteger3DParameter ? OFXParameterType.Integer3D :
+            this is OFXRGBParameter ? OFXParameterType.RGB : this is OFXRGBAParameter ? OFXParameterType.RGBA : OFXParameterType.Invalid;
         /// <summary>The host tells the plug-in a value changed; the plug-in reacts through Changed.</summary>
         public void ParameterChanged(bool fromUI = false) { ChangeCount++; Changed?.Invoke(this); }
         public int ChangeCount { get; private set; }

@@ -8,8 +8,6 @@ using System.Xml.Linq;
 
 namespace CalsaVel.Vegas
 {
-    public enum VideoRenderQuality { Preview, BestQuality }
-
     public abstract partial class OFXParameter
     {
         /// <summary>A fresh copy at its default value, as the host makes one for each new instance of a plug-in.</summary>
