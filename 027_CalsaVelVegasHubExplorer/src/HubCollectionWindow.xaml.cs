@@ -272,7 +272,7 @@ namespace CalsaVel.Vegas.HubExplorer
             {
                 // Checks only the newly typed characters, not the whole text; a valid character
                 // closes any open warning at once.
-                if (VegasUtilities.UtilityMethods.IsValidFileName(e.Text))
+                if (global::VegasUtilities.UtilityMethods.IsValidFileName(e.Text))
                 {
                     CloseFilenamePopup(null, null);
                 }
@@ -322,7 +322,7 @@ namespace CalsaVel.Vegas.HubExplorer
             {
                 // Checks the whole text, catching text that did not pass through the preview
                 // handler, such as pasted text or text set through InputText.
-                if (VegasUtilities.UtilityMethods.IsValidFileName(traget.Text))
+                if (global::VegasUtilities.UtilityMethods.IsValidFileName(traget.Text))
                 {
                     CloseFilenamePopup(null, null);
                 }
@@ -330,7 +330,7 @@ namespace CalsaVel.Vegas.HubExplorer
                 {
                     // some invalid characters were inserted
                     // remove all invalid characters and try again
-                    traget.Text = VegasUtilities.UtilityMethods.FixInvalidFileName(traget.Text);
+                    traget.Text = global::VegasUtilities.UtilityMethods.FixInvalidFileName(traget.Text);
 
                     // Setting Text above raises TextChanged again for the fixed text, and if that
                     // text is valid, the nested call closes the popup; opening the popup only

@@ -28,15 +28,26 @@ namespace CalsaVel.RaldaVo.Archive
         uint HelpID { get; }
     }
 
+    public delegate void CancelledHandler();
+
+    /// <summary>Where archive steps report progress (027's ArchiveProgressDelegate shows the shape).</summary>
     public interface IProgressDisplay
     {
-        void SetProgress(string text, int percent);
+        void Dispatch(Action action);
+        event CancelledHandler Cancelled;
+        void SetProgress(int overallPercent, int currentPercent, string currentLabel);
+        void Finish();
+        void Abort();
     }
 
     /// <summary>Writes progress lines to the console.</summary>
     public class ConsoleProgressDisplay : IProgressDisplay
     {
-        public void SetProgress(string text, int percent) => Console.Error.WriteLine($"[{percent,3}%] {text}");
+        public void Dispatch(Action action) => action();
+        public event CancelledHandler Cancelled { add { } remove { } }
+        public void SetProgress(int overallPercent, int currentPercent, string currentLabel) => Console.Error.WriteLine($"[{overallPercent,3}%] {currentLabel}");
+        public void Finish() => Console.Error.WriteLine("[100%] Done");
+        public void Abort() => Console.Error.WriteLine("Aborted");
     }
 
     /// <summary>The archive types the modules register, by key.</summary>

@@ -106,21 +106,22 @@ namespace CalsaVel.RaldaVo.Archive
             {
                 foreach (Stage stage in stages)
                 {
-                    progress?.SetProgress(stage.Title, percent);
+                    progress?.SetProgress(percent, 0, stage.Title);
                     Queue(stage.Step);
                     while (queued.Count > 0)
                     {
                         Step step = queued.Dequeue();
-                        if (step.Text != null) progress?.SetProgress(step.Text, percent);
+                        if (step.Text != null) progress?.SetProgress(percent, 0, step.Text);
                         step.Run();
                     }
                     percent = Math.Min(100, percent + stage.ApproximatePercent);
                 }
-                progress?.SetProgress("Done", 100);
+                progress?.Finish();
             }
             catch (Exception e)
             {
                 Failed = true;
+                progress?.Abort();
                 Logger?.AddLogEntry("Error: " + e.Message);
             }
             finally

@@ -24,7 +24,7 @@ namespace Belrinor.Hub.Sdk.SdkInterface
         public Task<Limitation> GetLimitations() => Task.FromResult(IsLoggedIn() ? new Limitation() : null);
     }
 
-    public class MxAssetManager
+    public partial class MxAssetManager
     {
         /// <summary>Raised for every participant when the hub's assets may have changed (e.g. after a sign-in).</summary>
         public static event EventHandler ChangeNotification;
