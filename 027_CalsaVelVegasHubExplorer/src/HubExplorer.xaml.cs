@@ -80,6 +80,8 @@ namespace CalsaVel.Vegas.HubExplorer
             SetupFolders();
             manager = new MxAssetManager("HubExplorer", ConfigSettings.Instance.LocalDbFolder, true);
             enableHubProjectCollection = myVegas.GetPreference(TPreferenceBOOLType.AutoSaveHub);
+            ContentListView.SelectionChanged += (s, e) => selectedAsset = ContentListView.SelectedItem as UserContent;
+            Loaded += async (s, e) => await RefreshVEGASHub(false);
         }
 
         public static string LRZ(string id)
