@@ -99,7 +99,8 @@ namespace VegasScripts
 
             bool resolveSafe = report.Mode == VegasScripts.FcpX.FcpXmlCompatibilityMode.ResolveSafe;
             bool blocked = report.BlockingIssues > 0;
-            var dialog = new FcpXmlStatusDialog(
+            // The WPF dialog is made in its own method, so the check above runs where WPF cannot load.
+            Func<bool> showDialog = () => new FcpXmlStatusDialog(
                 FcpXmlLocalizedText.Export(resolveSafe ? "PreflightResolveTitle" : "PreflightExportTitle"),
                 FcpXmlLocalizedText.Export(resolveSafe
                     ? (blocked ? "PreflightResolveBlockedHeading" : "PreflightResolveWarningHeading")
@@ -110,10 +111,11 @@ namespace VegasScripts
                 FcpXmlLocalizedText.Export("UiIssues"),
                 BuildExportPreflightItems(report),
                 blocked ? FcpXmlStatusSeverity.Error : FcpXmlStatusSeverity.Warning,
-                showCancel: !blocked,
-                okText: FcpXmlLocalizedText.Export("UiContinue"),
-                closeText: FcpXmlLocalizedText.Export(blocked ? "UiClose" : "UiCancel"));
-            return blocked ? false : dialog.ShowDialog() == true;
+                allowContinue: !blocked,
+                continueText: FcpXmlLocalizedText.Export("UiContinue"),
+                cancelText: FcpXmlLocalizedText.Export(blocked ? "UiClose" : "UiCancel"),
+                showLog: null).ShowDialog() == true;
+            return blocked ? false : showDialog();
         }
 
         public static bool ConfirmImportPreflight(VegasScripts.FcpX.ImportCompatibilityReport report)
@@ -131,9 +133,10 @@ namespace VegasScripts
                 FcpXmlLocalizedText.Import("UiIssues"),
                 BuildImportPreflightItems(report),
                 ready ? FcpXmlStatusSeverity.Success : (blocked ? FcpXmlStatusSeverity.Error : FcpXmlStatusSeverity.Warning),
-                showCancel: !blocked,
-                okText: FcpXmlLocalizedText.Import("UiContinue"),
-                closeText: FcpXmlLocalizedText.Import(blocked ? "UiClose" : "UiCancel"));
+                allowContinue: !blocked,
+                continueText: FcpXmlLocalizedText.Import("UiContinue"),
+                cancelText: FcpXmlLocalizedText.Import(blocked ? "UiClose" : "UiCancel"),
+                showLog: null);
             return blocked ? false : dialog.ShowDialog() == true;
         }
 

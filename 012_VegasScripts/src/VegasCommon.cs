@@ -290,6 +290,8 @@ namespace VegasScripts
 		{
 			// XML is encoded
 			pathInImportedFile = Uri.UnescapeDataString(pathInImportedFile);
+			// A file URL (as the exporters write) names a local path; Mono's File.Exists does not take URLs.
+			if (pathInImportedFile.StartsWith("file://", StringComparison.OrdinalIgnoreCase)) pathInImportedFile = new Uri(pathInImportedFile).LocalPath;
 			if (File.Exists(pathInImportedFile))
 			{
 				return Path.GetFullPath(pathInImportedFile);
