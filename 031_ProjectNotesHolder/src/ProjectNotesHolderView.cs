@@ -259,11 +259,7 @@ namespace ProjectNotesHolder
             {
                 if (preFormat != currentFormat)
                 {
-                    foreach (ProjectNoteItem currentItem in receivedProjectNotesList.NoteList)
-                    {
-                        Timecode currentTC = Timecode.FromMilliseconds(Timecode.FromPositionString(currentItem.TimecodeMarker, preFormat).ToMilliseconds());
-                        currentItem.TimecodeMarker = currentTC.ToPositionString(currentFormat);
-                    }
+                    receivedProjectNotesList.RewriteTimecodes(preFormat, currentFormat);
                     preFormat = currentFormat;
                     if (receivedProjectNotesList.NoteList.Count > 0)
                     {
@@ -371,7 +367,7 @@ namespace ProjectNotesHolder
                     m_userControl.HideResolvedNotes = receivedProjectNotesList.HideResolvedNotes;
                     foreach (ProjectNoteItem currentItem in receivedProjectNotesList.NoteList)
                     {
-                        if (receivedProjectNotesList.HideResolvedNotes == false || currentItem.Status == ProjectNoteStatus.notresolved)
+                        if (receivedProjectNotesList.IsShown(currentItem))
                         {
                             m_userControl.InsertNote(currentItem.ID, currentItem.Timestamp, currentItem.TimecodeMarker, currentItem.Note, false, currentItem.Status == ProjectNoteStatus.resolved, currentItem.OverrideColorId, currentItem.OverrideLabel);
                         }
