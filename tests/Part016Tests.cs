@@ -1,11 +1,13 @@
+using System.Collections.Generic;
 using System.Linq;
 using CalsaVel.Vegas;
 using CalsaVel.Vegas.ProjectNotes;
+using CalsaVel.Vegas.Update;
 using Xunit;
 
 namespace Tests
 {
-    /// <summary>P3 project notes (031): the notes list the pane keeps in the project's custom data.</summary>
+    /// <summary>P2 hardware pane (025): adapters read from the host; P3 project notes (031): the notes list the pane keeps in the project's custom data.</summary>
     public class Part016Tests
     {
         static ProjectNotesList ThreeNotes()
@@ -65,6 +67,23 @@ namespace Tests
             Assert.Equal(new[] { "1.000", "2.500", "60.000" }, list.NoteList.Select(n => n.TimecodeMarker));
             list.RewriteTimecodes(RulerFormat.Seconds, RulerFormat.Time);
             Assert.Equal(new[] { "00:00:01.000", "00:00:02.500", "00:01:00.000" }, list.NoteList.Select(n => n.TimecodeMarker));
+        }
+
+        [Fact]
+        public void P2_OneAdapterInfoPerAdapterTheHostReports()
+        {
+            var vegas = new Vegas();
+            Vegas.COM.Adapters = new List<DisplayAdapter>
+            {
+                new DisplayAdapter { Name = "first", Id = 0x100000001UL, VendorId = 0x10DE },
+                new DisplayAdapter { Name = "second", Id = 7, VendorId = 0x8086 },
+            };
+            try
+            {
+                List<AdapterInfo> read = HardwareInfo.ReadAdapters(vegas);
+                Assert.Equal(new[] { "first/4294967297/4318", "second/7/32902" }, read.Select(a => $"{a.uiName}/{a.id}/{a.vendorID}"));
+            }
+            finally { Vegas.COM.Adapters = null; }
         }
     }
 }

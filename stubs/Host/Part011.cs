@@ -149,7 +149,7 @@ namespace CalsaVel.Vegas
     public enum SettingsPathID { PrefsSettingsPath }
 
     /// <summary>Values one part of the host hands to a script by name; each is read once.</summary>
-    public interface IDataExchange
+    public partial interface IDataExchange
     {
         void GetAndRemoveInt64(string name, out long value);
     }

@@ -35,62 +35,13 @@ namespace CalsaVel.Vegas.Update
         {
         }
 
-        /// <summary>
-        /// Holds one adapter as read from the host: a display name, a 64-bit id and a 32-bit vendor
-        /// id, which UIControl.Update formats for display.
-        /// </summary>
-        public struct AdapterInfo
-        {
-            public string uiName;
-            public ulong id;
-            public uint vendorID;
-        }
-
         // Function to populate uiName plus Id and VendorId info
         private void UpdateHardwareInfo()
         {
             // Clearing first means a repeat call replaces the rows rather than appending to them.
             m_Layout.Children.Clear();
 
-            var adapterInfoList = new List<AdapterInfo>();
-
-            try
-            {
-                IDataExchange dataExchange;
-                Vegas.COM.GetAdapterInfo(out dataExchange);
-
-                int adapterCount;
-                // AdapterCount bounds the loop, so a count of zero or less adds no adapters and
-                // leaves the list empty.
-                dataExchange.GetAndRemoveInt("AdapterCount", out adapterCount);
-
-                for (int i = 0; i < adapterCount; ++i)
-                {
-                    // Keys are built from the zero-based index, so the first adapter is read from
-                    // Adapter:0:uiName, Adapter:0:id and Adapter:0:vendorID.
-                    AdapterInfo adapterInfo;
-
-                    // UiName
-                    dataExchange.GetAndRemoveString(String.Format("Adapter:{0}:uiName", i),
-                        out adapterInfo.uiName);
-
-                    // Id
-                    dataExchange.GetAndRemoveUInt64(String.Format("Adapter:{0}:id", i),
-                        out adapterInfo.id);
-
-                    // VendorId
-                    dataExchange.GetAndRemoveUInt(String.Format("Adapter:{0}:vendorID", i),
-                        out adapterInfo.vendorID);
-
-                    adapterInfoList.Add(adapterInfo);
-                }
-            }
-            catch (Exception e)
-            {
-                // A failure partway through stops reading but keeps what was already collected: if
-                // reading the third adapter throws, the first two are still shown below.
-                myVegas.LogEvent("HardwareDetectionUpdate.UpdateHardwareInfo() failed: " + e.ToString());
-            }
+            var adapterInfoList = HardwareInfo.ReadAdapters(myVegas);
 
             // Rows are numbered from one, so adapterInfoList[0] appears as 1.
             for (int i = 0; i < adapterInfoList.Count; ++i)

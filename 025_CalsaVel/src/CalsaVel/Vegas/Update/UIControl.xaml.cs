@@ -27,7 +27,7 @@ namespace CalsaVel.Vegas.Update
         }
 
 		// Update the text to be displayed
-		public void Update(int nIndex, HardwareDetectionUpdate.AdapterInfo item)
+		public void Update(int nIndex, AdapterInfo item)
 		{
 			m_Number.Text = String.Format("{0}", nIndex);
             // Name, id and vendor id go on separate lines. X8 pads to at least eight uppercase hex
