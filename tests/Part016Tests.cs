@@ -7,7 +7,12 @@ using Xunit;
 
 namespace Tests
 {
+    /// <summary>A new host replaces the running one (Vegas.Instance): these tests run alone.</summary>
+    [CollectionDefinition("Part016", DisableParallelization = true)]
+    public class Part016Collection { }
+
     /// <summary>P2 hardware pane (025): adapters read from the host; P3 project notes (031): the notes list the pane keeps in the project's custom data.</summary>
+    [Collection("Part016")]
     public class Part016Tests
     {
         static ProjectNotesList ThreeNotes()
@@ -22,14 +27,14 @@ namespace Tests
         [Fact]
         public void P3_NotesListSurvivesTheProjectsCustomData()
         {
-            var vegas = new Vegas();
+            var project = new Project();
             ProjectNotesList list = ThreeNotes();
             list.NoteList[1].Status = ProjectNoteStatus.resolved;
             list.HideResolvedNotes = true;
-            vegas.Project.CustomData.SetObject(ProjectNotesList.ProjectNotesListGUID, list);
+            project.CustomData.SetObject(ProjectNotesList.ProjectNotesListGUID, list);
             list.DeleteNote(1);
 
-            var read = (ProjectNotesList)vegas.Project.CustomData.GetObject(ProjectNotesList.ProjectNotesListGUID);
+            var read = (ProjectNotesList)project.CustomData.GetObject(ProjectNotesList.ProjectNotesListGUID);
             Assert.Equal(new[] { 1, 2, 5 }, read.NoteList.Select(n => n.ID));
             Assert.True(read.HideResolvedNotes);
             Assert.Equal(ProjectNoteStatus.resolved, read.NoteList[1].Status);
