@@ -16,7 +16,7 @@ namespace CalsaVel.Vegas
     public enum HDRMode { SDR, HLG_709, HLG_2020, PQ_2020 }
     public enum HardwareAccelerationType { Unsupported = -1, Software = 0, Auto = 1, Hardware = 2 }
     [Flags] public enum AudioChannelFlags { None = 0, FrontLeft = 1, FrontRight = 2, FrontCenter = 4, LowFrequency = 8, BackLeft = 16, BackRight = 32, SideLeft = 64, SideRight = 128 }
-    public enum AudioBusMode { Stereo, Surround, FivePointOneSurround }
+    public enum AudioBusMode { Stereo, Surround, FivePointOneSurround, Surround51 }
     public enum VideoPixelFormat { Normal, Float32Video, Float32Full }
     public enum VideoOutputRotation { None, QuarterClockwise, Half, QuarterCounterclockwise }
     public enum RenderStatus { Complete, Canceled, Failed, Unknown }

@@ -124,3 +124,114 @@ namespace CalsaVel.Vegas
         }
     }
 }
+
+namespace CalsaVel.Vegas
+{
+    /// <summary>The host's Win32 helpers; here they answer for WinForms windows of this process (no other window has a handle here).</summary>
+    public static partial class MS
+    {
+        public struct RECT { public int Left, Top, Right, Bottom; }
+        public struct POINT { public int x, y; }
+        public static bool GetClientRect(IntPtr handle, out RECT rect)
+        {
+            System.Windows.Forms.Control c = System.Windows.Forms.Control.FromHandle(handle);
+            rect = c == null ? new RECT() : new RECT { Right = c.ClientSize.Width, Bottom = c.ClientSize.Height };
+            return c != null;
+        }
+        public static bool ClientToScreen(IntPtr handle, out POINT point)
+        {
+            System.Windows.Forms.Control c = System.Windows.Forms.Control.FromHandle(handle);
+            System.Drawing.Point p = c == null ? System.Drawing.Point.Empty : c.PointToScreen(System.Drawing.Point.Empty);
+            point = new POINT { x = p.X, y = p.Y };
+            return c != null;
+        }
+    }
+
+    public partial class Vegas
+    {
+        public event EventHandler AppWindowChanged;
+        public MainWindowInfo TimelineWindow { get; } = new MainWindowInfo();
+
+        /// <summary>The host's save dialog; the stand-in has no user: it saves to the path it is given, and with none it is cancelled.</summary>
+        public bool SaveProjectDialog(string path) => path != null && Project.SaveProject(path);
+
+        /// <summary>Draws a thumbnail of the file into the caller's 32-bit pixel buffer; the stand-in draws image files
+        /// System.Drawing reads (frame time 0) and has no decoder for other media (-1).</summary>
+        public void GetBestThumbForFile(string path, IntPtr pixels, int width, int height, out long frameTime)
+        {
+            frameTime = -1;
+            try
+            {
+                using (var image = System.Drawing.Image.FromFile(path))
+                using (var target = new System.Drawing.Bitmap(width, height, width * 4, System.Drawing.Imaging.PixelFormat.Format32bppRgb, pixels))
+                using (var g = System.Drawing.Graphics.FromImage(target))
+                    g.DrawImage(image, 0, 0, width, height);
+                frameTime = 0;
+            }
+            catch (Exception) { }
+        }
+    }
+
+    /// <summary>An event's fade in or out, with the transition played over it (same shape as 012's; one copy stays when both are merged).</summary>
+    public partial class Fade
+    {
+        public Timecode Length { get; set; } = new Timecode();
+        public Effect Transition { get; set; }
+    }
+
+    public abstract partial class TrackEvent
+    {
+        public Fade FadeIn { get; } = new Fade();
+        public Fade FadeOut { get; } = new Fade();
+    }
+
+    public partial class AudioTrack
+    {
+        public float Volume { get; set; } = 1f;
+    }
+
+    public partial class Take
+    {
+        /// <summary>The first source channel and the channel count the take plays (none set: all channels).</summary>
+        public int[] AudioChannels { get; private set; }
+        public void SetAudioChannels(int first, int count) => AudioChannels = new[] { first, count };
+    }
+
+    public partial class Media
+    {
+        public static Media CreateInstance(Project project, string path) => project.MediaPool.Find(path) ?? new Media(path);
+    }
+
+    public partial class PlugInNode
+    {
+        public PlugInNode FindChildByClassID(Guid id) => GetChildByClassID(id);
+    }
+
+    public static partial class RenderLookups
+    {
+        public static Renderer FindByClassID(this IList<Renderer> renderers, Guid classID) => renderers.FirstOrDefault(r => r.ClassID == classID);
+        public static RenderTemplate FindByGuid(this List<RenderTemplate> templates, Guid guid) => templates.FirstOrDefault(t => t.TemplateGuid == guid);
+    }
+
+    public partial class Project
+    {
+        /// <summary>Renders with the stand-in renderer and reports how it ended.</summary>
+        public RenderStatus Render(RenderArgs args)
+        {
+            args.Project = this;
+            Vegas.Instance.BeginRender(args);
+            return RenderStatus.Complete;
+        }
+    }
+}
+
+// Namespaces 016's ProgressBar names in using directives only (none of their members is called).
+namespace VegasPlugin
+{
+    internal static class VegasPluginNamespace { }
+}
+
+namespace CalsaVel.Vegas.GuiUtilities
+{
+    internal static class GuiUtilitiesNamespace { }
+}
