@@ -46,18 +46,14 @@ namespace CalsaVel.Vegas
 
     public partial class Vegas
     {
-        public event EventHandler ProjectOpened;
-        public event EventHandler ProjectPropsChanged;
         public event EventHandler TimeCursorPositionChanged;
         public event EventHandler RulerFormatChanged;
-        public event EventHandler PlaybackStopped;
         public event EventHandler PreferencesUpdated;
     }
 
     /// <summary>Keyed values the host hands over (adapter data, popup answers); each is read once.</summary>
     public partial interface IDataExchange
     {
-        void GetAndRemoveInt(string key, out int value);
         void GetAndRemoveString(string key, out string value);
         void GetAndRemoveUInt64(string key, out ulong value);
         void GetAndRemoveUInt(string key, out uint value);
@@ -65,13 +61,7 @@ namespace CalsaVel.Vegas
 
     public partial class DataExchange : IDataExchange
     {
-        // Values and GetAndRemoveInt as 017's host file has them: one copy stays when both are merged.
-        public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
-        public void GetAndRemoveInt(string key, out int value)
-        {
-            value = Values.TryGetValue(key, out object v) ? (int)v : -1;
-            Values.Remove(key);
-        }
+        // Values and GetAndRemoveInt are in 017's host file.
         public void GetAndRemoveString(string key, out string value) { value = Values.TryGetValue(key, out object v) ? (string)v : null; Values.Remove(key); }
         public void GetAndRemoveUInt64(string key, out ulong value) { value = Values.TryGetValue(key, out object v) ? (ulong)v : 0; Values.Remove(key); }
         public void GetAndRemoveUInt(string key, out uint value) { value = Values.TryGetValue(key, out object v) ? (uint)v : 0; Values.Remove(key); }
