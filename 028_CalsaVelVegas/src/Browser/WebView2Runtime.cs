@@ -23,7 +23,7 @@ namespace CalsaVel.Vegas.Browser
         /// <summary>
         /// True when a WebView2 runtime is installed.
         /// </summary>
-        public bool IsWebView2RuntimeAvailable(Window owner)
+        public bool IsWebView2RuntimeAvailable(DependencyObject owner)
         {
             try
             {
@@ -38,12 +38,12 @@ namespace CalsaVel.Vegas.Browser
         /// <summary>
         /// True when a WebView2 runtime is installed; else tells the user and returns false.
         /// </summary>
-        public bool EnsureWebView2RuntimeAvailable(Window owner)
+        public bool EnsureWebView2RuntimeAvailable(DependencyObject owner)
         {
             if (IsWebView2RuntimeAvailable(owner))
                 return true;
             _vegas.LogEvent("WebView2 runtime not found");
-            MessageBox.Show(owner, Vegas.LRZ("VEGASHub.ErrWebView2Init"), _title);
+            MessageBox.Show(Window.GetWindow(owner), Vegas.LRZ("VEGASHub.ErrWebView2Init"), _title);
             return false;
         }
 

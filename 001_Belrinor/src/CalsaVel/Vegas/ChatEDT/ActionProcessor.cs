@@ -50,7 +50,7 @@ namespace CalsaVel.Vegas.ChatEDT
 			{
 				try
 				{
-					if (action.placement == Belrinor.Hub.UI.CustomCursorPlacement.Relative)
+					if (action.placement == Belrinor.Hub.UI.Placement.RelativeToCursor)
 					{
 						_cursorPosition = _vegas.Transport.CursorPosition;
 					}
@@ -75,7 +75,7 @@ namespace CalsaVel.Vegas.ChatEDT
 				{
 					Timecode newCursorPosition;
 					newCursorPosition = Timecode.FromMilliseconds(action.cursorPosition);
-					if (action.placement == Belrinor.Hub.UI.CustomCursorPlacement.Relative)
+					if (action.placement == Belrinor.Hub.UI.Placement.RelativeToCursor)
 					{
 						newCursorPosition = _cursorPosition + newCursorPosition;
 					}
@@ -104,7 +104,7 @@ namespace CalsaVel.Vegas.ChatEDT
 						_vegas.Project.Video.Width = (int)action.Resolution.Width;
 						_vegas.Project.Video.Height = (int)action.Resolution.Height;
 						_vegas.Project.Video.FrameRate = (double)action.Framerate;
-						if (action.Interlacing == Belrinor.Hub.UI.Interlacing.Progressive)
+						if (action.Interlacing == Belrinor.Hub.UI.Interlacing.ProgressiveScan)
 						{
 							_vegas.Project.Video.FieldOrder = VideoFieldOrder.ProgressiveScan;
 						}
@@ -182,7 +182,7 @@ namespace CalsaVel.Vegas.ChatEDT
 					{
 						try
 						{
-							var filenameBuilder = new VegasUtilities.NextClipFilenameBuilder()
+							var filenameBuilder = new global::VegasUtilities.NextClipFilenameBuilder()
 								.WithMediaFileFolderPath(_downloadFolder)
 								.WithMediaFileSourcePath(uri.LocalPath);
 

@@ -1,0 +1,80 @@
+using System;
+using System.Linq;
+using Belrinor.Hub.UI;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>A2 (001 assistant pane): the page's action JSON mapped to the action objects the queue runs.</summary>
+    public class Part001Tests
+    {
+        const string Batch = @"{
+  ""Placement"": ""relativeToCursor"",
+  ""Actions"": [
+    { ""ActionType"": ""createProject"", ""Title"": ""Trip"", ""Resolution"": { ""Width"": 1280, ""Height"": 720 },
+      ""Framerate"": 25.0, ""Interlacing"": ""upperFieldFirst"", ""AudioFormat"": { ""SampleRate"": 48000, ""BitDepth"": 24, ""Channels"": 2 } },
+    { ""ActionType"": ""ImportClip"", ""ClipName"": ""Beach"", ""Id"": ""6f1c2d3e-0000-4000-8000-000000000001"", ""Type"": ""stockVideo"",
+      ""ContentId"": ""c-17"", ""StartPosition"": 1500, ""ClipDuration"": 4000, ""ProposedDuration"": 3000,
+      ""FilePath"": ""http://127.0.0.1/hires.mp4"", ""PreviewFilePath"": ""http://127.0.0.1/preview.mp4"", ""Keywords"": [ ""sea"", ""sand"" ] },
+    { ""ActionType"": 2, ""TitleText"": ""Hello"", ""StartPosition"": 0, ""Duration"": 2000 },
+    { ""ActionType"": ""addToProjectMedia"", ""FilePath"": ""/tmp/music.wav"" }
+  ]
+}";
+
+        [Fact]
+        public void A2_PageBatchMapsToItsActions()
+        {
+            ExportModel model = ActionSerializer.DeserializeExportModel(Batch);
+
+            Assert.Equal(Placement.RelativeToCursor, model.Placement);
+            Assert.Equal(new[] { typeof(CreateProjectAction), typeof(ImportClipAction), typeof(TitleAction), typeof(AddToProjectMediaAction) },
+                model.Actions.Select(a => a.GetType()).ToArray());
+            Assert.Equal(new[] { ActionType.CreateProject, ActionType.ImportClip, ActionType.Title, ActionType.AddToProjectMedia },
+                model.Actions.Select(a => a.ActionType).ToArray());
+
+            var project = (CreateProjectAction)model.Actions[0];
+            Assert.Equal(("Trip", 1280, 720, 25m, Interlacing.UpperFieldFirst, 48000, 24, 2),
+                (project.Title, project.Resolution.Width, project.Resolution.Height, project.Framerate, project.Interlacing,
+                 project.AudioFormat.SampleRate, project.AudioFormat.BitDepth, project.AudioFormat.Channels));
+
+            var clip = (ImportClipAction)model.Actions[1];
+            Assert.Equal(new Guid("6f1c2d3e-0000-4000-8000-000000000001"), clip.Id);
+            Assert.Equal(ClipType.StockVideo, clip.Type);
+            Assert.Equal((1500, 4000, 3000, "c-17"), (clip.StartPosition, clip.ClipDuration, clip.ProposedDuration, clip.ContentId));
+            Assert.Equal(new[] { "sea", "sand" }, clip.Keywords);
+            Assert.Null(clip.DownloadFiles);
+
+            var title = (TitleAction)model.Actions[2];
+            Assert.Equal(("Hello", 0, 2000), (title.TitleText, title.StartPosition, title.Duration));
+            Assert.Equal("/tmp/music.wav", ((AddToProjectMediaAction)model.Actions[3]).FilePath);
+        }
+
+        /// <summary>Record files are written through the converter (null members left out) and read back as the same actions.</summary>
+        [Fact]
+        public void A2_RecordedBatchReadsBackAsTheSameActions()
+        {
+            ExportModel model = ActionSerializer.DeserializeExportModel(Batch);
+            string recorded = ActionSerializer.SerializeExportModel(model);
+
+            Assert.DoesNotContain("ThumbnailFilePath", recorded);
+            ExportModel replayed = ActionSerializer.DeserializeExportModel(recorded);
+            Assert.Equal(model.Actions.Select(a => a.GetType()), replayed.Actions.Select(a => a.GetType()));
+            Assert.Equal(JsonConvert.SerializeObject(model.Actions), JsonConvert.SerializeObject(replayed.Actions));
+        }
+
+        /// <summary>Only the four page kinds are built: a name the enum lacks, a number past it, the queue's own cursor kinds,
+        /// and an entry without the exact-case "ActionType" key are all refused.</summary>
+        [Theory]
+        [InlineData(@"{ ""ActionType"": ""Transcode"" }", typeof(JsonSerializationException))]
+        [InlineData(@"{ ""ActionType"": 9 }", typeof(InvalidOperationException))]
+        [InlineData(@"{ ""ActionType"": ""SetTimelineCursorPosition"", ""cursorPosition"": 5 }", typeof(InvalidOperationException))]
+        [InlineData(@"{ ""ActionType"": ""RecordTimelineCursorPosition"" }", typeof(InvalidOperationException))]
+        [InlineData(@"{ ""actionType"": ""Title"" }", typeof(NullReferenceException))]
+        public void A2_UnknownActionKindIsRefused(string action, Type error)
+        {
+            string json = @"{ ""Placement"": ""absolute"", ""Actions"": [ " + action + " ] }";
+            Assert.IsType(error, Record.Exception(() => ActionSerializer.DeserializeExportModel(json)));
+        }
+    }
+}
