@@ -90,7 +90,7 @@ namespace Tests
 
             hub.Logout();
             Assert.False(hub.IsLoggedIn());
-            Assert.False(vegas.VEGASHubIsLoggedIn);
+            Assert.False(vegas.VEGASHubIsLoggedIn());
             Assert.True(vegas.GetPreference(TPreferenceBOOLType.PREF_bUseLogoutUrlString));
         }
 

@@ -797,7 +797,7 @@ namespace CalsaVel.Vegas.Browser
                 {
                     // tell T2S pane to ask its browser to ask to ask us for
                     // token.
-                    VegasDomainManager.InvokeCustomCmdByName("Tools.Text2SpeechPaneUpdate");
+                    VegasDomainManager.InvokeCustomCmdByName("View.Text2SpeechPaneUpdate");
                 }));
             }
             catch (Exception ex)

@@ -17,6 +17,12 @@ namespace CalsaVel.Vegas
         public void ShowContextHelp(int topic) => ContextHelpShown.Add(topic);
     }
 
+    public partial class DockableControlWPF
+    {
+        /// <summary>Raised when the host closes the pane.</summary>
+        public event EventHandler Closed;
+    }
+
     /// <summary>Values an extension stores on a timeline event under its own keys.</summary>
     public partial class CustomDataContainer
     {

@@ -23,8 +23,16 @@ namespace CalsaVel.Vegas
         public void SetOnlineHelpURL(string url) { OnlineHelpURL = url; }
 
         /// <summary>The hub sign-in state the host shows.</summary>
-        public bool VEGASHubIsLoggedIn { get; private set; }
-        public void SetVEGASHubIsLoggedIn(bool loggedIn) { VEGASHubIsLoggedIn = loggedIn; }
+        bool hubLoggedIn;
+        public bool VEGASHubIsLoggedIn() => hubLoggedIn;
+        /// <summary>Raised by the host when its hub sign-in flag changes.</summary>
+        public event EventHandler VegasHubStatusChanged;
+        public void SetVEGASHubIsLoggedIn(bool loggedIn)
+        {
+            bool changed = hubLoggedIn != loggedIn;
+            hubLoggedIn = loggedIn;
+            if (changed) VegasHubStatusChanged?.Invoke(this, EventArgs.Empty);
+        }
     }
 }
 
