@@ -1,6 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Belrinor.Hub.Sdk.Common.Helpers;
 using Belrinor.Hub.UI;
+using CalsaVel.Vegas;
+using CalsaVel.Vegas.Browser;
+using CalsaVel.Vegas.ObroRel;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -75,6 +84,66 @@ namespace Tests
         {
             string json = @"{ ""Placement"": ""absolute"", ""Actions"": [ " + action + " ] }";
             Assert.IsType(error, Record.Exception(() => ActionSerializer.DeserializeExportModel(json)));
+        }
+    }
+
+    /// <summary>B2 (022 hub browser): the hub commands report and change the sign-in through HubLoginState and the sign-in stand-in.</summary>
+    [Collection("Hub")]
+    public class Part001HubCommandTests
+    {
+        /// <summary>A host, a fresh hub state reading it and an empty token cache; the 022 module's commands by name.</summary>
+        static Dictionary<string, CustomCommand> HubCommands(Vegas vegas)
+        {
+            ConfigSettings.Instance.LocalDbFolder = Path.Combine(Path.GetTempPath(), "hubsdk-" + Guid.NewGuid().ToString("N"));
+            typeof(HubLoginState).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            var module = new BrataraHolder();
+            module.InitializeModule(vegas);
+            return module.GetCustomCommands().Cast<CustomCommand>().ToDictionary(c => c.Name);
+        }
+
+        /// <summary>The browser comes back to the redirect address with a code: the sign-in stand-in holds a token.</summary>
+        static Task<bool> SignIn() =>
+            HubLoginState.Instance.GetAuthenticationProvider().Login((auth, redirect, ct) => Task.FromResult(new Uri(redirect + "?code=abc")), CancellationToken.None);
+
+        [Fact]
+        public async Task B2_HubCommandsReportAndChangeTheSignIn()
+        {
+            var vegas = new Vegas();
+            Dictionary<string, CustomCommand> commands = HubCommands(vegas);
+            int statusChanges = 0;
+            vegas.VegasHubStatusChanged += (s, e) => statusChanges++;
+
+            commands["VEGASHubIsLoggedIn"].Invoke();
+            Assert.False(vegas.VEGASHubIsLoggedIn());
+
+            Assert.True(await SignIn());
+            commands["VEGASHubIsLoggedIn"].Invoke();
+            commands["VEGASHubLogin"].Invoke();
+            Assert.True(vegas.VEGASHubIsLoggedIn());
+            Assert.Equal(1, statusChanges);
+
+            commands["VEGASHubLogoutNoUI"].Invoke();
+            Assert.False(vegas.VEGASHubIsLoggedIn());
+            Assert.False(HubLoginState.Instance.IsLoggedIn());
+
+            Assert.True(await SignIn());
+            commands["VEGASHubIsLoggedIn"].Invoke();
+            commands["VEGASHubLogout"].Invoke();
+            Assert.False(HubLoginState.Instance.IsLoggedIn());
+            Assert.True(vegas.GetPreference(TPreferenceBOOLType.PREF_bUseLogoutUrlString));
+            Assert.Equal(4, statusChanges);
+        }
+
+        /// <summary>Signed out, a logout asks the hub for nothing; with the login UI disabled only the commands without UI are offered.</summary>
+        [Fact]
+        public void B2_LogoutNeedsASignInAndTheLoginUiCanBeDisabled()
+        {
+            var vegas = new Vegas();
+            HubCommands(vegas)["VEGASHubLogoutNoUI"].Invoke();
+            Assert.False(vegas.GetPreference(TPreferenceBOOLType.PREF_bUseLogoutUrlString));
+
+            vegas.SetPreference(TPreferenceBOOLType.DisableUIForVEGASHubLogin, true);
+            Assert.Equal(new[] { "BrataraGuiCommand", "VEGASHubLogoutNoUI", "VEGASHubCancelDownload" }, HubCommands(vegas).Keys.ToArray());
         }
     }
 }

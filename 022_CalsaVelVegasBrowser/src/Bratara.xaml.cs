@@ -691,6 +691,20 @@ namespace CalsaVel.Vegas.Browser
             audioTrack.Events.Add(audioEvent);
             return audioEvent;
         }
+
+        // The first track of the kind with the name, or a new one at the end.
+        private void AddTrackIfNotExists<T>(string name, Tracks tracks, out T track) where T : Track
+        {
+            track = tracks.OfType<T>().FirstOrDefault(t => t.Name == name);
+            if (track == null)
+                AddTrack<T>(name, tracks, tracks.Count, out track);
+        }
+
+        private void AddTrack<T>(string name, Tracks tracks, int index, out T track) where T : Track
+        {
+            track = (T)Activator.CreateInstance(typeof(T), index, name);
+            tracks.Add(track);
+        }
         private void CoreWebView2_WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
             try

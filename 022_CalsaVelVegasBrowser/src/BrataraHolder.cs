@@ -8,6 +8,7 @@ using CalsaVel.Vegas.ObroRel;
 using System.Windows;
 using CalsaVel.Vegas.VegasUtilities;
 using System.Windows.Threading;
+using System.Runtime.CompilerServices;
 
 namespace CalsaVel.Vegas.Browser {
     // Entry point for custom module
@@ -118,7 +119,7 @@ namespace CalsaVel.Vegas.Browser {
                         bool b_loggedIn = IsLoggedIn();
 
                         if (brataraView != null && !brataraView.IsDisposed) {
-                            brataraView.mUserControl.SetBrowserSourceToHubUri();
+                            ViewSetBrowserSourceToHubUri();
                         }
                     }
                     catch (Exception hle) {
@@ -161,15 +162,7 @@ namespace CalsaVel.Vegas.Browser {
                 bool showWarningDialog = MyVegas.GetPreference(TPreferenceBOOLType.ShowWarningForVEGASHubLogout);
                 bool okToLogout = true;
                 if(showWarningDialog) {
-                    InformationDialog id = new InformationDialog(MyVegas, false, true, true, false, false, "", "", false);
-                    id.m_dlgArgs.Title = Vegas.LRZ("HubExplorer.ButtonHubLogout");
-                    id.m_dlgArgs.Description = Vegas.LRZ("VEGASHub.LogOutWarning");
-                    id.SetupDialogStrings();
-                    id.ShowDialog();
-
-                    MyVegas.SetPreference(TPreferenceBOOLType.ShowWarningForVEGASHubLogout, !id.m_dlgArgs.DontAskAgain);
-
-                    okToLogout = !id.m_dlgArgs.WasCancelled;
+                    okToLogout = ConfirmLogout();
                 }
 
                 if(okToLogout) {
@@ -180,7 +173,7 @@ namespace CalsaVel.Vegas.Browser {
                             HubLoginState.Instance.Logout();
                             isLoggedIn = IsLoggedIn();
                             if (!isLoggedIn && brataraView != null && !brataraView.IsDisposed) {
-                                brataraView.mUserControl.SetBrowserSourceToHubLogoutUri();
+                                ViewSetBrowserSourceToHubLogoutUri();
                             }
                         }
                     }
@@ -196,10 +189,29 @@ namespace CalsaVel.Vegas.Browser {
             }
         }
 
+        // The pane's browser and the logout warning are WPF: reached through these, so the handlers load without WPF.
+        [MethodImpl(MethodImplOptions.NoInlining)] void ViewSetBrowserSourceToHubUri() { brataraView.mUserControl.SetBrowserSourceToHubUri(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ViewSetBrowserSourceToHubLogoutUri() { brataraView.mUserControl.SetBrowserSourceToHubLogoutUri(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ViewCancelDownload() { brataraView.mUserControl.CancelDownload(); }
+        [MethodImpl(MethodImplOptions.NoInlining)] void ViewRefreshBrowser() { brataraView.mUserControl.RefreshBrowser(); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        bool ConfirmLogout() {
+                    InformationDialog id = new InformationDialog(MyVegas, false, true, true, false, false, "", "", false);
+                    id.m_dlgArgs.Title = Vegas.LRZ("HubExplorer.ButtonHubLogout");
+                    id.m_dlgArgs.Description = Vegas.LRZ("VEGASHub.LogOutWarning");
+                    id.SetupDialogStrings();
+                    id.ShowDialog();
+
+                    MyVegas.SetPreference(TPreferenceBOOLType.ShowWarningForVEGASHubLogout, !id.m_dlgArgs.DontAskAgain);
+
+                    return !id.m_dlgArgs.WasCancelled;
+        }
+
         void HandleVEGASHubCancelDownload(object sender, EventArgs args) {
             try {
                 if (brataraView != null && !brataraView.IsDisposed) {
-                    brataraView.mUserControl.CancelDownload();
+                    ViewCancelDownload();
                 }
             }
             catch (Exception e) {
@@ -219,7 +231,7 @@ namespace CalsaVel.Vegas.Browser {
                             HubLoginState.Instance.Logout();
                             isLoggedIn = IsLoggedIn();
                             if (!isLoggedIn && brataraView != null && !brataraView.IsDisposed) {
-                                brataraView.mUserControl.RefreshBrowser();
+                                ViewRefreshBrowser();
                             }
                         }
                     }

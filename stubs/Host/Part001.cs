@@ -43,4 +43,44 @@ namespace CalsaVel.Vegas
         public static Media CreateInstance(Project project, PlugInNode generator) => new Media(project, generator, null);
         public string Comment { get; set; } = "";
     }
+
+    /// <summary>A hub download shown in the host's progress manager.</summary>
+    public partial class HubOpArgs
+    {
+        public string Filename { get; set; }
+        public string UniqueId { get; set; }
+        public string StatusText { get; set; }
+        public int PercentComplete { get; set; }
+        /// <summary>Set when the user cancels the download in the progress manager.</summary>
+        public bool CancelOp { get; set; }
+    }
+
+    public enum HubOpStatus { Failed = -1, Started = 0 }
+
+    public partial class Project
+    {
+        public static partial class COM
+        {
+            /// <summary>The hub downloads the progress manager shows, by id.</summary>
+            public static readonly Dictionary<string, HubOpArgs> HubDownloads = new Dictionary<string, HubOpArgs>();
+
+            public static void DownloadHubMedia(HubOpArgs args, out int status)
+            {
+                HubDownloads[args.UniqueId] = args;
+                status = (int)HubOpStatus.Started;
+            }
+
+            public static void SetProgManPercentComplete(string uniqueId, int percentComplete)
+            {
+                if (HubDownloads.TryGetValue(uniqueId, out HubOpArgs args)) args.PercentComplete = percentComplete;
+            }
+
+            /// <summary>The id of a download the user cancelled, or "" when none is.</summary>
+            public static void GetHubDownloadCancelledId(out string uniqueId)
+            {
+                uniqueId = "";
+                foreach (HubOpArgs args in HubDownloads.Values) if (args.CancelOp) uniqueId = args.UniqueId;
+            }
+        }
+    }
 }

@@ -239,7 +239,7 @@ namespace CalsaVel.Vegas
     public partial class Project
     {
         public static Project ActiveProject => Vegas.Instance?.Project;
-        public static class COM
+        public static partial class COM
         {
             public static string FilePath => ActiveProject?.FilePath;
         }

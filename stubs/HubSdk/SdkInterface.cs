@@ -1,8 +1,9 @@
 // Stand-in for the maker's hub sign-in library Belrinor.Hub.Sdk (not here): the signed-in user
-// and the asset manager's change notification. The user is signed in when the provider holds a token.
+// the asset manager's change notification and asset collections. The user is signed in when the provider holds a token.
 using System;
 using System.Threading.Tasks;
 using Belrinor.Hub.Sdk.Api.InterfaceTypes;
+using Belrinor.Hub.Sdk.Common.Helpers;
 using Belrinor.Hub.Sdk.OpenIdConnectAuth;
 
 namespace Belrinor.Hub.Sdk.SdkInterface
@@ -33,6 +34,20 @@ namespace Belrinor.Hub.Sdk.SdkInterface
         {
             ChangeNotification?.Invoke(this, EventArgs.Empty);
             return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>A collection of the user's hub assets.</summary>
+    public class MxAssetCollection
+    {
+        public MxAssetCollection(Guid id) { Id = id; }
+        public Guid Id { get; }
+
+        /// <summary>The hub's upload page for this collection; only a signed-in user gets one.</summary>
+        public Task<Uri> GetQuickUploadUrl(MxHubUser user, string culture)
+        {
+            if (!user.IsLoggedIn()) return Task.FromResult<Uri>(null);
+            return Task.FromResult(ApiHelpers.GetEndpointBaseUrl("upload/" + Id.ToString("D") + "?culture=" + Uri.EscapeDataString(culture), ConfigSettings.Instance.ApiHostName));
         }
     }
 }

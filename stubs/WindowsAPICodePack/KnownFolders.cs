@@ -1,4 +1,4 @@
-// Stand-in for the Windows API Code Pack's Microsoft.WindowsAPICodePack.Shell.KnownFolders (only Documents.Path is called).
+// Stand-in for the Windows API Code Pack shell library (Microsoft.WindowsAPICodePack.Shell): KnownFolders.Documents.Path, and the taskbar namespace named in a using.
 using System;
 
 namespace Microsoft.WindowsAPICodePack.Shell
@@ -14,4 +14,10 @@ namespace Microsoft.WindowsAPICodePack.Shell
     {
         public static KnownFolder Documents => new KnownFolder(Environment.SpecialFolder.MyDocuments);
     }
+}
+
+namespace Microsoft.WindowsAPICodePack.Taskbar
+{
+    // The pack's taskbar namespace: 022 names it in a using directive only.
+    internal static class TaskbarNamespace { }
 }
