@@ -9,6 +9,7 @@ using Belrinor.Hub.Sdk.Common.Helpers;
 using Belrinor.Hub.UI;
 using CalsaVel.Vegas;
 using CalsaVel.Vegas.Browser;
+using CalsaVel.Vegas.ChatEDT;
 using CalsaVel.Vegas.ObroRel;
 using Newtonsoft.Json;
 using Xunit;
@@ -84,6 +85,32 @@ namespace Tests
         {
             string json = @"{ ""Placement"": ""absolute"", ""Actions"": [ " + action + " ] }";
             Assert.IsType(error, Record.Exception(() => ActionSerializer.DeserializeExportModel(json)));
+        }
+    }
+
+    /// <summary>A3 (001): the pane's settings from ChatEDT.ini, read through the profile reader (kernel32 on the host, its stand-in here).</summary>
+    public class Part001ConfigTests
+    {
+        [Fact]
+        public void A3_ConfigReadsChatEdtIni()
+        {
+            string ini = Path.Combine(Path.GetTempPath(), "ChatEDT-" + Guid.NewGuid().ToString("N") + ".ini");
+            File.WriteAllText(ini, "[debug]\nrecordActions = true\nreplayActionFilePath=\"/tmp/replay me.json\"\n; zoomFactor=50\n" +
+                "[Behavior]\nzoomFactor=125\nusePreviewInPlaceholder=no\nuseThumbnailInPlaceholder=True\n[Logging]\nlogLevel=Debug\n");
+            try
+            {
+                var config = new Config(new IniFile(ini));
+                Assert.True(config.recordActions);
+                Assert.Equal("/tmp/replay me.json", config.replayActionsFilePath);
+                Assert.Equal(125, config.zoomFactor);
+                Assert.True(config.useThumbnailInPlaceholder);
+                Assert.Equal("Debug", config.logLevel);
+                // Missing or unreadable entries keep the code's defaults.
+                Assert.True(config.usePreviewInPlaceholder);
+                Assert.False(config.replayActions);
+                Assert.Equal(@"C:\temp\chatedt.debug\chatedt.log4net", config.logFilePath);
+            }
+            finally { File.Delete(ini); }
         }
     }
 
