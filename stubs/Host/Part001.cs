@@ -6,7 +6,7 @@ namespace CalsaVel.Vegas
 {
     public partial class Vegas
     {
-        /// <summary>Raised once the host has finished starting; the stand-in host is started when a part loads.</summary>
+        /// <summary>Raised once the host has finished starting (the stand-in runner does not raise it).</summary>
         public event EventHandler AppInitialized;
 
         /// <summary>True while the host restores its saved dock layout; the stand-in restores none.</summary>
