@@ -231,7 +231,7 @@ namespace CalsaVel.Vegas
         public Fade FadeOut { get; } = new Fade();
         public bool Loop { get; set; } = true;
         public TrackEvent SyncEvent { get; set; }
-        public MediaCustomData CustomData { get; } = new MediaCustomData();
+        public CustomDataContainer CustomData { get; } = new CustomDataContainer();
         public Take AddTake(MediaStream stream, bool makeActive, string name) { var t = new Take(stream, makeActive, name); Takes.Add(t); return t; }
         /// <summary>Changes the playback rate; without keeping the length, the event's length follows the rate.</summary>
         public bool AdjustPlaybackRate(double rate, bool keepLength)
