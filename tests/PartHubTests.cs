@@ -98,14 +98,14 @@ namespace Tests
             server.Logout().Wait();
 
             commands["VEGASHubIsLoggedIn"].Invoke();
-            Assert.False(vegas.VEGASHubIsLoggedIn);
+            Assert.False(vegas.VEGASHubIsLoggedIn());
             commands["VEGASHubLogin"].Invoke();
-            Assert.True(vegas.VEGASHubIsLoggedIn);
+            Assert.True(vegas.VEGASHubIsLoggedIn());
             Assert.True(server.LoggedIn().Result);
             commands["VEGASHubIsLoggedIn"].Invoke();
-            Assert.True(vegas.VEGASHubIsLoggedIn);
+            Assert.True(vegas.VEGASHubIsLoggedIn());
             commands["VEGASHubLogout"].Invoke();
-            Assert.False(vegas.VEGASHubIsLoggedIn);
+            Assert.False(vegas.VEGASHubIsLoggedIn());
             Assert.False(server.LoggedIn().Result);
             Assert.Equal("", server.GetToken().Result.Token);
         }
@@ -252,7 +252,7 @@ namespace Tests
             var (vegas, commands) = InitModule();
             commands["VEGASHubLogin"].Invoke();
             commands["VEGASHubIsLoggedIn"].Invoke();
-            Assert.False(vegas.VEGASHubIsLoggedIn);
+            Assert.False(vegas.VEGASHubIsLoggedIn());
         }
 
         [Fact]
@@ -267,7 +267,7 @@ namespace Tests
                 commands["VEGASHubLogin"].Invoke();
                 Assert.True(WaitFor(() => !server.LoggedIn().Result));
                 commands["VEGASHubIsLoggedIn"].Invoke();
-                Assert.False(vegas.VEGASHubIsLoggedIn);
+                Assert.False(vegas.VEGASHubIsLoggedIn());
             }
             finally { Assert.True(settings.ResetConfigurationPropertyAsync("WebViewConfiguration", "CacheFolder").Result); }
         }

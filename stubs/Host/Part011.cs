@@ -239,7 +239,7 @@ namespace CalsaVel.Vegas
     public partial class Project
     {
         public static Project ActiveProject => Vegas.Instance?.Project;
-        public static class COM
+        public static partial class COM
         {
             public static string FilePath => ActiveProject?.FilePath;
         }
@@ -403,7 +403,7 @@ namespace CalsaVel.Vegas
     }
 
     /// <summary>Data a script keeps on a media item under its own key.</summary>
-    public partial class MediaCustomData
+    public partial class CustomDataContainer
     {
         readonly Dictionary<Guid, object> values = new Dictionary<Guid, object>();
         public void SetObject(Guid key, object value) => values[key] = value;
@@ -413,7 +413,7 @@ namespace CalsaVel.Vegas
     public partial class Media
     {
         public string Title { get; set; }
-        public MediaCustomData CustomData { get; } = new MediaCustomData();
+        public CustomDataContainer CustomData { get; } = new CustomDataContainer();
         public int Refreshes { get; private set; }
         public void RefreshNeeded() => Refreshes++;
         /// <summary>Every take that plays this media plays the other one instead.</summary>

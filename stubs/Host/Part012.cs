@@ -231,7 +231,7 @@ namespace CalsaVel.Vegas
         public Fade FadeOut { get; } = new Fade();
         public bool Loop { get; set; } = true;
         public TrackEvent SyncEvent { get; set; }
-        public MediaCustomData CustomData { get; } = new MediaCustomData();
+        public CustomDataContainer CustomData { get; } = new CustomDataContainer();
         public Take AddTake(MediaStream stream, bool makeActive, string name) { var t = new Take(stream, makeActive, name); Takes.Add(t); return t; }
         /// <summary>Changes the playback rate; without keeping the length, the event's length follows the rate.</summary>
         public bool AdjustPlaybackRate(double rate, bool keepLength)
@@ -424,6 +424,7 @@ namespace CalsaVel.Vegas
         public string PlugInPath => Effect?.PlugIn?.UniqueID;
     }
 
+
     public abstract partial class OFXParameter
     {
         internal virtual OFXParameter Copy() => (OFXParameter)MemberwiseClone();
@@ -431,8 +432,6 @@ namespace CalsaVel.Vegas
 
     public partial class OFXParameter<T>
     {
-        /// <summary>A keyframe of the parameter's own kind (OFXDoubleKeyframe for a double parameter, ...).</summary>
-        protected virtual OFXKeyframe<T> CreateKeyframe() => new OFXKeyframe<T>();
         internal override OFXParameter Copy()
         {
             var c = (OFXParameter<T>)MemberwiseClone();
@@ -469,55 +468,55 @@ namespace CalsaVel.Vegas
     {
         public double Min { get; set; } = 0;
         public double Max { get; set; } = 1;
-        protected override OFXKeyframe<double> CreateKeyframe() => new OFXDoubleKeyframe();
+        protected override OFXKeyframe<double> NewKeyframe() => new OFXDoubleKeyframe();
     }
     public partial class OFXIntegerParameter
     {
-        protected override OFXKeyframe<int> CreateKeyframe() => new OFXIntegerKeyframe();
+        protected override OFXKeyframe<int> NewKeyframe() => new OFXIntegerKeyframe();
     }
     public partial class OFXBooleanParameter
     {
-        protected override OFXKeyframe<bool> CreateKeyframe() => new OFXBooleanKeyframe();
+        protected override OFXKeyframe<bool> NewKeyframe() => new OFXBooleanKeyframe();
     }
     public partial class OFXStringParameter
     {
-        protected override OFXKeyframe<string> CreateKeyframe() => new OFXStringKeyframe();
+        protected override OFXKeyframe<string> NewKeyframe() => new OFXStringKeyframe();
     }
     public partial class OFXChoiceParameter
     {
-        protected override OFXKeyframe<OFXChoice> CreateKeyframe() => new OFXChoiceKeyframe();
+        protected override OFXKeyframe<OFXChoice> NewKeyframe() => new OFXChoiceKeyframe();
     }
     public partial class OFXDouble2DParameter
     {
-        protected override OFXKeyframe<OFXDouble2D> CreateKeyframe() => new OFXDouble2DKeyframe();
+        protected override OFXKeyframe<OFXDouble2D> NewKeyframe() => new OFXDouble2DKeyframe();
     }
     public partial class OFXDouble3DParameter : OFXParameter<OFXDouble3D>
     {
         public OFXDouble3DParameter(string name) : base(name) { }
-        protected override OFXKeyframe<OFXDouble3D> CreateKeyframe() => new OFXDouble3DKeyframe();
+        protected override OFXKeyframe<OFXDouble3D> NewKeyframe() => new OFXDouble3DKeyframe();
     }
     public partial class OFXInteger2DParameter
     {
-        protected override OFXKeyframe<OFXInteger2D> CreateKeyframe() => new OFXInteger2DKeyframe();
+        protected override OFXKeyframe<OFXInteger2D> NewKeyframe() => new OFXInteger2DKeyframe();
     }
     public partial class OFXInteger3DParameter : OFXParameter<OFXInteger3D>
     {
         public OFXInteger3DParameter(string name) : base(name) { }
-        protected override OFXKeyframe<OFXInteger3D> CreateKeyframe() => new OFXInteger3DKeyframe();
+        protected override OFXKeyframe<OFXInteger3D> NewKeyframe() => new OFXInteger3DKeyframe();
     }
     public partial class OFXRGBParameter : OFXParameter<OFXColor>
     {
         public OFXRGBParameter(string name) : base(name) { }
-        protected override OFXKeyframe<OFXColor> CreateKeyframe() => new OFXRGBKeyframe();
+        protected override OFXKeyframe<OFXColor> NewKeyframe() => new OFXRGBKeyframe();
     }
     public partial class OFXRGBAParameter : OFXParameter<OFXColor>
     {
         public OFXRGBAParameter(string name) : base(name) { }
-        protected override OFXKeyframe<OFXColor> CreateKeyframe() => new OFXRGBAKeyframe();
+        protected override OFXKeyframe<OFXColor> NewKeyframe() => new OFXRGBAKeyframe();
     }
     public partial class OFXCustomParameter
     {
-        protected override OFXKeyframe<string> CreateKeyframe() => new OFXCustomKeyframe();
+        protected override OFXKeyframe<string> NewKeyframe() => new OFXCustomKeyframe();
     }
 
     public partial class XmlSettings

@@ -8,6 +8,7 @@ using System.Xml.Linq;
 
 namespace CalsaVel.Vegas
 {
+
     public abstract partial class OFXParameter
     {
         /// <summary>A fresh copy at its default value, as the host makes one for each new instance of a plug-in.</summary>
@@ -104,9 +105,6 @@ namespace CalsaVel.Vegas
         internal override string Format(OFXChoice value) => value?.Index.ToString(CultureInfo.InvariantCulture) ?? "";
     }
 
-    public partial class OFXDouble2DKeyframe : OFXKeyframe<OFXDouble2D> { }
-    public partial class OFXStringKeyframe : OFXKeyframe<string> { }
-    public partial class OFXCustomKeyframe : OFXKeyframe<string> { }
 
     public partial class OFXDoubleParameter
     {
@@ -122,7 +120,6 @@ namespace CalsaVel.Vegas
         public OFXDouble2D DisplayMin { get; set; }
         public OFXDouble2D DisplayMax { get; set; } = new OFXDouble2D { X = 1, Y = 1 };
         public new OFXKeyframes<OFXDouble2D, OFXDouble2DKeyframe> Keyframes => new OFXKeyframes<OFXDouble2D, OFXDouble2DKeyframe>(base.Keyframes);
-        protected override OFXKeyframe<OFXDouble2D> NewKeyframe() => new OFXDouble2DKeyframe();
         protected override OFXDouble2D Blend(OFXDouble2D a, OFXDouble2D b, double f) => new OFXDouble2D { X = a.X + (b.X - a.X) * f, Y = a.Y + (b.Y - a.Y) * f };
         protected override double Distance(OFXDouble2D a, OFXDouble2D b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
         internal override OFXDouble2D Parse(string text) { string[] v = text.Split(','); return new OFXDouble2D { X = double.Parse(v[0], CultureInfo.InvariantCulture), Y = double.Parse(v[1], CultureInfo.InvariantCulture) }; }
@@ -136,16 +133,11 @@ namespace CalsaVel.Vegas
         internal override string Format(OFXInteger2D value) => value.ToString();
     }
 
-    public partial class OFXStringParameter
-    {
-        protected override OFXKeyframe<string> NewKeyframe() => new OFXStringKeyframe();
-    }
 
     public partial class OFXCustomParameter : OFXParameter<string>
     {
         public OFXCustomParameter(string name, string value = "") : base(name, value) { }
         public new OFXKeyframes<string, OFXCustomKeyframe> Keyframes => new OFXKeyframes<string, OFXCustomKeyframe>(base.Keyframes);
-        protected override OFXKeyframe<string> NewKeyframe() => new OFXCustomKeyframe();
     }
 
     public partial class OFXEffect

@@ -88,17 +88,16 @@ namespace Belrinor.Hub.Sdk.SdkInterface
         }
     }
 
-    public class MxAssetCollection
+    public partial class MxAssetCollection
     {
         internal readonly List<MxAssetFile> Items = new List<MxAssetFile>();
 
-        public MxAssetCollection(string name, MxAssetCollection parent)
+        public MxAssetCollection(string name, MxAssetCollection parent) : this(Guid.NewGuid())
         {
             Name = name;
             Parent = parent;
         }
 
-        public string Id { get; } = Guid.NewGuid().ToString();
         public string Name { get; set; }
         public MxAssetCollection Parent { get; }
 
