@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
+namespace CalsaVel.Vegas.Ai.TextBasedEditing.Core;
+
 public class Range
 {
 	public TimeCode Start { get; set; }
@@ -168,6 +170,16 @@ public class TimeCode : IComparable<TimeCode>
 		};
 
 		return timeCode;
+	}
+
+	public static TimeCode FromNanos(long nanos)
+	{
+		return FromTimecode(CalsaVel.Vegas.Timecode.FromNanos(nanos));
+	}
+
+	public static TimeCode FromNanos(long nanos, double frameRate)
+	{
+		return new TimeCode(nanos, (long)(nanos / 1e7 * frameRate), frameRate);
 	}
 
 	public override string ToString()

@@ -86,7 +86,7 @@ namespace CalsaVel.Vegas
         public Effects Parent { get; internal set; }
         public int Index => Parent?.IndexOf(this) ?? -1;
         public string Preset { get; set; }
-        public EffectPreset CurrentPreset => PlugIn?.Presets.FirstOrDefault(p => p.Name == Preset);
+        public EffectPreset CurrentPreset { get => PlugIn?.Presets.FirstOrDefault(p => p.Name == Preset); set => Preset = value?.Name; }
         public EffectPresets Presets => PlugIn?.Presets ?? new EffectPresets(new EffectPreset[0]);
         public override string ToString() => Description;
     }

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace CalsaVel.Vegas
 {
-    public enum CommandCategory { File, Edit, View, Insert, Tools, Options, Help, Tracks, Events, Media, Script, Event, HelpAndTools }
+    public enum CommandCategory { File, Edit, View, Insert, Tools, Options, Help, Tracks, Events, Media, Script, Event, HelpAndTools, Views = View }
 
     public interface ICustomCommandModule
     {

@@ -29,6 +29,11 @@ namespace STTClient.Model
         public int ConnectionTimeoutSeconds { get; private set; }
 
         /// <summary>
+        /// Port of the speech service the pane started (the holder's choice, handed on by the view)
+        /// </summary>
+        public static int ServicePort = 5001;
+
+        /// <summary>
         /// Creates a new GrpcSpeechRecognizerConfig with default settings.
         /// </summary>
         public GrpcSpeechRecognizerConfig()
@@ -50,7 +55,7 @@ namespace STTClient.Model
             try
             {
                 ServerHost = "localhost";
-                ServerPort = 5001;
+                ServerPort = ServicePort;
                 ConnectionTimeoutSeconds = 10;
                 PreferedLanguage = vegas.AppCultureInfo?.Name ?? "en-US";
             }

@@ -24,6 +24,7 @@ namespace CalsaVel.Vegas.Ai
         public TextBasedEditingView(Vegas vegas, bool sttFound, int port) : base(Vegas.LRZ("TextbasedEditing.ComboBoxItem.ScriptItem"))
         {
             _vegasInstance = vegas;
+            STTClient.Model.GrpcSpeechRecognizerConfig.ServicePort = port;
             try
             {
                 MainWindowControl mainWindowControl = new MainWindowControl(myVegas);

@@ -6,6 +6,7 @@ using CalsaVel.Vegas.ObroRel;
 using CalsaVel.Vegas.VegasUtilities;
 using Belrinor.Hub.Sdk.Api.InterfaceTypes;
 using Belrinor.Hub.Sdk;
+using SdkInterface = Belrinor.Hub.Sdk.SdkInterface;
 
 namespace CalsaVel.Vegas.Ai.TextBasedEditing
 {

@@ -12,8 +12,6 @@ using Google.Protobuf;
 using log4net;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Core;
-using CalsaVel.Vegas.Ai.TextBasedEditing.Properties;
-using CalsaVel.Vegas.Ai.TextBasedEditing.SubtitleEventActions;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -25,10 +23,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
-using CalsaVel.Vegas.Ai.TextBasedEditing.DbService.IO;
-using CalsaVel.Vegas.Ai.TextBasedEditing.DomainManager;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Utilities;
-using CalsaVel.Vegas.Ai.TextBasedEditing.Views;
 using Timer = System.Timers.Timer;
 
 namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers;
@@ -580,9 +575,9 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
                     if (isAnalyzedOnEventLevel)
                         isFullAnalyzed = CheckFullAnalyzed(wordList, trackEvent);
 
-                    var item = new ScriptEvent.ScriptEventItem
+                    var item = new ScriptEventItem
                     {
-                        AnalyzationState = wordList != null && wordList.Count > 0 ? ScriptEvent.Analyzation.Full : ScriptEvent.Analyzation.Unanalyzed,
+                        AnalyzationState = wordList != null && wordList.Count > 0 ? AnalyzationState.Full : AnalyzationState.Unanalyzed,
                         IsFullAnalyzed = isFullAnalyzed,
                         End = isAnalyzedOnEventLevel ? TimeCode.FromTimecode(trackEvent.Length) : TimeCode.FromTimecode(take.Length),
                         EventID = trackEvent.EventID,
@@ -590,9 +585,9 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
                         Start = new(),
                         TrackIndex = trackEvent.Index,
                         WordList = wordList,
-                        CurrentEventType = isAnalyzedOnEventLevel ? ScriptEvent.EventType.Event : ScriptEvent.EventType.Take,
+                        CurrentEventType = isAnalyzedOnEventLevel ? ScriptEventType.Event : ScriptEventType.Take,
                         SortableStart = trackEvent.Start.Nanos,
-                        isOpen = true
+                        IsOpen = true
                     };
                     ArrangersUserControlInstance.ScriptEventControl.ScriptEventList.Add(item);
                     ArrangersUserControlInstance.ScriptEventControl.FilterPause(item);
@@ -612,7 +607,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
     /// 10.03 s and a last word ending at 14.97 s give true; a first word at 10.05 s gives false. An
     /// empty list gives false.
     /// </summary>
-    private bool CheckFullAnalyzed(ObservableCollection<ScriptEvent.WordItem> wordList, TrackEvent trackEvent)
+    private bool CheckFullAnalyzed(ObservableCollection<WordItem> wordList, TrackEvent trackEvent)
     {
         if (trackEvent.ActiveTake == null || wordList.Count == 0)
             return false;
@@ -676,7 +671,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
             }
         }
 
-        foreach (var range in rangeList)
+        foreach (Core.Range range in rangeList)
         {
             // Ranges without a track event are skipped, since the item needs its ID, track and
             // colour.

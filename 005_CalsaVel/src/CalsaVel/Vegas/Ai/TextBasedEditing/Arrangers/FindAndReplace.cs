@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Collections.ObjectModel;
+using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models;
 using System;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Utilities;
 
@@ -22,13 +23,13 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// Shared by every caller and only emptied by ResetAllFoundWords, so that must run before
         /// each new search.
         /// </summary>
-        public static ObservableCollection<ScriptEvent.WordItem> FoundWordList = new ObservableCollection<ScriptEvent.WordItem>();
+        public static ObservableCollection<WordItem> FoundWordList = new ObservableCollection<WordItem>();
 
         /// <summary>
         /// Clears the list and all three flags on every word, pauses included, so no highlight or
         /// current mark survives.
         /// </summary>
-        public static void ResetAllFoundWords(ObservableCollection<ScriptEvent.ScriptEventItem> scriptEventList)
+        public static void ResetAllFoundWords(ObservableCollection<ScriptEventItem> scriptEventList)
         {
             FoundWordList.Clear();
 
@@ -36,9 +37,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             {
                 foreach (var word in item.WordList)
                 {
-                    word.isSearching = false;
-                    word.isFound = false;
-                    word.toReplace = false;
+                    word.IsSearching = false;
+                    word.IsFound = false;
+                    word.ToReplace = false;
                 }
             }
         }
@@ -82,7 +83,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// <param name="scriptEventList">The item that is beeing searched</param>
         /// <param name="wholeWords">Wether to use only full word matches.</param>
         /// <param name="caseSensitive">Wether to match the work case sensitive or not.</param>
-        public static void FindAllWords(string text, ObservableCollection<ScriptEvent.ScriptEventItem> scriptEventList, bool wholeWords, bool caseSensitive)
+        public static void FindAllWords(string text, ObservableCollection<ScriptEventItem> scriptEventList, bool wholeWords, bool caseSensitive)
         {
             // Empty text returns before any flag is set, so the list stays as the last reset left
             // it.
@@ -98,10 +99,10 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                     // Pause entries are never marked or collected.
                     if (!word.IsPause)
                     {
-                        word.isSearching = true;
-                        word.isFound = FindFilter(text, word.Word, wholeWords, caseSensitive);
-                        word.toReplace = false;
-                        if (word.isFound)
+                        word.IsSearching = true;
+                        word.IsFound = FindFilter(text, word.Word, wholeWords, caseSensitive);
+                        word.ToReplace = false;
+                        if (word.IsFound)
                         {
                             FoundWordList.Add(word);
                         }
@@ -113,7 +114,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             // toReplace set.
             if (FoundWordList.Any())
             {
-                FoundWordList.First().toReplace = true;
+                FoundWordList.First().ToReplace = true;
             }
         }
 
@@ -123,14 +124,14 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         public static void SelectPrevFound()
         {
             // Select the current WordItem that we wish to replace.
-            var currentWord = FoundWordList.FirstOrDefault(word => word.toReplace);
+            var currentWord = FoundWordList.FirstOrDefault(word => word.ToReplace);
 
             // No current match, including an empty list, leaves nothing to move.
             if (currentWord is null)
                 return;
 
             // Set it to false.
-            currentWord.toReplace = false;
+            currentWord.ToReplace = false;
 
             // Get its Index in the List.
             int index = FoundWordList.IndexOf(currentWord);
@@ -139,13 +140,13 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             if (index > 0)
             {
                 int prevIndex = index - 1;
-                FoundWordList[prevIndex].toReplace = true;
+                FoundWordList[prevIndex].ToReplace = true;
             }
             else
             {
                 // Wraps from the first entry to the last, e.g. with four matches index 0 moves to
                 // index 3.
-                FoundWordList[FoundWordList.Count - 1].toReplace = true;
+                FoundWordList[FoundWordList.Count - 1].ToReplace = true;
             }
         }
 
@@ -155,13 +156,13 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         public static void SelectNextFound()
         {
             // Select the current WordItem that we wish to replace.
-            var currentWord = FoundWordList.FirstOrDefault(word => word.toReplace);
+            var currentWord = FoundWordList.FirstOrDefault(word => word.ToReplace);
 
             if (currentWord is null)
                 return;
 
             // Set it to false.
-            currentWord.toReplace = false;
+            currentWord.ToReplace = false;
 
             // With three matches, current index 2 wraps to index 0, and a single match stays
             // current.
@@ -171,11 +172,11 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             if (index < FoundWordList.Count - 1)
             {
                 int nextIndex = index + 1;
-                FoundWordList[nextIndex].toReplace = true;
+                FoundWordList[nextIndex].ToReplace = true;
             }
             else
             {
-                FoundWordList[0].toReplace = true;
+                FoundWordList[0].ToReplace = true;
             }
         }
 
@@ -183,7 +184,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// Matches by object reference rather than by text, so two words with equal text in
         /// different events resolve to their own event; returns null once the word is in no event.
         /// </summary>
-        public static ScriptEvent.ScriptEventItem FindScriptEventItemFromWord(ScriptEvent.WordItem searchWord, ObservableCollection<ScriptEvent.ScriptEventItem> scriptEventList)
+        public static ScriptEventItem FindScriptEventItemFromWord(WordItem searchWord, ObservableCollection<ScriptEventItem> scriptEventList)
         {
             foreach (var scriptEvent in scriptEventList)
             {
@@ -234,9 +235,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// <summary>
         /// Acts on the current match only and returns it, or null when none is current.
         /// </summary>
-        public static ScriptEvent.WordItem ReplaceOne(string text)
+        public static WordItem ReplaceOne(string text)
         {
-            var currentWord = FoundWordList.FirstOrDefault(word => word.toReplace);
+            var currentWord = FoundWordList.FirstOrDefault(word => word.ToReplace);
 
             if (currentWord is not null)
             {
@@ -265,7 +266,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// <summary>
         /// Saves a ScriptEventItem to its respective TrackEvent.
         /// </summary>
-        public static void SaveScriptEventItem(ScriptEvent.ScriptEventItem scriptEvent)
+        public static void SaveScriptEventItem(ScriptEventItem scriptEvent)
         {
             // A null event, e.g. from a word no longer held by any event, is ignored.
             if (scriptEvent is null)

@@ -144,7 +144,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                         // The current match and its event are resolved before ReplaceOne runs,
                         // because deleting the word on an empty or whitespace replacement removes
                         // it from the event's WordList and a later lookup would return null.
-                        var foundword = FindAndReplace.FoundWordList.FirstOrDefault(word => word.toReplace);
+                        var foundword = FindAndReplace.FoundWordList.FirstOrDefault(word => word.ToReplace);
 
                         var scriptEvent = FindAndReplace.FindScriptEventItemFromWord(foundword, ScriptEventControl.ScriptEventList);
 

@@ -9,6 +9,7 @@
 using CalsaVel.Vegas.Ai.TextBasedEditing.Utilities;
 using Google.Protobuf;
 using Grpc.Core;
+using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing;
@@ -43,7 +44,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
         /// <summary>
         /// Only a non-null source rebuilds the paragraph; null leaves the current words shown.
-        /// Every element must be a ScriptEvent.WordItem or the foreach cast throws. Pauses are
+        /// Every element must be a WordItem or the foreach cast throws. Pauses are
         /// skipped. Each word Run gets its item as DataContext and the RunStyle binding, then a
         /// separate space Run with no word behind it.
         /// </summary>
@@ -52,7 +53,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             if (newValue != null)
             {
                 WordWrapParagraph.Inlines.Clear();
-                foreach (ScriptEvent.WordItem item in newValue)
+                foreach (WordItem item in newValue)
                 {
                     if (!item.IsPause)
                     {
@@ -93,7 +94,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
             // Any click on a word rebinds the editor two-way to that word. A click on a space Run
             // keeps the previous binding.
-            if (run.DataContext is ScriptEvent.WordItem word)
+            if (run.DataContext is WordItem word)
             {
                 textEdit.DataContext = word;
                 var textBinding = new Binding("Word") { Source = textEdit.DataContext, Mode = BindingMode.TwoWay };
@@ -108,7 +109,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 // The pre-edit text is restored on Escape or blank input, and the commit compares
                 // against it to detect no change.
                 _currentWord = textEdit.Text;
-                _editedWord = textEdit.DataContext as ScriptEvent.WordItem;
+                _editedWord = textEdit.DataContext as WordItem;
                 textEdit.Visibility = Visibility.Visible;
                 
                 // The editor sits 10 left of and 6 above the word's start and is 16 wider than the
@@ -125,7 +126,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         }
 
         private string _currentWord;
-        private ScriptEvent.WordItem _editedWord;
+        private WordItem _editedWord;
 
         private void TextEditor_KeyDown(object sender, KeyEventArgs e)
         {
@@ -181,7 +182,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             var text = textBox.Text;
             if (string.IsNullOrWhiteSpace(text) || text == oldWord) return;
 
-            if (RichTextBox.DataContext is not ScriptEvent.ScriptEventItem data
+            if (RichTextBox.DataContext is not ScriptEventItem data
                 || ScriptEvent.GetAudioEventFromID(data.EventID) is not { } ev) return;
 
             if (ScriptEvent.UpdateStoredWord(ev, item, text, ArrangersUserControl.LRZ("Undo.Message.EditWord")))

@@ -8,6 +8,7 @@
  * menu clicks meet in the same handlers, each wrapped in TbeUndo.Run. Those handlers act on the
  * shared SpeechEventControl of ArrangersUserControl.ArrangersUserControlInstance.
  */
+using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,9 +28,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// <summary>
         /// Find a <see cref="Run"/> object inside the <see cref="RichTextBox"/>
         /// </summary>
-        /// <param name="word"><see cref="SpeechEvent.EventWordItem"/> to find the <see cref="Run"/> object for</param>
+        /// <param name="word"><see cref="EventWordItem"/> to find the <see cref="Run"/> object for</param>
         /// <returns>Found <see cref="Run"/> object or <c>null</c></returns>
-        private Run FindRun(SpeechEvent.EventWordItem word)
+        private Run FindRun(EventWordItem word)
         {
             // Steps through every context position from the document start. A position inside a
             // Run's text has that Run as Parent, so the first Run carrying the item wins: the word
@@ -39,7 +40,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             for (TextPointer position = RichTextBox.Document.ContentStart; position != null; position = position.GetNextContextPosition(LogicalDirection.Forward))
             {
                 if (position.Parent is Run run &&
-                    run.DataContext is SpeechEvent.EventWordItem eventWordItem &&
+                    run.DataContext is EventWordItem eventWordItem &&
                     eventWordItem == word)
                 {
                     return run;
@@ -50,7 +51,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         }
 
         /// <summary>
-        /// Gets the next whole <see cref="Run"/> object and skips the following empty run with the same <see cref="SpeechEvent.EventWordItem"/>, if any
+        /// Gets the next whole <see cref="Run"/> object and skips the following empty run with the same <see cref="EventWordItem"/>, if any
         /// </summary>
         /// <param name="currentRun"><see cref="Run"/> object to start searching from</param>
         /// <returns>Following <see cref="Run"/> or the <paramref name="currentRun"/> object itself</returns>
@@ -71,7 +72,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         }
 
         /// <summary>
-        /// Gets the previous whole <see cref="Run"/> object and skips the following empty run with the same <see cref="SpeechEvent.EventWordItem"/>, if any
+        /// Gets the previous whole <see cref="Run"/> object and skips the following empty run with the same <see cref="EventWordItem"/>, if any
         /// </summary>
         /// <param name="currentRun"><see cref="Run"/> object to start searching from</param>
         /// <returns>Preceding <see cref="Run"/> or the <paramref name="currentRun"/> object itself</returns>
@@ -231,7 +232,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         {
             if (newValue != null)
             {
-                List<SpeechEvent.EventWordItem> eventWordList = newValue.Cast<SpeechEvent.EventWordItem>().ToList();
+                List<EventWordItem> eventWordList = newValue.Cast<EventWordItem>().ToList();
                 RichTextBox.BeginChange();
                 try
                 {
@@ -240,7 +241,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                     WordWrapParagraph.Inlines.Clear();
                     for (int i = 0; i < eventWordList.Count; i++)
                     {
-                        SpeechEvent.EventWordItem eventWordItem = eventWordList[i];
+                        EventWordItem eventWordItem = eventWordList[i];
                         if (eventWordItem.Word.IsPause)
                         {
                             // A pause becomes an ellipsis Run plus a space Run that share one
@@ -267,7 +268,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                             // When a pause follows, the space is kept.
                             if (i + 1 < eventWordList.Count)
                             {
-                                SpeechEvent.EventWordItem nextItem = eventWordList[i + 1];
+                                EventWordItem nextItem = eventWordList[i + 1];
                                 if (!nextItem.Word.IsPause && !string.IsNullOrEmpty(nextItem.Word.Word))
                                 {
                                     punctFollows = IsPunctuationOnly(nextItem.Word.Word);
@@ -422,10 +423,10 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         {
             ResetCutMarker();
 
-            SpeechEvent.EventWordItem firstSelectedItem = null;
-            SpeechEvent.EventWordItem lastSelectedItem = null;
+            EventWordItem firstSelectedItem = null;
+            EventWordItem lastSelectedItem = null;
 
-            if (RichTextBox.DataContext is SpeechEvent.SpeechEventItem speechEventItem)
+            if (RichTextBox.DataContext is SpeechEventItem speechEventItem)
             {
                 firstSelectedItem = speechEventItem.EventWordList.FirstOrDefault(word => word.IsFirstSelectedItem);
                 lastSelectedItem = speechEventItem.EventWordList.LastOrDefault(word => word.IsLastSelectedItem);
@@ -480,11 +481,11 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// selects nothing, and a null lastWord or one before firstWord selects through to the end
         /// of the list.
         /// </summary>
-        private void SelectAllInBetweenInOut(SpeechEvent.SpeechEventItem speechEventItem, SpeechEvent.EventWordItem firstWord, SpeechEvent.EventWordItem lastWord)
+        private void SelectAllInBetweenInOut(SpeechEventItem speechEventItem, EventWordItem firstWord, EventWordItem lastWord)
         {
             // Iterate through the EventWordItem list and mark the items between the start and end items as selected.
             bool selection = false;
-            foreach (SpeechEvent.EventWordItem word in speechEventItem.EventWordList)
+            foreach (EventWordItem word in speechEventItem.EventWordList)
             {
                 word.IsFirstSelectedItem = firstWord == word && word.IsPauseVisible;
                 word.IsLastSelectedItem = lastWord == word && lastWord != firstWord && word.IsPauseVisible;
@@ -517,22 +518,22 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             TextPointer start = selection.Start;
             TextPointer end = selection.End;
 
-            SpeechEvent.EventWordItem firstSelectedItem = null;
-            SpeechEvent.EventWordItem lastSelectedItem = null;
+            EventWordItem firstSelectedItem = null;
+            EventWordItem lastSelectedItem = null;
 
             Run firstWordRun = selection.Start.Parent as Run;
             if (firstWordRun != null)
             {
-                firstSelectedItem = firstWordRun.DataContext as SpeechEvent.EventWordItem;
+                firstSelectedItem = firstWordRun.DataContext as EventWordItem;
             }
 
             Run lastWordRun = selection.End.Parent as Run;
             if (lastWordRun != null)
             {
-                lastSelectedItem = lastWordRun.DataContext as SpeechEvent.EventWordItem;
+                lastSelectedItem = lastWordRun.DataContext as EventWordItem;
             }
 
-            if (RichTextBox.DataContext is SpeechEvent.SpeechEventItem speechEventItem)
+            if (RichTextBox.DataContext is SpeechEventItem speechEventItem)
             {
                 // Flags are set before SetCutMarker, since the markers are placed from the flags.
                 SelectAllInBetweenInOut(speechEventItem, firstSelectedItem, lastSelectedItem);
@@ -560,15 +561,15 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             TextPointer start = selection.Start;
             TextPointer end = selection.End;
 
-            SpeechEvent.EventWordItem firstSelectedItem = null;
-            SpeechEvent.EventWordItem lastSelectedItem = null;
+            EventWordItem firstSelectedItem = null;
+            EventWordItem lastSelectedItem = null;
 
             if (!Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))
             {
                 Run firstWordRun = selection.Start.Parent as Run;
                 if (firstWordRun != null)
                 {
-                    firstSelectedItem = firstWordRun.DataContext as SpeechEvent.EventWordItem;
+                    firstSelectedItem = firstWordRun.DataContext as EventWordItem;
                     // The end is first set to the first Run's end, so it still has a value when
                     // selection.End has no Run parent.
                     start = firstWordRun.ContentStart;
@@ -578,7 +579,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 Run lastWordRun = selection.End.Parent as Run;
                 if (lastWordRun != null)
                 {
-                    lastSelectedItem = lastWordRun.DataContext as SpeechEvent.EventWordItem;
+                    lastSelectedItem = lastWordRun.DataContext as EventWordItem;
                     end = lastWordRun.ContentEnd;
                 }
 
@@ -590,7 +591,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                             Run previousRun = GetPreviousRun(firstWordRun);
                             if (previousRun != null)
                             {
-                                firstSelectedItem = previousRun.DataContext as SpeechEvent.EventWordItem;
+                                firstSelectedItem = previousRun.DataContext as EventWordItem;
                                 lastSelectedItem = firstSelectedItem;
                                 start = previousRun.ContentStart;
                                 end = previousRun.ContentEnd;
@@ -602,7 +603,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                             Run nextRun = GetNextRun(firstWordRun);
                             if (nextRun != null)
                             {
-                                firstSelectedItem = nextRun.DataContext as SpeechEvent.EventWordItem;
+                                firstSelectedItem = nextRun.DataContext as EventWordItem;
                                 lastSelectedItem = firstSelectedItem;
                                 start = nextRun.ContentStart;
                                 end = nextRun.ContentEnd;
@@ -616,7 +617,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 // SetCutMarker reads only the flags.
                 selection.Select(start, end);
 
-                if (RichTextBox.DataContext is SpeechEvent.SpeechEventItem speechEventItem)
+                if (RichTextBox.DataContext is SpeechEventItem speechEventItem)
                 {
                     SelectAllInBetweenInOut(speechEventItem, firstSelectedItem, lastSelectedItem);
                 }
@@ -634,7 +635,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             // Set selection color to semi-transparent so the marker is still visible.
             RichTextBox.SelectionOpacity = 0.5;
 
-            if (RichTextBox.DataContext is SpeechEvent.SpeechEventItem speechEventItem)
+            if (RichTextBox.DataContext is SpeechEventItem speechEventItem)
             {
                 // Deselect all words.
                 SpeechEvent.DeselectAllWords(speechEventItem);
@@ -651,13 +652,13 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// selection does not change. Each Run is visited at two positions, so the start may be set
         /// twice to the same value.
         /// </summary>
-        private void SetSelection(SpeechEvent.EventWordItem firstWord, SpeechEvent.EventWordItem lastWord)
+        private void SetSelection(EventWordItem firstWord, EventWordItem lastWord)
         {
             TextPointer selectionStart = null;
             TextPointer selectionEnd = null;
             for (TextPointer position = RichTextBox.Document.ContentStart; position != null; position = position.GetNextContextPosition(LogicalDirection.Forward))
             {
-                if (position.Parent is Run run && run.DataContext is SpeechEvent.EventWordItem eventWordItem)
+                if (position.Parent is Run run && run.DataContext is EventWordItem eventWordItem)
                 {
                     if (eventWordItem == firstWord) // This and next run should be selected.
                     {
@@ -702,15 +703,15 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// </summary>
         public void TimeCursorPositionChanged()
         {
-            SpeechEvent.EventWordItem firstSelectedItem = null;
-            SpeechEvent.EventWordItem lastSelectedItem = null;
+            EventWordItem firstSelectedItem = null;
+            EventWordItem lastSelectedItem = null;
 
             if (RichTextBox.IsKeyboardFocused)
             {
                 return;
             }
 
-            if (RichTextBox.DataContext is SpeechEvent.SpeechEventItem speechEventItem)
+            if (RichTextBox.DataContext is SpeechEventItem speechEventItem)
             {
                 firstSelectedItem = speechEventItem.EventWordList.FirstOrDefault(word => word.IsSelected && word.IsPauseVisible);
                 lastSelectedItem = speechEventItem.EventWordList.LastOrDefault(word => word.IsSelected && word.IsPauseVisible);
@@ -739,16 +740,16 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// copied from the box by HandleContextMenu when it was null. Any other sender yields null,
         /// and the handler then does nothing.
         /// </summary>
-        private SpeechEvent.SpeechEventItem GetSpeechEvent(object sender)
+        private SpeechEventItem GetSpeechEvent(object sender)
         {
             if (sender is MenuItem menuItem)
             {
-                return menuItem.DataContext as SpeechEvent.SpeechEventItem;
+                return menuItem.DataContext as SpeechEventItem;
             }
 
             if (sender is ContextMenu contextMenu)
             {
-                return contextMenu.DataContext as SpeechEvent.SpeechEventItem;
+                return contextMenu.DataContext as SpeechEventItem;
             }
 
             return null;
@@ -760,7 +761,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// </summary>
         private void MenuItemSplit_OnClick(object sender, RoutedEventArgs e)
         {
-            SpeechEvent.SpeechEventItem speechEvent = GetSpeechEvent(sender);
+            SpeechEventItem speechEvent = GetSpeechEvent(sender);
 
             if (speechEvent != null)
             {
@@ -793,7 +794,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// </summary>
         private void MenuItemDelete_OnClick(object sender, RoutedEventArgs e)
         {
-            SpeechEvent.SpeechEventItem speechEvent = GetSpeechEvent(sender);
+            SpeechEventItem speechEvent = GetSpeechEvent(sender);
 
             if (speechEvent != null)
             {
@@ -811,7 +812,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// </summary>
         private void MenuItemSelectAll_OnClick(object sender, RoutedEventArgs e)
         {
-            SpeechEvent.SpeechEventItem speechEvent = GetSpeechEvent(sender);
+            SpeechEventItem speechEvent = GetSpeechEvent(sender);
 
             if (speechEvent != null)
             {
@@ -829,7 +830,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// </summary>
         private void MenuItemCut_OnClick(object sender, RoutedEventArgs e)
         {
-            SpeechEvent.SpeechEventItem speechEvent = GetSpeechEvent(sender);
+            SpeechEventItem speechEvent = GetSpeechEvent(sender);
 
             if (speechEvent != null)
             {
@@ -846,7 +847,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// </summary>
         private void MenuItemPaste_OnClick(object sender, RoutedEventArgs e)
         {
-            SpeechEvent.SpeechEventItem speechEvent = GetSpeechEvent(sender);
+            SpeechEventItem speechEvent = GetSpeechEvent(sender);
 
             if (speechEvent != null)
             {
@@ -860,7 +861,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
         private void MenuItemCopy_OnClick(object sender, RoutedEventArgs e)
         {
-            SpeechEvent.SpeechEventItem speechEvent = GetSpeechEvent(sender);
+            SpeechEventItem speechEvent = GetSpeechEvent(sender);
 
             if (speechEvent != null)
             {

@@ -1,6 +1,7 @@
 using log4net;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Core;
+using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -60,7 +61,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             }
         }
 
-        public void AddSpeechEvent(string fileName, string eventID, int trackNr, SolidColorBrush trackColor, Core.TimeCode inPoint, Core.TimeCode outPoint, Core.TimeCode offset, ObservableCollection<ScriptEvent.WordItem> wordList)
+        public void AddSpeechEvent(string fileName, string eventID, int trackNr, SolidColorBrush trackColor, Core.TimeCode inPoint, Core.TimeCode outPoint, Core.TimeCode offset, ObservableCollection<WordItem> wordList)
         {
             SpeechEventItem speechEventItem = new SpeechEventItem
             {
@@ -84,7 +85,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             }
         }
 
-        private void FillEventWordList(SpeechEventItem speechEventItem, ObservableCollection<ScriptEvent.WordItem> wordList)
+        private void FillEventWordList(SpeechEventItem speechEventItem, ObservableCollection<WordItem> wordList)
         {
             SpeechEvent.AddWordsToEventWordList(speechEventItem, wordList);
 

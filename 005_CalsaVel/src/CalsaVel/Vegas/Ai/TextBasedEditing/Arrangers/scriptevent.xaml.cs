@@ -4,6 +4,7 @@ using CalsaVel.Vegas.Ai.TextBasedEditing.Models;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Services;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Utilities;
 using STTClient.Model;
+using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -154,9 +155,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         private void AddFilter()
         {
             var defaultView = (CollectionView)CollectionViewSource.GetDefaultView(ScriptEventList);
-            defaultView.SortDescriptions.Add(new SortDescription(nameof(ScriptEvent.ScriptEventItem.TrackIndex),
+            defaultView.SortDescriptions.Add(new SortDescription(nameof(ScriptEventItem.TrackIndex),
                 ListSortDirection.Ascending));
-            defaultView.SortDescriptions.Add(new SortDescription(nameof(ScriptEvent.ScriptEventItem.SortableStart),
+            defaultView.SortDescriptions.Add(new SortDescription(nameof(ScriptEventItem.SortableStart),
                 ListSortDirection.Ascending));
         }
 
@@ -237,8 +238,8 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// This control sorts the view of this collection and toggles IsEnabled on its items during
         /// an analysis; each item is rendered with ScriptEventItemTemplate.
         /// </summary>
-        public ObservableCollection<ScriptEvent.ScriptEventItem> ScriptEventList { get; set; } =
-            new ObservableCollection<ScriptEvent.ScriptEventItem>();
+        public ObservableCollection<ScriptEventItem> ScriptEventList { get; set; } =
+            new ObservableCollection<ScriptEventItem>();
 
         /// <summary>
         /// Bound two-way to each item's language ComboBox; its Short code goes to the recognizer
@@ -441,7 +442,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// Clears the item both in memory and on the timeline event found by its ID; a null item
         /// does nothing.
         /// </summary>
-        private void ResetScriptEventItem(ScriptEvent.ScriptEventItem scriptEvent)
+        private void ResetScriptEventItem(ScriptEventItem scriptEvent)
         {
             if (scriptEvent != null)
             {
@@ -454,15 +455,15 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             }
         }
         
-        private static void ResetScriptEventItemInMemory(ScriptEvent.ScriptEventItem scriptEvent)
+        private static void ResetScriptEventItemInMemory(ScriptEventItem scriptEvent)
         {
             if (scriptEvent == null) return;
             
             // A fresh collection rather than Clear: the default view belongs to the collection
             // instance, so a filter set by FilterPause on the old list doesn't carry over, and the
             // next run starts from an empty list.
-            scriptEvent.WordList = new ObservableCollection<ScriptEvent.WordItem>();
-            scriptEvent.AnalyzationState = ScriptEvent.Analyzation.NotAnalyzed;
+            scriptEvent.WordList = new ObservableCollection<WordItem>();
+            scriptEvent.AnalyzationState = AnalyzationState.NotAnalyzed;
         }
 
         /// <summary>
@@ -470,7 +471,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// template's Border, so the other rows' Analyze, Reset and menu controls stay disabled
         /// until PerformAnalyzeAsync re-enables them.
         /// </summary>
-        private void EnableOrDisableAllOtherScriptEvents(ScriptEvent.ScriptEventItem scriptEvent, bool enable)
+        private void EnableOrDisableAllOtherScriptEvents(ScriptEventItem scriptEvent, bool enable)
         {
             // Enable or disable all the other Script event options on the grid
             foreach (var item in ScriptEventList)
@@ -497,7 +498,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 // null, nothing is reset.
                 FrameworkElement fe = sender as FrameworkElement;
                 FrameworkElement parent = fe?.TemplatedParent as FrameworkElement;
-                ScriptEvent.ScriptEventItem scriptEvent = parent?.DataContext as ScriptEvent.ScriptEventItem;
+                ScriptEventItem scriptEvent = parent?.DataContext as ScriptEventItem;
 
                 if (scriptEvent != null)
                 {
@@ -517,7 +518,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 if (sender is FrameworkElement fe)
                 {
                     FrameworkElement parent = fe.TemplatedParent as FrameworkElement;
-                    ScriptEvent.ScriptEventItem scriptEvent = parent?.DataContext as ScriptEvent.ScriptEventItem;
+                    ScriptEventItem scriptEvent = parent?.DataContext as ScriptEventItem;
                     // AnalyzeClick reads the item from the sender's DataContext, so the item found
                     // through the TemplatedParent is put there first.
                     fe.DataContext = scriptEvent;
@@ -532,9 +533,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// as an integer and cast to the enum, so Tag "0" gives value 0 and "1" gives 1. With no
         /// presenter or no menu, the default TrackEvent is returned.
         /// </summary>
-        private ScriptEvent.EventType GetEventType(ContentPresenter contentPresenter)
+        private ScriptEventType GetEventType(ContentPresenter contentPresenter)
         {
-            var mediaType = ScriptEvent.EventType.TrackEvent;
+            var mediaType = ScriptEventType.TrackEvent;
             if (contentPresenter != null)
             {
                 // The template has to be applied before FindName can find its named parts.
@@ -543,7 +544,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 if (contentPresenter.ContentTemplate.FindName("MenuItem_MediaType", contentPresenter) is MenuItem
                     menuItem)
                 {
-                    mediaType = (ScriptEvent.EventType)int.Parse((string)menuItem.Tag);
+                    mediaType = (ScriptEventType)int.Parse((string)menuItem.Tag);
                 }
             }
 
@@ -554,7 +555,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// Shifts every word by the active take's offset. Example: a word at 1.5 s in the rendered
         /// audio with a take offset of 2 s moves to 3.5 s.
         /// </summary>
-        private void AdjustWords(TrackEvent trackEvent, ScriptEvent.ScriptEventItem scriptEvent)
+        private void AdjustWords(TrackEvent trackEvent, ScriptEventItem scriptEvent)
         {
             TimeCode offset = TimeCode.FromTimecode(trackEvent.ActiveTake.Offset);
             foreach (var wordItem in scriptEvent.WordList)
@@ -572,7 +573,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             try
             {
                 var fe = sender as FrameworkElement;
-                var scriptEvent = fe?.DataContext as ScriptEvent.ScriptEventItem;
+                var scriptEvent = fe?.DataContext as ScriptEventItem;
 
                 await PerformAnalyzeAsync(scriptEvent);
             }
@@ -589,7 +590,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// A failure, a cancel or a vanished event ends in NotAnalyzed, and the finally block
         /// always re-enables the rows, frees the semaphore and lowers the count.
         /// </summary>
-        public async Task PerformAnalyzeAsync(ScriptEvent.ScriptEventItem scriptEvent)
+        public async Task PerformAnalyzeAsync(ScriptEventItem scriptEvent)
         {
             if (scriptEvent == null)
             {
@@ -625,7 +626,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 // The media-type menu choice decides whether the timeline event or its source
                 // media is rendered.
                 scriptEvent.CurrentEventType = GetEventType(contentPresenter);
-                scriptEvent.AnalyzationState = ScriptEvent.Analyzation.Analyzing;
+                scriptEvent.AnalyzationState = AnalyzationState.Analyzing;
 
                 if (_progressBar != null)
                 {
@@ -653,14 +654,14 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 }
                 else
                 {
-                    scriptEvent.AnalyzationState = ScriptEvent.Analyzation.NotAnalyzed;
+                    scriptEvent.AnalyzationState = AnalyzationState.NotAnalyzed;
                     return;
                 }
 
                 // Null entries and blank or whitespace-only words are dropped; the remaining words
                 // keep their order.
-                ObservableCollection<ScriptEvent.WordItem> filteredWords =
-                    new ObservableCollection<ScriptEvent.WordItem>();
+                ObservableCollection<WordItem> filteredWords =
+                    new ObservableCollection<WordItem>();
 
                 foreach (var wordItem in scriptEvent.WordList)
                 {
@@ -684,7 +685,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                         StringComparison.OrdinalIgnoreCase))
                 {
                     _logger.Warn("Speech analysis result discarded: the analyzed event no longer exists on the timeline.");
-                    scriptEvent.AnalyzationState = ScriptEvent.Analyzation.NotAnalyzed;
+                    scriptEvent.AnalyzationState = AnalyzationState.NotAnalyzed;
                     return;
                 }
 
@@ -692,7 +693,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 // offset plus the event length; for source media, the item spans the whole take
                 // from zero and the words keep their times. Example: an offset of 2 s and a length
                 // of 10 s give Start 2 s and End 12 s.
-                if (scriptEvent.CurrentEventType == ScriptEvent.EventType.TrackEvent)
+                if (scriptEvent.CurrentEventType == ScriptEventType.TrackEvent)
                 {
                     AdjustWords(trackEvent, scriptEvent);
                     TimeCode trackEventStartTime = TimeCode.FromTimecode(trackEvent.ActiveTake.Offset);
@@ -723,13 +724,13 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 // An empty result leaves NotAnalyzed, so the Analyze controls show again instead
                 // of an empty word panel.
                 scriptEvent.AnalyzationState = scriptEvent.WordList.Count > 0
-                    ? ScriptEvent.Analyzation.IsAnalyzed
-                    : ScriptEvent.Analyzation.NotAnalyzed;
+                    ? AnalyzationState.IsAnalyzed
+                    : AnalyzationState.NotAnalyzed;
             }
             catch (System.Exception ex)
             {
                 TbeUndo.Log("ScriptEventControl.PerformAnalyzeAsync", ex);
-                scriptEvent.AnalyzationState = ScriptEvent.Analyzation.NotAnalyzed;
+                scriptEvent.AnalyzationState = AnalyzationState.NotAnalyzed;
             }
             finally
             {
@@ -781,7 +782,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// pass and waits for the generator to report ContainersGenerated, for at most five
         /// seconds, then returns null.
         /// </summary>
-        private async Task<ContentPresenter> GetContentPresenterForItem(ScriptEvent.ScriptEventItem item)
+        private async Task<ContentPresenter> GetContentPresenterForItem(ScriptEventItem item)
         {
             ContentPresenter presenter = null;
 
@@ -840,7 +841,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// </summary>
         private bool PauseFilter(object item)
         {
-            if ((item as ScriptEvent.WordItem)?.IsPause ?? false)
+            if ((item as WordItem)?.IsPause ?? false)
             {
                 return false;
             }
@@ -853,7 +854,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// ItemsControl bound to WordList displays; a new WordList collection gets its own view and
         /// needs the filter set again.
         /// </summary>
-        public void FilterPause(ScriptEvent.ScriptEventItem scriptEventItem)
+        public void FilterPause(ScriptEventItem scriptEventItem)
         {
             CollectionView itemCollectionView =
                 (CollectionView)CollectionViewSource.GetDefaultView(scriptEventItem.WordList);
@@ -873,7 +874,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// the temp folder and analyzes it. The finally block always deletes the file, whether the
         /// render fails, the analysis fails or an exception escapes.
         /// </summary>
-        private async Task<bool> AnalyzeItem(ScriptEvent.ScriptEventItem scriptEvent)
+        private async Task<bool> AnalyzeItem(ScriptEventItem scriptEvent)
         {
             if (scriptEvent == null)
             {
@@ -938,7 +939,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// puts the previous cursor back.
         /// </summary>
         private bool CreateTemporalAudioFile(long eventId, string temporaryAudioFilePath,
-            ScriptEvent.EventType mediaType = ScriptEvent.EventType.TrackEvent)
+            ScriptEventType mediaType = ScriptEventType.TrackEvent)
         {
             var oldCursor = Cursor;
             // Wait cursor for the render, which runs synchronously on the calling thread.
@@ -963,7 +964,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 {
                     // Source-media renders pass no effects option; RenderTimelineOutput applies
                     // only to timeline events.
-                    case ScriptEvent.EventType.Media:
+                    case ScriptEventType.Media:
                         var mediaRenderSuccess = new AudioRenderService().RenderAudioToFile(
                             eventId,
                             MediaSourceType.MediaFile,
@@ -977,7 +978,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
                         break;
 
-                    case ScriptEvent.EventType.TrackEvent:
+                    case ScriptEventType.TrackEvent:
                     // The default branch also catches any enum value other than Media, so an
                     // unexpected Tag number still renders the timeline event.
                     default:
@@ -1095,7 +1096,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// cancelled; every other outcome sets a failure or cancel label, notifies the user and
         /// returns false, and the recognizer is always unsubscribed and disposed.
         /// </summary>
-        private async Task<bool> AnalyzeAudioFileAsync(ScriptEvent.ScriptEventItem scriptEvent, string audioFilePath,
+        private async Task<bool> AnalyzeAudioFileAsync(ScriptEventItem scriptEvent, string audioFilePath,
             TimeCode duration)
         {
             if (scriptEvent == null)
@@ -1165,7 +1166,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                     {
                         foreach (var word in result.Words)
                         {
-                            var wordItem = new ScriptEvent.WordItem()
+                            var wordItem = new WordItem()
                             {
                                 Word = word.Word.Trim(),
                                 WordStartTime = TimeCode.FromNanos(word.Offset, 30d),

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using CalsaVel.Vegas.APITests.Helper;
 using CalsaVel.Vegas;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Services;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Models;

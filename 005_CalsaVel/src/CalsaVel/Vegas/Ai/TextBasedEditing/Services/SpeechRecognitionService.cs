@@ -24,7 +24,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
         private readonly string _serverHost;
         private readonly int _serverPort;
         private Channel _channel;
-        private AudioStream.AudioStreamClient _client;
+        private Whisper.AudioStream.AudioStreamClient _client;
         private AsyncDuplexStreamingCall<AudioChunk, StreamingWordsResponse> _streamingCall;
         private CancellationTokenSource _recognitionCts;
         private bool _disposed;
@@ -93,7 +93,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
                 await _channel.ConnectAsync(deadline);
 
                 // Create the client
-                _client = new AudioStream.AudioStreamClient(_channel);
+                _client = new Whisper.AudioStream.AudioStreamClient(_channel);
 
                 // Check connection state
                 ConnectionState connectionState = GetConnectionState();

@@ -9,7 +9,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models
     [Serializable]
     public class SubtitleWordItem
     {
-        public ScriptEvent.WordItem Word { get; set; }
+        public WordItem Word { get; set; }
         public TimeCode WordLength { get; set; }
         public TimeCode WordStartTime { get; set; }
         public TimeCode WordEndTime { get; set; }
@@ -97,6 +97,6 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models
     {
         public SubtitleWordItem Title { get; set; }
 
-        public List<ScriptEvent.WordItem> Words { get; set; } = new List<ScriptEvent.WordItem>();
+        public List<WordItem> Words { get; set; } = new List<WordItem>();
     }
 }

@@ -1,4 +1,3 @@
-using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Enums;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Core;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Utilities;

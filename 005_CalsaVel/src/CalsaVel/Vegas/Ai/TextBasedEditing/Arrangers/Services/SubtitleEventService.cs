@@ -24,7 +24,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
         /// Adds words to the subtitle event based on script event words.
         /// </summary>
         public static void AddWords(
-            ObservableCollection<ScriptEvent.WordItem> scriptEventWordList,
+            ObservableCollection<WordItem> scriptEventWordList,
             TimeCode subtitleEventStart,
             TimeCode subtitleEventEnd,
             ObservableCollection<SubtitleWordItem> subtitleEventSubtitleWordList)
@@ -176,7 +176,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
                 }
                 else if (item.WordType == SubtitleWordType.Divider)
                 {
-                    current?.Words.Add(new ScriptEvent.WordItem(Environment.NewLine));
+                    current?.Words.Add(new WordItem(Environment.NewLine));
                 }
             }
 
