@@ -20,8 +20,10 @@ namespace Belrinor.Hub.Sdk.SdkInterface
 
         public void Logout() => provider?.Logout();
 
-        /// <summary>The signed-in user's plan: the stand-in's plan is unpaid.</summary>
-        public Task<Limitation> GetLimitations() => Task.FromResult(IsLoggedIn() ? new Limitation() : null);
+        /// <summary>The signed-in user's plan: unpaid (nothing allowed) unless a test gives the user another.</summary>
+        public Limitation Plan { get; set; } = new Limitation();
+
+        public Task<Limitation> GetLimitations() => Task.FromResult(IsLoggedIn() ? Plan : null);
     }
 
     public class MxAssetManager

@@ -52,7 +52,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing
             catch (Exception ex)
             {
                 var message = "TBE: Exception in IsFeatureEnabledAsync(): GetLimitations() " + ex.Message;
-                ArrangersUserControl.Logger?.Error(message);
+                Arrangers.Arrangers.Logger?.Error(message);
                 return false;
             }
         }

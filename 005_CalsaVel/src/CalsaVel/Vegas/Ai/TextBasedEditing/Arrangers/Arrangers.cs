@@ -1,4 +1,4 @@
-// The pane's shared host access: the running host, its audio events and selection.
+// The pane's shared host access: the running host, its audio events and selection, and its log.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -9,6 +9,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
     public static class Arrangers
     {
         public static Vegas vegas;
+
+        /// <summary>The pane's shared log (the hub checks write to it).</summary>
+        public static log4net.ILog Logger { get; } = log4net.LogManager.GetLogger(typeof(Arrangers));
 
         /// <summary>Every event on the project's audio tracks, in track order.</summary>
         public static List<TrackEvent> GetAllAudioEvents() =>

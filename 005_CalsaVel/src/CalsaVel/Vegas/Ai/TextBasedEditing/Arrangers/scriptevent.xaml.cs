@@ -1162,115 +1162,17 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 // UI.
                 Action<SpeechRecognitionResult> recognizedHandler = (SpeechRecognitionResult result) =>
                 {
-                    if (result?.Words != null)
+                    foreach (var wordItem in ScriptEvent.ReadRecognizedWords(result, _notificationService, (progress, label) =>
                     {
-                        foreach (var word in result.Words)
+                        AnalyzingProgressValue = progress;
+                        AnalyzingLabel = label;
+                    }))
+                    {
+                        // Add valid words to the result
+                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
                         {
-                            var wordItem = new WordItem()
-                            {
-                                Word = word.Word.Trim(),
-                                WordStartTime = TimeCode.FromNanos(word.Offset, 30d),
-                                WordLength = TimeCode.FromNanos(word.Duration, 30d),
-                                IsPause = false
-                            };
-
-                            if (wordItem.Word == "__PROGRESS__")
-                            {
-                                // ignore progrss update since it is handled inside the progress update
-                                _logger.Debug($"Skipping progress update: {wordItem.WordStartTime} - {wordItem.WordEndTime}");
-                                continue;
-                            }
-                            if (wordItem.Word == "[_BEG_]")
-                            {
-                                // Server session started marker
-                                _logger.Debug($"Audio processing started on server");
-                                continue;
-                            }
-                            if (wordItem.Word == "[_END_]")
-                            {
-                                // Server session completed marker
-                                _logger.Debug($"Audio processing completed on server: {wordItem.WordEndTime}");
-                                continue;
-                            }
-                            
-                            // Handle progress markers like [_PROGRESS|20_TRANSCRIBING_]
-                            if (wordItem.Word.StartsWith("[_PROGRESS|"))
-                            {
-                                // Extract percentage and label from progress marker
-                                string[] parts = wordItem.Word.Split(new[] { '[', ']', '|' }, StringSplitOptions.RemoveEmptyEntries);
-                                // Only a marker that splits on '[', ']' and '|' into exactly three
-                                // parts sets progress and label. Example:
-                                // "[_PROGRESS|20|TRANSCRIBING_]" gives "_PROGRESS", "20" and
-                                // "TRANSCRIBING_", so progress becomes 50 + 20 / 2 = 60 and the
-                                // label becomes TRANSCRIBING; any other shape leaves both
-                                // unchanged.
-                                if (parts.Length == 3 && int.TryParse(parts[1], out int percentage))
-                                {
-                                    // Server progress from 0 to 100 maps onto the upper half of
-                                    // the bar, after the 0 to 50 used while sending.
-                                    AnalyzingProgressValue = 50 + (percentage / 2.0);
-                                    AnalyzingLabel = parts[2].Trim('_');
-                                    _logger.Debug($"Audio processing progress: {percentage}% in {parts[2]}");
-                                }
-                            }
-                            
-                            // Handle gRPC server markers (e.g., [_NO_AUDIO_], [_ERROR_XXX_])
-                            if (wordItem.Word.StartsWith("[_") && wordItem.Word.EndsWith("_]"))
-                            {
-                                // Every word starting "[_" and ending "_]" is consumed here,
-                                // progress markers included, which fall to the default case and
-                                // are logged; the known ids also notify the user, and none is
-                                // added to WordList. The detail is the marker's WordEndTime as
-                                // text, or empty.
-                                string markerId = wordItem.Word;
-                                string detail = wordItem.WordEndTime?.ToString() ?? "";
-                                
-                                switch (markerId)
-                                {
-                                    case "[_NO_AUDIO_]":
-                                        _logger.Warn($"Server found no audio content to process: {detail}");
-                                        _notificationService.LogWarning("No audio content found in file");
-                                        break;
-                                        
-                                    case "[_ERROR_]":
-                                    case "[_CRITICAL_ERROR_]":
-                                    case "[_PROCESSING_ERROR_]":
-                                        _logger.Error($"Server reported processing error ({markerId}): {detail}");
-                                        _notificationService.LogError($"Server processing error: {markerId}");
-                                        break;
-
-                                    case "[_CANCELLED_]":
-                                        _logger.Info($"Server session was cancelled: {detail}");
-                                        break;
-
-                                    case "[_W2V2_MODEL_ERROR_]":
-                                        _logger.Error($"Server reported Wav2Vev2 model error: {detail}");
-                                        _notificationService.LogWarning($"Model missing: {detail}");
-                                        break;
-                                        
-                                    default:
-                                        _logger.Info($"Server marker: {markerId} - {detail}");
-                                        break;
-                                }
-                                continue; // Don't process server markers further
-                            }
-
-                            // Filter out Whisper command tags (e.g., [_TT_10500], [_TT_10501])
-                            if (Regex.IsMatch(wordItem.Word, @"\[\s*_TT_\d+\s*\]"))
-                            {
-                                // The pattern allows spaces inside the brackets and matches
-                                // anywhere in the word, so a word that merely contains such a tag
-                                // is dropped as well.
-                                _logger.Debug($"Whisper command skipped: {wordItem.Word}");
-                                continue;
-                            }
-
-                            // Add valid words to the result
-                            System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                            {
-                                scriptEvent.WordList.Add(wordItem);
-                            });
-                        }
+                            scriptEvent.WordList.Add(wordItem);
+                        });
                     }
                 };
 
