@@ -187,7 +187,7 @@ namespace Tests
                 }
                 Assert.Equal(new double[] { 55, 100 }, progress);
                 Assert.True(item.WordList.Count >= 3, string.Join(" ", item.WordList.Select(w => w.Word)));
-                Assert.Contains(item.WordList, w => w.Word == "test");
+                Assert.True(item.WordList.Any(w => w.Word == "test"), string.Join(" ", item.WordList.Select(w => w.Word)));
                 Assert.True(item.WordList.Zip(item.WordList.Skip(1), (a, b) => a.WordStartTime <= b.WordStartTime).All(x => x));
                 Assert.True(item.WordList.Last().WordStartTime < S(4));
 
