@@ -6,6 +6,7 @@ using CalsaVel.Vegas.ObroRel;
 using CalsaVel.Vegas.VegasUtilities;
 using Belrinor.Hub.Sdk.Api.InterfaceTypes;
 using Belrinor.Hub.Sdk;
+using SdkInterface = Belrinor.Hub.Sdk.SdkInterface;
 
 namespace CalsaVel.Vegas.Ai.TextBasedEditing
 {
@@ -51,7 +52,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing
             catch (Exception ex)
             {
                 var message = "TBE: Exception in IsFeatureEnabledAsync(): GetLimitations() " + ex.Message;
-                ArrangersUserControl.Logger?.Error(message);
+                Arrangers.Arrangers.Logger?.Error(message);
                 return false;
             }
         }
