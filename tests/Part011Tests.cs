@@ -32,7 +32,12 @@ namespace Tests
         }
 
         static void Run(Dictionary<string, CustomCommand> cmds, string name, object arg = null)
-            => cmds[name].Invoke(arg == null ? EventArgs.Empty : new CustomCommand.CustomScriptArgs(arg));
+        {
+            cmds[name].Invoke(arg == null ? EventArgs.Empty : new CustomCommand.CustomScriptArgs(arg));
+            int left = DialogAnswers.Pending;
+            DialogAnswers.Clear();
+            Assert.Equal(0, left);
+        }
 
         static string Spans(Track t) => string.Join(" ", t.Events.Select(e => $"{e.Start.ToMilliseconds() / 1000}-{e.End.ToMilliseconds() / 1000}"));
 
@@ -163,6 +168,112 @@ namespace Tests
             Assert.Equal(2.5, ((OFXDoubleParameter)d.FindParameterByName("Scale")).Value);
             Assert.Equal(1.0, ((OFXDoubleParameter)d.FindParameterByName("Hidden")).Value);
             Assert.Equal(1, dst.ActiveTake.Media.Refreshes);
+        }
+
+        // ---- WinForms jobs: the stand-in answers each modal dialog as a user would ----
+
+        [Fact]
+        public void U6_RenderWarningPurchasePostsTheBuyCommand()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            Vegas.COM.Calls.Clear();
+            DialogAnswers.Add("my_purchase");
+            Run(cmds, "RenderWarning");
+            Assert.Equal(new[] { "PostFrameCommand 32556" }, Vegas.COM.Calls);
+        }
+
+        [Fact]
+        public void U2_SelectivePasteWritesTheChosenAttributesBack()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a' selected='true'/></Track></Project>");
+            var config = new SelPastAttrConfig();
+            for (int i = 0; i < 12; i++) config.AddItem(i, "attr" + i, true);
+            DialogAnswers.Add("m_clearAllButton", "my_ok");
+            Run(cmds, "SelectivelyPasteAttribute", config);
+            // Video only: keys 0 to 8 are shown and cleared; the audio keys 9 and up keep their state.
+            Assert.All(Enumerable.Range(0, 9), i => Assert.False(config.GetItems()[i]));
+            Assert.All(Enumerable.Range(9, 3), i => Assert.True(config.GetItems()[i]));
+        }
+
+        [Fact]
+        public void U22_U23_FileDialogsReturnTheChosenPath()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            string dir = Path.Combine(Path.GetTempPath(), "p011files");
+            Directory.CreateDirectory(dir);
+            string existing = Path.Combine(dir, "in.txt");
+            File.WriteAllText(existing, "x");
+            var open = new FileDialogArgs { Filter = "Text|*.txt", FilePath = dir };
+            DialogAnswers.Add("file:" + existing);
+            Run(cmds, "OpenFileDialog", open);
+            Assert.True(open.IsOK);
+            Assert.Equal(existing, open.FilePath);
+
+            var save = new FileDialogArgs { Filter = "Text|*.txt", FilePath = dir, DefaultName = "out.txt" };
+            DialogAnswers.Add("close");
+            Run(cmds, "SaveFileDialog", save);
+            Assert.False(save.IsOK);
+        }
+
+        // The dialogs select preset 52 while they build, as the host's generator has that many.
+        static PlugInNode TitlesGenerator(Vegas vegas) => vegas.Generators.Add(new PlugInNode("Titles & Text", "{Svfx:com.vegascreativesoftware:titlesandtext}", Enumerable.Range(0, 53).Select(i => "Preset " + i).ToArray())
+        {
+            DeclareParameters = () => new OFXParameter[] { new OFXStringParameter("Text", Rtf("Courier New", 20, "Sample")) }
+        });
+
+        static string TitleText(TrackEvent e)
+        {
+            var box = new System.Windows.Forms.RichTextBox { Rtf = ((OFXStringParameter)e.ActiveTake.Media.Generator.OFXEffect.FindParameterByName("Text")).Value };
+            return box.Text.TrimEnd('\n');
+        }
+
+        [Fact]
+        public void U12_InsertSubtitlesReadsAnSrtFileIntoTitleEvents()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            TitlesGenerator(vegas);
+            vegas.SetPreference(TPreferenceBOOLType.PROJE_UseDefaultsInSubtitlesDlg, true);
+            string file = Path.Combine(Path.GetTempPath(), "p011subs.srt");
+            File.WriteAllText(file, "1\n00:00:01.000 --> 00:00:03.000\nHello\n\n2\n00:00:04.000 --> 00:00:06.500\nTwo\nlines\n");
+            DialogAnswers.Add("my_browse", "file:" + file, "my_ok");
+            Run(cmds, "InsertSubtitles");
+            Assert.True(vegas.EventLog.Count == 0, string.Join(";", vegas.EventLog));
+            Track track = vegas.Project.Tracks.Single();
+            Assert.Equal("Subtitles", track.Name);
+            Assert.Equal("1-3 4-6.5", Spans(track));
+            Assert.Equal("Hello", TitleText(track.Events[0]));
+            Assert.Equal("Two\nlines", TitleText(track.Events[1]));
+        }
+
+        [Fact]
+        public void U13_RegionsBecomeTitleEvents()
+        {
+            var (vegas, cmds) = Host("<Project><Region position='1' length='2' label='one'/><Region position='5' length='1' label='two'/></Project>");
+            TitlesGenerator(vegas);
+            vegas.SetPreference(TPreferenceBOOLType.subtitleFromRegion_UseDefaultPreset, true);
+            DialogAnswers.Add("my_ok");
+            Run(cmds, "InsertSubtitlesFromRegions");
+            Assert.True(vegas.EventLog.Count == 0, string.Join(";", vegas.EventLog));
+            Track track = vegas.Project.Tracks.Single();
+            Assert.Equal("1-3 5-6", Spans(track));
+            Assert.Equal("two", TitleText(track.Events[1]));
+        }
+
+        [Fact]
+        public void U4_SwapProxyReplacesMediaByFileName()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "p011proxies");
+            Directory.CreateDirectory(dir);
+            string proxy = Path.Combine(dir, "clip.mov");
+            File.WriteAllText(proxy, "");
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a'/></Track></Project>");
+            FolderBrowserLauncher.Answer = dlg => { dlg.SelectedPath = dir; return System.Windows.Forms.DialogResult.OK; };
+            DialogAnswers.Add("OK");
+            try { Run(cmds, "SwapProxy"); }
+            finally { FolderBrowserLauncher.Answer = null; }
+            Media now = vegas.Project.Tracks[0].Events[0].ActiveTake.Media;
+            Assert.Equal(proxy, now.FilePath);
+            Assert.Equal("clip.mp4", now.CustomData.GetObject(new Guid("19B1DB9B-D95A-4DE7-94AD-C6D4F76F4039")));
         }
 
         const string ShotId = "{Svfx:com.vegascreativesoftware:ShotDetector}";

@@ -555,3 +555,72 @@ namespace CalsaVel.Vegas
         public Func<OFXParameter[]> DeclareParameters { get; set; }
     }
 }
+
+namespace CalsaVel.Vegas
+{
+    /// <summary>
+    /// Answers the modal WinForms dialogs a command opens, in place of a user (a run under Xvfb has
+    /// none): each answer names the button to press (its Name or Text), in the order the dialogs
+    /// open; "file:PATH" types PATH into a file dialog and presses its OK button; "close" closes
+    /// the dialog. The runner takes them from HOST_DIALOG_ANSWERS (separated by '|').
+    /// </summary>
+    public static partial class DialogAnswers
+    {
+        static readonly Queue<string> answers = new Queue<string>();
+        static bool installed;
+        public static readonly List<string> Log = new List<string>();
+
+        public static void Add(params string[] list)
+        {
+            foreach (string a in list) answers.Enqueue(a);
+            if (installed) return;
+            installed = true;
+            System.Windows.Forms.Application.Idle += (s, e) => AnswerActive();
+        }
+
+        public static int Pending => answers.Count;
+        public static void Clear() => answers.Clear();
+
+        public static void FromEnvironment()
+        {
+            string env = Environment.GetEnvironmentVariable("HOST_DIALOG_ANSWERS");
+            if (!string.IsNullOrEmpty(env)) Add(env.Split('|'));
+        }
+
+        static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control c) =>
+            c.Controls.Cast<System.Windows.Forms.Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        static void AnswerActive()
+        {
+            // The top modal dialog that is not already closing; a press that opens another dialog
+            // runs its loop from here, and that dialog is answered from the queue in turn.
+            System.Windows.Forms.Form form = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().LastOrDefault(f => f.Modal && f.Visible);
+            // A dialog whose press is still running (it opened another one) waits until it is done.
+            if (form == null || form.DialogResult != System.Windows.Forms.DialogResult.None || answers.Count == 0 || pressing.Contains(form)) return;
+            pressing.Add(form);
+            try { Answer(form, answers.Dequeue()); }
+            finally { pressing.Remove(form); }
+        }
+
+        static readonly HashSet<System.Windows.Forms.Form> pressing = new HashSet<System.Windows.Forms.Form>();
+
+        static void Answer(System.Windows.Forms.Form form, string answer)
+        {
+            Log.Add(form.GetType().Name + ": " + answer);
+            if (answer == "close") { form.Close(); return; }
+            System.Windows.Forms.Button button;
+            if (answer.StartsWith("file:"))
+            {
+                // The editable name box, and the button that accepts it (neither Cancel nor Help).
+                System.Windows.Forms.Control name = All(form).FirstOrDefault(c => c.Visible && c is System.Windows.Forms.ComboBox box && box.DropDownStyle == System.Windows.Forms.ComboBoxStyle.DropDown)
+                    ?? All(form).First(c => c.Visible && c is System.Windows.Forms.TextBox);
+                name.Text = answer.Substring(5);
+                button = form.AcceptButton as System.Windows.Forms.Button
+                    ?? All(form).OfType<System.Windows.Forms.Button>().First(b => b.Visible && b.Text != "Cancel" && b.Text != "Help");
+            }
+            else
+                button = All(form).OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Name == answer || b.Text == answer);
+            if (button != null) button.PerformClick(); else form.Close();
+        }
+    }
+}

@@ -117,6 +117,7 @@ namespace CalsaVel.Vegas
             }
 
             Vegas vegas = new Vegas();
+            DialogAnswers.FromEnvironment();
             vegas.ShowDockView = Show;
             if (projectFile != null) ProjectFile.Load(vegas, projectFile);
             List<LoadedCommand> commands = LoadCommands(vegas, folder, Console.Error);

@@ -282,7 +282,7 @@ namespace VegasUtilities
             }
             else
             {
-                CalsaVel.Vegas.VegasUtilities.InformationDialog.ShowDialogOk(LRZ("InsertSubtitlesFromRegions.title"), LRZ("InsertSubtitlesFromRegions.ErrorMessage"));
+                CalsaVel.Vegas.VegasUtilities.InformationDialogBridge.ShowDialogOk(LRZ("InsertSubtitlesFromRegions.title"), LRZ("InsertSubtitlesFromRegions.ErrorMessage"));
             }
 
         }
