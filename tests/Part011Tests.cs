@@ -276,6 +276,117 @@ namespace Tests
             Assert.Equal("clip.mp4", now.CustomData.GetObject(new Guid("19B1DB9B-D95A-4DE7-94AD-C6D4F76F4039")));
         }
 
+        // ---- the rules the jobs rest on ----
+
+        [Fact]
+        public void CloseGapsMovesTouchingEventsWithTheOneBefore()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='1' media='a' selected='true'/><Event start='1' length='1' media='a' selected='true'/><Event start='1.5' length='1' media='a' selected='true'/><Event start='4' length='1' media='a' selected='true'/></Track></Project>");
+            Run(cmds, "CloseGaps");
+            Assert.Equal("0-1 1-2 1.5-2.5 2.5-3.5", Spans(vegas.Project.Tracks[0]));
+            Assert.All(vegas.Project.Tracks[0].Events, e => Assert.True(e.Selected));
+        }
+
+        [Fact]
+        public void CloseGapsOnASelectedTrackWithoutSelectedEventsTakesAllItsEvents()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video' selected='true'><Event start='2' length='1' media='a'/><Event start='5' length='1' media='a'/></Track><Track type='Video'><Event start='5' length='1' media='a'/></Track></Project>");
+            Run(cmds, "CloseGaps");
+            Assert.Equal("2-3 3-4", Spans(vegas.Project.Tracks[0]));
+            Assert.Equal("5-6", Spans(vegas.Project.Tracks[1]));
+        }
+
+        [Fact]
+        public void EventHealLeavesEventsOfDifferentMediaAlone()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Media id='b' path='other.mp4'/><Track type='Video'><Event start='0' length='2' media='a' selected='true'/><Event start='3' length='2' media='b' selected='true'/></Track></Project>");
+            Run(cmds, "EventHeal");
+            Assert.Equal("0-2 3-5", Spans(vegas.Project.Tracks[0]));
+        }
+
+        [Fact]
+        public void SceneDetectionRegionsSkipShortPiecesAndGroupedEventsSplitTogether()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='10' length='5' media='a' selected='true'/></Track><Track type='Audio'><Event start='10' length='5' media='a'/></Track></Project>");
+            PlugInNode plug = vegas.VideoFX.Add(new PlugInNode("Shot Detector", ShotId));
+            var video = (VideoEvent)vegas.Project.Tracks[0].Events[0];
+            TrackEvent audio = vegas.Project.Tracks[1].Events[0];
+            var group = new TrackEventGroup(vegas.Project);
+            vegas.Project.TrackEventGroups.Add(group);
+            group.Add(video); group.Add(audio);
+            video.Effects.Add(ShotDetector(plug, 2, 2.3));
+
+            Run(cmds, "SceneDetection", "Region");
+            Assert.Equal("10+2 12.3+2.7", string.Join(" ", vegas.Project.Regions.Select(r => $"{r.Position.ToMilliseconds() / 1000}+{r.Length.ToMilliseconds() / 1000}")));
+            Assert.Single(video.Effects);
+
+            Run(cmds, "SceneDetection", "Split");
+            Assert.Equal("10-12 12-12.3 12.3-15", Spans(vegas.Project.Tracks[1]));
+            var pieces = vegas.Project.Tracks[0].Events;
+            Assert.Equal("10-12 12-12.3 12.3-15", Spans(vegas.Project.Tracks[0]));
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(new[] { pieces[i], vegas.Project.Tracks[1].Events[i] }, pieces[i].Group.OrderBy(e => e.Track.Index));
+        }
+
+        [Fact]
+        public void SceneDetectionMediaModeMakesNumberedSubclipsOfLongPieces()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}</Project>");
+            PlugInNode plug = vegas.VideoFX.Add(new PlugInNode("Shot Detector", ShotId));
+            Media media = vegas.Project.MediaPool.Single();
+            media.Effects.Add(ShotDetector(plug, 5, 5.5, 12));
+            vegas.Project.MediaPool.SelectedMedia.Add(media);
+            Run(cmds, "SceneDetection", "Media");
+            var bin = (MediaBin)vegas.Project.MediaPool.RootMediaBin.Single();
+            Assert.Equal("clip", bin.Name);
+            Assert.Equal("clip.1 0+5|clip.2 5.5+6.5|clip.3 12+8", string.Join("|", bin.Cast<Subclip>().Select(c => $"{c.Title} {c.Start.ToMilliseconds() / 1000}+{c.Length.ToMilliseconds() / 1000}")));
+        }
+
+        static Track Subtitles(string ext, string content)
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            TitlesGenerator(vegas);
+            vegas.SetPreference(TPreferenceBOOLType.PROJE_UseDefaultsInSubtitlesDlg, true);
+            string file = Path.Combine(Path.GetTempPath(), "p011subs" + ext);
+            File.WriteAllText(file, content);
+            DialogAnswers.Add("my_browse", "file:" + file, "my_ok");
+            Run(cmds, "InsertSubtitles");
+            return vegas.Project.Tracks.SingleOrDefault();
+        }
+
+        [Fact]
+        public void SubtitleCsvKeepsCommasInTheText()
+        {
+            Track t = Subtitles(".csv", "00:00:01.000, 00:00:03.000, 00:00:02.000, Hi, there\n00:00:04.000,00:00:05.000,00:00:01.000,Bye\n");
+            Assert.Equal("1-3 4-5", Spans(t));
+            Assert.Equal(" Hi, there", TitleText(t.Events[0]));
+        }
+
+        [Fact]
+        public void SubtitlePlainTextGetsFiveSecondSlotsAndSkipsEmptyLines()
+        {
+            Track t = Subtitles(".txt", "one\n\ntwo\nthree\n");
+            Assert.Equal("0-5 5-10 10-15", Spans(t));
+            Assert.Equal("three", TitleText(t.Events[2]));
+        }
+
+        [Fact]
+        public void SubtitleRegionListIsReadAfterItsHeader()
+        {
+            Track t = Subtitles(".txt", "Start\tEnd\tLength\tName\n00:00:02.000\t00:00:04.000\t00:00:02.000\tfirst\n");
+            Assert.Equal("2-4", Spans(t));
+            Assert.Equal("first", TitleText(t.Events[0]));
+        }
+
+        [Fact]
+        public void SubtitleFileWithAMalformedBlockAddsNothing()
+        {
+            Vegas.Instance?.EventLog.Clear();
+            Assert.Null(Subtitles(".srt", "1\n00:00:01.000 --> 00:00:02.000\nok\n\nx\n00:00:03.000 --> 00:00:04.000\nbad index\n"));
+            Assert.Contains("VegasUtilities.InsertSubtitles.title: VegasUtilities.InsertSubtitles.ErrorMessage", Vegas.Instance.EventLog);
+            Assert.Null(Subtitles(".csv", "00:00:05.000,00:00:03.000,00:00:02.000,backwards\n"));
+        }
+
         const string ShotId = "{Svfx:com.vegascreativesoftware:ShotDetector}";
 
         static Effect ShotDetector(PlugInNode plug, params double[] cuts)
