@@ -16,6 +16,7 @@ namespace Tests
     public class Part011Tests
     {
         static Timecode S(double s) => Timecode.FromSeconds(s);
+        static VegasUtilitiesModule Module;
 
         /// <summary>A host with a project read from the stand-in's project XML, the module initialised on it.</summary>
         static (Vegas vegas, Dictionary<string, CustomCommand> cmds) Host(string xml)
@@ -25,7 +26,7 @@ namespace Tests
             File.WriteAllText(file, xml);
             ProjectFile.Load(vegas, file);
             File.Delete(file);
-            var module = new VegasUtilitiesModule();
+            var module = Module = new VegasUtilitiesModule();
             module.InitializeModule(vegas);
             var cmds = module.GetCustomCommands().Cast<CustomCommand>().ToDictionary(c => c.Name);
             return (vegas, cmds);
@@ -168,6 +169,27 @@ namespace Tests
             Assert.Equal(2.5, ((OFXDoubleParameter)d.FindParameterByName("Scale")).Value);
             Assert.Equal(1.0, ((OFXDoubleParameter)d.FindParameterByName("Hidden")).Value);
             Assert.Equal(1, dst.ActiveTake.Media.Refreshes);
+        }
+
+        [Fact]
+        public void U18_CaptureImportTakesJsonFromItsPipe()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            Run(cmds, "VEGASCaptureImport");
+            var import = (VEGASCaptureImport)typeof(VegasUtilitiesModule).GetField("vciCmd", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Module);
+            try
+            {
+                using (var pipe = new System.IO.Pipes.NamedPipeClientStream(".", "VEGASCaptureImport", System.IO.Pipes.PipeDirection.Out))
+                {
+                    pipe.Connect(5000);
+                    byte[] json = System.Text.Encoding.UTF8.GetBytes("[{\"captureType\":\"VideoWithAudio\",\"trackName\":\"Cam\",\"clipName\":\"c\",\"captureFilePath\":\"/tmp/p011cap.mp4\"}]");
+                    pipe.Write(json, 0, json.Length);
+                }
+                for (int i = 0; i < 50 && vegas.Project.Tracks.Count < 2; i++) System.Threading.Thread.Sleep(100);
+            }
+            finally { import.Dispose(); }
+            Assert.Equal("Video Cam 0-10|Audio Cam 0-10", string.Join("|", vegas.Project.Tracks.Select(t => $"{t.MediaType} {t.Name} {Spans(t)}")));
+            Assert.Same(vegas.Project.Tracks[0].Events[0].Group, vegas.Project.Tracks[1].Events[0].Group);
         }
 
         // ---- WinForms jobs: the stand-in answers each modal dialog as a user would ----

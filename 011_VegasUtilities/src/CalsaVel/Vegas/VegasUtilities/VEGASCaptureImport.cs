@@ -342,7 +342,7 @@ namespace CalsaVel.Vegas.VegasUtilities
         public void HandleCaptureFinishedEvent(string message)
         {
             //VEGAS isn't thread-safe
-            System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            Action import = new Action(() =>
             {
                 // The lambda runs later on the WPF UI thread; BeginInvoke returns at once, so the
                 // pipe thread keeps reading while imports queue in arrival order.
@@ -364,7 +364,23 @@ namespace CalsaVel.Vegas.VegasUtilities
                 catch (Exception ex)
                 {
                 }
-            }));
+            });
+            try
+            {
+                BeginInvokeOnUiThread(import);
+            }
+            catch (System.IO.FileNotFoundException)
+            {
+                // No WPF dispatcher where WPF cannot load (the stand-in host has no UI thread):
+                // the import runs at once, on the pipe thread.
+                import();
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void BeginInvokeOnUiThread(Action action)
+        {
+            System.Windows.Application.Current.Dispatcher.BeginInvoke(action);
         }
 
         //Public interface.  
