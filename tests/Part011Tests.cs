@@ -192,6 +192,28 @@ namespace Tests
             Assert.Same(vegas.Project.Tracks[0].Events[0].Group, vegas.Project.Tracks[1].Events[0].Group);
         }
 
+        [Fact]
+        public void U14_SplitAtCursorRegroupsTheRightPieces()
+        {
+            // The command's choice dialog is WPF; its split-and-select logic runs on the class the command creates.
+            var (vegas, cmds) = Host($"<Project cursor='4'>{Clip}<Track type='Video'><Event start='0' length='10' media='a'/></Track><Track type='Audio'><Event start='0' length='10' media='a'/></Track></Project>");
+            TrackEvent v = vegas.Project.Tracks[0].Events[0], a = vegas.Project.Tracks[1].Events[0];
+            var group = new TrackEventGroup(vegas.Project);
+            vegas.Project.TrackEventGroups.Add(group);
+            group.Add(v); group.Add(a);
+            var cmd = (SelectAllAfterCursor)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(SelectAllAfterCursor));
+            typeof(SelectAllAfterCursor).GetField("vegas", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(cmd, vegas);
+            cmd.SplitAndSelect(S(4));
+            cmd.DoSelectAllAfterCursor(S(4));
+            TrackEvent v2 = vegas.Project.Tracks[0].Events[1], a2 = vegas.Project.Tracks[1].Events[1];
+            Assert.Equal("0-4 4-10", Spans(vegas.Project.Tracks[1]));
+            Assert.Equal(new[] { v, a }, v.Group.ToArray());
+            Assert.Equal(new[] { v2, a2 }, v2.Group.ToArray());
+            Assert.Equal(2, vegas.Project.TrackEventGroups.Count);
+            Assert.False(v.Selected);
+            Assert.True(v2.Selected && a2.Selected);
+        }
+
         // ---- WinForms jobs: the stand-in answers each modal dialog as a user would ----
 
         [Fact]
