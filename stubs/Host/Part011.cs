@@ -149,7 +149,7 @@ namespace CalsaVel.Vegas
     public enum SettingsPathID { PrefsSettingsPath }
 
     /// <summary>Values one part of the host hands to a script by name; each is read once.</summary>
-    public interface IDataExchange
+    public partial interface IDataExchange
     {
         void GetAndRemoveInt64(string name, out long value);
     }
@@ -192,11 +192,11 @@ namespace CalsaVel.Vegas
         public int UIUpdates { get; private set; }
         public void UpdateUI() => UIUpdates++;
         public Timecode Cursor { get => Transport.CursorPosition; set => Transport.CursorPosition = value; }
-        public string GetApplicationDataPath(Environment.SpecialFolder folder) => Path.Combine(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create), ShortAppName);
+        public string GetApplicationDataPath(Environment.SpecialFolder folder) => ApplicationDataFolder ?? Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.Create), ShortAppName)).FullName;
         public Media AddMedia(string path) => Project.MediaPool.AddMedia(path);
         public bool OpenProject(string path) { ProjectFile.Load(this, path); return true; }
         public bool NewProject(bool promptSave, bool showDialog) { Project = new Project(); return true; }
-        public bool ImportFile(string path, bool asNested, bool showDialog) => AddMedia(path) != null;
+        public bool ImportFile(string path, bool autoOpenMedia, bool openAsNew) => AddMedia(path) != null;
 
         /// <summary>What scripts and other parts hand over through COM.GetData.</summary>
         public static DataExchange Data { get; } = new DataExchange();
@@ -256,7 +256,7 @@ namespace CalsaVel.Vegas
         public bool SaveProject(string path)
         {
             FilePath = path;
-            ProjectFile.Write(Vegas.Instance).Save(path);
+            ProjectFile.Write(Vegas.Temporary(this)).Save(path);
             return true;
         }
     }
@@ -343,7 +343,7 @@ namespace CalsaVel.Vegas
         public bool IsGenerator => Media?.IsGenerated() == true;
     }
 
-    public enum EnvelopeType { Velocity, Composite, FadeToColor, Volume, Pan }
+    public enum EnvelopeType { Velocity, Composite, FadeToColor, Volume, Pan, Mute, CompositeLevel, FadeToColorType, Fader, MotionBlurType, TrackCompositeLevel, TrackMute, TrackPan, TrackVolume }
 
     public partial class EnvelopePoint
     {
@@ -465,8 +465,8 @@ namespace CalsaVel.Vegas
     }
 
     public enum OFXParameterType { Invalid, Boolean, Choice, Custom, Double, Double2D, Double3D, Integer, Integer2D, Integer3D, PushButton, RGB, RGBA, String, Group, PageGroup }
-    public enum OFXInterpolationType { Linear, Hold, Manual, Split, Fast, Slow, Smooth }
-    public enum VideoPreviewSize { Auto, Full, Half, Quarter, Draft }
+    public enum OFXInterpolationType { Linear, Hold, Manual, Split, Fast, Slow, Smooth, Unknown }
+    public enum VideoPreviewSize { Auto, Full, Half, Quarter, Draft, Auto1024x576 }
 
     public abstract partial class OFXParameter
     {
@@ -476,7 +476,9 @@ namespace CalsaVel.Vegas
             this is OFXCustomParameter ? OFXParameterType.Custom : this is OFXDoubleParameter ? OFXParameterType.Double :
             this is OFXDouble2DParameter ? OFXParameterType.Double2D : this is OFXIntegerParameter ? OFXParameterType.Integer :
             this is OFXInteger2DParameter ? OFXParameterType.Integer2D : this is OFXPushButtonParameter ? OFXParameterType.PushButton :
-            this is OFXStringParameter ? OFXParameterType.String : this is OFXGroupParameter ? OFXParameterType.Group : OFXParameterType.Invalid;
+            this is OFXStringParameter ? OFXParameterType.String : this is OFXGroupParameter ? OFXParameterType.Group :
+            this is OFXDouble3DParameter ? OFXParameterType.Double3D : this is OFXInteger3DParameter ? OFXParameterType.Integer3D :
+            this is OFXRGBParameter ? OFXParameterType.RGB : this is OFXRGBAParameter ? OFXParameterType.RGBA : OFXParameterType.Invalid;
         /// <summary>The host tells the plug-in a value changed; the plug-in reacts through Changed.</summary>
         public void ParameterChanged(bool fromUI = false) { ChangeCount++; Changed?.Invoke(this); }
         public int ChangeCount { get; private set; }
@@ -504,32 +506,8 @@ namespace CalsaVel.Vegas
         protected override void ClearItems() { base.ClearItems(); owner.IsAnimated = false; }
     }
 
-    public partial class OFXParameter<T>
-    {
-        OFXKeyframes<T> keyframes;
-        public OFXKeyframes<T> Keyframes => keyframes ?? (keyframes = new OFXKeyframes<T>(this));
-        public void SetValueAtTime(Timecode time, T value, OFXInterpolationType interpolation = OFXInterpolationType.Linear)
-        {
-            OFXKeyframe<T> k = Keyframes.FirstOrDefault(x => x.Time == time);
-            if (k != null) { k.Value = value; k.Interpolation = interpolation; }
-            else Keyframes.Add(new OFXKeyframe<T> { Time = time, Value = value, Interpolation = interpolation });
-        }
-        /// <summary>The value at a time: the static value, else the keyframe in force (linear between numbers).</summary>
-        public T GetValueAtTime(Timecode time)
-        {
-            if (!IsAnimated || Keyframes.Count == 0) return Value;
-            OFXKeyframe<T> before = Keyframes.LastOrDefault(k => k.Time <= time), after = Keyframes.FirstOrDefault(k => k.Time > time);
-            if (before == null) return after.Value;
-            if (after == null || before.Interpolation == OFXInterpolationType.Hold || !(before.Value is double a) || !(after.Value is double b)) return before.Value;
-            return (T)(object)(a + (b - a) * (time.Nanos - before.Time.Nanos) / (double)(after.Time.Nanos - before.Time.Nanos));
-        }
-    }
-
     public partial struct OFXDouble2D { public double X; public double Y; }
     public partial struct OFXInteger2D { public int X; public int Y; }
-    public partial class OFXDouble2DParameter : OFXParameter<OFXDouble2D> { public OFXDouble2DParameter(string name, OFXDouble2D value = default) : base(name, value) { } }
-    public partial class OFXInteger2DParameter : OFXParameter<OFXInteger2D> { public OFXInteger2DParameter(string name, OFXInteger2D value = default) : base(name, value) { } }
-    public partial class OFXCustomParameter : OFXParameter<string> { public OFXCustomParameter(string name, string value = "") : base(name, value) { } }
     public partial class OFXGroupParameter : OFXParameter<object> { public OFXGroupParameter(string name) : base(name) { } }
 
     /// <summary>A button of the plug-in's UI; pressing it runs the plug-in's action (Changed).</summary>

@@ -74,6 +74,7 @@ namespace CalsaVel.Vegas
         {
             PlugIn = plugIn;
             OFXEffect = new OFXEffect(this);
+            if (plugIn?.ParameterFactories != null) foreach (var make in plugIn.ParameterFactories) OFXEffect.Parameters.Add(make());
             if (plugIn?.DeclareParameters != null) OFXEffect.Parameters.AddRange(plugIn.DeclareParameters());
         }
         public PlugInNode PlugIn { get; }
@@ -86,7 +87,7 @@ namespace CalsaVel.Vegas
         public Effects Parent { get; internal set; }
         public int Index => Parent?.IndexOf(this) ?? -1;
         public string Preset { get; set; }
-        public EffectPreset CurrentPreset => PlugIn?.Presets.FirstOrDefault(p => p.Name == Preset);
+        public EffectPreset CurrentPreset { get => PlugIn?.Presets.FirstOrDefault(p => p.Name == Preset); set => Preset = value?.Name; }
         public EffectPresets Presets => PlugIn?.Presets ?? new EffectPresets(new EffectPreset[0]);
         public override string ToString() => Description;
     }
