@@ -386,6 +386,29 @@ namespace Tests
             Assert.Equal("clip.1 0+5|clip.2 5.5+6.5|clip.3 12+8", string.Join("|", bin.Cast<Subclip>().Select(c => $"{c.Title} {c.Start.ToMilliseconds() / 1000}+{c.Length.ToMilliseconds() / 1000}")));
         }
 
+        [Fact]
+        public void AutoReframeMasterGoesOnTheBusAndOnEveryFootageEventOnly()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a'/><Event start='3' length='2' media='a'/></Track></Project>");
+            vegas.VideoFX.Add(new PlugInNode("Auto ReFrame", "{Svfx:com.vegascreativesoftware:autoframe}")
+            {
+                DeclareParameters = () => new OFXParameter[] { new OFXBooleanParameter("AnalysisFollow", true), new OFXDoubleParameter("AnalysisSmoothing", 0.3) }
+            });
+            var title = new VideoEvent(S(6), S(1));
+            vegas.Project.Tracks[0].Events.Add(title);
+            title.Takes.Add(new Take(new Media(new PlugInNode("Solid Color", "{Svfx:solid}"), null).Streams[0]));
+
+            Run(cmds, "AutoReframe", "AddMaster");
+            Assert.Single(vegas.Project.VideoBus.Effects);
+            var footage = vegas.Project.Tracks[0].Events.Take(2).Cast<VideoEvent>().ToList();
+            Assert.All(footage, e => Assert.True(e.Effects.Single().ApplyBeforePanCrop));
+            Assert.Empty(title.Effects);
+
+            Run(cmds, "AutoReframe", "Remove");
+            Assert.All(footage, e => Assert.Empty(e.Effects));
+            Assert.Single(vegas.Project.VideoBus.Effects);
+        }
+
         static Track Subtitles(string ext, string content)
         {
             var (vegas, cmds) = Host("<Project/>");
