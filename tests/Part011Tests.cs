@@ -16,6 +16,7 @@ namespace Tests
     public class Part011Tests
     {
         static Timecode S(double s) => Timecode.FromSeconds(s);
+        static VegasUtilitiesModule Module;
 
         /// <summary>A host with a project read from the stand-in's project XML, the module initialised on it.</summary>
         static (Vegas vegas, Dictionary<string, CustomCommand> cmds) Host(string xml)
@@ -25,14 +26,19 @@ namespace Tests
             File.WriteAllText(file, xml);
             ProjectFile.Load(vegas, file);
             File.Delete(file);
-            var module = new VegasUtilitiesModule();
+            var module = Module = new VegasUtilitiesModule();
             module.InitializeModule(vegas);
             var cmds = module.GetCustomCommands().Cast<CustomCommand>().ToDictionary(c => c.Name);
             return (vegas, cmds);
         }
 
         static void Run(Dictionary<string, CustomCommand> cmds, string name, object arg = null)
-            => cmds[name].Invoke(arg == null ? EventArgs.Empty : new CustomCommand.CustomScriptArgs(arg));
+        {
+            cmds[name].Invoke(arg == null ? EventArgs.Empty : new CustomCommand.CustomScriptArgs(arg));
+            int left = DialogAnswers.Pending;
+            DialogAnswers.Clear();
+            Assert.Equal(0, left);
+        }
 
         static string Spans(Track t) => string.Join(" ", t.Events.Select(e => $"{e.Start.ToMilliseconds() / 1000}-{e.End.ToMilliseconds() / 1000}"));
 
@@ -163,6 +169,289 @@ namespace Tests
             Assert.Equal(2.5, ((OFXDoubleParameter)d.FindParameterByName("Scale")).Value);
             Assert.Equal(1.0, ((OFXDoubleParameter)d.FindParameterByName("Hidden")).Value);
             Assert.Equal(1, dst.ActiveTake.Media.Refreshes);
+        }
+
+        [Fact]
+        public void U18_CaptureImportTakesJsonFromItsPipe()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            Run(cmds, "VEGASCaptureImport");
+            var import = (VEGASCaptureImport)typeof(VegasUtilitiesModule).GetField("vciCmd", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Module);
+            try
+            {
+                using (var pipe = new System.IO.Pipes.NamedPipeClientStream(".", "VEGASCaptureImport", System.IO.Pipes.PipeDirection.Out))
+                {
+                    pipe.Connect(5000);
+                    byte[] json = System.Text.Encoding.UTF8.GetBytes("[{\"captureType\":\"VideoWithAudio\",\"trackName\":\"Cam\",\"clipName\":\"c\",\"captureFilePath\":\"/tmp/p011cap.mp4\"}]");
+                    pipe.Write(json, 0, json.Length);
+                }
+                for (int i = 0; i < 50 && vegas.Project.Tracks.Count < 2; i++) System.Threading.Thread.Sleep(100);
+            }
+            finally { import.Dispose(); }
+            Assert.Equal("Video Cam 0-10|Audio Cam 0-10", string.Join("|", vegas.Project.Tracks.Select(t => $"{t.MediaType} {t.Name} {Spans(t)}")));
+            Assert.Same(vegas.Project.Tracks[0].Events[0].Group, vegas.Project.Tracks[1].Events[0].Group);
+        }
+
+        [Fact]
+        public void U14_SplitAtCursorRegroupsTheRightPieces()
+        {
+            // The command's choice dialog is WPF; its split-and-select logic runs on the class the command creates.
+            var (vegas, cmds) = Host($"<Project cursor='4'>{Clip}<Track type='Video'><Event start='0' length='10' media='a'/></Track><Track type='Audio'><Event start='0' length='10' media='a'/></Track></Project>");
+            TrackEvent v = vegas.Project.Tracks[0].Events[0], a = vegas.Project.Tracks[1].Events[0];
+            var group = new TrackEventGroup(vegas.Project);
+            vegas.Project.TrackEventGroups.Add(group);
+            group.Add(v); group.Add(a);
+            var cmd = (SelectAllAfterCursor)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(SelectAllAfterCursor));
+            typeof(SelectAllAfterCursor).GetField("vegas", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(cmd, vegas);
+            cmd.SplitAndSelect(S(4));
+            cmd.DoSelectAllAfterCursor(S(4));
+            TrackEvent v2 = vegas.Project.Tracks[0].Events[1], a2 = vegas.Project.Tracks[1].Events[1];
+            Assert.Equal("0-4 4-10", Spans(vegas.Project.Tracks[1]));
+            Assert.Equal(new[] { v, a }, v.Group.ToArray());
+            Assert.Equal(new[] { v2, a2 }, v2.Group.ToArray());
+            Assert.Equal(2, vegas.Project.TrackEventGroups.Count);
+            Assert.False(v.Selected);
+            Assert.True(v2.Selected && a2.Selected);
+        }
+
+        // ---- WinForms jobs: the stand-in answers each modal dialog as a user would ----
+
+        [Fact]
+        public void U6_RenderWarningPurchasePostsTheBuyCommand()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            Vegas.COM.Calls.Clear();
+            DialogAnswers.Add("my_purchase");
+            Run(cmds, "RenderWarning");
+            Assert.Equal(new[] { "PostFrameCommand 32556" }, Vegas.COM.Calls);
+        }
+
+        [Fact]
+        public void U2_SelectivePasteWritesTheChosenAttributesBack()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a' selected='true'/></Track></Project>");
+            var config = new SelPastAttrConfig();
+            for (int i = 0; i < 12; i++) config.AddItem(i, "attr" + i, true);
+            DialogAnswers.Add("m_clearAllButton", "my_ok");
+            Run(cmds, "SelectivelyPasteAttribute", config);
+            // Video only: keys 0 to 8 are shown and cleared; the audio keys 9 and up keep their state.
+            Assert.All(Enumerable.Range(0, 9), i => Assert.False(config.GetItems()[i]));
+            Assert.All(Enumerable.Range(9, 3), i => Assert.True(config.GetItems()[i]));
+        }
+
+        [Fact]
+        public void U22_U23_FileDialogsReturnTheChosenPath()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            string dir = Path.Combine(Path.GetTempPath(), "p011files");
+            Directory.CreateDirectory(dir);
+            string existing = Path.Combine(dir, "in.txt");
+            File.WriteAllText(existing, "x");
+            var open = new FileDialogArgs { Filter = "Text|*.txt", FilePath = dir };
+            DialogAnswers.Add("file:" + existing);
+            Run(cmds, "OpenFileDialog", open);
+            Assert.True(open.IsOK);
+            Assert.Equal(existing, open.FilePath);
+
+            var save = new FileDialogArgs { Filter = "Text|*.txt", FilePath = dir, DefaultName = "out.txt" };
+            DialogAnswers.Add("close");
+            Run(cmds, "SaveFileDialog", save);
+            Assert.False(save.IsOK);
+        }
+
+        // The dialogs select preset 52 while they build, as the host's generator has that many.
+        static PlugInNode TitlesGenerator(Vegas vegas) => vegas.Generators.Add(new PlugInNode("Titles & Text", "{Svfx:com.vegascreativesoftware:titlesandtext}", Enumerable.Range(0, 53).Select(i => "Preset " + i).ToArray())
+        {
+            DeclareParameters = () => new OFXParameter[] { new OFXStringParameter("Text", Rtf("Courier New", 20, "Sample")) }
+        });
+
+        static string TitleText(TrackEvent e)
+        {
+            var box = new System.Windows.Forms.RichTextBox { Rtf = ((OFXStringParameter)e.ActiveTake.Media.Generator.OFXEffect.FindParameterByName("Text")).Value };
+            return box.Text.TrimEnd('\n');
+        }
+
+        [Fact]
+        public void U12_InsertSubtitlesReadsAnSrtFileIntoTitleEvents()
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            TitlesGenerator(vegas);
+            vegas.SetPreference(TPreferenceBOOLType.PROJE_UseDefaultsInSubtitlesDlg, true);
+            string file = Path.Combine(Path.GetTempPath(), "p011subs.srt");
+            File.WriteAllText(file, "1\n00:00:01.000 --> 00:00:03.000\nHello\n\n2\n00:00:04.000 --> 00:00:06.500\nTwo\nlines\n");
+            DialogAnswers.Add("my_browse", "file:" + file, "my_ok");
+            Run(cmds, "InsertSubtitles");
+            Assert.True(vegas.EventLog.Count == 0, string.Join(";", vegas.EventLog));
+            Track track = vegas.Project.Tracks.Single();
+            Assert.Equal("Subtitles", track.Name);
+            Assert.Equal("1-3 4-6.5", Spans(track));
+            Assert.Equal("Hello", TitleText(track.Events[0]));
+            Assert.Equal("Two\nlines", TitleText(track.Events[1]));
+        }
+
+        [Fact]
+        public void U13_RegionsBecomeTitleEvents()
+        {
+            var (vegas, cmds) = Host("<Project><Region position='1' length='2' label='one'/><Region position='5' length='1' label='two'/></Project>");
+            TitlesGenerator(vegas);
+            vegas.SetPreference(TPreferenceBOOLType.subtitleFromRegion_UseDefaultPreset, true);
+            DialogAnswers.Add("my_ok");
+            Run(cmds, "InsertSubtitlesFromRegions");
+            Assert.True(vegas.EventLog.Count == 0, string.Join(";", vegas.EventLog));
+            Track track = vegas.Project.Tracks.Single();
+            Assert.Equal("1-3 5-6", Spans(track));
+            Assert.Equal("two", TitleText(track.Events[1]));
+        }
+
+        [Fact]
+        public void U4_SwapProxyReplacesMediaByFileName()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "p011proxies");
+            Directory.CreateDirectory(dir);
+            string proxy = Path.Combine(dir, "clip.mov");
+            File.WriteAllText(proxy, "");
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a'/></Track></Project>");
+            FolderBrowserLauncher.Answer = dlg => { dlg.SelectedPath = dir; return System.Windows.Forms.DialogResult.OK; };
+            DialogAnswers.Add("OK");
+            try { Run(cmds, "SwapProxy"); }
+            finally { FolderBrowserLauncher.Answer = null; }
+            Media now = vegas.Project.Tracks[0].Events[0].ActiveTake.Media;
+            Assert.Equal(proxy, now.FilePath);
+            Assert.Equal("clip.mp4", now.CustomData.GetObject(new Guid("19B1DB9B-D95A-4DE7-94AD-C6D4F76F4039")));
+        }
+
+        // ---- the rules the jobs rest on ----
+
+        [Fact]
+        public void CloseGapsMovesTouchingEventsWithTheOneBefore()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='1' media='a' selected='true'/><Event start='1' length='1' media='a' selected='true'/><Event start='1.5' length='1' media='a' selected='true'/><Event start='4' length='1' media='a' selected='true'/></Track></Project>");
+            Run(cmds, "CloseGaps");
+            Assert.Equal("0-1 1-2 1.5-2.5 2.5-3.5", Spans(vegas.Project.Tracks[0]));
+            Assert.All(vegas.Project.Tracks[0].Events, e => Assert.True(e.Selected));
+        }
+
+        [Fact]
+        public void CloseGapsOnASelectedTrackWithoutSelectedEventsTakesAllItsEvents()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video' selected='true'><Event start='2' length='1' media='a'/><Event start='5' length='1' media='a'/></Track><Track type='Video'><Event start='5' length='1' media='a'/></Track></Project>");
+            Run(cmds, "CloseGaps");
+            Assert.Equal("2-3 3-4", Spans(vegas.Project.Tracks[0]));
+            Assert.Equal("5-6", Spans(vegas.Project.Tracks[1]));
+        }
+
+        [Fact]
+        public void EventHealLeavesEventsOfDifferentMediaAlone()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Media id='b' path='other.mp4'/><Track type='Video'><Event start='0' length='2' media='a' selected='true'/><Event start='3' length='2' media='b' selected='true'/></Track></Project>");
+            Run(cmds, "EventHeal");
+            Assert.Equal("0-2 3-5", Spans(vegas.Project.Tracks[0]));
+        }
+
+        [Fact]
+        public void SceneDetectionRegionsSkipShortPiecesAndGroupedEventsSplitTogether()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='10' length='5' media='a' selected='true'/></Track><Track type='Audio'><Event start='10' length='5' media='a'/></Track></Project>");
+            PlugInNode plug = vegas.VideoFX.Add(new PlugInNode("Shot Detector", ShotId));
+            var video = (VideoEvent)vegas.Project.Tracks[0].Events[0];
+            TrackEvent audio = vegas.Project.Tracks[1].Events[0];
+            var group = new TrackEventGroup(vegas.Project);
+            vegas.Project.TrackEventGroups.Add(group);
+            group.Add(video); group.Add(audio);
+            video.Effects.Add(ShotDetector(plug, 2, 2.3));
+
+            Run(cmds, "SceneDetection", "Region");
+            Assert.Equal("10+2 12.3+2.7", string.Join(" ", vegas.Project.Regions.Select(r => $"{r.Position.ToMilliseconds() / 1000}+{r.Length.ToMilliseconds() / 1000}")));
+            Assert.Single(video.Effects);
+
+            Run(cmds, "SceneDetection", "Split");
+            Assert.Equal("10-12 12-12.3 12.3-15", Spans(vegas.Project.Tracks[1]));
+            var pieces = vegas.Project.Tracks[0].Events;
+            Assert.Equal("10-12 12-12.3 12.3-15", Spans(vegas.Project.Tracks[0]));
+            for (int i = 0; i < 3; i++)
+                Assert.Equal(new[] { pieces[i], vegas.Project.Tracks[1].Events[i] }, pieces[i].Group.OrderBy(e => e.Track.Index));
+        }
+
+        [Fact]
+        public void SceneDetectionMediaModeMakesNumberedSubclipsOfLongPieces()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}</Project>");
+            PlugInNode plug = vegas.VideoFX.Add(new PlugInNode("Shot Detector", ShotId));
+            Media media = vegas.Project.MediaPool.Single();
+            media.Effects.Add(ShotDetector(plug, 5, 5.5, 12));
+            vegas.Project.MediaPool.SelectedMedia.Add(media);
+            Run(cmds, "SceneDetection", "Media");
+            var bin = (MediaBin)vegas.Project.MediaPool.RootMediaBin.Single();
+            Assert.Equal("clip", bin.Name);
+            Assert.Equal("clip.1 0+5|clip.2 5.5+6.5|clip.3 12+8", string.Join("|", bin.Cast<Subclip>().Select(c => $"{c.Title} {c.Start.ToMilliseconds() / 1000}+{c.Length.ToMilliseconds() / 1000}")));
+        }
+
+        [Fact]
+        public void AutoReframeMasterGoesOnTheBusAndOnEveryFootageEventOnly()
+        {
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a'/><Event start='3' length='2' media='a'/></Track></Project>");
+            vegas.VideoFX.Add(new PlugInNode("Auto ReFrame", "{Svfx:com.vegascreativesoftware:autoframe}")
+            {
+                DeclareParameters = () => new OFXParameter[] { new OFXBooleanParameter("AnalysisFollow", true), new OFXDoubleParameter("AnalysisSmoothing", 0.3) }
+            });
+            var title = new VideoEvent(S(6), S(1));
+            vegas.Project.Tracks[0].Events.Add(title);
+            title.Takes.Add(new Take(new Media(new PlugInNode("Solid Color", "{Svfx:solid}"), null).Streams[0]));
+
+            Run(cmds, "AutoReframe", "AddMaster");
+            Assert.Single(vegas.Project.VideoBus.Effects);
+            var footage = vegas.Project.Tracks[0].Events.Take(2).Cast<VideoEvent>().ToList();
+            Assert.All(footage, e => Assert.True(e.Effects.Single().ApplyBeforePanCrop));
+            Assert.Empty(title.Effects);
+
+            Run(cmds, "AutoReframe", "Remove");
+            Assert.All(footage, e => Assert.Empty(e.Effects));
+            Assert.Single(vegas.Project.VideoBus.Effects);
+        }
+
+        static Track Subtitles(string ext, string content)
+        {
+            var (vegas, cmds) = Host("<Project/>");
+            TitlesGenerator(vegas);
+            vegas.SetPreference(TPreferenceBOOLType.PROJE_UseDefaultsInSubtitlesDlg, true);
+            string file = Path.Combine(Path.GetTempPath(), "p011subs" + ext);
+            File.WriteAllText(file, content);
+            DialogAnswers.Add("my_browse", "file:" + file, "my_ok");
+            Run(cmds, "InsertSubtitles");
+            return vegas.Project.Tracks.SingleOrDefault();
+        }
+
+        [Fact]
+        public void SubtitleCsvKeepsCommasInTheText()
+        {
+            Track t = Subtitles(".csv", "00:00:01.000, 00:00:03.000, 00:00:02.000, Hi, there\n00:00:04.000,00:00:05.000,00:00:01.000,Bye\n");
+            Assert.Equal("1-3 4-5", Spans(t));
+            Assert.Equal(" Hi, there", TitleText(t.Events[0]));
+        }
+
+        [Fact]
+        public void SubtitlePlainTextGetsFiveSecondSlotsAndSkipsEmptyLines()
+        {
+            Track t = Subtitles(".txt", "one\n\ntwo\nthree\n");
+            Assert.Equal("0-5 5-10 10-15", Spans(t));
+            Assert.Equal("three", TitleText(t.Events[2]));
+        }
+
+        [Fact]
+        public void SubtitleRegionListIsReadAfterItsHeader()
+        {
+            Track t = Subtitles(".txt", "Start\tEnd\tLength\tName\n00:00:02.000\t00:00:04.000\t00:00:02.000\tfirst\n");
+            Assert.Equal("2-4", Spans(t));
+            Assert.Equal("first", TitleText(t.Events[0]));
+        }
+
+        [Fact]
+        public void SubtitleFileWithAMalformedBlockAddsNothing()
+        {
+            Vegas.Instance?.EventLog.Clear();
+            Assert.Null(Subtitles(".srt", "1\n00:00:01.000 --> 00:00:02.000\nok\n\nx\n00:00:03.000 --> 00:00:04.000\nbad index\n"));
+            Assert.Contains("VegasUtilities.InsertSubtitles.title: VegasUtilities.InsertSubtitles.ErrorMessage", Vegas.Instance.EventLog);
+            Assert.Null(Subtitles(".csv", "00:00:05.000,00:00:03.000,00:00:02.000,backwards\n"));
         }
 
         const string ShotId = "{Svfx:com.vegascreativesoftware:ShotDetector}";
