@@ -32,6 +32,7 @@ namespace CalsaVel.Vegas
                     try { types = asm.GetTypes(); }
                     catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 }
+                catch (BadImageFormatException) { continue; } // a native library beside the parts
                 catch (Exception e) { log.WriteLine($"cannot load {Path.GetFileName(dll)}: {e.Message}"); continue; }
                 foreach (Type type in types.Where(IsModule))
                 {
