@@ -161,6 +161,22 @@ namespace Tests
         }
 
         [Fact]
+        public void K4_CaptureFinishedEventAddsTheCaptureTracksToTheProject()
+        {
+            var (vegas, _) = InitModule();
+            const string json = "[{\"captureType\":\"VideoWithAudio\",\"trackName\":\"Cam\",\"clipName\":\"c\",\"captureFilePath\":\"/tmp/hubk4cap.mp4\"}]";
+
+            for (int i = 0; i < 20 && vegas.Project.Tracks.Count == 0; i++)
+            {
+                _hub.PushCaptureFinished(json);
+                for (int j = 0; j < 10 && vegas.Project.Tracks.Count < 2; j++) Thread.Sleep(50);
+            }
+            Assert.Equal("Video Cam|Audio Cam", string.Join("|", vegas.Project.Tracks.Select(t => $"{t.MediaType} {t.Name}")));
+            Assert.Equal("/tmp/hubk4cap.mp4", vegas.Project.Tracks[0].Events[0].ActiveTake.Media.FilePath);
+            Assert.Same(vegas.Project.Tracks[0].Events[0].Group, vegas.Project.Tracks[1].Events[0].Group);
+        }
+
+        [Fact]
         public void K5_ContainersCreatedListedRenamedAndDeleted()
         {
             InitModule();
