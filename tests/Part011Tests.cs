@@ -277,7 +277,7 @@ namespace Tests
             var (vegas, cmds) = Host("<Project/>");
             TitlesGenerator(vegas);
             vegas.SetPreference(TPreferenceBOOLType.PROJE_UseDefaultsInSubtitlesDlg, true);
-            string file = Path.Combine(Path.GetTempPath(), "p011subs.srt");
+            string file = Path.Combine(Path.GetTempPath(), "p011subs" + Guid.NewGuid().ToString("N") + ".srt");
             File.WriteAllText(file, "1\n00:00:01.000 --> 00:00:03.000\nHello\n\n2\n00:00:04.000 --> 00:00:06.500\nTwo\nlines\n");
             DialogAnswers.Add("my_browse", "file:" + file, "my_ok");
             Run(cmds, "InsertSubtitles");
@@ -414,10 +414,11 @@ namespace Tests
             var (vegas, cmds) = Host("<Project/>");
             TitlesGenerator(vegas);
             vegas.SetPreference(TPreferenceBOOLType.PROJE_UseDefaultsInSubtitlesDlg, true);
-            string file = Path.Combine(Path.GetTempPath(), "p011subs" + ext);
+            string file = Path.Combine(Path.GetTempPath(), "p011subs" + Guid.NewGuid().ToString("N") + ext);
             File.WriteAllText(file, content);
             DialogAnswers.Add("my_browse", "file:" + file, "my_ok");
             Run(cmds, "InsertSubtitles");
+            File.Delete(file);
             return vegas.Project.Tracks.SingleOrDefault();
         }
 
