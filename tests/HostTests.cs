@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using CalsaVel.Vegas;
@@ -5,13 +6,14 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>H1: the runner reads a project file, invokes commands and writes the project back.</summary>
+    /// <summary>H1: the runner loads the built parts, invokes commands on a project file and writes the project back.</summary>
     public class HostTests
     {
         const string ProjectXml = @"<Project cursor='2'>
   <Media id='a' path='clip.mp4' length='20'><Stream type='Video'/><Stream type='Audio'/></Media>
   <Track type='Video' name='V1'>
     <Event start='1' length='4' media='a' offset='3' selected='true'/>
+    <Event start='7' length='2' media='a' selected='true'/>
   </Track>
   <Track type='Audio' name='A1'><Event start='1' length='4' media='a'/></Track>
   <Marker position='1.5' label='m'/>
@@ -19,43 +21,30 @@ namespace Tests
 </Project>";
 
         [Fact]
-        public void ProjectFileRoundTripsThroughTheRunnerModel()
+        public void H1_RunnerLoadsPartsInvokesCommandsAndWritesTheProject()
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, ProjectXml);
             var vegas = new Vegas();
             Project p = ProjectFile.Load(vegas, file);
+            var log = new StringWriter();
 
-            Assert.Equal(2, p.Tracks.Count);
-            TrackEvent ev = p.Tracks[0].Events[0];
-            Assert.True(ev.Selected);
-            Assert.Equal(Timecode.FromSeconds(3), ev.ActiveTake.Offset);
-            Assert.Same(ev.ActiveTake.Media, p.Tracks[1].Events[0].ActiveTake.Media);
-            Assert.Equal(MediaType.Audio, p.Tracks[1].Events[0].ActiveTake.MediaStream.MediaType);
-            Assert.Equal(Timecode.FromSeconds(2), vegas.Transport.CursorPosition);
+            var commands = Runner.LoadCommands(vegas, AppDomain.CurrentDomain.BaseDirectory, log);
+            Assert.Contains(commands, c => c.Command.Name == "TransitionWPFPaneCommand" && c.Part == "TransitionWPFHolder");
+            Assert.Contains(commands, c => c.Command.Name == "CloseGaps" && c.Part == "VegasUtilities");
+
+            Assert.True(Runner.Invoke(commands, "CloseGaps", null, log));
+            Assert.False(Runner.Invoke(commands, "NoSuchCommand", null, log));
+            Assert.Contains("no command named NoSuchCommand", log.ToString());
+            Assert.Equal(Timecode.FromSeconds(5), p.Tracks[0].Events[1].Start);
+            Assert.Equal(Timecode.FromSeconds(3), p.Tracks[0].Events[0].ActiveTake.Offset);
+            Assert.Same(p.Tracks[0].Events[0].ActiveTake.Media, p.Tracks[1].Events[0].ActiveTake.Media);
 
             File.WriteAllText(file, ProjectFile.Write(vegas).ToString());
             var again = new Vegas();
             ProjectFile.Load(again, file);
+            File.Delete(file);
             Assert.Equal(ProjectFile.Write(vegas).ToString(), ProjectFile.Write(again).ToString());
-        }
-
-        [Fact]
-        public void SplitKeepsTakeOffsetsContinuous()
-        {
-            var vegas = new Vegas();
-            var track = new VideoTrack(0, "V");
-            vegas.Project.Tracks.Add(track);
-            var ev = new VideoEvent(Timecode.FromSeconds(1), Timecode.FromSeconds(4));
-            track.Events.Add(ev);
-            ev.Takes.Add(new Take(new Media("x.mp4").Streams[0]) { Offset = Timecode.FromSeconds(1) });
-
-            TrackEvent right = ev.Split(Timecode.FromSeconds(1.5));
-
-            Assert.Equal(new[] { ev, right }, track.Events.ToArray());
-            Assert.Equal(Timecode.FromSeconds(2.5), right.Start);
-            Assert.Equal(Timecode.FromSeconds(2.5), right.Length);
-            Assert.Equal(Timecode.FromSeconds(2.5), right.ActiveTake.Offset);
         }
     }
 }

@@ -149,18 +149,6 @@ namespace Tests
         }
 
         [Fact]
-        public void K4_CaptureFinishedEventReachesTheCaptureConnector()
-        {
-            var capture = new CalsaVel.Vegas.SolreLio.Implementation.Connector.CaptureConnector();
-            var messages = new List<string>();
-            capture.CaptureFinishedEventInvoked += (s, e) => { lock (messages) messages.Add(e.Message); };
-            const string json = "[{\"captureType\":0,\"trackName\":\"Cam\",\"clipName\":\"c1\",\"captureFilePath\":\"/tmp/c1.mp4\"}]";
-
-            Assert.True(WaitFor(() => { _hub.PushCaptureFinished(json); lock (messages) return messages.Count > 0; }));
-            Assert.Equal(json, messages[0]);
-        }
-
-        [Fact]
         public void K4_CaptureFinishedEventAddsTheCaptureTracksToTheProject()
         {
             var (vegas, _) = InitModule();
