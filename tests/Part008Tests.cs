@@ -32,14 +32,12 @@ namespace Tests
         {
             Validation.Reset();
             var grading = vegas.VideoFX.Add(new PlugInNode("Color Grading", Validation.FXID_COLORGRADING));
-            grading.ParameterFactories.AddRange(new Func<OFXParameter>[]
+            grading.DeclareParameters = () => new OFXParameter[]
             {
-                () => new OFXDoubleParameter("brightness"), () => new OFXIntegerParameter("quality", 1),
-                () => new OFXBooleanParameter("cameraLut_Bypass"), () => new OFXStringParameter("cameraLut_Preset_ComboBox"),
-                () => new OFXChoiceParameter("colorSpace", "Rec709", "ACEScct", "LogC"), () => new OFXStringParameter("Wcurve", Identity),
-            });
-            foreach (string c in new[] { "_R", "_G", "_B", "_U", "_V", "_Y" })
-                grading.ParameterFactories.Add(() => new OFXDoubleParameter("ColorWheel_Lift" + c));
+                new OFXDoubleParameter("brightness"), new OFXIntegerParameter("quality", 1),
+                new OFXBooleanParameter("cameraLut_Bypass"), new OFXStringParameter("cameraLut_Preset_ComboBox"),
+                new OFXChoiceParameter("colorSpace", "Rec709", "ACEScct", "LogC"), new OFXStringParameter("Wcurve", Identity),
+            }.Concat(new[] { "_R", "_G", "_B", "_U", "_V", "_Y" }.Select(c => new OFXDoubleParameter("ColorWheel_Lift" + c))).ToArray();
             vegas.Project.Tracks.Add(track);
             track.Events.Add(ev);
         }

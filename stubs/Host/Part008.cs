@@ -1,16 +1,10 @@
 // Host stand-in (namespace CalsaVel.Vegas): additions for part 008 (colour-grading panel): the
-// project's bus tracks with their effects, and a plug-in's parameter list that each new effect gets.
+// project's bus tracks with their effects.
 using System;
 using System.Collections.Generic;
 
 namespace CalsaVel.Vegas
 {
-    public partial class PlugInNode
-    {
-        /// <summary>The OFX parameters the plug-in declares: the host gives every new effect of it a fresh set.</summary>
-        public List<Func<OFXParameter>> ParameterFactories { get; } = new List<Func<OFXParameter>>();
-    }
-
     /// <summary>A bus: the video output bus or an audio bus; its effects (Part011) apply to everything routed through it.</summary>
     public partial class BusTrack
     {

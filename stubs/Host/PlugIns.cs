@@ -74,7 +74,6 @@ namespace CalsaVel.Vegas
         {
             PlugIn = plugIn;
             OFXEffect = new OFXEffect(this);
-            if (plugIn?.ParameterFactories != null) foreach (var make in plugIn.ParameterFactories) OFXEffect.Parameters.Add(make());
             if (plugIn?.DeclareParameters != null) OFXEffect.Parameters.AddRange(plugIn.DeclareParameters());
         }
         public PlugInNode PlugIn { get; }
