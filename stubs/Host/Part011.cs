@@ -156,13 +156,16 @@ namespace CalsaVel.Vegas
 
     public partial class DataExchange : IDataExchange
     {
-        public readonly Dictionary<string, long> Int64Values = new Dictionary<string, long>();
-        public void SetInt64(string name, long value) => Int64Values[name] = value;
-        public void GetAndRemoveInt64(string name, out long value)
+        public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
+        public void SetInt64(string name, long value) => Values[name] = value;
+        /// <summary>The value stored under the name, removed as it is read; missing gives the fallback.</summary>
+        T TakeValue<T>(string name, T missing)
         {
-            if (!Int64Values.TryGetValue(name, out value)) value = -1;
-            Int64Values.Remove(name);
+            T value = Values.TryGetValue(name, out object v) ? (T)v : missing;
+            Values.Remove(name);
+            return value;
         }
+        public void GetAndRemoveInt64(string name, out long value) => value = TakeValue(name, -1L);
     }
 
     /// <summary>Shows a folder browser owned by a window; the stand-in shows the WinForms dialog.</summary>

@@ -54,10 +54,9 @@ namespace CalsaVel.Vegas
 
     public partial class DataExchange : IDataExchange
     {
-        // Values and GetAndRemoveInt are in 017's host file.
-        public void GetAndRemoveString(string key, out string value) { value = Values.TryGetValue(key, out object v) ? (string)v : null; Values.Remove(key); }
-        public void GetAndRemoveUInt64(string key, out ulong value) { value = Values.TryGetValue(key, out object v) ? (ulong)v : 0; Values.Remove(key); }
-        public void GetAndRemoveUInt(string key, out uint value) { value = Values.TryGetValue(key, out object v) ? (uint)v : 0; Values.Remove(key); }
+        public void GetAndRemoveString(string key, out string value) => value = TakeValue<string>(key, null);
+        public void GetAndRemoveUInt64(string key, out ulong value) => value = TakeValue(key, 0UL);
+        public void GetAndRemoveUInt(string key, out uint value) => value = TakeValue(key, 0u);
     }
 
     /// <summary>A graphics adapter as the host reports it.</summary>

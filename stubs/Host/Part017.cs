@@ -235,12 +235,7 @@ namespace CalsaVel.Vegas
 
     public partial class DataExchange : IDataExchange
     {
-        public readonly Dictionary<string, object> Values = new Dictionary<string, object>();
-        public void GetAndRemoveInt(string key, out int value)
-        {
-            value = Values.TryGetValue(key, out object v) ? (int)v : -1;
-            Values.Remove(key);
-        }
+        public void GetAndRemoveInt(string key, out int value) => value = TakeValue(key, -1);
     }
 
     public partial class Vegas
