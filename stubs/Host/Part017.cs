@@ -178,36 +178,6 @@ namespace CalsaVel.Vegas
         }
     }
 
-    /// <summary>The project file's parameter types beyond the plain ones (type double2d, int2d, custom, choice with choices="a|b"), and keyframes (Key time value) of any parameter.</summary>
-    public static partial class ProjectFile
-    {
-        static partial void ReadParameter(XElement p, ref OFXParameter parameter)
-        {
-            string name = (string)p.Attribute("name"), value = (string)p.Attribute("value") ?? "", type = (string)p.Attribute("type");
-            switch (type)
-            {
-                case "double2d": parameter = new OFXDouble2DParameter(name); break;
-                case "int2d": parameter = new OFXInteger2DParameter(name); break;
-                case "custom": parameter = new OFXCustomParameter(name); break;
-                case "choice": parameter = new OFXChoiceParameter(name, ((string)p.Attribute("choices") ?? "").Split('|')); break;
-                default:
-                    if (!p.Elements("Key").Any()) return;
-                    parameter = type == "int" ? new OFXIntegerParameter(name) : type == "bool" ? new OFXBooleanParameter(name) : type == "string" ? new OFXStringParameter(name) : (OFXParameter)new OFXDoubleParameter(name);
-                    break;
-            }
-            parameter.SetText(value);
-            parameter.ReadKeys(p);
-        }
-
-        static partial void WriteParameter(OFXParameter parameter, XElement p)
-        {
-            string type = parameter is OFXDouble2DParameter ? "double2d" : parameter is OFXInteger2DParameter ? "int2d" : parameter is OFXCustomParameter ? "custom" : parameter is OFXChoiceParameter ? "choice" : null;
-            if (type != null) p.SetAttributeValue("type", type);
-            if (parameter is OFXChoiceParameter c) p.SetAttributeValue("choices", string.Join("|", c.Choices.Select(x => x.Name)));
-            if (type != null || parameter.IsAnimated) parameter.WriteKeys(p);
-        }
-    }
-
     public partial class VideoEvent
     {
         public bool IsAdjustmentEvent { get; set; }

@@ -68,33 +68,46 @@ namespace CalsaVel.Vegas
         static Effect ReadEffect(XElement e)
         {
             Effect fx = new Effect(new PlugInNode((string)e.Attribute("name"), (string)e.Attribute("id"))) { Preset = (string)e.Attribute("preset") };
-            foreach (XElement p in e.Elements("Parameter"))
-            {
-                string name = (string)p.Attribute("name"), value = (string)p.Attribute("value");
-                OFXParameter read = null;
-                ReadParameter(p, ref read);
-                if (read != null) { fx.OFXEffect.Parameters.Add(read); continue; }
-                switch ((string)p.Attribute("type"))
-                {
-                    case "int": fx.OFXEffect.Parameters.Add(new OFXIntegerParameter(name, int.Parse(value, Inv))); break;
-                    case "bool": fx.OFXEffect.Parameters.Add(new OFXBooleanParameter(name, value == "True" || value == "true")); break;
-                    case "string": fx.OFXEffect.Parameters.Add(new OFXStringParameter(name, value)); break;
-                    default: fx.OFXEffect.Parameters.Add(new OFXDoubleParameter(name, double.Parse(value, Inv))); break;
-                }
-            }
+            fx.OFXEffect.Parameters.AddRange(e.Elements("Parameter").Select(ReadParameter));
             return fx;
+        }
+
+        /// <summary>A parameter of type double (the default), int, bool, string, double2d, int2d, custom or choice (choices="a|b"), with its (Key time value) keyframes.</summary>
+        static OFXParameter ReadParameter(XElement p)
+        {
+            string name = (string)p.Attribute("name"), value = (string)p.Attribute("value");
+            OFXParameter parameter;
+            switch ((string)p.Attribute("type"))
+            {
+                case "int": parameter = new OFXIntegerParameter(name); break;
+                case "bool": parameter = new OFXBooleanParameter(name); break;
+                case "string": parameter = new OFXStringParameter(name); break;
+                case "double2d": parameter = new OFXDouble2DParameter(name); break;
+                case "int2d": parameter = new OFXInteger2DParameter(name); break;
+                case "custom": parameter = new OFXCustomParameter(name); break;
+                case "choice": parameter = new OFXChoiceParameter(name, ((string)p.Attribute("choices") ?? "").Split('|')); break;
+                default: parameter = new OFXDoubleParameter(name); break;
+            }
+            if (value != null) parameter.SetText(value);
+            parameter.ReadKeys(p);
+            return parameter;
         }
 
         static XElement WriteEffect(Effect fx) => new XElement("Effect", new XAttribute("name", fx.PlugIn?.Name ?? ""),
             fx.PlugIn?.UniqueID == null ? null : new XAttribute("id", fx.PlugIn.UniqueID),
             fx.Preset == null ? null : new XAttribute("preset", fx.Preset),
-            fx.OFXEffect.Parameters.Select(p => { var x = new XElement("Parameter", new XAttribute("name", p.Name),
-                new XAttribute("type", p is OFXIntegerParameter ? "int" : p is OFXBooleanParameter ? "bool" : p is OFXDoubleParameter ? "double" : "string"),
-                new XAttribute("value", Convert.ToString(p.ValueObject, Inv) ?? "")); WriteParameter(p, x); return x; }));
+            fx.OFXEffect.Parameters.Select(WriteParameter));
 
-        /// <summary>Host additions may read more parameter types, and write them (and keyframes) back.</summary>
-        static partial void ReadParameter(XElement p, ref OFXParameter parameter);
-        static partial void WriteParameter(OFXParameter parameter, XElement p);
+        /// <summary>Writes a parameter in the form ReadParameter reads, with its value and keyframes.</summary>
+        static XElement WriteParameter(OFXParameter p)
+        {
+            var x = new XElement("Parameter", new XAttribute("name", p.Name), new XAttribute("type",
+                p is OFXIntegerParameter ? "int" : p is OFXBooleanParameter ? "bool" : p is OFXDoubleParameter ? "double" : p is OFXDouble2DParameter ? "double2d" :
+                p is OFXInteger2DParameter ? "int2d" : p is OFXCustomParameter ? "custom" : p is OFXChoiceParameter ? "choice" : "string"));
+            p.WriteKeys(x);
+            if (p is OFXChoiceParameter c) x.SetAttributeValue("choices", string.Join("|", c.Choices.Select(o => o.Name)));
+            return x;
+        }
 
         /// <summary>Writes the project in the same form that Load reads.</summary>
         public static XDocument Write(Vegas vegas)
