@@ -100,7 +100,9 @@ namespace Tests
         [Fact]
         public void U17_RepairCutsTheSelectionOutAndCrossfadesTheJoin()
         {
-            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='10' media='a' selected='true'/><Event start='12' length='2' media='a'/></Track></Project>");
+            // Track 2: two clips that meet inside the selection lose the selection's 2 s, no more.
+            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='10' media='a' selected='true'/><Event start='12' length='2' media='a'/></Track>" +
+                "<Track type='Video'><Event start='0' length='5' media='a' selected='true'/><Event start='5' length='5' media='a' offset='5' selected='true'/><Event start='12' length='2' media='a'/></Track></Project>");
             vegas.Transport.SelectionStart = S(4);
             vegas.Transport.SelectionLength = S(2);
             Run(cmds, "Repair and Smooth Unwanted Section");
@@ -110,6 +112,8 @@ namespace Tests
             Assert.Equal(S(4), events[1].Start);
             Assert.Equal(S(6), events[1].ActiveTake.Offset);
             Assert.Equal(S(10), events[2].Start);
+            Assert.Equal("0-4 4-8 10-12", Spans(vegas.Project.Tracks[1]));
+            Assert.Equal(S(6), vegas.Project.Tracks[1].Events[1].ActiveTake.Offset);
         }
 
         static Effect SlowMotion(double ratio, int computation)

@@ -41,7 +41,7 @@ namespace VegasUtilities
 			{
 				foreach (Track track in proj.Tracks)
 				{
-					List<TrackEvent> hits = track.Events.Where(e => e.Selected && e.Start < sectionEnd && e.End > sectionStart).ToList();
+					List<TrackEvent> hits = track.Events.Where(e => e.Selected && e.Start < sectionEnd && e.End > sectionStart).OrderByDescending(e => e.Start).ToList();
 					foreach (TrackEvent ev in hits)
 					{
 						RepairEvent(track, ev, sectionStart, sectionEnd);
