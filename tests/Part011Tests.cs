@@ -147,7 +147,8 @@ namespace Tests
             var (vegas, cmds) = Host("<Project><Track type='Video'/></Project>");
             var tt = new PlugInNode("Titles & Text", "{Svfx:com.ellanix:titlesandtext}")
             {
-                DeclareParameters = () => new OFXParameter[] { new OFXStringParameter("Text", Rtf("Courier New", 20, "x")), new OFXDoubleParameter("Scale", 1), new OFXDoubleParameter("Hidden", 1) { Secret = true } }
+                DeclareParameters = () => new OFXParameter[] { new OFXStringParameter("Text", Rtf("Courier New", 20, "x")), new OFXDoubleParameter("Scale", 1), new OFXDoubleParameter("Hidden", 1) { Secret = true },
+                    new OFXRGBAParameter("Text Color"), new OFXRGBParameter("Outline Color"), new OFXDouble3DParameter("Position"), new OFXInteger3DParameter("Steps") }
             };
             Track track = vegas.Project.Tracks[0];
             VideoEvent Add(double start)
@@ -162,6 +163,10 @@ namespace Tests
             ((OFXStringParameter)s.FindParameterByName("Text")).Value = Rtf("Arial", 48, "source");
             ((OFXDoubleParameter)s.FindParameterByName("Scale")).Value = 2.5;
             ((OFXDoubleParameter)s.FindParameterByName("Hidden")).Value = 7;
+            ((OFXRGBAParameter)s["Text Color"]).Value = new OFXColor(1, 0, 0, 0.5);
+            ((OFXRGBParameter)s["Outline Color"]).Value = new OFXColor(0, 1, 0);
+            ((OFXDouble3DParameter)s["Position"]).Value = new OFXDouble3D { X = 0.25, Y = 0.5, Z = 1 };
+            ((OFXInteger3DParameter)s["Steps"]).Value = new OFXInteger3D { X = 1, Y = 2, Z = 3 };
             Vegas.Data.SetInt64("TTXFR:EventID", src.EventID);
 
             Run(cmds, "TitlesAndTextAttributeTransfer");
@@ -172,6 +177,10 @@ namespace Tests
             // (The font itself is not checked: Mono's RichTextBox writes a font change before the text it applies to.)
             Assert.Equal(2.5, ((OFXDoubleParameter)d.FindParameterByName("Scale")).Value);
             Assert.Equal(1.0, ((OFXDoubleParameter)d.FindParameterByName("Hidden")).Value);
+            Assert.Equal(new OFXColor(1, 0, 0, 0.5), ((OFXRGBAParameter)d["Text Color"]).Value);
+            Assert.Equal(new OFXColor(0, 1, 0), ((OFXRGBParameter)d["Outline Color"]).Value);
+            Assert.Equal(new OFXDouble3D { X = 0.25, Y = 0.5, Z = 1 }, ((OFXDouble3DParameter)d["Position"]).Value);
+            Assert.Equal(new OFXInteger3D { X = 1, Y = 2, Z = 3 }, ((OFXInteger3DParameter)d["Steps"]).Value);
             Assert.Equal(1, dst.ActiveTake.Media.Refreshes);
         }
 

@@ -25,11 +25,23 @@ namespace VegasUtilities
 				case OFXParameterType.Double2D:
 					if (dst is OFXDouble2DParameter dDouble2D && src is OFXDouble2DParameter sDouble2D) dDouble2D.Value = sDouble2D.Value;
 					break;
+				case OFXParameterType.Double3D:
+					if (dst is OFXDouble3DParameter dDouble3D && src is OFXDouble3DParameter sDouble3D) dDouble3D.Value = sDouble3D.Value;
+					break;
 				case OFXParameterType.Integer:
 					if (dst is OFXIntegerParameter dInt && src is OFXIntegerParameter sInt) dInt.Value = sInt.Value;
 					break;
 				case OFXParameterType.Integer2D:
 					if (dst is OFXInteger2DParameter dInt2D && src is OFXInteger2DParameter sInt2D) dInt2D.Value = sInt2D.Value;
+					break;
+				case OFXParameterType.Integer3D:
+					if (dst is OFXInteger3DParameter dInt3D && src is OFXInteger3DParameter sInt3D) dInt3D.Value = sInt3D.Value;
+					break;
+				case OFXParameterType.RGB:
+					if (dst is OFXRGBParameter dRGB && src is OFXRGBParameter sRGB) dRGB.Value = sRGB.Value;
+					break;
+				case OFXParameterType.RGBA:
+					if (dst is OFXRGBAParameter dRGBA && src is OFXRGBAParameter sRGBA) dRGBA.Value = sRGBA.Value;
 					break;
 				case OFXParameterType.String:
 					if (dst is OFXStringParameter dString && src is OFXStringParameter sString) dString.Value = sString.Value;
