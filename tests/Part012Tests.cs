@@ -353,6 +353,7 @@ namespace Tests
         {
             string dir = NewDir(), prproj = Path.Combine(dir, "cut.prproj");
             Vegas source = SmallProject(dir);
+            source.Project.Markers.Add(new Marker(Timecode.FromSeconds(2), "beat drop"));
             Command(new ProjectInterchangeExporter(), source, "After Effects Export").Invoke(new CustomScriptArgs(prproj));
             string gz = Path.Combine(dir, "packed.prproj");
             using (var input = File.OpenRead(prproj))
@@ -367,6 +368,8 @@ namespace Tests
                 Assert.Equal(new long[] { 0, 60, 90 }, events.Select(e => e.Start.FrameCount).ToArray());
                 Assert.Equal(new[] { "a.mp4", "b.mov", "b.mov" }, events.Select(e => Path.GetFileName(e.ActiveTake.MediaPath)).ToArray());
                 Assert.Contains(vegas.Project.Tracks, t => t.IsAudio() && t.Events.Count == 1);
+                Assert.Equal(new[] { "m1", "beat drop" }, vegas.Project.Markers.Select(m => m.Label).ToArray());
+                Assert.Equal("r1", vegas.Project.Regions.Single().Label);
             }
         }
 

@@ -1336,7 +1336,7 @@ public class AEImporter : IImporter
                   throw new Exception(AEImportRes.ErrorIncorrectMarkerName);
               }
                            
-              strName = Regex.Replace(match_Name.Value, @"mName|,|""|\s|:", "");
+              strName = Regex.Replace(match_Name.Value, @"^""mName""\s*:\s*""?|""?\s*$", "");
           }
           return strName;
       }
