@@ -3,7 +3,7 @@
  * All tab filtered by the search box and a Favorites tab. Listing, thumbnails, search selection
  * and the favorites file all come from PlugInWindowBase; a preset is applied by dragging it onto
  * the timeline as a "Video Transition" PluginInfo. MediaGeneratorWPF reuses this view for the
- * generator pool.
+ * generator pool, where a double-clicked preset is added at the cursor.
  */
 using System;
 using System.Collections.Generic;
@@ -150,6 +150,17 @@ namespace TransitionWPFLibrary
                 listPluginButtonsFavorites.Remove(existing);
             }
             SyncList(listPluginButtonsAll, pluginButton.UniqueID, existing == null);
+        }
+
+        /// <summary>
+        /// A left double click on a generator preset adds it at the cursor on the selected video
+        /// track, as the other browsers add theirs on a double click.
+        /// </summary>
+        private void Preset_DoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            if (pluginContext == VIDEOPLUGINPOOLCONTEXT.VIDEOPLUGIN_GENERATOR && selectedPresetItem != null
+                && e.ChangedButton == MouseButton.Left && e.ClickCount == 2)
+                MediaGeneratorPreset.AddAtCursor(myVegas, myVegas.Generators.FindChildByUniqueID(selectedPresetItem.PlugInUniqueID), selectedPresetItem.PresetName);
         }
 
         /// <summary>
