@@ -59,7 +59,7 @@ namespace CalsaVel.Vegas
             switch (m_type)
             {
                 case RenderAsType.RAT_AUDIO_ONLY:
-                    return renderer.SupportsAudio;
+                    return renderer.SupportsAudio && !renderer.SupportsVideo;
                 case RenderAsType.RAT_VIDEO_ONLY:
                 case RenderAsType.RAT_PRERENDER:
                     return renderer.SupportsVideo;
