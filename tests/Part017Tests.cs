@@ -71,8 +71,8 @@ namespace Tests
             Assert.Equal(4, Utilities.DecodeAnchorData4BzmaskingPlugin(anchors[2].Value).Length);
             Assert.Empty(Utilities.DecodeAnchorData4BzmaskingPlugin(anchors[3].Value));
             Assert.Equal(1000 / 1920.0, P<OFXDouble2DParameter>(bz, "Location_0").GetValueAtTime(S(1)).X, 6);
-            // the planar-tracker-pro retry finds no such effect on the event
-            Assert.Contains("No valid FX on event.", vegas.EventLog);
+            // the copy succeeds, so no planar-tracker-pro retry reports a missing effect
+            Assert.Empty(vegas.EventLog);
         }
 
         [Fact]

@@ -252,10 +252,7 @@ namespace MotionTrackWindow
             }
           }          
         }
-
-        // This is not an else-if. A Mocha source also reaches the else below and returns -1 after
-        // its keys are written, which the caller records as failure.
-        if (sourceEffect == Source.FromSmartMask)
+        else if (sourceEffect == Source.FromSmartMask)
         {
           OFXBooleanParameter[]   paramEnable           = new OFXBooleanParameter[5];
           OFXBooleanParameter[]   paramCurveAnimation   = new OFXBooleanParameter[5];
