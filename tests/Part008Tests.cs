@@ -230,6 +230,21 @@ namespace Tests
         }
 
         [Fact]
+        public void G1_CurvesAreReadBackAsTheEditorsPoints_NoneWithoutAnEffect()
+        {
+            ev.Selected = true;
+            var level = Validation.FxLevels.Event;
+            var dots = new[] { new[] { 0, 1, 0, 0, 0.25, -0.125 }, new[] { 0.5, 0.25, 0.125, 0.0625, 0.125, -0.0625 }, new[] { 1, 0, 0.25, 0.125, 0, 0 } };
+            Assert.True(Validation.SetCurveParameterValue("Wcurve", CurveText.Of(dots), vegas, level).Success);
+            Attach(level);
+
+            Assert.Equal(dots, CurveText.Read("Wcurve"));
+            Assert.Empty(CurveText.Read("Rcurve"));
+            Validation.Reset();
+            Assert.Empty(CurveText.Read("Wcurve"));
+        }
+
+        [Fact]
         public void G3_LutFolder_SplitsCameraLutsFromNumberedLooks()
         {
             string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "p008_luts_" + Guid.NewGuid().ToString("N"))).FullName;

@@ -62,7 +62,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
             SelectMode(CurveModes.currentMode);
         }
 
-        private static ObservableCollection<CurveDot> ListOf(CurveMode mode)
+        internal static ObservableCollection<CurveDot> ListOf(CurveMode mode)
         {
             switch (mode)
             {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using CalsaVel.Vegas.ColorGradingPanel.Controls;
 
 namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
 {
@@ -36,6 +37,18 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
                 foreach (double v in new[] { p[0], 1 - p[1], -p[2], -p[3], p[4], -p[5] })
                     text.Append(':').Append((v + 0.0).ToString("0.######", CultureInfo.InvariantCulture));
             return text.ToString();
+        }
+
+        /// <summary>
+        /// The points of the grading effect's curve of that name as Of takes them (Left, Top, BezHIn,
+        /// BezVIn, BezHOut, BezVOut); none while no effect is resolved or it has no such curve.
+        /// </summary>
+        public static IEnumerable<double[]> Read(string parameterName)
+        {
+            if (Validation._effectOfx == null || !Validation._effectOfx.ContainsKey(parameterName))
+                return Enumerable.Empty<double[]>();
+            return Validation.ParseCurveString(Validation.GetCurveParameterValue(parameterName).curveValues)
+                .Select(p => new[] { p.X, 1 - p.Y, -p.LeftTangentX, -p.LeftTangentY, p.RightTangentX, -p.RightTangentY });
         }
     }
 }

@@ -993,7 +993,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
             }
         }
 
-        private static List<CurvePoint> ParseCurveString(string curveString)
+        internal static List<CurvePoint> ParseCurveString(string curveString)
         {
             var points = new List<CurvePoint>();
 
@@ -1028,7 +1028,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
             return points;
         }
 
-        private struct CurvePoint
+        internal struct CurvePoint
         {
             public double X { get; set; }
             public double Y { get; set; }

@@ -63,7 +63,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
             Toolbar_HSL.ComboBox_ColorSelection.SelectedIndex = (int)Modes.currentMode;
         }
 
-        private static List<Dot> ListOf(Mode mode)
+        internal static List<Dot> ListOf(Mode mode)
         {
             return new[] { Modes.HueVsHueList, Modes.HueVsSatList, Modes.HueVsLumList, Modes.SatVsHueList, Modes.SatVsSatList,
                 Modes.SatVsLumList, Modes.LumVsHueList, Modes.LumVsSatList, Modes.LumVsLumList }[(int)mode];
