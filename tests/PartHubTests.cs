@@ -111,6 +111,24 @@ namespace Tests
         }
 
         [Fact]
+        public void K3_RunningHostFollowsSignInAndSignOutByAnotherClient()
+        {
+            var (vegas, _) = InitModule();
+            var other = new BaseAuthenticationConnector(null);
+            other.Logout().Wait();
+
+            // Sign in again until the host's event stream, opened in the background, has seen it.
+            for (int i = 0; i < 20 && !vegas.VEGASHubIsLoggedIn(); i++)
+            {
+                other.Login().Wait();
+                for (int j = 0; j < 10 && !vegas.VEGASHubIsLoggedIn(); j++) Thread.Sleep(50);
+            }
+            Assert.True(vegas.VEGASHubIsLoggedIn());
+            other.Logout().Wait();
+            Assert.True(WaitFor(() => !vegas.VEGASHubIsLoggedIn()));
+        }
+
+        [Fact]
         public void K3_InitializeModuleFillsHubIntegrationWithWorkingAdapters()
         {
             InitModule();
@@ -259,13 +277,13 @@ namespace Tests
             Assert.False(vegas.VEGASHubIsLoggedIn());
         }
 
+        /// <summary>On a hub of its own: the module keeps following sign-ins after the test and would sign out every later one.</summary>
         [Fact]
         public void MissingCacheFolderOnDiskSignsOut()
         {
-            var settings = new BaseSettingsConnector();
-            Assert.True(settings.SetConfigurationPropertyAsync("WebViewConfiguration", "CacheFolder", Path.Combine(_hub.DataFolder, "gone")).Result);
-            try
+            using (var hub = new HubServiceProcess())
             {
+                Assert.True(new BaseSettingsConnector().SetConfigurationPropertyAsync("WebViewConfiguration", "CacheFolder", Path.Combine(hub.DataFolder, "gone")).Result);
                 var (vegas, commands) = InitModule();
                 var server = new BaseAuthenticationConnector(null);
                 commands["VEGASHubLogin"].Invoke();
@@ -273,7 +291,7 @@ namespace Tests
                 commands["VEGASHubIsLoggedIn"].Invoke();
                 Assert.False(vegas.VEGASHubIsLoggedIn());
             }
-            finally { Assert.True(settings.ResetConfigurationPropertyAsync("WebViewConfiguration", "CacheFolder").Result); }
+            RpcSettings.SetWebRpcPort(_hub.Port);
         }
 
         [Fact]

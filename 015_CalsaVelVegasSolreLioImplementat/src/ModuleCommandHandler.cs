@@ -73,10 +73,22 @@ namespace CalsaVel.Vegas.SolreLio.Implementation
 
         private void HandleLoginStateChangedEvent()
         {
-            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            try
             {
+                BeginInvokeOnUiThread(UpdateLoginState);
+            }
+            catch (FileNotFoundException)
+            {
+                // No WPF dispatcher where WPF cannot load (the stand-in host has no UI thread):
+                // the state is updated at once, on the event stream's thread.
                 UpdateLoginState();
-            }));
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void BeginInvokeOnUiThread(Action action)
+        {
+            Application.Current.Dispatcher.BeginInvoke(action);
         }
 
         private void HandleVEGASHubIsLoggedIn(object sender, EventArgs args)
