@@ -19,7 +19,7 @@ namespace Tests
     /// <summary>A2 (001 assistant pane): the page's action JSON mapped to the action objects the queue runs.</summary>
     public class Part001Tests
     {
-        const string Batch = @"{
+        internal const string Batch = @"{
   ""Placement"": ""relativeToCursor"",
   ""Actions"": [
     { ""ActionType"": ""createProject"", ""Title"": ""Trip"", ""Resolution"": { ""Width"": 1280, ""Height"": 720 },
@@ -111,6 +111,26 @@ namespace Tests
                 Assert.Equal(@"C:\temp\chatedt.debug\chatedt.log4net", config.logFilePath);
             }
             finally { File.Delete(ini); }
+        }
+
+        /// <summary>The recorder appends one array per prompt; replay reads every prompt's actions, in order.</summary>
+        [Fact]
+        public void A3_TwoRecordedPromptsReplayInOrder()
+        {
+            string record = Path.Combine(Path.GetTempPath(), "chatedt-" + Guid.NewGuid().ToString("N") + ".json");
+            var log = log4net.LogManager.GetLogger(typeof(Part001ConfigTests));
+            ExportModel first = ActionSerializer.DeserializeExportModel(Part001Tests.Batch);
+            ExportModel second = ActionSerializer.DeserializeExportModel(@"{ ""Placement"": ""absolute"", ""Actions"": [ { ""ActionType"": ""Title"", ""TitleText"": ""Bye"", ""StartPosition"": 500, ""Duration"": 1000 } ] }");
+            try
+            {
+                ActionSerializer.SaveActionsToFile(record, new List<ExportModel> { first }, log);
+                ActionSerializer.SaveActionsToFile(record, new List<ExportModel> { second }, log);
+                var replay = new List<ExportModel>();
+                ActionSerializer.ReadActionsFromFile(record, replay, log);
+                Assert.Equal(new[] { Placement.RelativeToCursor, Placement.Absolute }, replay.Select(m => m.Placement).ToArray());
+                Assert.Equal(first.Actions.Concat(second.Actions).Select(a => JsonConvert.SerializeObject(a)), replay.SelectMany(m => m.Actions).Select(a => JsonConvert.SerializeObject(a)));
+            }
+            finally { File.Delete(record); }
         }
     }
 

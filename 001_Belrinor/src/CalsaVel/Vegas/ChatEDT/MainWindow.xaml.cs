@@ -260,7 +260,7 @@ namespace CalsaVel.Vegas.ChatEDT
                 _replayActions = new List<ExportModel>();
                 if (_config.replayActions && File.Exists(_config.replayActionsFilePath))
                 {
-                    ReadActionsFromFile(_config.replayActionsFilePath, _replayActions);
+                    ActionSerializer.ReadActionsFromFile(_config.replayActionsFilePath, _replayActions, _logger);
                 }
 
                 // Folder choice: the configured alternate folder, otherwise "VEGAS\VEGAS Content"
@@ -623,7 +623,7 @@ namespace CalsaVel.Vegas.ChatEDT
                                             {
                                                 List<ExportModel> recordAction = new List<ExportModel>();
                                                 recordAction.Add(exportModel);
-                                                SaveActionsToFile(_config.recordActionsFilePath, recordAction);
+                                                ActionSerializer.SaveActionsToFile(_config.recordActionsFilePath, recordAction, _logger);
                                             }
                                         }
 
@@ -670,73 +670,6 @@ namespace CalsaVel.Vegas.ChatEDT
             catch (ArgumentException ae)
             {
                 _logger.Error($"Error building ChatEDT URL. Exception: {ae.Message}");
-            }
-        }
-
-        /// <summary>
-        /// File.AppendAllText creates the file if it does not exist; each call adds one indented
-        /// JSON array after whatever is already there. Errors are logged and never thrown.
-        /// </summary>
-        private static void SaveActionsToFile(string filePath, List<ExportModel> exports)
-        {
-            var settings = new JsonSerializerSettings
-            {
-                TypeNameHandling = TypeNameHandling.None,
-                Converters = {
-                    new BaseActionConverter(),
-                    new StringEnumConverter(new Newtonsoft.Json.Serialization.CamelCaseNamingStrategy(), true)
-                },
-                Formatting = Formatting.Indented,
-                ReferenceLoopHandling = ReferenceLoopHandling.Ignore  // If there are any reference loops
-            };
-
-            try
-            {
-                string serializedActions = JsonConvert.SerializeObject(exports, settings);
-
-                File.AppendAllText(filePath, serializedActions);
-                _logger.Debug("Actions saved to file.");
-            }
-            catch (Exception ex)
-            {
-                _logger.Error("Error serializing actions: " + ex.Message);
-            }
-        }
-
-        /// <summary>
-        /// Appends to the list passed in rather than replacing it. A missing, empty or
-        /// whitespace-only file adds nothing, and a parse error is logged with the list left
-        /// unchanged.
-        /// </summary>
-        private static void ReadActionsFromFile(string filePath, List<ExportModel> exports)
-        {
-            if (File.Exists(filePath))
-            {
-                try
-                {
-                    string fileContents = File.ReadAllText(filePath);
-                    if (!string.IsNullOrWhiteSpace(fileContents))
-                    {
-                        var settings = new JsonSerializerSettings
-                        {
-                            TypeNameHandling = TypeNameHandling.None,
-                            ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
-                            Converters = {
-                                new BaseActionConverter(),
-                                new StringEnumConverter(new Newtonsoft.Json.Serialization.CamelCaseNamingStrategy(), true),
-                            }
-                        };
-
-                        List<ExportModel> deserializedActions = Newtonsoft.Json.JsonConvert.DeserializeObject<List<ExportModel>>(fileContents, settings);
-
-                        if (deserializedActions != null)
-                            exports.AddRange(deserializedActions);
-                    }
-                }
-                catch (Exception e)
-                {
-                    _logger?.Error($"Error parsing action from replay file: {e.Message}");
-                }
             }
         }
 
