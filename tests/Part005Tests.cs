@@ -153,11 +153,11 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public async Task T3_SpokenWavGivesTimedWordsInTheEvent()
+        /// <summary>The sentence spoken by espeak-ng onto an audio event (0–4 s), rendered to 16 kHz mono and recognized by the speech service stand-in.</summary>
+        static async Task<(Vegas, AudioEvent, ScriptEventItem, List<double>)> Transcribe(string sentence)
         {
             string wav = Path.Combine(Path.GetTempPath(), "tbe-" + Guid.NewGuid().ToString("N") + ".wav");
-            Process.Start(new ProcessStartInfo("espeak-ng", $"-s 140 -w \"{wav}\" \"hello world this is a test of the speech service\"") { UseShellExecute = false }).WaitForExit();
+            Process.Start(new ProcessStartInfo("espeak-ng", $"-s 140 -w \"{wav}\" \"{sentence}\"") { UseShellExecute = false }).WaitForExit();
             var (vegas, ev) = Host(wav, 4);
             Renderer wave = vegas.Renderers.FindByClassID(Renderer.CLSID_SfWaveRenderClass);
             wave.Templates.Add(new RenderTemplate(wave, 9, "16,000 Hz, 16 Bit, Mono, PCM") { AudioSampleRate = 16000, AudioChannelCount = 1, AudioBitsPerSample = 16, FileExtensions = new[] { "*.wav" } });
@@ -185,18 +185,7 @@ namespace Tests
                     await recognizer.StopContinuousRecognitionAsync();
                     await recognizer.WaitForResponsesAsync();
                 }
-                Assert.Equal(new double[] { 55, 100 }, progress);
-                Assert.True(item.WordList.Count >= 3, string.Join(" ", item.WordList.Select(w => w.Word)));
-                Assert.True(item.WordList.Any(w => w.Word == "test"), string.Join(" ", item.WordList.Select(w => w.Word)));
-                Assert.True(item.WordList.Zip(item.WordList.Skip(1), (a, b) => a.WordStartTime <= b.WordStartTime).All(x => x));
-                Assert.True(item.WordList.Last().WordStartTime < S(4));
-
-                ScriptEvent.AddPause(item);
-                ScriptEvent.ReplaceWordListAsCustomData(ev, item, "set");
-                var stored = ScriptEventService.LoadCustomData(ev, out bool eventLevel);
-                Assert.True(eventLevel);
-                Assert.Equal(item.WordList.Select(w => w.Word), stored.Select(w => w.Word));
-                Assert.True(stored.First().IsPause && stored.Last().IsPause);
+                return (vegas, ev, item, progress);
             }
             finally
             {
@@ -204,6 +193,24 @@ namespace Tests
                 File.Delete(wav);
                 File.Delete(rendered);
             }
+        }
+
+        [Fact]
+        public async Task T3_SpokenWavGivesTimedWordsInTheEvent()
+        {
+            var (_, ev, item, progress) = await Transcribe("hello world this is a test of the speech service");
+            Assert.Equal(new double[] { 55, 100 }, progress);
+            Assert.True(item.WordList.Count >= 3, string.Join(" ", item.WordList.Select(w => w.Word)));
+            Assert.True(item.WordList.Any(w => w.Word == "test"), string.Join(" ", item.WordList.Select(w => w.Word)));
+            Assert.True(item.WordList.Zip(item.WordList.Skip(1), (a, b) => a.WordStartTime <= b.WordStartTime).All(x => x));
+            Assert.True(item.WordList.Last().WordStartTime < S(4));
+
+            ScriptEvent.AddPause(item);
+            ScriptEvent.ReplaceWordListAsCustomData(ev, item, "set");
+            var stored = ScriptEventService.LoadCustomData(ev, out bool eventLevel);
+            Assert.True(eventLevel);
+            Assert.Equal(item.WordList.Select(w => w.Word), stored.Select(w => w.Word));
+            Assert.True(stored.First().IsPause && stored.Last().IsPause);
         }
 
         [Fact]
@@ -299,12 +306,66 @@ namespace Tests
             Assert.Equal(new[] { "Hello there,", "general", "Kenobi." }, titles.Select(t => string.Join(" ", t.Words.Select(w => w.Word))));
             Assert.Equal(S(0.5).Nanos, titles[0].Title.WordStartTime.Nanos);
 
-            var segments = new List<TitleSegmentBoundary> { new TitleSegmentBoundary { Start = S(0.5), End = S(1.6), Type = SubtitleWordType.Title }, new TitleSegmentBoundary { Start = S(2), End = S(2), Type = SubtitleWordType.Divider } };
-            SubtitleEventService.SaveManualSegments(ev, segments);
-            var loaded = SubtitleEventService.LoadManualSegments(ev);
-            Assert.Equal(segments.Select(s => (s.Start.Nanos, s.End.Nanos, s.Type)), loaded.Select(s => (s.Start.Nanos, s.End.Nanos, s.Type)));
+            // Moving a title cut moves one word across it and is kept on the event; a move that would
+            // empty a title or shift the first title's start is refused.
+            ScriptEvent.ReplaceWordListAsCustomData(ev, Analyzed(ev, words.ToArray()), "set");
+            var list = SubtitleEventService.GetSubtitleWordList(ev, null, 13, 1, 80);
+            var cuts = list.Where(w => w.WordType == SubtitleWordType.Title).ToList();
+            Assert.False(SubtitleEventService.MoveTitleCut(ev, list, cuts[0], 1));
+            Assert.False(SubtitleEventService.MoveTitleCut(ev, list, cuts[2], 1));
+            Assert.True(SubtitleEventService.MoveTitleCut(ev, list, cuts[1], -1));
+            var kept = SubtitleEventService.ExtractTitlesAndWords(SubtitleEventService.GetSubtitleWordList(ev, SubtitleEventService.LoadManualSegments(ev), 13, 1, 80));
+            Assert.Equal(new[] { "Hello", "there, general", "Kenobi." }, kept.Select(t => string.Join(" ", t.Words.Select(w => w.Word))));
+            Assert.Equal((S(1.2).Nanos, S(2.5).Nanos), (kept[1].Title.WordStartTime.Nanos, kept[1].Title.WordEndTime.Nanos));
+
+            // A divider cut breaks its title's line in the subtitles.
+            SubtitleEventService.SaveManualSegments(ev, new[] { new TitleSegmentBoundary { Start = S(0.5), End = S(3.2), Type = SubtitleWordType.Title }, new TitleSegmentBoundary { Start = S(2), End = S(2), Type = SubtitleWordType.Divider } });
+            var subtitle2 = Assert.Single(SubtitleEventService.GetSubtitles(new[] { ev }, 13, 1, 80));
+            Assert.Equal(("Hello there," + Environment.NewLine + "general Kenobi.", S(0.5).Nanos, S(3.2).Nanos), (subtitle2.Item4, subtitle2.Item1.Nanos, subtitle2.Item2.Nanos));
             SubtitleEventService.DeleteManualSegments(ev);
             Assert.Null(SubtitleEventService.LoadManualSegments(ev));
+        }
+
+        [Fact]
+        public async Task T6_SpokenTranscriptGivesTitleEventsAndTheSameSrt()
+        {
+            var (vegas, ev, item, _) = await Transcribe("hello world this is a test of the speech service");
+            ScriptEvent.AddPause(item);
+            ScriptEvent.ReplaceWordListAsCustomData(ev, item, "set");
+            ev.Start = Timecode.FromSeconds(1);
+            Part011Tests.TitlesGenerator(vegas);
+            Analytics.ClearTrackedEvents();
+            SubtitleEventService.GenerateSubtitleEvents(vegas, new[] { ev }, 20, 1, 80);
+
+            // One title event per title: its words in order, from its first word's start to its last word's end, on the timeline.
+            var words = item.WordList.Where(w => !w.IsPause && w.WordStartTime + w.WordLength <= S(4)).ToList();
+            Track generated = vegas.Project.Tracks.Single(t => t.Name == "Subtitles");
+            Assert.True(generated.Events.Count > 1, string.Join(" ", words.Select(w => w.Word)));
+            int next = 0;
+            foreach (TrackEvent title in generated.Events)
+            {
+                string[] text = Part011Tests.TitleText(title).Split(' ');
+                var span = words.Skip(next).Take(text.Length).ToList();
+                next += text.Length;
+                Assert.Equal(span.Select(w => w.Word), text);
+                Assert.Equal((S(1) + span[0].WordStartTime).Nanos, title.Start.Nanos);
+                Assert.Equal((S(1) + span.Last().WordStartTime + span.Last().WordLength).Nanos, title.End.Nanos);
+            }
+            Assert.Equal(words.Count, next);
+
+            // The .srt holds the same titles: 011's subtitle import reads it back into the same events (to the millisecond).
+            string srt = Path.Combine(Path.GetTempPath(), "tbe-" + Guid.NewGuid().ToString("N") + ".srt");
+            SubtitleEventService.ExportSubtitles(srt, new[] { ev }, 20, 1, 80);
+            var module = new CalsaVel.Vegas.VegasUtilities.VegasUtilitiesModule();
+            module.InitializeModule(vegas);
+            DialogAnswers.Add("my_browse", "file:" + srt, "my_ok");
+            module.GetCustomCommands().Cast<CustomCommand>().Single(c => c.Name == "InsertSubtitles").Invoke();
+            File.Delete(srt);
+            Assert.Equal(0, DialogAnswers.Pending);
+            Track imported = vegas.Project.Tracks.Single(t => t.Name == "Subtitles" && t != generated);
+            Func<Track, IEnumerable<(long, long, string)>> entries = t => t.Events.Select(e => (e.Start.Nanos / 10000, e.End.Nanos / 10000, Part011Tests.TitleText(e))).ToList();
+            Assert.Equal(entries(generated), entries(imported));
+            Assert.Equal(new[] { "Feature/TextBasedEditing/SubtitleGeneration", "Feature/TextBasedEditing/SubtitleExport" }, Vegas.COM.Tracked.Where(t => t.Contains("Subtitle")).Distinct());
         }
 
         [Fact]

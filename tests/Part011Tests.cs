@@ -260,12 +260,12 @@ namespace Tests
         }
 
         // The dialogs select preset 52 while they build, as the host's generator has that many.
-        static PlugInNode TitlesGenerator(Vegas vegas) => vegas.Generators.Add(new PlugInNode("Titles & Text", "{Svfx:com.vegascreativesoftware:titlesandtext}", Enumerable.Range(0, 53).Select(i => "Preset " + i).ToArray())
+        internal static PlugInNode TitlesGenerator(Vegas vegas) => vegas.Generators.Add(new PlugInNode("Titles & Text", "{Svfx:com.vegascreativesoftware:titlesandtext}", Enumerable.Range(0, 53).Select(i => "Preset " + i).ToArray())
         {
             DeclareParameters = () => new OFXParameter[] { new OFXStringParameter("Text", Rtf("Courier New", 20, "Sample")) }
         });
 
-        static string TitleText(TrackEvent e)
+        internal static string TitleText(TrackEvent e)
         {
             var box = new System.Windows.Forms.RichTextBox { Rtf = ((OFXStringParameter)e.ActiveTake.Media.Generator.OFXEffect.FindParameterByName("Text")).Value };
             return box.Text.TrimEnd('\n');

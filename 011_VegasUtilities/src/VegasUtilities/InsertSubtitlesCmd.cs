@@ -384,7 +384,7 @@ namespace VegasUtilities
         /// media from the chosen preset, sets its text, and adds an event with a take on the
         /// media's first stream.
         /// </summary>
-        void AddToTrack(List<Tuple<Timecode, Timecode, Timecode, String>> subtitles)
+        public void AddToTrack(List<Tuple<Timecode, Timecode, Timecode, String>> subtitles)
         {
             if(subtitles != null)
             {

@@ -1,10 +1,14 @@
 // Subtitles tab: one row per analyzed audio event, its stored words cut into titles
-// by SubtitleEventService (the event's manual title cuts when it has them).
+// by SubtitleEventService (the event's manual title cuts when it has them); it generates
+// title events from them, exports them to .srt and moves title cuts.
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows;
 using System.Windows.Controls;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models;
 using CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services;
-using CalsaVel.Vegas.Ai.TextBasedEditing.Core;
+using CalsaVel.Vegas.Ai.TextBasedEditing.Utilities;
 
 namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 {
@@ -40,13 +44,51 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                 var trackEvent = SpeechEvent.GetTrackEventByID(item.EventID);
                 if (trackEvent?.ActiveTake == null)
                     continue;
-                TimeCode offset = TimeCode.FromTimecode(trackEvent.ActiveTake.Offset);
-                item.SubtitleWordList = new ObservableCollection<SubtitleWordItem>();
                 item.ManualTitleSegments = SubtitleEventService.LoadManualSegments(trackEvent);
-                SubtitleEventService.AddWords(ScriptEvent.GetCustomData(trackEvent), offset, offset + TimeCode.FromTimecode(trackEvent.Length), item.SubtitleWordList);
-                SubtitleEventService.AddTitleDivider(item.SubtitleWordList, offset, offset, item.Start, MaxCharsPerLine, SliderMinimum, SliderMaximum);
+                item.SubtitleWordList = SubtitleEventService.GetSubtitleWordList(trackEvent, item.ManualTitleSegments, MaxCharsPerLine, SliderMinimum, SliderMaximum);
             }
             SubtitleEventPanel.Items.Refresh();
+        }
+
+        IEnumerable<TrackEvent> SubtitleTrackEvents() =>
+            subtitleEventList.Select(item => SpeechEvent.GetTrackEventByID(item.EventID)).Where(trackEvent => trackEvent != null).ToList();
+
+        /// <summary>Host events raised while the title events are added do not refresh the pane.</summary>
+        private void GenerateSubtitles_Click(object sender, RoutedEventArgs e)
+        {
+            var arrangers = ArrangersUserControl.ArrangersUserControlInstance;
+            arrangers.BeginGeneratingSubtitleEvents();
+            try
+            {
+                TbeUndo.Run(nameof(GenerateSubtitles_Click), () =>
+                    SubtitleEventService.GenerateSubtitleEvents(vegas, SubtitleTrackEvents(), MaxCharsPerLine, SliderMinimum, SliderMaximum));
+            }
+            finally
+            {
+                arrangers.EndGeneratingSubtitleEvents();
+            }
+        }
+
+        private void ExportSubtitles_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "SubRip Subtitle files (*.srt)|*.srt", DefaultExt = ".srt" };
+            if (dialog.ShowDialog() == true)
+                TbeUndo.Run(nameof(ExportSubtitles_Click), () =>
+                    SubtitleEventService.ExportSubtitles(dialog.FileName, SubtitleTrackEvents(), MaxCharsPerLine, SliderMinimum, SliderMaximum));
+        }
+
+        /// <summary>The title mark's buttons move its cut one word (Tag -1 or 1); the rows are rebuilt from the kept cuts.</summary>
+        private void MoveTitleCut_Click(object sender, RoutedEventArgs e)
+        {
+            var button = (Button)sender;
+            var title = (SubtitleWordItem)button.DataContext;
+            var item = subtitleEventList.FirstOrDefault(row => row.SubtitleWordList?.Contains(title) == true);
+            if (item != null)
+                TbeUndo.Run(nameof(MoveTitleCut_Click), () =>
+                {
+                    if (SubtitleEventService.MoveTitleCut(SpeechEvent.GetTrackEventByID(item.EventID), item.SubtitleWordList, title, int.Parse((string)button.Tag)))
+                        FillSubtitleWordList();
+                });
         }
     }
 }

@@ -8,6 +8,7 @@ using CalsaVel.Vegas.Ai.TextBasedEditing.Utilities;
 using System.Windows.Media;
 using System.Globalization;
 using System.Text;
+using System.IO;
 
 namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
 {
@@ -305,6 +306,127 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
         public static void DeleteManualSegments(TrackEvent trackEvent)
         {
             trackEvent?.CustomData?.DeleteData(CustomDataSubtitleSegmentsGuid);
+        }
+
+        // ---------------------------------------------------------------------
+        // Subtitles of the analyzed events: the tab's list, title events, .srt export
+        // ---------------------------------------------------------------------
+
+        /// <summary>
+        /// The event's stored words with its titles: its manual cuts when it has them, else cut by
+        /// line length. Word times are event-relative, title times media-relative.
+        /// </summary>
+        public static ObservableCollection<SubtitleWordItem> GetSubtitleWordList(TrackEvent trackEvent, List<TitleSegmentBoundary>? manualSegments,
+            int maxCharsPerLine, int sliderMinimum, int sliderMaximum)
+        {
+            TimeCode offset = TimeCode.FromTimecode(trackEvent.ActiveTake.Offset);
+            var subtitleWordList = new ObservableCollection<SubtitleWordItem>();
+            AddWords(ScriptEvent.GetCustomData(trackEvent), offset, offset + TimeCode.FromTimecode(trackEvent.Length), subtitleWordList);
+            if (manualSegments is null)
+            {
+                AddTitleDivider(subtitleWordList, offset, offset, TimeCode.FromTimecode(trackEvent.Start), maxCharsPerLine, sliderMinimum, sliderMaximum);
+                return subtitleWordList;
+            }
+
+            // One title per title segment with the words inside it, a divider before the first word at or after a divider cut.
+            var words = subtitleWordList.ToList();
+            subtitleWordList.Clear();
+            foreach (var title in manualSegments.Where(segment => segment.Type == SubtitleWordType.Title))
+            {
+                subtitleWordList.Add(new SubtitleWordItem { WordType = SubtitleWordType.Title, WordStartTime = title.Start, WordEndTime = title.End });
+                TimeCode? previous = null;
+                foreach (var word in words.Where(w => w.Word.WordStartTime >= title.Start && w.Word.WordStartTime + w.Word.WordLength <= title.End))
+                {
+                    var divider = manualSegments.FirstOrDefault(d => d.Type == SubtitleWordType.Divider && previous is not null && d.Start > previous && d.Start <= word.Word.WordStartTime);
+                    if (divider is not null)
+                        subtitleWordList.Add(new SubtitleWordItem { WordType = SubtitleWordType.Divider, WordStartTime = divider.Start, WordEndTime = divider.End });
+                    subtitleWordList.Add(word);
+                    previous = word.Word.WordStartTime;
+                }
+            }
+            return subtitleWordList;
+        }
+
+        /// <summary>
+        /// Moves a title's cut one word earlier (-1) or later (+1): the word crosses into the
+        /// neighbouring title. The first title keeps the start and every title keeps a word; false
+        /// when the move would break that. The cuts are kept on the event as its manual segments.
+        /// </summary>
+        public static bool MoveTitleCut(TrackEvent trackEvent, ObservableCollection<SubtitleWordItem> subtitleWordList, SubtitleWordItem title, int direction)
+        {
+            int index = subtitleWordList.IndexOf(title), cross = index + direction, keep = index + 2 * direction;
+            if (index <= 0 || keep < 0 || keep >= subtitleWordList.Count
+                || subtitleWordList[cross].WordType != SubtitleWordType.Word || subtitleWordList[keep].WordType != SubtitleWordType.Word)
+                return false;
+            subtitleWordList.Move(index, cross);
+
+            var segments = new List<TitleSegmentBoundary>();
+            TitleSegmentBoundary? current = null;
+            for (int i = 0; i < subtitleWordList.Count; i++)
+            {
+                var item = subtitleWordList[i];
+                if (item.WordType == SubtitleWordType.Title)
+                    segments.Add(current = new TitleSegmentBoundary { Type = SubtitleWordType.Title });
+                else if (item.WordType == SubtitleWordType.Divider && i + 1 < subtitleWordList.Count && subtitleWordList[i + 1].WordType == SubtitleWordType.Word)
+                    segments.Add(new TitleSegmentBoundary { Type = SubtitleWordType.Divider, Start = subtitleWordList[i + 1].Word.WordStartTime, End = subtitleWordList[i + 1].Word.WordStartTime });
+                else if (item.WordType == SubtitleWordType.Word && current is not null)
+                {
+                    current.Start ??= item.Word.WordStartTime;
+                    current.End = item.Word.WordStartTime + item.Word.WordLength;
+                }
+            }
+            SaveManualSegments(trackEvent, segments);
+            return true;
+        }
+
+        /// <summary>
+        /// One subtitle per title of the events, as 011's subtitle import holds them: timeline start,
+        /// end and length, and the title's words (a divider breaks the line).
+        /// </summary>
+        public static List<Tuple<Timecode, Timecode, Timecode, string>> GetSubtitles(IEnumerable<TrackEvent> trackEvents,
+            int maxCharsPerLine, int sliderMinimum, int sliderMaximum)
+        {
+            var subtitles = new List<Tuple<Timecode, Timecode, Timecode, string>>();
+            foreach (var trackEvent in trackEvents.Where(e => e.ActiveTake != null))
+            {
+                var subtitleWordList = GetSubtitleWordList(trackEvent, LoadManualSegments(trackEvent), maxCharsPerLine, sliderMinimum, sliderMaximum);
+                long toTimeline = trackEvent.Start.Nanos - trackEvent.ActiveTake.Offset.Nanos;
+                foreach (var title in ExtractTitlesAndWords(subtitleWordList).Where(t => t.Words.Any()))
+                {
+                    var start = Timecode.FromNanos(title.Title.WordStartTime.Nanos + toTimeline);
+                    var end = Timecode.FromNanos(title.Title.WordEndTime.Nanos + toTimeline);
+                    string text = string.Join(" ", title.Words.Select(w => w.Word)).Replace(" " + Environment.NewLine + " ", Environment.NewLine);
+                    subtitles.Add(Tuple.Create(start, end, end - start, text));
+                }
+            }
+            return subtitles.OrderBy(subtitle => subtitle.Item1.Nanos).ToList();
+        }
+
+        /// <summary>
+        /// Adds one title event per title on a new subtitles track, through 011's subtitle import,
+        /// in one undo block.
+        /// </summary>
+        public static void GenerateSubtitleEvents(Vegas vegas, IEnumerable<TrackEvent> trackEvents, int maxCharsPerLine, int sliderMinimum, int sliderMaximum)
+        {
+            var subtitles = GetSubtitles(trackEvents, maxCharsPerLine, sliderMinimum, sliderMaximum);
+            using (var insertSubtitles = new global::VegasUtilities.InsertSubtitlesCmd(vegas))
+            using (TbeUndo.Begin(vegas.Project, global::VegasUtilities.InsertSubtitlesCmd.LRZ("InsertSubtitles.title")))
+                insertSubtitles.AddToTrack(subtitles);
+            Analytics.TrackSubtitleGeneration();
+        }
+
+        /// <summary>Writes the same titles to a SubRip file, in the form 011's subtitle import reads.</summary>
+        public static void ExportSubtitles(string path, IEnumerable<TrackEvent> trackEvents, int maxCharsPerLine, int sliderMinimum, int sliderMaximum)
+        {
+            var srt = new StringBuilder();
+            int number = 0;
+            foreach (var subtitle in GetSubtitles(trackEvents, maxCharsPerLine, sliderMinimum, sliderMaximum))
+                srt.Append(++number).Append('\n')
+                    .Append(TimeSpan.FromTicks(subtitle.Item1.Nanos).ToString(@"hh\:mm\:ss\.fff", CultureInfo.InvariantCulture)).Append(" --> ")
+                    .Append(TimeSpan.FromTicks(subtitle.Item2.Nanos).ToString(@"hh\:mm\:ss\.fff", CultureInfo.InvariantCulture)).Append('\n')
+                    .Append(subtitle.Item4).Append("\n\n");
+            File.WriteAllText(path, srt.ToString());
+            Analytics.TrackSubtitleExport();
         }
     }
 }
