@@ -72,6 +72,14 @@ namespace Tests
             Assert.Equal(new[] { "1.000", "2.500", "60.000" }, list.NoteList.Select(n => n.TimecodeMarker));
             list.RewriteTimecodes(RulerFormat.Seconds, RulerFormat.Time);
             Assert.Equal(new[] { "00:00:01.000", "00:00:02.500", "00:01:00.000" }, list.NoteList.Select(n => n.TimecodeMarker));
+            // frames and SMPTE labels read back as the frames they count: no drift over a round of formats
+            list.RewriteTimecodes(RulerFormat.Time, RulerFormat.Frames);
+            Assert.Equal(new[] { "30", "75", "1798" }, list.NoteList.Select(n => n.TimecodeMarker));
+            list.RewriteTimecodes(RulerFormat.Frames, RulerFormat.SmpteNonDrop);
+            Assert.Equal(new[] { "00:00:01:00", "00:00:02:15", "00:00:59:28" }, list.NoteList.Select(n => n.TimecodeMarker));
+            list.RewriteTimecodes(RulerFormat.SmpteNonDrop, RulerFormat.Time);
+            list.RewriteTimecodes(RulerFormat.Time, RulerFormat.Frames);
+            Assert.Equal(new[] { "30", "75", "1798" }, list.NoteList.Select(n => n.TimecodeMarker));
         }
 
         [Fact]

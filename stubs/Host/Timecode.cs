@@ -28,7 +28,15 @@ namespace CalsaVel.Vegas
         public static Timecode FromFrames(long frames, double frameRate) => new Timecode((long)Math.Round(frames * NanosPerSecond / frameRate));
         public static Timecode FromPositionString(string text) => FromString(text);
         public static Timecode FromPositionString(string text, RulerFormat format) => FromString(text, format);
-        public static Timecode FromString(string text, RulerFormat format) => FromString(text);
+        /// <summary>Reads what ToString(format) writes: a frame count, seconds, a time, or "hh:mm:ss:ff" frames at the whole frame rate.</summary>
+        public static Timecode FromString(string text, RulerFormat format)
+        {
+            if (format == RulerFormat.Frames || format == RulerFormat.AbsoluteFrames) return FromFrames(long.Parse(text.Trim(), CultureInfo.InvariantCulture));
+            string[] p = (text ?? "").Trim().Split(':', ';');
+            if (format == RulerFormat.Seconds || format == RulerFormat.Time || format == RulerFormat.Default || p.Length != 4) return FromString(text);
+            long fps = Math.Max((long)Math.Round(DefaultFrameRate), 1);
+            return FromFrames(((long.Parse(p[0]) * 60 + long.Parse(p[1])) * 60 + long.Parse(p[2])) * fps + long.Parse(p[3]));
+        }
 
         /// <summary>Reads "hh:mm:ss.fff", "hh:mm:ss;ff"/"hh:mm:ss:ff" (frames) or plain seconds.</summary>
         public static Timecode FromString(string text)
