@@ -159,8 +159,6 @@ namespace Tests
             string wav = Path.Combine(Path.GetTempPath(), "tbe-" + Guid.NewGuid().ToString("N") + ".wav");
             Process.Start(new ProcessStartInfo("espeak-ng", $"-s 140 -w \"{wav}\" \"hello world this is a test of the speech service\"") { UseShellExecute = false }).WaitForExit();
             var (vegas, ev) = Host(wav, 4);
-            Renderer wave = vegas.Renderers.FindByClassID(Renderer.CLSID_SfWaveRenderClass);
-            wave.Templates.Add(new RenderTemplate(wave, 9, "16,000 Hz, 16 Bit, Mono, PCM") { AudioSampleRate = 16000, AudioChannelCount = 1, AudioBitsPerSample = 16, FileExtensions = new[] { "*.wav" } });
             string rendered = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
             var server = AiMediaService.SpeechService.Start(0);
             try

@@ -170,6 +170,7 @@ namespace CalsaVel.Vegas
             Renderer wav = new Renderer(CLSID_SfWaveRenderClass, "Wave (Microsoft)") { SupportsAudio = true, SupportsMultichannel = true };
             wav.Templates.Add(Audio(wav, 0, "Default Template", 48000, 24, 2304000, "*.wav"));
             wav.Templates.Add(Audio(wav, 1, "48,000 Hz, 16 Bit, Stereo, PCM", 48000, 16, 1536000, "*.wav"));
+            var mono = Audio(wav, 2, "16,000 Hz, 16 Bit, Mono, PCM", 16000, 16, 256000, "*.wav"); mono.AudioChannelCount = 1; wav.Templates.Add(mono);
             Renderer flac = new Renderer(CLSID_CSfFLACRenderFileClass, "FLAC Audio") { SupportsAudio = true };
             flac.Templates.Add(Audio(flac, 1, "48,000 Hz, 24 Bit, Stereo", 48000, 24, 1000000, "*.flac"));
             Renderer mp3 = new Renderer(CLSID_CSfMP3RenderFileClass, "MP3 Audio") { SupportsAudio = true };
