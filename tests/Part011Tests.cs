@@ -87,6 +87,11 @@ namespace Tests
             Assert.True(audio.IsAudio());
             Assert.Equal("1-5", Spans(vegas.Project.Tracks[1]));
             Assert.Same(video.Group, audio.Group);
+
+            // saved and read back, the grouping stays: nothing is missing any more
+            (vegas, cmds) = Host(ProjectFile.Write(vegas).ToString());
+            Run(cmds, "MissingStream");
+            Assert.Equal(new[] { 1, 1 }, vegas.Project.Tracks.Select(t => t.Events.Count));
         }
 
         [Fact]
@@ -100,9 +105,7 @@ namespace Tests
         [Fact]
         public void U17_RepairCutsTheSelectionOutAndCrossfadesTheJoin()
         {
-            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='10' media='a' selected='true'/><Event start='12' length='2' media='a'/></Track></Project>");
-            vegas.Transport.SelectionStart = S(4);
-            vegas.Transport.SelectionLength = S(2);
+            var (vegas, cmds) = Host($"<Project>{Clip}<Selection start='4' length='2'/><Track type='Video'><Event start='0' length='10' media='a' selected='true'/><Event start='12' length='2' media='a'/></Track></Project>");
             Run(cmds, "Repair and Smooth Unwanted Section");
             var events = vegas.Project.Tracks[0].Events;
             Assert.Equal(3, events.Count);

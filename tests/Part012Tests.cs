@@ -230,15 +230,15 @@ namespace Tests
 
         // ---- 012 FCP7 XML, prproj and archive commands (X1, X2, X4, X6, X8) ----
 
-        /// <summary>A PCM WAV file with the given channel count.</summary>
-        static string Wav(string dir, string name, int channels)
+        /// <summary>A PCM WAV file with the given channel count and rate.</summary>
+        static string Wav(string dir, string name, int channels, int rate = 48000)
         {
             string path = Path.Combine(dir, name);
             using (var w = new BinaryWriter(File.Create(path)))
             {
                 w.Write("RIFF".ToCharArray()); w.Write(36 + 8); w.Write("WAVE".ToCharArray());
                 w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)channels);
-                w.Write(48000); w.Write(48000 * 2 * channels); w.Write((short)(2 * channels)); w.Write((short)16);
+                w.Write(rate); w.Write(rate * 2 * channels); w.Write((short)(2 * channels)); w.Write((short)16);
                 w.Write("data".ToCharArray()); w.Write(8); w.Write(0L);
             }
             return path;
@@ -368,6 +368,24 @@ namespace Tests
                 Assert.Equal(new[] { "a.mp4", "b.mov", "b.mov" }, events.Select(e => Path.GetFileName(e.ActiveTake.MediaPath)).ToArray());
                 Assert.Contains(vegas.Project.Tracks, t => t.IsAudio() && t.Events.Count == 1);
             }
+        }
+
+        [Fact]
+        public void X2_X6_MonoWavOfAProjectFileRoundTrips()
+        {
+            string dir = NewDir(), prproj = Path.Combine(dir, "mono.prproj"), file = Path.Combine(dir, "p.xml");
+            File.WriteAllText(file, $"<Project><Media id='w' path='{Wav(dir, "voice.wav", 1, 22050)}' length='2'><Stream type='Audio' channels='1' rate='22050'/></Media>"
+                + "<Track type='Audio' name='A1'><Event start='1' length='1' media='w'/></Track></Project>");
+            var source = new Vegas();
+            ProjectFile.Load(source, file);
+            Command(new ProjectInterchangeExporter(), source, "After Effects Export").Invoke(new CustomScriptArgs(prproj));
+            Assert.DoesNotContain("ObjectRef=\"\"", File.ReadAllText(prproj));
+
+            var vegas = new Vegas();
+            new AEImporter().Import(prproj, vegas, vegas.Project, s => { }, () => { }, () => { });
+            TrackEvent ev = vegas.Project.Tracks.Single(t => t.IsAudio()).Events.Single();
+            Assert.Equal(Timecode.FromSeconds(1).FrameCount, ev.Start.FrameCount);
+            Assert.Equal("voice.wav", Path.GetFileName(ev.ActiveTake.MediaPath));
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // The stand-in host's own plain XML project file: media with path and streams, tracks, events
-// with takes, effects, markers, regions and the cursor; times are in seconds.
+// with takes, groups and effects, markers, regions, the cursor and the time selection; times are in seconds.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -29,11 +29,14 @@ namespace CalsaVel.Vegas
                 {
                     md.Streams.Clear();
                     foreach (XElement s in m.Elements("Stream"))
-                        md.Streams.Add((string)s.Attribute("type") == "Audio" ? (MediaStream)new AudioStream(md) : new VideoStream(md));
+                        md.Streams.Add((string)s.Attribute("type") == "Audio" ? (MediaStream)new AudioStream(md) { Channels = (int?)s.Attribute("channels") ?? 2, SampleRate = (double?)s.Attribute("rate") ?? 48000 } : new VideoStream(md));
                 }
                 md.Effects.AddRange(m.Elements("Effect").Select(ReadEffect));
                 return md;
             });
+            XElement selection = root.Element("Selection");
+            if (selection != null) { vegas.Transport.SelectionStart = Tc(selection, "start"); vegas.Transport.SelectionLength = Tc(selection, "length"); }
+            var groups = new System.Collections.Generic.Dictionary<string, TrackEventGroup>();
             foreach (XElement t in root.Elements("Track"))
             {
                 bool audio = (string)t.Attribute("type") == "Audio";
@@ -46,6 +49,9 @@ namespace CalsaVel.Vegas
                     TrackEvent ev = audio ? (TrackEvent)new AudioEvent(Tc(e, "start"), Tc(e, "length"), (string)e.Attribute("name")) : new VideoEvent(Tc(e, "start"), Tc(e, "length"), (string)e.Attribute("name"));
                     ev.Selected = Flag(e, "selected");
                     track.Events.Add(ev);
+                    string group = (string)e.Attribute("group");
+                    if (group != null && !groups.ContainsKey(group)) project.Groups.Add(groups[group] = new TrackEventGroup(project));
+                    if (group != null) groups[group].Add(ev);
                     var takes = e.Elements("Take").Any() ? e.Elements("Take") : new[] { e };
                     foreach (XElement k in takes.Where(k => k.Attribute("media") != null))
                     {
@@ -114,17 +120,21 @@ namespace CalsaVel.Vegas
         {
             Project project = vegas.Project;
             var media = project.MediaPool.ToList();
+            var groups = project.Tracks.SelectMany(t => t.Events).Select(e => e.Group).Where(g => g != null).Distinct().ToList();
             XElement root = new XElement("Project",
                 project.FilePath == null ? null : new XAttribute("path", project.FilePath),
                 new XAttribute("cursor", Sec(vegas.Transport.CursorPosition)),
+                vegas.Transport.SelectionLength.Nanos == 0 ? null : new XElement("Selection", new XAttribute("start", Sec(vegas.Transport.SelectionStart)), new XAttribute("length", Sec(vegas.Transport.SelectionLength))),
                 media.Select((m, i) => new XElement("Media", new XAttribute("id", "m" + i), new XAttribute("path", m.FilePath ?? ""), new XAttribute("length", Sec(m.Length)),
-                    m.Streams.Select(s => new XElement("Stream", new XAttribute("type", s.MediaType))), m.Effects.Select(WriteEffect))),
+                    m.Streams.Select(s => new XElement("Stream", new XAttribute("type", s.MediaType),
+                        s is AudioStream a ? new[] { new XAttribute("channels", a.Channels), new XAttribute("rate", a.SampleRate.ToString(Inv)) } : null)), m.Effects.Select(WriteEffect))),
                 project.Tracks.Select(t => new XElement("Track", new XAttribute("type", t.MediaType), new XAttribute("name", t.Name ?? ""),
                     t.Selected ? new XAttribute("selected", "true") : null,
                     t.Effects.Select(WriteEffect),
                     t.Events.Select(e => new XElement("Event", new XAttribute("start", Sec(e.Start)), new XAttribute("length", Sec(e.Length)),
                         e.Name == null ? null : new XAttribute("name", e.Name),
                         e.Selected ? new XAttribute("selected", "true") : null,
+                        e.Group == null ? null : new XAttribute("group", "g" + groups.IndexOf(e.Group)),
                         e.Takes.Select(k => new XElement("Take", new XAttribute("media", k.Media == null ? "" : "m" + media.IndexOf(k.Media)),
                             new XAttribute("stream", k.Media == null ? 0 : k.Media.Streams.Where(s => s.MediaType == k.MediaStream.MediaType).ToList().IndexOf(k.MediaStream)),
                             new XAttribute("offset", Sec(k.Offset)), new XAttribute("active", k.IsActive ? "true" : "false"))),
