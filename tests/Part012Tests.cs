@@ -310,6 +310,7 @@ namespace Tests
             XmlDocument doc = Xml(output);
             Assert.Equal("PremiereData", doc.DocumentElement.Name);
             Assert.Equal(new[] { "0", "1" }, doc.SelectNodes("/PremiereData/AudioStream/ChannelType").Cast<XmlNode>().Select(n => n.InnerText).ToArray());
+            Assert.DoesNotContain("ObjectRef=\"\"", File.ReadAllText(output));
             Assert.True(VegasCommon.IsMovFile(MovHeader(dir)));
             Assert.False(VegasCommon.IsMovFile(Path.Combine(dir, "mono.wav")));
         }

@@ -220,13 +220,19 @@ namespace CalsaVel.Vegas
             Streams = new MediaStreams(this);
             Length = Timecode.FromSeconds(10);
             // A file path alone says nothing of its streams; guess from the extension, as the
-            // host's media probe would find them.
+            // host's media probe would find them; a WAV file's header gives its channels and rate.
             string ext = Path.GetExtension(path ?? "").ToLowerInvariant();
             bool audioOnly = ext == ".wav" || ext == ".mp3" || ext == ".aac" || ext == ".flac" || ext == ".ogg" || ext == ".m4a";
             bool stillOrVideo = !audioOnly;
             bool still = ext == ".png" || ext == ".jpg" || ext == ".jpeg" || ext == ".bmp" || ext == ".gif" || ext == ".tif" || ext == ".tiff";
             if (stillOrVideo) Streams.Add(new VideoStream(this));
             if (audioOnly || (!still && ext != "")) Streams.Add(new AudioStream(this));
+            byte[] wav = ext == ".wav" && File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
+            if (wav.Length > 12 && System.Text.Encoding.ASCII.GetString(wav, 8, 4) == "WAVE")
+            {
+                var header = WaveAudio.Header(wav);
+                GetAudioStreamByIndex(0).Channels = header.channels; GetAudioStreamByIndex(0).SampleRate = header.rate;
+            }
             MediaPool.Current?.Register(this);
         }
         public Media(PlugInNode generator, string preset)

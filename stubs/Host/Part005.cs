@@ -97,15 +97,7 @@ namespace CalsaVel.Vegas
         public static byte[] Samples(string wavPath, Timecode offset, Timecode length, int rate)
         {
             byte[] file = File.ReadAllBytes(wavPath);
-            int channels = 0, srcRate = 0, bits = 0, dataAt = -1, dataLen = 0;
-            for (int p = 12; p + 8 <= file.Length;)
-            {
-                string id = System.Text.Encoding.ASCII.GetString(file, p, 4);
-                int size = BitConverter.ToInt32(file, p + 4);
-                if (id == "fmt ") { channels = BitConverter.ToInt16(file, p + 10); srcRate = BitConverter.ToInt32(file, p + 12); bits = BitConverter.ToInt16(file, p + 22); }
-                if (id == "data") { dataAt = p + 8; dataLen = Math.Min(size, file.Length - dataAt); break; }
-                p += 8 + size + (size & 1);
-            }
+            var (channels, srcRate, bits, dataAt, dataLen) = Header(file);
             if (dataAt < 0 || bits != 16 || channels < 1) throw new InvalidDataException("not a 16-bit PCM WAV file: " + wavPath);
             int frames = dataLen / (2 * channels);
             double first = offset.Nanos * (double)srcRate / Timecode.NanosPerSecond;
@@ -126,6 +118,21 @@ namespace CalsaVel.Vegas
                 result[i * 2] = (byte)v; result[i * 2 + 1] = (byte)(v >> 8);
             }
             return result;
+        }
+
+        /// <summary>The fmt chunk's channels, rate and bits, and where the data chunk starts (-1: none) and its length.</summary>
+        public static (int channels, int rate, int bits, int dataAt, int dataLen) Header(byte[] file)
+        {
+            int channels = 0, rate = 0, bits = 0;
+            for (int p = 12; p + 8 <= file.Length;)
+            {
+                string id = System.Text.Encoding.ASCII.GetString(file, p, 4);
+                int size = BitConverter.ToInt32(file, p + 4);
+                if (id == "fmt ") { channels = BitConverter.ToInt16(file, p + 10); rate = BitConverter.ToInt32(file, p + 12); bits = BitConverter.ToInt16(file, p + 22); }
+                if (id == "data") return (channels, rate, bits, p + 8, Math.Min(size, file.Length - p - 8));
+                p += 8 + size + (size & 1);
+            }
+            return (channels, rate, bits, -1, 0);
         }
 
         public static void Write(string path, byte[] pcm, int rate)
