@@ -87,6 +87,11 @@ namespace Tests
             Assert.True(audio.IsAudio());
             Assert.Equal("1-5", Spans(vegas.Project.Tracks[1]));
             Assert.Same(video.Group, audio.Group);
+
+            // saved and read back, the grouping stays: nothing is missing any more
+            (vegas, cmds) = Host(ProjectFile.Write(vegas).ToString());
+            Run(cmds, "MissingStream");
+            Assert.Equal(new[] { 1, 1 }, vegas.Project.Tracks.Select(t => t.Events.Count));
         }
 
         [Fact]
@@ -101,10 +106,8 @@ namespace Tests
         public void U17_RepairCutsTheSelectionOutAndCrossfadesTheJoin()
         {
             // Track 2: two clips that meet inside the selection lose the selection's 2 s, no more.
-            var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='10' media='a' selected='true'/><Event start='12' length='2' media='a'/></Track>" +
+            var (vegas, cmds) = Host($"<Project>{Clip}<Selection start='4' length='2'/><Track type='Video'><Event start='0' length='10' media='a' selected='true'/><Event start='12' length='2' media='a'/></Track>" +
                 "<Track type='Video'><Event start='0' length='5' media='a' selected='true'/><Event start='5' length='5' media='a' offset='5' selected='true'/><Event start='12' length='2' media='a'/></Track></Project>");
-            vegas.Transport.SelectionStart = S(4);
-            vegas.Transport.SelectionLength = S(2);
             Run(cmds, "Repair and Smooth Unwanted Section");
             var events = vegas.Project.Tracks[0].Events;
             Assert.Equal(3, events.Count);
