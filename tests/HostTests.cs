@@ -46,5 +46,13 @@ namespace Tests
             File.Delete(file);
             Assert.Equal(ProjectFile.Write(vegas).ToString(), ProjectFile.Write(again).ToString());
         }
+
+        [Fact]
+        public void RunnerSetsPreferencesAndFindsACommandByItsCategory()
+        {
+            // GetOnlineHelpURL is offered by 028 (View) and 011 (HelpAndTools); 011's reads the preferences.
+            Runner.Main(new[] { "--pref", "UseOnlineHelpCustomURL=true", "--pref", "OnlineHelpCustomURL=https://127.0.0.1/h1", "HelpAndTools.GetOnlineHelpURL" });
+            Assert.Equal("https://127.0.0.1/h1", Vegas.COM.OnlineHelpURL);
+        }
     }
 }

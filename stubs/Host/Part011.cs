@@ -219,7 +219,7 @@ namespace CalsaVel.Vegas
             public static void SetSettingsPath(SettingsPathID id, string path) => settingsPaths[id] = path;
             public static void ApplyPreferences(IPreferenceDialogConfig config) => Calls.Add("ApplyPreferences");
             public static string OnlineHelpURL { get; private set; }
-            public static void SetOnlineHelpURL(string url) => OnlineHelpURL = url;
+            public static void SetOnlineHelpURL(string url) { OnlineHelpURL = url; Instance?.LogEvent("online help URL: " + url); }
             public static void GetData(out IDataExchange data) => data = Data;
             public static void CloseVideoEffectUiIfNoFilters() => Calls.Add("CloseVideoEffectUiIfNoFilters");
         }

@@ -20,7 +20,7 @@ namespace CalsaVel.Vegas
 
         /// <summary>The address the host's Help menu opens.</summary>
         public string OnlineHelpURL { get; private set; } = "";
-        public void SetOnlineHelpURL(string url) { OnlineHelpURL = url; }
+        public void SetOnlineHelpURL(string url) { OnlineHelpURL = url; LogEvent("online help URL: " + url); }
 
         /// <summary>The hub sign-in state the host shows.</summary>
         bool hubLoggedIn;

@@ -59,10 +59,11 @@ namespace CalsaVel.Vegas
 
         static IEnumerable<CustomCommand> WithSubCommands(CustomCommand c) => new[] { c }.Concat(c.SubCommands.SelectMany(WithSubCommands));
 
-        /// <summary>Invokes a command the way the host does: its popup, then the command with the argument if any.</summary>
+        /// <summary>Invokes a command the way the host does: its popup, then the command with the argument if any.
+        /// The name may be qualified by the category, as --list prints it ("File.VEGASHubLogin").</summary>
         public static bool Invoke(List<LoadedCommand> commands, string name, string arg, TextWriter log)
         {
-            CustomCommand command = commands.SelectMany(c => WithSubCommands(c.Command)).FirstOrDefault(c => c.Name == name);
+            CustomCommand command = commands.SelectMany(c => WithSubCommands(c.Command)).FirstOrDefault(c => c.Name == name || $"{c.Category}.{c.Name}" == name);
             if (command == null) { log.WriteLine($"no command named {name}"); return false; }
             try { command.Invoke(arg == null ? EventArgs.Empty : new CustomScriptArgs(arg)); return true; }
             catch (Exception e)
@@ -93,11 +94,21 @@ namespace CalsaVel.Vegas
             }
         }
 
+        /// <summary>Sets the host preference of that name (of whichever preference type has it) from its text.</summary>
+        static void SetPreference(Vegas vegas, string name, string value)
+        {
+            MethodInfo set = typeof(Vegas).GetMethods().FirstOrDefault(m => m.Name == "SetPreference" && Enum.IsDefined(m.GetParameters()[0].ParameterType, name));
+            if (set == null) { Console.Error.WriteLine($"no preference named {name}"); return; }
+            Type[] types = set.GetParameters().Select(p => p.ParameterType).ToArray();
+            set.Invoke(vegas, new[] { Enum.Parse(types[0], name), Convert.ChangeType(value, types[1], System.Globalization.CultureInfo.InvariantCulture) });
+        }
+
         [STAThread]
         public static int Main(string[] args)
         {
             string projectFile = null, saveFile = null, folder = AppDomain.CurrentDomain.BaseDirectory;
-            bool list = false;
+            bool list = false, wait = false;
+            var prefs = new List<string>();
             var invocations = new List<KeyValuePair<string, string>>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -107,8 +118,10 @@ namespace CalsaVel.Vegas
                     case "--save": saveFile = args[++i]; break;
                     case "--parts": folder = args[++i]; break;
                     case "--list": list = true; break;
+                    case "--wait": wait = true; break;
+                    case "--pref": prefs.Add(args[++i]); break;
                     case "--help":
-                        Console.WriteLine("Host.exe [--project FILE] [--save FILE] [--parts DIR] [--list] [NAME[=ARG] ...]");
+                        Console.WriteLine("Host.exe [--project FILE] [--save FILE] [--parts DIR] [--list] [--pref NAME=VALUE ...] [--wait] [[CATEGORY.]NAME[=ARG] ...]");
                         return 0;
                     default:
                         int eq = args[i].IndexOf('=');
@@ -118,6 +131,7 @@ namespace CalsaVel.Vegas
             }
 
             Vegas vegas = new Vegas();
+            foreach (string pref in prefs) SetPreference(vegas, pref.Substring(0, pref.IndexOf('=')), pref.Substring(pref.IndexOf('=') + 1));
             DialogAnswers.FromEnvironment();
             vegas.ShowDockView = Show;
             if (projectFile != null) ProjectFile.Load(vegas, projectFile);
@@ -127,7 +141,12 @@ namespace CalsaVel.Vegas
                     foreach (CustomCommand cc in WithSubCommands(c.Command))
                         Console.WriteLine($"{cc.Category}\t{cc.Name}\t{cc.DisplayName}\t{c.Part}");
             foreach (var inv in invocations) Invoke(commands, inv.Key, inv.Value, Console.Error);
-            if (invocations.Count > 0 || projectFile != null)
+            if (wait)
+            {
+                Console.Error.WriteLine("waiting until standard input closes");
+                Console.In.ReadToEnd();
+            }
+            if (invocations.Count > 0 || projectFile != null || wait)
             {
                 if (saveFile != null) ProjectFile.Write(vegas).Save(saveFile);
                 else Console.WriteLine(ProjectFile.Write(vegas));
