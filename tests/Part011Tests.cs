@@ -311,10 +311,8 @@ namespace Tests
             string proxy = Path.Combine(dir, "clip.mov");
             File.WriteAllText(proxy, "");
             var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a'/></Track></Project>");
-            FolderBrowserLauncher.Answer = dlg => { dlg.SelectedPath = dir; return System.Windows.Forms.DialogResult.OK; };
-            DialogAnswers.Add("OK");
-            try { Run(cmds, "SwapProxy"); }
-            finally { FolderBrowserLauncher.Answer = null; }
+            DialogAnswers.Add("file:" + dir, "OK");
+            Run(cmds, "SwapProxy");
             Media now = vegas.Project.Tracks[0].Events[0].ActiveTake.Media;
             Assert.Equal(proxy, now.FilePath);
             Assert.Equal("clip.mp4", now.CustomData.GetObject(new Guid("19B1DB9B-D95A-4DE7-94AD-C6D4F76F4039")));

@@ -168,13 +168,17 @@ namespace CalsaVel.Vegas
         public void GetAndRemoveInt64(string name, out long value) => value = TakeValue(name, -1L);
     }
 
-    /// <summary>Shows a folder browser owned by a window; the stand-in shows the WinForms dialog.</summary>
+    /// <summary>Shows a folder browser owned by a window; the stand-in shows the WinForms dialog, or a
+    /// queued dialog answer "file:PATH" selects PATH and presses OK (a run without a user).</summary>
     public static partial class FolderBrowserLauncher
     {
-        /// <summary>Answers the dialog instead of showing it when set (a run without a user).</summary>
-        public static Func<System.Windows.Forms.FolderBrowserDialog, System.Windows.Forms.DialogResult> Answer;
         public static System.Windows.Forms.DialogResult ShowFolderBrowser(System.Windows.Forms.FolderBrowserDialog dlg, System.Windows.Forms.IWin32Window owner)
-            => Answer != null ? Answer(dlg) : dlg.ShowDialog(owner);
+        {
+            string path = DialogAnswers.TakeFile();
+            if (path == null) return dlg.ShowDialog(owner);
+            dlg.SelectedPath = path;
+            return System.Windows.Forms.DialogResult.OK;
+        }
     }
 
     public static partial class Appgrade
@@ -560,6 +564,14 @@ namespace CalsaVel.Vegas
         }
 
         public static int Pending => answers.Count;
+
+        /// <summary>The path of the next answer when it is "file:PATH" (taken from the queue), else null.</summary>
+        public static string TakeFile()
+        {
+            if (answers.Count == 0 || !answers.Peek().StartsWith("file:")) return null;
+            Log.Add("FolderBrowserDialog: " + answers.Peek());
+            return answers.Dequeue().Substring(5);
+        }
         public static void Clear() => answers.Clear();
 
         public static void FromEnvironment()
