@@ -25,7 +25,11 @@ namespace Tests
         /// <summary>A host with the hub preferences set, and a fresh hub state reading it (as on the host's first use).</summary>
         static Vegas HubHost(string urlProvider = "https://127.0.0.1/provider")
         {
-            var vegas = new Vegas { Version = "22.0.93", AppCultureInfo = System.Globalization.CultureInfo.GetCultureInfo("en-US") };
+            // The host started under LANG=C: the invariant culture, which the host reads as en-US.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            var vegas = new Vegas { Version = "22.0.93" };
+            System.Globalization.CultureInfo.CurrentCulture = culture;
             vegas.SetPreference(TPreferenceStringType.k_Vegas13_PREF_HubProductId, "PK-1");
             vegas.SetPreference(TPreferenceStringType.k_Vegas13_PREF_HubWebURL, "https://127.0.0.1/hub/");
             vegas.SetPreference(TPreferenceStringType.k_Vegas22_PREF_UrlProvider, urlProvider);

@@ -228,7 +228,8 @@ namespace CalsaVel.Vegas
         /// <summary>Trial/demo mode: the stand-in runs as an unpaid trial unless a test says otherwise.</summary>
         public bool IsDemoMode { get; set; } = true;
         public bool IsResetPrefs { get; set; }
-        public System.Globalization.CultureInfo AppCultureInfo { get; set; } = System.Globalization.CultureInfo.CurrentCulture;
+        /// <summary>The host's language: the current culture, en-US where that is the invariant one (LANG=C).</summary>
+        public System.Globalization.CultureInfo AppCultureInfo { get; set; } = System.Globalization.CultureInfo.CurrentCulture.Name == "" ? System.Globalization.CultureInfo.GetCultureInfo("en-US") : System.Globalization.CultureInfo.CurrentCulture;
         public MainWindowInfo MainWindow { get; } = new MainWindowInfo();
         public int PlexiglassCalls { get; private set; }
         public void CreatePlexiglass(bool show) => PlexiglassCalls++;
