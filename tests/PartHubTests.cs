@@ -129,6 +129,7 @@ namespace Tests
         {
             var (vegas, commands) = InitModule();
             vegas.SetPreference(TPreferenceBOOLType.PREF_bUseBelrinorIntegrationSDK, true);
+            vegas.SetPreference(TPreferenceStringType.k_Vegas13_PREF_HubProductId, "PK-1");
             Belrinor.Hub.Sdk.Common.Helpers.ConfigSettings.Instance.LocalDbFolder = Path.Combine(_hub.DataFolder, "sdk");
             var instance = typeof(CalsaVel.Vegas.ObroRel.HubLoginState).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             instance.SetValue(null, null);
@@ -142,6 +143,7 @@ namespace Tests
                 Assert.False(state.IsLoggedIn());
                 state.LoginRequested();
                 Assert.True(WaitFor(() => state.IsLoggedIn()));
+                Assert.StartsWith($"https://127.0.0.1:{_hub.Port}/autologin/#product=PK-1&", state.GetHubUrlString());
                 state.Logout();
                 Assert.True(WaitFor(() => !new BaseAuthenticationConnector(null).LoggedIn().Result));
             }

@@ -18,7 +18,7 @@ public class AuthenticationService(HubState s) : HubAuthentication.HubAuthentica
         Task.FromResult(new GetUserDetailResponse { UserName = s.LoggedIn ? HubState.UserName : "" });
     public override Task<GetUrlResponse> GetHubAutoLoginUrl(GetHubAutoLoginUrlRequest r, ServerCallContext c) =>
         Task.FromResult(s.LoggedIn
-            ? new GetUrlResponse { Url = $"http://127.0.0.1:{c.GetHttpContext().Connection.LocalPort}/autologin?product={r.ProductId}&culture={r.Culture}&version={r.Version?.Major}.{r.Version?.Minor}.{r.Version?.Patch}&token={s.Token}" }
+            ? new GetUrlResponse { Url = $"https://127.0.0.1:{c.GetHttpContext().Connection.LocalPort}/autologin?product={r.ProductId}&culture={r.Culture}&version={r.Version?.Major}.{r.Version?.Minor}.{r.Version?.Patch}&token={s.Token}" }
             : new GetUrlResponse { ErrorCode = 401, ErrorMessage = "Not signed in." });
     public override Task<TokenResponse> GetToken(Empty r, ServerCallContext c) => Task.FromResult(new TokenResponse { Token = s.Token });
     public override Task RegisterAuthEventCallbacks(ClientIdRequest r, IServerStreamWriter<AuthEventResponse> w, ServerCallContext c) => s.AuthListeners.Serve(r.ClientId, w, c);
