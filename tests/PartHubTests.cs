@@ -93,19 +93,20 @@ namespace Tests
         [Fact]
         public void K2_LoginIsLoggedInLogoutCommands()
         {
-            var (vegas, commands) = InitModule();
             var server = new BaseAuthenticationConnector(null);
             server.Logout().Wait();
+            var (vegas, commands) = InitModule();
 
+            // The module also follows the sign-in events on its own thread, so the flag is awaited.
             commands["VEGASHubIsLoggedIn"].Invoke();
-            Assert.False(vegas.VEGASHubIsLoggedIn());
+            Assert.True(WaitFor(() => !vegas.VEGASHubIsLoggedIn()));
             commands["VEGASHubLogin"].Invoke();
-            Assert.True(vegas.VEGASHubIsLoggedIn());
+            Assert.True(WaitFor(() => vegas.VEGASHubIsLoggedIn()));
             Assert.True(server.LoggedIn().Result);
             commands["VEGASHubIsLoggedIn"].Invoke();
-            Assert.True(vegas.VEGASHubIsLoggedIn());
+            Assert.True(WaitFor(() => vegas.VEGASHubIsLoggedIn()));
             commands["VEGASHubLogout"].Invoke();
-            Assert.False(vegas.VEGASHubIsLoggedIn());
+            Assert.True(WaitFor(() => !vegas.VEGASHubIsLoggedIn()));
             Assert.False(server.LoggedIn().Result);
             Assert.Equal("", server.GetToken().Result.Token);
         }
@@ -171,17 +172,22 @@ namespace Tests
         [Fact]
         public void K4_CaptureFinishedEventAddsTheCaptureTracksToTheProject()
         {
-            var (vegas, _) = InitModule();
-            const string json = "[{\"captureType\":\"VideoWithAudio\",\"trackName\":\"Cam\",\"clipName\":\"c\",\"captureFilePath\":\"/tmp/hubk4cap.mp4\"}]";
-
-            for (int i = 0; i < 20 && vegas.Project.Tracks.Count == 0; i++)
+            // Its own hub: the modules that earlier tests left running would import the same pushed event at once.
+            using (var hub = new HubServiceProcess())
             {
-                _hub.PushCaptureFinished(json);
-                for (int j = 0; j < 10 && vegas.Project.Tracks.Count < 2; j++) Thread.Sleep(50);
+                var (vegas, _) = InitModule();
+                const string json = "[{\"captureType\":\"VideoWithAudio\",\"trackName\":\"Cam\",\"clipName\":\"c\",\"captureFilePath\":\"/tmp/hubk4cap.mp4\"}]";
+
+                for (int i = 0; i < 20 && vegas.Project.Tracks.Count == 0; i++)
+                {
+                    hub.PushCaptureFinished(json);
+                    for (int j = 0; j < 10 && vegas.Project.Tracks.Count(t => t.Events.Count > 0) < 2; j++) Thread.Sleep(50);
+                }
+                Assert.Equal("Video Cam|Audio Cam", string.Join("|", vegas.Project.Tracks.Select(t => $"{t.MediaType} {t.Name}")));
+                Assert.Equal("/tmp/hubk4cap.mp4", vegas.Project.Tracks[0].Events[0].ActiveTake.Media.FilePath);
+                Assert.Same(vegas.Project.Tracks[0].Events[0].Group, vegas.Project.Tracks[1].Events[0].Group);
             }
-            Assert.Equal("Video Cam|Audio Cam", string.Join("|", vegas.Project.Tracks.Select(t => $"{t.MediaType} {t.Name}")));
-            Assert.Equal("/tmp/hubk4cap.mp4", vegas.Project.Tracks[0].Events[0].ActiveTake.Media.FilePath);
-            Assert.Same(vegas.Project.Tracks[0].Events[0].Group, vegas.Project.Tracks[1].Events[0].Group);
+            RpcSettings.SetWebRpcPort(_hub.Port);
         }
 
         [Fact]
@@ -291,7 +297,8 @@ namespace Tests
                 commands["VEGASHubLogin"].Invoke();
                 Assert.True(WaitFor(() => !server.LoggedIn().Result));
                 commands["VEGASHubIsLoggedIn"].Invoke();
-                Assert.False(vegas.VEGASHubIsLoggedIn());
+                // a sign-in event still being handled may set the flag once more; the sign-out event clears it
+                Assert.True(WaitFor(() => !vegas.VEGASHubIsLoggedIn()));
             }
             RpcSettings.SetWebRpcPort(_hub.Port);
         }
