@@ -73,22 +73,8 @@ namespace CalsaVel.Vegas.SolreLio.Implementation
 
         private void HandleLoginStateChangedEvent()
         {
-            try
-            {
-                BeginInvokeOnUiThread(UpdateLoginState);
-            }
-            catch (FileNotFoundException)
-            {
-                // No WPF dispatcher where WPF cannot load (the stand-in host has no UI thread):
-                // the state is updated at once, on the event stream's thread.
-                UpdateLoginState();
-            }
-        }
-
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private static void BeginInvokeOnUiThread(Action action)
-        {
-            Application.Current.Dispatcher.BeginInvoke(action);
+            // Where WPF cannot load, the state is updated at once, on the event stream's thread.
+            CalsaVel.Vegas.VegasUtilities.VEGASCaptureImport.RunOnUiThread(UpdateLoginState);
         }
 
         private void HandleVEGASHubIsLoggedIn(object sender, EventArgs args)

@@ -365,15 +365,22 @@ namespace CalsaVel.Vegas.VegasUtilities
                 {
                 }
             });
+            RunOnUiThread(import);
+        }
+
+        /// <summary>
+        /// Queues the action on the WPF dispatcher; where WPF cannot load (the stand-in host has no
+        /// UI thread) it runs at once, on the calling thread.
+        /// </summary>
+        public static void RunOnUiThread(Action action)
+        {
             try
             {
-                BeginInvokeOnUiThread(import);
+                BeginInvokeOnUiThread(action);
             }
             catch (System.IO.FileNotFoundException)
             {
-                // No WPF dispatcher where WPF cannot load (the stand-in host has no UI thread):
-                // the import runs at once, on the pipe thread.
-                import();
+                action();
             }
         }
 
