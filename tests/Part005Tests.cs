@@ -331,7 +331,6 @@ namespace Tests
             ScriptEvent.AddPause(item);
             ScriptEvent.ReplaceWordListAsCustomData(ev, item, "set");
             ev.Start = Timecode.FromSeconds(1);
-            Part011Tests.TitlesGenerator(vegas);
             Analytics.ClearTrackedEvents();
             SubtitleEventService.GenerateSubtitleEvents(vegas, new[] { ev }, 20, 1, 80);
 

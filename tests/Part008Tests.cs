@@ -31,7 +31,7 @@ namespace Tests
         public Part008Tests()
         {
             Validation.Reset();
-            var grading = vegas.VideoFX.Add(new PlugInNode("Color Grading", Validation.FXID_COLORGRADING));
+            var grading = vegas.VideoFX.FindChildByUniqueID(Validation.FXID_COLORGRADING);
             grading.DeclareParameters = () => new OFXParameter[]
             {
                 new OFXDoubleParameter("brightness"), new OFXIntegerParameter("quality", 1),

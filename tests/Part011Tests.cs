@@ -148,7 +148,7 @@ namespace Tests
         public void U21_TitlesAttributeTransferCopiesFontAndParameters()
         {
             var (vegas, cmds) = Host("<Project><Track type='Video'/></Project>");
-            var tt = new PlugInNode("Titles & Text", "{Svfx:com.ellanix:titlesandtext}")
+            var tt = new PlugInNode("Titles & Text", "{Svfx:com.vegascreativesoftware:titlesandtext}")
             {
                 DeclareParameters = () => new OFXParameter[] { new OFXStringParameter("Text", Rtf("Courier New", 20, "x")), new OFXDoubleParameter("Scale", 1), new OFXDoubleParameter("Hidden", 1) { Secret = true },
                     new OFXRGBAParameter("Text Color"), new OFXRGBParameter("Outline Color"), new OFXDouble3DParameter("Position"), new OFXInteger3DParameter("Steps") }
@@ -275,12 +275,6 @@ namespace Tests
             Assert.False(save.IsOK);
         }
 
-        // The dialogs select preset 52 while they build, as the host's generator has that many.
-        internal static PlugInNode TitlesGenerator(Vegas vegas) => vegas.Generators.Add(new PlugInNode("Titles & Text", "{Svfx:com.vegascreativesoftware:titlesandtext}", Enumerable.Range(0, 53).Select(i => "Preset " + i).ToArray())
-        {
-            DeclareParameters = () => new OFXParameter[] { new OFXStringParameter("Text", Rtf("Courier New", 20, "Sample")) }
-        });
-
         internal static string TitleText(TrackEvent e)
         {
             var box = new System.Windows.Forms.RichTextBox { Rtf = ((OFXStringParameter)e.ActiveTake.Media.Generator.OFXEffect.FindParameterByName("Text")).Value };
@@ -291,7 +285,6 @@ namespace Tests
         public void U12_InsertSubtitlesReadsAnSrtFileIntoTitleEvents()
         {
             var (vegas, cmds) = Host("<Project/>");
-            TitlesGenerator(vegas);
             vegas.SetPreference(TPreferenceBOOLType.PROJE_UseDefaultsInSubtitlesDlg, true);
             string file = Path.Combine(Path.GetTempPath(), "p011subs" + Guid.NewGuid().ToString("N") + ".srt");
             File.WriteAllText(file, "1\n00:00:01.000 --> 00:00:03.000\nHello\n\n2\n00:00:04.000 --> 00:00:06.500\nTwo\nlines\n");
@@ -309,7 +302,6 @@ namespace Tests
         public void U13_RegionsBecomeTitleEvents()
         {
             var (vegas, cmds) = Host("<Project><Region position='1' length='2' label='one'/><Region position='5' length='1' label='two'/></Project>");
-            TitlesGenerator(vegas);
             vegas.SetPreference(TPreferenceBOOLType.subtitleFromRegion_UseDefaultPreset, true);
             DialogAnswers.Add("my_ok");
             Run(cmds, "InsertSubtitlesFromRegions");
@@ -366,7 +358,7 @@ namespace Tests
         public void SceneDetectionRegionsSkipShortPiecesAndGroupedEventsSplitTogether()
         {
             var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='10' length='5' media='a' selected='true'/></Track><Track type='Audio'><Event start='10' length='5' media='a'/></Track></Project>");
-            PlugInNode plug = vegas.VideoFX.Add(new PlugInNode("Shot Detector", ShotId));
+            PlugInNode plug = vegas.VideoFX.FindChildByUniqueID(ShotId);
             var video = (VideoEvent)vegas.Project.Tracks[0].Events[0];
             TrackEvent audio = vegas.Project.Tracks[1].Events[0];
             var group = new TrackEventGroup(vegas.Project);
@@ -390,7 +382,7 @@ namespace Tests
         public void SceneDetectionMediaModeMakesNumberedSubclipsOfLongPieces()
         {
             var (vegas, cmds) = Host($"<Project>{Clip}</Project>");
-            PlugInNode plug = vegas.VideoFX.Add(new PlugInNode("Shot Detector", ShotId));
+            PlugInNode plug = vegas.VideoFX.FindChildByUniqueID(ShotId);
             Media media = vegas.Project.MediaPool.Single();
             media.Effects.Add(ShotDetector(plug, 5, 5.5, 12));
             vegas.Project.MediaPool.SelectedMedia.Add(media);
@@ -404,13 +396,9 @@ namespace Tests
         public void AutoReframeMasterGoesOnTheBusAndOnEveryFootageEventOnly()
         {
             var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a'/><Event start='3' length='2' media='a'/></Track></Project>");
-            vegas.VideoFX.Add(new PlugInNode("Auto ReFrame", "{Svfx:com.vegascreativesoftware:autoframe}")
-            {
-                DeclareParameters = () => new OFXParameter[] { new OFXBooleanParameter("AnalysisFollow", true), new OFXDoubleParameter("AnalysisSmoothing", 0.3) }
-            });
             var title = new VideoEvent(S(6), S(1));
             vegas.Project.Tracks[0].Events.Add(title);
-            title.Takes.Add(new Take(new Media(new PlugInNode("Solid Color", "{Svfx:solid}"), null).Streams[0]));
+            title.Takes.Add(new Take(new Media(vegas.Generators.FindChildByName("Solid Color"), null).Streams[0]));
 
             Run(cmds, "AutoReframe", "AddMaster");
             Assert.Single(vegas.Project.VideoBus.Effects);
@@ -426,7 +414,6 @@ namespace Tests
         static Track Subtitles(string ext, string content)
         {
             var (vegas, cmds) = Host("<Project/>");
-            TitlesGenerator(vegas);
             vegas.SetPreference(TPreferenceBOOLType.PROJE_UseDefaultsInSubtitlesDlg, true);
             string file = Path.Combine(Path.GetTempPath(), "p011subs" + Guid.NewGuid().ToString("N") + ext);
             File.WriteAllText(file, content);
@@ -474,10 +461,9 @@ namespace Tests
         static Effect ShotDetector(PlugInNode plug, params double[] cuts)
         {
             var fx = new Effect(plug);
-            var hard = new OFXBooleanParameter("HardCuts");
+            var hard = (OFXBooleanParameter)fx.OFXEffect.FindParameterByName("HardCuts");
             foreach (double c in cuts) hard.SetValueAtTime(S(c), true);
             hard.SetValueAtTime(S(0.1), false);
-            fx.OFXEffect.Parameters.Add(hard);
             return fx;
         }
 
@@ -485,7 +471,7 @@ namespace Tests
         public void U20_SceneDetectionSplitsAtTheDetectedCuts()
         {
             var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='2' length='10' media='a' selected='true'/></Track></Project>");
-            PlugInNode plug = vegas.VideoFX.Add(new PlugInNode("Shot Detector", ShotId));
+            PlugInNode plug = vegas.VideoFX.FindChildByUniqueID(ShotId);
             var ev = (VideoEvent)vegas.Project.Tracks[0].Events[0];
             ev.Effects.Add(ShotDetector(plug, 3, 6));
             Run(cmds, "SceneDetection");
@@ -498,7 +484,6 @@ namespace Tests
         public void U26_AutoReframeRatioResizesTheProject()
         {
             var (vegas, cmds) = Host("<Project/>");
-            vegas.VideoFX.Add(new PlugInNode("Auto ReFrame", "{Svfx:com.vegascreativesoftware:autoframe}"));
             Run(cmds, "AutoReframe", "9:16");
             Assert.Equal(608, vegas.Project.Video.Width);
             Assert.Equal(1080, vegas.Project.Video.Height);

@@ -1,4 +1,4 @@
-// The stand-in host's own plain XML project file: media with path and streams, tracks, events
+// The stand-in host's own plain XML project file: the video size, media with path, streams and generator, tracks, events
 // with takes, groups and effects, markers, regions, the cursor and the time selection; times are in seconds.
 using System;
 using System.Globalization;
@@ -21,9 +21,14 @@ namespace CalsaVel.Vegas
             Project project = new Project { FilePath = (string)root.Attribute("path") };
             vegas.Project = project;
             vegas.Transport.CursorPosition = Tc(root, "cursor");
+            project.Video.Width = (int?)root.Attribute("width") ?? project.Video.Width;
+            project.Video.Height = (int?)root.Attribute("height") ?? project.Video.Height;
             var media = root.Elements("Media").ToDictionary(m => (string)m.Attribute("id") ?? (string)m.Attribute("path"), m =>
             {
-                Media md = project.MediaPool.Find((string)m.Attribute("path")) ?? new Media((string)m.Attribute("path"));
+                // Generated media (a Generator element: the generator's effect) is the generator's; other media is found by path.
+                Effect generator = m.Element("Generator") == null ? null : ReadEffect(vegas, m.Element("Generator"));
+                Media md = generator != null ? new Media(generator.PlugIn, generator.Preset) : project.MediaPool.Find((string)m.Attribute("path")) ?? new Media((string)m.Attribute("path"));
+                if (generator != null) { md.Generator.OFXEffect.Parameters.Clear(); md.Generator.OFXEffect.Parameters.AddRange(generator.OFXEffect.Parameters); }
                 if (m.Attribute("length") != null) md.Length = Tc(m, "length");
                 if (m.Elements("Stream").Any())
                 {
@@ -31,7 +36,7 @@ namespace CalsaVel.Vegas
                     foreach (XElement s in m.Elements("Stream"))
                         md.Streams.Add((string)s.Attribute("type") == "Audio" ? (MediaStream)new AudioStream(md) { Channels = (int?)s.Attribute("channels") ?? 2, SampleRate = (double?)s.Attribute("rate") ?? 48000 } : new VideoStream(md));
                 }
-                md.Effects.AddRange(m.Elements("Effect").Select(ReadEffect));
+                md.Effects.AddRange(m.Elements("Effect").Select(x => ReadEffect(vegas, x)));
                 return md;
             });
             XElement selection = root.Element("Selection");
@@ -43,7 +48,7 @@ namespace CalsaVel.Vegas
                 Track track = audio ? (Track)new AudioTrack(project.Tracks.Count, (string)t.Attribute("name")) : new VideoTrack(project.Tracks.Count, (string)t.Attribute("name"));
                 track.Selected = Flag(t, "selected");
                 project.Tracks.Add(track);
-                track.Effects.AddRange(t.Elements("Effect").Select(ReadEffect));
+                track.Effects.AddRange(t.Elements("Effect").Select(x => ReadEffect(vegas, x)));
                 foreach (XElement e in t.Elements("Event"))
                 {
                     TrackEvent ev = audio ? (TrackEvent)new AudioEvent(Tc(e, "start"), Tc(e, "length"), (string)e.Attribute("name")) : new VideoEvent(Tc(e, "start"), Tc(e, "length"), (string)e.Attribute("name"));
@@ -59,27 +64,33 @@ namespace CalsaVel.Vegas
                         MediaStream stream = md.Streams.GetItemByMediaType(track.MediaType, (int?)k.Attribute("stream") ?? 0);
                         ev.Takes.Add(new Take(stream, k.Attribute("active") == null || Flag(k, "active")) { Offset = Tc(k, "offset") });
                     }
-                    (ev as VideoEvent)?.Effects.AddRange(e.Elements("Effect").Select(ReadEffect));
-                    (ev as AudioEvent)?.Effects.AddRange(e.Elements("Effect").Select(ReadEffect));
+                    (ev as VideoEvent)?.Effects.AddRange(e.Elements("Effect").Select(x => ReadEffect(vegas, x)));
+                    (ev as AudioEvent)?.Effects.AddRange(e.Elements("Effect").Select(x => ReadEffect(vegas, x)));
                 }
             }
             // The plug-ins the project's video effects use count as installed in the host's plug-in tree.
             foreach (Effect fx in project.MediaPool.SelectMany(m => m.Effects).Concat(project.Tracks.SelectMany(t => t.Events.OfType<VideoEvent>().SelectMany(e => e.Effects))))
-                if (fx.PlugIn.UniqueID != null && vegas.VideoFX.FindChildByUniqueID(fx.PlugIn.UniqueID) == null) vegas.VideoFX.Add(fx.PlugIn);
+                if (fx.PlugIn.UniqueID != null && vegas.PlugIns.FindChildByUniqueID(fx.PlugIn.UniqueID) == null) vegas.VideoFX.Add(fx.PlugIn);
             foreach (XElement m in root.Elements("Marker")) project.Markers.Add(new Marker(Tc(m, "position"), (string)m.Attribute("label")));
             foreach (XElement r in root.Elements("Region")) project.Regions.Add(new Region(Tc(r, "position"), Tc(r, "length"), (string)r.Attribute("label")));
             return project;
         }
 
-        static Effect ReadEffect(XElement e)
+        /// <summary>An effect of the host's plug-in with the file's id (else of a plug-in of its own); the file's parameters replace the declared ones of the same name.</summary>
+        static Effect ReadEffect(Vegas vegas, XElement e)
         {
-            Effect fx = new Effect(new PlugInNode((string)e.Attribute("name"), (string)e.Attribute("id"))) { Preset = (string)e.Attribute("preset") };
-            fx.OFXEffect.Parameters.AddRange(e.Elements("Parameter").Select(ReadParameter));
+            string id = (string)e.Attribute("id");
+            Effect fx = new Effect((id == null ? null : vegas.PlugIns.FindChildByUniqueID(id)) ?? new PlugInNode((string)e.Attribute("name"), id)) { Preset = (string)e.Attribute("preset") };
+            foreach (OFXParameter p in e.Elements("Parameter").Select(ReadParameter))
+            {
+                int i = fx.OFXEffect.Parameters.FindIndex(d => d.Name == p.Name);
+                if (i < 0) fx.OFXEffect.Parameters.Add(p); else fx.OFXEffect.Parameters[i] = p;
+            }
             return fx;
         }
 
-        /// <summary>A parameter of type double (the default), int, bool, string, double2d, int2d, custom or choice (choices="a|b"), with its (Key time value) keyframes.</summary>
-        static OFXParameter ReadParameter(XElement p)
+        /// <summary>A parameter of type double (the default), int, bool, string, double2d, int2d, custom, rgb, button or choice (choices="a|b"), with its (Key time value) keyframes.</summary>
+        internal static OFXParameter ReadParameter(XElement p)
         {
             string name = (string)p.Attribute("name"), value = (string)p.Attribute("value");
             OFXParameter parameter;
@@ -91,6 +102,8 @@ namespace CalsaVel.Vegas
                 case "double2d": parameter = new OFXDouble2DParameter(name); break;
                 case "int2d": parameter = new OFXInteger2DParameter(name); break;
                 case "custom": parameter = new OFXCustomParameter(name); break;
+                case "rgb": parameter = new OFXRGBParameter(name); break;
+                case "button": parameter = new OFXPushButtonParameter(name); break;
                 case "choice": parameter = new OFXChoiceParameter(name, ((string)p.Attribute("choices") ?? "").Split('|')); break;
                 default: parameter = new OFXDoubleParameter(name); break;
             }
@@ -109,7 +122,7 @@ namespace CalsaVel.Vegas
         {
             var x = new XElement("Parameter", new XAttribute("name", p.Name), new XAttribute("type",
                 p is OFXIntegerParameter ? "int" : p is OFXBooleanParameter ? "bool" : p is OFXDoubleParameter ? "double" : p is OFXDouble2DParameter ? "double2d" :
-                p is OFXInteger2DParameter ? "int2d" : p is OFXCustomParameter ? "custom" : p is OFXChoiceParameter ? "choice" : "string"));
+                p is OFXInteger2DParameter ? "int2d" : p is OFXCustomParameter ? "custom" : p is OFXChoiceParameter ? "choice" : p is OFXPushButtonParameter ? "button" : "string"));
             p.WriteKeys(x);
             if (p is OFXChoiceParameter c) x.SetAttributeValue("choices", string.Join("|", c.Choices.Select(o => o.Name)));
             return x;
@@ -124,10 +137,12 @@ namespace CalsaVel.Vegas
             XElement root = new XElement("Project",
                 project.FilePath == null ? null : new XAttribute("path", project.FilePath),
                 new XAttribute("cursor", Sec(vegas.Transport.CursorPosition)),
+                new XAttribute("width", project.Video.Width), new XAttribute("height", project.Video.Height),
                 vegas.Transport.SelectionLength.Nanos == 0 ? null : new XElement("Selection", new XAttribute("start", Sec(vegas.Transport.SelectionStart)), new XAttribute("length", Sec(vegas.Transport.SelectionLength))),
                 media.Select((m, i) => new XElement("Media", new XAttribute("id", "m" + i), new XAttribute("path", m.FilePath ?? ""), new XAttribute("length", Sec(m.Length)),
                     m.Streams.Select(s => new XElement("Stream", new XAttribute("type", s.MediaType),
-                        s is AudioStream a ? new[] { new XAttribute("channels", a.Channels), new XAttribute("rate", a.SampleRate.ToString(Inv)) } : null)), m.Effects.Select(WriteEffect))),
+                        s is AudioStream a ? new[] { new XAttribute("channels", a.Channels), new XAttribute("rate", a.SampleRate.ToString(Inv)) } : null)), m.Effects.Select(WriteEffect),
+                    m.Generator == null ? null : new XElement("Generator", WriteEffect(m.Generator).Attributes(), WriteEffect(m.Generator).Elements()))),
                 project.Tracks.Select(t => new XElement("Track", new XAttribute("type", t.MediaType), new XAttribute("name", t.Name ?? ""),
                     t.Selected ? new XAttribute("selected", "true") : null,
                     t.Effects.Select(WriteEffect),

@@ -109,6 +109,7 @@ namespace CalsaVel.Vegas
             string projectFile = null, saveFile = null, folder = AppDomain.CurrentDomain.BaseDirectory;
             bool list = false, wait = false;
             var prefs = new List<string>();
+            var data = new List<string>();
             var invocations = new List<KeyValuePair<string, string>>();
             for (int i = 0; i < args.Length; i++)
             {
@@ -120,8 +121,9 @@ namespace CalsaVel.Vegas
                     case "--list": list = true; break;
                     case "--wait": wait = true; break;
                     case "--pref": prefs.Add(args[++i]); break;
+                    case "--data": data.Add(args[++i]); break;
                     case "--help":
-                        Console.WriteLine("Host.exe [--project FILE] [--save FILE] [--parts DIR] [--list] [--pref NAME=VALUE ...] [--wait] [[CATEGORY.]NAME[=ARG] ...]");
+                        Console.WriteLine("Host.exe [--project FILE] [--save FILE] [--parts DIR] [--list] [--pref NAME=VALUE ...] [--data NAME=VALUE ...] [--wait] [[CATEGORY.]NAME[=ARG] ...]");
                         return 0;
                     default:
                         int eq = args[i].IndexOf('=');
@@ -132,6 +134,8 @@ namespace CalsaVel.Vegas
 
             Vegas vegas = new Vegas();
             foreach (string pref in prefs) SetPreference(vegas, pref.Substring(0, pref.IndexOf('=')), pref.Substring(pref.IndexOf('=') + 1));
+            // Values the host hands a command through COM.GetData (e.g. the id of the event a command was chosen on).
+            foreach (string d in data) Vegas.Data.Values[d.Substring(0, d.IndexOf('='))] = long.TryParse(d.Substring(d.IndexOf('=') + 1), out long n) ? (object)n : d.Substring(d.IndexOf('=') + 1);
             DialogAnswers.FromEnvironment();
             vegas.ShowDockView = Show;
             if (projectFile != null) ProjectFile.Load(vegas, projectFile);

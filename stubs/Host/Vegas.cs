@@ -57,6 +57,7 @@ namespace CalsaVel.Vegas
         {
             Instance = this;
             Project = project;
+            AddBuiltInPlugIns();
         }
 
         Project project;
@@ -79,14 +80,13 @@ namespace CalsaVel.Vegas
         public int UIGetSplitterWidth() => 4;
         public bool UIIsLiteInterface() => false;
 
-        // Plug-in trees: empty until a project file or a test fills them.
+        // Plug-in trees: the host's built-in plug-ins (BuiltInPlugIns.cs), and those a project file or a test adds.
         public PlugInNode VideoFX { get; } = new PlugInNode("Video FX");
         public PlugInNode AudioFX { get; } = new PlugInNode("Audio FX");
         public PlugInNode VideoCompositeFX { get; } = new PlugInNode("Compositors");
         public PlugInNode Generators { get; } = new PlugInNode("Generators");
         public PlugInNode Transitions { get; } = new PlugInNode("Transitions");
         public PlugInNode VideoFXPackages { get; } = new PlugInNode("Video FX Packages");
-        public PlugInNode PlugIns => VideoFX;
         public PlugInNode LoadPlugInByType(PlugInType type)
         {
             switch (type)
