@@ -3,6 +3,7 @@
 // title events from them, exports them to .srt and moves title cuts.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,19 +13,50 @@ using CalsaVel.Vegas.Ai.TextBasedEditing.Utilities;
 
 namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 {
-    public partial class SubtitleEventControl : UserControl
+    public partial class SubtitleEventControl : UserControl, INotifyPropertyChanged
     {
         public ObservableCollection<SubtitleEventItem> subtitleEventList { get; } = new ObservableCollection<SubtitleEventItem>();
         public int SliderMinimum { get; set; } = 1;
         public int SliderMaximum { get; set; } = 80;
-        public int MaxCharsPerLine { get; set; } = 42;
         Vegas vegas;
+        private int _maxCharsPerLine = 42;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected virtual void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        /// <summary>The slider's line length; a new value updates the label and recuts the rows' titles.</summary>
+        public int MaxCharsPerLine
+        {
+            get => _maxCharsPerLine;
+            set
+            {
+                if (_maxCharsPerLine != value)
+                {
+                    _maxCharsPerLine = value;
+                    OnPropertyChanged(nameof(MaxCharsPerLine));
+                    FillSubtitleWordList();
+                }
+            }
+        }
 
         public SubtitleEventControl()
         {
             InitializeComponent();
             DataContext = this;
+            this.IsVisibleChanged += new DependencyPropertyChangedEventHandler(SubtitleEvent_IsVisibleChanged);
             SubtitleEventPanel.ItemsSource = subtitleEventList;
+        }
+
+        private void SubtitleEvent_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (IsVisible)
+            {
+                ArrangersUserControl.ArrangersUserControlInstance?.UpdateFullUserControls();
+            }
         }
 
         /// <summary>Line length from the project's frame size with the default subtitle font.</summary>
