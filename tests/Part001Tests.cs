@@ -132,6 +132,30 @@ namespace Tests
             }
             finally { File.Delete(record); }
         }
+
+        /// <summary>DownloadFiles is not recorded: replay builds a recorded clip's download stack as the live path does.</summary>
+        [Fact]
+        public void A3_ReplayedImportClipGetsTheLiveDownloadStack()
+        {
+            string record = Path.Combine(Path.GetTempPath(), "chatedt-" + Guid.NewGuid().ToString("N") + ".json");
+            var log = log4net.LogManager.GetLogger(typeof(Part001ConfigTests));
+            ExportModel live = ActionSerializer.DeserializeExportModel(Part001Tests.Batch);
+            try
+            {
+                ActionSerializer.SaveActionsToFile(record, new List<ExportModel> { live }, log);
+                var liveClip = (ImportClipAction)live.Actions[1];
+                liveClip.BuildDownloadFiles(true, false);
+                var replay = new List<ExportModel>();
+                ActionSerializer.ReadActionsFromFile(record, replay, log);
+                var replayedClip = replay.Single().Actions.OfType<ImportClipAction>().Single();
+                Assert.Null(replayedClip.DownloadFiles);
+                replayedClip.BuildDownloadFiles(true, false);
+                Assert.Equal(new[] { Tuple.Create("http://127.0.0.1/preview.mp4", "Preview"), Tuple.Create("http://127.0.0.1/hires.mp4", "HiRes") },
+                    replayedClip.DownloadFiles.ToArray());
+                Assert.Equal(liveClip.DownloadFiles.ToArray(), replayedClip.DownloadFiles.ToArray());
+            }
+            finally { File.Delete(record); }
+        }
     }
 
     /// <summary>B2 (022 hub browser): the hub commands report and change the sign-in through HubLoginState and the sign-in stand-in.</summary>

@@ -25,5 +25,25 @@ namespace Belrinor.Hub.UI
         public string ThumbnailFilePath { get; set; }
         public IEnumerable<string> Keywords { get; set; }
         public Stack<Tuple<string, string>> DownloadFiles;
+
+        /// <summary>
+        /// Builds DownloadFiles for a live or replayed clip. Because this is a stack, the HiRes file
+        /// is pushed first and popped last. With both flags on, the pop order is Thumbnail, Preview, HiRes.
+        /// </summary>
+        public void BuildDownloadFiles(bool usePreviewInPlaceholder, bool useThumbnailInPlaceholder)
+        {
+            DownloadFiles = new Stack<Tuple<string, string>>();
+            DownloadFiles.Push(Tuple.Create(FilePath, "HiRes"));
+
+            if (usePreviewInPlaceholder)
+            {
+                DownloadFiles.Push(Tuple.Create(PreviewFilePath, "Preview"));
+            }
+
+            if (useThumbnailInPlaceholder)
+            {
+                DownloadFiles.Push(Tuple.Create(ThumbnailFilePath, "Thumbnail"));
+            }
+        }
     }
 }

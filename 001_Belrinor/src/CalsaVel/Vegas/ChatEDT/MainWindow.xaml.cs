@@ -426,7 +426,7 @@ namespace CalsaVel.Vegas.ChatEDT
             }
 
             // Replay expands each saved ExportModel the same way a live EDT_Action does, but it
-            // sends no progress callbacks and builds no download stacks.
+            // sends no progress callbacks.
             if (_replayActions.Count() > 0)
             {
                 _logger.Info($"Replaying {_replayActions.Count} actions from {_config.replayActionsFilePath}");
@@ -453,6 +453,9 @@ namespace CalsaVel.Vegas.ChatEDT
                             {
                                 cursorPosition = endPosition;
                             }
+
+                            // DownloadFiles is not recorded: built here as the live path does.
+                            importClipAction.BuildDownloadFiles(_config.usePreviewInPlaceholder, _config.useThumbnailInPlaceholder);
                         }
 
                         _actionQueue.EnqueueAction(action);
@@ -590,21 +593,7 @@ namespace CalsaVel.Vegas.ChatEDT
                                                     }
 
 
-                                                    // Because this is a stack, the HiRes file is pushed
-                                                    // first and popped last. With both flags on, the pop
-                                                    // order is Thumbnail, Preview, HiRes.
-                                                    importClipAction.DownloadFiles = new Stack<Tuple<string, string>>();
-                                                    importClipAction.DownloadFiles.Push(Tuple.Create(importClipAction.FilePath, "HiRes"));
-
-                                                    if (_config.usePreviewInPlaceholder)
-                                                    {
-                                                        importClipAction.DownloadFiles.Push(Tuple.Create(importClipAction.PreviewFilePath, "Preview"));
-                                                    }
-
-                                                    if (_config.useThumbnailInPlaceholder)
-                                                    {
-                                                        importClipAction.DownloadFiles.Push(Tuple.Create(importClipAction.ThumbnailFilePath, "Thumbnail"));
-                                                    }
+                                                    importClipAction.BuildDownloadFiles(_config.usePreviewInPlaceholder, _config.useThumbnailInPlaceholder);
                                                 }
 
                                                 _logger.Info($"action: {action.ActionType} {s}");
