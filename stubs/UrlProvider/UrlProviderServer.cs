@@ -1,5 +1,5 @@
 // Stand-in for the hub's URL-provider service (not here): on 127.0.0.1 only, over https with a
-// self-signed certificate made at start, it answers
+// self-signed certificate made at start (or the one --cert FILE saved before), it answers
 // GET /?detail=D&productkey=K&major=A&minor=B&patch=C&culture=L with {"link": ...}, the page
 // address for that detail, product, version and culture, under the link base it was given.
 using System;
@@ -30,11 +30,11 @@ namespace UrlProvider
         readonly string linkBase;
 
         /// <summary>Port 0 takes a free port.</summary>
-        public UrlProviderServer(int port, string linkBase = "https://127.0.0.1/")
+        public UrlProviderServer(int port, string linkBase = "https://127.0.0.1/", X509Certificate2 certificate = null)
         {
             this.linkBase = linkBase.TrimEnd('/');
             listener = new TcpListener(IPAddress.Loopback, port);
-            Certificate = SelfSignedCertificate("CN=127.0.0.1");
+            Certificate = certificate ?? SelfSignedCertificate("CN=127.0.0.1");
         }
 
         public X509Certificate2 Certificate { get; }
@@ -130,7 +130,8 @@ namespace UrlProvider
 
         public void Dispose() => listener.Stop();
 
-        /// <summary>UrlProvider.exe [--port N] [--links BASE] [--cert FILE]: serves until stopped; FILE receives its certificate.</summary>
+        /// <summary>UrlProvider.exe [--port N] [--links BASE] [--cert FILE]: serves until stopped; FILE receives its certificate and
+        /// FILE.pfx its key, both reused when there.</summary>
         static void Main(string[] args)
         {
             int port = 5300;
@@ -141,10 +142,17 @@ namespace UrlProvider
                 else if (args[i] == "--links") links = args[i + 1];
                 else if (args[i] == "--cert") certFile = args[i + 1];
             }
-            using (var server = new UrlProviderServer(port, links))
+            string keyFile = certFile + ".pfx";
+            X509Certificate2 saved = certFile != null && File.Exists(certFile) && File.Exists(keyFile)
+                ? new X509Certificate2(keyFile, "urlprovider", X509KeyStorageFlags.Exportable) : null;
+            using (var server = new UrlProviderServer(port, links, saved))
             {
                 server.Start();
-                if (certFile != null) File.WriteAllBytes(certFile, server.Certificate.Export(X509ContentType.Cert));
+                if (certFile != null && saved == null)
+                {
+                    File.WriteAllBytes(certFile, server.Certificate.Export(X509ContentType.Cert));
+                    File.WriteAllBytes(keyFile, server.Certificate.Export(X509ContentType.Pfx, "urlprovider"));
+                }
                 Console.WriteLine("URL provider on " + server.Address + " (Enter stops it)");
                 if (Console.ReadLine() == null) Thread.Sleep(Timeout.Infinite);
             }
