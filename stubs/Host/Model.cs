@@ -220,7 +220,7 @@ namespace CalsaVel.Vegas
             Streams = new MediaStreams(this);
             Length = Timecode.FromSeconds(10);
             // A file path alone says nothing of its streams; guess from the extension, as the
-            // host's media probe would find them; a WAV file's header gives its channels and rate.
+            // host's media probe would find them; a WAV file's header gives its channels, rate and length.
             string ext = Path.GetExtension(path ?? "").ToLowerInvariant();
             bool audioOnly = ext == ".wav" || ext == ".mp3" || ext == ".aac" || ext == ".flac" || ext == ".ogg" || ext == ".m4a";
             bool stillOrVideo = !audioOnly;
@@ -232,6 +232,8 @@ namespace CalsaVel.Vegas
             {
                 var header = WaveAudio.Header(wav);
                 GetAudioStreamByIndex(0).Channels = header.channels; GetAudioStreamByIndex(0).SampleRate = header.rate;
+                long bytesPerSecond = (long)header.channels * (header.bits / 8) * header.rate;
+                if (header.dataAt >= 0 && bytesPerSecond > 0) Length = Timecode.FromNanos(header.dataLen * Timecode.NanosPerSecond / bytesPerSecond);
             }
             MediaPool.Current?.Register(this);
         }
