@@ -375,6 +375,19 @@ namespace Tests
         }
 
         [Fact]
+        public void X6_X2_ExportAfterAnImportThatAddsABinFinishes()
+        {
+            string dir = NewDir(), prproj = Path.Combine(dir, "cut.prproj"), again = Path.Combine(dir, "cut2.prproj");
+            Command(new ProjectInterchangeExporter(), SmallProject(dir), "After Effects Export").Invoke(new CustomScriptArgs(prproj));
+            var vegas = new Vegas();
+            new AEImporter().Import(prproj, vegas, vegas.Project, s => { }, () => { }, () => { });
+            Assert.NotEmpty(vegas.Project.MediaPool.RootMediaBin.OfType<MediaBin>());
+            var export = System.Threading.Tasks.Task.Run(() => Command(new ProjectInterchangeExporter(), vegas, "After Effects Export").Invoke(new CustomScriptArgs(again)));
+            Assert.True(export.Wait(TimeSpan.FromSeconds(60)), "the export did not finish");
+            Assert.True(File.Exists(again));
+        }
+
+        [Fact]
         public void X2_X6_MonoWavOfAProjectFileRoundTrips()
         {
             string dir = NewDir(), prproj = Path.Combine(dir, "mono.prproj"), file = Path.Combine(dir, "p.xml");

@@ -463,7 +463,7 @@ namespace CalsaVel.Vegas
     public partial class MediaPool
     {
         public Media this[string key] => Find(key);
-        public MediaBin RootMediaBin { get; } = new MediaBin(null, "");
+        public MediaBin RootMediaBin { get; } = new MediaBin(null, "Media Pool");
         public void RemoveUnusedMedia()
         {
             var used = new HashSet<Media>(project.Tracks.SelectMany(t => t.Events).SelectMany(e => e.Takes).Select(k => k.Media));
