@@ -106,7 +106,7 @@ namespace Tests
         public void U17_RepairCutsTheSelectionOutAndCrossfadesTheJoin()
         {
             // Track 2: two clips that meet inside the selection lose the selection's 2 s, no more.
-            var (vegas, cmds) = Host($"<Project>{Clip}<Selection start='4' length='2'/><Track type='Video'><Event start='0' length='10' media='a' selected='true'/><Event start='12' length='2' media='a'/></Track>" +
+            var (vegas, cmds) = Host($"<Project>{Clip}<Selection start='4' length='2'/><Track type='Video'><Event start='0' length='10' media='a' selected='true'><Effect name='Glow' id='{{Svfx:glow}}'><Parameter name='Intensity' value='0.7'/></Effect></Event><Event start='12' length='2' media='a'/></Track>" +
                 "<Track type='Video'><Event start='0' length='5' media='a' selected='true'/><Event start='5' length='5' media='a' offset='5' selected='true'/><Event start='12' length='2' media='a'/></Track></Project>");
             Run(cmds, "Repair and Smooth Unwanted Section");
             var events = vegas.Project.Tracks[0].Events;
@@ -115,6 +115,7 @@ namespace Tests
             Assert.Equal(S(4), events[1].Start);
             Assert.Equal(S(6), events[1].ActiveTake.Offset);
             Assert.Equal(S(10), events[2].Start);
+            Assert.Equal(0.7, ((OFXDoubleParameter)((VideoEvent)events[1]).Effects.Single().OFXEffect.FindParameterByName("Intensity")).Value);
             Assert.Equal("0-4 4-8 10-12", Spans(vegas.Project.Tracks[1]));
             Assert.Equal(S(6), vegas.Project.Tracks[1].Events[1].ActiveTake.Offset);
         }

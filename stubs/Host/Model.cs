@@ -170,7 +170,7 @@ namespace CalsaVel.Vegas
         public VideoEvent(Project project, Timecode start, Timecode length) : this(start, length, null) { }
         public VideoEvent(Project project, Timecode start, Timecode length, string name) : this(start, length, name) { }
         public Effects Effects { get; } = new Effects();
-        protected override TrackEvent CloneShape(Timecode start, Timecode length) => CopyCommon(new VideoEvent(start, length, Name));
+        protected override TrackEvent CloneShape(Timecode start, Timecode length) { var e = new VideoEvent(start, length, Name); e.Effects.AddRange(Effects.Select(Project.CopyEffect)); return CopyCommon(e); }
     }
 
     public partial class AudioEvent : TrackEvent
@@ -181,7 +181,7 @@ namespace CalsaVel.Vegas
         public AudioEvent(Project project, Timecode start, Timecode length) : this(start, length, null) { }
         public AudioEvent(Project project, Timecode start, Timecode length, string name) : this(start, length, name) { }
         public Effects Effects { get; } = new Effects();
-        protected override TrackEvent CloneShape(Timecode start, Timecode length) => CopyCommon(new AudioEvent(start, length, Name));
+        protected override TrackEvent CloneShape(Timecode start, Timecode length) { var e = new AudioEvent(start, length, Name); e.Effects.AddRange(Effects.Select(Project.CopyEffect)); return CopyCommon(e); }
     }
 
     public partial class Takes : OwnedList<Take>

@@ -640,9 +640,10 @@ namespace CalsaVel.Vegas
             return n;
         }
 
-        static Effect CopyEffect(Effect e)
+        internal static Effect CopyEffect(Effect e)
         {
             var n = new Effect(e.PlugIn) { Preset = e.Preset, Bypass = e.Bypass, ApplyBeforePanCrop = e.ApplyBeforePanCrop };
+            n.OFXEffect.Parameters.Clear();
             n.OFXEffect.Parameters.AddRange(e.OFXEffect.Parameters.Select(p => p.Copy()));
             n.SetNativeState(e.GetNativeState());
             return n;
