@@ -213,8 +213,8 @@ namespace CalsaVel.Vegas
             public static readonly List<string> Calls = new List<string>();
             public static bool UndoBlockCheckSuppressed { get; private set; }
             public static void SuppressUndoBlockCheck(bool suppress) => UndoBlockCheckSuppressed = suppress;
-            /// <summary>The host runs the frame command; the stand-in records it.</summary>
-            public static void PostFrameCommand(int id) => Calls.Add("PostFrameCommand " + id);
+            /// <summary>The host runs the frame command; the stand-in records and logs it.</summary>
+            public static void PostFrameCommand(int id) { Calls.Add("PostFrameCommand " + id); Instance?.LogEvent("frame command: " + id); }
             public static void PurgeAllAutoSaveFiles(bool currentProjectOnly) => Calls.Add("PurgeAllAutoSaveFiles " + currentProjectOnly);
             public static void ShowHelp(IntPtr owner, uint topic) => Calls.Add("ShowHelp " + topic);
             public static void LaunchCreatorApp(string path) => Calls.Add("LaunchCreatorApp " + path);

@@ -75,6 +75,7 @@ namespace CalsaVel.Vegas
         {
             Effect fx = new Effect(new PlugInNode((string)e.Attribute("name"), (string)e.Attribute("id"))) { Preset = (string)e.Attribute("preset") };
             fx.OFXEffect.Parameters.AddRange(e.Elements("Parameter").Select(ReadParameter));
+            fx.ApplyBeforePanCrop = Flag(e, "applyBeforePanCrop");
             return fx;
         }
 
@@ -102,6 +103,7 @@ namespace CalsaVel.Vegas
         static XElement WriteEffect(Effect fx) => new XElement("Effect", new XAttribute("name", fx.PlugIn?.Name ?? ""),
             fx.PlugIn?.UniqueID == null ? null : new XAttribute("id", fx.PlugIn.UniqueID),
             fx.Preset == null ? null : new XAttribute("preset", fx.Preset),
+            fx.ApplyBeforePanCrop ? new XAttribute("applyBeforePanCrop", "true") : null,
             fx.OFXEffect.Parameters.Select(WriteParameter));
 
         /// <summary>Writes a parameter in the form ReadParameter reads, with its value and keyframes.</summary>
