@@ -86,6 +86,7 @@ namespace CalsaVel.Vegas
                 int i = fx.OFXEffect.Parameters.FindIndex(d => d.Name == p.Name);
                 if (i < 0) fx.OFXEffect.Parameters.Add(p); else fx.OFXEffect.Parameters[i] = p;
             }
+            fx.ApplyBeforePanCrop = Flag(e, "applyBeforePanCrop");
             return fx;
         }
 
@@ -115,6 +116,7 @@ namespace CalsaVel.Vegas
         static XElement WriteEffect(Effect fx) => new XElement("Effect", new XAttribute("name", fx.PlugIn?.Name ?? ""),
             fx.PlugIn?.UniqueID == null ? null : new XAttribute("id", fx.PlugIn.UniqueID),
             fx.Preset == null ? null : new XAttribute("preset", fx.Preset),
+            fx.ApplyBeforePanCrop ? new XAttribute("applyBeforePanCrop", "true") : null,
             fx.OFXEffect.Parameters.Select(WriteParameter));
 
         /// <summary>Writes a parameter in the form ReadParameter reads, with its value and keyframes.</summary>
