@@ -607,7 +607,7 @@ namespace CalsaVel.Vegas
                 // The editable name box, and the button that accepts it (neither Cancel nor Help).
                 System.Windows.Forms.Control name = All(form).FirstOrDefault(c => c.Visible && c is System.Windows.Forms.ComboBox box && box.DropDownStyle == System.Windows.Forms.ComboBoxStyle.DropDown)
                     ?? All(form).First(c => c.Visible && c is System.Windows.Forms.TextBox);
-                name.Text = answer.Substring(5);
+                name.Text = Path.GetFullPath(answer.Substring(5)); // a relative path is the runner's, not the dialog's folder
                 button = form.AcceptButton as System.Windows.Forms.Button
                     ?? All(form).OfType<System.Windows.Forms.Button>().First(b => b.Visible && b.Text != "Cancel" && b.Text != "Help");
             }
