@@ -113,7 +113,8 @@ namespace CalsaVel.Vegas
             return parameter;
         }
 
-        static XElement WriteEffect(Effect fx) => new XElement("Effect", new XAttribute("name", fx.PlugIn?.Name ?? ""),
+        static XElement WriteEffect(Effect fx) => WriteEffect(fx, "Effect");
+        static XElement WriteEffect(Effect fx, string element) => new XElement(element, new XAttribute("name", fx.PlugIn?.Name ?? ""),
             fx.PlugIn?.UniqueID == null ? null : new XAttribute("id", fx.PlugIn.UniqueID),
             fx.Preset == null ? null : new XAttribute("preset", fx.Preset),
             fx.ApplyBeforePanCrop ? new XAttribute("applyBeforePanCrop", "true") : null,
@@ -144,7 +145,7 @@ namespace CalsaVel.Vegas
                 media.Select((m, i) => new XElement("Media", new XAttribute("id", "m" + i), new XAttribute("path", m.FilePath ?? ""), new XAttribute("length", Sec(m.Length)),
                     m.Streams.Select(s => new XElement("Stream", new XAttribute("type", s.MediaType),
                         s is AudioStream a ? new[] { new XAttribute("channels", a.Channels), new XAttribute("rate", a.SampleRate.ToString(Inv)) } : null)), m.Effects.Select(WriteEffect),
-                    m.Generator == null ? null : new XElement("Generator", WriteEffect(m.Generator).Attributes(), WriteEffect(m.Generator).Elements()))),
+                    m.Generator == null ? null : WriteEffect(m.Generator, "Generator"))),
                 project.Tracks.Select(t => new XElement("Track", new XAttribute("type", t.MediaType), new XAttribute("name", t.Name ?? ""),
                     t.Selected ? new XAttribute("selected", "true") : null,
                     t.Effects.Select(WriteEffect),
