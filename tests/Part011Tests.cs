@@ -69,10 +69,11 @@ namespace Tests
         [Fact]
         public void U5_AddPIPPutsThePresetOnThePictureInPictureTrack()
         {
-            var (vegas, cmds) = Host("<Project><Track type='Video' name='VegasUtilities.PictureInPicture'/></Project>");
-            vegas.VideoFX.Add(new PlugInNode("Picture in Picture", "{cfe8a6e3-1c07-4229-844c-c4710aafabb4}"));
+            var (vegas, cmds) = Host("<Project><Track type='Video' name='Main'/><Track type='Video' name='VegasUtilities.PictureInPicture'/></Project>");
             Run(cmds, "AddPIPToTrack");
-            Effect fx = vegas.Project.Tracks[0].Effects.Single();
+            Assert.Empty(vegas.Project.Tracks[0].Effects);
+            Effect fx = vegas.Project.Tracks[1].Effects.Single();
+            Assert.Same(vegas.VideoFX.GetChildByUniqueID("{Svfx:com.vegascreativesoftware:pictureinpicture}"), fx.PlugIn);
             Assert.Equal("Upper Left, Scaled, No Angle, Opaque", fx.Preset);
             Assert.False(Vegas.COM.UndoBlockCheckSuppressed);
         }

@@ -40,7 +40,8 @@ namespace CalsaVel.Vegas
             BuiltIn(VideoFX, "Vegas Motion Tracker", "{Svfx:com.vegascreativesoftware:MotionTracker}", "Identifier:int; Direction:int; DetectionRange:int2d; Status:int; MotionModel:int; " +
                 "Tracker:int; CornerTL:double2d; CornerTR:double2d; CornerBR:double2d; CornerBL:double2d; ClipSize:int2d; MotionVectors:custom; ShowMotionVectors:bool; MaskInvert:bool");
             BuiltIn(VideoFX, "Picture in Picture", "{Svfx:com.vegascreativesoftware:pictureinpicture}", "KeepProportions:choice:0|1|2; Location:double2d; Angle:double; Scale:double; " +
-                "DistortionScaleY:double; DistortionShear:double; DistortionHgSize:double2d; CornerTL:double2d; CornerTR:double2d; CornerBR:double2d; CornerBL:double2d");
+                "DistortionScaleY:double; DistortionShear:double; DistortionHgSize:double2d; CornerTL:double2d; CornerTR:double2d; CornerBR:double2d; CornerBL:double2d")
+                .ClassID = new Guid("cfe8a6e3-1c07-4229-844c-c4710aafabb4");
             BuiltIn(VideoFX, "Stabilize", "{Svfx:com.vegascreativesoftware:Stabilize}", "ApplyExternalMotion:int; ExternalProjectSize:int2d; ExternalMotionData1:double2d; " +
                 "ExternalMotionData2:double2d; ExternalMotionData3:double2d; ExternalMotionData4:double2d; StaticReference:int; Ransac:int; GeometricModel:int; " +
                 "StabilizeMode:choice:0|1; MotionCompensation:choice:0|1");

@@ -26,7 +26,7 @@ namespace CalsaVel.Vegas
         }
         public string Name { get; set; }
         public string UniqueID { get; set; }
-        public string ClassID => UniqueID;
+        public Guid ClassID { get; set; }
         public string Info { get; set; } = "";
         public string Group { get; set; } = "";
         public bool IsOFX { get; set; } = true;
@@ -43,7 +43,7 @@ namespace CalsaVel.Vegas
         public PlugInNode FindChildByName(string name) => Flatten().FirstOrDefault(n => n.Name == name);
         public PlugInNode GetChildByName(string name) => FindChildByName(name);
         public PlugInNode GetChildByUniqueID(string id) => FindChildByUniqueID(id);
-        public PlugInNode GetChildByClassID(Guid id) => Flatten().FirstOrDefault(n => n.UniqueID == id.ToString("B"));
+        public PlugInNode GetChildByClassID(Guid id) => Flatten().FirstOrDefault(n => n.ClassID == id);
         IEnumerable<PlugInNode> Flatten() => children.SelectMany(c => new[] { c }.Concat(c.Flatten()));
         public IEnumerator<PlugInNode> GetEnumerator() => children.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
