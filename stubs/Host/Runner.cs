@@ -133,7 +133,7 @@ namespace CalsaVel.Vegas
             }
 
             Vegas vegas = new Vegas();
-            foreach (string pref in prefs) SetPreference(vegas, pref.Substring(0, pref.IndexOf('=')), pref.Substring(pref.IndexOf('=') + 1));
+            foreach (string[] p in prefs.Select(x => x.Split(new[] { '=' }, 2))) SetPreference(vegas, p[0], p[1]);
             // Values the host hands a command through COM.GetData (e.g. the id of the event a command was chosen on).
             foreach (string[] d in data.Select(x => x.Split(new[] { '=' }, 2))) Vegas.Data.Values[d[0]] = long.TryParse(d[1], out long n) ? (object)n : d[1];
             DialogAnswers.FromEnvironment();
