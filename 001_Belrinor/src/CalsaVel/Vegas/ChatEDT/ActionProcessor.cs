@@ -193,12 +193,14 @@ namespace CalsaVel.Vegas.ChatEDT
 						{
 							_logger.Error("Error in ImportClip trying to generate clip name; Exception: " + ex.Message);
 							var dummyTaskResult = _mainWindow.InvokeImportProgressCallback(action.Id, ImportProgress.Error, false);
+							return;
 						}
 					}
 					else
 					{
 						_logger.Error("Failure in generating URI for '" + action.FilePath + "'");
 						var dummyTaskResult = _mainWindow.InvokeImportProgressCallback(action.Id, Belrinor.Hub.UI.ImportProgress.Error, false);
+						return;
 					}
 
 						await PerformMediaPoolActions_AddPlaceholderEvent(action, mainFileLocalPath);
@@ -267,12 +269,15 @@ namespace CalsaVel.Vegas.ChatEDT
 						var textChangeParameter = (OFXStringParameter)ofxView.FindParameterByName("Text");
 
 						// Change the title's font
-						RichTextBox box = new RichTextBox();
-						box.Text = action.TitleText;
-						box.SelectAll();
-						box.SelectionFont = new System.Drawing.Font("Times New Roman", 24, FontStyle.Bold);
-						//Update the title rendering
-						textChangeParameter.Value = box.Rtf;
+						using (RichTextBox box = new RichTextBox())
+						using (var titleFont = new System.Drawing.Font("Times New Roman", 24, FontStyle.Bold))
+						{
+							box.Text = action.TitleText;
+							box.SelectAll();
+							box.SelectionFont = titleFont;
+							//Update the title rendering
+							textChangeParameter.Value = box.Rtf;
+						}
 					}
 				}
 				catch (Exception ex)
@@ -545,7 +550,7 @@ namespace CalsaVel.Vegas.ChatEDT
 											placeholderAudioEvent = info.placeholderAudioEvent;
 										}
 									}
-									else
+									else if (fileType == "HiRes")
 									{
 										_logger.Warn("ChatEDT: no entry found for '" + contentID + "' in _downloadInfo, len=" + _downloadInfo.Count.ToString());
 										// If for some reason our contentId was lost, recover it from the project
@@ -791,6 +796,7 @@ namespace CalsaVel.Vegas.ChatEDT
 			int lastReportedProgress = 0;
 			webClient.DownloadFileCompleted += async (sender, e) =>
 			{
+				webClient.Dispose();
 				// Handle download completed
 				if (e.Error != null)
 				{
