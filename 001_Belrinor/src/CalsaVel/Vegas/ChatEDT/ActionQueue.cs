@@ -38,7 +38,14 @@ namespace CalsaVel.Vegas.ChatEDT
             {
                 foreach (var action in _actionQueue.GetConsumingEnumerable(token))
                 {
-                    await ProcessAction(action);
+                    try
+                    {
+                        await ProcessAction(action);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.Error("Action processing failed: " + action.ActionType, ex);
+                    }
                 }
             }
             catch (OperationCanceledException)
