@@ -24,7 +24,7 @@ namespace CalsaVel.Vegas.ChatEDT
             catch (Exception e)
             {
                 myVegas.LogEvent("ChatEDT Init Failed: " + e.Message);
-                return;
+                throw;
             }
 
             this.DefaultFloatingSize = new System.Drawing.Size(myVegas.UIScale(800), myVegas.UIScale(400));
