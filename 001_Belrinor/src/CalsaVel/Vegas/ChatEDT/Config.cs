@@ -30,7 +30,7 @@ namespace CalsaVel.Vegas.ChatEDT
             replayActions = iniFile.ReadValueAsBool("Debug", "replayActions", false);
             replayActionsFilePath = iniFile.ReadValueAsString("Debug", "replayActionFilePath", @"C:\temp\chatedt.debug\actions.replay");
             useAlternateDownloadFolder = iniFile.ReadValueAsBool("Debug", "useAlternateDownloadFolder", false);
-            alternateDownloadFolder = iniFile.ReadValueAsString("Debug", "alternateDownloadFolder", @"C:\temp\chatted.debug\media");
+            alternateDownloadFolder = iniFile.ReadValueAsString("Debug", "alternateDownloadFolder", @"C:\temp\chatedt.debug\media");
             saveInCreateProject = iniFile.ReadValueAsBool("Behavior", "saveInCreateProject", false);
             zoomFactor = iniFile.ReadValueAsInt("Behavior", "zoomFactor", 90);
             
