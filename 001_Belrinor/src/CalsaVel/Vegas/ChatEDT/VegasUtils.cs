@@ -222,6 +222,11 @@ namespace CalsaVel.Vegas.ChatEDT
             _trackTypeManager[TrackType.AudioForStockVideo].TimelineIndex = FindTimelineIndexForTrackType(project, TrackType.AudioForStockVideo);
             _trackTypeManager[TrackType.StockAudio].TimelineIndex = FindTimelineIndexForTrackType(project, TrackType.StockAudio);
 
+            if (_trackTypeManager[trackTypeEnum].TimelineIndex != -1)
+            {
+                return project.Tracks[_trackTypeManager[trackTypeEnum].TimelineIndex];
+            }
+
             // Given what's already on the timeline...
             // Add the track in the order that we want it to be, i.e., Titles, TTS, Stock Video, Audio for Stock Video, Stock Audio
             int indexToInsertTrack = -1;
