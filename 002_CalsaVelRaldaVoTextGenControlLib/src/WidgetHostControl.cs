@@ -77,7 +77,7 @@ namespace CalsaVel.RaldaVo.TextGen.ControlLibrary
 
 			using (Graphics backbufferGraphics = Graphics.FromImage(this.backbuffer))
 			{
-				backbufferGraphics.Clip = new Region(e.ClipRectangle);
+				backbufferGraphics.SetClip(e.ClipRectangle);
 
 				backbufferGraphics.Clear(this.BackColor);
 
