@@ -351,7 +351,10 @@ namespace CalsaVel.RaldaVo.Decklink
 				return;
 			}
 
-			ReadSettings(mySettings);
+			using( myIgnorePageDirty.Lock() )
+			{
+				ReadSettings(mySettings);
+			}
 		}
         #endregion
 
