@@ -157,6 +157,9 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
         {
             var autoRipp = vegas.GetPreference(TPreferenceBOOLType.ToolbarAutoRipple);
             Button_AutoRipple.IsChecked = autoRipp;
+            MenuItem_AutoRipple_AffectedTracks.IsChecked = false;
+            MenuItem_AutoRipple_AffectedTracksBusMarkers.IsChecked = false;
+            MenuItem_AutoRipple_AllTracksBusMarkers.IsChecked = false;
 
             // An unknown preference value falls to default, which shares the AffectedTracks
             // branch.
@@ -403,7 +406,6 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
             // Clears the static copied-events list so nothing copied from the closed project
             // carries over.
             SpeechEvent.copiedEvents = null;
-            RequestDeferredRefresh();
 
             // Sprechern beim Projektwechsel ebenfalls alte ThreadPool-Timer abklemmen.
             var oldEventTimer = eventTimeChangedTimer;
@@ -415,6 +417,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
             cursorPositionTimer = new System.Threading.Timer(CursorPositionChangedCallback, null, Timeout.Infinite, Timeout.Infinite);
             oldEventTimer?.Dispose();
             oldCursorTimer?.Dispose();
+            RequestDeferredRefresh();
         });
     }
 
@@ -598,7 +601,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
                 }
             }
         }
-        catch (Exception ex) { }
+        catch (Exception ex) { TbeUndo.Log(nameof(UpdateScriptEventControl), ex); }
     }
 
     /// <summary>
@@ -692,7 +695,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
                         StartWord = start,
                         EndWord = end,
                         EventID = range.TrackEvent.EventID.ToString(),
-                        TrackColor = ScriptEventControl.GetTrackColor(range.TrackEvent.Track.Index - 1),
+                        TrackColor = ScriptEventControl.GetTrackColor(range.TrackEvent.Track.Index),
                         TrackNr = range.TrackEvent.Track.Index,
                         SubtitleWordList = null,
                         SortableStart = range.Start.Nanos
@@ -865,6 +868,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
         MenuItem_AutoRipple_AffectedTracks.IsChecked = true;
         // The enum is cast to uint because the mode preference is unsigned.
         vegas.SetPreference(TPreferenceUnsignedIntType.ToolbarAutoRippleMode, (uint)AutoRippleMode.AffectedTracks);
+        SetAutoRippleFromVegas();
         vegas.UpdateUI_Ex();
     }    
     
@@ -872,6 +876,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
     {
         MenuItem_AutoRipple_AffectedTracksBusMarkers.IsChecked = true;
         vegas.SetPreference(TPreferenceUnsignedIntType.ToolbarAutoRippleMode, (uint)AutoRippleMode.AffectedTracksBusMarker);
+        SetAutoRippleFromVegas();
         vegas.UpdateUI_Ex();
     }    
     
@@ -879,6 +884,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
     {
         MenuItem_AutoRipple_AllTracksBusMarkers.IsChecked = true;
         vegas.SetPreference(TPreferenceUnsignedIntType.ToolbarAutoRippleMode, (uint)AutoRippleMode.AllTracksBusMarker);
+        SetAutoRippleFromVegas();
         vegas.UpdateUI_Ex();
     }
 
