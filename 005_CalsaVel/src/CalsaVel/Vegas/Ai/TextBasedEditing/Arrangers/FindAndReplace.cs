@@ -247,9 +247,16 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
                     if (scriptEvent is not null)
                     {
+                        int index = FoundWordList.IndexOf(currentWord);
                         scriptEvent.WordList.Remove(currentWord);
-                        // The deleted word also leaves FoundWordList before SelectNextFound runs.
+                        // The deleted word also leaves FoundWordList, and the match that takes its index becomes current.
                         FoundWordList.Remove(currentWord);
+                        currentWord.ToReplace = false;
+                        if (FoundWordList.Any())
+                        {
+                            FoundWordList[index % FoundWordList.Count].ToReplace = true;
+                        }
+                        return currentWord;
                     }
                 }
                 else
