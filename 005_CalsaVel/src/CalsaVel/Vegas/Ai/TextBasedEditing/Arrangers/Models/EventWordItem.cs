@@ -111,7 +111,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models
 
         /// <summary>
         /// Compares this word with another (used for sorting).
-        /// Words with the same text are ordered by start time; otherwise this word comes first.
+        /// Words with the same text are ordered by start time; otherwise words are ordered by text.
         /// </summary>
         public int CompareTo(EventWordItem other)
         {
@@ -121,7 +121,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models
             if (Word.Word == other.Word.Word)
                 return WordStartTime.CompareTo(other.WordStartTime);
 
-            return -1;
+            return string.CompareOrdinal(Word.Word, other.Word.Word);
         }
 
         /// <summary>
