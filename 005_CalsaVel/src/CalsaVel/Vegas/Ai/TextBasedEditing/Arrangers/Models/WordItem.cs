@@ -56,6 +56,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Models
             IsPause = isPause;
             WordLength = wordLength;
             WordStartTime = wordStartTime;
+            WordEndTime = wordStartTime + WordLength;
         }
 
         public WordItem(string word)
