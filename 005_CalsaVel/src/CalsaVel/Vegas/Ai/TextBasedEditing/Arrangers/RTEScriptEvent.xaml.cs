@@ -97,11 +97,11 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             if (run.DataContext is WordItem word)
             {
                 textEdit.DataContext = word;
-                var textBinding = new Binding("Word") { Source = textEdit.DataContext, Mode = BindingMode.TwoWay };
+                var textBinding = new Binding("Word") { Source = textEdit.DataContext, Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.Explicit };
                 BindingOperations.SetBinding(textEdit, TextBox.TextProperty, textBinding);
             }
             
-            if (e.ClickCount == 2)
+            if (e.ClickCount == 2 && run.DataContext is WordItem)
             {
                 var start = run.ContentStart.GetCharacterRect(LogicalDirection.Forward); //start of selection
                 var end = run.ContentEnd.GetCharacterRect(LogicalDirection.Forward); //end of selection
