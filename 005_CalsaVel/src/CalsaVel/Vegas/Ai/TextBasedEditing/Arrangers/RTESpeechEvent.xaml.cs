@@ -648,8 +648,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// Builds a text selection from two items. The start is the first non-blank Run of
         /// firstWord. When both items are the same, the end is that Run's end and the space is left
         /// out. Otherwise the scan goes on to lastWord's space Run, so the end falls after that
-        /// space. If lastWord has no space Run, or comes before firstWord, no end is found and the
-        /// selection does not change. Each Run is visited at two positions, so the start may be set
+        /// space. If lastWord has no space Run, the end falls after its word Run. If lastWord comes
+        /// before firstWord, no end is found and the selection does not change. Each Run is visited
+        /// at two positions, so the start may be set
         /// twice to the same value.
         /// </summary>
         private void SetSelection(EventWordItem firstWord, EventWordItem lastWord)
@@ -678,10 +679,13 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                         break;
                     }
 
-                    if (eventWordItem == lastWord && string.IsNullOrWhiteSpace(run.Text))
+                    if (eventWordItem == lastWord && selectionStart != null)
                     {
                         selectionEnd = run.ContentEnd;
-                        break;
+                        if (string.IsNullOrWhiteSpace(run.Text))
+                        {
+                            break;
+                        }
                     }
                 }
             }
