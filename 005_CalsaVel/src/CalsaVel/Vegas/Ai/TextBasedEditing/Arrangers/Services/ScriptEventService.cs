@@ -34,6 +34,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
             // Pause before the first word (from segment start to first word)
             var firstWordStart = scriptEvent.WordList.First().WordStartTime;
             var pauseFromStart = firstWordStart - scriptEvent.Start;
+            if (pauseFromStart.Nanos < 0) pauseFromStart = new TimeCode();
             wordListWithPauses.Add(new WordItem(null, true, pauseFromStart, scriptEvent.Start));
 
             // Add words and inter-word pauses
