@@ -47,7 +47,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
                     {
                         audioIsGrouped = true;
                         audioTrackNumber = evt.Track.Index;
-                        wordList = ScriptEventService.LoadCustomData(trackEvent);
+                        wordList = ScriptEventService.LoadCustomData(evt);
                     }
                 }
             }
@@ -415,7 +415,10 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
             {
                 firstTrackEvent = beforeSplit;
                 beforeSplit = null;
-                secondTrackEvent = selectedTrackEvent.Split(rightBoundary);
+                if (rightBoundary < selectedTrackEvent.Length)
+                {
+                    secondTrackEvent = selectedTrackEvent.Split(rightBoundary);
+                }
             }
 
             UngroupEvent(secondTrackEvent);
