@@ -291,6 +291,12 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
             else
             {
                 Notifications.Add(notification);
+                
+                // Limit the number of notifications, dropping the oldest
+                while (Notifications.Count > 50)
+                {
+                    Notifications.RemoveAt(0);
+                }
             }
         }
         
