@@ -86,6 +86,10 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
             try
             {
                 // Create a gRPC channel
+                if (_channel != null)
+                {
+                    await _channel.ShutdownAsync();
+                }
                 _channel = new Channel(_serverHost, _serverPort, ChannelCredentials.Insecure);
 
                 // Wait for the channel to be ready with a timeout
@@ -161,6 +165,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
                 }
 
                 // Create a cancellation token source that can be canceled from our CancelRecognition method
+                _recognitionCts?.Dispose();
                 _recognitionCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
                 // Create a streaming call
@@ -182,6 +187,8 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
                     if (_recognitionCts.Token.IsCancellationRequested)
                     {
                         _notificationService.LogWarning("Speech recognition was canceled");
+                        _streamingCall.Dispose();
+                        SessionStopped?.Invoke();
                         return false;
                     }
 
@@ -204,7 +211,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
                     progressCallback?.Invoke(progressPercent);
                     
                     // Small delay to not overwhelm the network (10ms)
-                    await Task.Delay(10, _recognitionCts.Token);
+                    await Task.Delay(10);
                 }
 
                 // Signal end of data
@@ -305,7 +312,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
             try
             {
                 var responseStream = _streamingCall.ResponseStream;
-                while (await responseStream.MoveNext(CancellationToken.None))
+                while (await responseStream.MoveNext(_recognitionCts.Token))
                 {
                     var response = responseStream.Current;
                     var word = ParseWordResponse(response);
