@@ -48,33 +48,41 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.SpeechRecognition
             }
             catch (Exception)
             {
+                recognizer.Dispose();
+                cts.Dispose();
                 return;
             }
 
-            // Configure audio
-            var config = new STTAudioConfig
+            try
             {
-                Format = new AudioStreamFormat
+                // Configure audio
+                var config = new STTAudioConfig
                 {
-                    SamplesPerSecond = 16000,
-                    Channels = 1,
-                    BitsPerSample = 16
-                }
-            };
+                    Format = new AudioStreamFormat
+                    {
+                        SamplesPerSecond = 16000,
+                        Channels = 1,
+                        BitsPerSample = 16
+                    }
+                };
 
-            // Start recognition
-            await recognizer.StartContinuousRecognitionAsync(config);
+                // Start recognition
+                await recognizer.StartContinuousRecognitionAsync(config);
 
-            // Get audio data from Vegas
-            byte[] audioData = GetAudioDataFromVegas();
+                // Get audio data from Vegas
+                byte[] audioData = GetAudioDataFromVegas();
 
-            // Send audio for processing
-            await recognizer.SendAudio(audioData);
+                // Send audio for processing
+                await recognizer.SendAudio(audioData);
 
-            // Stop recognition
-            await recognizer.StopContinuousRecognitionAsync();
-
-            recognizer.Dispose();
+                // Stop recognition
+                await recognizer.StopContinuousRecognitionAsync();
+            }
+            finally
+            {
+                recognizer.Dispose();
+                cts.Dispose();
+            }
         }
 
         /// <summary>
@@ -147,19 +155,27 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.SpeechRecognition
             
             // Connect
             var cts = new CancellationTokenSource();
-            await recognizer.Connect(cts.Token);
-            
-            var config = new STTAudioConfig
+            try
             {
-                Format = new AudioStreamFormat
+                await recognizer.Connect(cts.Token);
+                
+                var config = new STTAudioConfig
                 {
-                    SamplesPerSecond = 16000,
-                    Channels = 1,
-                    BitsPerSample = 16
-                }
-            };
-            
-            await recognizer.StartContinuousRecognitionAsync(config);
+                    Format = new AudioStreamFormat
+                    {
+                        SamplesPerSecond = 16000,
+                        Channels = 1,
+                        BitsPerSample = 16
+                    }
+                };
+                
+                await recognizer.StartContinuousRecognitionAsync(config);
+            }
+            catch
+            {
+                recognizer.Dispose();
+                throw;
+            }
 
             try
             {
