@@ -125,6 +125,11 @@ namespace TextbasedEditing.Speech
         {
             try
             {
+                var previousChannel = channel;
+                channel = null;
+                client = null;
+                if (previousChannel != null)
+                    await previousChannel.ShutdownAsync();
                 channel = new Channel(grpcServerHost, grpcServerPort, ChannelCredentials.Insecure);
                 DateTime deadline = DateTime.UtcNow.AddSeconds(5);
                 await channel.ConnectAsync(deadline);
@@ -133,6 +138,10 @@ namespace TextbasedEditing.Speech
             }
             catch (Exception ex)
             {
+                var failedChannel = channel;
+                channel = null;
+                if (failedChannel != null)
+                    await failedChannel.ShutdownAsync();
                 throw  new Exception($"Error Connecting", ex);
             }
         }
@@ -154,6 +163,8 @@ namespace TextbasedEditing.Speech
                 if (client == null)
                     throw new InvalidOperationException("Not connected to gRPC server. Call Connect() first.");
 
+                streamingCall?.Dispose();
+                recognitionCts?.Dispose();
                 recognitionCts = new CancellationTokenSource();
 
                 // Create bidirectional streaming call
@@ -267,6 +278,14 @@ namespace TextbasedEditing.Speech
                     catch (RpcException ex) when (ex.StatusCode == StatusCode.Cancelled || cancellationToken.IsCancellationRequested)
                     {
                         // Expected cancellation
+                    }
+                    catch (Exception ex)
+                    {
+                        Canceled?.Invoke(new SpeechRecognitionCanceledResult
+                        {
+                            ErrorCode = "StreamError",
+                            ErrorDetails = ex.Message
+                        });
                     }
                 }
 
