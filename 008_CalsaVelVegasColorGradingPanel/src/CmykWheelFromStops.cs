@@ -99,12 +99,12 @@ public static class CmykWheelFromStops
         double aN = ((deg - startAngleDeg) % 360.0 + 360.0) % 360.0 / 360.0;
 
         // Interpolate ring color across 8 stops
-        int segs = stops.Length - 1; // 7 segments between 8 stops
+        int segs = stops.Length; // 8 segments around the ring, the last wrapping back to the first stop
         double posF = aN * segs;
         int i = (int)Math.Floor(posF);
         double tSeg = posF - i;
 
-        MediaColor ring = LerpSrgb(stops[i], stops[i + 1], tSeg);
+        MediaColor ring = LerpSrgb(stops[i], stops[(i + 1) % stops.Length], tSeg);
 
         // Blend center and ring by radius
         double tCenter = Math.Pow(rN, innerBlendGamma);
