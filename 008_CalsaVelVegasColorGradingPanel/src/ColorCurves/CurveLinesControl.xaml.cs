@@ -137,8 +137,8 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
                     firstX = LinesCanvas.ActualWidth * CurveDotsList.Items[i].Left;
                     firstY = LinesCanvas.ActualHeight * CurveDotsList.Items[i].Top;
                 }
-                // The last point has no successor. secondX and secondY keep the values from the
-                // previous pass, which is the last point itself, so its segment has zero length.
+                // The last point has no successor. secondX and secondY are set to the last point
+                // itself further down, so its segment has zero length.
                 if (i < CurveDotsList.Items.Count - 1 && i >= 0)
                 {
                     secondX = LinesCanvas.ActualWidth * CurveDotsList.Items[i + 1].Left;
@@ -160,6 +160,8 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
                 // the last point.
                 if (i == CurveDotsList.Items.Count - 1)
                 {
+                    secondX = firstX;
+                    secondY = firstY;
                     tangent1x = 0;
                     tangent1y = 0;
                     tangent2x = 0;
