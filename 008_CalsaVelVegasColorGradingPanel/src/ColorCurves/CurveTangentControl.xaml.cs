@@ -540,9 +540,13 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
         /// </summary>
         void FinishedDragDot(object o, MouseButtonEventArgs s)
         {
-            (o as Grid).ReleaseMouseCapture();
+            if (CurveCurrent.currentDragObject == DragObject.Tangent)
+            {
+                CurveCurrent.currentDragObject = DragObject.None;
+                ColorGrading_View.Instance.EndUndoBlock(false, false);
+            }
 
-            ColorGrading_View.Instance.EndUndoBlock(false, false);
+            (o as Grid).ReleaseMouseCapture();
         }
 
         /// <summary>
@@ -551,6 +555,11 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
         /// </summary>
         void LostCapture(object o, MouseEventArgs s)
         {
+            if (CurveCurrent.currentDragObject == DragObject.Tangent)
+            {
+                ColorGrading_View.Instance.EndUndoBlock(false, false);
+            }
+
             CurveCurrent.currentDragObject = DragObject.None;
 
             ColorGradingColorCurves.Instance.RePaint(CurveCurrent.currentDragObject);
