@@ -653,6 +653,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel
                     Grid.SetColumnSpan(wheel3, 2);
                     Grid.SetColumn(wheel4, 0);
                     Grid.SetColumnSpan(wheel4, 2);
+                    Grid.SetRow(wheel2, 0);
                     Grid.SetRow(wheel3, 0);
                     Grid.SetRow(wheel4, 0);
                 }
@@ -666,6 +667,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel
                     Grid.SetColumnSpan(wheel3, 4);
                     Grid.SetColumn(wheel4, 0);
                     Grid.SetColumnSpan(wheel4, 4);
+                    Grid.SetRow(wheel2, 0);
                     Grid.SetRow(wheel3, 0);
                     Grid.SetRow(wheel4, 0);
                 }
