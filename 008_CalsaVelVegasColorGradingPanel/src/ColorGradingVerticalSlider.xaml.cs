@@ -367,6 +367,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel
                 }
                 // Update string to show clean value
                 m_sliderValue.Text = VerticalSliderCurrentValue.ToString(format, CultureInfo.InvariantCulture);
+                EndUndoBlock();
             }
         }
 
