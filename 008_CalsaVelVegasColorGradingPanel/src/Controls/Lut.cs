@@ -117,9 +117,9 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
 
             foreach (var file in lutFiles)
             {
-                // File names of seven characters or fewer ("1.cube" to "41.cube") are treated as
-                // bundled looks; longer names are camera LUTs.
-                if (file.Name.Length > 7)
+                // File names of seven characters or fewer that are listed in LookLUTNameDict
+                // ("1.cube" to "41.cube") are treated as bundled looks; all others are camera LUTs.
+                if (file.Name.Length > 7 || !LookLUTNameDict.ContainsKey(file.Name))
                 {
                     var lutName = file.Name.Replace(".cube", "");
                     lutName = lutName.Replace('_', ' ');
@@ -129,7 +129,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
                 }
                 else
                 {
-                    // Throws KeyNotFoundException for a short name absent from LookLUTNameDict.
+                    // Only short names present in LookLUTNameDict reach this branch.
                     lookLuts.Add(new LUT(LookLUTNameDict[file.Name], file.FullName));
                 }
 
