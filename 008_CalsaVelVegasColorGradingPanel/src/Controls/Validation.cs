@@ -191,7 +191,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
                 return _effect;
             }
 
-            Track track = _vegas.Project.Tracks.FirstOrDefault(track_ => track_.Selected);
+            Track track = _vegas.Project.Tracks.FirstOrDefault(track_ => track_.Selected && track_.IsVideo());
 
             if (track == null)
                 return null;
@@ -405,7 +405,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
                 _vegas = ViewVegas();
             }
 
-            Track track = _vegas.Project.Tracks.FirstOrDefault(track_ => track_.Selected);
+            Track track = _vegas.Project.Tracks.FirstOrDefault(track_ => track_.Selected && track_.IsVideo());
 
             if (track == null)
                 return;
@@ -639,10 +639,10 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
 
                 if (newValue != null && parameter != null)
                 {
-                    // A blank value always clears the parameter. A non-blank value is written only
-                    // when checkPath is set and a file exists at that path; otherwise false is
+                    // A blank value always clears the parameter. When checkPath is set, a non-blank
+                    // value is written only if a file exists at that path; otherwise false is
                     // returned.
-                    if (string.IsNullOrWhiteSpace(newValue) || (checkPath && System.IO.File.Exists(newValue)))
+                    if (string.IsNullOrWhiteSpace(newValue) || !checkPath || System.IO.File.Exists(newValue))
                     {
                             parameter.Value = newValue;
                             _validationSuccessed = true;
@@ -733,8 +733,8 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
 
         /// <summary>
         /// Resolves the effect on every call, so a curve write always follows the current selection
-        /// state of the chosen level. The second value is true when the curve held its default text
-        /// before this write, not after.
+        /// state of the chosen level. The second value is true when the curve being written is
+        /// equivalent to the default.
         /// </summary>
         public static (bool Success, bool AreCurvesEquivalent) SetCurveParameterValue(string parameterName, string newValues, Vegas vegas, FxLevels fxLevels)
         {
@@ -751,7 +751,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
                 if (parameter != null)
                 {
                     // Compare default curve with new values
-                    bool areCurvesEquivalent = (string)parameter.Default == (string)parameter.Value;
+                    bool areCurvesEquivalent = AreCurvesEquivalent((string)parameter.Default, newValues);
                     // Set the new value
                     parameter.Value = newValues;
                     _validationSuccessed = true;
