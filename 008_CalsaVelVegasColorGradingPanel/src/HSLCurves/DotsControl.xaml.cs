@@ -162,6 +162,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 			Current.currentDragObject = DragObject.None;
 			instance.RePaint(Current.currentDragObject);
 			instance.HSLcurve_Update(false);
+			instance.EndUndoBlock();
 		}
 
 		private void ShowContextMenu(Dot item, Grid grid)
@@ -332,8 +333,10 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 
 		private void FinishedDragDot(object o, MouseButtonEventArgs s)
 		{
+			bool wasDragging = Current.currentDragObject == DragObject.Dot;
 			(o as Grid).ReleaseMouseCapture();
-			ColorGradingHSLCurves.Instance.EndUndoBlock();
+			if (wasDragging)
+				ColorGradingHSLCurves.Instance.EndUndoBlock();
 		}
 
 		private void LostCapture(object o, MouseEventArgs s)
@@ -411,8 +414,8 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 			maxOut = maxOut / 2;
 			maxIn = maxIn / 2;
 
-			item.BezHIn = maxOut;
-			item.BezHOut = maxIn;
+			item.BezHIn = maxIn;
+			item.BezHOut = maxOut;
 			item.BezVIn = 0;
 			item.BezVOut = 0;
 
