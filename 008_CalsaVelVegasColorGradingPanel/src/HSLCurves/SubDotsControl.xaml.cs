@@ -338,8 +338,8 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 			maxOutRight = maxOutRight / 2;
 			maxInLeft = maxInLeft / 2;
 
-			dd.BezHIn = maxOutRight;
-			dd.BezHOut = maxInLeft;
+			dd.BezHIn = maxInLeft;
+			dd.BezHOut = maxOutRight;
 			dd.BezVIn = 0.0;
 			dd.BezVOut = 0.0;
 			dd.Top                      = 0.5;
