@@ -40,6 +40,12 @@ namespace CalsaVel.Vegas.ColorGradingPanel
         /// </summary>
         private void mouseMoveTimer_Check(object sender, EventArgs e)
         {
+            if (m_ValueSlider.IsMouseCaptureWithin)
+            {
+                // A drag in progress is closed by DragCompleted.
+                ((DispatcherTimer)sender).Stop();
+                return;
+            }
             stillChanging = false;
             ((DispatcherTimer)sender).Stop();
             EndUndoBlock();
