@@ -30,7 +30,7 @@ namespace CalsaVel.RaldaVo.TextGen.Interop
 				if (preset>=0)
 				{
 					string[] descr=fnode.StandardFilter.PresetDescriptions;
-					if (preset<descr.Length)
+					if (null!=descr && preset<descr.Length)
 					{
 						StandardFilter sf=StandardFilter.CreateFromPreset(fnode.StandardFilter.GetType(),preset,descr[preset]);
 						if (null!=sf)
@@ -111,7 +111,20 @@ namespace CalsaVel.RaldaVo.TextGen.Interop
 				while (sizeLeft>0)
 				{
 					int cbRead=(int)Math.Min(sizeLeft,buf.Length);
-					stream.Read(buf,cbRead,new IntPtr(0));
+					IntPtr pcbRead=Marshal.AllocHGlobal(sizeof(int));
+					try
+					{
+						stream.Read(buf,cbRead,pcbRead);
+						cbRead=Marshal.ReadInt32(pcbRead);
+					}
+					finally
+					{
+						Marshal.FreeHGlobal(pcbRead);
+					}
+					if (cbRead<1)
+					{
+						break;
+					}
 					sizeLeft-=cbRead;
 					stream1.Write(buf,0,cbRead);
 				}
