@@ -116,6 +116,7 @@ namespace CalsaVel.RaldaVo.TextGen.Interop
                 // Dispose of our graphics device
                 gfx.Dispose();
             }
+            bitmap.Dispose();
 
             if (dpiActive)
             {
