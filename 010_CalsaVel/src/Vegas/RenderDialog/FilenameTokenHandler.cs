@@ -110,7 +110,7 @@ namespace CalsaVel.Vegas.RenderDialog
           try
           {
             var currentTime = DateTime.Now;
-            return (currentTime.ToString(argument), true);
+            return (currentTime.ToString(String.IsNullOrEmpty(argument) ? "yyyyMMdd_HHmmss" : argument), true);
           }
           catch (FormatException)
           {
