@@ -14,6 +14,7 @@ namespace CalsaVel.Vegas.RenderDialog
     private string _favoriteSettingsPath = null;
 
     private bool _resetPrefs = false;
+    private bool _favoritesLoadFailed = false;
 
     public PersistenceLoadSave(Vegas vegas)
     {
@@ -49,10 +50,12 @@ namespace CalsaVel.Vegas.RenderDialog
         var favorites = new StringListSetting("Favorites");
         favoritesSettings.Get(favorites);
         Persistence.Favorites = favorites.Value;
+        _favoritesLoadFailed = false;
       }
       catch (Exception)
       {
-        // Ignore errors reading the favorites file
+        // Ignore errors reading the favorites file, but keep an existing file from being overwritten
+        _favoritesLoadFailed = File.Exists(_favoriteSettingsPath);
       }
     }
     public void Save()
@@ -62,7 +65,9 @@ namespace CalsaVel.Vegas.RenderDialog
       Persistence.NewTakeSettings.Save(_newTakeSettingsPath);
       Persistence.PrerenderSettings.Save(_prerenderSettingsPath);
 
-      // Always save favorites to a shared configuration file
+      // Save favorites to a shared configuration file unless it exists but could not be read
+      if (_favoritesLoadFailed)
+        return;
       XmlSettings favorites = new XmlSettings(_favoriteSettingsPath);
       var setting = new StringListSetting("Favorites");
       setting.Value = Persistence.Favorites;
