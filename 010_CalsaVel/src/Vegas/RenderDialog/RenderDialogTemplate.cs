@@ -290,6 +290,8 @@ namespace CalsaVel.Vegas.RenderDialog
                 RefreshTemplate();
                 AddRecentDirectory(RenderSettings.TargetDirectory);
                 NotifyPropertyChanged("DiskSpace");
+                NotifyPropertyChanged("FileSize");
+                NotifyPropertyChanged("ResolutionText");
                 // Queued at Background priority so the chips are measured after the bindings have
                 // pushed the new file-name text and layout has run.
                 this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(UpdateFileNameHighlights));
