@@ -115,14 +115,16 @@ namespace CalsaVel.Vegas.RenderDialog
     }
 
     /// <summary>
-    /// Repeated calls drop only the old controller's PropertyChanged handler before hooking up the
-    /// new one.
+    /// Repeated calls drop the old controller's handlers before hooking up the new one.
     /// </summary>
     public void InjectController(RenderDialogController controller)
     {
       if (_controller != null)
       {
         _controller.PropertyChanged -= OnControllerPropertyChanged;
+        GlobalFilter.FilterChanged -= RefreshView;
+        _controller.RenderSettings.PropertyChanged -= OnRenderSettingsPropertyChanged;
+        _controller.Finished -= SaveColumnOrder;
       }
 
       _controller = controller;
