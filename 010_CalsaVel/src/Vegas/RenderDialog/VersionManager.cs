@@ -109,8 +109,9 @@ namespace CalsaVel.Vegas.RenderDialog
 				}
                 
 				return maxVersion;
-			} catch (Exception) {
-				// Any failure while building the regex or listing files counts as no versions.
+			} catch (Exception ex) when (!(ex is IOException || ex is UnauthorizedAccessException)) {
+				// A failure while building the regex counts as no versions; a failed directory
+				// listing is passed on to the caller.
 				return 0;
 			}
 		}
