@@ -42,8 +42,8 @@ public class AdjustLengthOfSlowMotionPluginCmd
       selectedEvent.Effects.Where(x => x.PlugIn.UniqueID.Equals(fxId, StringComparison.CurrentCulture)).ToList()
       : null;
 
-    if (trackFX_List != null) {
-      fx = trackFX_List.Count > 0 ? trackFX_List[0] : null;
+    if (trackFX_List != null && trackFX_List.Count > 0) {
+      fx = trackFX_List[0];
     }
 
     // display error
