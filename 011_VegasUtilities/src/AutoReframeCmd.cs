@@ -62,7 +62,7 @@ public class AutoReframeCmd
 
         try
         {
-            myProjEffect = ((BusTrack)myVegas.Project.VideoBus).Effects.First(x => x.PlugIn.UniqueID.Equals(fxId, StringComparison.CurrentCulture));
+            myProjEffect = ((BusTrack)myVegas.Project.VideoBus).Effects.FirstOrDefault(x => x.PlugIn.UniqueID.Equals(fxId, StringComparison.CurrentCulture));
         }
         catch
         {
@@ -379,8 +379,8 @@ public class AutoReframeCmd
                         if (timeInKeyframe != null)
                         {
                             timeInKeyframe.Time = Timecode.FromFrames(timeInKeyframe.Time.FrameCount - 1);
-                            currentKeyframes.Remove(timeInKeyframe.Time.FrameCount);
-                            currentKeyframes.Add(timeInKeyframe.Time.FrameCount - 1);
+                            currentKeyframes.Remove(timeIn);
+                            currentKeyframes.Add(timeInKeyframe.Time.FrameCount);
                         }
                     }
                     if (eventPos.IsAnimated)
@@ -660,8 +660,11 @@ public class AutoReframeCmd
                     else
                     {
                         // just adjust
-                        if (eventFx.OFXEffect.FindParameterByName(adjustParamName) is OFXPushButtonParameter adjust)
-                            adjust.Trigger();
+                        if (eventFx.OFXEffect.FindParameterByName(adjustParamName) is OFXBooleanParameter adjust)
+                        {
+                            adjust.Value = true;
+                            adjust.ParameterChanged();
+                        }
                     }
                 }
             }
