@@ -36,6 +36,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                 Brush text_brush = new SolidBrush(CalsaVel.RaldaVo.Skins.Skins.Colors.ControlLight);
                 Rectangle rect = new Rectangle(new Point(e.Bounds.X + 16, e.Bounds.Y), new Size(e.Bounds.Width - 16, e.Bounds.Height));
                 e.Graphics.DrawString(Items[e.Index].ToString(), e.Font, text_brush, rect, StringFormat.GenericDefault);
+                text_brush.Dispose();
             }
             // Let the base class handle the rest
             else
