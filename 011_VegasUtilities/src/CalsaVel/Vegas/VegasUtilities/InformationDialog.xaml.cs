@@ -35,6 +35,8 @@ namespace CalsaVel.Vegas.VegasUtilities
             }
             catch (Exception ex)
             {
+                if (m_Vegas == null)
+                    throw;
                 m_Vegas.LogEvent("InformationDialog Init Failed: " + ex.Message);
             }
         }
@@ -107,6 +109,14 @@ namespace CalsaVel.Vegas.VegasUtilities
         public void KillAllButtonsAndCenterMessage(bool bKill)
         {
             m_KillAllButtonsAndCenterMessage = bKill;
+
+            m_okYesButton.Visibility = m_KillAllButtonsAndCenterMessage ? Visibility.Collapsed : Visibility.Visible;
+            m_cancelNoButton.Visibility = (m_dlgArgs.ShowCancelNo || m_dlgArgs.ShowThreeButtons) && !m_KillAllButtonsAndCenterMessage ?
+                                           Visibility.Visible : Visibility.Collapsed;
+            m_dontShowAgainCheckbox.Visibility = m_dlgArgs.DisplayDontAskAgain && !m_KillAllButtonsAndCenterMessage ?
+                                           Visibility.Visible : Visibility.Collapsed;
+            m_realCancelButton.Visibility = m_dlgArgs.ShowThreeButtons && !m_KillAllButtonsAndCenterMessage ?
+                                           Visibility.Visible : Visibility.Collapsed;
 
             m_theStackPanel.VerticalAlignment = VerticalAlignment.Center;
             m_theStackPanel.HorizontalAlignment = HorizontalAlignment.Center;
@@ -189,6 +199,10 @@ namespace CalsaVel.Vegas.VegasUtilities
                             m_descriptionLabel.Inlines.Add(hparagraph);
 
                             m_descriptionLabel.Inlines.Add(" ");
+                        }
+                        else
+                        {
+                            m_descriptionLabel.Inlines.Add(parts[i] + " ");
                         }
                     }
                     else
@@ -389,7 +403,7 @@ namespace CalsaVel.Vegas.VegasUtilities
         ///          false: "No"</returns>
         public static bool ShowDialogYesNo(string title, string description)
         {
-            var dlg = new InformationDialog(null, true, true){m_dlgArgs={WasCancelled = false, Title=title, Description=description}};
+            var dlg = new InformationDialog(null, true, true){m_dlgArgs={WasCancelled = true, Title=title, Description=description}};
             dlg.SetupDialogStrings();
             dlg.ShowDialog();
             return (dlg.m_dlgArgs.WasCancelled == false); // yes
@@ -397,7 +411,7 @@ namespace CalsaVel.Vegas.VegasUtilities
 
         public static bool ShowDialogOkCancel(string title, string description)
         {
-            var dlg = new InformationDialog(null, true, false){m_dlgArgs={WasCancelled = false, Title = title, Description=description}};
+            var dlg = new InformationDialog(null, true, false){m_dlgArgs={WasCancelled = true, Title = title, Description=description}};
             dlg.SetupDialogStrings();
             dlg.ShowDialog();
             return (dlg.m_dlgArgs.WasCancelled == false); // true means OK
