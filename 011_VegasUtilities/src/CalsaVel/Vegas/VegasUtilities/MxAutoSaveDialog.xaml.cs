@@ -62,7 +62,15 @@ namespace CalsaVel.Vegas.VegasUtilities
             m_okButton.Content = LRZ("Button.ok");
             m_cancelButton.Content = LRZ("Button.cancel");
             m_lastBackupLabel.Content = LRZ("AutoSave.LastBackupLabel");
-            m_lastBackupTime.Content = GetLastBackupForCurrentProject();
+            try
+            {
+                m_lastBackupTime.Content = GetLastBackupForCurrentProject();
+            }
+            catch (System.Exception e)
+            {
+                m_lastBackupTime.Content = LRZ("AutoSave.None");
+                m_Vegas.LogEvent("MxAutoSaveDialog Last Backup Lookup Failed: " + e.Message);
+            }
 
             //tool tip
             m_useAdvancedBackup.ToolTip = LRZ("AutoSave.AdvancedBackupTooltip");
