@@ -98,10 +98,15 @@ namespace CalsaVel.Vegas.VegasUtilities
         {
             if (txtNum != null)
             {
-                if (!int.TryParse(txtNum.Text, out _numValue))
+                int parsed;
+                if (!int.TryParse(txtNum.Text, out parsed))
                 {
                     txtNum.Text = _numValue.ToString();
-                }                
+                }
+                else
+                {
+                    _numValue = parsed;
+                }
                 CheckValue();
             }
         }
