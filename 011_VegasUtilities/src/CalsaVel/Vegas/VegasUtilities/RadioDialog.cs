@@ -52,6 +52,7 @@ namespace CalsaVel.Vegas.VegasUtilities
             catch (Exception ex)
             {
                 m_Vegas.LogEvent("RadioDialog Init Failed: " + ex.Message);
+                throw;
             }
         }
 
