@@ -67,7 +67,7 @@ namespace CalsaVel.Vegas.VegasUtilities
             foreach (TrackEvent selEvent in selectedEvents) {
                 foreach (Track track in vegas.Project.Tracks) {
                     foreach (TrackEvent v in track.Events) {
-                        if (v.Group == selEvent.Group && !selectedGroupedEvents.Contains(v)) {
+                        if ((v == selEvent || (selEvent.IsGrouped && v.Group == selEvent.Group)) && !selectedGroupedEvents.Contains(v)) {
                             selectedGroupedEvents.Add(v);
                         }
                     }
@@ -84,7 +84,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                         if (!splitEventList.Contains(v)) {
                             splitEventList.Add(v);
                         }
-                        if (!newEventGroups.Contains(v.Group)) {
+                        if (v.IsGrouped && !newEventGroups.Contains(v.Group)) {
                             newEventGroups.Add(v.Group);
                         }
                     }
@@ -101,7 +101,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                 }
             }
 
-            foreach (TrackEventGroup group in vegas.Project.TrackEventGroups) {
+            foreach (TrackEventGroup group in vegas.Project.TrackEventGroups.Cast<TrackEventGroup>().ToList()) {
                 if (group.Count < 2) {
                     vegas.Project.TrackEventGroups.Remove(group);
                 }
@@ -133,7 +133,7 @@ namespace CalsaVel.Vegas.VegasUtilities
 
             List<TrackEventGroup> newEventGroups = new List<TrackEventGroup>();
             foreach(TrackEvent v in splitEventList) {
-                if (!newEventGroups.Contains(v.Group)) {
+                if (v.IsGrouped && !newEventGroups.Contains(v.Group)) {
                     newEventGroups.Add(v.Group);
                 }
             }
@@ -148,7 +148,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                 }
             }
 
-            foreach (TrackEventGroup group in vegas.Project.TrackEventGroups) {
+            foreach (TrackEventGroup group in vegas.Project.TrackEventGroups.Cast<TrackEventGroup>().ToList()) {
                 if (group.Count < 2) {
                     vegas.Project.TrackEventGroups.Remove(group);
                 }
@@ -232,7 +232,7 @@ namespace CalsaVel.Vegas.VegasUtilities
             foreach (TrackEvent selEvent in selectedEvents) {
                 foreach (Track track in vegas.Project.Tracks) {
                     foreach (TrackEvent v in track.Events) {
-                        if (v.Group == selEvent.Group && !selectedGroupedEvents.Contains(v)) {
+                        if ((v == selEvent || (selEvent.IsGrouped && v.Group == selEvent.Group)) && !selectedGroupedEvents.Contains(v)) {
                             selectedGroupedEvents.Add(v);
                         }
                     }
@@ -251,7 +251,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                             selectedGroupedEvents.Add(v);
                         }
 
-                        if (!newEventGroups.Contains(v.Group)) {
+                        if (v.IsGrouped && !newEventGroups.Contains(v.Group)) {
                             newEventGroups.Add(v.Group);
                         }
                     }
@@ -268,7 +268,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                 }
             }
 
-            foreach (TrackEventGroup group in vegas.Project.TrackEventGroups) {
+            foreach (TrackEventGroup group in vegas.Project.TrackEventGroups.Cast<TrackEventGroup>().ToList()) {
                 if (group.Count < 2) {
                     vegas.Project.TrackEventGroups.Remove(group);
                 }
@@ -309,7 +309,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                 }
             }
 
-            foreach (TrackEventGroup group in vegas.Project.TrackEventGroups) {
+            foreach (TrackEventGroup group in vegas.Project.TrackEventGroups.Cast<TrackEventGroup>().ToList()) {
                 if (group.Count < 2) {
                     vegas.Project.TrackEventGroups.Remove(group);
                 }
