@@ -1,8 +1,8 @@
 /*
  * Runs a background named-pipe server that reads UTF-8 JSON arrays describing captured files and
  * imports them into the open VEGAS project. Start, or Import, launches one background thread that
- * loops in RunPipeServer and serves one client at a time through ListenForMessages. Each chunk
- * read from the pipe goes to HandleCaptureFinishedEvent, which queues the work onto the WPF
+ * loops in RunPipeServer and serves one client at a time through ListenForMessages. Everything
+ * a client writes before closing goes to HandleCaptureFinishedEvent, which queues the work onto the WPF
  * dispatcher thread before it touches the project. There, TimelineMode chooses the import.
  * GenerateTimeline builds new tracks inside one undo block and groups each file's audio and video.
  * AddToTimeline hands each path to the editor's own AddMedia. Stop sets a flag and cancels the
@@ -11,6 +11,7 @@
  */
 using System;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.IO.Pipes;
 using System.Text;
 using System.Threading;
@@ -37,9 +38,8 @@ namespace CalsaVel.Vegas.VegasUtilities
     {
         private const string PipeName = "VEGASCaptureImport";
         /// <summary>
-        /// Each Read fills at most this many bytes, and every read is handed to
-        /// HandleCaptureFinishedEvent as its own JSON text, so a message must fit within 1024 bytes
-        /// to be parsed whole.
+        /// Each Read fills at most this many bytes; reads are collected until the client closes
+        /// its end, and the whole text is then handed to HandleCaptureFinishedEvent.
         /// </summary>
         private const int PipeBufferSize = 1024;
         /// <summary>
@@ -54,7 +54,7 @@ namespace CalsaVel.Vegas.VegasUtilities
         private bool disposed = false;
         private Thread pipeThread;
         /// <summary>
-        /// Created once per instance and shared by every listen cycle; cancelling it ends the
+        /// Shared by every listen cycle and replaced by Start after a Stop; cancelling it ends the
         /// pending WaitForConnectionAsync.
         /// </summary>
         private CancellationTokenSource pipeCts = new CancellationTokenSource();
@@ -117,6 +117,7 @@ namespace CalsaVel.Vegas.VegasUtilities
             {
                 if (disposing)
                 {
+                    AppDomain.CurrentDomain.DomainUnload -= HandleDomainUnload;
                     Stop();
 
                     if (pipeThread != null && pipeThread.IsAlive)
@@ -141,7 +142,7 @@ namespace CalsaVel.Vegas.VegasUtilities
         {
             _vegas = vegas;
             // The handler stops the listener at domain unload even when Dispose is never called;
-            // the subscription also keeps this instance reachable for the life of the domain.
+            // the subscription also keeps this instance reachable until Dispose removes it.
             AppDomain.CurrentDomain.DomainUnload += new EventHandler(HandleDomainUnload);
         }
 
@@ -177,13 +178,18 @@ namespace CalsaVel.Vegas.VegasUtilities
                 task.GetAwaiter().GetResult();
 
                 byte[] buffer = new byte[PipeBufferSize];
+                MemoryStream message = new MemoryStream();
 
                 int bytesRead;
                 // Reads until the client closes its end and Read returns 0; disposing the server
                 // then frees the name, so the next loop pass can create it again.
                 while ((bytesRead = server.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    string receivedString = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                    message.Write(buffer, 0, bytesRead);
+                }
+                if (message.Length > 0)
+                {
+                    string receivedString = Encoding.UTF8.GetString(message.ToArray());
                     HandleCaptureFinishedEvent(receivedString);
                 }
             }
@@ -211,6 +217,7 @@ namespace CalsaVel.Vegas.VegasUtilities
         public void Start()
         {
             stopPipeServer = false;
+            if (pipeCts.IsCancellationRequested) { pipeCts = new CancellationTokenSource(); }
             // StartPipeServer does nothing while the previous thread is alive, so repeated Start
             // calls still run only one listener.
             StartPipeServer();
@@ -226,33 +233,34 @@ namespace CalsaVel.Vegas.VegasUtilities
 
         private void AddToTimeline(ObservableCollection<CaptureItem> captureList)
         {
-            // The first file that throws ends the loop, and the files after it in the list are not
+            // A file that throws is skipped, and the files after it in the list are still
             // added.
-            try
+            foreach(var  capture in captureList)
             {
-                foreach(var  capture in captureList)
+                try
                 {
                     _vegas.AddMedia(capture.captureFilePath);
                 }
-            }
-            catch(Exception ex)
-            {
+                catch(Exception ex)
+                {
 
+                }
             }
         }
 
         //Adds media to the VEGAS project and timeline
         private AudioEvent AddAudio(CaptureItem source)
         {
+            AudioTrack audioTrack = null;
             try
             {
                 // Adds a new track, adds the file to the media pool, and places one event at time
                 // zero spanning the full media length, with the file's first audio stream as its
-                // take; any failure returns null, but a track already added stays in the project.
+                // take; any failure returns null, and a track already added is removed again.
                 Project project = _vegas.Project; // Gets the Project
                 MediaPool mediaPool = project.MediaPool; // Gets the project's media pool;
                 // Index 0 places the track above all existing tracks.
-                AudioTrack audioTrack = new AudioTrack(0, source.trackName);
+                audioTrack = new AudioTrack(0, source.trackName);
                 project.Tracks.Add(audioTrack);
                 Media media = mediaPool.AddMedia(source.captureFilePath); // Add the media to the project;
                 MediaStreams streams = media.Streams; // Streams you'll need to add to the event
@@ -264,18 +272,20 @@ namespace CalsaVel.Vegas.VegasUtilities
             }
             catch (Exception ex) 
             { 
+                if (audioTrack != null) { _vegas.Project.Tracks.Remove(audioTrack); }
             }
             return null;
         }
 
         private VideoEvent AddVideo(CaptureItem source)
         {
+            VideoTrack videoTrack = null;
             try
             {
                 // Same steps as AddAudio, using the first video stream; null on any failure.
                 Project project = _vegas.Project; // Gets the Project
                 MediaPool mediaPool = project.MediaPool; // Gets the project's media pool
-                VideoTrack videoTrack = new VideoTrack(0, source.trackName);
+                videoTrack = new VideoTrack(0, source.trackName);
                 project.Tracks.Add(videoTrack); // add the new video track
                 Media media = mediaPool.AddMedia(source.captureFilePath); // Add the media to the media pool
                 MediaStreams streams = media.Streams; // Streams you'll need to add to the build the event
@@ -287,6 +297,7 @@ namespace CalsaVel.Vegas.VegasUtilities
             }
             catch (Exception ex)
             {
+                if (videoTrack != null) { _vegas.Project.Tracks.Remove(videoTrack); }
             }
             return null;
         }
