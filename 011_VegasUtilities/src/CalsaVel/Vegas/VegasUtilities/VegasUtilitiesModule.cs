@@ -611,7 +611,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                     var split_result = args.ToString().Split(':');
                     if (split_result.Length > 1)
                     {
-                        ratio = int.Parse(split_result[0]) / double.Parse(split_result[1]);
+                        ratio = double.Parse(split_result[0]) / double.Parse(split_result[1]);
                     }
                     if (split_result.Length > 2)
                     {
@@ -708,6 +708,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                     }
                     else
                         dlgArgs.IsOK = false;
+                    dlg.Dispose();
                 }
             }
             catch (Exception e)
@@ -747,6 +748,7 @@ namespace CalsaVel.Vegas.VegasUtilities
                     }
                     else
                         dlgArgs.IsOK = false;
+                    dlg.Dispose();
                 }
             }
             catch (Exception e)
