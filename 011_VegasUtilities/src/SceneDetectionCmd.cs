@@ -122,8 +122,10 @@ public class SceneDetectionCmd
             {
                 myVegas.Project.MediaPool.RootMediaBin.Add(mediaBin);                    
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Vegas.COM.LogEvent("Error: " + string.Format(CultureInfo.CurrentCulture, "Media bin {0} could not be added: {1}", bin, ex.Message));
+                return;
             }
 
             int counter = 1;
