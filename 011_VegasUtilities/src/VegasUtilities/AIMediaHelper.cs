@@ -56,7 +56,13 @@ namespace VegasUtilities
         {
             try
             {
-                return ProcessOperations.GetProcessesByName(TrayAppProcessName).Any();
+                var processes = ProcessOperations.GetProcessesByName(TrayAppProcessName);
+                bool running = processes.Any();
+                foreach (var process in processes)
+                {
+                    process.Dispose();
+                }
+                return running;
             }
             catch
             {
@@ -143,7 +149,12 @@ namespace VegasUtilities
                 vegas?.LogEvent($"AiMediaService: Reference count increased to {_referenceCount}");
 
                 // Check if service is already running (from another instance or external)
-                var existingProcess = ProcessOperations.GetProcessesByName(TrayAppProcessName).FirstOrDefault();
+                var existingProcesses = ProcessOperations.GetProcessesByName(TrayAppProcessName);
+                var existingProcess = existingProcesses.FirstOrDefault();
+                foreach (var extraProcess in existingProcesses.Skip(1))
+                {
+                    extraProcess.Dispose();
+                }
                 if (existingProcess != null)
                 {
                     _serviceProcess = existingProcess;
@@ -299,6 +310,7 @@ namespace VegasUtilities
             }
             finally
             {
+                _serviceProcess?.Dispose();
                 _serviceProcess = null;
                 _activePort = 0;
             }
