@@ -92,7 +92,7 @@ namespace VegasUtilities
                                                   selectedEvents[i].End.CompareTo(selectedEvents[i].Group[j].Start) > -1;
                                 bool endCheck = selectedEvents[i].Start.CompareTo(selectedEvents[i].Group[j].End) < 1 &&
                                                 selectedEvents[i].End.CompareTo(selectedEvents[i].Group[j].End) > -1;
-                                bool insideCheck = !startCheck && !endCheck;
+                                bool insideCheck = selectedEvents[i].Start.CompareTo(selectedEvents[i].Group[j].Start) > -1 && selectedEvents[i].End.CompareTo(selectedEvents[i].Group[j].End) < 1;
                                 if (mediaCheck && (startCheck || endCheck || insideCheck))
                                 {
                                     group.Add(selectedEvents[i].Group[j]);
@@ -111,12 +111,12 @@ namespace VegasUtilities
                                 {
                                     for (int j = 0; j < selectedEvents[next].Group.Count; j++)
                                     {
-                                        bool mediaCheck = selectedEvents[i].ActiveTake.Media.Equals(selectedEvents[next].Group[j].ActiveTake.Media);
-                                        bool startCheck = selectedEvents[i].Start.CompareTo(selectedEvents[next].Group[j].Start) < 1 &&
-                                                          selectedEvents[i].End.CompareTo(selectedEvents[next].Group[j].Start) > -1;
-                                        bool endCheck = selectedEvents[i].Start.CompareTo(selectedEvents[next].Group[j].End) < 1 &&
-                                                        selectedEvents[i].End.CompareTo(selectedEvents[next].Group[j].End) > -1;
-                                        bool insideCheck = !startCheck && !endCheck;
+                                        bool mediaCheck = selectedEvents[next].ActiveTake.Media.Equals(selectedEvents[next].Group[j].ActiveTake.Media);
+                                        bool startCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].Start) < 1 &&
+                                                          selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].Start) > -1;
+                                        bool endCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].End) < 1 &&
+                                                        selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].End) > -1;
+                                        bool insideCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].Start) > -1 && selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].End) < 1;
                                         if (mediaCheck && (startCheck || endCheck || insideCheck))
                                         {
                                             group.Add(selectedEvents[next].Group[j]);
@@ -146,12 +146,12 @@ namespace VegasUtilities
                                 {
                                     for (int j = 0; j < selectedEvents[next].Group.Count; j++)
                                     {
-                                        bool mediaCheck = selectedEvents[i].ActiveTake.Media.Equals(selectedEvents[next].Group[j].ActiveTake.Media);
-                                        bool startCheck = selectedEvents[i].Start.CompareTo(selectedEvents[next].Group[j].Start) < 1 &&
-                                                          selectedEvents[i].End.CompareTo(selectedEvents[next].Group[j].Start) > -1;
-                                        bool endCheck = selectedEvents[i].Start.CompareTo(selectedEvents[next].Group[j].End) < 1 &&
-                                                        selectedEvents[i].End.CompareTo(selectedEvents[next].Group[j].End) > -1;
-                                        bool insideCheck = !startCheck && !endCheck;
+                                        bool mediaCheck = selectedEvents[next].ActiveTake.Media.Equals(selectedEvents[next].Group[j].ActiveTake.Media);
+                                        bool startCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].Start) < 1 &&
+                                                          selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].Start) > -1;
+                                        bool endCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].End) < 1 &&
+                                                        selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].End) > -1;
+                                        bool insideCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].Start) > -1 && selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].End) < 1;
                                         if (mediaCheck && (startCheck || endCheck || insideCheck))
                                         {
                                             group.Add(selectedEvents[next].Group[j]);
@@ -209,7 +209,7 @@ namespace VegasUtilities
                                                   selectedEvents[i].End.CompareTo(selectedEvents[i].Group[j].Start) > -1;
                                 bool endCheck = selectedEvents[i].Start.CompareTo(selectedEvents[i].Group[j].End) < 1 &&
                                                 selectedEvents[i].End.CompareTo(selectedEvents[i].Group[j].End) > -1;
-                                bool insideCheck = !startCheck && !endCheck;
+                                bool insideCheck = selectedEvents[i].Start.CompareTo(selectedEvents[i].Group[j].Start) > -1 && selectedEvents[i].End.CompareTo(selectedEvents[i].Group[j].End) < 1;
                                 if (mediaCheck && (startCheck || endCheck || insideCheck))
                                 {
                                     group.Add(selectedEvents[i].Group[j]);
@@ -228,12 +228,12 @@ namespace VegasUtilities
                                 {
                                     for (int j = 0; j < selectedEvents[next].Group.Count; j++)
                                     {
-                                        bool mediaCheck = selectedEvents[i].ActiveTake.Media.Equals(selectedEvents[next].Group[j].ActiveTake.Media);
-                                        bool startCheck = selectedEvents[i].Start.CompareTo(selectedEvents[next].Group[j].Start) < 1 &&
-                                                          selectedEvents[i].End.CompareTo(selectedEvents[next].Group[j].Start) > -1;
-                                        bool endCheck = selectedEvents[i].Start.CompareTo(selectedEvents[next].Group[j].End) < 1 &&
-                                                        selectedEvents[i].End.CompareTo(selectedEvents[next].Group[j].End) > -1;
-                                        bool insideCheck = !startCheck && !endCheck;
+                                        bool mediaCheck = selectedEvents[next].ActiveTake.Media.Equals(selectedEvents[next].Group[j].ActiveTake.Media);
+                                        bool startCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].Start) < 1 &&
+                                                          selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].Start) > -1;
+                                        bool endCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].End) < 1 &&
+                                                        selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].End) > -1;
+                                        bool insideCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].Start) > -1 && selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].End) < 1;
                                         if (mediaCheck && (startCheck || endCheck || insideCheck))
                                         {
                                             group.Add(selectedEvents[next].Group[j]);
@@ -263,12 +263,12 @@ namespace VegasUtilities
                                 {
                                     for (int j = 0; j < selectedEvents[next].Group.Count; j++)
                                     {
-                                        bool mediaCheck = selectedEvents[i].ActiveTake.Media.Equals(selectedEvents[next].Group[j].ActiveTake.Media);
-                                        bool startCheck = selectedEvents[i].Start.CompareTo(selectedEvents[next].Group[j].Start) < 1 &&
-                                                          selectedEvents[i].End.CompareTo(selectedEvents[next].Group[j].Start) > -1;
-                                        bool endCheck = selectedEvents[i].Start.CompareTo(selectedEvents[next].Group[j].End) < 1 &&
-                                                        selectedEvents[i].End.CompareTo(selectedEvents[next].Group[j].End) > -1;
-                                        bool insideCheck = !startCheck && !endCheck;
+                                        bool mediaCheck = selectedEvents[next].ActiveTake.Media.Equals(selectedEvents[next].Group[j].ActiveTake.Media);
+                                        bool startCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].Start) < 1 &&
+                                                          selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].Start) > -1;
+                                        bool endCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].End) < 1 &&
+                                                        selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].End) > -1;
+                                        bool insideCheck = selectedEvents[next].Start.CompareTo(selectedEvents[next].Group[j].Start) > -1 && selectedEvents[next].End.CompareTo(selectedEvents[next].Group[j].End) < 1;
                                         if (mediaCheck && (startCheck || endCheck || insideCheck))
                                         {
                                             group.Add(selectedEvents[next].Group[j]);
