@@ -52,7 +52,7 @@ public class EventHealCmd
             foreach (var trackEvent in sortedEvents.Skip(1))
             {
                 // Merge overlapping events between the first event and the current one
-                lastEvent.End = trackEvent.End;
+                if (trackEvent.End.CompareTo(lastEvent.End) > 0) lastEvent.End = trackEvent.End;
                 // Remove the current from the track
                 trackEvent.Track.Events.Remove(trackEvent);
             }
