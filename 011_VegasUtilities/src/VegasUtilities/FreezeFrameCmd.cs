@@ -46,7 +46,8 @@ namespace VegasUtilities
                 TrackEvent splitB;
                 Timecode split1 = cursor - ((TrackEvent)ev).Start;
                 splitA = ((TrackEvent)ev).Split(split1);
-                Timecode split2 = ++cursor - splitA.Start;
+                Timecode nextCursor = cursor;
+                Timecode split2 = ++nextCursor - splitA.Start;
                 splitB = splitA.Split(split2);
                 splitA.Length = Timecode.FromNanos(frameLength);
                 splitB.Start = splitA.End;
