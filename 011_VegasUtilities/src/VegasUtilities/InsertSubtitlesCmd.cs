@@ -346,7 +346,7 @@ namespace VegasUtilities
 
             len = end - start;
             
-            Tuple<Timecode, Timecode, Timecode, String> nextSub = new Tuple<Timecode, Timecode, Timecode, String>(start, end, len, String.Join("\n", lines.Skip(2)));
+            Tuple<Timecode, Timecode, Timecode, String> nextSub = new Tuple<Timecode, Timecode, Timecode, String>(start, end, len, String.Join("\n", lines.Skip(2).Take(lines.Length - 3)));
 
             return nextSub;
         }
@@ -478,6 +478,7 @@ namespace VegasUtilities
                 {
                     if ((stream = theDialog.OpenFile()) != null)
                     {
+                        stream.Dispose();
                         pathToCheck = theDialog.FileName;
                         if (CheckPath(pathToCheck))
                         { 
