@@ -93,7 +93,7 @@ namespace VegasUtilities
         private void SetUpUserSettings()
         {
             // When the box is checked, the selection comes from the saved index; otherwise it
-            // falls back to index 52, which needs at least 53 presets in the list.
+            // falls back to index 52, or to the last preset when the list is shorter.
             my_DefaultPreset.Checked = m_Vegas.GetPreference(TPreferenceBOOLType.subtitleFromRegion_UseDefaultPreset);
 
             if (my_DefaultPreset.Checked)
@@ -102,7 +102,7 @@ namespace VegasUtilities
             }
             else
             {
-                my_PresetComboBox.SelectedIndex = 52;
+                my_PresetComboBox.SelectedIndex = Math.Min(52, presetName.Count - 1);
             }
 
         }
@@ -195,11 +195,16 @@ namespace VegasUtilities
             myRtb.SelectAll();
 
             presetFont = myRtb.SelectionFont;
+            if (presetFont == null)
+            {
+                myRtb.Select(0, 1);
+                presetFont = myRtb.SelectionFont;
+            }
             presetAlign = myRtb.SelectionAlignment;
+            myRtb.Dispose();
 
-            // Drops the temporary media, together with any other media in the pool that no event
-            // uses.
-            m_Proj.MediaPool.RemoveUnusedMedia();
+            // Drops the temporary media from the pool.
+            m_Proj.MediaPool.Remove(mediaTitles);
         }
 
         private void AddToTrack(List<Tuple<Timecode,Timecode, Timecode, string>> subtitles)
@@ -236,6 +241,7 @@ namespace VegasUtilities
                             myRtb.SelectionAlignment = presetAlign;
 
                             textParameter.Value = myRtb.Rtf;
+                            myRtb.Dispose();
                         }
                     }
 
@@ -331,7 +337,7 @@ namespace VegasUtilities
 
         /// <summary>
         /// Builds the controls. The combo box items come from presetName, so SetUpSubtitlesPreset
-        /// must run first. The index 52 and Checked values set here are overridden by
+        /// must run first. The index and Checked values set here are overridden by
         /// SetUpUserSettings. The OK and Cancel DialogResults close a modal dialog after their
         /// click handlers run.
         /// </summary>
@@ -371,7 +377,7 @@ namespace VegasUtilities
             // my_PresetComboBox
             // 
             my_PresetComboBox.Items.AddRange(presetName.ToArray());
-            my_PresetComboBox.SelectedIndex = 52;
+            my_PresetComboBox.SelectedIndex = Math.Min(52, presetName.Count - 1);
             my_PresetComboBox.IntegralHeight = false;
             my_PresetComboBox.MaxDropDownItems = 20;
             my_PresetComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
