@@ -285,7 +285,12 @@ namespace VegasUtilities
         private void EnableDisableActionButton(Button button, bool bEnable)
         {
             button.Enabled = bEnable;
+            Image oldImage = button.Image;
             button.Image = (bEnable) ? new Bitmap(Resource.collab_menu_dark) : new Bitmap(Resource.collab_menu_lite);
+            if (oldImage != null)
+            {
+                oldImage.Dispose();
+            }
         }
         #endregion
 
@@ -363,7 +368,10 @@ namespace VegasUtilities
         {
             // Records the cancel on the shared config for the caller; the button's DialogResult
             // closes the form.
-            m_config.CancelDlg = true;
+            if (m_config != null)
+            {
+                m_config.CancelDlg = true;
+            }
         }
 
         private void m_clearAllButton_Click(object sender, EventArgs e)
