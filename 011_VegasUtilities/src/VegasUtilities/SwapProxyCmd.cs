@@ -40,7 +40,7 @@ namespace VegasUtilities
 
 					foreach (Media media in pool)
 					{
-						missingMediaDictionary.Add(Path.GetFileNameWithoutExtension(media.KeyString), media);
+						missingMediaDictionary[Path.GetFileNameWithoutExtension(media.KeyString)] = media;
 							
 					}
 
@@ -58,7 +58,7 @@ namespace VegasUtilities
 							}
 
 							Media mediaTo = null;
-							if (missingMediaDictionary.TryGetValue(Path.GetFileNameWithoutExtension(mediaFrom.KeyString), out mediaTo))
+							if (missingMediaDictionary.TryGetValue(Path.GetFileNameWithoutExtension(mediaFrom.KeyString), out mediaTo) && mediaTo != mediaFrom)
 							{ 
 								FilesUpdated.Add(mediaTo.KeyString);
 								FilesUpdatedDetailed.Add(mediaFrom.KeyString);
@@ -68,7 +68,7 @@ namespace VegasUtilities
 								
 								mediaFrom.CustomData.SetObject(ProxySwap, replacedMediaKeystring);
 								nCount++;
-								missingMediaDictionary.Remove(mediaFrom.KeyString);
+								missingMediaDictionary.Remove(Path.GetFileNameWithoutExtension(mediaFrom.KeyString));
 								m_Vegas.UpdateUI();
 							}
 							else if (bMediaAdded)
@@ -83,6 +83,7 @@ namespace VegasUtilities
 					SwapProxiesResult myResult = new SwapProxiesResult(nCount, FilesUpdated, FilesUpdatedDetailed);
 					myResult.StartPosition = FormStartPosition.CenterScreen;
 					myResult.ShowDialog();
+					myResult.Dispose();
 					SaveSettings();
 				}
 			}
