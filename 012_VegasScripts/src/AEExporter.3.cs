@@ -34,9 +34,9 @@ namespace VegasScripts
             EnvelopePoint envPointA = eventFirstPointEnv != null ? eventFirstPointEnv :
                 firstPointAfter != null ? firstPointAfter : null;
 
-            if (eventFirstPointEnv != null && eventFirstPointEnv.X.FrameCount != trackEvent.Start.FrameCount)
+            if (eventFirstPointEnv != null && eventFirstPointEnv.X.FrameCount == trackEvent.Start.FrameCount)
             {
-                return; // an envelope point exists sometime between event start and end, no pad needed
+                return; // an envelope point exists on the first frame of the event, no pad needed
             }
 
             if (firstPointBefore != null)
