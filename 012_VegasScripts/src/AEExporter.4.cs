@@ -124,10 +124,12 @@ namespace VegasScripts
                 if (mediaType == "Video")
                 {
                     transitionMatchName = "ADBE Cross Dissolve";
+                    transitionTrackIndex = videoTrackIdx;
                 }
                 else if (mediaType == "Audio")
                 {
                     transitionMatchName = "Constant Power";
+                    transitionTrackIndex = audioTrackIdx;
                 } else throw new Exception("Unkown transition type");
                 ExportMediaTransitionItem(
                     ref transitionItem,
