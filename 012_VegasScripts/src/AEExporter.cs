@@ -371,7 +371,7 @@ namespace VegasScripts
             {
                 XmlHelper.ChildString(eltPRMClip, "AudioChannelLayout", "{\"SerializerWrappedObject\": [{\"channellabel\": 100}, {\"channellabel\": 101}]}");
             }
-            ExportSequenceSource(ref AVSeqSourceID, mediaType, startTime.ToString());
+            ExportSequenceSource(ref AVSeqSourceID, mediaType, duration.ToString());
             ExportMarkers(ref markersID);
             XmlElement eltMarkerOwner = AddChild(eltClip, "MarkerOwner");
             AddChildWithAttribute(eltMarkerOwner, "Markers", "ObjectRef", markersID);
@@ -440,7 +440,7 @@ namespace VegasScripts
             {
                 VideoStream videoStream = (VideoStream)stream;
                 string frameRect = "0,0," + videoStream.Width.ToString() + "," + videoStream.Height.ToString();
-                string par = (videoStream.Width * videoStream.PixelAspectRatio).ToString() + "," + videoStream.Width.ToString();
+                string par = ToString(videoStream.Width * videoStream.PixelAspectRatio) + "," + videoStream.Width.ToString();
                 XmlHelper.ChildString(eltMediaStream, "FrameRect", frameRect);
                 XmlHelper.ChildString(eltMediaStream, "OriginalPAR", par);
             }
@@ -617,15 +617,15 @@ namespace VegasScripts
                 string vgtorSerID = null;
                 XmlElement eltClipChannelSerializer = null;
                 string serID = null;
+                AddEltWithObjectID(ref eltClipChannelVectorSerializer, "ClipChannelVectorSerializer", ref vgtorSerID, PrmClipChannelVectorSerializerID);
+                XmlElement eltClipChannels = AddChild(eltClipChannelVectorSerializer, "ClipChannels");
+                AddItem(eltClipChannelVectors, "ClipChannelVectorItem", vgtorSerID, false);
                 for (int ch = 0; ch < channels[track]; ch++)
                 {
-                    AddEltWithObjectID(ref eltClipChannelVectorSerializer, "ClipChannelVectorSerializer", ref vgtorSerID, PrmClipChannelVectorSerializerID);
-                    XmlElement eltClipChannels = AddChild(eltClipChannelVectorSerializer, "ClipChannels");
                     AddEltWithObjectID(ref eltClipChannelSerializer, "ClipChannelSerializer", ref serID, PrmClipChannelSerializerID);
                     XmlHelper.ChildInt32(eltClipChannelSerializer, "mSourceChannelIndex", ch);
                     XmlHelper.ChildInt32(eltClipChannelSerializer, "SourceClipIndex", track);
                     AddItem(eltClipChannels, "ClipChannelItem", serID, false);
-                    AddItem(eltClipChannelVectors, "ClipChannelVectorItem", vgtorSerID, false);
                 }
             }
         }
