@@ -710,6 +710,7 @@ public class AEImporter : IImporter
 
               // Crossfade
               if (tailItemInfo == null
+                  || eltClipTrkTailTrans == null
                   || eltClipTrkTailTrans.GetAttribute("ObjectRef") != eltHeadTrans.GetAttribute("ObjectRef") 
                   || (eltClipTrkTailTrans.GetAttribute("ObjectRef") == eltHeadTrans.GetAttribute("ObjectRef")
                       && itemInfo.inPoint.FrameCount - tcIncomingTransAlign.FrameCount >= 0
@@ -1061,11 +1062,12 @@ public class AEImporter : IImporter
           if (isVideo)
           {
               ImportVideoEffects(arrayItem, mediaEvent);
+              XmlElement eltVideoChain = GetElt(((XmlElement)arrayItem.eltClipTrackItem.SelectSingleNode("ComponentOwner/Components")).GetAttribute("ObjectRef"), PrmVideoComponentChainID);
               if (!media.IsOffline())
               {
                 ImportPanCrop((VideoEvent)mediaEvent, arrayItem.eltClipTrackItem);
               }
-              else if(GetPanCropImportType(arrayItem.eltClipTrackItem) != PanCropExport.ExportNotSet)
+              else if(eltVideoChain != null && GetPanCropImportType(eltVideoChain) != PanCropExport.ExportNotSet)
               {
                 log(String.Format(Fcp7ImportRes.LogPanCropOfflineIgnored, mediaEvent.Start.ToString(), mediaEvent.Track.DisplayIndex));
               }
@@ -1128,8 +1130,9 @@ public class AEImporter : IImporter
                       }
                       else
                       {
-                          if (mediaEvent.ActiveTake.AudioChannelCount != arrayItem.channels.Count ||
-                              mediaEvent.ActiveTake.FirstAudioChannelIndex != arrayItem.channels[0])
+                          if (arrayItem.channels.Count > 0 &&
+                              (mediaEvent.ActiveTake.AudioChannelCount != arrayItem.channels.Count ||
+                              mediaEvent.ActiveTake.FirstAudioChannelIndex != arrayItem.channels[0]))
                           {
                               SetAudioEventChannels(stream, mediaEvent, arrayItem.channels[0], arrayItem.channels.Count);
                           }
@@ -1685,29 +1688,29 @@ public class AEImporter : IImporter
               // Bottom
               eltCropBottom = GetElt(((XmlElement)compChainComps[3]).GetAttribute("ObjectRef") , new string[] { PrmVideoParam1ID });
 
-              firstCropLeftKeyframe = GetFirstKeyframe(eltCropLeft, 100);
-              if(firstCropLeftKeyframe == -1 && DefaultParamComparisonDelegate(eltCropLeft))
+              firstCropLeftKeyframe = GetFirstKeyframe(eltCropLeft, 0);
+              if(firstCropLeftKeyframe == -1 && DefaultRotateComparisonDelegate(eltCropLeft))
               {
                   // There is no specified the first keyframe and the result is false for checks of default values
                   return PanCropExport.Crop;
               }
               
-              firstCropTopKeyframe = GetFirstKeyframe(eltCropTop, 100);
-              if(firstCropTopKeyframe == -1 && DefaultParamComparisonDelegate(eltCropTop))
+              firstCropTopKeyframe = GetFirstKeyframe(eltCropTop, 0);
+              if(firstCropTopKeyframe == -1 && DefaultRotateComparisonDelegate(eltCropTop))
               {
                   // There is no specified the first keyframe and the result is false for checks of default values
                   return PanCropExport.Crop;
               }
 
-              firstCropRightKeyframe = GetFirstKeyframe(eltCropRight, 100);
-              if(firstCropRightKeyframe == -1 && DefaultParamComparisonDelegate(eltCropRight))
+              firstCropRightKeyframe = GetFirstKeyframe(eltCropRight, 0);
+              if(firstCropRightKeyframe == -1 && DefaultRotateComparisonDelegate(eltCropRight))
               {
                   // There is no specified the first keyframe and the result is false for checks of default values
                   return PanCropExport.Crop;
               }
 
-              firstCropBottomKeyframe = GetFirstKeyframe(eltCropBottom, 100);
-              if(firstCropBottomKeyframe == -1 && DefaultParamComparisonDelegate(eltCropBottom))
+              firstCropBottomKeyframe = GetFirstKeyframe(eltCropBottom, 0);
+              if(firstCropBottomKeyframe == -1 && DefaultRotateComparisonDelegate(eltCropBottom))
               {
                   // There is no specified the first keyframe and the result is false for checks of default values
                   return PanCropExport.Crop;
