@@ -33,7 +33,7 @@ namespace VegasScripts
                 return;
             }
             var khz = (float)project.Audio.SampleRate / 1000.0f;
-            eltSequence.SetAttribute("audioRate", khz.ToString("0.###") + "k");
+            eltSequence.SetAttribute("audioRate", khz.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "k");
         }
 
         public void ExportAudioClipAttributes(XmlElement eltClip, AudioEvent audioEvent, string frameDuration)
