@@ -512,7 +512,7 @@ namespace VegasScripts.Export.FcpX
 
         public CompatibilityReport(System.Collections.Generic.List<CompatibilityIssue> issues, VegasScripts.FcpX.FcpXmlCompatibilityMode mode)
         {
-            Issues = issues.AsReadOnly();
+            Issues = new System.Collections.Generic.List<CompatibilityIssue>(issues).AsReadOnly();
             Mode = mode;
             AnalysisTime = DateTime.Now;
             LossSummary = VegasScripts.FcpX.PreExportLossSummary.FromCompatibilityReport(this);
