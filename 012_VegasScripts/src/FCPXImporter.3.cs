@@ -273,6 +273,9 @@ namespace VegasScripts {
 
          string refClipOffset = refClipElement.GetAttribute("offset");
          string refClipLane = refClipElement.GetAttribute("lane");
+         long windowStart = ParseFcpTimeNanos(refClipElement.GetAttribute("start"));
+         long windowDuration = ParseFcpTimeNanos(refClipElement.GetAttribute("duration"));
+         long windowEnd = windowDuration > 0 ? windowStart + windowDuration : long.MaxValue;
          int importableChildCount = 0;
 
          // Insert referenced media payload material into the compound clip slot window.
@@ -283,7 +286,20 @@ namespace VegasScripts {
 
             XmlElement clone = (XmlElement)mediaChild.CloneNode(true);
             if (IsTimelineOffsetBearingElement(clone.Name)) {
-               string childOffset = clone.GetAttribute("offset");
+               long childStart = ParseFcpTimeNanos(clone.GetAttribute("offset"));
+               long childDuration = ParseFcpTimeNanos(clone.GetAttribute("duration"));
+               long childEnd = childStart + childDuration;
+               if (childStart >= windowEnd || (childEnd <= windowStart && childStart < windowStart))
+                  continue;
+               if (childDuration > 0 && childStart < windowStart) {
+                  long cut = windowStart - childStart;
+                  clone.SetAttribute("start", FcpXCommon.GetPreciseDuration(ParseFcpTimeNanos(clone.GetAttribute("start")) + cut));
+                  childStart = windowStart;
+                  clone.SetAttribute("duration", FcpXCommon.GetPreciseDuration(childEnd - childStart));
+               }
+               if (childDuration > 0 && childEnd > windowEnd)
+                  clone.SetAttribute("duration", FcpXCommon.GetPreciseDuration(windowEnd - childStart));
+               string childOffset = FcpXCommon.GetPreciseDuration(childStart - windowStart);
                clone.SetAttribute("offset", SpineNormalizer.CombineTimelineOffsets(refClipOffset, childOffset));
                if (!string.IsNullOrEmpty(refClipLane) && !clone.HasAttribute("lane"))
                   clone.SetAttribute("lane", refClipLane);
