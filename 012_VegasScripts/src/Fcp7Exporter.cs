@@ -278,7 +278,7 @@ namespace VegasScripts
                 Subclip subclip = (Subclip)mediaItem;
 
                 XmlHelper.ChildString(eltClip, "subclipmasterid", Path.GetFileName(subclip.ParentMedia.FilePath));
-                XmlHelper.ChildBoolean(eltClip, "ismasterclip", true);
+                XmlHelper.ChildBoolean(eltClip, "ismasterclip", false);
             }
             else              
             {   
@@ -625,7 +625,7 @@ namespace VegasScripts
             XmlElement eltFilter = AddChildBefore(eltClipItem, "filter", "sourcetrack");
             XmlElement eltEffect = ExportEffect(eltFilter, "Gain", "{61756678, 4761696e, 4b657947}", null, "filter", "audio");
 
-            ExportEffectParam(eltEffect, "Gain(dB)", "Gain(dB)", "-96", "96", null, (20 * Math.Log10(trackEvent.NormalizeGain)).ToString());
+            ExportEffectParam(eltEffect, "Gain(dB)", "Gain(dB)", "-96", "96", null, (20 * Math.Log10(trackEvent.NormalizeGain)).ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private void ExportEventSpeed(XmlElement eltClipItem, TrackEvent trackEvent)
@@ -689,7 +689,7 @@ namespace VegasScripts
             List<XmlElement> result = new List<XmlElement>();
             foreach (Keyframe k in keyframes)
             {
-                result.Add(ExportKeyFrame(k.when.ToString(), k.value.ToString()));
+                result.Add(ExportKeyFrame(k.when.ToString(), k.value.ToString(System.Globalization.CultureInfo.InvariantCulture)));
             }
             return result;
         }
@@ -708,7 +708,7 @@ namespace VegasScripts
 
             List<XmlElement> keyframesXML = keyframesToXML(keyframes);
 
-            ExportEffectParam(eltEffect, "Level", "level", "0", 3.98109.ToString(), keyframesXML, vegasVolume.ToString());
+            ExportEffectParam(eltEffect, "Level", "level", "0", 3.98109.ToString(System.Globalization.CultureInfo.InvariantCulture), keyframesXML, vegasVolume.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private XmlElement ExportKeyFrame(string when, string value)
@@ -771,7 +771,7 @@ namespace VegasScripts
 
             List<XmlElement> keyframesXML = keyframesToXML(keyframes);
 
-            ExportEffectParam(eltEffect, "opacity", "opacity", "0", "100", keyframesXML, opacity.ToString());
+            ExportEffectParam(eltEffect, "opacity", "opacity", "0", "100", keyframesXML, opacity.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
         private XmlElement ExportPanCropCoordinateParam(XmlElement eltEffect, string coordinateName, string coordinateId,
