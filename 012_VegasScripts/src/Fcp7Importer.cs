@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using CalsaVel.Vegas;
 using System.Windows.Forms;
@@ -149,9 +150,9 @@ namespace VegasScripts
             foreach (XmlElement key in eltEffect["parameter"].SelectNodes("keyframe"))
             {
                 // keyframes are relative to the event start
-                double secondsOfKeyframe = (trackEvent.Start.FrameCount + double.Parse(key["when"].InnerText)) / myProject.Video.FrameRate;
+                double secondsOfKeyframe = (trackEvent.Start.FrameCount + double.Parse(key["when"].InnerText, CultureInfo.InvariantCulture)) / myProject.Video.FrameRate;
                 Timecode timecode = ProjectTimecode.FromSeconds(myProject, secondsOfKeyframe);
-                double value = double.Parse(key["value"].InnerText) / 3.98109 * 2;
+                double value = double.Parse(key["value"].InnerText, CultureInfo.InvariantCulture) / 3.98109 * 2;
 
                 keyframes.Add(new Keyframe(timecode.FrameCount, value));
             }
@@ -164,9 +165,9 @@ namespace VegasScripts
 
             foreach (XmlElement eltKeyframe in eltEffect["parameter"].SelectNodes("keyframe"))
             {
-                double secondsOfKeyframe = (trackEvent.Start.FrameCount + double.Parse(eltKeyframe["when"].InnerText)) / myProject.Video.FrameRate;
+                double secondsOfKeyframe = (trackEvent.Start.FrameCount + double.Parse(eltKeyframe["when"].InnerText, CultureInfo.InvariantCulture)) / myProject.Video.FrameRate;
                 Timecode timecode = ProjectTimecode.FromSeconds(myProject, secondsOfKeyframe); ;
-                double value = double.Parse(eltKeyframe["value"].InnerText) / 100;
+                double value = double.Parse(eltKeyframe["value"].InnerText, CultureInfo.InvariantCulture) / 100;
 
                 keyframes.Add(new Keyframe(timecode.FrameCount, value));
             }
@@ -181,7 +182,7 @@ namespace VegasScripts
                 String name = eltEffect["name"].InnerText;
                 if (name == "Opacity")
                 {
-                    double level = double.Parse(eltEffect["parameter"]["value"].InnerText);
+                    double level = double.Parse(eltEffect["parameter"]["value"].InnerText, CultureInfo.InvariantCulture);
                     trackEvent.FadeIn.Gain = trackEvent.FadeOut.Gain = (float)(level / 100);
                     ImportCompositeLevelAutomation(trackEvent, eltEffect);
                 }
@@ -196,13 +197,13 @@ namespace VegasScripts
                 switch( name )
                 {
                     case "Audio Levels":
-                        double level = double.Parse(eltEffect["parameter"]["value"].InnerText);
+                        double level = double.Parse(eltEffect["parameter"]["value"].InnerText, CultureInfo.InvariantCulture);
                         trackEvent.FadeIn.Gain = trackEvent.FadeOut.Gain = (float)(level / 3.98109);
                         ImportVolumeAutomation(trackEvent, eltEffect);
                         break;
 
                     case "Gain":
-                        double gain = Math.Pow(10, double.Parse(eltEffect["parameter"]["value"].InnerText) / 20);
+                        double gain = Math.Pow(10, double.Parse(eltEffect["parameter"]["value"].InnerText, CultureInfo.InvariantCulture) / 20);
                         trackEvent.NormalizeGain = gain;
                         break;
 
@@ -1623,6 +1624,7 @@ namespace VegasScripts
                     group.Add((TrackEvent)clipItemIdTable[guid]);
                 }
             }
+            clipItemGroups.Clear();
         }
 
         private void ImportSequence(XmlElement eltSequence)
