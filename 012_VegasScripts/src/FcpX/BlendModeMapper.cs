@@ -63,7 +63,11 @@ namespace VegasScripts.FcpX
                         "BlendMode",
                         $"CompositeMode.Cut{(clipDescription != null ? " on " + clipDescription : "")} has no FCPXML equivalent; exported as \"normal\".");
                     return Normal;
-                case CompositeMode.Custom:          return Normal;
+                case CompositeMode.Custom:
+                    diag?.LossyConversion(
+                        "BlendMode",
+                        $"CompositeMode.Custom{(clipDescription != null ? " on " + clipDescription : "")} has no FCPXML equivalent; exported as \"normal\".");
+                    return Normal;
 
                 default:
                     diag?.LossyConversion(
