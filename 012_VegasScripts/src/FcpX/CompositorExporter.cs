@@ -36,7 +36,7 @@ namespace VegasScripts.FcpX
 				
 				TryExportCompositeMode(metadata, videoTrack);
 
-				if (videoEvent.Index != 0)
+				if (videoTrack != null)
 				{
 					AddMetadataEntry(metadata, "vegas.compositor.trackLevel", videoTrack.CompositeLevel.ToString("G6"));
 					exported = true;
