@@ -65,13 +65,13 @@ namespace VegasScripts.FcpX
         public static bool IsError(DiagnosticCode code)
         {
             int codeValue = (int)code;
-            return codeValue >= 100 && codeValue < 600 && codeValue != 503; // EffectSkipped is warning
+            return codeValue >= 100 && codeValue < 600 && code != DiagnosticCode.EffectSkipped; // EffectSkipped is warning
         }
 
         public static bool IsWarning(DiagnosticCode code)
         {
             int codeValue = (int)code;
-            return (codeValue >= 600 && codeValue < 900) || codeValue == 503; // EffectSkipped
+            return (codeValue >= 600 && codeValue < 900) || code == DiagnosticCode.EffectSkipped; // EffectSkipped
         }
     }
 }
