@@ -336,8 +336,8 @@ namespace VegasScripts.FcpX
                 TimedValue a = values[i - 1], b = values[i];
                 if (time == b.Time) return b.Value;
                 double factor = (double)(time - a.Time) / (b.Time - a.Time);
-                string interp = string.IsNullOrEmpty(b.Interp) ? a.Interp : b.Interp;
-                string curve = string.IsNullOrEmpty(b.Curve) ? a.Curve : b.Curve;
+                string interp = string.IsNullOrEmpty(a.Interp) ? b.Interp : a.Interp;
+                string curve = string.IsNullOrEmpty(a.Curve) ? b.Curve : a.Curve;
                 if (interp == "easeIn") factor *= factor;
                 else if (interp == "easeOut") factor = 1 - (1 - factor) * (1 - factor);
                 else if (interp == "ease" || curve == "smooth") factor = factor * factor * (3 - 2 * factor);
