@@ -89,11 +89,10 @@ namespace VegasScripts.FcpX
                 return;
             }
 
-            double versionNum;
-            if (double.TryParse(version, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out versionNum))
+            Version versionNum;
+            if (Version.TryParse(version, out versionNum))
             {
-                if (versionNum > 1.1)
+                if (versionNum > new Version(1, 10))
                 {
                     issues.Add(new ImportCompatibilityIssue(
                         ImportIssueType.UnsupportedVersion,
@@ -402,25 +401,34 @@ namespace VegasScripts.FcpX
                 return;
 
             int nestedCount = 0;
+            Dictionary<string, XmlElement> mediaById = new Dictionary<string, XmlElement>();
             foreach (XmlElement resource in resources)
             {
                 XmlElement sequenceNode = resource["sequence"];
                 if (sequenceNode != null)
                 {
                     nestedCount++;
+                    mediaById[resource.GetAttribute("id")] = resource;
                 }
+            }
+
+            int maxDepth = 0;
+            Dictionary<string, int> depths = new Dictionary<string, int>();
+            foreach (XmlElement media in mediaById.Values)
+            {
+                maxDepth = Math.Max(maxDepth, GetNestingDepth(media, mediaById, depths, new HashSet<string>()));
             }
 
             if (nestedCount > 0)
             {
                 ImportContext tempContext = new ImportContext(mode, diagnostics);
-                if (nestedCount > tempContext.MaxNestingDepth)
+                if (maxDepth > tempContext.MaxNestingDepth)
                 {
                     issues.Add(new ImportCompatibilityIssue(
                         ImportIssueType.NestingTooDeep,
                         FcpXmlLocalizedText.Import("Diagnostic_Import_8F9A95E1BD66", nestedCount),
                         FcpXmlLocalizedText.Import("Diagnostic_Import_E73CDA6C49FB"),
-                        FcpXmlLocalizedText.Import("Diagnostic_Import_DDB794CDC6A9", nestedCount, tempContext.MaxNestingDepth),
+                        FcpXmlLocalizedText.Import("Diagnostic_Import_DDB794CDC6A9", maxDepth, tempContext.MaxNestingDepth),
                         FcpXmlLocalizedText.Import("Diagnostic_Import_DBEFBC5288E5")
                     ));
                 }
@@ -435,6 +443,33 @@ namespace VegasScripts.FcpX
                     ));
                 }
             }
+        }
+
+        private static int GetNestingDepth(XmlElement media, Dictionary<string, XmlElement> mediaById,
+            Dictionary<string, int> depths, HashSet<string> visiting)
+        {
+            string id = media.GetAttribute("id");
+            int cached;
+            if (depths.TryGetValue(id, out cached))
+                return cached;
+            if (!visiting.Add(id))
+                return 0;
+
+            int deepest = 0;
+            XmlNodeList refClips = media.SelectNodes("sequence//ref-clip");
+            if (refClips != null)
+            {
+                foreach (XmlElement refClip in refClips)
+                {
+                    XmlElement child;
+                    if (mediaById.TryGetValue(refClip.GetAttribute("ref"), out child))
+                        deepest = Math.Max(deepest, GetNestingDepth(child, mediaById, depths, visiting));
+                }
+            }
+
+            visiting.Remove(id);
+            depths[id] = deepest + 1;
+            return deepest + 1;
         }
 
         private void AnalyzeProjectProperties(XmlDocument doc)
@@ -523,7 +558,7 @@ namespace VegasScripts.FcpX
         public ImportCompatibilityReport(List<ImportCompatibilityIssue> issues,
             FcpXmlCompatibilityMode mode, string filePath)
         {
-            Issues = issues.AsReadOnly();
+            Issues = new List<ImportCompatibilityIssue>(issues).AsReadOnly();
             Mode = mode;
             FilePath = filePath;
             AnalysisTime = DateTime.Now;
