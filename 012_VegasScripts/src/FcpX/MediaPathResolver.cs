@@ -124,7 +124,7 @@ namespace VegasScripts.FcpX
 
             diagnostics.AddWarning(FcpXmlLocalizedText.Import(
                 "Diagnostic_Import_C6790C8CC892",
-                originalPath, normalizedPath), FcpXmlLocalizedText.Import("Diagnostic_Import_C457E64E650B"), FcpXmlLocalizedText.Import("Diagnostic_Import_DAD0278D12D8"), DiagnosticCode.Success);
+                originalPath, normalizedPath), FcpXmlLocalizedText.Import("Diagnostic_Import_C457E64E650B"), FcpXmlLocalizedText.Import("Diagnostic_Import_DAD0278D12D8"), DiagnosticCode.MediaNotFound);
             return null;
         }
 
