@@ -100,7 +100,7 @@ namespace VegasScripts.FcpX
             }
 
             double result;
-            if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+            if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
             {
                 return result;
             }
