@@ -160,6 +160,8 @@ namespace VegasScripts.FcpX
 				AddMetadataEntry(metadata, "vegas.transition.type", "FadeIn");
 				AddMetadataEntry(metadata, "vegas.transition.curve", trackEvent.FadeIn.Curve.ToString());
 				AddMetadataEntry(metadata, "vegas.transition.gain", trackEvent.FadeIn.Gain.ToString());
+				if (trackEvent.FadeIn.Transition != null)
+					ExportTransitionEffect(transition, trackEvent.FadeIn.Transition);
 				context.Diagnostics.AddInfo(
 					FcpXmlLocalizedText.Export("Diagnostic_Export_34FDE0E763D7", trackEvent.FadeIn.Curve));
 			}
@@ -192,8 +194,6 @@ namespace VegasScripts.FcpX
 				AddMetadataEntry(metadata, "vegas.transition.type", "FadeOut");
 				AddMetadataEntry(metadata, "vegas.transition.curve", trackEvent.FadeOut.Curve.ToString());
 				AddMetadataEntry(metadata, "vegas.transition.gain", trackEvent.FadeOut.Gain.ToString());
-				if (trackEvent.FadeOut.Transition != null)
-					ExportTransitionEffect(transition, trackEvent.FadeOut.Transition);
 				context.Diagnostics.AddInfo(
 					FcpXmlLocalizedText.Export("Diagnostic_Export_B957758F1982", trackEvent.FadeOut.Curve));
 			}
