@@ -480,12 +480,12 @@ namespace VegasScripts {
 
 				if (System.Math.Abs(scaledFRasDouble - tmpFrameRate) < 0.005) {
 					long gcd = GCD(scaledFR, scaledBase);
-					return (scaledFR/gcd).ToString() + "/" + ((scaledBase/gcd)*1000).ToString() + "s";
+					return (scaledBase/gcd).ToString() + "/" + (scaledFR/gcd).ToString() + "s";
 				} else {
 					long tmpFR = (long)System.Math.Round((tmpFrameRate * 1000));
 					long tmpBase = 1000;
 					long gcd = GCD(tmpFR, tmpBase);
-					return (tmpFR/gcd).ToString() + "/" + ((tmpBase/gcd)*1000).ToString() + "s";
+					return (tmpBase/gcd).ToString() + "/" + (tmpFR/gcd).ToString() + "s";
 				}
 			} else {
 				return null;
@@ -558,7 +558,7 @@ namespace VegasScripts {
 				
 				//Attempt to just find frame rate
 				try {
-				float varFrameRate = (float)((double)durSplitNum / (double)durSplitBase);
+				float varFrameRate = (float)((double)durSplitBase / (double)durSplitNum);
 				
 				if (varFrameRate > 0) {
 					return varFrameRate;
