@@ -414,10 +414,10 @@ namespace VegasScripts.FcpXImport
                 }
                 else if (parts.Length == 1)
                 {
-                    long nanos;
-                    if (long.TryParse(parts[0], out nanos) && expr.Contains("/10000000s"))
+                    long wholeSeconds;
+                    if (long.TryParse(parts[0], out wholeSeconds))
                     {
-                        return ProjectTimecode.FromNanos(_project, nanos);
+                        return ProjectTimecode.FromSeconds(_project, (double)wholeSeconds);
                     }
                 }
             }
