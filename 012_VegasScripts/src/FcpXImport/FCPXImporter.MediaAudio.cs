@@ -51,7 +51,7 @@ namespace VegasScripts.FcpXImport
                 {
                     if (evt.ActiveTake == null) continue;
                     Media media = evt.ActiveTake.Media;
-                    if (media == null || !File.Exists(media.FilePath))
+                    if (media == null || (Path.IsPathRooted(media.FilePath) && !File.Exists(media.FilePath)))
                         missing++;
                 }
             }
