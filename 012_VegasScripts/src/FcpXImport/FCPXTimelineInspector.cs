@@ -182,6 +182,7 @@ namespace VegasScripts.FcpXImport
                 if (IsClipLike(element.Name))
                 {
                     analysis.Clips.Add(CreateClipInfo(element, resolver));
+                    CollectConnectedClips(element, resolver, analysis);
                 }
                 else if (element.Name == "gap")
                 {
@@ -191,6 +192,25 @@ namespace VegasScripts.FcpXImport
                 else if (element.Name == "transition")
                 {
                     analysis.Transitions.Add(CreateTransitionInfo(element, resolver));
+                }
+                else
+                {
+                    CollectTimeline(element, resolver, analysis);
+                }
+            }
+        }
+
+        private static void CollectConnectedClips(XmlElement parent, ResourceResolver resolver, FcpxmlTimelineAnalysis analysis)
+        {
+            foreach (XmlNode child in parent.ChildNodes)
+            {
+                XmlElement element = child as XmlElement;
+                if (element == null || string.IsNullOrEmpty(element.GetAttribute("lane"))) continue;
+
+                if (IsClipLike(element.Name))
+                {
+                    analysis.Clips.Add(CreateClipInfo(element, resolver));
+                    CollectConnectedClips(element, resolver, analysis);
                 }
                 else
                 {
