@@ -103,7 +103,7 @@ namespace VegasScripts.FcpXImport
                 }
             }
 
-            return ProjectTimecode.FromFrames(_project, 0);
+            return ProjectTimecode.FromFrames(_project, -1);
         }
     }
 }
