@@ -25,6 +25,7 @@ namespace VegasScripts.FcpXImport
         private AudioLayoutMapper _audioMapper;
         private MetadataReader _metadataReader;
         private PanCropImporter _panCropImporter;
+        private readonly System.Collections.Generic.Dictionary<string, Track> _replacementTracks = new System.Collections.Generic.Dictionary<string, Track>();
 
         public TimelineBuilder(
             Vegas vegas,
@@ -191,7 +192,9 @@ namespace VegasScripts.FcpXImport
                     case "gap":
                         if (HasTimelinePayload(elt))
                         {
-                            currentPosition = ParseSpine(elt, trackIndex, currentPosition);
+                            Timecode gapEnd = ImportGap(elt, currentPosition);
+                            Timecode payloadEnd = ParseSpine(elt, trackIndex, currentPosition);
+                            currentPosition = payloadEnd.FrameCount > gapEnd.FrameCount ? payloadEnd : gapEnd;
                         }
                         else
                         {
@@ -578,11 +581,16 @@ namespace VegasScripts.FcpXImport
             if (requiredType == MediaType.Audio && candidate.IsAudio()) return candidate;
             if (requiredType == MediaType.Video && candidate.IsVideo()) return candidate;
 
+            string replacementKey = trackIndex.ToString() + ":" + requiredType.ToString();
+            Track existingReplacement;
+            if (_replacementTracks.TryGetValue(replacementKey, out existingReplacement)) return existingReplacement;
+
             _diag.Warning("Track", "Track " + trackIndex.ToString() + " is type " + candidate.MediaType.ToString() + " but content requires " + requiredType.ToString() + ". Inserting a new track; lane mapping may differ from source.");
             Track replacement = requiredType == MediaType.Audio
                 ? (Track)new AudioTrack(_project.Tracks.Count, "Audio " + _project.Tracks.Count.ToString())
                 : new VideoTrack(_project.Tracks.Count, "Video " + _project.Tracks.Count.ToString());
             _project.Tracks.Add(replacement);
+            _replacementTracks[replacementKey] = replacement;
             return replacement;
         }
 
@@ -661,6 +669,10 @@ namespace VegasScripts.FcpXImport
                 {
                     double secs = (double)num / den;
                     return ProjectTimecode.FromSeconds(_project, secs);
+                }
+                if (parts.Length == 1 && long.TryParse(parts[0], out num))
+                {
+                    return ProjectTimecode.FromSeconds(_project, (double)num);
                 }
             }
             return ProjectTimecode.FromFrames(_project, 0);
