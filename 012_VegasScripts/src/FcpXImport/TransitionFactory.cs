@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using CalsaVel.Vegas;
 using VegasScripts.Import.FcpX;
@@ -88,13 +89,13 @@ namespace VegasScripts.FcpXImport
                 if (parts.Length == 1)
                 {
                     double secs;
-                    if (double.TryParse(parts[0], out secs))
+                    if (double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out secs))
                         return ProjectTimecode.FromSeconds(_project, secs);
                 }
                 else if (parts.Length == 2)
                 {
                     double num, den;
-                    if (double.TryParse(parts[0], out num) && double.TryParse(parts[1], out den) && den != 0)
+                    if (double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out num) && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out den) && den != 0)
                         return ProjectTimecode.FromSeconds(_project, num / den);
                 }
             }
