@@ -15,6 +15,7 @@ namespace VegasScripts
             if (elt == null || !elt.HasChildNodes)
                 return;
 
+            NewTrackEventInfo? originalParent = parent;
             foreach (XmlNode childNode in elt.ChildNodes)
             {
                 if (!(childNode is XmlElement childElt))
@@ -33,6 +34,7 @@ namespace VegasScripts
                     currEltTrackIndex = vegasTimelineTrackIndex;
 
                 NewTrackEventInfo? neweventInfo = null;
+                parent = originalParent;
                 NewTrackEventInfo? savedparentin = parent;
 
                 if (laneOffset == 0 &&
@@ -379,7 +381,7 @@ namespace VegasScripts
                 }
                 case "ref-clip":
                     if (!trackEventInfo.elt.HasAttribute("srcEnable") ||
-                        trackEventInfo.elt.Attributes["srcEnable"]!.InnerText == "video")
+                        trackEventInfo.elt.Attributes["srcEnable"]!.InnerText != "audio")
                         result = new VideoTrack(project, insertionIndex, null);
                     else
                         result = new AudioTrack(project, insertionIndex, null);
