@@ -415,6 +415,7 @@ namespace VegasScripts
                 {
                     diagnostics.AddInfo(FcpXmlLocalizedText.Import("Diagnostic_Import_E66FF95EF6BE", track.Index));
                     project.Tracks.Remove(track);
+                    this.tracksCreated--;
                     continue;
                 }
             }
