@@ -648,7 +648,8 @@ namespace VegasScripts
 						if (double.TryParse(valueAttr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value))
 						{
 							value = Math.Max(0.0, Math.Min(1.0, value));
-							EnvelopePointsExt.AddSafe(compositeEnvelope.Points, new EnvelopePoint(pointTime, value, CurveType.Fast));
+							CurveType curve = AudioGainCurve.CurveFromFcpxml(eltKf.GetAttribute("interp"), eltKf.GetAttribute("curve"));
+							EnvelopePointsExt.AddSafe(compositeEnvelope.Points, new EnvelopePoint(pointTime, value, curve));
 							pointCount++;
 						}
 					}
