@@ -345,7 +345,10 @@ internal static XmlElement FindEffectResource(XmlElement instance)
                 string[] valueStrings = keyValuesStr.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 
                 if (timeStrings.Length != valueStrings.Length)
+                {
+                    diagnostics.AddWarning("Parameter '" + param.Name + "': keyframe times and values do not match; keyframes were not restored.");
                     return;
+                }
                     
                 switch (param)
                 {
