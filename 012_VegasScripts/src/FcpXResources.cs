@@ -273,7 +273,11 @@ namespace VegasScripts
                 && exportContext != null
                 && exportContext.Mode == FcpXmlCompatibilityMode.VegasMode)
             {
-                string assetUid = FcpXCommon.GetAssetUid(media.KeyString ?? currResourceId);
+                if (media.KeyString == null)
+                {
+                    return _pendingGeneratorMetadata.ContainsValue(media);
+                }
+                string assetUid = FcpXCommon.GetAssetUid(media.KeyString);
                 searchStr = "./asset[@uid = \"" + assetUid + "\"]";
             }
             else
@@ -596,13 +600,13 @@ namespace VegasScripts
         private string GetParameterValue(OFXParameter param)
         {
             if (param is OFXDoubleParameter doubleParam)
-                return doubleParam.Value.ToString("G6");
+                return doubleParam.Value.ToString("G6", System.Globalization.CultureInfo.InvariantCulture);
             if (param is OFXDouble2DParameter double2DParam)
-                return double2DParam.Value.X.ToString("G6") + " " + double2DParam.Value.Y.ToString("G6");
+                return double2DParam.Value.X.ToString("G6", System.Globalization.CultureInfo.InvariantCulture) + " " + double2DParam.Value.Y.ToString("G6", System.Globalization.CultureInfo.InvariantCulture);
             if (param is OFXDouble3DParameter double3DParam)
-                return double3DParam.Value.X.ToString("G6") + " " + 
-                       double3DParam.Value.Y.ToString("G6") + " " + 
-                       double3DParam.Value.Z.ToString("G6");
+                return double3DParam.Value.X.ToString("G6", System.Globalization.CultureInfo.InvariantCulture) + " " + 
+                       double3DParam.Value.Y.ToString("G6", System.Globalization.CultureInfo.InvariantCulture) + " " + 
+                       double3DParam.Value.Z.ToString("G6", System.Globalization.CultureInfo.InvariantCulture);
             if (param is OFXIntegerParameter intParam)
                 return intParam.Value.ToString();
             if (param is OFXBooleanParameter boolParam)
@@ -610,14 +614,14 @@ namespace VegasScripts
             if (param is OFXStringParameter stringParam)
                 return stringParam.Value ?? "";
             if (param is OFXRGBParameter rgbParam)
-                return rgbParam.Value.R.ToString("G6") + " " + 
-                       rgbParam.Value.G.ToString("G6") + " " + 
-                       rgbParam.Value.B.ToString("G6");
+                return rgbParam.Value.R.ToString("G6", System.Globalization.CultureInfo.InvariantCulture) + " " + 
+                       rgbParam.Value.G.ToString("G6", System.Globalization.CultureInfo.InvariantCulture) + " " + 
+                       rgbParam.Value.B.ToString("G6", System.Globalization.CultureInfo.InvariantCulture);
             if (param is OFXRGBAParameter rgbaParam)
-                return rgbaParam.Value.R.ToString("G6") + " " + 
-                       rgbaParam.Value.G.ToString("G6") + " " + 
-                       rgbaParam.Value.B.ToString("G6") + " " + 
-                       rgbaParam.Value.A.ToString("G6");
+                return rgbaParam.Value.R.ToString("G6", System.Globalization.CultureInfo.InvariantCulture) + " " + 
+                       rgbaParam.Value.G.ToString("G6", System.Globalization.CultureInfo.InvariantCulture) + " " + 
+                       rgbaParam.Value.B.ToString("G6", System.Globalization.CultureInfo.InvariantCulture) + " " + 
+                       rgbaParam.Value.A.ToString("G6", System.Globalization.CultureInfo.InvariantCulture);
                 
             return "";
         }
@@ -628,9 +632,17 @@ namespace VegasScripts
             XmlElement eltSequence,
             FcpXSequence sequence)
         {
-            for (int trackIndex = 0; trackIndex < myProject.Tracks.Count; trackIndex++)
+            ExportSequence(eltSequence, sequence, myProject);
+        }
+
+        void ExportSequence(
+            XmlElement eltSequence,
+            FcpXSequence sequence,
+            Project project)
+        {
+            for (int trackIndex = 0; trackIndex < project.Tracks.Count; trackIndex++)
             {
-                Track currTrack = myProject.Tracks[trackIndex];
+                Track currTrack = project.Tracks[trackIndex];
  
                 for (int ev = 0; ev < currTrack.Events.Count; ev++)
                 {
@@ -673,7 +685,7 @@ namespace VegasScripts
                 // within the nested project are listed.
                 XmlElement eltNestedProjectSpine = XmlHelper.AddChild(eltNestedProjectSequence, "spine");
                 
-                ExportSequence(eltNestedProjectSequence, sequence);
+                ExportSequence(eltNestedProjectSequence, sequence, nestedProject);
             }
         }
 
@@ -749,9 +761,15 @@ namespace VegasScripts
 
         public string EnsureCrossDissolveEffectResource()
         {
-            return EnsureCrossDissolveEffectResource(
+            string effectId = EnsureCrossDissolveEffectResource(
                 eltResources,
                 exportContext != null ? exportContext.Diagnostics : null);
+            uint parsedId;
+            if (effectId != null && effectId.Length > 1 && uint.TryParse(effectId.Substring(1), out parsedId) && parsedId >= _idInternal)
+            {
+                _idInternal = parsedId + 1;
+            }
+            return effectId;
         }
 
         public static string EnsureCrossDissolveEffectResource(
@@ -794,7 +812,7 @@ namespace VegasScripts
 
         private static string GetNextResourceId(XmlElement resourcesElement)
         {
-            int maxId = 0;
+            int maxId = int.Parse(projectRefId.Substring(1));
             foreach (XmlNode child in resourcesElement.ChildNodes)
             {
                 XmlElement childElement = child as XmlElement;
@@ -885,13 +903,14 @@ namespace VegasScripts
         {
             if (effect.IsOFX && effect.OFXEffect != null)
             {
-                // For OFX effects, use the plugin file path as unique identifier
+                // For OFX effects, use the plugin file path and effect name as unique identifier
                 string ofxPath = effect.OFXEffect.PlugInPath;
                 if (!string.IsNullOrEmpty(ofxPath))
                 {
                     // Extract just the filename without extension for cleaner UID
                     string filename = System.IO.Path.GetFileNameWithoutExtension(ofxPath);
-                    return $"OFX:{filename}";
+                    string effectName = (effect.Description ?? "UnknownEffect").Replace(" ", "").Replace("/", "");
+                    return $"OFX:{filename}:{effectName}";
                 }
             }
             
