@@ -850,8 +850,9 @@ namespace VegasScripts
             bool isVideo = !isAudio;
             if (eltRefElement != null)
             {
-                isVideo = eltRefElement.Name == "video" || eltRefElement.Name == "clip" || eltRefElement.Name == "ref-clip";
-                isAudio = eltRefElement.Name == "audio";
+                bool isAssetClip = eltRefElement.Name == "asset-clip";
+                isVideo = eltRefElement.Name == "video" || eltRefElement.Name == "clip" || eltRefElement.Name == "ref-clip" || (isAssetClip && eltRefElement.GetAttribute("srcEnable") != "audio");
+                isAudio = eltRefElement.Name == "audio" || (isAssetClip && eltRefElement.GetAttribute("srcEnable") == "audio");
             }
 
             if (isVideo || !isAudio)
@@ -1521,7 +1522,12 @@ namespace VegasScripts
                 eltBlend = XmlHelper.AddChild(eltClipElement, "adjust-blend");
             }
 
-            XmlElement eltParam = XmlHelper.AddChild(eltBlend, "param");
+            XmlElement eltParam = (XmlElement)eltBlend.SelectSingleNode("param[@name = \"amount\"]");
+            if (eltParam == null)
+            {
+                eltParam = XmlHelper.AddChild(eltBlend, "param");
+            }
+
             eltParam.SetAttribute("name", "amount");
             string frameDuration = GetProjectFrameDuration();
             foreach (Keyframe keyframe in keyframes)
