@@ -48,7 +48,7 @@ namespace VegasScripts
                     document.Load(reader);
                 }
 
-                bool valid = ValidateDocument(document, diagnostics, expectedVersion, false, validationProfile);
+                bool valid = ValidateDocument(document, diagnostics, expectedVersion, false, validationProfile, false);
                 List<string> headerErrors = new List<string>();
                 if (!hasXmlDeclaration)
                     headerErrors.Add("FCPXML output is missing XML declaration");
@@ -92,6 +92,14 @@ namespace VegasScripts
 
         public static bool ValidateDocument(XmlDocument document, DiagnosticCollector diagnostics,
             string expectedVersion, bool requireDocumentHeader, FcpXmlPostWriteValidationProfile validationProfile)
+        {
+            return ValidateDocument(document, diagnostics, expectedVersion, requireDocumentHeader,
+                validationProfile, true);
+        }
+
+        private static bool ValidateDocument(XmlDocument document, DiagnosticCollector diagnostics,
+            string expectedVersion, bool requireDocumentHeader, FcpXmlPostWriteValidationProfile validationProfile,
+            bool reportSuccess)
         {
             List<string> errors = new List<string>();
             if (document == null)
@@ -152,7 +160,7 @@ namespace VegasScripts
                 AddValidationError(diagnostics, "Post-write FCPXML validation failed: " + error);
             }
 
-            if (errors.Count == 0)
+            if (errors.Count == 0 && reportSuccess)
             {
                 if (diagnostics != null)
                     diagnostics.AddInfo(
