@@ -279,7 +279,7 @@ namespace VegasScripts
             switch (opts.Version.Version)
             {
                 case FcpxmlVersionProfile.V1_6:  return FcpXmlCompatibilityMode.MaximumCompatibility;
-                case FcpxmlVersionProfile.V1_10: return FcpXmlCompatibilityMode.VegasMode;
+                case FcpxmlVersionProfile.V1_10: return FcpXmlCompatibilityMode.MaximumFidelity;
                 default: return FcpXmlCompatibilityMode.Balanced;
             }
         }
