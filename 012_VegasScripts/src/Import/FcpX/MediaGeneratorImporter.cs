@@ -1024,9 +1024,14 @@ namespace VegasScripts.Import.FcpX
                         customParam.SetValueAtTime(keyframeTime, FcpXClipExporter.DecodeTextKeyframeValue(values[i]));
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
                     // Skip invalid keyframes
+                    this.diagnostics.AddWarning(
+                        FcpXmlLocalizedText.Import("Diagnostic_Import_CC195055DCEC", param.Name, ex.Message),
+                        FcpXmlLocalizedText.Import("Diagnostic_Import_A019B8F214B3"),
+                        null,
+                        DiagnosticCode.Success);
                     continue;
                 }
             }
