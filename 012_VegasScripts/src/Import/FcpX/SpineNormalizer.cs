@@ -351,11 +351,11 @@ namespace VegasScripts.Import.FcpX
             string containerStart = containerElement.GetAttribute("start");
             string containerRole = GetTimelineRoleAttribute(containerElement);
             string containerName = containerElement.GetAttribute("name");
-            List<XmlElement> intrinsicAudioAdjustments = GetDirectChildren(containerElement, "adjust-volume");
+            List<XmlElement> intrinsicAudioAdjustments = childElements.FindAll(e => IsContainerAdjustment(e.Name));
 
             foreach (XmlElement childElement in childElements)
             {
-                if (childElement.Name == "adjust-volume")
+                if (IsContainerAdjustment(childElement.Name))
                 {
                     continue;
                 }
@@ -423,6 +423,14 @@ namespace VegasScripts.Import.FcpX
             }
         }
 
+        private static bool IsContainerAdjustment(string elementName)
+        {
+            return elementName == "marker" ||
+                   elementName == "chapter-marker" ||
+                   elementName.StartsWith("filter-", StringComparison.Ordinal) ||
+                   elementName.StartsWith("adjust-", StringComparison.Ordinal);
+        }
+
         private static List<XmlElement> GetDirectChildren(XmlElement parent, string name)
         {
             List<XmlElement> children = new List<XmlElement>();
@@ -452,6 +460,14 @@ namespace VegasScripts.Import.FcpX
             {
                 XmlNode imported = timelineElement.OwnerDocument.ImportNode(adjustment, true);
                 timelineElement.AppendChild(imported);
+            }
+
+            for (int i = adjustments.Count - 1; i >= 0; i--)
+            {
+                if (adjustments[i].Name.EndsWith("marker", StringComparison.Ordinal))
+                {
+                    adjustments.RemoveAt(i);
+                }
             }
         }
 
