@@ -63,7 +63,8 @@ namespace VegasScripts
 
             tlayout.Controls.Add(tb);
 
-            f.ShowDialog();
+            try { f.ShowDialog(); }
+            finally { f.Dispose(); }
         }
 
         public void WriteLog()
