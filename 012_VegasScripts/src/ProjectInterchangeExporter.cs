@@ -523,6 +523,10 @@ namespace VegasScripts
                     title,
                     myVegas.Project.FilePath,
                     saveDialogExt);
+                if (outputFile == null)
+                {
+                    return;
+                }
             }
 
             // Refresh the UI after the save dialog closed
@@ -575,6 +579,7 @@ namespace VegasScripts
                             if (exporter == null)
                             {
                                 logger.AddLogEntry(FcpXmlLocalizedText.Export("LogExportCancelled"));
+                                undoBlockFactory.DisposeUndoBlock();
                                 return;
                             }
 
