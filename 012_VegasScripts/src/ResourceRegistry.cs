@@ -311,6 +311,8 @@ namespace VegasScripts
             eltMedia.SetAttribute("id", id);
             eltMedia.SetAttribute("name", Path.GetFileNameWithoutExtension(nestedProjectPath));
             eltMedia.SetAttribute("uid", FcpXCommon.GetAssetUid(nestedProjectPath));
+            if (eltSequence != null)
+                eltMedia.AppendChild(eltSequence.OwnerDocument == eltMedia.OwnerDocument ? eltSequence : eltMedia.OwnerDocument.ImportNode(eltSequence, true));
             return id;
         }
 
