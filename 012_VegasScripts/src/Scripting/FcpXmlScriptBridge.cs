@@ -79,7 +79,9 @@ namespace VegasScripts.Scripting
                 return false;
             }
 
-            return ImportFromFcpXml(inputPath, clearExisting, mode);
+            var imported = ImportFromFcpXml(inputPath, clearExisting, mode);
+            _lastDiagnostics.Log("\n" + compatReport.GenerateSummary());
+            return imported;
         }
 
         /// <summary>
@@ -116,7 +118,9 @@ namespace VegasScripts.Scripting
                 return false;
             }
 
-            return ExportToFcpXml(outputPath, includeMedia: true, compatibilityMode: mode);
+            var exported = ExportToFcpXml(outputPath, includeMedia: true, compatibilityMode: mode);
+            _lastDiagnostics.Log("\n" + compatReport.GenerateSummary());
+            return exported;
         }
 
         /// <summary>
@@ -131,16 +135,20 @@ namespace VegasScripts.Scripting
                 return false;
             }
 
+            bool exported;
+            if (runCompatibilityCheck)
+            {
+                exported = ExportWithCompatibilityCheck(outputPath, preset.Mode, abortOnBlockingIssues: false);
+            }
+            else
+            {
+                exported = ExportToFcpXml(outputPath, includeMedia: true, compatibilityMode: preset.Mode);
+            }
+
             _lastDiagnostics.Log($"Using preset: {preset.Name}");
             _lastDiagnostics.Log($"Target: {preset.TargetApplication}");
             _lastDiagnostics.Log($"Description: {preset.Description}\n");
-
-            if (runCompatibilityCheck)
-            {
-                return ExportWithCompatibilityCheck(outputPath, preset.Mode, abortOnBlockingIssues: false);
-            }
-
-            return ExportToFcpXml(outputPath, includeMedia: true, compatibilityMode: preset.Mode);
+            return exported;
         }
 
         /// <summary>
@@ -467,8 +475,9 @@ namespace VegasScripts.Scripting
         public bool HasErrors()
         {
             return entries.Any(e => 
-                e.Message.ToLowerInvariant().Contains("error") ||
-                e.Message.ToLowerInvariant().Contains("fail"));
+                !e.Message.StartsWith("INFO:", StringComparison.Ordinal) && !e.Message.StartsWith("WARNING:", StringComparison.Ordinal) &&
+                (e.Message.ToLowerInvariant().Contains("error") ||
+                e.Message.ToLowerInvariant().Contains("fail")));
         }
 
         public IEnumerable<string> GetWarnings()
@@ -482,8 +491,9 @@ namespace VegasScripts.Scripting
         public IEnumerable<string> GetErrors()
         {
             return entries
-                .Where(e => e.Message.ToLowerInvariant().Contains("error") ||
-                           e.Message.ToLowerInvariant().Contains("fail"))
+                .Where(e => !e.Message.StartsWith("INFO:", StringComparison.Ordinal) && !e.Message.StartsWith("WARNING:", StringComparison.Ordinal) &&
+                           (e.Message.ToLowerInvariant().Contains("error") ||
+                           e.Message.ToLowerInvariant().Contains("fail")))
                 .Select(e => e.Message);
         }
 
