@@ -221,7 +221,11 @@ namespace VegasScripts
             if (_validator == null)
             {
                 bool strictMode = CompatibilityModeFromOptions(_options) == FcpXmlCompatibilityMode.Strict;
-                RunPreflight(strictMode);
+                if (!RunPreflight(strictMode))
+                {
+                    Diagnostics.ForwardToLog(_log);
+                    throw new InvalidOperationException("Cannot export: project validation reported the project as not exportable.");
+                }
             }
 
             FcpXmlCompatibilityMode preWriteMode = CompatibilityModeFromOptions(_options);
