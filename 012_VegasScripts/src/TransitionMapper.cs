@@ -210,7 +210,7 @@ namespace VegasScripts
             {
                 case "easein": return CurveType.Slow;
                 case "easeout": return CurveType.Fast;
-                case "easeinout": return CurveType.Sharp;
+                case "easeinout": return CurveType.Smooth;
                 default: return CurveType.Linear;
             }
         }
