@@ -203,7 +203,7 @@ namespace VegasScripts
 
                     if (!File.Exists(path))
                     {
-                        _diag.Error("Media",
+                        _diag.Warning("Media",
                             "Source file not found: " + path,
                             "The clip will be exported as offline. Re-link in Resolve after import.");
                     }
