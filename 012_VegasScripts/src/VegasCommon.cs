@@ -96,7 +96,7 @@ namespace VegasScripts
 
 		public static bool IsMovFile(string filePath)
 		{
-			int res = IsMovFile(filePath.ToCharArray());
+			int res = IsMovFile((filePath + "\0").ToCharArray());
 			return (res == 1);
 		}
 
@@ -109,7 +109,7 @@ namespace VegasScripts
 		// Get the number of audio channels and their layout of the audio stream
 		public static int GetTrackChannels(AudioStream audioStream, int[] channels)
 		{
-			int nChannels = GetTrackChannels(audioStream.Parent.FilePath.ToCharArray (), channels);
+			int nChannels = GetTrackChannels((audioStream.Parent.FilePath + "\0").ToCharArray (), channels);
 			// For mono sources wrapped in a stereo mxf file this routine returns 8
 			if (nChannels == -1 && Path.GetExtension(audioStream.Parent.FilePath).ToLower() == ".mxf")
 			{
@@ -136,10 +136,10 @@ namespace VegasScripts
 		{
 			int trackIdx = -1;
 
-			char[] path = trackEvent.ActiveTake.MediaPath.ToCharArray();
+			char[] path = (trackEvent.ActiveTake.MediaPath + "\0").ToCharArray();
 			if (trackEvent.ActiveTake.Media.IsSubclip())
 			{
-				 path = ((Subclip)trackEvent.ActiveTake.Media).ParentMedia.FilePath.ToCharArray();
+				 path = (((Subclip)trackEvent.ActiveTake.Media).ParentMedia.FilePath + "\0").ToCharArray();
 			}
 			int[] channels = new int[20];
 			int nTracks = GetTrackChannels(path, channels);
@@ -308,7 +308,7 @@ namespace VegasScripts
 			}
 			// Pop up UI to get new file path
 			var outOpenFileDialog = new OpenFileDialog();
-			string ext = Path.GetExtension(pathInImportedFile).Substring(1);
+			string ext = Path.GetExtension(pathInImportedFile).TrimStart('.');
 			outOpenFileDialog.Filter = ext + " files|*." + ext + "| All files|*.*";
 			outOpenFileDialog.CheckFileExists = true;
 			outOpenFileDialog.AddExtension = true;
