@@ -1847,14 +1847,26 @@ namespace CalsaVel.Vegas.TransitionWPF
                                     {
                                         PixelFormat pixelFormat = PixelFormat.Format32bppArgb;
                                         System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(BitmapWidth, BitmapHeight, pixelFormat);
-                                        Rectangle rectangle = new Rectangle(0, 0, BitmapWidth, BitmapHeight);
-                                        BitmapData bmpData = bmp.LockBits(rectangle, ImageLockMode.ReadWrite, pixelFormat);
-                                        item.PlugIn.AnimatePlugin(pos, bmpData.Scan0, BitmapWidth, BitmapHeight, mixBtoA);
-                                        bmp.UnlockBits(bmpData);
+                                        try
+                                        {
+                                            Rectangle rectangle = new Rectangle(0, 0, BitmapWidth, BitmapHeight);
+                                            BitmapData bmpData = bmp.LockBits(rectangle, ImageLockMode.ReadWrite, pixelFormat);
+                                            try
+                                            {
+                                                item.PlugIn.AnimatePlugin(pos, bmpData.Scan0, BitmapWidth, BitmapHeight, mixBtoA);
+                                            }
+                                            finally
+                                            {
+                                                bmp.UnlockBits(bmpData);
+                                            }
 
-                                        if (VisualTreeHelper.GetChild(sp, 0) is Image image)
-                                            image.Source = Bitmap2BitmapImage(bmp);
-                                        bmp.Dispose();
+                                            if (VisualTreeHelper.GetChild(sp, 0) is Image image)
+                                                image.Source = Bitmap2BitmapImage(bmp);
+                                        }
+                                        finally
+                                        {
+                                            bmp.Dispose();
+                                        }
 
                                         if (VisualTreeHelper.GetChild(sp, 1) is ProgressBar pb)
                                             pb.Value = pos;
