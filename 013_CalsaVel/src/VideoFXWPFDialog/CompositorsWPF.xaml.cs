@@ -733,9 +733,8 @@ namespace VideoFXWPFDialog
         {
             try
             {
-                // Creative and Utility lists are not in this array, so their check state is left
-                // as is.
-                var collections = new[] { listPluginButtonsAll, listPluginButtonsThirdParty, listPluginButtonsFavorites };
+                // Every tab's list is in this array, so no button is left checked on any tab.
+                var collections = new[] { listPluginButtonsAll, listPluginButtonsCreative, listPluginButtonsUtility, listPluginButtonsThirdParty, listPluginButtonsFavorites };
                 foreach (var collection in collections)
                 {
                     foreach (var tb in collection)
