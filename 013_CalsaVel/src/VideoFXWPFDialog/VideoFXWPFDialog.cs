@@ -844,6 +844,7 @@ namespace VideoFXWPFDialog
             catch (Exception ex)
             {
                 Console.WriteLine("Error in AddSelectedPluginWithFirstPreset_Click(): " + ex.Message);
+                MessageBox.Show(ex.Message);
             }
             finally
             {
