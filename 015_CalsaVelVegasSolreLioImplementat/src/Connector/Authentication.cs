@@ -28,9 +28,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
 
         private void EventsConnector_LoginStateChangedEventInvoked(object sender, Belrinor.Hub.ClientEnvironment.BaseConnector.EventArgs.LoginStateChangedEventArgs e)
         {
+            _loggedIn = e.IsLoggedIn;
             if (LoginStateChangedEventInvoked != null)
             {
-                _loggedIn = e.IsLoggedIn;
                 LoginStateChangedEventInvoked.Invoke(this, new HubEventArgs.LoginStateChangedEventArgs(e));
             }
         }
@@ -62,7 +62,7 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
                     _loggedIn = true;
 
                 }
-                return true;
+                return retVal;
             }
             catch (Exception) 
             {
@@ -79,7 +79,7 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
                 {
                     _loggedIn = false;
                 }
-                return true;
+                return retVal;
             }
             catch (Exception)
             {
