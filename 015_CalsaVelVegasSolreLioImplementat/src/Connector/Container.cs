@@ -153,7 +153,7 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
                 HandleException(e);
             }
 
-            return true;
+            return false;
         }
 
         public async Task<SolreLio.Model.IContainer> Rename(Guid containerId, string newName)
