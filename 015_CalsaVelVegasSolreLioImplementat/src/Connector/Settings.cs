@@ -25,8 +25,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
                 var hubSettings = await _settingsConnector?.GetHubSettingsAsync();
                 return new Model.HubSettings(hubSettings);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("GetHubSettingsAsync: " + ex);
             }
 
             return null;
@@ -41,8 +42,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
                         await _settingsConnector?.GetConfigurationPropertyAsync(configurationSection, propertyName);
                 return new Model.ConfigurationElement(element);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("GetConfigurationPropertyAsync: " + ex);
             }
 
             return null;
@@ -56,8 +58,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
                 return await _settingsConnector?.SetConfigurationPropertyAsync(configurationSection, propertyName,
                            propertyValue);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("SetConfigurationPropertyAsync: " + ex);
             }
 
             return false;
@@ -69,8 +72,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
             {
                 return await _settingsConnector?.ResetConfigurationPropertyAsync(configurationSection, propertyName);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("ResetConfigurationPropertyAsync: " + ex);
             }
 
             return false;
@@ -82,8 +86,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
             {
                 return await _settingsConnector?.ResetAllConfigurationsAsync();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("ResetAllConfigurationsAsync: " + ex);
             }
 
             return false;
