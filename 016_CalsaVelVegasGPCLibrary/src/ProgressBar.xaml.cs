@@ -23,6 +23,7 @@ namespace CalsaVel.Vegas.GPCLibrary
             SetupStrings();
             // Keeps the overlay aligned whenever the host window moves or resizes.
             m_vegas.AppWindowChanged += new System.EventHandler(HandleAppWindowChanged);
+            this.Closed += (s, e) => m_vegas.AppWindowChanged -= new System.EventHandler(HandleAppWindowChanged);
         }
 
         private void HandleAppWindowChanged(object sender, System.EventArgs args)
