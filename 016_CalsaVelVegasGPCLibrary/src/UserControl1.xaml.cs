@@ -312,9 +312,9 @@ namespace CalsaVel.Vegas.GPCLibrary {
                 {
                     try
                     {
-                        // OpenFile opens the selected file for reading; an unreadable file throws,
+                        // OpenRead opens this file for reading; an unreadable file throws,
                         // which lands in the catch for that file only.
-                        if ((stream = dlg.OpenFile()) != null)
+                        if ((stream = File.OpenRead(fileName)) != null)
                         {
                             using (stream)
                             {
@@ -381,8 +381,9 @@ namespace CalsaVel.Vegas.GPCLibrary {
                         Media x = m_proj.MediaPool.Find(SelectedMedia.FullPath);
                         foreach (Track track in m_proj.Tracks)
                         {
-                            foreach (TrackEvent Event in track.Events)
+                            for (int j = track.Events.Count - 1; j > -1; j--)
                             {
+                                TrackEvent Event = track.Events[j];
                                 if (Event.ActiveTake.Media == x)
                                 {
                                     track.Events.Remove(Event);
@@ -452,9 +453,9 @@ namespace CalsaVel.Vegas.GPCLibrary {
         {
             using (UndoBlock undo = new UndoBlock(m_proj, LRZ("GVC - Add Fades/Transitions"))) {
 
-                TrackEvents es = m_proj.Tracks[0].Events;
+                TrackEvents es = m_proj.Tracks.Count > 0 ? m_proj.Tracks[0].Events : null;
                 Timecode pos = new Timecode("00:00:00.000");
-                for (int i = 0; i < es.Count; i++)
+                for (int i = 0; es != null && i < es.Count; i++)
                 {
                     es[i].AdjustStartLength(pos, es[i].Length, false);
                     // Moves the grouped audio events to the new start of their video event.
@@ -637,13 +638,17 @@ namespace CalsaVel.Vegas.GPCLibrary {
                            
                             // Keeps the preset's font name, style and unit but sets the size to
                             // 14, then centers the text.
-                            richTextBox.SelectionFont = new System.Drawing.Font(selectedFont.Name, 14, selectedFont.Style, selectedFont.Unit);
+                            using (System.Drawing.Font titleFont = new System.Drawing.Font(selectedFont.Name, 14, selectedFont.Style, selectedFont.Unit))
+                            {
+                                richTextBox.SelectionFont = titleFont;
+                            }
                             
                             richTextBox.SelectionAlignment = System.Windows.Forms.HorizontalAlignment.Center;
 
                             // Writing the new RTF back makes the generated media render the user's
                             // title.
                             parameter.Value = richTextBox.Rtf;
+                            richTextBox.Dispose();
                         }
                     }
 
@@ -1111,6 +1116,10 @@ namespace CalsaVel.Vegas.GPCLibrary {
             listBoxItem.BorderBrush = System.Windows.Media.Brushes.Transparent;
 
             MediaData dataItem = (e.Data.GetData(typeof(MediaData)) as MediaData);
+            if (dataItem == null)
+            {
+                return;
+            }
             MediaData data = (((ListViewItem)sender).DataContext as MediaData);
             int removedIdx = this.m_List1.Items.IndexOf(dataItem);
             int targetIdx = this.m_List1.Items.IndexOf(data);
