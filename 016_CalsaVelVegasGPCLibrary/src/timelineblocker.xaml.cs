@@ -19,6 +19,7 @@ namespace CalsaVel.Vegas.GPCLibrary
             m_vegas = vegas;
             InitializeComponent();
             m_vegas.AppWindowChanged += new System.EventHandler(HandleAppWindowChanged);
+            Closed += (s, e) => m_vegas.AppWindowChanged -= new System.EventHandler(HandleAppWindowChanged);
         }
 
         private void HandleAppWindowChanged(object sender, System.EventArgs args)
