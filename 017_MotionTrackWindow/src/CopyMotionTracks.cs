@@ -471,9 +471,8 @@ namespace MotionTrackWindow
             stabiParamGeometricModel.Value = 1;
 
             OFXChoiceParameter stabiParamMotionCompensation =  stabiFX.OFXEffect.FindParameterByName("MotionCompensation") as OFXChoiceParameter;
-            // This choice is looked up in the StabilizeMode choices, not in the MotionCompensation
-            // choices.
-            stabiParamMotionCompensation.Value =  Array.Find(stabiParamStabilizeMode.Choices, delegate (OFXChoice x) { return x.Index == 0; });
+            // This choice is looked up in the MotionCompensation choices.
+            stabiParamMotionCompensation.Value =  Array.Find(stabiParamMotionCompensation.Choices, delegate (OFXChoice x) { return x.Index == 0; });
 
             // update GUI - Parameters:
             stabiFX.OFXEffect.AllParametersChanged();
