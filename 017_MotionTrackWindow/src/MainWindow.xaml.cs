@@ -42,10 +42,9 @@ namespace MotionTrackWindow
         {
             var name = parameter.Name;
             var label = parameter.Label ?? "";
-            // The localized word is appended without a separator, so it joins the last needle and
-            // only that combined string is searched. Contains is case sensitive, so "position"
-            // does not match "Position".
-            var paramsNeedle = "Position,Location,Point,Center,XY,Corner" + LRZ("Position");
+            // The localized word is appended as its own needle. Contains is case sensitive, so
+            // "position" does not match "Position".
+            var paramsNeedle = "Position,Location,Point,Center,XY,Corner," + LRZ("Position");
             var paramsHaystack = paramsNeedle.Split(',');
 
             // Compares the exact runtime type, so subclasses of OFXDouble2DParameter are not
@@ -678,7 +677,7 @@ namespace MotionTrackWindow
                 cbPrecision.IsEnabled = numBzMasks > 0;
 
                 // Bezier numbers restart at 0 for each newly selected event. Existing entries are
-                // kept, and the do-while below skips numbers already taken.
+                // kept, and the loop below skips numbers already taken.
                 if (mediaChanged)
                 {
                     bAttach.IsEnabled = numFx > 0;
@@ -738,13 +737,11 @@ namespace MotionTrackWindow
                         int fxhashcode = BzMasksInMedia[idxFx].GetHashCode();
                         if (!bezierNumbering[currentMediaId].ContainsKey(fxhashcode))
                         {
-                            // Takes the next free number. If the number after it is already
-                            // assigned to another effect, the loop reassigns and keeps going until
-                            // the following number is free.
-                            do
-                            {
-                                bezierNumbering[currentMediaId][fxhashcode] = maxBezierNumber++;
-                            } while (bezierNumbering[currentMediaId].ContainsValue(maxBezierNumber));
+                            // Skips numbers already assigned to other effects and takes the next
+                            // free one.
+                            while (bezierNumbering[currentMediaId].ContainsValue(maxBezierNumber))
+                                maxBezierNumber++;
+                            bezierNumbering[currentMediaId][fxhashcode] = maxBezierNumber++;
                         }
 
                         // check if multiple-selection has been used from tracker (mask-selection has been switched off here)
@@ -1151,10 +1148,10 @@ namespace MotionTrackWindow
 
                                 // With fewer than two enabled masks the submenu is replaced by a
                                 // single direct item. It is AddBzMask when no mask is enabled,
-                                // otherwise AddBzMask + 1.
+                                // otherwise the code of the one enabled mask.
                                 if (theMenu.Items.Count < 2)
                                 {
-                                    theMenu = new FxMenuItem(++menuCounter, fx.OFXEffect.Label, fx, theMenu.Items.IsEmpty ? AddFX.AddBzMask : AddFX.AddBzMask + 1);
+                                    theMenu = new FxMenuItem(++menuCounter, fx.OFXEffect.Label, fx, theMenu.Items.IsEmpty ? AddFX.AddBzMask : ((FxMenuItem)theMenu.Items[0]).Data);
                                     theMenu.Event = evnt;
                                     theMenu.PresentAtCursor = isInFocus;
                                     theMenu.Type = FxMenuItem.EventAction.ProcessEffect;
@@ -1233,7 +1230,7 @@ namespace MotionTrackWindow
                 }
                 catch (Exception e)
                 {
-                    string errorText = string.Format(CultureInfo.CurrentCulture, "Failed to process current FX ({0}, Error: {1}", evnt.ActiveTake.Name, e.Message);
+                    string errorText = string.Format(CultureInfo.CurrentCulture, "Failed to process current FX ({0}, Error: {1}", evnt.ActiveTake != null ? evnt.ActiveTake.Name : "", e.Message);
                     Vegas.COM.LogEvent("Error: " + errorText);
                 }
             }
@@ -1395,9 +1392,9 @@ namespace MotionTrackWindow
                     while (previous != keyframe_list.Last())
                     {
                         // Advances while keyframe frames are consecutive, then paints the run from
-                        // start to the frame where it stopped.
+                        // start to its last consecutive frame.
                         for (int previous2 = previous; previous == previous2 && idx < keyframe_list.Count - 1; idx++, previous = keyframe_list[idx], previous2++) ;
-                        UpdateProgressBar(start, previous, FrameStatus.ManuallyAdjusted);
+                        UpdateProgressBar(start, keyframe_list[idx] == keyframe_list[idx - 1] + 1 ? previous : keyframe_list[idx - 1], FrameStatus.ManuallyAdjusted);
                         start = previous;
                     }
                 }
@@ -1483,16 +1480,16 @@ namespace MotionTrackWindow
 
                 //try to track with lowest precision if track has been lost with better precision
                 if (returnCode == ReturnCode.RC_LowTrackCount || returnCode == ReturnCode.RC_UnableToFindModel || returnCode == ReturnCode.RC_OkButModelSwitch)
-                    UpdateProgressBar(toEndParam.Value.Y, toEndParam.Value.Y, FrameStatus.LowPrecision);
+                    UpdateProgressBar(Math.Min(toEndParam.Value.X, toEndParam.Value.Y), Math.Max(toEndParam.Value.X, toEndParam.Value.Y), FrameStatus.LowPrecision);
 
                 // When an off-frame mask makes the model fail, tracking restarts one frame past
                 // the point reached.
                 if (returnCode == ReturnCode.RC_UnableToFindModel && isOutside.HasValue && isOutside.Value)
                 {
                     if (isForwardTracking)
-                        DoTracking(toEndParam.Value.Y+1, endTimelineFrame, true);
+                        DoTracking(toEndParam.Value.Y + 1 + mCurrentClip.Start.FrameCount, endTimelineFrame, true);
                     else
-                        DoTracking(startTimelineFrame, toEndParam.Value.Y+1, true);
+                        DoTracking(toEndParam.Value.Y - 1 + mCurrentClip.Start.FrameCount, endTimelineFrame, true);
                 }
 
                 // at end of track there is no image data left
