@@ -467,17 +467,19 @@ namespace MotionTrackWindow
             // mScale is not part of the consistency check.
             bool bSucces = count > 0 && count == mWidth.Keyframes.Count && count == mHeight.Keyframes.Count && count == mLoc.Keyframes.Count;
             // With exactly one keyframe, the value is copied out before animation is switched off,
-            // so the keyframed value is not lost. mScale is not reset here.
+            // so the keyframed value is not lost.
             if (count == 1)
             {
                 // If there is only 1 keyframe, do not make it animated!
                 mCurve.Value = mCurve.GetValueAtTime(firstkeyframe);
                 mWidth.Value = mWidth.GetValueAtTime(firstkeyframe);
                 mHeight.Value = mHeight.GetValueAtTime(firstkeyframe);
+                mScale.Value = mScale.GetValueAtTime(firstkeyframe);
                 mLoc.Value = mLoc.GetValueAtTime(firstkeyframe);
                 mCurve.IsAnimated = false;
                 mWidth.IsAnimated = false;
                 mHeight.IsAnimated = false;
+                mScale.IsAnimated = false;
                 mLoc.IsAnimated = false;
             }
             size = new OFXInteger2D { X = srcWidth, Y = srcHeight };
