@@ -72,10 +72,9 @@ namespace MotionTrackWindow
     internal enum ReturnCode
         {
             /// <summary>
-            /// RC_Undefined and RC_WrongImageFormat share -4, so casting -4 to this enum cannot
-            /// tell them apart and ToString may give either name.
+            /// RC_Undefined has its own value, distinct from every code the tracker returns.
             /// </summary>
-            RC_Undefined=-4,
+            RC_Undefined=-6,
             RC_UnknownError=-5,
             RC_WrongImageFormat=-4,
             RC_NoImageData=-3,
