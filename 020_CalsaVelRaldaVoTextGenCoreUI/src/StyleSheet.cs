@@ -102,7 +102,14 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                                     throw new Exception("> symbol not preceded by ~ or -");
                                 }
 
-                                subPatterns.Insert(0, new PatternNode(leftStrip, softlink));
+                                if (leftStrip == String.Empty && subPatterns.Count > 0)
+                                {
+                                    subPatterns[0].softlink = softlink;
+                                }
+                                else
+                                {
+                                    subPatterns.Insert(0, new PatternNode(leftStrip, softlink));
+                                }
                                 pattern = pattern.Substring(symbol + 1);
                                 break;
 
@@ -508,8 +515,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         /// <summary>
         /// tagsApplied records targets already set by later-declared styles, so earlier styles
-        /// cannot overwrite them. Any exception abandons the remaining bindings of this style
-        /// without reporting an error.
+        /// cannot overwrite them. A binding whose setter throws is skipped without reporting an
+        /// error, and the remaining bindings are still applied.
         /// </summary>
         private void ApplyStyle(Tags tagsApplied, Object obj, StyleElement style)
         {
@@ -527,13 +534,17 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                         {
                             data = ((ICloneable)binding.Data).Clone();
                         }
-                        else if (binding.Data.GetType().IsValueType == false)
+                        else if (binding.Data != null && binding.Data.GetType().IsValueType == false)
                         {
                             System.Diagnostics.Debugger.Break();
                         }
 
-                        DataBinding.SetProperty(obj, binding.Target, data, out valueChanged);
-                        tagsApplied.AddTags(binding.Target);
+                        try
+                        {
+                            DataBinding.SetProperty(obj, binding.Target, data, out valueChanged);
+                            tagsApplied.AddTags(binding.Target);
+                        }
+                        catch (Exception) { }
                     }
                 }
             }
@@ -544,7 +555,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 
         public Widget CreateWidget(Node parent, int insertIndex, Type editorType, Object datacontext, String propName, Type type, bool canWrite, String id, Editor.ChangeHandler changeHandler)
         {
-            return this.CreateWidget(parent, insertIndex, editorType, datacontext, propName, type, true, id, null, changeHandler, null, null);
+            return this.CreateWidget(parent, insertIndex, editorType, datacontext, propName, type, canWrite, id, null, changeHandler, null, null);
         }
 
         public Widget CreateWidget(Node parent, int insertIndex, Type editorType, Object datacontext, String propName, Type type, bool canWrite, String id, String skinOverride, Editor.ChangeHandler changeHandler, PostConstructionCallback postConstructCallback, params Object[] callbackArgs)
@@ -916,7 +927,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     }
                     catch (Exception)
                     {
-                        System.Diagnostics.Debugger.Break();
+                        throw;
                     }
                 }
             }
