@@ -262,6 +262,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 				dpiActive = ( actualDpi / 96.0 ) > 1.5; 	// if this is above 1.5 we are using a larger DPI.
 				g.Dispose();
 			}
+			bitmap.Dispose();
 
 			// Must prepare the root node -- allows chaining.
 
@@ -402,7 +403,10 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 			}
 			// Restarted by hand because AutoReset is off; after Close has nulled the field, no
 			// further tick is scheduled.
-			timer.Start();
+			if (timer != null)
+			{
+				timer.Start();
+			}
 		}
 
 		/// <summary>
@@ -659,7 +663,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 // can stop it.
                 System.Timers.Timer timer = new System.Timers.Timer();
                 timer.Interval = interval;
-                timer.AutoReset = false;
+                timer.AutoReset = autoreset;
                 timer.SynchronizingObject = control;
                 if (handler != null)
                 {
