@@ -184,7 +184,7 @@ namespace CalsaVel.Vegas.VegasControls
 		/// </summary>
 		private void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs args)
 		{
-			bool selectedTabRemoved = args.OldItems?.Contains(this.SelectedTab) ?? false;
+			bool selectedTabRemoved = args.Action == NotifyCollectionChangedAction.Reset || (args.OldItems?.Contains(this.SelectedTab) ?? false);
 
 			if (selectedTabRemoved) {
 				this.SelectedTab = null;
