@@ -7,6 +7,7 @@
  * PropertyChanged.
  */
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
@@ -48,6 +49,8 @@ namespace CalsaVel.Vegas.VegasControls
 		private DataTemplate m_icon;
 
 		private string m_toolTip;
+
+		private readonly List<TabTreePage> m_children = new List<TabTreePage>();
 		#endregion
 
 		#region PropertyChanged
@@ -237,6 +240,15 @@ namespace CalsaVel.Vegas.VegasControls
 		/// </summary>
 		private void OnChildrenChanged(object sender, NotifyCollectionChangedEventArgs e)
 		{
+			if (e.Action == NotifyCollectionChangedAction.Reset) {
+				foreach (var oldChild in m_children.ToList()) {
+					RemoveParent(oldChild);
+				}
+				foreach (var child in Tabs.OfType<TabTreePage>()) {
+					AddParent(child);
+				}
+			}
+
 			if (e.OldItems != null) {
 				foreach (var oldChild in e.OldItems.OfType<TabTreePage>()) {
 					RemoveParent(oldChild);
@@ -253,11 +265,13 @@ namespace CalsaVel.Vegas.VegasControls
 		private void AddParent(TabTreePage page)
 		{
 			page.Parent = this;
+			m_children.Add(page);
 		}
 
 		private void RemoveParent(TabTreePage page)
 		{
 			page.Parent = null;
+			m_children.Remove(page);
 		}
 	}
 }
