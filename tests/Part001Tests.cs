@@ -86,6 +86,22 @@ namespace Tests
             string json = @"{ ""Placement"": ""absolute"", ""Actions"": [ " + action + " ] }";
             Assert.IsType(error, Record.Exception(() => ActionSerializer.DeserializeExportModel(json)));
         }
+
+        /// <summary>The queue's actions put titles on the pane's own track: after a track is inserted above it, the track is
+        /// found again, not made a second time.</summary>
+        [Fact]
+        public void A2_TrackOfAKindIsFoundAgainAfterATrackIsInsertedAboveIt()
+        {
+            var vegas = new Vegas();
+            Type utilsType = typeof(ActionSerializer).Assembly.GetType("CalsaVel.Vegas.ChatEDT.VegasUtils");
+            object utils = Activator.CreateInstance(utilsType, vegas, log4net.LogManager.GetLogger(typeof(Part001Tests)));
+            MethodInfo titlesTrack = utilsType.GetMethod("GetOrCreateVideoTrackOfType");
+            var titles = (VideoTrack)titlesTrack.Invoke(utils, new object[] { vegas.Project, TrackType.Titles });
+            vegas.Project.Tracks.Insert(0, new VideoTrack(0, "V1"));
+
+            Assert.Same(titles, titlesTrack.Invoke(utils, new object[] { vegas.Project, TrackType.Titles }));
+            Assert.Equal(2, vegas.Project.Tracks.Count);
+        }
     }
 
     /// <summary>A3 (001): the pane's settings from ChatEDT.ini, read through the profile reader (kernel32 on the host, its stand-in here).</summary>
