@@ -57,6 +57,22 @@ namespace Tests
             Assert.Equal((int)SDIAudioConfigID.Hz48000_24_8, settings.GetInt32("PrintAudioFormatID", 2));
             Assert.Equal(1.5, settings.GetDouble("RecEngageDelay", 2));
             Assert.False(settings.Contains("PreviewBias", 1)); // print mode writes no preview (flag 1) values
+
+            // The 2K 1080 23.98p and 25p modes are offered as two modes, and 23.98p chosen is not written as 25p.
+            PropertyPage twoK = Decklink(DeviceMode.PRINT);
+            ((IDecklinkPropertyPage)twoK).AddVideoConfigID(SDIVideoConfigID.D2K_1080_2397P);
+            ((IDecklinkPropertyPage)twoK).AddVideoConfigID(SDIVideoConfigID.D2K_1080_2500P);
+            twoK.SetObject(settings);
+            twoK.CreateControl();
+            ComboBox video = null;
+            foreach (Control panel in twoK.Controls)
+                foreach (Control c in panel.Controls)
+                    if (c is ComboBox box && box.FindStringExact("HD_1080_5994i") >= 0) video = box;
+            Assert.NotEqual(-1, video.FindStringExact("D2K_1080_2500P"));
+            video.SelectedIndex = video.FindStringExact("D2K_1080_2397P");
+            Assert.NotEqual(-1, video.SelectedIndex);
+            twoK.Apply();
+            Assert.NotEqual((int)SDIVideoConfigID.D2K_1080_2500P, settings.GetInt32("PrintVideoFormatID", 2));
         }
 
         [Fact]
