@@ -26,7 +26,7 @@ namespace TransitionWPFHolder
                 SetWPFChild(m_userControl);
 
             }
-            catch (Exception exception) { myVegas.LogEvent("VideoFXWPF Init Failed: " + exception.Message); }
+            catch (Exception exception) { myVegas.LogEvent("VideoFXWPF Init Failed: " + exception.Message); throw; }
 
         }
 
