@@ -27,7 +27,7 @@ namespace CalsaVel.Vegas.Update
             catch (Exception e)
             {
                 myVegas.LogEvent("HardwareDetection Init Failed: " + e.Message);
-                return;
+                throw;
             }
 
             DefaultFloatingSize = new Size(myVegas.UIScale(800), myVegas.UIScale(400));
