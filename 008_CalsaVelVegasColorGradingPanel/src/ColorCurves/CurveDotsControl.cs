@@ -169,6 +169,7 @@ public partial class CurveDotsControl : UserControl
 
         colorCurvesInstance.RePaint(CurveCurrent.currentDragObject);
         ColorGradingColorCurves.Instance.Curve_Update(true);
+        ColorGrading_View.Instance.EndUndoBlock(false, false);
     }
 
     private void ConfigureContextMenu(Grid dotGrid, CurveDot curveDot, int dotIndex)
@@ -483,8 +484,8 @@ public partial class CurveDotsControl : UserControl
                 maxOut /= 2;
                 maxIn /= 2;
 
-                curveDot.BezHIn = maxOut;
-                curveDot.BezHOut = maxIn;
+                curveDot.BezHIn = maxIn;
+                curveDot.BezHOut = maxOut;
                 curveDot.BezVIn = 0;
                 curveDot.BezVOut = 0;
                 // The point returns to the diagonal: Left 0.3 gives Top 0.7.
