@@ -334,9 +334,9 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
 			ColorGradingColorCurves.Instance.GetmaxInOut(item.Left, index, SubDotCanvas.ActualWidth, out maxInTang, out maxOutTang);
 			maxInTang  /= 2;
 			maxOutTang /= 2;
-            // The in handle is capped by the out maximum and the out handle by the in maximum.
-            item.BezHIn = Math.Min(maxOutTang, 0.25 / 2 );
-            item.BezHOut = Math.Min(maxInTang, 0.25 / 2 );
+            // Each handle is capped by the room on its own side.
+            item.BezHIn = Math.Min(maxInTang, 0.25 / 2 );
+            item.BezHOut = Math.Min(maxOutTang, 0.25 / 2 );
             item.BezVIn = 0;
             item.BezVOut = 0;
             item.Top = 1 - item.Left;
