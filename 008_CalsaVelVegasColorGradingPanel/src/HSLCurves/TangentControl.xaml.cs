@@ -789,6 +789,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
         {
             // This runs on mouse up and on any other loss of capture, so the drag always ends.
             Current.currentDragObject = DragObject.None;
+            ColorGradingHSLCurves.Instance.EndUndoBlock();
             ColorGradingHSLCurves.Instance.RePaint(Current.currentDragObject);
         }
 
