@@ -179,7 +179,7 @@ namespace Tests
             File.WriteAllText(lut, "LUT_3D_SIZE 2\n");
             try
             {
-                Assert.False(Validation.SetStringParameterValue("cameraLut_Preset_ComboBox", lut, vegas, level));
+                Assert.True(Validation.SetStringParameterValue("cameraLut_Preset_ComboBox", lut, vegas, level));
                 Assert.False(Validation.SetStringParameterValue("cameraLut_Preset_ComboBox", lut + ".missing", vegas, level, true));
                 Assert.True(Validation.SetStringParameterValue("cameraLut_Preset_ComboBox", lut, vegas, level, true));
                 Attach(level);
@@ -219,10 +219,10 @@ namespace Tests
             Assert.Equal("2:0:0:0:0:0.25:0.25:1:1:-0.25:-0.25:0:0", diagonal);
             Assert.Equal((true, true), Validation.SetCurveParameterValue("Wcurve", diagonal, vegas, level));
             Assert.Equal((diagonal, true), Validation.GetCurveParameterValue("Wcurve"));
-            Assert.Equal((true, false), Validation.SetCurveParameterValue("Wcurve", identity3, vegas, level));
+            Assert.Equal((true, true), Validation.SetCurveParameterValue("Wcurve", identity3, vegas, level));
             Assert.Equal((identity3, true), Validation.GetCurveParameterValue("Wcurve"));
 
-            // The second value tells whether the curve held its default text before this write.
+            // The second value tells whether the curve being written is equivalent to the default.
             Assert.Equal((true, false), Validation.SetCurveParameterValue("Wcurve", bent, vegas, level));
             Assert.Equal((bent, false), Validation.GetCurveParameterValue("Wcurve"));
 
@@ -268,7 +268,8 @@ namespace Tests
                 Assert.Equal(-1, new LUT("Other", "").FirstIndexInCollection(cameraLuts));
 
                 File.WriteAllText(Path.Combine(folder, "99.cube"), "");
-                Assert.Throws<KeyNotFoundException>(() => LUT.AddLutsFromPath(folder, cameraLuts, lookLuts));
+                LUT.AddLutsFromPath(folder, cameraLuts, lookLuts);
+                Assert.Equal(new[] { "99", "Alpha SLog3", "Zeta Log to 709" }, cameraLuts.Select(l => l.Name));
             }
             finally { Directory.Delete(folder, true); }
         }
