@@ -98,11 +98,15 @@ namespace Tests
         [Fact]
         public void G2_TrackLevel_UsesTheFirstSelectedTrack()
         {
-            var other = new VideoTrack(1, "V2") { Selected = true };
+            // A selected audio track ahead of it cannot hold the video effect and is passed over.
+            var audioTrack = new AudioTrack(1, "A1") { Selected = true };
+            vegas.Project.Tracks.Add(audioTrack);
+            var other = new VideoTrack(2, "V2") { Selected = true };
             vegas.Project.Tracks.Add(other);
             Effect added = Attach(Validation.FxLevels.Track);
             Assert.Same(added, Grading(other.Effects));
             Assert.Empty(track.Effects);
+            Assert.Empty(audioTrack.Effects);
 
             new Validation(vegas, Validation.FxLevels.Track).RemoveColorGrading();
             Assert.Empty(other.Effects);
