@@ -64,6 +64,11 @@ namespace Tests
             var (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a' selected='true'/><Event start='3' length='2' media='a' selected='true'/></Track></Project>");
             Run(cmds, "EventHeal");
             Assert.Equal("0-5", Spans(vegas.Project.Tracks[0]));
+
+            // an event lying inside the first one does not cut the first one short
+            (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='4' media='a' selected='true'/><Event start='1' length='1' media='a' selected='true'/></Track></Project>");
+            Run(cmds, "EventHeal");
+            Assert.Equal("0-4", Spans(vegas.Project.Tracks[0]));
         }
 
         [Fact]
