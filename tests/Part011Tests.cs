@@ -316,6 +316,14 @@ namespace Tests
             Track track = vegas.Project.Tracks.Single();
             Assert.Equal("1-3 5-6", Spans(track));
             Assert.Equal("two", TitleText(track.Events[1]));
+
+            // the preset's temporary media leaves the pool; the user's media, used or not yet placed, stays
+            (vegas, cmds) = Host($"<Project>{Clip}<Media id='t' path='t'><Generator name='Titles &amp; Text' id='{{Svfx:com.vegascreativesoftware:titlesandtext}}'/></Media><Track type='Video'><Event start='0' length='3' media='t'/></Track><Region position='1' length='2' label='one'/></Project>");
+            vegas.SetPreference(TPreferenceBOOLType.subtitleFromRegion_UseDefaultPreset, true);
+            Media clip = vegas.Project.MediaPool.Find("clip.mp4"), title = vegas.Project.Tracks[0].Events[0].ActiveTake.Media;
+            DialogAnswers.Add("my_ok");
+            Run(cmds, "InsertSubtitlesFromRegions");
+            Assert.Equal(new[] { clip, title, vegas.Project.Tracks[0].Events[0].ActiveTake.Media }, vegas.Project.MediaPool.ToArray());
         }
 
         [Fact]
