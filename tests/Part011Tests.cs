@@ -235,6 +235,14 @@ namespace Tests
             Assert.Equal(2, vegas.Project.TrackEventGroups.Count);
             Assert.False(v.Selected);
             Assert.True(v2.Selected && a2.Selected);
+
+            // ungrouped events split at the cursor stay ungrouped: their right pieces are not grouped together
+            (vegas, _) = Host($"<Project cursor='4'>{Clip}<Track type='Video'><Event start='0' length='10' media='a'/></Track><Track type='Audio'><Event start='0' length='10' media='a'/></Track></Project>");
+            typeof(SelectAllAfterCursor).GetField("vegas", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(cmd, vegas);
+            cmd.SplitAndSelect(S(4));
+            Assert.Equal("0-4 4-10", Spans(vegas.Project.Tracks[0]));
+            Assert.Null(vegas.Project.Tracks[1].Events[1].Group);
+            Assert.Empty(vegas.Project.TrackEventGroups);
         }
 
         // ---- WinForms jobs: the stand-in answers each modal dialog as a user would ----
