@@ -347,6 +347,15 @@ namespace Tests
             Media now = vegas.Project.Tracks[0].Events[0].ActiveTake.Media;
             Assert.Equal(proxy, now.FilePath);
             Assert.Equal("clip.mp4", now.CustomData.GetObject(new Guid("19B1DB9B-D95A-4DE7-94AD-C6D4F76F4039")));
+
+            // swapped back from a folder of the originals, while the pool holds both files of that name
+            string back = Path.Combine(Path.GetTempPath(), "p011originals");
+            Directory.CreateDirectory(back);
+            string original = Path.Combine(back, "clip.mp4");
+            File.WriteAllText(original, "");
+            DialogAnswers.Add("file:" + back, "OK");
+            Run(cmds, "SwapProxy");
+            Assert.Equal(original, vegas.Project.Tracks[0].Events[0].ActiveTake.Media.FilePath);
         }
 
         // ---- the rules the jobs rest on ----
