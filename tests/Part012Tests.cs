@@ -81,6 +81,35 @@ namespace Tests
             Assert.Contains("validation passed", File.ReadAllText(output + ".log"));
         }
 
+        [Fact]
+        public void X7_ScriptBridgeExportIntoAFolderNamedErrorSucceeds()
+        {
+            string dir = Path.Combine(NewDir(), "error");
+            Directory.CreateDirectory(dir);
+            var bridge = new FcpXmlScriptBridge(SmallProject(dir));
+            Assert.True(bridge.ExportToFcpXml(Path.Combine(dir, "cut.fcpxml")), bridge.GetLastDiagnostics());
+        }
+
+        [Fact]
+        public void X5_FcpXImportKeepsOpacityKeyframesLinearAndContainerMarkersOnce()
+        {
+            string dir = NewDir(), input = Path.Combine(dir, "in.fcpxml");
+            MediaFile(dir, "a.mp4");
+            File.WriteAllText(input, string.Format(SmallFcpxml, dir).Replace("<marker start='30030/30000s' duration='1001/30000s' value='cue'/>",
+                "<adjust-blend><param name='amount'><keyframe time='0s' value='1'/><keyframe time='30030/30000s' value='0.5'/></param></adjust-blend>"));
+            var vegas = new Vegas();
+            FcpXImporter.SuppressDialogs = true;
+            new FcpXmlScriptBridge(vegas).ImportFromFcpXml(input);
+            var points = vegas.Project.Tracks.SelectMany(t => t.Envelopes.Cast<Envelope>()).Where(e => e.Type == EnvelopeType.Composite).SelectMany(e => e.Points.Cast<EnvelopePoint>()).ToList();
+            Assert.NotEmpty(points);
+            Assert.All(points, p => Assert.Equal(CurveType.Linear, p.Curve));
+
+            var doc = new XmlDocument();
+            doc.LoadXml("<sequence><spine><sync-clip offset='10s' start='0s' duration='5s'><marker start='2s' value='cue'/><asset-clip ref='r2' offset='0s' duration='5s'/><asset-clip ref='r3' lane='-1' offset='0s' duration='5s'/></sync-clip></spine></sequence>");
+            new SpineNormalizer(new DiagnosticCollector(s => { })).NormalizeSpine((XmlElement)doc.SelectSingleNode("//spine"));
+            Assert.Equal(new[] { 12000.0 }, FcpXImporter.CollectTimelineMarkers(doc.DocumentElement, null).Select(m => m.PositionMilliseconds).ToArray());
+        }
+
         const string SmallFcpxml = @"<?xml version='1.0' encoding='utf-8'?>
 <!DOCTYPE fcpxml>
 <fcpxml version='1.9'>
