@@ -147,9 +147,9 @@ namespace Tests
             }
             finally
             {
-                global::VegasUtilities.AIMediaHelper.ReleaseService(vegas);
                 // Under Mono the service runs as "mono", so the helper's lookup by name misses it: end the one started here.
                 if (service != null && !service.HasExited) { service.Kill(); service.WaitForExit(3000); }
+                global::VegasUtilities.AIMediaHelper.ReleaseService(vegas);
             }
         }
 
