@@ -238,6 +238,12 @@ namespace Tests
             var pauses = item.WordList.Where(w => w.IsPause).Select(w => (w.WordStartTime.Nanos, w.WordLength.Nanos)).ToList();
             Assert.Equal(new[] { (0L, S(1).Nanos), (S(2).Nanos, 0L), (S(2.5).Nanos, S(0.5).Nanos), (S(4).Nanos, 0L) }, pauses);
             Assert.Equal("a b c", string.Join(" ", item.WordList.Where(w => !w.IsPause).Select(w => w.Word)));
+
+            // A segment starting after its first word (words timed just before the take offset) gets an empty first pause.
+            var late = Analyzed(ev, W("a", 1, 1));
+            late.Start = S(1.5);
+            ScriptEvent.AddPause(late);
+            Assert.Equal((S(1.5).Nanos, 0L), (late.WordList[0].WordStartTime.Nanos, late.WordList[0].WordLength.Nanos));
         }
 
         [Fact]
