@@ -294,6 +294,12 @@ namespace Tests
             // Split at 0.5 s into the first event.
             var split = SpeechEventService.SplitTrackEvent(events[0], S(0.5), vegas);
             Assert.Equal(0.5, split.SplitPart.Start.ToMilliseconds() / 1000);
+
+            // Cutting a whole event, from its start to its end, takes it out and leaves no empty piece behind.
+            var whole = events.OrderBy(e => e.Start.Nanos).Last();
+            int count = events.Count;
+            Assert.NotNull(SpeechEventService.PerformCutOrDelete(whole, TimeCode.FromTimecode(whole.Start), TimeCode.FromTimecode(whole.End), true, vegas, "cut"));
+            Assert.Equal(count - 1, events.Count);
         }
 
         [Fact]
