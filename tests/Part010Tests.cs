@@ -309,6 +309,8 @@ namespace Tests
             };
             foreach (var pair in expected)
                 Assert.Equal(pair.Key + "=" + pair.Value, pair.Key + "=" + handler.Process(pair.Key));
+            // The time token without a format names no folders and no drive: no slash or colon.
+            Assert.DoesNotMatch("[/:]", handler.Process("%(time)"));
             Assert.False(handler.HasValidCommand("plain %(nosuchtoken)"));
             var parts = handler.ProcessWithHighlighting("a %(width) b");
             Assert.Equal(new[] { "a ", "1280", " b" }, parts.Select(p => p.Text));
