@@ -125,6 +125,20 @@ namespace Tests
         }
 
         [Fact]
+        public void M6_TrackingToStabilizeFeedsItsMotionDataAndChoices()
+        {
+            Vegas vegas = Open();
+            Effect stab = Event(vegas, 1).Effects.AddEffect(vegas.VideoFX.FindChildByUniqueID("{Svfx:com.vegascreativesoftware:Stabilize}"));
+            Assert.True(CopyMotionTracks.CopyToStabilize(TrackerCorners(vegas), GtModelAlgorithm.Homography, S(1), "tracker", stab, new OFXInteger2D { X = 1920, Y = 1080 }));
+            Assert.Equal(1, P<OFXIntegerParameter>(stab, "ApplyExternalMotion").Value);
+            Assert.Equal(0.5 * 1920, P<OFXDouble2DParameter>(stab, "ExternalMotionData1").GetValueAtTime(S(2)).X, 4);
+            // each choice is one of its own parameter's choices
+            OFXChoiceParameter compensation = P<OFXChoiceParameter>(stab, "MotionCompensation");
+            Assert.Same(compensation.Choices[0], compensation.Value);
+            Assert.Same(P<OFXChoiceParameter>(stab, "StabilizeMode").Choices[1], P<OFXChoiceParameter>(stab, "StabilizeMode").Value);
+        }
+
+        [Fact]
         public void M6_ShapeFileImportFollowsTheShapeByHomography()
         {
             string file = Path.GetTempFileName();
