@@ -270,6 +270,9 @@ namespace Tests
 
             Assert.Null(HubIntegration.Container.Rename(Guid.NewGuid(), "x").Result);
             Assert.Equal(StatusCode.NotFound, Assert.IsType<RpcException>(errors.Single()).StatusCode);
+            // a link of an unknown container is not reported as removed
+            Assert.False(HubIntegration.Container.RemoveLinkFrom(Guid.NewGuid(), Guid.Empty).Result);
+            Assert.Equal(2, errors.Count);
         }
 
         [Fact]
