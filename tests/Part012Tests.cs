@@ -483,5 +483,37 @@ namespace Tests
             File.WriteAllBytes(bad, new byte[] { 1, 2, 3, 4 });
             Assert.ThrowsAny<Exception>(() => new AEImporter().Import(bad, vegas, vegas.Project, s => { }, () => { }, () => { }));
         }
+
+        [Fact]
+        public void X5_TrimmedRefClipImportsOnlyItsWindowAtItsOffset()
+        {
+            string dir = NewDir(), input = Path.Combine(dir, "ref.fcpxml");
+            MediaFile(dir, "a.mp4");
+            File.WriteAllText(input, string.Format(@"<?xml version='1.0' encoding='utf-8'?>
+<fcpxml version='1.9'>
+  <resources>
+    <format id='r1' frameDuration='1001/30000s' width='1920' height='1080'/>
+    <asset id='r2' name='a' start='0s' duration='20s' hasVideo='1'><media-rep kind='original-media' src='file://localhost{0}/a.mp4'/></asset>
+    <effect id='r4' name='Basic Title' uid='.../Titles.localized/Bumper:Opener.localized/Basic Title.localized/Basic Title.moti'/>
+    <media id='r3' name='compound'><sequence format='r1' duration='120120/30000s' tcStart='0s'><spine>
+      <title ref='r4' name='t' offset='0s' start='0s' duration='60060/30000s'/>
+      <asset-clip ref='r2' name='a' offset='60060/30000s' start='300300/30000s' duration='60060/30000s'/>
+    </spine></sequence></media>
+  </resources>
+  <library><event name='e'><project name='p'>
+    <sequence format='r1' duration='60060/30000s' tcStart='0s'><spine>
+      <ref-clip ref='r3' name='compound' offset='0s' start='30030/30000s' duration='60060/30000s'/>
+    </spine></sequence>
+  </project></event></library>
+</fcpxml>", dir));
+            FcpXImporter.SuppressDialogs = true;
+            var vegas = new Vegas();
+            ProjectInterchangeImporter.CreateFcpXmlImporter().Import(input, vegas, vegas.Project, s => { }, () => { }, () => { });
+
+            TrackEvent clip = vegas.Project.Tracks.Where(t => t.IsVideo()).SelectMany(t => t.Events).Single(e => e.ActiveTake.MediaPath.EndsWith("a.mp4"));
+            Assert.Equal(1001L, (long)Math.Round(clip.Start.ToMilliseconds()));
+            Assert.Equal(1001L, (long)Math.Round(clip.Length.ToMilliseconds()));
+            Assert.Equal(10010L, (long)Math.Round(clip.ActiveTake.Offset.ToMilliseconds()));
+        }
     }
 }
