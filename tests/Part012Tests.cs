@@ -515,5 +515,13 @@ namespace Tests
             Assert.Equal(1001L, (long)Math.Round(clip.Length.ToMilliseconds()));
             Assert.Equal(10010L, (long)Math.Round(clip.ActiveTake.Offset.ToMilliseconds()));
         }
+
+        [Fact]
+        public void FrameDurationsAndRatesOutsideTheTable()
+        {
+            Assert.True(FcpXCommon.TryParseFcpxmlSeconds(FcpXCommon.GetFrameDuration(12.5, VideoFieldOrder.ProgressiveScan), out double frame));
+            Assert.Equal(0.08, frame, 4);
+            Assert.Equal(15f, FcpXCommon.GetFrameRate("1/15s"));
+        }
     }
 }
