@@ -110,13 +110,7 @@ namespace CalsaVel.Vegas.VegasUtilities
         {
             m_KillAllButtonsAndCenterMessage = bKill;
 
-            m_okYesButton.Visibility = m_KillAllButtonsAndCenterMessage ? Visibility.Collapsed : Visibility.Visible;
-            m_cancelNoButton.Visibility = (m_dlgArgs.ShowCancelNo || m_dlgArgs.ShowThreeButtons) && !m_KillAllButtonsAndCenterMessage ?
-                                           Visibility.Visible : Visibility.Collapsed;
-            m_dontShowAgainCheckbox.Visibility = m_dlgArgs.DisplayDontAskAgain && !m_KillAllButtonsAndCenterMessage ?
-                                           Visibility.Visible : Visibility.Collapsed;
-            m_realCancelButton.Visibility = m_dlgArgs.ShowThreeButtons && !m_KillAllButtonsAndCenterMessage ?
-                                           Visibility.Visible : Visibility.Collapsed;
+            SetButtonVisibility();
 
             m_theStackPanel.VerticalAlignment = VerticalAlignment.Center;
             m_theStackPanel.HorizontalAlignment = HorizontalAlignment.Center;
@@ -153,13 +147,9 @@ namespace CalsaVel.Vegas.VegasUtilities
             return Vegas.LRZ(string.Format("VegasUtilities.{0}", id));
         }
 
-        public void SetupDialogStrings()
+        /// <summary>Shows the buttons and the checkbox that the arguments ask for; none while they are killed.</summary>
+        private void SetButtonVisibility()
         {
-            m_okYesButton.Content = m_dlgArgs.IsYesOrNo ? LRZ("Button.yes") : (m_dlgArgs.OkText=="") ? LRZ("Button.ok") : m_dlgArgs.OkText;
-            m_cancelNoButton.Content = m_dlgArgs.IsYesOrNo ? LRZ("Button.no") : LRZ("Button.cancel");
-
-            m_dontShowAgainCheckbox.Content = LRZ("InfoDlg.DontShowAgain");
-
             m_okYesButton.Visibility = m_KillAllButtonsAndCenterMessage ? Visibility.Collapsed : Visibility.Visible;
             m_cancelNoButton.Visibility = (m_dlgArgs.ShowCancelNo || m_dlgArgs.ShowThreeButtons) && !m_KillAllButtonsAndCenterMessage ?
                                            Visibility.Visible : Visibility.Collapsed;
@@ -169,6 +159,16 @@ namespace CalsaVel.Vegas.VegasUtilities
 
             m_realCancelButton.Visibility = m_dlgArgs.ShowThreeButtons && !m_KillAllButtonsAndCenterMessage ?
                                            Visibility.Visible : Visibility.Collapsed;
+        }
+
+        public void SetupDialogStrings()
+        {
+            m_okYesButton.Content = m_dlgArgs.IsYesOrNo ? LRZ("Button.yes") : (m_dlgArgs.OkText=="") ? LRZ("Button.ok") : m_dlgArgs.OkText;
+            m_cancelNoButton.Content = m_dlgArgs.IsYesOrNo ? LRZ("Button.no") : LRZ("Button.cancel");
+
+            m_dontShowAgainCheckbox.Content = LRZ("InfoDlg.DontShowAgain");
+
+            SetButtonVisibility();
 
             if (m_dlgArgs.ShowThreeButtons)
             {
