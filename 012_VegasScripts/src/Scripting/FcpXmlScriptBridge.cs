@@ -474,10 +474,7 @@ namespace VegasScripts.Scripting
 
         public bool HasErrors()
         {
-            return entries.Any(e => 
-                !e.Message.StartsWith("INFO:", StringComparison.Ordinal) && !e.Message.StartsWith("WARNING:", StringComparison.Ordinal) &&
-                (e.Message.ToLowerInvariant().Contains("error") ||
-                e.Message.ToLowerInvariant().Contains("fail")));
+            return GetErrors().Any();
         }
 
         public IEnumerable<string> GetWarnings()
