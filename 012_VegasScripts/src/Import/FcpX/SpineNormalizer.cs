@@ -431,21 +431,6 @@ namespace VegasScripts.Import.FcpX
                    elementName.StartsWith("adjust-", StringComparison.Ordinal);
         }
 
-        private static List<XmlElement> GetDirectChildren(XmlElement parent, string name)
-        {
-            List<XmlElement> children = new List<XmlElement>();
-            foreach (XmlNode child in parent.ChildNodes)
-            {
-                XmlElement childElement = child as XmlElement;
-                if (childElement != null && childElement.Name == name)
-                {
-                    children.Add(childElement);
-                }
-            }
-
-            return children;
-        }
-
         private static void AppendIntrinsicAudioAdjustments(XmlElement timelineElement, IList<XmlElement> adjustments)
         {
             if (timelineElement == null ||
