@@ -79,11 +79,11 @@ namespace CalsaVel.Vegas.VegasControls.TabTreePageContent
 
         private void SearchTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Tab || e.Key == Key.Down)
+            if ((e.Key == Key.Tab && (Keyboard.Modifiers & ModifierKeys.Shift) == 0) || e.Key == Key.Down)
             {
-                ResetTextButton.Focus();
                 // Marking the key as handled stops the TextBox from also acting on it.
-                e.Handled = true;
+                if (ResetTextButton.Focus())
+                    e.Handled = true;
             }
         }
 
