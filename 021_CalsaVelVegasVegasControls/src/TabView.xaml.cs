@@ -106,7 +106,7 @@ namespace CalsaVel.Vegas.VegasControls
             // OldItems is null for Add and Reset, so the fallback counts only a Reset as a
             // removal. Example: tabs A and B with A selected; removing A lists A in OldItems, so B
             // becomes selected. Removing the last tab sets the selection to null.
-            var removed = args.OldItems?.Contains(SelectedTab) ?? args.Action == NotifyCollectionChangedAction.Reset;
+            var removed = args.Action != NotifyCollectionChangedAction.Move && (args.OldItems?.Contains(SelectedTab) ?? args.Action == NotifyCollectionChangedAction.Reset);
             var empty = SelectedTab == null;
             if (empty || removed)
             {
