@@ -77,7 +77,7 @@ namespace CalsaVel.Vegas.Browser
         public void SetCancelExistingDownloadsFromInfoList()
         {
             List<DownloadInfo> CancelledList = DlInfoList.Select(c => {
-                c.bCancel = true;
+                c.bCancel = c.bCancel || c.uniqueId == DownloadIdToCancel;
                 return c;
             }).ToList() ;
         }
@@ -186,6 +186,10 @@ namespace CalsaVel.Vegas.Browser
             WebView2Runtime WV2Mgr = new WebView2Runtime(_vegas, LRZ("WindowTitle"));
             if (WV2Mgr.EnsureWebView2RuntimeAvailable(this))
             {
+                WebBrowser.CoreWebView2InitializationCompleted -= CoreWebView2InitializationCompleted;
+                WebBrowser.NavigationCompleted -= WebBrowser_NavigationCompleted;
+                WebBrowser.NavigationStarting -= WebBrowser_NavigationStarting;
+                WebBrowser.SourceChanged -= WebBrowser_SourceChanged;
                 WebBrowser.CoreWebView2InitializationCompleted += CoreWebView2InitializationCompleted;
                 WebBrowser.NavigationCompleted += WebBrowser_NavigationCompleted;
                 WebBrowser.NavigationStarting += WebBrowser_NavigationStarting;
@@ -232,7 +236,8 @@ namespace CalsaVel.Vegas.Browser
         {
             // prevent non-secure navigation
             string url = e.Uri;
-            e.Cancel = (url.Length >= 5) && (url.Substring(0, 5) != "https");
+            e.Cancel = (url.Length >= 5) && (url.Substring(0, 5) != "https")
+                && !(url.StartsWith("file:", StringComparison.OrdinalIgnoreCase) && url.ToLowerInvariant().EndsWith("hubdisconnected.html"));
         }
 
 
@@ -451,6 +456,7 @@ namespace CalsaVel.Vegas.Browser
             catch (Exception ex)
             {
                 _vegas.LogEvent("Creating filename for next clip failed: " + ex.ToString());
+                return;
             }
             try
             {
@@ -470,6 +476,7 @@ namespace CalsaVel.Vegas.Browser
                 if (nextMediaDescriptionText.Length > 0)
                 {
                     SetNextMediaDescriptionText(uniqueId, nextMediaDescriptionText);
+                    nextMediaDescriptionText = "";
                 }
             }
             catch (Exception ex)
@@ -498,7 +505,9 @@ namespace CalsaVel.Vegas.Browser
                         RemoveDownloadFromInfoList(uniqueId);
                     }
                     currentBytes = operation.BytesReceived;
-                    totalBytes = (ulong) operation.TotalBytesToReceive;
+                    totalBytes = operation.TotalBytesToReceive ?? 0;
+                    if (totalBytes == 0)
+                        return;
                     string percentDone;
                     double percentComplete = (((double)currentBytes) / ((double)totalBytes) * 100.0);
                     int percent = (int)percentComplete;
@@ -854,12 +863,14 @@ namespace CalsaVel.Vegas.Browser
                 {
                     var extraParams = System.Uri.EscapeUriString(HubLoginState.Instance.GetHubUrlString());
                     isLogoutInProgress = true;
+                    SetBrowserSourceToHubUri();
                     
                 }
                 
                 else
                 {
                     string hubUri = HubLoginState.Instance.GetHubUrlString();
+                    SetBrowserSource(new Uri(hubUri));
                 }
                 
             }
