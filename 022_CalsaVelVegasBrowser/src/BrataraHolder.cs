@@ -40,7 +40,7 @@ namespace CalsaVel.Vegas.Browser {
         ~BrataraHolder() {
             try {
                 if (brataraView != null) {
-                    brataraView.Dispose();
+                    ViewDisposeOnUiThread();
                     brataraView = null;
                 }
             }
@@ -194,6 +194,17 @@ namespace CalsaVel.Vegas.Browser {
         [MethodImpl(MethodImplOptions.NoInlining)] void ViewSetBrowserSourceToHubLogoutUri() { brataraView.mUserControl.SetBrowserSourceToHubLogoutUri(); }
         [MethodImpl(MethodImplOptions.NoInlining)] void ViewCancelDownload() { brataraView.mUserControl.CancelDownload(); }
         [MethodImpl(MethodImplOptions.NoInlining)] void ViewRefreshBrowser() { brataraView.mUserControl.RefreshBrowser(); }
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void ViewDisposeOnUiThread() {
+            BrataraView view = brataraView;
+            Dispatcher.BeginInvoke((Action)(() => {
+                try {
+                    view.Dispose();
+                }
+                catch (Exception) {
+                }
+            }));
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         bool ConfirmLogout() {
@@ -271,7 +282,7 @@ namespace CalsaVel.Vegas.Browser {
                 return HubLoginState.Instance.IsLoggedIn();
             }
             catch (Exception) {
-                return false;
+                throw;
             }
         }
 
@@ -284,7 +295,7 @@ namespace CalsaVel.Vegas.Browser {
                 return didLogIn;
             }
             catch (Exception) {
-                return false;
+                throw;
             }
         }
     }
