@@ -167,7 +167,7 @@ namespace CalsaVel.Vegas.Browser {
         }
 
         public void RefreshBrowser() {
-            if (WebBrowser.Source == null) { // start up WebView2 if this is the first Layout time Refresh
+            if (WebBrowser.CoreWebView2 == null) { // start up WebView2 if this is the first Layout time Refresh
                 StartupWebView2();
                 return;
             }
