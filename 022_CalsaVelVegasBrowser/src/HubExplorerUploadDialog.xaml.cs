@@ -110,7 +110,7 @@ namespace CalsaVel.Vegas.Browser
                 }
                 try
                 {
-                    GetUploadUrlAndRefresh();
+                    await GetUploadUrlAndRefresh();
                 }
                 catch (Exception err)
                 {
@@ -144,7 +144,7 @@ namespace CalsaVel.Vegas.Browser
 
             }
         }
-        private async void GetUploadUrlAndRefresh()
+        private async System.Threading.Tasks.Task GetUploadUrlAndRefresh()
         {
             try
             {
@@ -161,6 +161,7 @@ namespace CalsaVel.Vegas.Browser
             catch (System.Exception e)
             {
                 _vegas.LogEvent("HubExplorerUploadDialog MxAssetCollection::GetQuickUploadUrl Failed: " + e.Message);
+                throw;
             }
 
         }
