@@ -53,6 +53,11 @@ namespace CalsaVel.Vegas.DetailedRenderLibrary
                 if (disposing)
                 {
                     Vegas vegas = this.myVegas;
+                    if (m_userControl != null)
+                    {
+                        m_userControl.Close();
+                        m_userControl = null;
+                    }
                 }
             }
             finally
