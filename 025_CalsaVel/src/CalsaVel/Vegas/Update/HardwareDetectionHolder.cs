@@ -26,13 +26,13 @@ namespace CalsaVel.Vegas.Update
 		}
 
 		/// <summary>
-		/// Disposes the view only if one was created, since hdv stays null until the command first
-		/// has to load a panel.
+		/// Releases the reference to the view only; the host that loaded the panel owns it and
+		/// disposes it on its own UI thread.
 		/// </summary>
 		~HardwareDetectionHolder() 
 		{
-			// Destroy
-			if (hdv != null) {hdv.Dispose();};
+			// Release
+			if (hdv != null) {hdv = null;};
 		}
 
         private CustomCommand mOpenHardwareDetectionGuiCommand = new CustomCommand(CommandCategory.Help, "HardwareDetectionGuiCommand");
