@@ -127,15 +127,15 @@ namespace CalsaVel.Vegas.HubExplorer
                 var assets = await manager.GetAssets(user, projectCollection);
                 // Removal pass: an asset whose FilePath matches no MediaPath in vegasAssets is
                 // taken out, except the project file, which this pass never removes. Paths are
-                // compared with exact string equality, so two paths that differ only in letter
-                // case count as different.
+                // compared ignoring letter case, so two paths that differ only in letter case
+                // count as the same.
                 for (int i = 0; i < assets.Count; i++)
                 {
                     var asset = assets[i];
                     await Dispatcher.Yield();
                     // remove that asset from project collection if VEGAS does not use it anymore.
-                    if (vegasAssets.Exists(e => e.MediaPath == asset.FilePath) == false &&
-                        asset.FilePath != projectPath)
+                    if (vegasAssets.Exists(e => string.Equals(e.MediaPath, asset.FilePath, StringComparison.OrdinalIgnoreCase)) == false &&
+                        !string.Equals(asset.FilePath, projectPath, StringComparison.OrdinalIgnoreCase))
                     {
                         // After it leaves this collection, an asset with no parent collections
                         // left is deleted both locally and from the cloud. An asset still held by
