@@ -228,7 +228,8 @@ namespace CalsaVel.Vegas.Browser
             DateTime lastCheckinTimeStamp = DateTime.Now;
             if (string.IsNullOrEmpty(HubLoginState.Instance.ProductKey))
             {
-                throw new Exception("Product Key is empty.");
+                LogErrorEvent("HubLoginDialog: Product Key is empty.");
+                return;
             }
 
             int retryCount = 20;
