@@ -280,6 +280,7 @@ namespace CalsaVel.Vegas.ObroRel
             catch (Exception ex)
             {
                 hubToken = "ERROR";
+                vegasProductInformation.UserHubtoken = hubToken;
                 _vegas.LogEvent("Hub token query failed: " + ex.ToString());
             }
             finally
