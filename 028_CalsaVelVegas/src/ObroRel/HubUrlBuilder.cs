@@ -86,11 +86,11 @@ namespace CalsaVel.Vegas.ObroRel
             {
                 resultBaseUrl = baseUrl.Substring(0, position);
                 string baseUrlFragment = baseUrl.Substring(position + 1);
-                string[] baseUrlFragmentParts = baseUrlFragment.Split('&');
+                string[] baseUrlFragmentParts = baseUrlFragment.Split(new[] { '&', '#' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (string baseUrlFragmentPart in baseUrlFragmentParts)
                 {
-                    string[] baseUrlFragmentPartParts = baseUrlFragmentPart.Split('=');
-                    urlParameters.Add(baseUrlFragmentPartParts[0], baseUrlFragmentPartParts[1]);
+                    string[] baseUrlFragmentPartParts = baseUrlFragmentPart.Split(new[] { '=' }, 2);
+                    urlParameters[baseUrlFragmentPartParts[0]] = (baseUrlFragmentPartParts.Length > 1) ? baseUrlFragmentPartParts[1] : string.Empty;
                 }
             }
             else
