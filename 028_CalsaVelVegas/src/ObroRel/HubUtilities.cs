@@ -25,8 +25,9 @@ namespace CalsaVel.Vegas.ObroRel
                 var resultJObject = JsonConvert.DeserializeObject<Dictionary<string, string>>(str);
                 resultJObject.TryGetValue("link", out url);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Trace.WriteLine("GetUrlFromUrlProviderAsync failed for " + urlProviderString + ": " + ex);
             }
             return url;
         }
