@@ -29,8 +29,8 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
         private readonly Guid clientId = Guid.NewGuid();
         private readonly ILogger logger;
         /// <summary>
-        /// Set once the stream is opened and never cleared in this class, so a later
-        /// RegisterEventCallbacks call returns at once, even after the first stream has ended.
+        /// Set once the stream is opened and cleared when listening stops, so a
+        /// RegisterEventCallbacks call made while a stream is open returns at once.
         /// </summary>
         private bool alreadyRegistered;
         /// <summary>
@@ -67,6 +67,8 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
             EnsureConnected();
             if (!alreadyRegistered)
             {
+                try
+                {
                 using (requestStream =
                        client.RegisterAuthEventCallbacks(new ClientIdRequest { ClientId = clientId.ToString("D") },
                            cancellationToken: cancellationToken))
@@ -90,6 +92,11 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
                                 logger?.LogError("Unknown authentication event type.");
                                 throw new ArgumentException("Unknown authentication event type");
                         }
+                }
+                }
+                finally
+                {
+                    alreadyRegistered = false;
                 }
             }
         }
