@@ -40,7 +40,7 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
             // for every pair, including the assembly load.
             await Task.Run(() =>
             {
-                var documentMetaDataTypes = Assembly.Load("MetadataTypes.dll");
+                var documentMetaDataTypes = Assembly.Load("MetadataTypes");
 
                 var domainTypes = documentMetaDataTypes.GetTypes();
 
