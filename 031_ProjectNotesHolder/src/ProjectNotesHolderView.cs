@@ -84,7 +84,7 @@ namespace ProjectNotesHolder
             {
                 if (disposing)
                 {
-                    if (myVegas != null)
+                    if (myVegas != null && m_userControl != null)
                     {
                         // Remove event handlers for the custom user interface
                         m_userControl.ValueChanged -= new ProjectNotes.ValueChangedDelegate(projectNotes_TextChanged);
@@ -235,6 +235,7 @@ namespace ProjectNotesHolder
 
         void HandleProjectOpened(object sender, EventArgs args)
         {
+            preFormat = myVegas.Project.Ruler.Format;
             // Get ProjectNotes and emit them to m_userControl
             RefreshNotes();
         }
