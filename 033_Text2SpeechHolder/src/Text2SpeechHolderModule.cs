@@ -35,7 +35,7 @@ namespace Text2SpeechHolder //You may change this for your own use.
 
         ~Text2SpeechHolderModule() //This happens when VEGAS exits.
         {
-            if (text2SpeechView != null)
+            if (text2SpeechView != null && !text2SpeechView.InvokeRequired)
             {
                 text2SpeechView.Dispose();
                 text2SpeechView = null;
