@@ -48,6 +48,7 @@ namespace Text2SpeechHolder
         /// </summary>
         protected void Close(object sender, EventArgs args)
         {
+            AppDomain.CurrentDomain.UnhandledException -= new UnhandledExceptionEventHandler(MyHandler);
             if(m_userControl != null)
                 m_userControl.Close();
         }
