@@ -25,8 +25,8 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
         private readonly Guid clientId = Guid.NewGuid();
         private readonly ILogger logger;
         /// <summary>
-        /// Never cleared here, so once the first stream ends, further registration calls do
-        /// nothing.
+        /// Cleared when listening stops, so only a registration call made while a stream is open
+        /// does nothing.
         /// </summary>
         private bool alreadyRegistered;
 
@@ -53,6 +53,8 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
             EnsureConnected();
             if (!alreadyRegistered)
             {
+                try
+                {
                 using (requestStream =
                        client.RegisterEventCallbacks(new ClientIdRequest { ClientId = clientId.ToString("D") },
                            cancellationToken: cancellationToken))
@@ -78,6 +80,11 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
                                 logger?.LogError("Unknown transfer event type.");
                                 throw new ArgumentException("Unknown transfer event type");
                         }
+                }
+                }
+                finally
+                {
+                    alreadyRegistered = false;
                 }
             }
         }

@@ -59,8 +59,8 @@ public class BaseContainerConnector : BaseConnector<HubContainerClient>, IBaseCo
     /// </summary>
     private AsyncServerStreamingCall<ContainerEventResponse>? requestStream = null;
     /// <summary>
-    /// Set to true as soon as the event stream is opened and never reset in this class, so only the
-    /// first RegisterEventCallbacks call on an instance opens a stream.
+    /// Set to true as soon as the event stream is opened and cleared when listening stops, so a
+    /// RegisterEventCallbacks call made while a stream is open opens no second one.
     /// </summary>
     private bool alreadyRegistered = false;
 
@@ -428,8 +428,8 @@ public class BaseContainerConnector : BaseConnector<HubContainerClient>, IBaseCo
     {
         EnsureConnected();
 
-        // A second call on the same instance skips straight to completion without waiting, because
-        // the flag below is already set.
+        // A second call while the stream is open skips straight to completion without waiting,
+        // because the flag below is set.
         if (!alreadyRegistered)
         {
             var request = new ClientIdRequest
@@ -439,10 +439,12 @@ public class BaseContainerConnector : BaseConnector<HubContainerClient>, IBaseCo
 
             // The token goes both to the call and to each MoveNext, so cancelling it stops the
             // read loop.
+            try
+            {
             using (requestStream = client!.RegisterEventCallbacks(request, cancellationToken: cancellationToken))
             {
-                // The flag is set before the first read, so it stays true even if the stream later
-                // ends, is cancelled or throws.
+                // The flag is set before the first read; the finally block clears it when the
+                // stream ends, is cancelled or throws.
                 alreadyRegistered = true;
 
                 // The returned task stays pending while the stream is open; callers that await it
@@ -473,6 +475,11 @@ public class BaseContainerConnector : BaseConnector<HubContainerClient>, IBaseCo
                     }
                 }
             }
+            }
+            finally
+            {
+                alreadyRegistered = false;
+            }
         }
     }
 
@@ -488,8 +495,8 @@ public class BaseContainerConnector : BaseConnector<HubContainerClient>, IBaseCo
             ClientId = clientId.ToString("D")
         };
 
-        // Sends the same clientId used for registration; alreadyRegistered is left unchanged, so
-        // this instance cannot open a new stream afterwards.
+        // Sends the same clientId used for registration; alreadyRegistered is left to
+        // RegisterEventCallbacks, which clears it when its stream ends.
         await client!.UnregisterEventCallbacksAsync(request, cancellationToken: cancellationToken);
     }
 

@@ -66,9 +66,9 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
         private readonly ILogger logger;
 
         /// <summary>
-        /// Set to true as soon as the stream is opened; nothing in this class sets it back, so any
-        /// later RegisterEventCallbacks call on the same instance returns at once without opening a
-        /// stream.
+        /// Set to true as soon as the stream is opened and cleared when listening stops, so a
+        /// RegisterEventCallbacks call made while a stream is open returns at once without opening
+        /// another.
         /// </summary>
         private bool alreadyRegistered;
         #endregion
@@ -152,6 +152,8 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
             {
                 // The cancellation token goes both to the call and to every MoveNext, so
                 // cancelling stops the call and also a pending read.
+                try
+                {
                 using (requestStream = client.RegisterEventCallbacks(new ClientIdRequest { ClientId = clientId.ToString("D") }, cancellationToken: cancellationToken))
                 {
                     alreadyRegistered = true;
@@ -179,9 +181,8 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
                                 logger?.LogDebug($"{@event.EventCase} event received.");
                                 OnHubTransferFinishedInvoked(@event.TransferFinishEvent);
                                 break;
-                            // A message with no event set ends reading: the method returns, the
-                            // using block disposes the call, and no further events are raised for
-                            // this instance.
+                            // A message with no event set ends reading: the method returns and
+                            // the using block disposes the call.
                             case EventResponse.EventOneofCase.None:
                                 logger?.LogWarning("Transfer event type none occurred.");
                                 return;
@@ -200,6 +201,11 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
                         }
                     }
                 }
+                }
+                finally
+                {
+                    alreadyRegistered = false;
+                }
             }
         }
 
@@ -211,7 +217,7 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
         {
             EnsureConnected();
             // Sends the same client id as RegisterEventCallbacks; it touches neither requestStream
-            // nor alreadyRegistered, so this instance still cannot register again afterwards.
+            // nor alreadyRegistered, which RegisterEventCallbacks clears when its stream ends.
             await client.UnregisterEventCallbacksAsync(new ClientIdRequest { ClientId = clientId.ToString("D") }, cancellationToken: cancellationToken);
         }
         #endregion
