@@ -35,7 +35,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel
         ~ColorGradingHolder()
         {
             //cleans up the dock view at exit
-            if (_colorGradingView != null)
+            if (_colorGradingView != null && !_colorGradingView.InvokeRequired)
                 _colorGradingView.Dispose();
         }
 

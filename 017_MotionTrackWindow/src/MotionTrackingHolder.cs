@@ -33,7 +33,7 @@ namespace MotionTrackWindow
         ~MotionTrackingHolder()
         {
             // dispose view
-            if (mtv != null) mtv.Dispose();
+            if (mtv != null && !mtv.InvokeRequired) mtv.Dispose();
         }
 
         // The GetCustomCommands method returns the commands this module provides to Vegas.

@@ -24,7 +24,7 @@ namespace CalsaVel.Vegas.ChatEDT
         
         ~ChatEdtHolder()
         {
-            _chatEdtView?.Dispose();
+            if (_chatEdtView?.InvokeRequired == false) _chatEdtView.Dispose();
         }
 
         public ICollection GetCustomCommands()

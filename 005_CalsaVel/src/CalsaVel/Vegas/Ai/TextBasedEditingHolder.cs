@@ -45,7 +45,7 @@ namespace CalsaVel.Vegas.Ai
 
         ~TextBasedEditingHolder()
         {
-            _textBasedEditingView?.Dispose();
+            if (_textBasedEditingView?.InvokeRequired == false) _textBasedEditingView.Dispose();
         }
 
         // Handle tool invocation
