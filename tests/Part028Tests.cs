@@ -107,6 +107,9 @@ namespace Tests
             Assert.Equal("https://h/p/#a=1&productkey=K&major=1&minor=2&patch=3&culture=de-DE", Builder("https://h/p/?a=1&productkey=old").Build(HubUrlBuilder.eUrlType.App));
             Assert.Equal("https://h/p/?a=1&productkey=K&major=1&minor=2&patch=3&culture=de-DE", Builder("https://h/p#a=1").Build(HubUrlBuilder.eUrlType.Backend));
             Assert.StartsWith("https://h/?productkey=K", Builder("https://h").Build(HubUrlBuilder.eUrlType.EDIT));
+            // A fragment after the query, and a bare '?'.
+            Assert.Equal("https://h/p/?a=1&b=2&productkey=K&major=1&minor=2&patch=3&culture=de-DE", Builder("https://h/p/?a=1#b=2").Build(HubUrlBuilder.eUrlType.Backend));
+            Assert.StartsWith("https://h/p/?productkey=K", Builder("https://h/p/?").Build(HubUrlBuilder.eUrlType.Backend));
         }
 
         [Fact]
