@@ -319,8 +319,8 @@ namespace CalsaVel.Vegas.HubExplorer
                 {
                     var asset = assets[i];
                     // remove that asset from project collection if VEGAS does not use it anymore.
-                    if (vegasAssets.Exists(e => e.MediaPath == asset.FilePath) == false &&
-                        asset.FilePath != projectPath)
+                    if (vegasAssets.Exists(e => string.Equals(e.MediaPath, asset.FilePath, StringComparison.OrdinalIgnoreCase)) == false &&
+                        !string.Equals(asset.FilePath, projectPath, StringComparison.OrdinalIgnoreCase))
                     {
                         await projectCollection.RemoveAsset(asset);
                         // If asset not exist in any collection, remove it from hub.
