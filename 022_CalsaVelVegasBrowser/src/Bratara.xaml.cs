@@ -869,8 +869,7 @@ namespace CalsaVel.Vegas.Browser
                 
                 else
                 {
-                    string hubUri = HubLoginState.Instance.GetHubUrlString();
-                    SetBrowserSource(new Uri(hubUri));
+                    SetBrowserSourceToHubUri();
                 }
                 
             }
