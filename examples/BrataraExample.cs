@@ -1,4 +1,4 @@
-// K1 example: search, details, download URLs and categories through BrataraAPI against the stand-in server (see README).
+// Example: search, details, download URLs and categories through BrataraAPI against the stand-in server (see README).
 using System;
 using System.Collections.Generic;
 using CalsaVel.Vegas.Bratara;

@@ -1,4 +1,4 @@
-// Example for job C1 (014): lists the hub's cognitive services and gets a token for one of them.
+// Example (014): lists the hub's cognitive services and gets a token for one of them.
 // CognitiveExample.exe API_HOST SERVICE_ID; the signed-in user's token comes from HUB_TOKEN.
 using System;
 using System.Threading.Tasks;

@@ -1,7 +1,7 @@
 // Stand-in for the native device plug-ins (DeckLink, AJA) that host 003's and 004's property pages:
 // the shortest example of their part. It creates each page through its COM-facing interface,
 // hands it a settings object (SetObject), shows it in a form, picks the last format in each list
-// as a user would, calls Apply() and prints the settings the page wrote (jobs Q4, Q5).
+// as a user would, calls Apply() and prints the settings the page wrote.
 using System;
 using System.Linq;
 using System.Windows.Forms;

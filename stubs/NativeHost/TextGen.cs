@@ -1,5 +1,5 @@
 // Stand-in for the host's native video-FX / media-generator layer that loads 009 through COM: the
-// shortest example of its part (jobs Q1-Q3). It creates FilterFactory3 through IFilterFactory, lists
+// shortest example of its part. It creates FilterFactory3 through IFilterFactory, lists
 // presets, creates filters, executes a frame into a buffer (32-bit and half-float), saves, loads and
 // interpolates parameters through native COM IStreams, then creates an editor, shows its window in a
 // form, edits a value as a user would and prints what the editor reported.
