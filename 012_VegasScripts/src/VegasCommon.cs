@@ -102,8 +102,7 @@ namespace VegasScripts
 
 		public static long GetStartTimecode(Media media)
 		{
-			long startTime = media.TimecodeIn.FrameCount;
-			return startTime;
+			return media.TimecodeIn.FrameCount;
 		}
 
 		// Get the number of audio channels and their layout of the audio stream
@@ -208,8 +207,7 @@ namespace VegasScripts
 			float originalHeight = stream.Height;
 			float newWidth = GetLineLength(keyframe.BottomRight, keyframe.BottomLeft);
 			float newHeight = GetLineLength(keyframe.BottomLeft, keyframe.TopLeft);
-			bool hasSizeMismatch = newHeight != originalHeight || newWidth != originalWidth;
-			return hasSizeMismatch;
+			return newHeight != originalHeight || newWidth != originalWidth;
 		}
 
 		private static bool HasPositionChange(VideoEvent trackEvent, VideoMotionKeyframe keyframe)
@@ -228,26 +226,22 @@ namespace VegasScripts
 			int originalCenterY = 50 * stream.Height;
 			int newCenterX = (int)(50 * (keyframe.TopLeft.X + keyframe.BottomRight.X));
 			int newCenterY = (int)(50 * (keyframe.TopLeft.Y + keyframe.BottomRight.Y));
-			bool hasPositionChange = originalCenterX != newCenterX || originalCenterY != newCenterY;
-			return hasPositionChange;
+			return originalCenterX != newCenterX || originalCenterY != newCenterY;
 		}
 
 		public static bool IsPanCropScale(VideoEvent trackEvent, VideoMotionKeyframe keyframe)
 		{
-			bool isPanCropScale = trackEvent.VideoMotion.ScaleToFill && HasSizeMismatch(trackEvent, keyframe);
-			return isPanCropScale;
+			return trackEvent.VideoMotion.ScaleToFill && HasSizeMismatch(trackEvent, keyframe);
 		}
 
 		public static bool IsPanCropCrop(VideoEvent trackEvent, VideoMotionKeyframe keyframe)
 		{
-			bool isPanCropCrop = !trackEvent.VideoMotion.ScaleToFill && HasSizeMismatch(trackEvent, keyframe);
-			return isPanCropCrop;
+			return !trackEvent.VideoMotion.ScaleToFill && HasSizeMismatch(trackEvent, keyframe);
 		}
 
 		public static bool IsPanCropRotate(VideoEvent trackEvent, VideoMotionKeyframe keyframe)
 		{
-			bool isPanCropRotate = trackEvent.VideoMotion.ScaleToFill && keyframe.Rotation != 0;
-			return isPanCropRotate;
+			return trackEvent.VideoMotion.ScaleToFill && keyframe.Rotation != 0;
 		}
 
 		public static PanCropExport GetPanCropExportType(VideoEvent trackEvent)
