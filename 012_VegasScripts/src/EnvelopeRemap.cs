@@ -185,8 +185,7 @@ namespace VegasScripts
 
 		public static EnvelopePoint GetPointAtFrame(this EnvelopePoints points, long frame)
 		{
-			var result = points.SingleOrDefault(e => e.X.FrameCount == frame);
-			return result;
+			return points.SingleOrDefault(e => e.X.FrameCount == frame);
 		}
 	}
 }

@@ -20,8 +20,7 @@ namespace VegasScripts
 		private static double GetIntermediateValue(Keyframe startKeyframe, Keyframe endKeyframe, long intermediateFrame)
 		{
 			float percent = ((float)intermediateFrame - (float)startKeyframe.when) / (endKeyframe.when - startKeyframe.when);
-			double intermediateValue = startKeyframe.value + ((endKeyframe.value - startKeyframe.value) * percent);
-			return intermediateValue;
+			return startKeyframe.value + ((endKeyframe.value - startKeyframe.value) * percent);
 		}
 		
 		public static List<Keyframe> TrackToClipBasedExport(TrackEvent trackEvent, EnvelopeType type)
