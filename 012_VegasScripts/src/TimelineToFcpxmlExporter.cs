@@ -1895,7 +1895,7 @@ namespace VegasScripts
                 long tNanos = vp.X.Nanos;
                 if (tNanos >= 0 && tNanos <= clipDurNanos + 1000)
                 {
-                    if (tNanos > clipDurNanos) tNanos = (long)clipDurNanos;
+                    if (tNanos > clipDurNanos) tNanos = clipDurNanos;
                     points.Add(Tuple.Create(tNanos, vp.Y, vp.Curve));
                 }
             }
