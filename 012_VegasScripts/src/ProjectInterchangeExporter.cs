@@ -533,20 +533,20 @@ namespace VegasScripts
             myVegas.UpdateUI();
 
             // Create log file
-            LogFile precEditingDlgLogger = new LogFile(myVegas, VegasCommon.GetLogOutputFile(outputFile));
+            LogFile logFile = new LogFile(myVegas, VegasCommon.GetLogOutputFile(outputFile));
             try
             {
-                HandleInvokedInternal(outputFile, precEditingDlgLogger, undoBlockName, getExporter, flags, null);
+                HandleInvokedInternal(outputFile, logFile, undoBlockName, getExporter, flags, null);
             }
             finally
             {
                 pendingFcpXmlExportSelection = null;
                 logger = null;
-                precEditingDlgLogger.Close();
+                logFile.Close();
                 FcpXmlLogDialog dlg = new FcpXmlLogDialog(
                     FcpXmlLocalizedText.Export("ExportLogTitle"),
-                    FcpXmlLocalizedText.Export("LogFileFormat", precEditingDlgLogger.FilePath),
-                    precEditingDlgLogger.ReadLogText(),
+                    FcpXmlLocalizedText.Export("LogFileFormat", logFile.FilePath),
+                    logFile.ReadLogText(),
                     FcpXmlLocalizedText.Export("UiClose"));
                 dlg.ShowDialog();
             }
