@@ -6,5 +6,5 @@ namespace CalsaVel.Common.Console.Graph { }
 namespace VegasScripts.FcpDeeplinkExtension { }
 namespace ProjectInterchange.Scripts { }
 namespace ProjectInterchange.Resources.FCPXMLExport { }
-// AEExporter.4.cs imports this class statically but uses none of its members; part 011 has no such class.
+// AEExporter.TransitionsAndXml.cs imports this class statically but uses none of its members; part 011 has no such class.
 namespace VegasUtilities { internal static class InterpolationGenerator { } }
