@@ -195,9 +195,9 @@ namespace VegasScripts
 				{
 				    ApplyIncomingTransition(project, trackEvent, transIn, eventInfo.parent == null ? eltSequenceMainSpine : eventInfo.parent.elt);
 				}
-				catch (Exception fdfx)
+				catch (Exception ex)
 				{
-                    diagnostics.AddWarning(FcpXmlLocalizedText.Import("Diagnostic_Import_AA487964F931", trackEvent.Start, fdfx.Message), FcpXmlLocalizedText.Import("Diagnostic_Import_7A736708B2DD"), FcpXmlLocalizedText.Import("Diagnostic_Import_F9B3C379F391"), DiagnosticCode.Success);
+                    diagnostics.AddWarning(FcpXmlLocalizedText.Import("Diagnostic_Import_AA487964F931", trackEvent.Start, ex.Message), FcpXmlLocalizedText.Import("Diagnostic_Import_7A736708B2DD"), FcpXmlLocalizedText.Import("Diagnostic_Import_F9B3C379F391"), DiagnosticCode.Success);
 				}
             else if (TrackEventHasFade(eventInfo, "fadeIn"))
                 ImportTrackEventFade(project, eventInfo, trackEvent, "fadeIn");
@@ -207,9 +207,9 @@ namespace VegasScripts
 				{
 				    ApplyOutgoingTransition(project, trackEvent, transOut, eventInfo.parent == null ? eltSequenceMainSpine : eventInfo.parent.elt);
 				}
-				catch (Exception fdfx)
+				catch (Exception ex)
 				{
-                    diagnostics.AddWarning(FcpXmlLocalizedText.Import("Diagnostic_Import_F024F7609987", trackEvent.Start + trackEvent.Length, fdfx.Message), FcpXmlLocalizedText.Import("Diagnostic_Import_7A736708B2DD"), FcpXmlLocalizedText.Import("Diagnostic_Import_F9B3C379F391"), DiagnosticCode.Success);
+                    diagnostics.AddWarning(FcpXmlLocalizedText.Import("Diagnostic_Import_F024F7609987", trackEvent.Start + trackEvent.Length, ex.Message), FcpXmlLocalizedText.Import("Diagnostic_Import_7A736708B2DD"), FcpXmlLocalizedText.Import("Diagnostic_Import_F9B3C379F391"), DiagnosticCode.Success);
 				}
             else if (TrackEventHasFade(eventInfo, "fadeOut"))
                 ImportTrackEventFade(project, eventInfo, trackEvent, "fadeOut");
