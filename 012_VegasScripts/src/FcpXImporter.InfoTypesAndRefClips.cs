@@ -192,7 +192,7 @@ namespace VegasScripts
                     }
 
                     Timecode posTimecode = ProjectTimecode.FromNanos(project, localStart);
-                    Timecode felangeTC = ProjectTimecode.FromNanos(project, durationNanos);
+                    Timecode lengthTimecode = ProjectTimecode.FromNanos(project, durationNanos);
 
                     // Track fuer das Kind bestimmen (Video vs Audio)
                     bool isChildVideo = eltChild.Name == "video" ||
@@ -209,9 +209,9 @@ namespace VegasScripts
 
                     TrackEvent childEvent;
                     if (!isChildVideo)
-                        childEvent = new AudioEvent(project, posTimecode, felangeTC);
+                        childEvent = new AudioEvent(project, posTimecode, lengthTimecode);
                     else
-                        childEvent = new VideoEvent(project, posTimecode, felangeTC);
+                        childEvent = new VideoEvent(project, posTimecode, lengthTimecode);
 
                     childTrack.Events.Add(childEvent);
 
