@@ -57,7 +57,7 @@ namespace VegasScripts
 				using (Project nestedProject = vegas.CreateEmptyProject())
 				{
 					// Apply undo block on nestedProject so Nested projects will open without Project Media errors.
-					using (UndoBlock nu = new UndoBlock(nestedProject, "create nested project"))
+					using (UndoBlock undoBlock = new UndoBlock(nestedProject, "create nested project"))
 					{
 
 						ApplyNestedProjectSettings(nestedProject, eltSequenceMainSpine);
