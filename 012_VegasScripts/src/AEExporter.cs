@@ -614,12 +614,12 @@ namespace VegasScripts
             for (int track = 0; track < numTracks; track++)
             {
                 XmlElement eltClipChannelVectorSerializer = null;
-                string vgtorSerID = null;
+                string vectorSerID = null;
                 XmlElement eltClipChannelSerializer = null;
                 string serID = null;
-                AddEltWithObjectID(ref eltClipChannelVectorSerializer, "ClipChannelVectorSerializer", ref vgtorSerID, PrmClipChannelVectorSerializerID);
+                AddEltWithObjectID(ref eltClipChannelVectorSerializer, "ClipChannelVectorSerializer", ref vectorSerID, PrmClipChannelVectorSerializerID);
                 XmlElement eltClipChannels = AddChild(eltClipChannelVectorSerializer, "ClipChannels");
-                AddItem(eltClipChannelVectors, "ClipChannelVectorItem", vgtorSerID, false);
+                AddItem(eltClipChannelVectors, "ClipChannelVectorItem", vectorSerID, false);
                 for (int ch = 0; ch < channels[track]; ch++)
                 {
                     AddEltWithObjectID(ref eltClipChannelSerializer, "ClipChannelSerializer", ref serID, PrmClipChannelSerializerID);
