@@ -166,7 +166,7 @@ namespace VegasScripts
 
         public void AddSequenceItem(int trackEventIndex, TrackEvents trackEvents)
         {
-            TrackEvent event2 = trackEvents[trackEventIndex];
+            TrackEvent trackEvent = trackEvents[trackEventIndex];
             if (eltSequence == null)
             {
                 string seqProjectItemGuid = null;
@@ -180,9 +180,9 @@ namespace VegasScripts
                 CreateSequence(trackEvents, trackEventIndex);
             }
             // clips which are offline should be skipped
-            if (event2.ActiveTake.Media.IsOffline())
+            if (trackEvent.ActiveTake.Media.IsOffline())
             {
-                log(string.Format(AEExportRes.IgnoreLogEventOffline, event2.Start, event2.Track.DisplayIndex));
+                log(string.Format(AEExportRes.IgnoreLogEventOffline, trackEvent.Start, trackEvent.Track.DisplayIndex));
                 return;
             }
             // Each trackEvent is exported separately.
