@@ -34,10 +34,10 @@ namespace VegasScripts
         {
             XmlElement transitionItem = null;
             string transitionUID = null;
-            string transitionEnd = "0";
+            string transitionAlignment = "0";
             string transitionMatchName = "";
             long transitionStart = 0;
-            long transitionEnd1 = 0;
+            long transitionEnd = 0;
             int transitionTrackIndex = 0;
 
             var trackEvent = trackEvents[trackEventIdx];
@@ -45,7 +45,7 @@ namespace VegasScripts
             if (trackEvent.FadeIn.Length.FrameCount > 0) // handle dissolving in
             {
                 transitionStart = trackEvent.Start.FrameCount * videoFrameRate;
-                transitionEnd1 = (trackEvent.Start.FrameCount + trackEvent.FadeIn.Length.FrameCount) * videoFrameRate;
+                transitionEnd = (trackEvent.Start.FrameCount + trackEvent.FadeIn.Length.FrameCount) * videoFrameRate;
                 var trackIdx = trackEvent.Track.Index;
                 if (hasDissolveAtStart && FindTrackItem(trackEventIdx - 1, trackIdx) == null) // skip if the associated track item is missing
                 {
@@ -72,8 +72,8 @@ namespace VegasScripts
                     ref transitionItem
                     , ref transitionUID
                     , transitionStart.ToString()    // start of transition
-                    , transitionEnd1.ToString()
-                    , transitionEnd                 // end of transition
+                    , transitionEnd.ToString()
+                    , transitionAlignment           // alignment of transition
                     , "true"
                     , secondTrackItemRef            // second track item ref
                     , mediaType
@@ -119,8 +119,8 @@ namespace VegasScripts
             if (trackEvent.FadeOut.Length.FrameCount > 0 && !hasDissolveAtStart) // handle dissolving out
             {
                 transitionStart = (trackEvent.End.FrameCount - trackEvent.FadeOut.Length.FrameCount) * videoFrameRate;
-                transitionEnd1 = trackEvent.End.FrameCount * videoFrameRate;
-                transitionEnd = (transitionEnd1 - transitionStart).ToString();
+                transitionEnd = trackEvent.End.FrameCount * videoFrameRate;
+                transitionAlignment = (transitionEnd - transitionStart).ToString();
                 if (mediaType == "Video")
                 {
                     transitionMatchName = "ADBE Cross Dissolve";
@@ -135,8 +135,8 @@ namespace VegasScripts
                     ref transitionItem,
                     ref transitionUID,
                     transitionStart.ToString(),
-                    transitionEnd1.ToString(),
-                    transitionEnd,
+                    transitionEnd.ToString(),
+                    transitionAlignment,
                     "false",
                     "true",
                     mediaType);
