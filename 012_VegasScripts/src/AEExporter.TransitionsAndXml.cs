@@ -178,8 +178,7 @@ namespace VegasScripts
 
         private XmlElement AddChild(XmlElement parent, string childName)
         {
-            XmlElement child = XmlHelper.ChildString(parent, childName, null);
-            return child;
+            return XmlHelper.ChildString(parent, childName, null);
         }
 
         private XmlElement AddChildBefore(XmlElement parent, string newChildName, string refChildName)
