@@ -2105,7 +2105,7 @@ public class AEImporter : IImporter
               {
                   foreach (VideoMotionKeyframe frame in trackEvent.VideoMotion.Keyframes)
                   {
-                      setter(trackEvent, frame, strParamVal.ToString(), null, 0);
+                      setter(trackEvent, frame, strParamVal, null, 0);
                   }
               }    
           }
