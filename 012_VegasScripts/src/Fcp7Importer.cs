@@ -1283,7 +1283,7 @@ namespace VegasScripts
                 resH = w;
             }
 
-            float foundFactor = ((float)resW / (float)resH);
+            float foundFactor = (resW / resH);
 
             resFinalByX = resFinalByX > 0 ? foundFactor * resFinalByX : foundFactor;
             resFinalByY = resFinalByY > 0 ? foundFactor * resFinalByY : foundFactor;
