@@ -1942,8 +1942,8 @@ public class AEImporter : IImporter
           PanCropExport panCropImportType = GetPanCropImportType(eltCompositeChain);
           
           XmlNodeList panCropComps = eltCompositeChain.SelectNodes("ComponentChain/Components/Component");
-          XmlElement motionEffectElignim = null;
-          XmlElement AECropEffectElignim = null;
+          XmlElement motionEffectElt = null;
+          XmlElement AECropEffectElt = null;
 
           // Check existance
           foreach (XmlElement eltComponent in panCropComps)
@@ -1953,27 +1953,27 @@ public class AEImporter : IImporter
               {
                   if (eltCompChain["MatchName"] != null && eltCompChain["MatchName"].InnerText == "AE.ADBE AECrop")
                   {
-                      AECropEffectElignim = eltCompChain;
+                      AECropEffectElt = eltCompChain;
                   }
 
                   if (eltCompChain["MatchName"] != null && eltCompChain["MatchName"].InnerText == "AE.ADBE Motion")
                   {
-                      motionEffectElignim = eltCompChain;
+                      motionEffectElt = eltCompChain;
                   }
               }
           }
           
           if (panCropImportType == PanCropExport.Scale)
           {
-              ImportPanCropScale(trackEvent, motionEffectElignim);
+              ImportPanCropScale(trackEvent, motionEffectElt);
           }
           else if(panCropImportType == PanCropExport.Crop)
           {
-              ImportPanCropCrop(trackEvent, AECropEffectElignim);
+              ImportPanCropCrop(trackEvent, AECropEffectElt);
           }
           else if (panCropImportType == PanCropExport.Rotate)
           {
-              ImportPanCropRotate(trackEvent, motionEffectElignim);
+              ImportPanCropRotate(trackEvent, motionEffectElt);
           }
       }
 
