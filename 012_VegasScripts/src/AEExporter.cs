@@ -166,7 +166,7 @@ namespace VegasScripts
 
         public void AddSequenceItem(int trackEventIndex, TrackEvents trackEvents)
         {
-            TrackEvent event2 = trackEvents[trackEventIndex];
+            TrackEvent trackEvent = trackEvents[trackEventIndex];
             if (eltSequence == null)
             {
                 string seqProjectItemGuid = null;
@@ -180,9 +180,9 @@ namespace VegasScripts
                 CreateSequence(trackEvents, trackEventIndex);
             }
             // clips which are offline should be skipped
-            if (event2.ActiveTake.Media.IsOffline())
+            if (trackEvent.ActiveTake.Media.IsOffline())
             {
-                log(string.Format(AEExportRes.IgnoreLogEventOffline, event2.Start, event2.Track.DisplayIndex));
+                log(string.Format(AEExportRes.IgnoreLogEventOffline, trackEvent.Start, trackEvent.Track.DisplayIndex));
                 return;
             }
             // Each trackEvent is exported separately.
@@ -614,12 +614,12 @@ namespace VegasScripts
             for (int track = 0; track < numTracks; track++)
             {
                 XmlElement eltClipChannelVectorSerializer = null;
-                string vgtorSerID = null;
+                string vectorSerID = null;
                 XmlElement eltClipChannelSerializer = null;
                 string serID = null;
-                AddEltWithObjectID(ref eltClipChannelVectorSerializer, "ClipChannelVectorSerializer", ref vgtorSerID, PrmClipChannelVectorSerializerID);
+                AddEltWithObjectID(ref eltClipChannelVectorSerializer, "ClipChannelVectorSerializer", ref vectorSerID, PrmClipChannelVectorSerializerID);
                 XmlElement eltClipChannels = AddChild(eltClipChannelVectorSerializer, "ClipChannels");
-                AddItem(eltClipChannelVectors, "ClipChannelVectorItem", vgtorSerID, false);
+                AddItem(eltClipChannelVectors, "ClipChannelVectorItem", vectorSerID, false);
                 for (int ch = 0; ch < channels[track]; ch++)
                 {
                     AddEltWithObjectID(ref eltClipChannelSerializer, "ClipChannelSerializer", ref serID, PrmClipChannelSerializerID);
