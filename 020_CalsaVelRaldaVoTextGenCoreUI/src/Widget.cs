@@ -356,8 +356,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 const double TRANSITION_OUT = 0.25;
                 const double TRANSITION_IN = 0;
 
-                double target_opacity = TRANSITION_OUT;
-                double on_opacity = TRANSITION_IN;
+                double fade_out_duration = TRANSITION_OUT;
+                double fade_in_duration = TRANSITION_IN;
 
                 // The node counts as visible when at least one of its activation tags is active.
                 bool visible = tagsActive.CountMatchingTags(node.ActivationTags) > 0;
@@ -396,12 +396,12 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     // and HoverFadeIn override them when they are set.
                     if (!Macro.IsNaN(node.HoverFadeOut))
                     {
-                        target_opacity = node.HoverFadeOut;
+                        fade_out_duration = node.HoverFadeOut;
                     }
 
                     if (!Macro.IsNaN(node.HoverFadeIn))
                     {
-                        on_opacity = node.HoverFadeIn;
+                        fade_in_duration = node.HoverFadeIn;
                     }
 
                     double opacity_start = -9.999999999999998e+14;
@@ -414,7 +414,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                         opacity_start = visible ? 0.0 : 1.0;
                     }
 
-                    AnimateVisibilityChange(node, visible, opacity_start, visible ? 1.0 : 0.0, visible ? on_opacity : target_opacity, 0, 0, animtime);
+                    AnimateVisibilityChange(node, visible, opacity_start, visible ? 1.0 : 0.0, visible ? fade_in_duration : fade_out_duration, 0, 0, animtime);
                 }
 
                 // A hide with no delay stops descent, so children are not animated under a parent
