@@ -1180,12 +1180,12 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
         /// </summary>
         public bool OnDragDropQuery(IDataObject data, PointF ptf)
         {
-            bool flag = false;
+            bool allow = false;
             if (DragDropQuery != null && DropTarget)
             {
-                DragDropQuery(data, ptf, ref flag);
+                DragDropQuery(data, ptf, ref allow);
             }
-            return flag;
+            return allow;
         }
 
         public void OnDragDropEnter(IDataObject data, PointF ptf)
