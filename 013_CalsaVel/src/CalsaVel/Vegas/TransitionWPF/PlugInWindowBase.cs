@@ -1266,7 +1266,7 @@ namespace CalsaVel.Vegas.TransitionWPF
         /// </summary>
         protected void OnTabSelected(object sender, RoutedEventArgs e)
         {
-            var bkToggleAllFalse = false;
+            var checkedFound = false;
             // clear plugin selection in tabbed window so that static lastID doesn't bail out
             lastID = "";
             lastSearchID = "";
@@ -1286,18 +1286,18 @@ namespace CalsaVel.Vegas.TransitionWPF
                     // Raising ClickEvent runs the button's Click handlers, such as
                     // PluginButton_Click, without toggling IsChecked.
                     item.RaiseEvent(new RoutedEventArgs(ToggleButton.ClickEvent));
-                    bkToggleAllFalse = true;
+                    checkedFound = true;
                     break;
                 }
             }
 
             // if none found
-            if (!bkToggleAllFalse)
+            if (!checkedFound)
             {
                 if (_listViewPlugins.Items.Count > 0)
                 {
-                    var itemlistview = _listViewPlugins.Items[0];
-                    ToggleButton toggled = (ToggleButton)itemlistview;
+                    var firstItem = _listViewPlugins.Items[0];
+                    ToggleButton toggled = (ToggleButton)firstItem;
                     toggled.RaiseEvent(new RoutedEventArgs(ToggleButton.ClickEvent));
                     // Checked after the event, because raising Click alone leaves IsChecked
                     // unchanged.
