@@ -1408,15 +1408,15 @@ namespace CalsaVel.Vegas.TransitionWPF
                     {
                         try
                         {
-                            var test = videoEvent.Effects.AddEffect(fxPlugin);
+                            var effect = videoEvent.Effects.AddEffect(fxPlugin);
                             // The preset is chosen by index, then set by its name, e.g. Index 2
                             // sets the name of the third entry in the effect's Presets.
-                            test.Preset = test.Presets[selectedPresetItem.Index].Name;
+                            effect.Preset = effect.Presets[selectedPresetItem.Index].Name;
                             bkshow = true;
                             // Only OFX plugins listed in prePanCropFxs are placed before pan/crop.
                             if (fxPlugin.IsOFX && prePanCropFxs.Contains(fxPlugin.UniqueID))
                             {
-                                test.ApplyBeforePanCrop = true;
+                                effect.ApplyBeforePanCrop = true;
                             }
                         }
                         catch (Exception)
