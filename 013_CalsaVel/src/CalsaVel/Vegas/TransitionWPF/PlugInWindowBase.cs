@@ -817,8 +817,7 @@ namespace CalsaVel.Vegas.TransitionWPF
         {
             get
             {
-                int size = (int)(myVegas.UIGetSplitterWidth() / myVegas.UIScaleFactor());
-                return size;
+                return (int)(myVegas.UIGetSplitterWidth() / myVegas.UIScaleFactor());
             }
         }
 

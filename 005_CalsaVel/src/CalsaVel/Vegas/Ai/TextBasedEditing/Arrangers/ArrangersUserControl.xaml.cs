@@ -894,9 +894,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
     /// </summary>
     public static string LRZ(string title)
     {
-        string str = Vegas.LRZ("TextbasedEditing." + title);
-
-        return str;
+        return Vegas.LRZ("TextbasedEditing." + title);
     }
     
     private void ArrangersUserControl_OnPreviewKeyUp(object sender, KeyEventArgs e)

@@ -12,9 +12,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             string pauseVal = System.Convert.ToString(value);
-            var convertedVal = "\uE121 " + pauseVal;
-
-            return convertedVal;
+            return "\uE121 " + pauseVal;
         }
 
         public object? ConvertBack(object value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)

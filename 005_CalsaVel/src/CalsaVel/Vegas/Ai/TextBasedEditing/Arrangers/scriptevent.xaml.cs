@@ -831,8 +831,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             }
 
             // Wait until the ContentPresenter is generated
-            ContentPresenter result = await tcs.Task;
-            return result;
+            return await tcs.Task;
         }
 
         /// <summary>
