@@ -202,7 +202,6 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 /// </summary>
                 private bool IsMatch(Node parent, Object sampleObject, SampleGetter sampleGet)
                 {
-                    bool result = false;
                     if (subPatterns.Count == 0)
                     {
                         // this is a leaf node - test for match against simple pattern
@@ -282,8 +281,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     }
                     // For example, "Panel ~> Button" gives subPatterns [Button, Panel]. It is true
                     // only if the element is a Button and some Widget ancestor is a Panel.
-                    result = orSubSequence ? matchCount > 0 : matchCount == subPatterns.Count;
-                    return result;
+                    return orSubSequence ? matchCount > 0 : matchCount == subPatterns.Count;
                 }
 
                 public bool IsIdMatch(Node parent, String sample)

@@ -53,8 +53,6 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
         /// <param name="caseSensitive">Wether to match the work case sensitive or not.</param>
         public static bool FindFilter(string find, string item, bool wholeWords, bool caseSensitive)
         {
-            bool returnValue = false;
-
             if (string.IsNullOrEmpty(find))
             {
                 // An empty search term matches everything.
@@ -71,8 +69,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             {
                 // Otherwise a substring is enough: "the" matches "there", and matches "There" only
                 // when case is ignored.
-                returnValue = item.IndexOf(find, caseSensitive ? System.StringComparison.CurrentCulture : System.StringComparison.CurrentCultureIgnoreCase) >= 0;
-                return returnValue;
+                return item.IndexOf(find, caseSensitive ? System.StringComparison.CurrentCulture : System.StringComparison.CurrentCultureIgnoreCase) >= 0;
             }
         }
 
