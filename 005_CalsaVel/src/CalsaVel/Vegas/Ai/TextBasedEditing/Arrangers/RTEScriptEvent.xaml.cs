@@ -63,9 +63,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
                         WordWrapParagraph.Inlines.Add(run);
 
-                        var str = new Run();
-                        str.Text = " ";
-                        WordWrapParagraph.Inlines.Add(str);
+                        var space = new Run();
+                        space.Text = " ";
+                        WordWrapParagraph.Inlines.Add(space);
                     }
                 }
             }
