@@ -188,7 +188,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                 /// </summary>
                 private Object IdGetter(Node node)
                 {
-                    if (node.Id != null) return ((Node)node).Id;
+                    if (node.Id != null) return node.Id;
                     return String.Empty;
                 }
                 private Object TypeGetter(Node node)
