@@ -439,9 +439,9 @@ namespace VideoFXWPFDialog
         private void AddSelectedPreset_Click(object sender, RoutedEventArgs e)
         {
             PresetItem preset = null;
-            if (sender is Button button && button.DataContext is PresetItem presetItem1)
+            if (sender is Button button && button.DataContext is PresetItem clickedPreset)
             {
-                preset = presetItem1;
+                preset = clickedPreset;
             }
             else if (selectedPresetItem != null)
             {
