@@ -1197,7 +1197,6 @@ namespace CalsaVel.Vegas.TransitionWPF
         {
             StringComparison comparison = StringComparison.InvariantCultureIgnoreCase;
 
-            int totCount = source.Children.Count; // all plugins in a given list
             foreach (PluginButton item in source.Children)
             {
                 if (item.Content.ToString().IndexOf(target, comparison) >= 0)
