@@ -133,17 +133,17 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     widgetHost.Draw(g);
                 }
 
-                var screenDevice = new IntPtr();
+                var hBitmap = new IntPtr();
                 var compatibleDevice = new IntPtr();
-                var oldDevice = new IntPtr();
+                var oldBitmap = new IntPtr();
                 try
                 {
                     // The bitmap is drawn with premultiplied alpha, and UpdateLayeredWindow with
                     // ULW_ALPHA expects premultiplied per-pixel alpha, so the colours composite
                     // correctly.
-                    screenDevice = b.GetHbitmap(Color.FromArgb(0, 0, 0, 0));
+                    hBitmap = b.GetHbitmap(Color.FromArgb(0, 0, 0, 0));
                     compatibleDevice = CreateCompatibleDC(IntPtr.Zero);
-                    oldDevice = SelectObject(compatibleDevice, screenDevice);
+                    oldBitmap = SelectObject(compatibleDevice, hBitmap);
 
                     // A constant alpha of 255 leaves per-pixel alpha as the only source of
                     // transparency.
@@ -167,15 +167,15 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     // The cleanup runs in reverse order of acquisition. The original bitmap is
                     // reselected into the memory DC before the DC is deleted, and then the HBITMAP
                     // is freed, so no GDI handles leak.
-                    if (screenDevice != IntPtr.Zero)
+                    if (hBitmap != IntPtr.Zero)
                     {
                         if (compatibleDevice != IntPtr.Zero)
                         {
-                            SelectObject(compatibleDevice, oldDevice);
+                            SelectObject(compatibleDevice, oldBitmap);
                             DeleteDC(compatibleDevice);
                         }
 
-                        DeleteObject(screenDevice);
+                        DeleteObject(hBitmap);
                     }
                 }
             }
