@@ -516,10 +516,10 @@ namespace VideoFXWPFDialog
             ToggleButton favButton = sender as ToggleButton;
             if (favButton != null)
             {
-                Grid stackPanel = favButton.Parent as Grid;
-                if (stackPanel != null)
+                Grid parentGrid = favButton.Parent as Grid;
+                if (parentGrid != null)
                 {
-                    PluginButton pluginButton = stackPanel.TemplatedParent as PluginButton;
+                    PluginButton pluginButton = parentGrid.TemplatedParent as PluginButton;
                     // Favorites hold copies, so the match is by UniqueID and not by reference.
                     PluginButton matchingPluginButton =
                         listPluginButtonsFavorites.FirstOrDefault(
@@ -880,12 +880,12 @@ namespace VideoFXWPFDialog
         /* preset buttons next to plugins in preset window */
         private void AddSelectedPreset_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button button && button.DataContext is PresetItem pre)
+            if (sender is Button button && button.DataContext is PresetItem clickedPreset)
             {
                 // Same swap-and-restore as the plugin "+" button, so a per-row "+" does not change
                 // which preset stays selected.
                 var previousPresetItem = selectedPresetItem;
-                selectedPresetItem = pre;
+                selectedPresetItem = clickedPreset;
                 try
                 {
                     AddSelectedPresetToTracks();
