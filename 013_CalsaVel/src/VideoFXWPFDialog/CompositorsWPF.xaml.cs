@@ -541,19 +541,19 @@ namespace VideoFXWPFDialog
             {
                 try
                 {
-                    var compositeMode = new Effect(node);
+                    var compositeEffect = new Effect(node);
 
                     // The track's composite mode is switched to Effect before the effect is
                     // assigned to it.
                     targetTrack.CompositeMode = CompositeMode.Effect;
-                    targetTrack.CompositeModeEffect = compositeMode;
+                    targetTrack.CompositeModeEffect = compositeEffect;
 
                     // An out-of-range index leaves the effect on whatever preset it starts with
                     // rather than failing.
                     if (selectedPresetItem.Index >= 0 &&
                         selectedPresetItem.Index < node.Presets.Count)
                     {
-                        compositeMode.Preset = node.Presets[selectedPresetItem.Index].Name;
+                        compositeEffect.Preset = node.Presets[selectedPresetItem.Index].Name;
                     }
                 }
                 catch (Exception)
