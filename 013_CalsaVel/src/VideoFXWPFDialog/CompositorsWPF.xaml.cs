@@ -750,15 +750,15 @@ namespace VideoFXWPFDialog
 
         private void Group_Checked(object sender, RoutedEventArgs e)
         {
-            string checkedId = (sender as MenuItem)?.Header?.ToString();
-            if (checkedId == null)
+            string groupName = (sender as MenuItem)?.Header?.ToString();
+            if (groupName == null)
                 return;
 
             // Groups are matched by the menu header text, so a plug-in shows or hides with the
             // group whose name it carries.
             foreach (PluginButton plugin in listPluginButtonsThirdParty)
             {
-                if (plugin.Group == checkedId)
+                if (plugin.Group == groupName)
                 {
                     plugin.Visibility = Visibility.Visible;
                 }
@@ -767,13 +767,13 @@ namespace VideoFXWPFDialog
 
         private void Group_Unchecked(object sender, RoutedEventArgs e)
         {
-            string checkedId = (sender as MenuItem)?.Header?.ToString();
-            if (checkedId == null)
+            string groupName = (sender as MenuItem)?.Header?.ToString();
+            if (groupName == null)
                 return;
 
             foreach (PluginButton plugin in listPluginButtonsThirdParty)
             {
-                if (plugin.Group == checkedId)
+                if (plugin.Group == groupName)
                 {
                     plugin.Visibility = Visibility.Collapsed;
                 }
