@@ -665,9 +665,9 @@ namespace CalsaVel.Vegas.TransitionWPF
 
                         for (int i = 0; i < presetListView.Items.Count; i++)
                         {
-                            PresetItem parent = presetListView.Items[i] as PresetItem;
+                            PresetItem preset = presetListView.Items[i] as PresetItem;
 
-                            if (parent.PresetName.ToLowerInvariant().Contains(searchText.ToLowerInvariant()))
+                            if (preset.PresetName.ToLowerInvariant().Contains(searchText.ToLowerInvariant()))
                             {
                                 presetListView.SelectedIndex = i;
                                 break;
