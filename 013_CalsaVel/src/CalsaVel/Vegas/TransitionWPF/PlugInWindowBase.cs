@@ -541,8 +541,7 @@ namespace CalsaVel.Vegas.TransitionWPF
 
             foreach (PluginButton plugin in allPlugIns)
             {
-                bool value = plugInUniqueID == plugin.UniqueID;
-                plugin.IsChecked = value;
+                plugin.IsChecked = plugInUniqueID == plugin.UniqueID;
 
                 if (plugin.IsChecked == true)
                 {
