@@ -147,11 +147,11 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             // returned. With no preceding Run the input itself comes back.
             Run run = currentRun;
 
-            if (currentRun.PreviousInline != null && currentRun.PreviousInline is Run nextRun)
+            if (currentRun.PreviousInline != null && currentRun.PreviousInline is Run previousRun)
             {
-                run = nextRun;
+                run = previousRun;
 
-                if (string.IsNullOrWhiteSpace(nextRun.Text))
+                if (string.IsNullOrWhiteSpace(previousRun.Text))
                 {
                     return GetPreviousRun(run);
                 }
