@@ -219,8 +219,8 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
         private static void OnItemsSourcePropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            RTESpeechEvent richTextBox = sender as RTESpeechEvent;
-            richTextBox?.OnItemsSourceChanged((IEnumerable)e.OldValue, (IEnumerable)e.NewValue);
+            RTESpeechEvent rteSpeechEvent = sender as RTESpeechEvent;
+            rteSpeechEvent?.OnItemsSourceChanged((IEnumerable)e.OldValue, (IEnumerable)e.NewValue);
         }
 
         /// <summary>
