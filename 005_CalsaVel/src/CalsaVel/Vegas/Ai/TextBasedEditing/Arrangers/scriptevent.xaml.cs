@@ -1007,13 +1007,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                     return false;
                 }
 
-                var outFile = new FileInfo(temporaryAudioFilePath);
-
                 // Verify the audio file was properly created
                 if (File.Exists(temporaryAudioFilePath))
                 {
-                    FileInfo audioFileInfo = new FileInfo(temporaryAudioFilePath);
-
                     // Basic validation of WAV file properties
                     try
                     {
