@@ -1437,10 +1437,10 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
             switch (parent)
             {
-                case MenuItem parent1:
-                    parent1.HeaderTemplate = menuItem?.HeaderTemplate;
-                    parent1.Header = menuItem?.Header;
-                    parent1.Tag = menuItem?.Tag;
+                case MenuItem parentMenuItem:
+                    parentMenuItem.HeaderTemplate = menuItem?.HeaderTemplate;
+                    parentMenuItem.Header = menuItem?.Header;
+                    parentMenuItem.Tag = menuItem?.Tag;
                     break;
             }
         }
