@@ -791,9 +791,9 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
     /// </summary>
     private void ShowSubtitleProperties_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is System.Windows.Controls.Primitives.ToggleButton Button)
+        if (sender is System.Windows.Controls.Primitives.ToggleButton toggleButton)
         {
-            bool isChecked = Button.IsChecked.Value;
+            bool isChecked = toggleButton.IsChecked.Value;
 
             var ucInstance = ArrangersUserControlInstance.SubtitleEventControl;
 
