@@ -62,7 +62,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
             TimeCode subtitleEventStart,
             TimeCode eventOffset,
             TimeCode rangeOffset,
-            int maxWordLength,
+            int maxCharsPerLine,
             int sliderMinimum,
             int sliderMaximum)
         {
@@ -79,10 +79,10 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
                 var word = subtitleWordList[i];
                 bool isPunctuation = punctuationMarks.Contains(word.Word.Word.Last());
                 int newLength = word.Word.Word.Length + 1;
-                bool exceedsMaxLength = currentLength + newLength - 1 > maxWordLength;
+                bool exceedsMaxLength = currentLength + newLength - 1 > maxCharsPerLine;
 
                 // Minimum transition
-                if (maxWordLength == sliderMinimum)
+                if (maxCharsPerLine == sliderMinimum)
                 {
                     var divider = new SubtitleWordItem
                     {
@@ -112,7 +112,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
                 }
 
                 // Punctuation handling near slider maximum
-                if (maxWordLength >= sliderMaximum && isPunctuation)
+                if (maxCharsPerLine >= sliderMaximum && isPunctuation)
                 {
                     var divider = new SubtitleWordItem
                     {
