@@ -201,11 +201,11 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
             if (fontFamily is null || fontSize <= 0 || imageWidth <= 0 || imageHeight <= 0)
                 throw new ArgumentException("Invalid parameters: fontFamily must not be null, fontSize must be greater than 0, and image width and height must be greater than 0.");
 
-            string tempText = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
-            if (!isUppercase) tempText += "abcdefghijklmnopqrstuvwxyz";
+            string sampleText = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+            if (!isUppercase) sampleText += "abcdefghijklmnopqrstuvwxyz";
 
             var formattedText = new FormattedText(
-                tempText,
+                sampleText,
                 CultureInfo.CurrentCulture,
                 System.Windows.FlowDirection.LeftToRight,
                 new Typeface(fontFamily, System.Windows.FontStyles.Normal, System.Windows.FontWeights.Normal, System.Windows.FontStretches.Normal),
@@ -215,7 +215,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
                 pixelsPerDip);
 
             float aspectRatio = (float)imageWidth / imageHeight;
-            double averageCharWidth = formattedText.Width / tempText.Length;
+            double averageCharWidth = formattedText.Width / sampleText.Length;
 
             return (float)((imageWidth / averageCharWidth / 5.1) * aspectRatio);
         }
