@@ -58,7 +58,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
                 wordList = ScriptEventService.LoadCustomData(trackEvent);
             }
 
-            CopyEvent item = new CopyEvent
+            return new CopyEvent
             {
                 Media = trackEvent.ActiveTake.Media,
                 HasAudio = audioIsGrouped,
@@ -70,8 +70,6 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
                 StartTime = selectionStart,
                 WordList = wordList
             };
-
-            return item;
         }
 
         public static void PerformPaste(CopyEvent copiedEvent, TrackEvent targetTrackEvent, TimeCode pastePosition, Vegas vegas, string undoMessage)
@@ -500,11 +498,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers.Services
             try
             {
                 long parsedEventId = long.Parse(eventId);
-                var foundEvent = vegas.Project.Tracks
+                return vegas.Project.Tracks
                     .SelectMany(track => track.Events)
                     .FirstOrDefault(trackEvent => trackEvent.EventID == parsedEventId);
-
-                return foundEvent;
             }
             catch (Exception)
             {
