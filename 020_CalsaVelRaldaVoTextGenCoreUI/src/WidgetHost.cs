@@ -1812,9 +1812,9 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
                     widget.OnMouseLeave(null);
                     widget.Invalidate();
                 }
-                Widget widget2 = ContainingWidget(this.hit);
-                widget2.OnMouseLeave(null);
-                widget2.Invalidate();
+                Widget hitWidget = ContainingWidget(this.hit);
+                hitWidget.OnMouseLeave(null);
+                hitWidget.Invalidate();
             }
         }
 
