@@ -1013,8 +1013,7 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
 		/// </summary>
 		public PointF ConvertToScreen(PointF ptf, Node node)
 		{
-			uint concatenateFlags = ScreenPointFlags;
-			PointF ptfScreen = node.Convert(new PointF(ptf.X, ptf.Y), concatenateFlags);
+			PointF ptfScreen = node.Convert(new PointF(ptf.X, ptf.Y), ScreenPointFlags);
 			Point pt = new Point((int)System.Math.Round(ptfScreen.X) ,(int)System.Math.Round(ptfScreen.Y));
 			Point ptScreenCoordinates = control.PointToScreen(new Point(pt.X, pt.Y));
 			return new PointF(ptScreenCoordinates.X + (ptfScreen.X - pt.X), ptScreenCoordinates.Y + ( ptfScreen.Y - pt.Y) );
