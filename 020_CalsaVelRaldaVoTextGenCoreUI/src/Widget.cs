@@ -956,8 +956,8 @@ namespace CalsaVel.RaldaVo.TextGen.CoreUI
             {
                 try
                 {
-                    string WidgetCursor = "Resources." + name.TrimStart(new char[] { '#' });
-                    System.Windows.Forms.Cursor tempCursor = new System.Windows.Forms.Cursor(this.GetType(), WidgetCursor);
+                    string resourceName = "Resources." + name.TrimStart(new char[] { '#' });
+                    System.Windows.Forms.Cursor tempCursor = new System.Windows.Forms.Cursor(this.GetType(), resourceName);
                     if (tempCursor != null)
                         return tempCursor;
                 }
