@@ -162,14 +162,12 @@ public class TimeCode : IComparable<TimeCode>
 
 	public static TimeCode FromTimecode(CalsaVel.Vegas.Timecode timecode)
 	{
-		TimeCode timeCode = new TimeCode
+		return new TimeCode
 		{
 			FrameCount = timecode.FrameCount,
 			FrameRate = timecode.FrameRate,
 			Nanos = timecode.Nanos
 		};
-
-		return timeCode;
 	}
 
 	public static TimeCode FromNanos(long nanos)
@@ -204,14 +202,12 @@ public class TimeCode : IComparable<TimeCode>
 			newFrameRate = timeCode1.FrameRate > timeCode2.FrameRate ? timeCode1.FrameRate : timeCode2.FrameRate;
 		}
 
-		TimeCode result = new TimeCode
+		return new TimeCode
 		{
 			FrameCount = timeCode1.FrameCount + timeCode2.FrameCount,
             FrameRate = newFrameRate,
             Nanos = timeCode1.Nanos + timeCode2.Nanos
 		};
-
-		return result;
 	}
 
 	public static TimeCode operator -(TimeCode timeCode1, TimeCode timeCode2)
@@ -225,14 +221,12 @@ public class TimeCode : IComparable<TimeCode>
 			newFrameRate = timeCode1.FrameRate > timeCode2.FrameRate ? timeCode1.FrameRate : timeCode2.FrameRate;
 		}
 
-		TimeCode result = new TimeCode
+		return new TimeCode
 		{
 			FrameCount = timeCode1.FrameCount - timeCode2.FrameCount,
 			FrameRate = newFrameRate,
 			Nanos = timeCode1.Nanos - timeCode2.Nanos
 		};
-
-        return result;
 	}
 
 	public static bool operator >(TimeCode timeCode1, TimeCode timeCode2)
