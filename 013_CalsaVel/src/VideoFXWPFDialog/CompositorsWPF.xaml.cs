@@ -439,9 +439,9 @@ namespace VideoFXWPFDialog
         private void AddSelectedPreset_Click(object sender, RoutedEventArgs e)
         {
             PresetItem preset = null;
-            if (sender is Button button && button.DataContext is PresetItem presetItem1)
+            if (sender is Button button && button.DataContext is PresetItem clickedPreset)
             {
-                preset = presetItem1;
+                preset = clickedPreset;
             }
             else if (selectedPresetItem != null)
             {
@@ -541,19 +541,19 @@ namespace VideoFXWPFDialog
             {
                 try
                 {
-                    var compositeMode = new Effect(node);
+                    var compositeEffect = new Effect(node);
 
                     // The track's composite mode is switched to Effect before the effect is
                     // assigned to it.
                     targetTrack.CompositeMode = CompositeMode.Effect;
-                    targetTrack.CompositeModeEffect = compositeMode;
+                    targetTrack.CompositeModeEffect = compositeEffect;
 
                     // An out-of-range index leaves the effect on whatever preset it starts with
                     // rather than failing.
                     if (selectedPresetItem.Index >= 0 &&
                         selectedPresetItem.Index < node.Presets.Count)
                     {
-                        compositeMode.Preset = node.Presets[selectedPresetItem.Index].Name;
+                        compositeEffect.Preset = node.Presets[selectedPresetItem.Index].Name;
                     }
                 }
                 catch (Exception)
@@ -750,15 +750,15 @@ namespace VideoFXWPFDialog
 
         private void Group_Checked(object sender, RoutedEventArgs e)
         {
-            string checkedId = (sender as MenuItem)?.Header?.ToString();
-            if (checkedId == null)
+            string groupName = (sender as MenuItem)?.Header?.ToString();
+            if (groupName == null)
                 return;
 
             // Groups are matched by the menu header text, so a plug-in shows or hides with the
             // group whose name it carries.
             foreach (PluginButton plugin in listPluginButtonsThirdParty)
             {
-                if (plugin.Group == checkedId)
+                if (plugin.Group == groupName)
                 {
                     plugin.Visibility = Visibility.Visible;
                 }
@@ -767,13 +767,13 @@ namespace VideoFXWPFDialog
 
         private void Group_Unchecked(object sender, RoutedEventArgs e)
         {
-            string checkedId = (sender as MenuItem)?.Header?.ToString();
-            if (checkedId == null)
+            string groupName = (sender as MenuItem)?.Header?.ToString();
+            if (groupName == null)
                 return;
 
             foreach (PluginButton plugin in listPluginButtonsThirdParty)
             {
-                if (plugin.Group == checkedId)
+                if (plugin.Group == groupName)
                 {
                     plugin.Visibility = Visibility.Collapsed;
                 }

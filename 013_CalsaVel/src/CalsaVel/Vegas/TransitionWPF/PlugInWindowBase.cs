@@ -541,8 +541,7 @@ namespace CalsaVel.Vegas.TransitionWPF
 
             foreach (PluginButton plugin in allPlugIns)
             {
-                bool value = plugInUniqueID == plugin.UniqueID;
-                plugin.IsChecked = value;
+                plugin.IsChecked = plugInUniqueID == plugin.UniqueID;
 
                 if (plugin.IsChecked == true)
                 {
@@ -665,9 +664,9 @@ namespace CalsaVel.Vegas.TransitionWPF
 
                         for (int i = 0; i < presetListView.Items.Count; i++)
                         {
-                            PresetItem parent = presetListView.Items[i] as PresetItem;
+                            PresetItem preset = presetListView.Items[i] as PresetItem;
 
-                            if (parent.PresetName.ToLowerInvariant().Contains(searchText.ToLowerInvariant()))
+                            if (preset.PresetName.ToLowerInvariant().Contains(searchText.ToLowerInvariant()))
                             {
                                 presetListView.SelectedIndex = i;
                                 break;
@@ -817,8 +816,7 @@ namespace CalsaVel.Vegas.TransitionWPF
         {
             get
             {
-                int size = (int)(myVegas.UIGetSplitterWidth() / myVegas.UIScaleFactor());
-                return size;
+                return (int)(myVegas.UIGetSplitterWidth() / myVegas.UIScaleFactor());
             }
         }
 
@@ -1198,7 +1196,6 @@ namespace CalsaVel.Vegas.TransitionWPF
         {
             StringComparison comparison = StringComparison.InvariantCultureIgnoreCase;
 
-            int totCount = source.Children.Count; // all plugins in a given list
             foreach (PluginButton item in source.Children)
             {
                 if (item.Content.ToString().IndexOf(target, comparison) >= 0)
@@ -1266,7 +1263,7 @@ namespace CalsaVel.Vegas.TransitionWPF
         /// </summary>
         protected void OnTabSelected(object sender, RoutedEventArgs e)
         {
-            var bkToggleAllFalse = false;
+            var checkedFound = false;
             // clear plugin selection in tabbed window so that static lastID doesn't bail out
             lastID = "";
             lastSearchID = "";
@@ -1286,18 +1283,18 @@ namespace CalsaVel.Vegas.TransitionWPF
                     // Raising ClickEvent runs the button's Click handlers, such as
                     // PluginButton_Click, without toggling IsChecked.
                     item.RaiseEvent(new RoutedEventArgs(ToggleButton.ClickEvent));
-                    bkToggleAllFalse = true;
+                    checkedFound = true;
                     break;
                 }
             }
 
             // if none found
-            if (!bkToggleAllFalse)
+            if (!checkedFound)
             {
                 if (_listViewPlugins.Items.Count > 0)
                 {
-                    var itemlistview = _listViewPlugins.Items[0];
-                    ToggleButton toggled = (ToggleButton)itemlistview;
+                    var firstItem = _listViewPlugins.Items[0];
+                    ToggleButton toggled = (ToggleButton)firstItem;
                     toggled.RaiseEvent(new RoutedEventArgs(ToggleButton.ClickEvent));
                     // Checked after the event, because raising Click alone leaves IsChecked
                     // unchanged.
@@ -1408,15 +1405,15 @@ namespace CalsaVel.Vegas.TransitionWPF
                     {
                         try
                         {
-                            var test = videoEvent.Effects.AddEffect(fxPlugin);
+                            var effect = videoEvent.Effects.AddEffect(fxPlugin);
                             // The preset is chosen by index, then set by its name, e.g. Index 2
                             // sets the name of the third entry in the effect's Presets.
-                            test.Preset = test.Presets[selectedPresetItem.Index].Name;
+                            effect.Preset = effect.Presets[selectedPresetItem.Index].Name;
                             bkshow = true;
                             // Only OFX plugins listed in prePanCropFxs are placed before pan/crop.
                             if (fxPlugin.IsOFX && prePanCropFxs.Contains(fxPlugin.UniqueID))
                             {
-                                test.ApplyBeforePanCrop = true;
+                                effect.ApplyBeforePanCrop = true;
                             }
                         }
                         catch (Exception)

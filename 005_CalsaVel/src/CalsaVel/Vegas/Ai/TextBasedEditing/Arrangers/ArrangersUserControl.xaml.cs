@@ -791,9 +791,9 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
     /// </summary>
     private void ShowSubtitleProperties_Click(object sender, RoutedEventArgs e)
     {
-        if (sender is System.Windows.Controls.Primitives.ToggleButton Button)
+        if (sender is System.Windows.Controls.Primitives.ToggleButton toggleButton)
         {
-            bool isChecked = Button.IsChecked.Value;
+            bool isChecked = toggleButton.IsChecked.Value;
 
             var ucInstance = ArrangersUserControlInstance.SubtitleEventControl;
 
@@ -894,9 +894,7 @@ public partial class ArrangersUserControl : System.Windows.Controls.UserControl,
     /// </summary>
     public static string LRZ(string title)
     {
-        string str = Vegas.LRZ("TextbasedEditing." + title);
-
-        return str;
+        return Vegas.LRZ("TextbasedEditing." + title);
     }
     
     private void ArrangersUserControl_OnPreviewKeyUp(object sender, KeyEventArgs e)

@@ -147,11 +147,11 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             // returned. With no preceding Run the input itself comes back.
             Run run = currentRun;
 
-            if (currentRun.PreviousInline != null && currentRun.PreviousInline is Run nextRun)
+            if (currentRun.PreviousInline != null && currentRun.PreviousInline is Run previousRun)
             {
-                run = nextRun;
+                run = previousRun;
 
-                if (string.IsNullOrWhiteSpace(nextRun.Text))
+                if (string.IsNullOrWhiteSpace(previousRun.Text))
                 {
                     return GetPreviousRun(run);
                 }
@@ -219,8 +219,8 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
         private static void OnItemsSourcePropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            RTESpeechEvent richTextBox = sender as RTESpeechEvent;
-            richTextBox?.OnItemsSourceChanged((IEnumerable)e.OldValue, (IEnumerable)e.NewValue);
+            RTESpeechEvent rteSpeechEvent = sender as RTESpeechEvent;
+            rteSpeechEvent?.OnItemsSourceChanged((IEnumerable)e.OldValue, (IEnumerable)e.NewValue);
         }
 
         /// <summary>

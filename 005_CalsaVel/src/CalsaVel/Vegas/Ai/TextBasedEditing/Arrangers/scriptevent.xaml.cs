@@ -831,8 +831,7 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
             }
 
             // Wait until the ContentPresenter is generated
-            ContentPresenter result = await tcs.Task;
-            return result;
+            return await tcs.Task;
         }
 
         /// <summary>
@@ -1008,13 +1007,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
                     return false;
                 }
 
-                var outFile = new FileInfo(temporaryAudioFilePath);
-
                 // Verify the audio file was properly created
                 if (File.Exists(temporaryAudioFilePath))
                 {
-                    FileInfo audioFileInfo = new FileInfo(temporaryAudioFilePath);
-
                     // Basic validation of WAV file properties
                     try
                     {
@@ -1442,10 +1437,10 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Arrangers
 
             switch (parent)
             {
-                case MenuItem parent1:
-                    parent1.HeaderTemplate = menuItem?.HeaderTemplate;
-                    parent1.Header = menuItem?.Header;
-                    parent1.Tag = menuItem?.Tag;
+                case MenuItem parentMenuItem:
+                    parentMenuItem.HeaderTemplate = menuItem?.HeaderTemplate;
+                    parentMenuItem.Header = menuItem?.Header;
+                    parentMenuItem.Tag = menuItem?.Tag;
                     break;
             }
         }
