@@ -309,7 +309,7 @@ namespace CalsaVel.Vegas.VegasUtilities
         {
             try
             {
-                SwapProxyCmd ehcmd = new SwapProxyCmd(myVegas);
+                SwapProxyCmd swapProxyCmd = new SwapProxyCmd(myVegas);
             }
             catch (Exception e)
             {
@@ -604,8 +604,8 @@ namespace CalsaVel.Vegas.VegasUtilities
                 }
 
                 double ratio = 0.0;
-                int posX = 0;
-                int posY = 0;
+                int minSize = 0;
+                int maxSize = 0;
                 if (mode == AutoReframeCmd.Mode.AdjustProjectSettings)
                 {
                     var split_result = args.ToString().Split(':');
@@ -615,15 +615,15 @@ namespace CalsaVel.Vegas.VegasUtilities
                     }
                     if (split_result.Length > 2)
                     {
-                        posX = int.Parse(split_result[2]);
+                        minSize = int.Parse(split_result[2]);
                     }
                     if (split_result.Length > 3)
                     {
-                        posY = int.Parse(split_result[3]);
+                        maxSize = int.Parse(split_result[3]);
                     }
                 }
 
-                var autoReFrameCmd = new AutoReframeCmd(this.myVegas, mode, ratio, posX, posY);
+                var autoReFrameCmd = new AutoReframeCmd(this.myVegas, mode, ratio, minSize, maxSize);
             }
             catch (Exception e)
             {
