@@ -348,12 +348,12 @@ public class AutoReframeCmd
             foreach (var eventFx in allReFrameEventFx)
             {
                 var effect = eventFx.Item1;
-                if (effect.OFXEffect.FindParameterByName(analysisManual) is OFXBooleanParameter follow &&
-                    follow.Value != pManual.Value)
+                if (effect.OFXEffect.FindParameterByName(analysisManual) is OFXBooleanParameter manual &&
+                    manual.Value != pManual.Value)
                 {
-                    follow.Value = pManual.Value;
-                    if (follow.Value)
-                        follow.ParameterChanged();
+                    manual.Value = pManual.Value;
+                    if (manual.Value)
+                        manual.ParameterChanged();
                 }
             }
         }
@@ -443,20 +443,20 @@ public class AutoReframeCmd
                 for (var index = 0; index < pPosition.Keyframes.Count; index++)
                 {
                     var keyframe = pPosition.Keyframes[index];
-                    var currentKeyframes = allReFrameEventFx.FindAll(x => (x.Item2.Start.FrameCount <= keyframe.Time.FrameCount) &&
-                                                                         (x.Item2.End.FrameCount >= keyframe.Time.FrameCount));
-                    var currentKeyframe  = currentKeyframes.FirstOrDefault();
-                    foreach (var eventFx in currentKeyframes)
+                    var eventFxsAtKeyframe = allReFrameEventFx.FindAll(x => (x.Item2.Start.FrameCount <= keyframe.Time.FrameCount) &&
+                                                                           (x.Item2.End.FrameCount >= keyframe.Time.FrameCount));
+                    var eventFxAtKeyframe  = eventFxsAtKeyframe.FirstOrDefault();
+                    foreach (var eventFx in eventFxsAtKeyframe)
                     {
                         var eEvent = eventFx.Item2;
                         var isEventStart = (eEvent.Start.FrameCount == keyframe.Time.FrameCount);
                         if (isEventStart && keyframe.Interpolation != OFXInterpolationType.Hold)
-                            currentKeyframe = eventFx;
+                            eventFxAtKeyframe = eventFx;
                     }
-                    if (currentKeyframe is not null)
+                    if (eventFxAtKeyframe is not null)
                     {
-                        var effect = currentKeyframe.Item1;
-                        var eEvent = currentKeyframe.Item2;
+                        var effect = eventFxAtKeyframe.Item1;
+                        var eEvent = eventFxAtKeyframe.Item2;
                         if (effect.OFXEffect.FindParameterByName(posParamName) is OFXDouble2DParameter eventPos)
                         {
                             // on first key of an event, clean all its keys
