@@ -80,19 +80,19 @@ namespace VegasUtilities
 						}
 					}
 
-					foreach (TrackEvent vEffect in sTE.Track.Events)
+					foreach (TrackEvent trackEvent in sTE.Track.Events)
 					{
-						if (vEffect == sTE)
+						if (trackEvent == sTE)
 						{
 							continue;
 						}
 
-						if (vEffect.ActiveTake.MediaStream.Parent.Generator == null)
+						if (trackEvent.ActiveTake.MediaStream.Parent.Generator == null)
 						{
 							continue;
 						}
 
-						pTandT = vEffect.ActiveTake.MediaStream.Parent.Generator;
+						pTandT = trackEvent.ActiveTake.MediaStream.Parent.Generator;
 						if (pTandT.PlugIn.UniqueID != "{Svfx:com.vegascreativesoftware:titlesandtext}")
 						{
 							continue;
@@ -120,7 +120,7 @@ namespace VegasUtilities
 						}
 
 						sEffect.AllParametersChanged();
-						vEffect.ActiveTake.Media.RefreshNeeded();
+						trackEvent.ActiveTake.Media.RefreshNeeded();
 					}
 				}
 
