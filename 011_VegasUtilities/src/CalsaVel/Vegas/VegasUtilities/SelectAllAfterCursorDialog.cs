@@ -23,13 +23,13 @@ namespace CalsaVel.Vegas.VegasUtilities
         Vegas m_Vegas;
         private bool m_split;
         private bool m_allTracks;
-        private bool m_oldVegas;
-        private bool m_handle;
+        private bool m_oldGrouping;
+        private bool m_okay;
 
         public bool Split { get { return m_split; } }
         public bool AllTracks { get { return m_allTracks; } }
-        public bool OldGrouping { get { return m_oldVegas; } }
-        public bool Okay { get { return m_handle; } }
+        public bool OldGrouping { get { return m_oldGrouping; } }
+        public bool Okay { get { return m_okay; } }
 
         public SelectAllAfterCursorDialog(Vegas vegas)
         {
@@ -96,10 +96,10 @@ namespace CalsaVel.Vegas.VegasUtilities
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            m_handle = true;
+            m_okay = true;
             m_split = m_splitCheckBox.IsChecked ?? false;
             m_allTracks = m_allTracksButton.IsChecked ?? false;
-            m_oldVegas = m_oldGroup.IsChecked ?? false;
+            m_oldGrouping = m_oldGroup.IsChecked ?? false;
 
             Close();
         }
