@@ -192,11 +192,11 @@ namespace CalsaVel.Vegas.VegasUtilities
                     {
                         if (Uri.IsWellFormedUriString(parts[i], UriKind.Absolute))
                         {
-                            System.Windows.Documents.Hyperlink hparagraph = new System.Windows.Documents.Hyperlink();
-                            hparagraph.NavigateUri = new Uri(parts[i]);
-                            hparagraph.Inlines.Add(parts[i].Replace("http://", "").Replace("https://", ""));
-                            hparagraph.Click += new RoutedEventHandler(Handle_LinkClick);
-                            m_descriptionLabel.Inlines.Add(hparagraph);
+                            System.Windows.Documents.Hyperlink hyperlink = new System.Windows.Documents.Hyperlink();
+                            hyperlink.NavigateUri = new Uri(parts[i]);
+                            hyperlink.Inlines.Add(parts[i].Replace("http://", "").Replace("https://", ""));
+                            hyperlink.Click += new RoutedEventHandler(Handle_LinkClick);
+                            m_descriptionLabel.Inlines.Add(hyperlink);
 
                             m_descriptionLabel.Inlines.Add(" ");
                         }
@@ -223,10 +223,10 @@ namespace CalsaVel.Vegas.VegasUtilities
         private void Handle_LinkClick(object sender, RoutedEventArgs e)
         {
             //navigate to link
-            System.Windows.Documents.Hyperlink hpara = (System.Windows.Documents.Hyperlink)sender;
+            System.Windows.Documents.Hyperlink hyperlink = (System.Windows.Documents.Hyperlink)sender;
 
-            char[] trimstart = new[] { ',', '.', '。' };
-            string url = hpara.NavigateUri.ToString().TrimEnd(trimstart);
+            char[] trailingPunctuation = new[] { ',', '.', '。' };
+            string url = hyperlink.NavigateUri.ToString().TrimEnd(trailingPunctuation);
 
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url));
             e.Handled = true;
