@@ -203,7 +203,7 @@ namespace CalsaVel.Vegas.RenderDialog {
             }
         }
 
-        EventHandler CreateCommandCallback(RenderDialogConfiguration createControllerCallback) =>
-            (sender, args) => HandleInvoked(sender, args, createControllerCallback);
+        EventHandler CreateCommandCallback(RenderDialogConfiguration config) =>
+            (sender, args) => HandleInvoked(sender, args, config);
     }
 }

@@ -115,14 +115,14 @@ namespace CalsaVel.Vegas.RenderDialog
 
             // The collector starts with a one-element renderer list, so RendererTemplatesChanged
             // events for other renderers are ignored.
-            var rendererTabContent = new TabRenderTemplateCollector(_controller.RenderTemplateItemCache, tab,
+            var tabRenderTemplateCollector = new TabRenderTemplateCollector(_controller.RenderTemplateItemCache, tab,
                 new List<Renderer> {renderer} );
-            rendererTabContent.ConnectTo(_controller);
+            tabRenderTemplateCollector.ConnectTo(_controller);
             
             EnableViewMenuFor(tab);
             // Visibility is checked right away and again whenever the global filter, the tab's
             // selection or the template list changes.
-            rendererTabContent.EnableHideIfEmpty(_controller.GlobalFilter);
+            tabRenderTemplateCollector.EnableHideIfEmpty(_controller.GlobalFilter);
             return tab;
         }
         
