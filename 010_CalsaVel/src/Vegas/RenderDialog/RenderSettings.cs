@@ -31,7 +31,7 @@ namespace CalsaVel.Vegas.RenderDialog
         /// FilenameTokenMigrator.Retranslate before it is used.
         /// </summary>
         private static readonly string CanonicalDefaultFileNameFormat = "%(time=yyyy-MM-dd) %(name)";
-        private string _targetFileName;
+        private string _targetFileNameFormat;
         public AvailableRenderOptions RenderOptionAvailability { get; set; } = new AvailableRenderOptions();
 
         /// <summary>
@@ -266,17 +266,17 @@ namespace CalsaVel.Vegas.RenderDialog
 
         public string TargetFileNameFormat
         {
-            get => _targetFileName;
+            get => _targetFileNameFormat;
             set
             {
-                if (_targetFileName != value)
+                if (_targetFileNameFormat != value)
                 {
                     // Invalid file-name characters are removed by splitting on them and joining
                     // the pieces, so "a:b?c" becomes "abc". Backslash and slash are among them, so
                     // the pattern cannot name a subfolder.
                     var invalid = Path.GetInvalidFileNameChars();
                     value = string.Join("", value.Split(invalid));
-                    _targetFileName = value;
+                    _targetFileNameFormat = value;
                     NotifyPropertyChanged();
                 }
             }
