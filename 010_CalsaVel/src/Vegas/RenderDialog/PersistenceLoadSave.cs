@@ -18,12 +18,12 @@ namespace CalsaVel.Vegas.RenderDialog
 
     public PersistenceLoadSave(Vegas vegas)
     {
-      var data = vegas.GetApplicationDataPath(Environment.SpecialFolder.LocalApplicationData);
+      var appDataPath = vegas.GetApplicationDataPath(Environment.SpecialFolder.LocalApplicationData);
 
-      _settingsPath = Path.Combine(data, "RenderDialog.settings");
-      _newTrackSettingsPath = Path.Combine(data, "RenderDialog.NewTrack.settings");
-      _newTakeSettingsPath = Path.Combine(data, "RenderDialog.NewTake.settings");
-      _prerenderSettingsPath = Path.Combine(data, "RenderDialog.Prerender.settings");
+      _settingsPath = Path.Combine(appDataPath, "RenderDialog.settings");
+      _newTrackSettingsPath = Path.Combine(appDataPath, "RenderDialog.NewTrack.settings");
+      _newTakeSettingsPath = Path.Combine(appDataPath, "RenderDialog.NewTake.settings");
+      _prerenderSettingsPath = Path.Combine(appDataPath, "RenderDialog.Prerender.settings");
       _resetPrefs = vegas.IsResetPrefs;
 
       string allUserDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
