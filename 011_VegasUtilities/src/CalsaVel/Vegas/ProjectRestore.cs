@@ -138,14 +138,14 @@ namespace CalsaVel.Vegas
 
             for (int i = 0; i < backupType.Length; i++) {
                 if (Directory.Exists(folderPath + backupType[i])) {
-                    string[] dir = Directory.GetFiles(folderPath + backupType[i]);
-                    foreach (string s in dir) {
+                    string[] files = Directory.GetFiles(folderPath + backupType[i]);
+                    foreach (string s in files) {
                         FileInfo f = new FileInfo(s);
                         string ext = Path.GetExtension(s);
                         int doubleExt = Path.GetFileNameWithoutExtension(s).Count(x => x == '.');
                         if(ext == (Appgrade.IsVegasPro() ? ".veg" : ".vf") && 0 < doubleExt) {
-                            string s1 = Path.GetFileNameWithoutExtension(s);
-                            string originalName = s1.Substring(0, s1.LastIndexOf('.'));
+                            string baseName = Path.GetFileNameWithoutExtension(s);
+                            string originalName = baseName.Substring(0, baseName.LastIndexOf('.'));
 
                             if ((originalName == Path.GetFileNameWithoutExtension(Project.ActiveProject.FilePath)) || (m_allBackupsButton.IsChecked == true)) {
                                 autosavelist.Add(new ProjectRestoreItem {
