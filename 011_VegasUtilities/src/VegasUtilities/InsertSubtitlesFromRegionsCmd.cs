@@ -65,12 +65,12 @@ namespace VegasUtilities
             m_Vegas = myVegas;
             m_Proj = m_Vegas.Project;
 
-            PlugInNode TItemplate = m_Vegas.Generators.FindChildByUniqueID("{Svfx:com.vegascreativesoftware:titlesandtext}");
-            EffectPresets TItemplatePreset = TItemplate.Presets;
+            PlugInNode titlesGenerator = m_Vegas.Generators.FindChildByUniqueID("{Svfx:com.vegascreativesoftware:titlesandtext}");
+            EffectPresets titlesPresets = titlesGenerator.Presets;
 
             // Must run before InitializeComponent, which loads presetName into the combo box; the
             // calls after InitializeComponent need the controls to exist.
-            SetUpSubtitlesPreset(TItemplatePreset);
+            SetUpSubtitlesPreset(titlesPresets);
 
             InitializeComponent();
             SetUpUserSettings();
