@@ -316,9 +316,7 @@ namespace VegasUtilities
                 return null;
             }
 
-            Tuple<Timecode, Timecode, Timecode, String> nextSub = new Tuple<Timecode, Timecode, Timecode, String>(start, end, len, String.Join(",", row.Skip(3)));
-            
-            return nextSub;
+            return new Tuple<Timecode, Timecode, Timecode, String>(start, end, len, String.Join(",", row.Skip(3)));
         }
         Tuple<Timecode, Timecode, Timecode, String> SrtFileProcessor(String srtBlock)
         {
@@ -346,9 +344,7 @@ namespace VegasUtilities
 
             len = end - start;
             
-            Tuple<Timecode, Timecode, Timecode, String> nextSub = new Tuple<Timecode, Timecode, Timecode, String>(start, end, len, String.Join("\n", lines.Skip(2).Take(lines.Length - 3)));
-
-            return nextSub;
+            return new Tuple<Timecode, Timecode, Timecode, String>(start, end, len, String.Join("\n", lines.Skip(2).Take(lines.Length - 3)));
         }
         /// <summary>
         /// Places one line at the given start with the fixed length. For example, start 00:00:05
@@ -359,9 +355,7 @@ namespace VegasUtilities
             Timecode nextStart  = startTime;
             Timecode nextEnd    = startTime + DEFAULT_LENGTH;
             Timecode nextLen    = DEFAULT_LENGTH;
-            Tuple<Timecode, Timecode, Timecode, String> nextSub = new Tuple<Timecode, Timecode, Timecode, String>(nextStart, nextEnd, nextLen, line);
-
-            return nextSub;
+            return new Tuple<Timecode, Timecode, Timecode, String>(nextStart, nextEnd, nextLen, line);
         }
         /// <summary>
         /// Splits on tabs into start, end, length and name, and rejoins any extra fields with tabs.
@@ -374,9 +368,7 @@ namespace VegasUtilities
             Timecode start  = Timecode.FromString(parts[0], RulerFormat.Time);
             Timecode end    = Timecode.FromString(parts[1], RulerFormat.Time);
             Timecode len    = Timecode.FromString(parts[2], RulerFormat.Time);
-            Tuple<Timecode, Timecode, Timecode, String> nextSub = new Tuple<Timecode, Timecode, Timecode, String>(start, end, len, String.Join("\t", parts.Skip(3)));
-
-            return nextSub; 
+            return new Tuple<Timecode, Timecode, Timecode, String>(start, end, len, String.Join("\t", parts.Skip(3)));
         }
 
         /// <summary>

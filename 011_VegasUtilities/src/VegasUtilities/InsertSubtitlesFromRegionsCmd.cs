@@ -171,8 +171,7 @@ namespace VegasUtilities
 
         private Tuple<Timecode,Timecode, Timecode, string> RegionProcessor(Timecode start, Timecode end, Timecode length, string label)
         {
-            Tuple<Timecode,Timecode, Timecode, string> subtitle = new Tuple<Timecode, Timecode, Timecode, string>(start, end, length, label);
-            return subtitle;
+            return new Tuple<Timecode, Timecode, Timecode, string>(start, end, length, label);
         }
 
         private void GetPresetFont(string preset)
