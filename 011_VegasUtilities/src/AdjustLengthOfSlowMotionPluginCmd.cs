@@ -143,8 +143,7 @@ public class AdjustLengthOfSlowMotionPluginCmd
         if (nKeyframes > 0)
         {
           var frameRate = selectedEvent.Length.FrameRate;
-          var eventDuration = new Timecode(nKeyframes / frameRate * 1000);
-          return eventDuration;
+          return new Timecode(nKeyframes / frameRate * 1000);
         }
       }
     }

@@ -99,8 +99,7 @@ public class SceneDetectionCmd
             List<Timecode> splitPositons = doAnalysis(myEffect);
             splitPositons.Add(new Timecode(0));
             splitPositons.Add(media.Length);
-            var iTimes = splitPositons.OrderBy(i => i);
-            splitPositons = iTimes.ToList();
+            splitPositons = splitPositons.OrderBy(i => i).ToList();
 
             // Sets the zero-padding width from the boundary count. For example, 12 boundaries give
             // Log10(12)=1.08, so the width is 2 and names run ".01", ".02" and so on.
