@@ -318,8 +318,7 @@ namespace CalsaVel.Vegas.RenderDialog
                 }
                 // The converter always receives the chosen format with a trailing ";" appended.
                 culture_format += ";";
-                string resolution_text = converter.Convert(resolution, typeof(string), culture_format, CultureInfo.CurrentCulture) as string;
-                return resolution_text;
+                return converter.Convert(resolution, typeof(string), culture_format, CultureInfo.CurrentCulture) as string;
             }
         }
 

@@ -61,9 +61,7 @@ namespace CalsaVel.Vegas.RenderDialog
                             .Where(template => template.IsEnabled);
 
       // One enabled, globally accepted match is enough to keep the tile visible.
-      bool any = items.Any(usecase.Filter.ListFilter.Evaluate);
-
-      return any;
+      return items.Any(usecase.Filter.ListFilter.Evaluate);
     }
 
     private void Usecase_Click(object sender, RoutedEventArgs e)

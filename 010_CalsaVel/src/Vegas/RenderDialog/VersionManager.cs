@@ -24,8 +24,7 @@ namespace CalsaVel.Vegas.RenderDialog
 			}
 
 			var key = CreatePatternKey(directory, originalPattern, extension);
-			var cachedVersion = ExtractHighestExistingVersionFromExistingFiles(directory, originalPattern, extension, tokenHandler);
-			return cachedVersion;
+			return ExtractHighestExistingVersionFromExistingFiles(directory, originalPattern, extension, tokenHandler);
 		}
 
 		public static int GetNextVersion(string directory, string originalPattern, string extension, FilenameTokenHandler tokenHandler = null)
