@@ -108,8 +108,8 @@ namespace VegasUtilities
                 m_config.SetVideoFXItemState(nCntrlCount++, bOn);
             }
 
-            m_config.SetSubPrefItemState(0, PasteAll.IsChecked == true ? (int)1 : (int)0);
-            m_config.SetSubPrefItemState(1, DeleteExistingFXCheckbox.IsChecked == true ? (int)1 : (int)0);
+            m_config.SetSubPrefItemState(0, PasteAll.IsChecked == true ? 1 : 0);
+            m_config.SetSubPrefItemState(1, DeleteExistingFXCheckbox.IsChecked == true ? 1 : 0);
 
             this.DialogResult = true;
         }
