@@ -124,7 +124,7 @@ namespace CalsaVel.Vegas.RenderDialog
         }
 
         /// <summary>
-        /// Picks the preset of a use case (moved from UsecasePage's tile click): among the listed
+        /// Picks the preset of a use case: among the listed
         /// templates that pass the global filter and the use case's list filter, the narrower
         /// selection filter if it leaves any, then the closest property match, then the lowest
         /// hardware acceleration type; no match clears the choice.
