@@ -22,7 +22,7 @@ namespace CalsaVel.Vegas.Browser {
 
         // InternetGetConnectedState is actually in Wininet.dll, but there is a different,
         // unrelated function with the same name in Urlmon.dll. This can result in the wrong
-        // function being called, so we must specify which dll to use. (see STR-25355)
+        // function being called, so we must specify which dll to use.
         [DllImport("wininet.dll")]
         private extern static bool InternetGetConnectedState(out int Description, int ReservedValue);
 
@@ -48,7 +48,7 @@ namespace CalsaVel.Vegas.Browser {
             {
                 runtimeIsAvailable = theWebView2Runtime.EnsureWebView2RuntimeAvailable(this);
             }
-            else // It was determined that a WebView2 Runtime will not/can not be installed (STR-39062)
+            else // It was determined that a WebView2 Runtime will not/can not be installed
             {
                 runtimeIsAvailable = theWebView2Runtime.IsWebView2RuntimeAvailable(this);
             }
