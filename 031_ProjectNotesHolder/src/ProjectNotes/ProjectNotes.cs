@@ -1,4 +1,4 @@
-// The notes pane's WPF control (library CalsaVel.Vegas.ProjectNotes, missing from the first commit):
+// The notes pane's WPF control (library CalsaVel.Vegas.ProjectNotes):
 // a tool row (new note, delete all, hide resolved, default label and colour) over one row per note.
 // It only shows notes and reports edits through its events; the holder keeps the list.
 using System;

@@ -1,4 +1,4 @@
-// The project's notes list (library CalsaVel.Vegas.ProjectNotes, missing from the first commit):
+// The project's notes list (library CalsaVel.Vegas.ProjectNotes):
 // plain classes the notes pane keeps in the project's custom data.
 using System;
 using System.Collections.Generic;

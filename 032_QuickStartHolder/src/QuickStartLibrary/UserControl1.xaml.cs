@@ -1,4 +1,4 @@
-// The quick-start pane's content (library CalsaVel.Vegas.QuickStartLibrary, missing from the first commit),
+// The quick-start pane's content (library CalsaVel.Vegas.QuickStartLibrary),
 // in its plainest working form: the host's quick-start title and text; condensed mode hides the text.
 using System;
 using System.Windows;
