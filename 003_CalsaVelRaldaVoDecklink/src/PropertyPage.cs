@@ -283,11 +283,11 @@ namespace CalsaVel.RaldaVo.Decklink
 			mySettings.GetInt32(name, flags, out id);
 			SDIVideoConfigID item = (SDIVideoConfigID)id;
 
-			foreach( VideoFormatItem foo in myVideoFormatCombo.Items )
+			foreach( VideoFormatItem formatItem in myVideoFormatCombo.Items )
 			{
-				if ( foo.ConfigID == item )
+				if ( formatItem.ConfigID == item )
 				{
-					myVideoFormatCombo.SelectedItem = foo;
+					myVideoFormatCombo.SelectedItem = formatItem;
 					break;
 				}
 			}
@@ -299,11 +299,11 @@ namespace CalsaVel.RaldaVo.Decklink
 			mySettings.GetInt32(name, flags, out id);
 			SDIAudioConfigID item = (SDIAudioConfigID)id;
 
-			foreach( AudioFormatItem foo in myAudioFormatCombo.Items )
+			foreach( AudioFormatItem formatItem in myAudioFormatCombo.Items )
 			{
-				if ( foo.ConfigID == item )
+				if ( formatItem.ConfigID == item )
 				{
-					myAudioFormatCombo.SelectedItem = foo;
+					myAudioFormatCombo.SelectedItem = formatItem;
 					break;
 				}
 			}
