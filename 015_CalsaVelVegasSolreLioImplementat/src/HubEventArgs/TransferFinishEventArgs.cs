@@ -12,9 +12,9 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.HubEventArgs
         public Guid ContainerId { get => _transferFinishEventArgs.ContainerId; }
         public SolreLio.Enum.SyncDirection SyncDirection { get => Converter.Convert(_transferFinishEventArgs.SyncDirection); }
         public long FileSize { get => _transferFinishEventArgs.FileSize; }
-        public TransferFinishEventArgs(Belrinor.Hub.ClientEnvironment.BaseConnector.EventArgs.TransferFinishEventArgs transferErrorEventArgs)
+        public TransferFinishEventArgs(Belrinor.Hub.ClientEnvironment.BaseConnector.EventArgs.TransferFinishEventArgs transferFinishEventArgs)
         {
-            _transferFinishEventArgs = transferErrorEventArgs;
+            _transferFinishEventArgs = transferFinishEventArgs;
         }
     }
 }
