@@ -101,8 +101,8 @@ namespace CalsaVel.Vegas.ChatEDT
 						// remove all tracks in vegas.Project
 						_vegas.Project.Tracks.Clear();
 						// set project properties
-						_vegas.Project.Video.Width = (int)action.Resolution.Width;
-						_vegas.Project.Video.Height = (int)action.Resolution.Height;
+						_vegas.Project.Video.Width = action.Resolution.Width;
+						_vegas.Project.Video.Height = action.Resolution.Height;
 						_vegas.Project.Video.FrameRate = (double)action.Framerate;
 						if (action.Interlacing == Belrinor.Hub.UI.Interlacing.ProgressiveScan)
 						{
