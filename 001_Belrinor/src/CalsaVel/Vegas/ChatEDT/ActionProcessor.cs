@@ -265,8 +265,8 @@ namespace CalsaVel.Vegas.ChatEDT
 						// Get the VegasEffect for the new event
 						var effect = videoEvent.ActiveTake.Media.Generator;
 
-						var ofxView = effect.OFXEffect;
-						var textChangeParameter = (OFXStringParameter)ofxView.FindParameterByName("Text");
+						var ofxEffect = effect.OFXEffect;
+						var textChangeParameter = (OFXStringParameter)ofxEffect.FindParameterByName("Text");
 
 						// Change the title's font
 						using (RichTextBox box = new RichTextBox())
