@@ -89,7 +89,7 @@ namespace CalsaVel.Vegas.VegasControls
 
 			}
 			set {
-				SetValue(TabsProperty, (object)value);
+				SetValue(TabsProperty, value);
 			}
 		}
 

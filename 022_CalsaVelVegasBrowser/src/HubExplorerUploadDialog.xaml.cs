@@ -16,7 +16,7 @@ namespace CalsaVel.Vegas.Browser
     /// 
     public partial class HubExplorerUploadDialog : Window
     {
-        public static string LRZ(string id) { return Vegas.LRZ(String.Format("HubExplorer.{0}", (object)id)); }
+        public static string LRZ(string id) { return Vegas.LRZ(String.Format("HubExplorer.{0}", id)); }
 
         CalsaVel.Vegas.Vegas _vegas;
         public CalsaVel.Vegas.IInfoDialogArgs m_dlgArgs = new CalsaVel.Vegas.InfoDialogArgs();
