@@ -329,15 +329,14 @@ namespace CalsaVel.Vegas.GPCLibrary {
                                     m_proj.MediaPool.AddMedia(fileName);
                                     media.FullPath = fileName;
 
-                                    string x = fileName;
                                     // Keeps the text after the last backslash: "clips\beach.mp4"
                                     // gives "beach.mp4". With no backslash, LastIndexOf returns -1
                                     // and the whole name is kept.
-                                    media.Title = x.Substring(x.LastIndexOf('\\') + 1,
-                                                x.Length - x.LastIndexOf('\\') - 1);
+                                    media.Title = fileName.Substring(fileName.LastIndexOf('\\') + 1,
+                                                fileName.Length - fileName.LastIndexOf('\\') - 1);
                                     // The thumbnail is set before the item is added, so the row is
                                     // created with its picture already present.
-                                    ThumbnailGenerator(x, media);
+                                    ThumbnailGenerator(fileName, media);
 
                                     mediaList.Add(media);
 
