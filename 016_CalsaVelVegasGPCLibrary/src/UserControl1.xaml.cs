@@ -764,7 +764,7 @@ namespace CalsaVel.Vegas.GPCLibrary {
         /// </summary>
         private void ApplyButton_Click(object sender, RoutedEventArgs e)
         {
-            bool boolvalue = false;
+            bool projectSaved = false;
 
             using (UndoBlock undo = new UndoBlock(m_proj, LRZ("GVC - Apply")))
             {
@@ -787,12 +787,12 @@ namespace CalsaVel.Vegas.GPCLibrary {
                         // A project with no file path must be saved first, because the output file
                         // name is derived from the project path.
                         if (m_proj.FilePath == null) {
-                            boolvalue = m_vegas.SaveProjectDialog(m_proj.FilePath);
+                            projectSaved = m_vegas.SaveProjectDialog(m_proj.FilePath);
                         } else
                         {
-                            boolvalue = true;
+                            projectSaved = true;
                         }
-                        if (boolvalue == true) {
+                        if (projectSaved == true) {
                             // Replaces the last three characters of the project path with "mp4":
                             // "trip.veg" becomes "trip.mp4".
                             String directory = m_proj.FilePath.Substring(0, m_proj.FilePath.Length - 3) + "mp4";
