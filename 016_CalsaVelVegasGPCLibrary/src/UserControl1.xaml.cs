@@ -795,8 +795,8 @@ namespace CalsaVel.Vegas.GPCLibrary {
                         if (projectSaved == true) {
                             // Replaces the last three characters of the project path with "mp4":
                             // "trip.veg" becomes "trip.mp4".
-                            String directory = m_proj.FilePath.Substring(0, m_proj.FilePath.Length - 3) + "mp4";
-                            args.OutputFile = directory;
+                            String outputFile = m_proj.FilePath.Substring(0, m_proj.FilePath.Length - 3) + "mp4";
+                            args.OutputFile = outputFile;
                             args.RenderTemplate = theTemplate;
                             // use the following setting if you want the the project file path saved and linked
                             // to the mp4 file
