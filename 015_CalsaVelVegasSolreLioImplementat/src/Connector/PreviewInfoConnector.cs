@@ -24,13 +24,11 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
         }
         public async Task<bool> Delete(Guid containerId)
         {
-            bool result = await _basePreviewInfoConnector.Delete(containerId);
-            return result;
+            return await _basePreviewInfoConnector.Delete(containerId);
         }
         public async Task<bool> Set(Guid containerId, string previewPath)
         {
-            bool result = await _basePreviewInfoConnector.Set(containerId, previewPath);
-            return result;
+            return await _basePreviewInfoConnector.Set(containerId, previewPath);
         }
 
     }

@@ -21,8 +21,7 @@ namespace CalsaVel.Vegas.SolreLio.Implementation.Connector
         
         public async Task<DateTime> GetLastMirroringDate()
         {
-            DateTime date = await _baseServicesConnector.GetLastMirroringDate();
-            return date;
+            return await _baseServicesConnector.GetLastMirroringDate();
         }
 
         public async Task<bool> SuspendService(CalsaVel.Vegas.SolreLio.Enum.ServiceType serviceType, bool suspendIndefinitely,
