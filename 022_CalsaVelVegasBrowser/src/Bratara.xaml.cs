@@ -839,8 +839,7 @@ namespace CalsaVel.Vegas.Browser
             try
             {
                 int description;
-                bool retVal = InternetGetConnectedState(out description, 0);
-                return retVal;
+                return InternetGetConnectedState(out description, 0);
             }
             catch (Exception ex)
             {
@@ -898,8 +897,7 @@ namespace CalsaVel.Vegas.Browser
         {
             try
             {
-                bool retVal = _vegas.VEGASHubIsLoggedIn();
-                return retVal;
+                return _vegas.VEGASHubIsLoggedIn();
             }
             catch (Exception ex)
             { }

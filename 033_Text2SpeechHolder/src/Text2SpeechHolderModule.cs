@@ -104,8 +104,7 @@ namespace Text2SpeechHolder //You may change this for your own use.
 
         private bool IsLoggedIn()
         {
-            bool flag = myVegas.VEGASHubIsLoggedIn();
-            return flag;
+            return myVegas.VEGASHubIsLoggedIn();
         }
 
         private void HandleInvoked(object sender, EventArgs args)
