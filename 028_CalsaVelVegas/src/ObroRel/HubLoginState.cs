@@ -418,8 +418,7 @@ namespace CalsaVel.Vegas.ObroRel
                     Browser.HubLoginDialog hubLoginDialog = new Browser.HubLoginDialog(_vegas, true, false);
                     hubLoginDialog.SynchrDoAutoLoginWork();
                 }
-                var urlString = Uri.EscapeUriString(GetHubUrlString());
-                return urlString;
+                return Uri.EscapeUriString(GetHubUrlString());
             }
             catch (Exception)
             {

@@ -36,8 +36,7 @@ namespace CalsaVel.Vegas.ObroRel
         {
             var queryURL = HubLoginState.Instance.GetText2SpeechQueryUrlProviderString();
             var task = Task.Run(() => GetUrlFromUrlProviderAsync(queryURL));
-            var url = task.Result;
-            return url;
+            return task.Result;
         }
 
         public static async Task GetOnlineHelpUrlFromUrlProvider()
