@@ -143,8 +143,7 @@ namespace Belrinor.Hub.ClientEnvironment.BaseConnector.Implementation
         public async Task<GetUserDetailResponse> GetUserDetail(string productId)
         {
             EnsureConnected();
-            var response = await client.GetUserDetailAsync(new GetUserDetailRequest { ProductId = productId });
-            return response;
+            return await client.GetUserDetailAsync(new GetUserDetailRequest { ProductId = productId });
         }
 
         protected virtual void Dispose(bool disposing)
