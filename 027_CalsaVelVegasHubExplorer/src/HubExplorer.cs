@@ -101,8 +101,7 @@ namespace CalsaVel.Vegas.HubExplorer
                     // The project file may already be a hub asset that simply had no parent
                     // collection; it is reused rather than creating a second asset for the same
                     // path.
-                    var assetCheck = await GetAssetIfExistsAsync(projectPath, true);
-                    var asset = assetCheck;
+                    var asset = await GetAssetIfExistsAsync(projectPath, true);
                     if (asset == null)
                     {
                         // A new project asset is marked as Project type and shown, with its file
@@ -173,8 +172,7 @@ namespace CalsaVel.Vegas.HubExplorer
                             // An asset already on the hub for this path, such as one in another
                             // project's collection, is reused so one file does not become two hub
                             // assets.
-                            var assetCheck = await GetAssetIfExistsAsync(assetPath, true);
-                            var asset = assetCheck;
+                            var asset = await GetAssetIfExistsAsync(assetPath, true);
                             if (asset == null)
                             {
                                 // A fresh asset gets its metadata from the VEGASAsset. KeyString
@@ -296,8 +294,7 @@ namespace CalsaVel.Vegas.HubExplorer
                     var col = CollectionGenerator(projectCollection, vegasProjectsCollection.AssetCollectionSet, vegasProjectsCollection);
                     AddToSubCollection(col);
 
-                    var assetCheck = await GetAssetIfExistsAsync(projectPath, true);
-                    var asset = assetCheck;
+                    var asset = await GetAssetIfExistsAsync(projectPath, true);
                     if (asset == null)
                     {
                         asset = new MxAssetFile(projectPath);
@@ -348,8 +345,7 @@ namespace CalsaVel.Vegas.HubExplorer
                     {
                         try
                         {
-                            var assetCheck = await GetAssetIfExistsAsync(assetPath, true);
-                            var asset = assetCheck;
+                            var asset = await GetAssetIfExistsAsync(assetPath, true);
                             if (asset == null)
                             {
                                 asset = new MxAssetFile(assetPath);
