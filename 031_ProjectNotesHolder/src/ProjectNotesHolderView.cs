@@ -478,7 +478,6 @@ namespace ProjectNotesHolder
 
         void projectNotes_LabelChanged(object sender, int ID, String newLabel)
         {
-            String myLabel = newLabel;
             ProjectNotesList receivedProjectNotesList = GetNotesListProtected();
 
             if (receivedProjectNotesList != null)
@@ -490,7 +489,7 @@ namespace ProjectNotesHolder
                         using (UndoBlock undo = new UndoBlock("Set Project Metadata Label"))
                         {
                             currentItem.UserOverrideLabel = true; 
-                            currentItem.OverrideLabel = myLabel;
+                            currentItem.OverrideLabel = newLabel;
                             myVegas.Project.CustomData.SetObject(ProjectNotesList.ProjectNotesListGUID, receivedProjectNotesList);
                             break;
                         }
