@@ -329,15 +329,14 @@ namespace CalsaVel.Vegas.GPCLibrary {
                                     m_proj.MediaPool.AddMedia(fileName);
                                     media.FullPath = fileName;
 
-                                    string x = fileName;
                                     // Keeps the text after the last backslash: "clips\beach.mp4"
                                     // gives "beach.mp4". With no backslash, LastIndexOf returns -1
                                     // and the whole name is kept.
-                                    media.Title = x.Substring(x.LastIndexOf('\\') + 1,
-                                                x.Length - x.LastIndexOf('\\') - 1);
+                                    media.Title = fileName.Substring(fileName.LastIndexOf('\\') + 1,
+                                                fileName.Length - fileName.LastIndexOf('\\') - 1);
                                     // The thumbnail is set before the item is added, so the row is
                                     // created with its picture already present.
-                                    ThumbnailGenerator(x, media);
+                                    ThumbnailGenerator(fileName, media);
 
                                     mediaList.Add(media);
 
@@ -765,7 +764,7 @@ namespace CalsaVel.Vegas.GPCLibrary {
         /// </summary>
         private void ApplyButton_Click(object sender, RoutedEventArgs e)
         {
-            bool boolvalue = false;
+            bool projectSaved = false;
 
             using (UndoBlock undo = new UndoBlock(m_proj, LRZ("GVC - Apply")))
             {
@@ -788,16 +787,16 @@ namespace CalsaVel.Vegas.GPCLibrary {
                         // A project with no file path must be saved first, because the output file
                         // name is derived from the project path.
                         if (m_proj.FilePath == null) {
-                            boolvalue = m_vegas.SaveProjectDialog(m_proj.FilePath);
+                            projectSaved = m_vegas.SaveProjectDialog(m_proj.FilePath);
                         } else
                         {
-                            boolvalue = true;
+                            projectSaved = true;
                         }
-                        if (boolvalue == true) {
+                        if (projectSaved == true) {
                             // Replaces the last three characters of the project path with "mp4":
                             // "trip.veg" becomes "trip.mp4".
-                            String directory = m_proj.FilePath.Substring(0, m_proj.FilePath.Length - 3) + "mp4";
-                            args.OutputFile = directory;
+                            String outputFile = m_proj.FilePath.Substring(0, m_proj.FilePath.Length - 3) + "mp4";
+                            args.OutputFile = outputFile;
                             args.RenderTemplate = theTemplate;
                             // use the following setting if you want the the project file path saved and linked
                             // to the mp4 file
