@@ -839,7 +839,8 @@ namespace CalsaVel.Vegas.Browser
             try
             {
                 int description;
-                return InternetGetConnectedState(out description, 0);
+                bool retVal = InternetGetConnectedState(out description, 0);
+                return retVal;
             }
             catch (Exception ex)
             {
@@ -897,7 +898,8 @@ namespace CalsaVel.Vegas.Browser
         {
             try
             {
-                return _vegas.VEGASHubIsLoggedIn();
+                bool retVal = _vegas.VEGASHubIsLoggedIn();
+                return retVal;
             }
             catch (Exception ex)
             { }

@@ -104,7 +104,8 @@ namespace Text2SpeechHolder //You may change this for your own use.
 
         private bool IsLoggedIn()
         {
-            return myVegas.VEGASHubIsLoggedIn();
+            bool flag = myVegas.VEGASHubIsLoggedIn();
+            return flag;
         }
 
         private void HandleInvoked(object sender, EventArgs args)
