@@ -1,5 +1,5 @@
 /*
- * The text-to-speech pane the holder view hosts (missing from the first commit), in its plainest
+ * The text-to-speech pane the holder view hosts, in its plainest
  * working form: the hub's text-to-speech page (HubLoginState.GetTtsUrlString) in a WebView2.
  * The holder refreshes it when the hub login changes and hides it while the hub pane is open.
  */
