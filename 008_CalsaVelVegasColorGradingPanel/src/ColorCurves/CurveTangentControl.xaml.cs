@@ -415,24 +415,24 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
                 double ylpos = TangentCanvas.ActualHeight * dd.Top - ypos;
                 double ylvalue = ylpos / TangentCanvas.ActualHeight;
 
-                double xvalue = ylvalue * -1;
+                double yvalue = ylvalue * -1;
 
-                CurveDotsList.Items[dotindex].BezVIn = xvalue;
-                Canvas.SetTop(o as Grid, (dd.Top+xvalue) * TangentCanvas.ActualHeight - 10);
+                CurveDotsList.Items[dotindex].BezVIn = yvalue;
+                Canvas.SetTop(o as Grid, (dd.Top+yvalue) * TangentCanvas.ActualHeight - 10);
 
                 // The xlvalue > 0 guard avoids dividing by a zero handle length when mirroring the
                 // locked slope.
                 if (dd.IsLocked&&xlvalue>0)
                 {
-                    double stupform = dd.BezVIn / dd.BezHIn;
+                    double ratioOfTangents = dd.BezVIn / dd.BezHIn;
 
-                    dd.BezVOut = dd.BezHOut * stupform * -1;
+                    dd.BezVOut = dd.BezHOut * ratioOfTangents * -1;
 
-                    int comparingo = TangentCanvas.Children.IndexOf(o as Grid);
+                    int positionOfOutDot = TangentCanvas.Children.IndexOf(o as Grid);
 
                     // Relies on the paired order from PaintTangentDots: the out grip follows this
                     // in grip.
-                    Grid final_tangleout = TangentCanvas.Children[comparingo + 1] as Grid;
+                    Grid final_tangleout = TangentCanvas.Children[positionOfOutDot + 1] as Grid;
 
                     Canvas.SetTop(final_tangleout, (dd.Top + dd.BezVOut) * TangentCanvas.ActualHeight - 10);
                 }
@@ -504,23 +504,23 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
                 double ylpos = TangentCanvas.ActualHeight * dd.Top - ypos;
                 double ylvalue = ylpos / TangentCanvas.ActualHeight;
 
-                double xvalue = ylvalue * -1;
+                double yvalue = ylvalue * -1;
 
 
-                CurveDotsList.Items[dotindex].BezVOut = xvalue;
-                Canvas.SetTop(o as Grid, (dd.Top + xvalue) * TangentCanvas.ActualHeight - 10);
+                CurveDotsList.Items[dotindex].BezVOut = yvalue;
+                Canvas.SetTop(o as Grid, (dd.Top + yvalue) * TangentCanvas.ActualHeight - 10);
 
                 if (dd.IsLocked && xlvalue > 0)
                 {
-                    double stupform = dd.BezVOut / dd.BezHOut;
+                    double ratioOfTangents = dd.BezVOut / dd.BezHOut;
 
-                    dd.BezVIn = dd.BezHIn * stupform * -1;
+                    dd.BezVIn = dd.BezHIn * ratioOfTangents * -1;
 
-                    int comparingo = TangentCanvas.Children.IndexOf(o as Grid);
+                    int positionOfInDot = TangentCanvas.Children.IndexOf(o as Grid);
 
                     // Relies on the paired order from PaintTangentDots: the in grip precedes this
                     // out grip.
-                    Grid final_tanglein = TangentCanvas.Children[comparingo - 1] as Grid;
+                    Grid final_tanglein = TangentCanvas.Children[positionOfInDot - 1] as Grid;
 
                     Canvas.SetTop(final_tanglein, (dd.Top + dd.BezVIn) * TangentCanvas.ActualHeight - 10);
                 }
