@@ -271,10 +271,10 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
             MenuShowAllTangents.IsChecked = false;
             // Smoothing clears only the vertical handle parts. The horizontal parts are kept, and
             // this cannot be undone from the menu.
-            foreach (CurveDot currenel in CurveDotsList.Items)
+            foreach (CurveDot dot in CurveDotsList.Items)
             {
-                currenel.BezVIn = 0;
-                currenel.BezVOut = 0;
+                dot.BezVIn = 0;
+                dot.BezVOut = 0;
             }
             CurveCurrent.currentCurveLineSetting = CurveLineSetting.Smooth;
             ColorGradingColorCurves screen = ColorGradingColorCurves.Instance;
