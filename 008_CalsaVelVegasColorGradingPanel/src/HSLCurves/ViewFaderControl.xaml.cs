@@ -89,18 +89,18 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 
                 // delta is a total since the drag began, so only the difference is applied; totals
                 // of 0.3 and then 0.5 give steps of 0.3 and 0.2.
-                double dd = delta - lastDelta;
+                double step = delta - lastDelta;
 
-                Current.ViewOffset = Current.ViewOffset + dd;
+                Current.ViewOffset = Current.ViewOffset + step;
                 // One wrap step, so 0.9 + 0.2 = 1.1 becomes 0.1.
                 if (Current.ViewOffset < 0) Current.ViewOffset = Current.ViewOffset + 1;
                 if (Current.ViewOffset > 1) Current.ViewOffset = Current.ViewOffset - 1;
 
-                foreach (var xx in DotsList.Items)
+                foreach (var dot in DotsList.Items)
                 {
-                    xx.Left = xx.Left + dd;
-                    if (xx.Left < 0) xx.Left = xx.Left + 1;
-                    if (xx.Left > 1) xx.Left = xx.Left - 1;
+                    dot.Left = dot.Left + step;
+                    if (dot.Left < 0) dot.Left = dot.Left + 1;
+                    if (dot.Left > 1) dot.Left = dot.Left - 1;
                 }
 
                 lastDelta = delta;
@@ -137,14 +137,14 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 
         public void ResetFader()
         {
-            foreach (var xx in DotsList.Items)
+            foreach (var dot in DotsList.Items)
             {
                 // Subtracting the offset undoes the whole shift, so with offset 0.3 a point at 0.1
                 // goes to -0.2 and wraps to 0.8. This loop has to run before ViewOffset is set to
                 // zero.
-                xx.Left = xx.Left - Current.ViewOffset;
-                if (xx.Left < 0) xx.Left += 1;
-                if (xx.Left > 1) xx.Left -= 1;
+                dot.Left = dot.Left - Current.ViewOffset;
+                if (dot.Left < 0) dot.Left += 1;
+                if (dot.Left > 1) dot.Left -= 1;
             }
 
             DotsList.Items.Sort(CompareByStart);
