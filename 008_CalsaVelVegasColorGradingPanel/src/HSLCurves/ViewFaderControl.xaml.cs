@@ -114,10 +114,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 
         private int CompareByStart(Dot x, Dot y)
         {
-            int o;
-            o = x.Left.CompareTo(y.Left);
-
-            return o;
+            return x.Left.CompareTo(y.Left);
         }
 
         /// <summary>
