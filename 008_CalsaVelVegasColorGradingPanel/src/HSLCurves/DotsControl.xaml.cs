@@ -150,8 +150,8 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 		{
 			// Stored as grid corner minus pointer, so DragDot can rebuild the corner from later
 			// pointer positions.
-			leftO = (Double)Canvas.GetLeft(grid) - s.GetPosition(DotCanvas).X;
-			topO = (Double)Canvas.GetTop(grid) - s.GetPosition(DotCanvas).Y;
+			leftO = Canvas.GetLeft(grid) - s.GetPosition(DotCanvas).X;
+			topO = Canvas.GetTop(grid) - s.GetPosition(DotCanvas).Y;
 		}
 
 
@@ -184,7 +184,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 			// so list order is kept.
 			DotsList.Items.RemoveAt(index);
 			double maxIn, maxOut;
-			instance.GetmaxInOut((Double)item.Left, index, DotCanvas.ActualWidth, out maxIn, out maxOut);
+			instance.GetmaxInOut(item.Left, index, DotCanvas.ActualWidth, out maxIn, out maxOut);
 			// Each handle gets half the available room, capped at 0.125. A room of 0.1 gives 0.05,
 			// and a room of 0.4 gives 0.125.
 			item.BezHIn = Math.Min(maxOut / 2, 0.125);
@@ -386,14 +386,14 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 		{
 			// The checkable item has already toggled IsChecked before Click runs, so the new state
 			// is read here.
-			Current.AxisLocked = (bool)MenuLockAxis.IsChecked;
+			Current.AxisLocked = MenuLockAxis.IsChecked;
 			ColorGradingHSLCurves.Instance.RePaint(DragObject.None);
 		}
 
 		private void MenuLockedTangent_Click(object sender, RoutedEventArgs e)
 		{
 			Dot item = (sender as MenuItem).DataContext as Dot;
-			item.IsLocked = (bool)(sender as MenuItem).IsChecked;
+			item.IsLocked = (sender as MenuItem).IsChecked;
 			Current.currentDragObject = DragObject.None;
 			ColorGradingHSLCurves.Instance.RePaint(Current.currentDragObject);
 		}
@@ -406,11 +406,11 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 
 
 			double maxIn, maxOut;
-			ColorGradingHSLCurves.Instance.GetmaxInOut((Double)item.Left, index, DotCanvas.ActualWidth, out maxIn, out maxOut);
+			ColorGradingHSLCurves.Instance.GetmaxInOut(item.Left, index, DotCanvas.ActualWidth, out maxIn, out maxOut);
 			// Room is capped at 0.25 and then halved, giving handles of at most 0.125, the same
 			// limit as a double-click.
-			if (maxIn > ((Double)0.25)) maxIn = ((Double)0.25);
-			if (maxOut > ((Double)0.25)) maxOut = ((Double)0.25);
+			if (maxIn > 0.25) maxIn = 0.25;
+			if (maxOut > 0.25) maxOut = 0.25;
 			maxOut = maxOut / 2;
 			maxIn = maxIn / 2;
 
