@@ -113,13 +113,13 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 
 		private void StartDragDot(object o, MouseButtonEventArgs s)
 		{
-			var ellipse = o as Grid;
-			if (ellipse == null) return;
+			var grid = o as Grid;
+			if (grid == null) return;
 
-			var item = ellipse.DataContext as Dot;
+			var item = grid.DataContext as Dot;
 			int index = DotsList.Items.IndexOf(item);
 
-			SetOffsetValues(ellipse, s);
+			SetOffsetValues(grid, s);
 
 			var instance = ColorGradingHSLCurves.Instance; 
 
@@ -130,7 +130,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 					break;
 
 				case MouseButton.Right:
-					ShowContextMenu(item, ellipse);
+					ShowContextMenu(item, grid);
 					break;
 
 				case MouseButton.Left:
@@ -140,7 +140,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 					}
 					else
 					{
-						StartDotDrag(instance, item, index, ellipse);
+						StartDotDrag(instance, item, index, grid);
 					}
 					break;
 			}
