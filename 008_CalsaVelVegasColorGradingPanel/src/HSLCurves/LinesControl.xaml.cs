@@ -610,7 +610,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                 double Left = position.X / LinesCanvas.ActualWidth;
 
                 //Set the Bezier Curve IN and OUT values in percentage of LinesCanvas width/height
-                ColorGradingHSLCurves.Instance.GetmaxInOut(Left, value, LinesCanvas.ActualWidth, out double max1, out double max2);
+                ColorGradingHSLCurves.Instance.GetmaxInOut(Left, value, LinesCanvas.ActualWidth, out double maxIn, out double maxOut);
 
                 //Default value
                 if (DotsList.Items.Count < 1)
@@ -643,17 +643,17 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                 if (canDo)
                 {
                     //Prevent the bezier curve of the dot to goes to far out
-                    if(max1 > 0.25)
+                    if(maxIn > 0.25)
                     {
-                        max1 = 0.25;
+                        maxIn = 0.25;
                     }
-                    if(max2 > 0.25)
+                    if(maxOut > 0.25)
                     {
-                        max2 = 0.25;
+                        maxOut = 0.25;
                     }
                     
-                    max2 /= 2;
-                    max1 /= 2;
+                    maxOut /= 2;
+                    maxIn /= 2;
 
                     //Add a dot
                     DotsList.Items.Insert(value,
@@ -661,9 +661,9 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                         {
                             Top = Top,
                             Left = Left,
-                            BezHIn = max2,
+                            BezHIn = maxOut,
                             BezVIn = 0,
-                            BezHOut = max1,
+                            BezHOut = maxIn,
                             BezVOut = 0,
 
                             IsSelected = true,
