@@ -76,7 +76,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
             PathGeometry pathGeometry = new PathGeometry() { Figures = pathFigureCollection };
 
             // l1 = clickable line
-            Path l1 = new Path() { Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent), StrokeThickness = 10, Data = pathGeometry, Tag = Convert.ToInt32(-1) };
+            Path l1 = new Path() { Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent), StrokeThickness = 10, Data = pathGeometry, Tag = -1 };
             l1.MouseEnter += new MouseEventHandler((object o, MouseEventArgs s) => { OverLine(o, s); });
             l1.MouseLeave += new MouseEventHandler((object o, MouseEventArgs s) => { LeaveLine(o, s); });
             l1.MouseDown += new MouseButtonEventHandler((object o, MouseButtonEventArgs s) => { AddDot(o, s); });
@@ -185,7 +185,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
                 PathGeometry pathGeometry = new PathGeometry() { Figures = pathFigureCollection };
 
                 // l1 = clickable line
-                Path l1 = new Path() { Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent), StrokeThickness = 10, Data = pathGeometry, Tag = Convert.ToInt32(i + 1) };
+                Path l1 = new Path() { Stroke = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent), StrokeThickness = 10, Data = pathGeometry, Tag = i + 1 };
                 l1.MouseEnter += new MouseEventHandler((object o, MouseEventArgs s) => { OverLine(o, s); });
                 l1.MouseLeave += new MouseEventHandler((object o, MouseEventArgs s) => { LeaveLine(o, s); });
                 l1.MouseDown += new MouseButtonEventHandler((object o, MouseButtonEventArgs s) => { AddDot(o, s); });

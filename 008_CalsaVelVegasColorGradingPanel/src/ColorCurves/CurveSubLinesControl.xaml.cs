@@ -126,7 +126,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
 				Stroke = new SolidColorBrush(Colors.Transparent),
 				StrokeThickness = 10,
 				Data = myPathGeometry,
-				Tag = Convert.ToInt32(-1)
+				Tag = -1
 			};
 			// Each delegate captures this call's curve, so a click selects the curve the line
 			// belongs to.
@@ -257,7 +257,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.ColorCurves
 					Stroke = new SolidColorBrush(Colors.Transparent),
 					StrokeThickness = 10,
 					Data = myPathGeometry,
-					Tag = Convert.ToInt32(i + 1)
+					Tag = i + 1
 				};
 				invisPath.MouseEnter += delegate (object o, System.Windows.Input.MouseEventArgs s)
 				{

@@ -98,7 +98,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                 Stroke = new SolidColorBrush(Colors.Transparent),
                 StrokeThickness = 10,
                 Data = pathGeometry,
-                Tag = Convert.ToInt32(-1),
+                Tag = -1,
             };
             path.MouseEnter += (o, s) => OverLine(o, s);
             path.MouseLeave += (o, s) => LeaveLine(o, s);
@@ -312,7 +312,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                     Stroke = new SolidColorBrush(Colors.Transparent),
                     StrokeThickness = 10,
                     Data = pathGeometry,
-                    Tag = Convert.ToInt32(i + 1),
+                    Tag = i + 1,
                 }; 
                 path.MouseEnter += (o, s) => OverLine(o, s);
                 path.MouseLeave += (o, s) => LeaveLine(o, s);
@@ -507,7 +507,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                 path.Stroke = new SolidColorBrush(Colors.Transparent);
                 path.StrokeThickness = 10;
                 path.Data = pathGeometry;
-                path.Tag = Convert.ToInt32(i + 1);
+                path.Tag = i + 1;
                 path.MouseEnter += (o, s) => OverLine(o, s);
                 path.MouseLeave += (o, s) => LeaveLine(o, s);
                 path.MouseDown += (o, s) => AddDot(o, s);
