@@ -109,15 +109,15 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 					Canvas.SetTop(mark, 0);
 					mark.Fill     = (LinearGradientBrush)this.Resources["HueVert"];
 					mark.Height   = MarkCanvas.ActualHeight;
-					Rectangle str = new Rectangle();
-					MarkCanvas.Children.Add(str);
-					Canvas.SetLeft(str, newX);
+					Rectangle grayLine = new Rectangle();
+					MarkCanvas.Children.Add(grayLine);
+					Canvas.SetLeft(grayLine, newX);
 
 					//Grey
-					str.Opacity     = (DotsList.Items[i].Left - 1) * -1;
-					str.Fill        = new SolidColorBrush(Colors.Gray);
-					str.Height      = MarkCanvas.ActualHeight;
-					str.Width       = 1;
+					grayLine.Opacity     = (DotsList.Items[i].Left - 1) * -1;
+					grayLine.Fill        = new SolidColorBrush(Colors.Gray);
+					grayLine.Height      = MarkCanvas.ActualHeight;
+					grayLine.Width       = 1;
 				}
 				if(Modes.currentMode == Mode.SvS)
 				{
@@ -159,9 +159,9 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 					Canvas.SetTop(mark, 0);
 					mark.Fill     = (LinearGradientBrush)(this.Resources["HueVert"]);
 					mark.Height   = MarkCanvas.ActualHeight;
-					Rectangle str = new Rectangle();
-					MarkCanvas.Children.Add(str);
-					Canvas.SetLeft(str, newX);
+					Rectangle blackLine = new Rectangle();
+					MarkCanvas.Children.Add(blackLine);
+					Canvas.SetLeft(blackLine, newX);
 
 					//Black
 					double opac        = (DotsList.Items[i].Left * 2 - 1) * -1;
@@ -169,15 +169,15 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 					{
 						opac = 0.0;
 					}
-					str.Opacity        = opac;
-					str.Fill           = new SolidColorBrush(Colors.Black);
-					str.Height         = MarkCanvas.ActualHeight;
-					str.Width          = 1;
+					blackLine.Opacity        = opac;
+					blackLine.Fill           = new SolidColorBrush(Colors.Black);
+					blackLine.Height         = MarkCanvas.ActualHeight;
+					blackLine.Width          = 1;
 					
 					//White
-					Rectangle str1     = new Rectangle();
-					MarkCanvas.Children.Add(str1);
-					Canvas.SetLeft(str1, newX);
+					Rectangle whiteLine     = new Rectangle();
+					MarkCanvas.Children.Add(whiteLine);
+					Canvas.SetLeft(whiteLine, newX);
 					// White fades in over the second half: Left 0.8 gives 0.6, and anything below
 					// 0.5 clamps to 0, so at most one overlay is ever visible.
 					opac = (DotsList.Items[i].Left - 0.5) * 2;
@@ -185,19 +185,19 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 					{
 						opac = 0.0;
 					}
-					str1.Opacity       = opac;
-					str1.Fill          = new SolidColorBrush(Colors.White);
-					str1.Height        = MarkCanvas.ActualHeight;
-					str1.Width         = 1;
+					whiteLine.Opacity       = opac;
+					whiteLine.Fill          = new SolidColorBrush(Colors.White);
+					whiteLine.Height        = MarkCanvas.ActualHeight;
+					whiteLine.Width         = 1;
 				}
 				if(Modes.currentMode == Mode.LvS)
 				{
 					Canvas.SetTop(mark, 0);
 					mark.Fill     = (LinearGradientBrush)(this.Resources["LumSatVert"]);
 					mark.Height   = MarkCanvas.ActualHeight;
-					Rectangle str = new Rectangle();
-					MarkCanvas.Children.Add(str);
-					Canvas.SetLeft(str, newX);
+					Rectangle blackLine = new Rectangle();
+					MarkCanvas.Children.Add(blackLine);
+					Canvas.SetLeft(blackLine, newX);
 
 					//Black
 					double opac  = (DotsList.Items[i].Left * 2 - 1) * -1;
@@ -205,24 +205,24 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
 					{
 						opac =  0.0;
 					}
-					str.Opacity  = opac;
-					str.Fill     = new SolidColorBrush(Colors.Black);
-					str.Height   = MarkCanvas.ActualHeight;
-					str.Width    = 1;
+					blackLine.Opacity  = opac;
+					blackLine.Fill     = new SolidColorBrush(Colors.Black);
+					blackLine.Height   = MarkCanvas.ActualHeight;
+					blackLine.Width    = 1;
 
 					//White
-					Rectangle str1 = new Rectangle();
-					MarkCanvas.Children.Add(str1);
-					Canvas.SetLeft(str1, newX);
+					Rectangle whiteLine = new Rectangle();
+					MarkCanvas.Children.Add(whiteLine);
+					Canvas.SetLeft(whiteLine, newX);
 					opac         = (DotsList.Items[i].Left - 0.5) * 2;
 					if(opac < 0)
 					{
 						opac = 0.0;
 					}
-					str1.Opacity = opac;
-					str1.Fill    = new SolidColorBrush(Colors.White);
-					str1.Height  = MarkCanvas.ActualHeight;
-					str1.Width   = 1;
+					whiteLine.Opacity = opac;
+					whiteLine.Fill    = new SolidColorBrush(Colors.White);
+					whiteLine.Height  = MarkCanvas.ActualHeight;
+					whiteLine.Width   = 1;
 				}
 				if(Modes.currentMode == Mode.LvL)
 				{
