@@ -75,12 +75,12 @@ namespace CalsaVel.Vegas.ColorGradingPanel
         // Method to show Luts
         private void ShowLuts(
             Visibility Luts,
-            Visibility LookLUT,
-            Visibility CameraLUT)
+            Visibility CameraLUT,
+            Visibility LookLUT)
         {
             ColorGrading_View.Instance.LutsPage.Visibility = Luts;
-            ColorGrading_View.Instance.cameraLUT.Visibility = LookLUT;
-            ColorGrading_View.Instance.lookLUT.Visibility = CameraLUT;
+            ColorGrading_View.Instance.cameraLUT.Visibility = CameraLUT;
+            ColorGrading_View.Instance.lookLUT.Visibility = LookLUT;
         }
 
         // Method to show/hide utilities
