@@ -86,16 +86,16 @@ namespace CalsaVel.Vegas.ColorGradingPanel
         // Method to show/hide utilities
         private void ShowUtilities(
             Visibility Utilities,
-            Visibility InOutGroup,
-            Visibility IndenpdentGroup,
+            Visibility LevelsGroup,
+            Visibility ToneGroup,
             Visibility WhiteBalanceGroup,
             Visibility HSLGroup)
         {
             // The page and its four groups are set separately so that a single group, such as
             // Levels, can be shown on its own.
             ColorGrading_View.Instance.UtilitiesPage.Visibility = Utilities;
-            ColorGrading_View.Instance.LevelsGroup.Visibility = InOutGroup;
-            ColorGrading_View.Instance.ToneGroup.Visibility = IndenpdentGroup;
+            ColorGrading_View.Instance.LevelsGroup.Visibility = LevelsGroup;
+            ColorGrading_View.Instance.ToneGroup.Visibility = ToneGroup;
             ColorGrading_View.Instance.WhiteBalanceGroup.Visibility = WhiteBalanceGroup;
             ColorGrading_View.Instance.HSLGroup.Visibility = HSLGroup;
         }
