@@ -751,7 +751,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.Controls
                 if (parameter != null)
                 {
                     // Compare default curve with new values
-                    bool areCurvesEquivalent = AreCurvesEquivalent((string)parameter.Default, newValues);
+                    bool areCurvesEquivalent = AreCurvesEquivalent(parameter.Default, newValues);
                     // Set the new value
                     parameter.Value = newValues;
                     _validationSuccessed = true;
