@@ -424,8 +424,7 @@ public static class WhiteBalance
 
         double[] xyY = WhiteBalance.Convert_XYZ_To_XyY(XYZ);
 
-        TemperatureTint temperatureTint = WhiteBalance.Convert_XyY_To_TemperatureAndTint(xyY);
-        return temperatureTint;
+        return WhiteBalance.Convert_XyY_To_TemperatureAndTint(xyY);
     }
 
     /// <summary>

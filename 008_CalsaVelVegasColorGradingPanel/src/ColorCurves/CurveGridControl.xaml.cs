@@ -13,8 +13,7 @@ public class SizeToPointConverter : System.Windows.Data.IValueConverter
     {
         double size = System.Convert.ToDouble(value);
         // Shifts one unit past the bound size so the end point lies just outside the edge.
-        System.Windows.Point point = new System.Windows.Point(0, size+1);
-        return point;
+        return new System.Windows.Point(0, size+1);
     }
 
     /// <summary>
@@ -35,8 +34,7 @@ public class WidthToPointConverter : System.Windows.Data.IValueConverter
     public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
     {
         double width = System.Convert.ToDouble(value);
-        System.Windows.Point point = new System.Windows.Point(width + 1, 0);
-        return point;
+        return new System.Windows.Point(width + 1, 0);
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
