@@ -34,12 +34,10 @@ public static class CmykWheelFromStops
                 {
                     // Only Color resources are used
                     var res = cmykColorWheel.Resources[key];
-                    MediaColor c;
 
                     if (res is MediaColor mc)
                     {
-                        c = mc;
-                        list.Add(c);
+                        list.Add(mc);
                     }
                 }
             }
