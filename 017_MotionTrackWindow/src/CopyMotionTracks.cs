@@ -117,10 +117,10 @@ namespace MotionTrackWindow
                     return false;
                 }
 
-                transformRotation = arrTransformationParameter[2];
-                transformScale = arrTransformationParameter[3];
-                transformScaleY = arrTransformationParameter[4];
-                transformShear = arrTransformationParameter[5];
+                transformRotation = arrTransformationParameter[iRotation];
+                transformScale = arrTransformationParameter[iScale];
+                transformScaleY = arrTransformationParameter[iScaleY];
+                transformShear = arrTransformationParameter[iShear];
             }
             else
             {
@@ -205,14 +205,14 @@ namespace MotionTrackWindow
 
                     if (bLocation) 
                         locationParams.SetValueAtTime(timeKeyframeTarget, new OFXDouble2D()  {
-                            X  =  scaleLocationX*(arrTransformationParameter[0] + transformLocation.X), 
-                            Y  =  scaleLocationY*(arrTransformationParameter[1] + transformLocation.Y)});
-                    if (bRotation) rotationParams.SetValueAtTime(timeKeyframeTarget, arrTransformationParameter[2] + transformRotation);
+                            X  =  scaleLocationX*(arrTransformationParameter[iLocationX] + transformLocation.X), 
+                            Y  =  scaleLocationY*(arrTransformationParameter[iLocationY] + transformLocation.Y)});
+                    if (bRotation) rotationParams.SetValueAtTime(timeKeyframeTarget, arrTransformationParameter[iRotation] + transformRotation);
                     // Scale factors multiply the initial value, while rotation and shear are added
                     // to it.
-                    if (bScale) scaleParams.SetValueAtTime(timeKeyframeTarget, arrTransformationParameter[3] * transformScale);
-                    if (bScaleY) scaleYParams.SetValueAtTime(timeKeyframeTarget, arrTransformationParameter[4] * transformScaleY);
-                    if (bShear) shearParams.SetValueAtTime(timeKeyframeTarget, arrTransformationParameter[5] + transformShear);
+                    if (bScale) scaleParams.SetValueAtTime(timeKeyframeTarget, arrTransformationParameter[iScale] * transformScale);
+                    if (bScaleY) scaleYParams.SetValueAtTime(timeKeyframeTarget, arrTransformationParameter[iScaleY] * transformScaleY);
+                    if (bShear) shearParams.SetValueAtTime(timeKeyframeTarget, arrTransformationParameter[iShear] + transformShear);
                 }
 
             }
