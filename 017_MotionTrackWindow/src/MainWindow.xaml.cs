@@ -618,8 +618,8 @@ namespace MotionTrackWindow
                 }
                 else
                 {
-                    var tkactive = mCurrentClip.ActiveTake;
-                    lClipName.Text = tkactive != null ? tkactive.Name : "";
+                    var activeTake = mCurrentClip.ActiveTake;
+                    lClipName.Text = activeTake != null ? activeTake.Name : "";
 
                     // Event identity is judged by hash code. Selecting another event, or the same
                     // event after it was rebuilt, counts as a media change.
@@ -1037,13 +1037,13 @@ namespace MotionTrackWindow
         {
             bAttach.Items.Clear();
 
-            var pimpFxItems = GetValidVideoEvents();
+            var validEvents = GetValidVideoEvents();
 
             // Rotation targets are offered only when the model can rotate, i.e. for anything
             // except Translation.
             bool rotationIsValid = ((GeomModelUi)cbMode.SelectedItem).Algorithm != GtModelAlgorithm.Translation;
             int menuCounter = 0;
-            foreach (var eventItem in pimpFxItems)
+            foreach (var eventItem in validEvents)
             {
                 var evnt = eventItem.Item1;
                 var isInFocus = eventItem.Item2;
@@ -1439,8 +1439,8 @@ namespace MotionTrackWindow
                     // last are then removed, so only the two ends hold the position.
                     if (!chkMaskInvert.IsChecked.Value && isOutside.HasValue && isOutside.Value)
                     {
-                        for (long zwFrame = Math.Min(startTimelineFrame, endTimelineFrame); zwFrame <= Math.Max(startTimelineFrame, endTimelineFrame); zwFrame++)
-                            SetMaskKeyframesToOutside(oneCorner, twoCorner, threeCorner, fourCorner, Timecode.FromFrames(zwFrame), mCurrentClip.Start);
+                        for (long frame = Math.Min(startTimelineFrame, endTimelineFrame); frame <= Math.Max(startTimelineFrame, endTimelineFrame); frame++)
+                            SetMaskKeyframesToOutside(oneCorner, twoCorner, threeCorner, fourCorner, Timecode.FromFrames(frame), mCurrentClip.Start);
                         DeleteMaskKeyframes(oneCorner, twoCorner, threeCorner, fourCorner, startTimelineFrame, endTimelineFrame, mCurrentClip.Start);
                     }
                     else
@@ -1606,17 +1606,17 @@ namespace MotionTrackWindow
 
         private bool copyExternalMotion(Effect fx, OFXDouble2DParameter[] fourCorners, GtModelAlgorithm algorithm, string sourceFx)
         {
-            var ocl = GetClipSize();
-            return CopyMotionTracks.CopyToStabilize(fourCorners, algorithm, GetTrackerTime(), sourceFx, fx, ocl);
+            var clipSize = GetClipSize();
+            return CopyMotionTracks.CopyToStabilize(fourCorners, algorithm, GetTrackerTime(), sourceFx, fx, clipSize);
         }
 
         private bool copyPiP(Effect fx, OFXDouble2DParameter[] fourCorners, GtModelAlgorithm algorithm, Timecode eventTime, string sourceFx, bool useExactCopies = false)
         {
             OFXDouble2DParameter distortionSizeParam = fx.OFXEffect.FindParameterByName("DistortionHgSize") as OFXDouble2DParameter;
-            var ocl = GetClipSize();
+            var clipSize = GetClipSize();
             // The picture-in-picture distortion is sized to the source clip, so the copied corners
             // are scaled to the right frame.
-            distortionSizeParam.Value = new OFXDouble2D(){X = ocl.X, Y = ocl.Y};
+            distortionSizeParam.Value = new OFXDouble2D(){X = clipSize.X, Y = clipSize.Y};
 
             return CopyMotionTracks.CopyToPip(fourCorners, algorithm, GetTrackerTime(), sourceFx, fx, eventTime, useExactCopies);
         }
@@ -2154,12 +2154,12 @@ namespace MotionTrackWindow
         /// </summary>
         private void RefreshEffects()
         {
-            int omi = cbMasks.SelectedIndex;
+            int previousIndex = cbMasks.SelectedIndex;
             isFocused = false;
             cbMasks.Items.Clear();
             UpdateControlValues();
             isFocused = true;
-            cbMasks.SelectedIndex = omi;
+            cbMasks.SelectedIndex = previousIndex;
         }
         /// <summary>
         /// remove the TrackMotion Mask
@@ -2971,7 +2971,7 @@ namespace MotionTrackWindow
                     return;
                 }
 
-                int omi = cbMasks.SelectedIndex;
+                int previousIndex = cbMasks.SelectedIndex;
 
                 cbMasks.Items.Clear();
                 // Clearing the ids forces UpdateControlValues to treat the clip as new and
@@ -2985,7 +2985,7 @@ namespace MotionTrackWindow
 
                 UpdateControlValues();
 
-                cbMasks.SelectedIndex = omi;
+                cbMasks.SelectedIndex = previousIndex;
             }
             catch (Exception e)
             {
