@@ -587,8 +587,8 @@ namespace MotionTrackWindow
 
                 List<Effect> BzMasksInMedia = new List<Effect>();
                 List<Effect> EffectsInMedia = new List<Effect>();
-                List<Effect> MochaPropro = new List<Effect>();
-                List<Effect> MochaCompatiblePropro = new List<Effect>();
+                List<Effect> MochaInMedia = new List<Effect>();
+                List<Effect> CompatibleMochaProInMedia = new List<Effect>();
 
                 if (mCurrentClip == null)
                 {
@@ -629,11 +629,11 @@ namespace MotionTrackWindow
 
                     // Only compatible Mocha Pro instances are listed. Plain Mocha is accepted by
                     // plug-in id alone.
-                    MochaPropro = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(Utilities.mochaFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
-                    List<Effect> MochaPropro2 = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(Utilities.mochaProFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
-                    foreach (Effect mochaProprox in MochaPropro2)
-                        if (Utilities.IsCompatibleMochaPro(mochaProprox))
-                            MochaCompatiblePropro.Add(mochaProprox);
+                    MochaInMedia = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(Utilities.mochaFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
+                    List<Effect> MochaProInMedia = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(Utilities.mochaProFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
+                    foreach (Effect mochaPro in MochaProInMedia)
+                        if (Utilities.IsCompatibleMochaPro(mochaPro))
+                            CompatibleMochaProInMedia.Add(mochaPro);
                     BzMasksInMedia = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(bzMaskingFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
                     EffectsInMedia = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(moTrackFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
 
@@ -667,7 +667,7 @@ namespace MotionTrackWindow
                     }
 
                 int numBzMasks = EffectsInMedia.Count + numBzMaskInBzMasking;
-                int numFx = numBzMasks + MochaPropro.Count + MochaCompatiblePropro.Count;
+                int numFx = numBzMasks + MochaInMedia.Count + CompatibleMochaProInMedia.Count;
 
                 // look if updates are needed
                 bool updateMaskSelection = mediaChanged || cbMasks.Items.Count != numFx;
@@ -775,12 +775,12 @@ namespace MotionTrackWindow
                         }
                     }
 
-                    for (int idxFx = 0; idxFx < MochaPropro.Count; idxFx++)
+                    for (int idxFx = 0; idxFx < MochaInMedia.Count; idxFx++)
                     {
-                        cbMasks.Items.Add(new MaskTrackingEffect(MochaPropro[idxFx].Index, MochaPropro[idxFx]));
+                        cbMasks.Items.Add(new MaskTrackingEffect(MochaInMedia[idxFx].Index, MochaInMedia[idxFx]));
                     }
 
-                    foreach (var item in MochaCompatiblePropro)
+                    foreach (var item in CompatibleMochaProInMedia)
                     {
                         cbMasks.Items.Add(new MaskTrackingEffect(item.Index, item));
                     }
