@@ -1068,11 +1068,10 @@ namespace MotionTrackWindow
                         if (takeName == "")
                         {
                             string newEvent = evnt.IsAdjustmentEvent ? LRZ("AdjustmentEventOn") : LRZ("EmptyEventOn");
-                            string tempStr = " ";
                             string trackName = evnt.Track.Name;
                             if (trackName == null)
                                 trackName = evnt.Track.DisplayIndex.ToString();
-                            takeName = newEvent + tempStr + trackName;
+                            takeName = newEvent + " " + trackName;
                         }
                     }
 
