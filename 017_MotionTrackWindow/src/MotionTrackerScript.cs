@@ -45,8 +45,8 @@ namespace MotionTrackWindow
                                     // Matched by substring, so any plug-in whose UniqueID contains
                                     // moTrackFxId counts, and only the last such effect in the
                                     // media's chain is removed; earlier copies stay.
-                                    IEnumerable<Effect> i = from x in m.Effects where x.PlugIn.UniqueID.Contains(Utilities.moTrackFxId) select x;
-                                    Effect last = i.LastOrDefault();
+                                    IEnumerable<Effect> trackerEffects = from x in m.Effects where x.PlugIn.UniqueID.Contains(Utilities.moTrackFxId) select x;
+                                    Effect last = trackerEffects.LastOrDefault();
                                     if (last != null) m.Effects.Remove(last);
                                 }
                             }
