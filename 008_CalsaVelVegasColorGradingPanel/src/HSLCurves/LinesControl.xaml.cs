@@ -98,7 +98,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                 Stroke = new SolidColorBrush(Colors.Transparent),
                 StrokeThickness = 10,
                 Data = pathGeometry,
-                Tag = Convert.ToInt32(-1),
+                Tag = -1,
             };
             path.MouseEnter += (o, s) => OverLine(o, s);
             path.MouseLeave += (o, s) => LeaveLine(o, s);
@@ -312,7 +312,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                     Stroke = new SolidColorBrush(Colors.Transparent),
                     StrokeThickness = 10,
                     Data = pathGeometry,
-                    Tag = Convert.ToInt32(i + 1),
+                    Tag = i + 1,
                 }; 
                 path.MouseEnter += (o, s) => OverLine(o, s);
                 path.MouseLeave += (o, s) => LeaveLine(o, s);
@@ -507,7 +507,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                 path.Stroke = new SolidColorBrush(Colors.Transparent);
                 path.StrokeThickness = 10;
                 path.Data = pathGeometry;
-                path.Tag = Convert.ToInt32(i + 1);
+                path.Tag = i + 1;
                 path.MouseEnter += (o, s) => OverLine(o, s);
                 path.MouseLeave += (o, s) => LeaveLine(o, s);
                 path.MouseDown += (o, s) => AddDot(o, s);
@@ -610,7 +610,7 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                 double Left = position.X / LinesCanvas.ActualWidth;
 
                 //Set the Bezier Curve IN and OUT values in percentage of LinesCanvas width/height
-                ColorGradingHSLCurves.Instance.GetmaxInOut(Left, value, LinesCanvas.ActualWidth, out double max1, out double max2);
+                ColorGradingHSLCurves.Instance.GetmaxInOut(Left, value, LinesCanvas.ActualWidth, out double maxIn, out double maxOut);
 
                 //Default value
                 if (DotsList.Items.Count < 1)
@@ -643,17 +643,17 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                 if (canDo)
                 {
                     //Prevent the bezier curve of the dot to goes to far out
-                    if(max1 > 0.25)
+                    if(maxIn > 0.25)
                     {
-                        max1 = 0.25;
+                        maxIn = 0.25;
                     }
-                    if(max2 > 0.25)
+                    if(maxOut > 0.25)
                     {
-                        max2 = 0.25;
+                        maxOut = 0.25;
                     }
                     
-                    max2 /= 2;
-                    max1 /= 2;
+                    maxOut /= 2;
+                    maxIn /= 2;
 
                     //Add a dot
                     DotsList.Items.Insert(value,
@@ -661,9 +661,9 @@ namespace CalsaVel.Vegas.ColorGradingPanel.HSLCurves
                         {
                             Top = Top,
                             Left = Left,
-                            BezHIn = max2,
+                            BezHIn = maxOut,
                             BezVIn = 0,
-                            BezHOut = max1,
+                            BezHOut = maxIn,
                             BezVOut = 0,
 
                             IsSelected = true,
