@@ -587,8 +587,8 @@ namespace MotionTrackWindow
 
                 List<Effect> BzMasksInMedia = new List<Effect>();
                 List<Effect> EffectsInMedia = new List<Effect>();
-                List<Effect> MochaInMedia = new List<Effect>();
-                List<Effect> CompatibleMochaProInMedia = new List<Effect>();
+                List<Effect> MochaEffects = new List<Effect>();
+                List<Effect> CompatibleMochaProEffects = new List<Effect>();
 
                 if (mCurrentClip == null)
                 {
@@ -629,11 +629,11 @@ namespace MotionTrackWindow
 
                     // Only compatible Mocha Pro instances are listed. Plain Mocha is accepted by
                     // plug-in id alone.
-                    MochaInMedia = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(Utilities.mochaFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
-                    List<Effect> MochaProInMedia = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(Utilities.mochaProFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
-                    foreach (Effect mochaPro in MochaProInMedia)
+                    MochaEffects = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(Utilities.mochaFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
+                    List<Effect> MochaProEffects = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(Utilities.mochaProFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
+                    foreach (Effect mochaPro in MochaProEffects)
                         if (Utilities.IsCompatibleMochaPro(mochaPro))
-                            CompatibleMochaProInMedia.Add(mochaPro);
+                            CompatibleMochaProEffects.Add(mochaPro);
                     BzMasksInMedia = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(bzMaskingFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
                     EffectsInMedia = mCurrentClip.Effects.Count > 0 ? mCurrentClip.Effects.Where(x => x.PlugIn.UniqueID.Equals(moTrackFxId, StringComparison.CurrentCulture)).ToList() : new List<Effect>();
 
@@ -667,7 +667,7 @@ namespace MotionTrackWindow
                     }
 
                 int numBzMasks = EffectsInMedia.Count + numBzMaskInBzMasking;
-                int numFx = numBzMasks + MochaInMedia.Count + CompatibleMochaProInMedia.Count;
+                int numFx = numBzMasks + MochaEffects.Count + CompatibleMochaProEffects.Count;
 
                 // look if updates are needed
                 bool updateMaskSelection = mediaChanged || cbMasks.Items.Count != numFx;
@@ -775,12 +775,12 @@ namespace MotionTrackWindow
                         }
                     }
 
-                    for (int idxFx = 0; idxFx < MochaInMedia.Count; idxFx++)
+                    for (int idxFx = 0; idxFx < MochaEffects.Count; idxFx++)
                     {
-                        cbMasks.Items.Add(new MaskTrackingEffect(MochaInMedia[idxFx].Index, MochaInMedia[idxFx]));
+                        cbMasks.Items.Add(new MaskTrackingEffect(MochaEffects[idxFx].Index, MochaEffects[idxFx]));
                     }
 
-                    foreach (var item in CompatibleMochaProInMedia)
+                    foreach (var item in CompatibleMochaProEffects)
                     {
                         cbMasks.Items.Add(new MaskTrackingEffect(item.Index, item));
                     }
