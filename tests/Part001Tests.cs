@@ -73,18 +73,26 @@ namespace Tests
             Assert.Equal(JsonConvert.SerializeObject(model.Actions), JsonConvert.SerializeObject(replayed.Actions));
         }
 
-        /// <summary>Only the four page kinds are built: a name the enum lacks, a number past it, the queue's own cursor kinds,
-        /// and an entry without the exact-case "ActionType" key are all refused.</summary>
+        /// <summary>A name the enum lacks, a number past it, and an entry without the exact-case "ActionType" key are all refused.</summary>
         [Theory]
         [InlineData(@"{ ""ActionType"": ""Transcode"" }", typeof(JsonSerializationException))]
         [InlineData(@"{ ""ActionType"": 9 }", typeof(InvalidOperationException))]
-        [InlineData(@"{ ""ActionType"": ""SetTimelineCursorPosition"", ""cursorPosition"": 5 }", typeof(InvalidOperationException))]
-        [InlineData(@"{ ""ActionType"": ""RecordTimelineCursorPosition"" }", typeof(InvalidOperationException))]
         [InlineData(@"{ ""actionType"": ""Title"" }", typeof(NullReferenceException))]
         public void A2_UnknownActionKindIsRefused(string action, Type error)
         {
             string json = @"{ ""Placement"": ""absolute"", ""Actions"": [ " + action + " ] }";
             Assert.IsType(error, Record.Exception(() => ActionSerializer.DeserializeExportModel(json)));
+        }
+
+        /// <summary>The record-cursor and set-cursor kinds are read as their own actions.</summary>
+        [Fact]
+        public void A2_CursorActionsAreRead()
+        {
+            ExportModel model = ActionSerializer.DeserializeExportModel(@"{ ""Placement"": ""absolute"", ""Actions"": [
+                { ""ActionType"": ""RecordTimelineCursorPosition"" }, { ""ActionType"": ""SetTimelineCursorPosition"", ""cursorPosition"": 5 } ] }");
+
+            Assert.IsType<RecordTimelineCursorPosition>(model.Actions[0]);
+            Assert.Equal(5, Assert.IsType<SetTimelineCursorPosition>(model.Actions[1]).cursorPosition);
         }
 
         /// <summary>The queue's actions put titles on the pane's own track: after a track is inserted above it, the track is

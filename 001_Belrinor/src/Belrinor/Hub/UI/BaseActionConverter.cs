@@ -52,6 +52,8 @@ namespace Belrinor.Hub.UI
                 ActionType.ImportClip => new ImportClipAction(),
                 ActionType.Title => new TitleAction(),
                 ActionType.AddToProjectMedia => new AddToProjectMediaAction(),
+                ActionType.RecordTimelineCursorPosition => new RecordTimelineCursorPosition(),
+                ActionType.SetTimelineCursorPosition => new SetTimelineCursorPosition(),
                 _ => throw new InvalidOperationException("Unknown ActionType")
             };
 
