@@ -227,6 +227,12 @@ namespace Tests
             Assert.Equal(7_500_000, hello.WordLength.Nanos);
             Assert.Equal(45, hello.WordStartTime.FrameCount);     // at 30 fps
             Assert.Equal(new[] { (70.0, "TRANSCRIBING") }, progress);
+
+            MethodInfo parse = typeof(SpeechRecognitionService).GetMethod("ParseWordResponse", BindingFlags.NonPublic | BindingFlags.Instance);
+            dynamic response = Activator.CreateInstance(parse.GetParameters()[0].ParameterType);
+            response.Word = " hello "; response.StartTime = "1,5"; response.EndTime = "2.25";
+            var streamed = (CalsaVel.Vegas.Ai.TextBasedEditing.Models.Word)parse.Invoke(new SpeechRecognitionService("localhost", 1), new object[] { response });
+            Assert.Equal((15_000_000L, 7_500_000L), (streamed.StartTime.Nanos, streamed.Length.Nanos));
         }
 
         [Fact]

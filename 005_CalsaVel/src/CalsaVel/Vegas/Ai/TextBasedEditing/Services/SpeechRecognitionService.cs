@@ -398,9 +398,9 @@ namespace CalsaVel.Vegas.Ai.TextBasedEditing.Services
                 // Parse as double (time in seconds)
                 if (double.TryParse(normalizedTime, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds))
                 {
-                    // Convert seconds to nanoseconds
+                    // Convert seconds to nanoseconds, then to the host's 100 ns units
                     long nanos = (long)(seconds * 1_000_000_000);
-                    nanos = nanos / 10;
+                    nanos = nanos / 100;
                     
                     return new TimeCode
                     {
