@@ -135,10 +135,6 @@ namespace CalsaVel.RaldaVo.TextGen.Interop
 			{
 				throw exc;
 			}
-			finally
-			{
-				Marshal.ReleaseComObject(stream);
-			}
 			return obj;
         }
 
@@ -167,10 +163,6 @@ namespace CalsaVel.RaldaVo.TextGen.Interop
 			{
 				throw exc;
 			}
-			finally
-			{
-				Marshal.ReleaseComObject(streamTarget);
-			}
 		}
 
 		static internal void Serialize(Object obj, System.Runtime.InteropServices.ComTypes.IStream stream)
@@ -192,7 +184,6 @@ namespace CalsaVel.RaldaVo.TextGen.Interop
 				{
 					strmAux.Close();
 				}
-				Marshal.ReleaseComObject(stream);
 			}
         }
     }
