@@ -44,7 +44,7 @@ namespace VegasUtilities
 			TrackEvent sTE = vSrcTE as TrackEvent;
 
 			Effect pTandT = sTE.ActiveTake.MediaStream.Parent.Generator;
-			if (pTandT.PlugIn.UniqueID != "{Svfx:com.vegascreativesoftware:titlesandtext}")
+			if (pTandT == null || pTandT.PlugIn.UniqueID != "{Svfx:com.vegascreativesoftware:titlesandtext}")
 			{
 				InformationDialogBridge.ShowDialogOk("Error", "Event is not Titles & Text.");
 				return;
