@@ -54,7 +54,7 @@ namespace CalsaVel.Vegas.VegasUtilities
             if (Items[ice.Index].ToString() == "")
                 ice.NewValue = CheckState.Unchecked;
             // Make sure the user can't change disabled items value
-            else if (m_disabledItemIndexes.Contains(ice.Index) && ice.NewValue == CheckState.Checked)
+            else if (m_disabledItemIndexes.Contains(ice.Index))
                 ice.NewValue = ice.CurrentValue;
 
 
