@@ -192,6 +192,14 @@ namespace Tests
             Assert.Equal(new OFXDouble3D { X = 0.25, Y = 0.5, Z = 1 }, ((OFXDouble3DParameter)d["Position"]).Value);
             Assert.Equal(new OFXInteger3D { X = 1, Y = 2, Z = 3 }, ((OFXInteger3DParameter)d["Steps"]).Value);
             Assert.Equal(1, dst.ActiveTake.Media.Refreshes);
+
+            // run on an ordinary clip, the command says so
+            var clip = new VideoEvent(S(4), S(1));
+            track.Events.Add(clip);
+            clip.Takes.Add(new Take(new Media("clip.mp4").Streams[0]));
+            Vegas.Data.SetInt64("TTXFR:EventID", clip.EventID);
+            Run(cmds, "TitlesAndTextAttributeTransfer");
+            Assert.Equal("Error: Event is not Titles & Text.", string.Join(";", vegas.EventLog));
         }
 
         [Fact]
@@ -360,6 +368,18 @@ namespace Tests
 
         // ---- the rules the jobs rest on ----
 
+        /// <summary>A disabled item of the selective-paste options list keeps its check.</summary>
+        [Fact]
+        public void DisabledOptionKeepsItsCheck()
+        {
+            var list = new CheckedListBoxEx();
+            list.Items.AddRange(new object[] { "a", "b" });
+            list.SetItemChecked(1, true);
+            list.DisableItem(1);
+            list.SetItemChecked(1, false);
+            Assert.True(list.GetItemChecked(1));
+        }
+
         [Fact]
         public void CloseGapsMovesTouchingEventsWithTheOneBefore()
         {
@@ -519,6 +539,18 @@ namespace Tests
             Run(cmds, "AutoReframe", "9:16");
             Assert.Equal(608, vegas.Project.Video.Width);
             Assert.Equal(1080, vegas.Project.Video.Height);
+
+            // rendered at another size, a saved project edited since is nested as it stands, not as its file was
+            string saved = Path.GetTempFileName();
+            (vegas, cmds) = Host($"<Project>{Clip}<Track type='Video'><Event start='0' length='2' media='a'/></Track></Project>");
+            vegas.Project.SaveProject(saved);
+            vegas.Project.Tracks[0].Events[0].Length = S(5);
+            vegas.Project.IsModified = true;
+            AutoReFrame.RenderProject(vegas, 608, 1080);
+            var back = new Vegas();
+            ProjectFile.Load(back, saved);
+            File.Delete(saved);
+            Assert.Equal(S(5), back.Project.Tracks[0].Events[0].Length);
         }
 
         [Fact]

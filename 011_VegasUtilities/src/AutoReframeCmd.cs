@@ -609,7 +609,7 @@ public class AutoReframeCmd
                           : Path.GetTempPath() + @"new_project.veg";
         var fileInfo = new FileInfo(origFile);
 
-        if (myVegas.Project.FilePath == null || myVegas.Project.FilePath.Length < 3)
+        if (myVegas.Project.FilePath == null || myVegas.Project.FilePath.Length < 3 || myVegas.Project.IsModified)
             myVegas.Project.SaveProject(origFile);
 
         myVegas.NewProject(false, false);
