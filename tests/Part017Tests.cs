@@ -76,6 +76,22 @@ namespace Tests
         }
 
         [Fact]
+        public void M3_ASixthMaskAppearingLaterIsSkippedAndTheOthersKeepTheirKeys()
+        {
+            Vegas vegas = Open();
+            string masks(int first) => "{\"masks\":[" + string.Join(",", Enumerable.Range(first, 6 - first).Select(i =>
+                "{\"bezier_mask\":{\"index\":" + i + ",\"vertices\":[{\"pos\":{\"x\":100,\"y\":100},\"tan_in\":{\"x\":0,\"y\":0},\"tan_out\":{\"x\":0,\"y\":0}},{\"pos\":{\"x\":200,\"y\":200},\"tan_in\":{\"x\":0,\"y\":0},\"tan_out\":{\"x\":0,\"y\":0}}]}}")) + "]}";
+            OFXStringParameter source = P<OFXStringParameter>(Event(vegas, 0).Effects[1], "vegas_masks");
+            source.SetValueAtTime(S(0), masks(1));
+            source.SetValueAtTime(S(1), masks(0));
+            Run(vegas, "mocha_applyBezierMasks");
+            Effect bz = Event(vegas, 0).Effects.Single(f => f.PlugIn.UniqueID == BzId);
+            Assert.Empty(vegas.EventLog);
+            for (int n = 0; n < 5; n++)
+                Assert.Equal(new long[] { 0, 1, S(1).FrameCount, S(1).FrameCount + 1 }, P<OFXCustomParameter>(bz, "AnchorList_" + n).Keyframes.Select(k => k.Time.FrameCount));
+        }
+
+        [Fact]
         public void M5_TrackerIsAddedToAndRemovedFromTheSelectedEventsMedia()
         {
             Vegas vegas = Open();

@@ -230,18 +230,17 @@ namespace MotionTrackWindow
 
                 // Only when a source index is first seen: an empty keyframe one frame before its
                 // first key keeps it hidden before it appears. At frame 0 no earlier frame exists,
-                // so this is skipped.
-                if (kf.Time.FrameCount > 0)
+                // and a slot past 4 does not exist, so these are skipped.
+                if (kf.Time.FrameCount > 0 && maskCnt <= 4)
                 {
                   copyToBzMask(bzMaskFx, maskCnt, new Utilities.AnchorData[] { }, Timecode.FromFrames(kf.Time.FrameCount - 1));
                 }
               }
 
               int maskNo = maskMap[mm.index];
-              // Slots run only from 0 to 4. Once the map hands out slot 5 or higher, the rest of
-              // this keyframe's list is skipped, though the new index has already got its
-              // pre-empty key.
-              if (maskNo > 4) break;
+              // Slots run only from 0 to 4. A mask mapped to slot 5 or higher is skipped, and the
+              // rest of this keyframe's list still goes to its slots.
+              if (maskNo > 4) continue;
 
               copyToBzMask(bzMaskFx, maskNo, mm.anchors, kf.Time);
               OFXCustomParameter paramAnchorList = bzMaskFx.OFXEffect.FindParameterByName("AnchorList_" + maskNo.ToString()) as OFXCustomParameter;
