@@ -136,15 +136,15 @@ namespace MotionTrackWindow
         {
             try
             {
-                // The attach menu opens only when the panel had to be created; if it was already
-                // loaded, it is just activated and no menu opens.
+                // The panel is created when it is not loaded yet, else activated; either way the
+                // attach menu opens.
                 if (!myVegas.ActivateDockView("MotionTrackGui"))
                 {
                     mtv = new MotionTrackingView();
                     myVegas.LoadDockView(mtv);
-                    mtv.openMenu();
-                    return;
                 }
+                mtv.openMenu();
+                return;
             }
             catch (Exception e)
             {
