@@ -130,10 +130,11 @@ namespace CalsaVel.Vegas.VegasControls
 		}
 
 		/// <summary>
-		/// A pixel position always becomes the left width. A star position only resizes the panes
-		/// when the unit flips between pixels and stars. Going to stars sets left to p* and right
-		/// to (1-p)*, so 0.3* gives 0.3* and 0.7*. Going to pixels resets the right pane to 1*. A
-		/// star-to-star change leaves both widths untouched.
+		/// A pixel position always becomes the left width. A star position resizes the panes when
+		/// the unit flips between pixels and stars, or when the widths do not already give it.
+		/// Going to stars sets left to p* and right to (1-p)*, so 0.3* gives 0.3* and 0.7*. Going
+		/// to pixels resets the right pane to 1*. A star position that the widths already give,
+		/// as when it was just computed from them, leaves both widths untouched.
 		/// </summary>
 		private void OnSplitterPositionChanged(DependencyPropertyChangedEventArgs args)
 		{
@@ -145,7 +146,7 @@ namespace CalsaVel.Vegas.VegasControls
 				LeftViewWidth = position;
 			}
 
-			if (position.IsStar ^ oldPosition.IsStar)
+			if (position.IsStar ^ oldPosition.IsStar || position.IsStar && position.Value != LeftViewWidth.Value / (LeftViewWidth.Value + RightViewWidth.Value))
 			{
 				LeftViewWidth = position;
 				if (position.IsStar)
