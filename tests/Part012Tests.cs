@@ -435,6 +435,25 @@ namespace Tests
         }
 
         [Fact]
+        public void X2_X6_ExactFrameRatesStayExact()
+        {
+            string dir = NewDir();
+            foreach (double rate in new[] { 24.0, 30.0, 60.0 })
+            {
+                string prproj = Path.Combine(dir, rate + ".prproj");
+                Vegas source = SmallProject(dir);
+                source.Project.Video.FrameRate = rate;
+                Command(new ProjectInterchangeExporter(), source, "After Effects Export").Invoke(new CustomScriptArgs(prproj));
+                Assert.Equal((254016000000L / (long)rate).ToString(), Xml(prproj).SelectSingleNode("/PremiereData/VideoTrackGroup/TrackGroup/FrameRate").InnerText);
+
+                source.Project.Video.FrameRate = 29.97;
+                var vegas = new Vegas();
+                new AEImporter().Import(prproj, vegas, vegas.Project, s => { }, () => { }, () => { });
+                Assert.Equal(rate, vegas.Project.Video.FrameRate);
+            }
+        }
+
+        [Fact]
         public void X8_ArchiveCommandsByDefaultAndLegacyCommandsWhenTheSettingIsOn()
         {
             string dir = NewDir(), output = Path.Combine(dir, "archive", "cut.xml");

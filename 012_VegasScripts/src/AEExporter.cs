@@ -32,10 +32,13 @@ namespace VegasScripts
 
         // Class IDs and frame rates, as AEImporter reads them.
         private const long FrameRate23_98 = 10594584000;
+        private const long FrameRate24 = 10584000000;
         private const long FrameRate25 = 10160640000;
         private const long FrameRate29_97 = 8475667200;
+        private const long FrameRate30 = 8467200000;
         private const long FrameRate50 = 5080320000;
         private const long FrameRate59_94 = 4237833600;
+        private const long FrameRate60 = 4233600000;
         private const string PrmAudioClipID = "b8830d03-de02-41ee-84ec-fe566dc70cd9";
         private const string PrmAudioComponentChainID = "3cb131d1-d3c0-47ae-a19a-bdf75ea11674";
         private const string PrmAudioFaderID = "1a38c583-ed5c-11d5-abc4-c1cbf61ec590";
@@ -131,7 +134,7 @@ namespace VegasScripts
             doc.AppendChild(root);
 
             sequenceName = vegasProj.Summary.Title.Length == 0 ? "Sequence 1" : vegasProj.Summary.Title;
-            string frameRate = ToString(Math.Round(vegasProj.Video.FrameRate));
+            string frameRate = ToString(Math.Round(vegasProj.Video.FrameRate, 2));
             videoFrameRate = GetFrameRate(frameRate);
             CreateProject();
             this.log = log;
@@ -143,20 +146,29 @@ namespace VegasScripts
             long frameRate = 0;
             switch (vegasFrameRate)
             {
-                case "30":
+                case "29.97":
                     frameRate = FrameRate29_97;
+                    break;
+                case "30":
+                    frameRate = FrameRate30;
                     break;
                 case "25":
                     frameRate = FrameRate25;
                     break;
-                case "60":
+                case "59.94":
                     frameRate = FrameRate59_94;
+                    break;
+                case "60":
+                    frameRate = FrameRate60;
                     break;
                 case "50":
                     frameRate = FrameRate50;
                     break;
-                case "24":
+                case "23.98":
                     frameRate = FrameRate23_98;
+                    break;
+                case "24":
+                    frameRate = FrameRate24;
                     break;
                 default:
                     throw new Exception(ProjectInterchange.Resources.AEImport.AEImportRes.ErrorNoFrameRate);

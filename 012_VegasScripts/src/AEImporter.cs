@@ -80,8 +80,10 @@ public class AEImporter : IImporter
 
 		  private const long FrameRate25 = 10160640000;
 		  private const long FrameRate29_97 = 8475667200;
+		  private const long FrameRate30 = 8467200000;
 		  private const long FrameRate50 = 5080320000;
 		  private const long FrameRate59_94 = 4237833600;
+		  private const long FrameRate60 = 4233600000;
 		  private const long FrameRate23_98 = 10594584000;
 		  private const long FrameRate24 = 10584000000;
 
@@ -1300,6 +1302,10 @@ public class AEImporter : IImporter
               myProject.Video.FrameRate = 23.98;
           else if (frameRate == FrameRate24)
               myProject.Video.FrameRate = 24.0;
+          else if (frameRate == FrameRate30)
+              myProject.Video.FrameRate = 30.0;
+          else if (frameRate == FrameRate60)
+              myProject.Video.FrameRate = 60.0;
           else
               throw new Exception(AEImportRes.ErrorNoFrameRate);
       }
