@@ -454,6 +454,24 @@ namespace Tests
         }
 
         [Fact]
+        public void X2_X6_PixelAspectRatiosOutsideTheListRoundTrip()
+        {
+            string dir = NewDir();
+            foreach (double par in new[] { 1.0, 2.0 })
+            {
+                string prproj = Path.Combine(dir, par + ".prproj");
+                Vegas source = SmallProject(dir);
+                source.Project.Video.PixelAspectRatio = par;
+                Command(new ProjectInterchangeExporter(), source, "After Effects Export").Invoke(new CustomScriptArgs(prproj));
+                Assert.Contains(",", Xml(prproj).SelectSingleNode("/PremiereData/VideoTrackGroup/PixelAspectRatio").InnerText);
+
+                var vegas = new Vegas();
+                new AEImporter().Import(prproj, vegas, vegas.Project, s => { }, () => { }, () => { });
+                Assert.Equal(par, vegas.Project.Video.PixelAspectRatio);
+            }
+        }
+
+        [Fact]
         public void X8_ArchiveCommandsByDefaultAndLegacyCommandsWhenTheSettingIsOn()
         {
             string dir = NewDir(), output = Path.Combine(dir, "archive", "cut.xml");

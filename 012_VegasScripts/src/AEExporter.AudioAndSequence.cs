@@ -437,7 +437,7 @@ namespace VegasScripts
         private void ExportPAR(XmlElement parent)
         {
             var displayAspectRatio = vegasProj.Video.PixelAspectRatio;
-            var par = "";
+            var par = ToString(Math.Round(vegasProj.Video.Width * displayAspectRatio)) + "," + vegasProj.Video.Width.ToString();
             
             if (1.0925925925925926 == displayAspectRatio) //PAL
             {
