@@ -8,6 +8,7 @@ using CalsaVel.Vegas;
 using VegasScripts;
 using VegasScripts.Export.FcpX;
 using VegasScripts.FcpX;
+using VegasScripts.FcpXImport;
 using VegasScripts.Import.FcpX;
 using VegasScripts.Scripting;
 using Xunit;
@@ -108,6 +109,20 @@ namespace Tests
             doc.LoadXml("<sequence><spine><sync-clip offset='10s' start='0s' duration='5s'><marker start='2s' value='cue'/><asset-clip ref='r2' offset='0s' duration='5s'/><asset-clip ref='r3' lane='-1' offset='0s' duration='5s'/></sync-clip></spine></sequence>");
             new SpineNormalizer(new DiagnosticCollector(s => { })).NormalizeSpine((XmlElement)doc.SelectSingleNode("//spine"));
             Assert.Equal(new[] { 12000.0 }, FcpXImporter.CollectTimelineMarkers(doc.DocumentElement, null).Select(m => m.PositionMilliseconds).ToArray());
+        }
+
+        [Fact]
+        public void FcpXMetadataReaderPlacesClipMarkersOnTheTimeline()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<sequence><spine><gap offset='0s' start='3600s' duration='10s'><marker start='3602s' value='g'/></gap>"
+                + "<asset-clip ref='r2' offset='10s' start='5s' duration='5s'><marker start='6s' value='c'/><chapter-marker start='7s' duration='1s' value='ch'/></asset-clip></spine></sequence>");
+            Project project = new Vegas().Project;
+            var reader = new MetadataReader(project, new ImportDiagnosticsReport());
+            reader.ImportMarkers(doc.DocumentElement);
+            reader.ImportChapterMarkers(doc.DocumentElement);
+            Assert.Equal(new[] { 2000L, 11000L }, project.Markers.Select(m => (long)Math.Round(m.Position.ToMilliseconds())).ToArray());
+            Assert.Equal(12000L, (long)Math.Round(project.Regions.Single().Position.ToMilliseconds()));
         }
 
         const string SmallFcpxml = @"<?xml version='1.0' encoding='utf-8'?>

@@ -49,6 +49,7 @@ namespace VegasScripts.FcpXImport
                 _diag.Warning("Marker", "Marker has invalid start time; skipped.");
                 return;
             }
+            startTC = ToTimeline(elt, startTC);
 
             var label = string.IsNullOrEmpty(value) ? "Marker" : value;
             var marker = new Marker(startTC, label);
@@ -69,11 +70,20 @@ namespace VegasScripts.FcpXImport
                 _diag.Warning("ChapterMarker", "Chapter marker has invalid timing; skipped.");
                 return;
             }
+            startTC = ToTimeline(elt, startTC);
 
             var label = string.IsNullOrEmpty(value) ? "Chapter" : value;
             var region = new Region(startTC, durTC, label);
             _project.Regions.Add(region);
             _diag.Info("Region", "Imported region at " + startTC + " length " + durTC + ": " + label);
+        }
+
+        // A marker's start is in its clip's own (source) time: each enclosing element maps it by its offset less its start.
+        private Timecode ToTimeline(XmlElement elt, Timecode startTC)
+        {
+            for (var parent = elt.ParentNode as XmlElement; parent != null; parent = parent.ParentNode as XmlElement)
+                startTC = startTC + ParseTime(parent.GetAttribute("offset")) - ParseTime(parent.GetAttribute("start"));
+            return startTC;
         }
 
         private Timecode ParseTime(string expr)
