@@ -83,6 +83,29 @@ namespace Tests
         }
 
         [Fact]
+        public void X3_FcpXSequenceExportPutsMarkersInsideStoryElements()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "seq.fcpxml");
+            Vegas vegas = SmallProject(dir);
+            IExporter exporter = new FcpXExporter(output, vegas, vegas.Project, s => { }, () => { }, () => { });
+            for (int t = vegas.Project.Tracks.Count - 1; t >= 0; t--)   // in the order the export commands walk the project
+                for (int i = 0; i < vegas.Project.Tracks[t].Events.Count; i++) exporter.AddSequenceItem(i, vegas.Project.Tracks[t].Events);
+            exporter.AddSequenceMarker(vegas.Project.Markers[0]);
+            exporter.AddSequenceRegion(vegas.Project.Regions[0]);
+            exporter.Export();
+
+            XmlDocument doc = Xml(output);
+            Assert.Empty(doc.SelectNodes("//spine/marker | //spine/chapter-marker").Cast<XmlNode>());
+            Assert.NotNull(doc.SelectSingleNode("//spine/*/marker[@value='m1']"));
+            Project back = new Vegas().Project;
+            var reader = new MetadataReader(back, new ImportDiagnosticsReport());
+            reader.ImportMarkers((XmlElement)doc.SelectSingleNode("//sequence"));
+            reader.ImportChapterMarkers((XmlElement)doc.SelectSingleNode("//sequence"));
+            Assert.Equal(1000L, (long)Math.Round(back.Markers.Single().Position.ToMilliseconds()));
+            Assert.Equal(5000L, (long)Math.Round(back.Regions.Single().Position.ToMilliseconds()));
+        }
+
+        [Fact]
         public void X7_ScriptBridgeExportIntoAFolderNamedErrorSucceeds()
         {
             string dir = Path.Combine(NewDir(), "error");

@@ -1450,11 +1450,12 @@ namespace VegasScripts
                 return;
             }
 
+            XmlElement eltParent = GetMarkerParent(marker.Position, out long start);
             XmlElement eltMarker = eltSpine.OwnerDocument.CreateElement("marker");
-            eltMarker.SetAttribute("start", GetPreciseDuration(marker.Position.Nanos));
+            eltMarker.SetAttribute("start", GetPreciseDuration(start));
             eltMarker.SetAttribute("duration", "0s");
             eltMarker.SetAttribute("value", marker.Label.Length > 0 ? marker.Label : "Marker");
-            eltSpine.AppendChild(eltMarker);
+            eltParent.InsertBefore(eltMarker, eltParent.SelectSingleNode("filter-video|filter-audio|metadata"));
         }
 
         public void ExportRegion(Region region)
@@ -1465,12 +1466,34 @@ namespace VegasScripts
                 return;
             }
 
+            XmlElement eltParent = GetMarkerParent(region.Position, out long start);
             XmlElement eltChapter = eltSpine.OwnerDocument.CreateElement("chapter-marker");
-            eltChapter.SetAttribute("start", GetPreciseDuration(region.Position.Nanos));
+            eltChapter.SetAttribute("start", GetPreciseDuration(start));
             eltChapter.SetAttribute("duration", GetPreciseDuration(region.Length.Nanos));
             eltChapter.SetAttribute("value", region.Label.Length > 0 ? region.Label : "Region");
             eltChapter.SetAttribute("posterOffset", "0s");
-            eltSpine.AppendChild(eltChapter);
+            eltParent.InsertBefore(eltChapter, eltParent.SelectSingleNode("filter-video|filter-audio|metadata"));
+        }
+
+        // A spine holds only story elements: a marker goes into the primary-spine clip or gap that begins last at or
+        // before it (into an anchor gap when the spine is empty), its start in that element's own time.
+        private XmlElement GetMarkerParent(Timecode position, out long start)
+        {
+            XmlElement eltParent = null;
+            long parentOffset = 0;
+            start = position.Nanos;
+            foreach (XmlElement elt in eltSequence["spine"].SelectNodes("*[not(self::transition)]"))
+            {
+                long offset = Math.Max(0, FcpXCommon.ParsePreciseDurationNanos(elt.GetAttribute("offset")));
+                if (offset <= position.Nanos && (eltParent == null || offset >= parentOffset))
+                {
+                    eltParent = elt;
+                    parentOffset = offset;
+                    start = position.Nanos - offset + Math.Max(0, FcpXCommon.ParsePreciseDurationNanos(elt.GetAttribute("start")));
+                }
+            }
+
+            return eltParent ?? EnsureConnectedSpineAnchorGap(eltSequence["spine"], position.FrameCount + 1, GetProjectFrameDuration());
         }
 
         private void ExportCompositeMode(XmlElement eltClipElement, VideoEvent videoEvent)
