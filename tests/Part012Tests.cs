@@ -8,6 +8,7 @@ using CalsaVel.Vegas;
 using VegasScripts;
 using VegasScripts.Export.FcpX;
 using VegasScripts.FcpX;
+using VegasScripts.FcpXImport;
 using VegasScripts.Import.FcpX;
 using VegasScripts.Scripting;
 using Xunit;
@@ -82,6 +83,29 @@ namespace Tests
         }
 
         [Fact]
+        public void X3_FcpXSequenceExportPutsMarkersInsideStoryElements()
+        {
+            string dir = NewDir(), output = Path.Combine(dir, "seq.fcpxml");
+            Vegas vegas = SmallProject(dir);
+            IExporter exporter = new FcpXExporter(output, vegas, vegas.Project, s => { }, () => { }, () => { });
+            for (int t = vegas.Project.Tracks.Count - 1; t >= 0; t--)   // in the order the export commands walk the project
+                for (int i = 0; i < vegas.Project.Tracks[t].Events.Count; i++) exporter.AddSequenceItem(i, vegas.Project.Tracks[t].Events);
+            exporter.AddSequenceMarker(vegas.Project.Markers[0]);
+            exporter.AddSequenceRegion(vegas.Project.Regions[0]);
+            exporter.Export();
+
+            XmlDocument doc = Xml(output);
+            Assert.Empty(doc.SelectNodes("//spine/marker | //spine/chapter-marker").Cast<XmlNode>());
+            Assert.NotNull(doc.SelectSingleNode("//spine/*/marker[@value='m1']"));
+            Project back = new Vegas().Project;
+            var reader = new MetadataReader(back, new ImportDiagnosticsReport());
+            reader.ImportMarkers((XmlElement)doc.SelectSingleNode("//sequence"));
+            reader.ImportChapterMarkers((XmlElement)doc.SelectSingleNode("//sequence"));
+            Assert.Equal(1000L, (long)Math.Round(back.Markers.Single().Position.ToMilliseconds()));
+            Assert.Equal(5000L, (long)Math.Round(back.Regions.Single().Position.ToMilliseconds()));
+        }
+
+        [Fact]
         public void X7_ScriptBridgeExportIntoAFolderNamedErrorSucceeds()
         {
             string dir = Path.Combine(NewDir(), "error");
@@ -108,6 +132,20 @@ namespace Tests
             doc.LoadXml("<sequence><spine><sync-clip offset='10s' start='0s' duration='5s'><marker start='2s' value='cue'/><asset-clip ref='r2' offset='0s' duration='5s'/><asset-clip ref='r3' lane='-1' offset='0s' duration='5s'/></sync-clip></spine></sequence>");
             new SpineNormalizer(new DiagnosticCollector(s => { })).NormalizeSpine((XmlElement)doc.SelectSingleNode("//spine"));
             Assert.Equal(new[] { 12000.0 }, FcpXImporter.CollectTimelineMarkers(doc.DocumentElement, null).Select(m => m.PositionMilliseconds).ToArray());
+        }
+
+        [Fact]
+        public void FcpXMetadataReaderPlacesClipMarkersOnTheTimeline()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<sequence><spine><gap offset='0s' start='3600s' duration='10s'><marker start='3602s' value='g'/></gap>"
+                + "<asset-clip ref='r2' offset='10s' start='5s' duration='5s'><marker start='6s' value='c'/><chapter-marker start='7s' duration='1s' value='ch'/></asset-clip></spine></sequence>");
+            Project project = new Vegas().Project;
+            var reader = new MetadataReader(project, new ImportDiagnosticsReport());
+            reader.ImportMarkers(doc.DocumentElement);
+            reader.ImportChapterMarkers(doc.DocumentElement);
+            Assert.Equal(new[] { 2000L, 11000L }, project.Markers.Select(m => (long)Math.Round(m.Position.ToMilliseconds())).ToArray());
+            Assert.Equal(12000L, (long)Math.Round(project.Regions.Single().Position.ToMilliseconds()));
         }
 
         const string SmallFcpxml = @"<?xml version='1.0' encoding='utf-8'?>
@@ -432,6 +470,43 @@ namespace Tests
             TrackEvent ev = vegas.Project.Tracks.Single(t => t.IsAudio()).Events.Single();
             Assert.Equal(Timecode.FromSeconds(1).FrameCount, ev.Start.FrameCount);
             Assert.Equal("voice.wav", Path.GetFileName(ev.ActiveTake.MediaPath));
+        }
+
+        [Fact]
+        public void X2_X6_ExactFrameRatesStayExact()
+        {
+            string dir = NewDir();
+            foreach (double rate in new[] { 24.0, 30.0, 60.0 })
+            {
+                string prproj = Path.Combine(dir, rate + ".prproj");
+                Vegas source = SmallProject(dir);
+                source.Project.Video.FrameRate = rate;
+                Command(new ProjectInterchangeExporter(), source, "After Effects Export").Invoke(new CustomScriptArgs(prproj));
+                Assert.Equal((254016000000L / (long)rate).ToString(), Xml(prproj).SelectSingleNode("/PremiereData/VideoTrackGroup/TrackGroup/FrameRate").InnerText);
+
+                source.Project.Video.FrameRate = 29.97;
+                var vegas = new Vegas();
+                new AEImporter().Import(prproj, vegas, vegas.Project, s => { }, () => { }, () => { });
+                Assert.Equal(rate, vegas.Project.Video.FrameRate);
+            }
+        }
+
+        [Fact]
+        public void X2_X6_PixelAspectRatiosOutsideTheListRoundTrip()
+        {
+            string dir = NewDir();
+            foreach (double par in new[] { 1.0, 2.0 })
+            {
+                string prproj = Path.Combine(dir, par + ".prproj");
+                Vegas source = SmallProject(dir);
+                source.Project.Video.PixelAspectRatio = par;
+                Command(new ProjectInterchangeExporter(), source, "After Effects Export").Invoke(new CustomScriptArgs(prproj));
+                Assert.Contains(",", Xml(prproj).SelectSingleNode("/PremiereData/VideoTrackGroup/PixelAspectRatio").InnerText);
+
+                var vegas = new Vegas();
+                new AEImporter().Import(prproj, vegas, vegas.Project, s => { }, () => { }, () => { });
+                Assert.Equal(par, vegas.Project.Video.PixelAspectRatio);
+            }
         }
 
         [Fact]
