@@ -484,7 +484,6 @@ namespace Tests
                 Command(new ProjectInterchangeExporter(), source, "After Effects Export").Invoke(new CustomScriptArgs(prproj));
                 Assert.Equal((254016000000L / (long)rate).ToString(), Xml(prproj).SelectSingleNode("/PremiereData/VideoTrackGroup/TrackGroup/FrameRate").InnerText);
 
-                source.Project.Video.FrameRate = 29.97;
                 var vegas = new Vegas();
                 new AEImporter().Import(prproj, vegas, vegas.Project, s => { }, () => { }, () => { });
                 Assert.Equal(rate, vegas.Project.Video.FrameRate);
