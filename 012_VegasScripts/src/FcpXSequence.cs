@@ -1450,12 +1450,9 @@ namespace VegasScripts
                 return;
             }
 
-            XmlElement eltParent = GetMarkerParent(marker.Position, out long start);
-            XmlElement eltMarker = eltSpine.OwnerDocument.CreateElement("marker");
-            eltMarker.SetAttribute("start", GetPreciseDuration(start));
+            XmlElement eltMarker = AddMarkerElement(eltSpine, "marker", marker.Position);
             eltMarker.SetAttribute("duration", "0s");
             eltMarker.SetAttribute("value", marker.Label.Length > 0 ? marker.Label : "Marker");
-            eltParent.InsertBefore(eltMarker, eltParent.SelectSingleNode("filter-video|filter-audio|metadata"));
         }
 
         public void ExportRegion(Region region)
@@ -1466,23 +1463,21 @@ namespace VegasScripts
                 return;
             }
 
-            XmlElement eltParent = GetMarkerParent(region.Position, out long start);
-            XmlElement eltChapter = eltSpine.OwnerDocument.CreateElement("chapter-marker");
-            eltChapter.SetAttribute("start", GetPreciseDuration(start));
+            XmlElement eltChapter = AddMarkerElement(eltSpine, "chapter-marker", region.Position);
             eltChapter.SetAttribute("duration", GetPreciseDuration(region.Length.Nanos));
             eltChapter.SetAttribute("value", region.Label.Length > 0 ? region.Label : "Region");
             eltChapter.SetAttribute("posterOffset", "0s");
-            eltParent.InsertBefore(eltChapter, eltParent.SelectSingleNode("filter-video|filter-audio|metadata"));
         }
 
         // A spine holds only story elements: a marker goes into the primary-spine clip or gap that begins last at or
-        // before it (into an anchor gap when the spine is empty), its start in that element's own time.
-        private XmlElement GetMarkerParent(Timecode position, out long start)
+        // before it (into an anchor gap when the spine is empty), ahead of its filters and metadata, its start in that
+        // element's own time.
+        private XmlElement AddMarkerElement(XmlElement eltSpine, string name, Timecode position)
         {
             XmlElement eltParent = null;
             long parentOffset = 0;
-            start = position.Nanos;
-            foreach (XmlElement elt in eltSequence["spine"].SelectNodes("*[not(self::transition)]"))
+            long start = position.Nanos;
+            foreach (XmlElement elt in eltSpine.SelectNodes("*[not(self::transition)]"))
             {
                 long offset = Math.Max(0, FcpXCommon.ParsePreciseDurationNanos(elt.GetAttribute("offset")));
                 if (offset <= position.Nanos && (eltParent == null || offset >= parentOffset))
@@ -1493,7 +1488,10 @@ namespace VegasScripts
                 }
             }
 
-            return eltParent ?? EnsureConnectedSpineAnchorGap(eltSequence["spine"], position.FrameCount + 1, GetProjectFrameDuration());
+            eltParent = eltParent ?? EnsureConnectedSpineAnchorGap(eltSpine, position.FrameCount + 1, GetProjectFrameDuration());
+            XmlElement eltMarker = eltSpine.OwnerDocument.CreateElement(name);
+            eltMarker.SetAttribute("start", GetPreciseDuration(start));
+            return (XmlElement)eltParent.InsertBefore(eltMarker, eltParent.SelectSingleNode("filter-video|filter-audio|metadata"));
         }
 
         private void ExportCompositeMode(XmlElement eltClipElement, VideoEvent videoEvent)
