@@ -144,7 +144,6 @@ namespace MotionTrackWindow
                     myVegas.LoadDockView(mtv);
                 }
                 mtv.openMenu();
-                return;
             }
             catch (Exception e)
             {
