@@ -84,7 +84,7 @@ namespace CalsaVel.Vegas.VegasControls
 				case nameof(RightViewWidth):
 					if (LeftViewWidth.IsStar)
 					{
-						SplitterPosition = new GridLength(LeftViewWidth.Value / (LeftViewWidth.Value + RightViewWidth.Value), GridUnitType.Star);
+						SplitterPosition = new GridLength(LeftShare, GridUnitType.Star);
 					}
 					else
 					{
@@ -124,6 +124,9 @@ namespace CalsaVel.Vegas.VegasControls
 			set => SetAndNotifyProperty(ref _rightViewWidth, value);
 		}
 
+		/// <summary>The left pane's share of the two star widths, as SplitterPosition holds it.</summary>
+		private double LeftShare => LeftViewWidth.Value / (LeftViewWidth.Value + RightViewWidth.Value);
+
 		private static void OnSplitterPositionChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
 		{
 			(obj as HorizontalSplitView).OnSplitterPositionChanged(args);
@@ -146,7 +149,7 @@ namespace CalsaVel.Vegas.VegasControls
 				LeftViewWidth = position;
 			}
 
-			if (position.IsStar ^ oldPosition.IsStar || position.IsStar && position.Value != LeftViewWidth.Value / (LeftViewWidth.Value + RightViewWidth.Value))
+			if (position.IsStar ^ oldPosition.IsStar || position.IsStar && position.Value != LeftShare)
 			{
 				LeftViewWidth = position;
 				if (position.IsStar)
